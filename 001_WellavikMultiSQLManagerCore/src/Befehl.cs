@@ -1,0 +1,12 @@
+namespace Wellavik.MultiSQLManager.Core;
+
+/// <summary>
+/// Ein Befehl mit Kennung, Text, Ziel und Aktivierungsstatus.
+/// </summary>
+public sealed record Befehl(
+    string Kennung,
+    string Text,
+    Befehlsziel Ziel,
+    bool Aktiv,
+    string? Grund = null,
+    int Abschnitt = 0);

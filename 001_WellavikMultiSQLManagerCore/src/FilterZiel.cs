@@ -1,0 +1,7 @@
+namespace Wellavik.MultiSQLManager.Core;
+
+/// <summary>
+/// Der bereits umgesetzte Fall des Aktions-Teils: die Abfrage wird aufbereitet oder verworfen und
+/// danach an den Server geschickt — der Server erhält sie unverändert (§0.9).
+/// </summary>
+public sealed record FilterZiel() : Befehlsziel();

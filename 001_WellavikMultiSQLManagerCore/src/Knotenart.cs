@@ -1,0 +1,67 @@
+namespace Wellavik.MultiSQLManager.Core;
+
+/// <summary>
+/// Art eines Knotens im Baum.
+/// </summary>
+public enum Knotenart
+{
+    /// <summary>
+    /// Each folder kind sits before the kind it holds, but nothing in the enum depends on this
+    /// order, and the values are implicit, so inserting a member renumbers every later one.
+    /// </summary>
+    Server,
+    Datenbankordner,
+    Systemdatenbankordner,
+    Datenbank,
+    Schemaordner,
+    Schema,
+    Tabellenordner,
+    Systemtabellenordner,
+    Tabelle,
+    Spaltenordner,
+    Spalte,
+    Schluesselordner,
+    Schluessel,
+    Einschraenkungsordner,
+    Einschraenkung,
+    Triggerordner,
+    Trigger,
+    Indexordner,
+    Index,
+    Statistikordner,
+    Statistik,
+    Sichtenordner,
+    Sicht,
+    Programmierbarkeitsordner,
+    Prozedurordner,
+    Prozedur,
+    Funktionsordner,
+    Funktion,
+    Sequenzordner,
+    Sequenz,
+    Synonymordner,
+    Synonym,
+    Typordner,
+    Typ,
+    Sicherheitsordner,
+    Anmeldungsordner,
+    Anmeldung,
+    Serverrollenordner,
+    Serverrolle,
+    Benutzerordner,
+    Benutzer,
+    Rollenordner,
+    Rolle,
+    Verwaltungsordner,
+    Agentordner,
+    Jobordner,
+    Job,
+    Erweiterungsordner,
+    Zugang,
+    Einstellungsgruppe,
+    Einstellung,
+    Erweiterungsschema,
+    Sicherungsverlauf,
+    Sicherungseintrag,
+    Prozess,
+}

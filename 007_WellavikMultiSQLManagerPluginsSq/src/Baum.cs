@@ -1,0 +1,324 @@
+using Wellavik.MultiSQLManager.Core;
+
+namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
+
+/// <summary>Baum-Ebene: Serverknoten mit den Wurzelordnern, Datenbanken mit ihren Ordnern.</summary>
+internal static class Baum
+{
+    internal const string ServerKennung = "server";
+
+    public static async ValueTask<IReadOnlyList<Knoten>> KinderAsync(Sitzungskontext kontext, Knoten? eltern, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(kontext);
+        if (eltern is null)
+        {
+            // Without a parent the tree consists of the single server root node.
+            return [await WurzelAsync(kontext, ct).ConfigureAwait(false)];
+        }
+        switch (eltern.Art)
+        {
+            case Knotenart.Server:
+                return ServerKinder(kontext.Faehigkeiten);
+
+            case Knotenart.Datenbanken:
+            {
+                // The system databases pseudo-folder always comes first, followed by the
+                // non-system databases (flag false). The system ones are listed only under that
+                // folder (flag true).
+                List<Knoten> datenbanken = [new Knoten(Knotenart.Systemdatenbanken, "dbs/sys", "Systemdatenbanken", null, HatKinder: true)];
+                datenbanken.AddRange(await BaumKataloge.LadeDatenbankenAsync(kontext.Verbindung, false, ct).ConfigureAwait(false));
+                return datenbanken;
+            }
+
+            case Knotenart.Systemdatenbanken:
+                return await BaumKataloge.LadeDatenbankenAsync(kontext.Verbindung, true, ct).ConfigureAwait(false);
+
+            case Knotenart.Datenbank:
+                // A database node marked without children yields no folders and runs no query.
+                return eltern.HatKinder ? DatenbankKinder(kontext.Faehigkeiten, DatenbankVon(eltern)) : [];
+
+            case Knotenart.Tabellenordner:
+            {
+                var db = DatenbankVon(eltern);
+                List<Knoten> tabellen = [Ordner(Knotenart.SystemtabellenOrdner, db, "/tabs/sys", "Systemtabellen", true)];
+                var (objekte, geladen) = await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, db, Katalog.Tabellen, ct).ConfigureAwait(false);
+                // If the table catalog could not be loaded, the whole folder stays empty, and the
+                // system tables subfolder is dropped too.
+                if (!geladen)
+                {
+                    return [];
+                }
+                tabellen.AddRange(objekte);
+                return tabellen;
+            }
+
+            case Knotenart.SystemtabellenOrdner:
+                // Unlike the table folder, these folders ignore the load flag and show whatever
+                // list came back.
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Systemtabellen, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.SichtenOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Sichten, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.SynonymeOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Synonyme, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.Programmierbarkeit:
+                return ProgrammierbarkeitKinder(kontext.Faehigkeiten, DatenbankVon(eltern));
+
+            case Knotenart.ProzedurenOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Prozeduren, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.FunktionenOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Funktionen, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.TypenOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Typen, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.SequenzenOrdner:
+                return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Sequenzen, ct).ConfigureAwait(false)).Item1;
+
+            case Knotenart.SicherheitOrdner:
+                // The same folder kind serves both the server and a database. A node carrying a
+                // database yields the database-level folders, any other node the server-level
+                // ones.
+                if (eltern.Objekt?.Datenbank is { } sichtDb)
+                {
+                    return BaumSicherheit.DatenbankOrdner(sichtDb);
+                }
+                return [.. BaumSicherheit.ServerOrdner(kontext.Faehigkeiten), .. BaumSsms.SicherheitOrdner()];
+
+            case Knotenart.Anmeldungen:
+                return await BaumSicherheit.LadeAnmeldungenAsync(kontext.Verbindung, ct).ConfigureAwait(false);
+
+            case Knotenart.Serverrollen:
+                return await BaumSicherheit.LadeServerrollenAsync(kontext.Verbindung, ct).ConfigureAwait(false);
+
+            case Knotenart.DatenbankSicherheit:
+            case Knotenart.DatenbankRollen:
+            case Knotenart.DatenbankUsers:
+                return await BaumSicherheit.LadeDatenbankAsync(kontext.Verbindung, eltern.Art, DatenbankVon(eltern), ct).ConfigureAwait(false);
+
+            case Knotenart.VerwaltungOrdner:
+                return [.. BaumSsms.VerwaltungKinder(), .. BaumSicherheit.VerwaltungKinder()];
+
+            case Knotenart.ReplikationOrdner:
+                return BaumSsms.ReplikationOrdner();
+
+            case Knotenart.EndpunktOrdner:
+                return BaumSsms.EndpunktOrdner();
+
+            case Knotenart.LinkedOrdner:
+            {
+                // The providers folder is listed before the loaded linked servers.
+                var anbieter = BaumSsms.Ordner("srvobj/linkedservers/providers", "Anbieter", true);
+                return
+                [
+                    anbieter,
+                    .. await BaumServerobjekte.LadeAsync(kontext.Verbindung, eltern.Art, ct).ConfigureAwait(false),
+                ];
+            }
+
+            // This Redis guard must stay above the general Linked case below, or Redis-dialect
+            // linked servers would be handed to the Influx loader. A Linked node without children
+            // matches neither case and falls through to default.
+            case Knotenart.Linked when eltern.HatKinder && string.Equals(eltern.Merkmale?.GetValueOrDefault("dialekt"), "redis", StringComparison.Ordinal):
+                return await BaumRedis.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+
+            // Every linked server with children that is not Redis-dialect goes to the Influx
+            // loader.
+            case Knotenart.Linked when eltern.HatKinder:
+                return await BaumInflux.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+
+            case Knotenart.ServerobjektErweitert:
+                // Redis is checked before Influx, and anything claimed by neither goes to the
+                // generic folder loader.
+                if (BaumRedis.Ist(eltern))
+                {
+                    return await BaumRedis.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+                }
+                if (BaumInflux.Ist(eltern))
+                {
+                    return await BaumInflux.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+                }
+                return await BaumSsms.KinderAsync(kontext, eltern, ct).ConfigureAwait(false);
+
+            case Knotenart.SsmsOrdner:
+                return await BaumSsms.KinderAsync(kontext, eltern, ct).ConfigureAwait(false);
+
+            case Knotenart.ServerobjekteOrdner:
+                return BaumServerobjekte.Ordner();
+
+            case Knotenart.SicherungsmedienOrdner:
+            case Knotenart.ServertriggerOrdner:
+                return await BaumServerobjekte.LadeAsync(kontext.Verbindung, eltern.Art, ct).ConfigureAwait(false);
+
+            case Knotenart.ProfilerSitzung:
+                return BaumServerobjekte.ProfilerSitzungen();
+
+            // A backup folder without children falls through to default.
+            case Knotenart.SicherungOrdner when eltern.HatKinder:
+                return await Sicherung.LadeVerlaufAsync(kontext.Verbindung, null, ct).ConfigureAwait(false);
+
+            case Knotenart.AgentXpsOrdner:
+                return BaumSicherheit.AgentKinder();
+
+            case Knotenart.AgentJobsOrdner:
+                return await BaumSicherheit.LadeJobsAsync(kontext.Verbindung, ct).ConfigureAwait(false);
+
+            case Knotenart.ErweiterungOrdner:
+                return await BaumErweiterung.OrdnerKinderAsync(kontext, ct).ConfigureAwait(false);
+
+            case Knotenart.ErweiterungObjekt when eltern.HatKinder:
+                return await BaumErweiterung.LadeEinstellungenAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+
+            case Knotenart.ErweiterungSchema:
+                return await BaumErweiterung.LadeSchemaAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+
+            case Knotenart.Tabelle:
+            case Knotenart.Sicht:
+                return BaumTabellenteile.Ordner(eltern, kontext.Faehigkeiten);
+
+            default:
+                // Node kinds not mapped to a table part get an empty list instead of an error.
+                if (BaumTabellenteile.TeilVon(eltern.Art) is { } teil)
+                {
+                    return await BaumTabellenteile.LadeAsync(kontext.Verbindung, eltern, teil, kontext.Faehigkeiten, ct).ConfigureAwait(false);
+                }
+                return [];
+        }
+    }
+
+    /// <summary>
+    /// Every database-level node must carry its database in Objekt.Datenbank. A null or empty value
+    /// throws ArgumentException rather than querying without a database.
+    /// </summary>
+    private static string DatenbankVon(Knoten eltern)
+    {
+        var db = eltern.Objekt?.Datenbank;
+        return string.IsNullOrEmpty(db)
+            ? throw new ArgumentException($"Der Knoten \"{eltern.Kennung}\" ({eltern.Art}) trägt keine Datenbank in Objekt.Datenbank.", nameof(eltern))
+            : db;
+    }
+
+    /// <summary>Ordner-Knoten einer Datenbank mit der benannten Unterkennung.</summary>
+    private static Knoten Ordner(Knotenart art, string datenbank, string ende, string anzeigename, bool hatKinder) =>
+        new(art, BaumKataloge.DatenbankKennung(datenbank, ende), anzeigename, new Objektname(datenbank), hatKinder);
+
+    private static async ValueTask<Knoten> WurzelAsync(Sitzungskontext kontext, CancellationToken ct)
+    {
+        var server = kontext.Faehigkeiten.Server;
+        // Eigene Anmeldung unter Schutz abfragen – ein Fehler dabei darf die Wurzel nicht umwerfen.
+        string? benutzer = null;
+        try
+        {
+            await using var befehl = kontext.Verbindung.CreateCommand();
+            befehl.CommandText = "SELECT SUSER_SNAME()";
+            await using var leser = await befehl.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            if (await leser.ReadAsync(ct).ConfigureAwait(false))
+            {
+                benutzer = Leserhilfen.Text(leser, 0, leser.FieldCount);
+            }
+        }
+        catch (Exception ausnahme) when (ausnahme is System.Data.Common.DbException or InvalidOperationException)
+        {
+            // A DbException or InvalidOperationException raised because of cancellation is
+            // rethrown as cancellation. Otherwise the root is still built, just without the login.
+            // Other exception types propagate.
+            ct.ThrowIfCancellationRequested();
+        }
+        string beschriftung;
+        if (server.IstWellavikSql)
+        {
+            beschriftung = string.IsNullOrEmpty(server.WellavikSqlFassung) ? "WellavikSQL" : "WellavikSQL " + server.WellavikSqlFassung;
+        }
+        else
+        {
+            // "Microsoft SQL Server" and an empty product are both shown as "SQL Server". With an
+            // empty version the label is the product alone, otherwise product, space and version.
+            var produkt = server.Produkt is "Microsoft SQL Server" or "" ? "SQL Server" : server.Produkt;
+            beschriftung = string.IsNullOrEmpty(server.Fassung) ? produkt : produkt + " " + server.Fassung;
+        }
+        var rechner = kontext.Verbindung.DataSource;
+        // An empty DataSource is shown as "(Server)". The login, when known, is appended to the
+        // state text after a dash.
+        return new Knoten(Knotenart.Server, ServerKennung,
+            string.IsNullOrEmpty(rechner) ? "(Server)" : rechner,
+            null, HatKinder: true,
+            Zustand: benutzer is null ? beschriftung : beschriftung + " – " + benutzer);
+    }
+
+    private static List<Knoten> ServerKinder(Faehigkeiten faehigkeiten)
+    {
+        // Capacity covers the six fixed folders plus at most agent, profiler and extension, so
+        // nine entries.
+        var ergebnis = new List<Knoten>(10)
+        {
+            new(Knotenart.Datenbanken, "dbs", "Datenbanken", null, HatKinder: true),
+            new(Knotenart.SicherheitOrdner, "sec", "Sicherheit", null, HatKinder: true),
+            new(Knotenart.ServerobjekteOrdner, "srvobj", "Serverobjekte", null, HatKinder: true),
+            new(Knotenart.ReplikationOrdner, "repl", "Replikation", null, HatKinder: true),
+            new(Knotenart.HochverfuegbarkeitOrdner, "hadr", "Hochverfügbarkeit mit Always On", null, HatKinder: false),
+            new(Knotenart.VerwaltungOrdner, "adm", "Verwaltung", null, HatKinder: true),
+        };
+        // The agent folder depends only on the capability. With Agent XPs switched off it is still
+        // listed, just with a state hint.
+        if (faehigkeiten.Hat(Faehigkeit.Agent))
+        {
+            ergebnis.Add(new Knoten(Knotenart.AgentXpsOrdner, "agent", "SQL Server-Agent", null, HatKinder: true,
+                Zustand: faehigkeiten.Server.AgentXpsAus ? "'Agent XPs' deaktiviert" : null));
+        }
+        ergebnis.Add(new Knoten(Knotenart.ProfilerSitzung, "xeprofiler", "XEvent Profiler", null, HatKinder: true));
+        // The extension folder appears only when the server reports at least one additional
+        // capability.
+        if (faehigkeiten.Zusatz.Count > 0)
+        {
+            ergebnis.Add(new Knoten(Knotenart.ErweiterungOrdner, "ext", "WellavikSQL", null, HatKinder: true));
+        }
+        return ergebnis;
+    }
+
+    private static List<Knoten> DatenbankKinder(Faehigkeiten faehigkeiten, string db)
+    {
+        // Capacity 5 is the maximum, reached when tables, views and synonyms are all supported.
+        var ergebnis = new List<Knoten>(5);
+        if (faehigkeiten.Hat(Faehigkeit.Tabellen))
+        {
+            ergebnis.Add(Ordner(Knotenart.Tabellenordner, db, "/tabs", "Tabellen", true));
+        }
+        if (faehigkeiten.Hat(Faehigkeit.Sichten))
+        {
+            ergebnis.Add(Ordner(Knotenart.SichtenOrdner, db, "/views", "Sichten", true));
+        }
+        if (faehigkeiten.Hat(Faehigkeit.Synonyme))
+        {
+            ergebnis.Add(Ordner(Knotenart.SynonymeOrdner, db, "/syns", "Synonyme", true));
+        }
+        // Programmability and security are listed regardless of capabilities.
+        ergebnis.Add(Ordner(Knotenart.Programmierbarkeit, db, "/prog", "Programmierbarkeit", true));
+        ergebnis.Add(Ordner(Knotenart.SicherheitOrdner, db, "/sec", "Sicherheit", true));
+        return ergebnis;
+    }
+
+    private static List<Knoten> ProgrammierbarkeitKinder(Faehigkeiten faehigkeiten, string db)
+    {
+        var ergebnis = new List<Knoten>(4);
+        if (faehigkeiten.Hat(Faehigkeit.Prozeduren))
+        {
+            ergebnis.Add(Ordner(Knotenart.ProzedurenOrdner, db, "/prog/procs", "Gespeicherte Prozeduren", true));
+        }
+        if (faehigkeiten.Hat(Faehigkeit.Funktionen))
+        {
+            ergebnis.Add(Ordner(Knotenart.FunktionenOrdner, db, "/prog/funcs", "Funktionen", true));
+        }
+        // Types are always listed. Procedures, functions and sequences depend on capabilities, for
+        // at most four folders.
+        ergebnis.Add(Ordner(Knotenart.TypenOrdner, db, "/prog/types", "Typen", true));
+        if (faehigkeiten.Hat(Faehigkeit.Sequenzen))
+        {
+            ergebnis.Add(Ordner(Knotenart.SequenzenOrdner, db, "/prog/seqs", "Sequenzen", true));
+        }
+        return ergebnis;
+    }
+
+}
