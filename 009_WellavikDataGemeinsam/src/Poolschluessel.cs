@@ -10,6 +10,6 @@ internal static class Poolschluessel
     private static readonly byte[] Geheimnis = RandomNumberGenerator.GetBytes(32);
 
     /// <summary>Der Kennwortmerker – HMAC-SHA256 mit dem Prozessgeheimnis, als Hex-Text.</summary>
-    public static string Kennwortmerkmal(string kennwort) =>
-        Convert.ToHexString(HMACSHA256.HashData(Geheimnis, Encoding.UTF8.GetBytes(kennwort)));
+    public static string Kennwortmerkmal(string? kennwort) =>
+        Convert.ToHexString(HMACSHA256.HashData(Geheimnis, Encoding.UTF8.GetBytes(kennwort ?? "")));
 }

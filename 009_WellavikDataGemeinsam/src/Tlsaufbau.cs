@@ -79,7 +79,7 @@ internal static class Tlsaufbau
     /// <param name="pruefen">Ob das Zertifikat geprüft wird.</param>
     /// <param name="erwartet">Das erwartete Zertifikat als DER-Bytes.</param>
     /// <param name="pruefname">Der Name, auf den das Zertifikat passen muss.</param>
-    public static bool Gueltig(X509Certificate? zertifikat, SslPolicyErrors fehler, bool pruefen, byte[]? erwartet, string? pruefname)
+    public static bool Gueltig(X509Certificate? zertifikat, SslPolicyErrors fehler, bool pruefen, byte[]? erwartet = null, string? pruefname = null)
     {
         // A pinned certificate skips chain errors entirely. Only byte equality and the optional
         // name check decide.
