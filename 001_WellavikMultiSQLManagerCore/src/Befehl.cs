@@ -7,6 +7,6 @@ public sealed record Befehl(
     string Kennung,
     string Text,
     Befehlsziel Ziel,
-    bool Aktiv,
+    bool Aktiv = true,
     string? Grund = null,
     int Abschnitt = 0);

@@ -13,7 +13,7 @@ public sealed record SkriptZiel(Skriptart Art) : Befehlsziel;
 public sealed record DialogZiel(Dialogart Art) : Befehlsziel;
 
 /// <summary>Abfrageeditor: der Text selbst, ob er ausgeführt wird.</summary>
-public sealed record AbfrageZiel(string Text, bool Ausfuehren) : Befehlsziel;
+public sealed record AbfrageZiel(string Text, bool Ausfuehren = true) : Befehlsziel;
 
 /// <summary>Skriptort mit der Art des Skripts, ob der Text ausgeführt wird.</summary>
 public sealed record SkriptAbfrageZiel(Skriptart Art, bool Ausfuehren) : Befehlsziel;

@@ -22,7 +22,7 @@ public interface ISprachzugaenge
     /// <summary>
     /// Liefert den Katalog der Zielzugangssprache als JSON; ohne eigene Umsetzung ein leeres Objekt.
     /// </summary>
-    public ValueTask<string> SpracheKatalogAsync(
+    public ValueTask<string?> SpracheKatalogAsync(
         Sitzungskontext kontext,
         Verbindungsprofil profil,
         string? kennwort,

@@ -56,3 +56,19 @@ public sealed record Meldungsereignis(int Stapel, Meldung Meldung, int ZeileImSk
 /// <param name="Stapel">Stapel, zu dem die Anzahl gehört.</param>
 /// <param name="Anzahl">Anzahl der betroffenen Zeilen.</param>
 public sealed record ZeilenBetroffen(int Stapel, int Anzahl) : Laufereignis;
+
+/// <summary>
+/// Ein Stapel ist zu Ende gelaufen.
+/// </summary>
+/// <param name="Nummer">Laufende Nummer des Stapels.</param>
+/// <param name="Dauer">Laufzeit des Stapels.</param>
+/// <param name="Fehlgeschlagen">Wahr, wenn der Stapel Fehler meldete.</param>
+public sealed record StapelBeendet(int Nummer, TimeSpan Dauer, bool Fehlgeschlagen) : Laufereignis;
+
+/// <summary>
+/// Der Lauf ist zu Ende – das letzte Ereignis jedes Laufs.
+/// </summary>
+/// <param name="Dauer">Laufzeit des ganzen Laufs.</param>
+/// <param name="Fehler">Anzahl der gemeldeten Fehler.</param>
+/// <param name="Abgebrochen">Wahr, wenn der Lauf abgebrochen wurde.</param>
+public sealed record LaufBeendet(TimeSpan Dauer, int Fehler, bool Abgebrochen) : Laufereignis;

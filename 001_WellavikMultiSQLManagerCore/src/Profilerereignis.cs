@@ -21,3 +21,17 @@ public sealed record Profilerereignis(
     [property: JsonPropertyName("zeilen")] long? Zeilen,
     [property: JsonPropertyName("ergebnis")] string? Ergebnis,
     [property: JsonPropertyName("weitere")] IReadOnlyList<Planeigenschaft> Weitere);
+
+/// <summary>
+/// Eine Ereignisart, die ein Profiler aufzeichnen kann.
+/// </summary>
+/// <param name="Standard">Wird aufgezeichnet, wenn der Aufrufer keine Arten wählt.</param>
+public sealed record Profilerereignisart(string Kennung, string Anzeigename, bool Standard, string Beschreibung);
+
+/// <summary>
+/// Was ein Profiler eines Plugins anbietet.
+/// </summary>
+/// <param name="Arten">Die aufzeichenbaren Ereignisarten.</param>
+/// <param name="ManuellAnhalten">Ob der Lauf von Hand angehalten werden muss.</param>
+/// <param name="Hinweis">Hinweis für die Anzeige.</param>
+public sealed record Profilerbeschreibung(IReadOnlyList<Profilerereignisart> Arten, bool ManuellAnhalten, string Hinweis);

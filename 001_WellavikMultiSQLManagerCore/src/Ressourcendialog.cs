@@ -5,7 +5,7 @@ namespace Wellavik.MultiSQLManager.Core;
 /// bleiben <c>null</c>.
 /// </summary>
 public sealed record Objektname(
-    string? Datenbank, string? Schema, string Name, string? Eltern = null);
+    string? Datenbank, string? Schema = null, string Name = "", string? Eltern = null);
 
 /// <summary>
 /// Ein Knoten des Ressourcen-Explorers.
@@ -14,8 +14,8 @@ public sealed record Knoten(
     Knotenart Art,
     string Kennung,
     string Anzeigename,
-    Objektname? Objekt,
-    bool HatKinder,
+    Objektname? Objekt = null,
+    bool HatKinder = true,
     string? Untertitel = null,
     IReadOnlyDictionary<string, string>? Merkmale = null)
 {

@@ -14,5 +14,5 @@ public sealed record Sitzungskontext(DbConnection Verbindung, Faehigkeiten Faehi
     /// <summary>
     /// Optionale Schnittstellen, die der Plugin-Dialekt zu <see cref="DbConnection"/> implementiert – eine Abfrage nutzt sie, ohne jeden Anbietertyp zu kennen.
     /// </summary>
-    public Nebenverbindungen Nebenverbindungen { get; init; }
+    public Nebenverbindungen? Nebenverbindungen { get; init; }
 }

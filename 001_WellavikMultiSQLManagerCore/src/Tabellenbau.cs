@@ -191,7 +191,7 @@ public static class Tabellenbau
             var (tabelle, name) = spalte(roh.Spalte);
             // When grouping, a column without an aggregate becomes a GROUP BY column. Aggregat
             // leaves GruppierenNach unchanged.
-            var art = entwurf.Gruppieren && roh.Gruppierung == Gruppierung.None
+            var art = entwurf.Gruppieren && roh.Gruppierung == Gruppierung.Keine
                 ? Gruppierung.GruppierenNach : roh.Gruppierung;
             var text = entwurf.Gruppieren ? Aggregat(art, name) : name;
             var fasst = entwurf.Gruppieren && art != Gruppierung.GruppierenNach;
@@ -212,7 +212,7 @@ public static class Tabellenbau
             {
                 (fasst ? nachDerGruppe : wo).Add("(" + Bedingung(d, tabelle, text, roh.Filter) + ")");
             }
-            if (roh.Sortierung != Sortierung.None)
+            if (roh.Sortierung != Sortierung.Keine)
             {
                 // Sorting is by Sortierfolge; equal values keep the design order through the
                 // column position i. List.Sort alone does not keep the order of equal items.
@@ -231,7 +231,7 @@ public static class Tabellenbau
         }
         // TOP comes after DISTINCT ("SELECT DISTINCT TOP (10) …"), and LIMIT comes at the very
         // end. A dialect with neither adds no row limit.
-        if (entwurf.Zeilen is int zeilen && d.Begrenzung == Zeilenbegrenzung.Oben)
+        if (entwurf.Zeilen is int zeilen && d.Begrenzung == Zeilenbegrenzung.Top)
         {
             sql.Append("TOP (").Append(zeilen.ToString(CultureInfo.InvariantCulture)).Append(") ");
         }

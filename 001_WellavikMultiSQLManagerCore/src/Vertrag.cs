@@ -98,7 +98,7 @@ public interface IServerPlugin
     /// The caller keeps the returned handle and disposes it to end the subscription.
     /// </summary>
     IDisposable MeldungenAbonnieren(System.Data.Common.DbConnection verbindung, Action<Meldung> ziel);
-    ValueTask<IReadOnlyList<Knoten>> KinderAsync(Sitzungskontext kontext, Knoten eltern, CancellationToken ct);
+    ValueTask<IReadOnlyList<Knoten>> KinderAsync(Sitzungskontext kontext, Knoten? eltern, CancellationToken ct);
     IReadOnlyList<Befehl> Befehle(Sitzungskontext kontext, Knoten knoten);
     ValueTask<string> SkriptAsync(Sitzungskontext kontext, Knoten objekt, Skriptart art, CancellationToken ct);
     ValueTask<Dialogmodell> DialogAsync(Sitzungskontext kontext, Knoten knoten, Dialogart art, CancellationToken ct);
@@ -111,10 +111,10 @@ public interface IServerPlugin
 /// </summary>
 public interface IFehlerverhalten { bool BeiFehlerWeiter { get; } }
 public interface IZeilenzuordnung { int ZeileImSkript(Stapel stapel, Meldung meldung); }
-public interface IAusnahmemeldung { Meldung MeldungAus(Stapel stapel, Exception ausnahme); }
+public interface IAusnahmemeldung { Meldung? MeldungAus(Stapel stapel, Exception ausnahme); }
 public interface IUmbenennen
 {
-    string UmbenennenGrund(Sitzungskontext kontext, Knoten knoten);
+    string? UmbenennenGrund(Sitzungskontext kontext, Knoten knoten);
     ValueTask<Aenderungsskript> UmbenennenAsync(Sitzungskontext kontext, Knoten knoten, string neuerName, CancellationToken ct);
 }
 public interface IFremdschluessel
@@ -129,7 +129,7 @@ public interface ILivestatistik
 }
 public interface IProfiler
 {
-    string ProfilerGrund(Sitzungskontext kontext);
+    string? ProfilerGrund(Sitzungskontext kontext);
     Profilerbeschreibung Profilerbeschreibung(Sitzungskontext kontext);
     ValueTask<IProfilerlauf> StarteProfilerAsync(Sitzungskontext kontext, Profileroptionen optionen, CancellationToken ct);
 }
@@ -145,12 +145,12 @@ public interface IProfilerlauf : IAsyncDisposable
 /// <summary>Zustandsprüfung nach dem Lauf.</summary>
 public interface IZustandspruefung
 {
-    ValueTask<string> PruefeNachLaufAsync(System.Data.Common.DbConnection verbindung, CancellationToken ct);
+    ValueTask<string?> PruefeNachLaufAsync(System.Data.Common.DbConnection verbindung, CancellationToken ct);
 }
 
 public interface IAusfuehrungsplan
 {
-    string PlanGrund(Sitzungskontext kontext, Planart art);
+    string? PlanGrund(Sitzungskontext kontext, Planart art);
     Planlauf Plane(Sitzungskontext kontext, string text, Planart art);
     IReadOnlyList<Ausfuehrungsplan> LiesPlan(Ergebnismenge menge, Planart art);
 }
