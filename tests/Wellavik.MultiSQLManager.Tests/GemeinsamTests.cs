@@ -1,0 +1,99 @@
+using Microsoft.Extensions.Time.Testing;
+using Wellavik.Data.Gemeinsam;
+
+namespace Wellavik.MultiSQLManager.Tests;
+
+public class GemeinsamTests
+{
+    private sealed class Leitung(int stand) : IPoolleitung
+    {
+        public int Poolstand { get; } = stand;
+        public bool Ruhig { get; set; } = true;
+        public long Geboren { get; } = Environment.TickCount64;
+        public long LetzteNutzung { get; set; }
+        public bool Entsorgt { get; private set; }
+        public void Zuruecksetzen() { }
+        public void Dispose() => Entsorgt = true;
+    }
+
+    private sealed class Anmeldung : IPoolanmeldung<Leitung>
+    {
+        public int Anzahl;
+        public bool Scheitert;
+        public Task<Leitung> MeldeAnAsync(int poolstand, bool hintergrund, CancellationToken frist)
+        {
+            Anzahl++;
+            return Scheitert ? Task.FromException<Leitung>(new IOException("weg")) : Task.FromResult(new Leitung(poolstand));
+        }
+    }
+
+    private sealed class TestPool(Poolregeln regeln) : Pool<Leitung>("basis", regeln, TimeProvider.System)
+    {
+        protected override Exception ErschoepftFehler() => new TimeoutException("erschöpft");
+    }
+
+    [Fact]
+    public async Task Pool_verleiht_wieder_und_verwirft_nach_dem_Leeren()
+    {
+        var pool = new TestPool(new Poolregeln(0, 1, 0, 0, false));
+        var anmeldung = new Anmeldung();
+        var erste = await pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None);
+        pool.Gib(erste, heil: true);
+        Assert.Same(erste, await pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None));
+
+        // Ein belegter einziger Platz: die Frist läuft ab, der Pool meldet sich erschöpft.
+        using var frist = new CancellationTokenSource(50);
+        await Assert.ThrowsAsync<TimeoutException>(() => pool.NimmAsync(anmeldung, frist.Token, CancellationToken.None));
+
+        pool.Leere();
+        pool.Gib(erste, heil: true);
+        Assert.True(erste.Entsorgt);
+        Assert.NotSame(erste, await pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None));
+        Assert.Equal(2, anmeldung.Anzahl);
+    }
+
+    [Fact]
+    public async Task Pool_gibt_den_Platz_nach_gescheiterter_Anmeldung_zurueck()
+    {
+        var pool = new TestPool(new Poolregeln(0, 1, 0, 0, false));
+        var anmeldung = new Anmeldung { Scheitert = true };
+        await Assert.ThrowsAsync<IOException>(() => pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None));
+        anmeldung.Scheitert = false;
+        var leitung = await pool.NimmAsync(anmeldung, new CancellationTokenSource(1000).Token, CancellationToken.None);
+        // Eine unruhige Leitung geht nicht in die Ablage zurück.
+        leitung.Ruhig = false;
+        pool.Gib(leitung, heil: true);
+        Assert.True(leitung.Entsorgt);
+        Assert.Equal(0, pool.Frei);
+    }
+
+    [Fact]
+    public void Deckel_erkennt_ueberlange_Stroeme()
+    {
+        var puffer = new byte[11];
+        Assert.Equal(11, Deckel.LiesGedeckelt(new MemoryStream(new byte[50]), puffer, 10));
+        Assert.Equal(7, Deckel.LiesGedeckelt(new MemoryStream(new byte[7]), puffer, 10));
+        Assert.Throws<ArgumentException>(() => Deckel.LiesGedeckelt(new MemoryStream(), puffer, 11));
+        Assert.False(Deckel.Passt(-1, 10));
+        Assert.Equal(10, Deckel.Verdopple(8, 10));
+    }
+
+    [Fact]
+    public void Wartefrist_loest_nach_Ablauf_oder_mit_dem_Aufrufer()
+    {
+        var zeit = new FakeTimeProvider();
+        using var aufrufer = new CancellationTokenSource();
+        using var frist = new Wartefrist(5, zeit, aufrufer.Token);
+        zeit.Advance(TimeSpan.FromSeconds(4));
+        Assert.False(frist.Token.IsCancellationRequested);
+        zeit.Advance(TimeSpan.FromSeconds(1));
+        Assert.True(frist.Token.IsCancellationRequested);
+
+        using var zweite = new Wartefrist(5, zeit, aufrufer.Token);
+        aufrufer.Cancel();
+        Assert.True(zweite.Token.IsCancellationRequested);
+        // Ohne Frist gilt das Token des Aufrufers.
+        using var ohne = new Wartefrist(0, zeit, CancellationToken.None);
+        Assert.False(ohne.Token.CanBeCanceled);
+    }
+}
