@@ -498,6 +498,7 @@ public sealed class PgConnection : DbConnection
         await WarteAufAbbruchAsync().ConfigureAwait(false);
 
         var antwort = Bereit(sekunden, besitzer);
+        antwort.KopierStrom = (besitzer as PgCommand)?.KopierStrom;
         PgDataReader leser = null;
 
         try
@@ -619,8 +620,7 @@ public sealed class PgConnection : DbConnection
                     await antwort.SendeAsync(schreiber.Inhalt, abbruch).ConfigureAwait(false);
                 }
 
-                leser = new PgDataReader(this, antwort, verhalten, null, katalog);
-                leser.Auftrag = auftrag;
+                leser = new PgDataReader(this, antwort, verhalten, null, katalog) { Auftrag = auftrag };
             }
 
             _leser = leser;

@@ -232,7 +232,7 @@ public sealed class PgConnectionStringBuilder : DbConnectionStringBuilder
                 $"Minimum Pool Size ({MinPoolSize}) darf nicht grösser sein als Maximum Pool Size ({MaxPoolSize}).");
         }
 
-        if (TrustServerCertificate && SslMode is PgSslMode.VerifyCa or PgSslMode.VerifyFull)
+        if (TrustServerCertificate && SslMode is PgSslMode.VerifyCA or PgSslMode.VerifyFull)
         {
             throw new ArgumentException(
                 $"Trust Server Certificate=true widerspricht SSL Mode={SslMode}: dort wird das Zertifikat immer geprüft.");

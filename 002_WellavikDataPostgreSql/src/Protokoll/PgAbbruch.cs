@@ -26,7 +26,7 @@ internal sealed class PgAbbruch : IDisposable {
     private bool _beendet;
     private bool _abgerissen;
     private bool _angefragt;
-    private Wartefrist? _wachhund;
+    private Wartefrist _wachhund;
     private CancellationTokenRegistration _wachhundAnmeldung;
     private bool _wachhundLaeuft;
     private CancellationToken _aufrufer;
@@ -304,7 +304,7 @@ internal sealed class PgAbbruch : IDisposable {
         _wachhundLaeuft = false;
         // Unregister before Dispose so the watchdog cannot fire after the round has ended.
         _wachhundAnmeldung.Unregister();
-        _wachhund!.Dispose();
+        _wachhund.Dispose();
         _zweiter?.Dispose();
         _zweiter = null;
     }

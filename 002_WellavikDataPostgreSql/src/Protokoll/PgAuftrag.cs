@@ -1,7 +1,6 @@
 using System.Data;
 using System.Globalization;
 using System.Text;
-using Wellavik.Data.PostgreSql.Postgres;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

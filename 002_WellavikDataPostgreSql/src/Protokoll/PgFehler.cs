@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using Wellavik.Data.PostgreSql.Postgres;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

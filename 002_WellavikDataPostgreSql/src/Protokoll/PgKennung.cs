@@ -1,5 +1,4 @@
 using System.Text;
-using Wellavik.Data.PostgreSql.Postgres;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

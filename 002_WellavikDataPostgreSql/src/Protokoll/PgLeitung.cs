@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Net.Sockets;
-using Wellavik.Data;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Text;
-using Wellavik.Data;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using Wellavik.Data;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 

@@ -1,5 +1,3 @@
-using Wellavik.Data;
-
 namespace Wellavik.Data.PostgreSql.Protokoll;
 
 /// <summary>Eine Antwortspalte, nach RowDescription. Die Spalte hält ihren <see cref="Typ"/> (welche Umformung gilt)

@@ -2,9 +2,10 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Buffers.Text;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Text;
-using Wellavik.Data;
 
 namespace Wellavik.Data.PostgreSql.Protokoll;
 
@@ -146,6 +147,71 @@ internal static class PgWerte
   }
 
   /// <summary>
+  /// numeric als <see cref="decimal"/>: NaN und ±Infinity kennt decimal nicht, und eine Zahl über
+  /// seinen Bereich passt nicht hinein.
+  /// </summary>
+  public static decimal Dezimal(PgTyp t, bool binaer, ReadOnlySpan<byte> b)
+  {
+    string text;
+    if (binaer)
+    {
+      var z = Numerisch.Lies(t, b);
+      if (z.Besonders is { } sonder) throw Sonderzahl(t, sonder);
+      // Fraction digits beyond what decimal holds only decide its rounding, so the text stops
+      // after DezimalNachkomma of them.
+      var nachkomma = Math.Min(z.Dscale, DezimalNachkomma);
+      var puffer = ArrayPool<char>.Shared.Rent(z.Textlaenge(nachkomma));
+      try
+      {
+        text = new string(puffer, 0, z.Schreibe(puffer, nachkomma));
+      }
+      finally
+      {
+        ArrayPool<char>.Shared.Return(puffer);
+      }
+    }
+    else
+    {
+      text = Encoding.UTF8.GetString(b);
+      if (text is "NaN" or "Infinity" or "-Infinity") throw Sonderzahl(t, text);
+    }
+    if (!decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var wert))
+    {
+      // TryParse fails both for text that is no number and for a number beyond decimal; only the
+      // second still parses as a double.
+      if (double.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _))
+        throw new OverflowException($"Der {t.Name}-Wert liegt ausserhalb von decimal; GetFieldValue<string> liefert ihn als Text.");
+      throw Unlesbar(t, "keine Zahl");
+    }
+    return wert;
+  }
+
+  private static InvalidCastException Sonderzahl(PgTyp t, string wert)
+    => new($"Der {t.Name}-Wert {wert} lässt sich nicht als decimal darstellen; GetFieldValue<string> oder GetDouble liefern ihn.");
+
+  /// <summary>
+  /// inet und cidr als Adresse mit Präfixlänge: im Textformat «addr» oder «addr/bits» (ohne
+  /// «/bits» die volle Länge), im Binärformat Familie (2 = IPv4, 3 = IPv6), Präfixlänge,
+  /// cidr-Merker, Adresslänge und die Adressbytes.
+  /// </summary>
+  public static (IPAddress Adresse, int Praefix) Netz(PgTyp t, bool binaer, ReadOnlySpan<byte> b)
+  {
+    if (binaer)
+    {
+      if (b.Length < 4 || b.Length != 4 + b[3]) throw Laenge(t, b.Length);
+      if (!(b[0] == 2 && b[3] == 4 || b[0] == 3 && b[3] == 16)) throw Unlesbar(t, $"Adressfamilie {b[0]} mit {b[3]} Byte");
+      return (new IPAddress(b[4..]), b[1]);
+    }
+    var text = Encoding.UTF8.GetString(b);
+    var strich = text.IndexOf('/');
+    if (!IPAddress.TryParse(strich < 0 ? text : text[..strich], out var adresse)) throw Unlesbar(t, "keine Adresse");
+    if (strich < 0) return (adresse, adresse.AddressFamily == AddressFamily.InterNetwork ? 32 : 128);
+    return int.TryParse(text.AsSpan(strich + 1), NumberStyles.None, CultureInfo.InvariantCulture, out var praefix)
+      ? (adresse, praefix)
+      : throw Unlesbar(t, "keine Präfixlänge");
+  }
+
+  /// <summary>
   /// Text, auch aus dem Binärformat: dort ist er dieselbe Bytefolge, nur jsonb stellt
   /// dem Text ein Versionsbyte voran.
   /// </summary>
@@ -153,7 +219,7 @@ internal static class PgWerte
   {
     // Binary bytes of a type without a decoder are not text, so they are refused instead of being
     // decoded as UTF-8.
-    if (binaer && t.Art == PgArt.Sonst)
+    if (binaer && t.Art == PgArt.Unbekannt)
       throw new PgException(
         $"Ein Wert eines Typs ohne Binärdekodierer kam im Binärformat (die Spalte hat sich seit dem letzten Lauf geändert); als Text lässt er sich nicht lesen. GetFieldValue<byte[]> und GetStream liefern die Rohbytes; der nächste Lauf kommt als Text.");
 
