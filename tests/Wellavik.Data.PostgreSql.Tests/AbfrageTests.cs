@@ -93,6 +93,38 @@ public class AbfrageTests
         Assert.Equal(40, leser.GetInt32(2));
     }
 
+    [Theory]
+    [InlineData("abc", typeof(InvalidCastException))]
+    [InlineData(70000, typeof(OverflowException))]
+    public void Unpassender_Parameterwert_nennt_den_Parameter(object wert, Type fehler)
+    {
+        using var verbindung = Server.Offen();
+        using var befehl = new PgCommand("SELECT @zahl", verbindung);
+        befehl.Parameters.Add(new PgParameter("@zahl", PgDbType.Smallint) { Value = wert });
+        var ausnahme = Assert.Throws(fehler, () => befehl.ExecuteScalar());
+        Assert.Contains("@zahl", ausnahme.Message);
+        Assert.Equal(1, Server.Skalar(verbindung, "SELECT 1"));
+    }
+
+    [Fact]
+    public void KeyInfo_liest_die_Katalogdaten_der_Spalten()
+    {
+        using var verbindung = Server.Offen();
+        var tabelle = Server.Tabelle();
+        Server.Skalar(verbindung, $"CREATE TABLE {tabelle} (id serial PRIMARY KEY, name text NOT NULL UNIQUE)");
+        using var befehl = new PgCommand($"SELECT id, name AS n, 1 AS x FROM {tabelle}", verbindung);
+        using var leser = befehl.ExecuteReader(CommandBehavior.KeyInfo);
+        var spalten = leser.GetColumnSchema();
+        Assert.True(spalten[0].IsKey);
+        Assert.True(spalten[0].IsAutoIncrement);
+        Assert.False(spalten[1].IsKey);
+        Assert.True(spalten[1].IsUnique);
+        Assert.False(spalten[1].AllowDBNull);
+        Assert.Equal(("name", tabelle, "public"), (spalten[1].BaseColumnName, spalten[1].BaseTableName, spalten[1].BaseSchemaName));
+        Assert.True(spalten[1].IsAliased);
+        Assert.Null(spalten[2].BaseTableName);
+    }
+
     /// <summary>numeric goes out in base-10000 groups; each value hits another case of the grouping.</summary>
     [Theory]
     [InlineData("0")]
