@@ -42,6 +42,8 @@ public sealed class MySqlConnection : DbConnection
     private Dictionary<string, List<(string Name, ParameterDirection Richtung)>?> _prozeduren = new(StringComparer.Ordinal);
 
     private int _langdeckel = 1048576;
+    // Die für LOAD DATA LOCAL angemeldeten Ströme, nach ihrem Namen in der Anweisung.
+    private readonly Dictionary<string, Stream> _dateistroeme = new(StringComparer.Ordinal);
 
     private Task _letzteAnfrage = Task.CompletedTask;
 
@@ -539,7 +541,7 @@ public sealed class MySqlConnection : DbConnection
                     await SendeBefehlAsync(leitung, sprecher.Inhalt, frist, true, abbruch).ConfigureAwait(false);
                 }
 
-                return new MyAntwort(leitung, sitzung, frist, lesart, schritt.ZeilenBinaer, false);
+                return new MyAntwort(leitung, sitzung, frist, lesart, schritt.ZeilenBinaer, false, new MyDateiquelle(schritt.Sql, _dateistroeme));
             }
 
             MyVorbereitung anweisung = await AnweisungAsync(leitung, sitzung, schritt, frist, lesart, abbruch)
@@ -597,7 +599,7 @@ public sealed class MySqlConnection : DbConnection
 
             // Results of prepared statements always come back as binary rows. The last flag marks
             // output parameters for the reader.
-            return new MyAntwort(leitung, sitzung, frist, lesart, true, schritt.Ausgaben is not null);
+            return new MyAntwort(leitung, sitzung, frist, lesart, true, schritt.Ausgaben is not null, new MyDateiquelle(schritt.Sql, _dateistroeme));
         }
         catch (Exception ausnahme)
         {
@@ -608,6 +610,18 @@ public sealed class MySqlConnection : DbConnection
             }
             throw bericht;
         }
+    }
+
+    // meldet einen Strom an, den der Server mit LOAD DATA LOCAL unter diesem Namen anfordern darf; Dispose meldet ihn ab
+    internal IDisposable MeldeDateistromAn(string name, Stream strom)
+    {
+        _dateistroeme.Add(name, strom);
+        return new Abmeldung(this, name);
+    }
+
+    private sealed class Abmeldung(MySqlConnection verbindung, string name) : IDisposable
+    {
+        public void Dispose() => verbindung._dateistroeme.Remove(name);
     }
 
     // bereitet alle vorzubereitenden Schritte des Auftrags vor, ohne sie auszuführen
@@ -1481,7 +1495,7 @@ public sealed class MySqlConnection : DbConnection
         MyAbbruch blatt = _lauf;
         // If the run was cancelled or timed out, the wire state is unknown. The connection is
         // abandoned and the cancel's own exception is reported.
-        if (blatt is not null && blatt.Grund != MyAbbruchgrund.Nichts)
+        if (blatt is not null && blatt.Grund != MyAbbruchgrund.Keiner)
         {
             // This reuses the cancel's result if it is the error being handled, so the same
             // exception is not wrapped twice.

@@ -80,6 +80,8 @@ public sealed class MySqlConnectionStringBuilder : DbConnectionStringBuilder
         ["AllowMultiStatements"] = "Allow Multi Statements",
         ["Persist Security Info"] = "Persist Security Info",
         ["PersistSecurityInfo"] = "Persist Security Info",
+        ["Allow Load Local Infile"] = "Allow Load Local Infile",
+        ["AllowLoadLocalInfile"] = "Allow Load Local Infile",
     };
 
     /// <summary>Die leere Zeichenfolge.</summary>
@@ -323,6 +325,13 @@ public sealed class MySqlConnectionStringBuilder : DbConnectionStringBuilder
         set => this["Persist Security Info"] = value;
     }
 
+    /// <summary>Ob der Server mit LOAD DATA LOCAL Daten dieses Prozesses anfordern darf.</summary>
+    public bool AllowLoadLocalInfile
+    {
+        get => Wahr("Allow Load Local Infile", false);
+        set => this["Allow Load Local Infile"] = value;
+    }
+
     /// <summary>Prüft die Schlüssel im Zusammenhang.</summary>
     internal void PruefeGesamt()
     {
@@ -381,7 +390,8 @@ public sealed class MySqlConnectionStringBuilder : DbConnectionStringBuilder
             // A boolean is only checked here; the result of Wahrheit is discarded. Accepted
             // spellings are listed there.
             case "Pooling" or "Allow Public Key Retrieval" or "Allow User Variables" or "Allow Zero DateTime" or "Convert Zero DateTime"
-                or "Use Affected Rows" or "Treat Tiny As Boolean" or "Allow Multi Statements" or "Persist Security Info":
+                or "Use Affected Rows" or "Treat Tiny As Boolean" or "Allow Multi Statements" or "Persist Security Info"
+                or "Allow Load Local Infile":
                 Wahrheit(schluessel, wert);
                 break;
             case "SSL Mode":

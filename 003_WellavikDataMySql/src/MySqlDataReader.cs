@@ -689,8 +689,10 @@ namespace Wellavik.Data.MySql
                             return true;
                         case MyEreignis.OhneMenge:
                         case MyEreignis.Ende:
+                        case MyEreignis.Abbruch:
                             // Statements without a result set and response ends are skipped, so
-                            // NextResult only stops at a set with columns or at the very end.
+                            // NextResult only stops at a set with columns or at the very end; an
+                            // error in place of the header is raised by WeiterAsync.
                             continue;
                         case MyEreignis.Ausgabe:
                             UebernimmAusgaben();

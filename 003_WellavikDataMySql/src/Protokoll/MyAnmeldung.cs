@@ -154,6 +154,7 @@ internal sealed class MyAnmeldung
         if (!_e.UseAffectedRows) wunsch |= MyFaehigkeit.GefundeneZeilen;
         if (_e.Database.Length > 0) wunsch |= MyFaehigkeit.MitDatenbank;
         if (_e.AllowMultiStatements) wunsch |= MyFaehigkeit.MehrfachAnweisungen;
+        if (_e.AllowLoadLocalInfile) wunsch |= MyFaehigkeit.LokaleDateien;
         // The handshake response holds the flags in four bytes, so only the lower 32 bits of the
         // agreed set are kept.
         return wunsch & server & (MyFaehigkeit)0xFFFFFFFF;
@@ -259,7 +260,7 @@ internal sealed class MyAnmeldung
                     return verfahren;
                 case MyKommandos.Fehler:
                     throw MyPakete.LiesFehler(inhalt);
-                case MyPakete.KennungMehrDaten:
+                case MyPakete.MehrDaten:
                     stand = await MehrDatenAsync(leitung, schreiber, stand, scramble, inhalt[1..].ToArray()).ConfigureAwait(false);
                     break;
                 case MyPakete.KennungVerfahrenswechsel:
@@ -291,22 +292,22 @@ internal sealed class MyAnmeldung
         // Antwort/AuthSwitchRequest arm so that a second switch throws.
         var fehler = (stand, kennung) switch
         {
-            (Stand.SchluesselErbeten, MyPakete.KennungMehrDaten) => null,
+            (Stand.SchluesselErbeten, MyPakete.MehrDaten) => null,
             (Stand.SchluesselErbeten, var _) => "nach der Bitte um den öffentlichen Schlüssel; erwartet war AuthMoreData mit dem Schlüssel",
             (_, MyKommandos.Ok) => null,
             (Stand.Antwort, MyPakete.KennungVerfahrenswechsel) when gewechselt => "nach einem schon befolgten AuthSwitchRequest (Schleife)",
             (Stand.Antwort, MyPakete.KennungVerfahrenswechsel) => null,
             (_, MyPakete.KennungVerfahrenswechsel) => $"mitten im Verfahren {verfahren} (Verfahrenswechsel)",
-            (Stand.Schnellweg, MyPakete.KennungMehrDaten) => "nach dem bestätigten Schnellweg (0x03); erwartet war nur noch OK",
-            (Stand.Abschluss, MyPakete.KennungMehrDaten) => "nach dem gesendeten Kennwort; erwartet war nur noch OK",
-            (Stand.Antwort, MyPakete.KennungMehrDaten) when verfahren == "caching_sha2_password" => null,
-            (Stand.Antwort, MyPakete.KennungMehrDaten) => $"beim Verfahren {verfahren}, das keine weiteren Daten kennt",
+            (Stand.Schnellweg, MyPakete.MehrDaten) => "nach dem bestätigten Schnellweg (0x03); erwartet war nur noch OK",
+            (Stand.Abschluss, MyPakete.MehrDaten) => "nach dem gesendeten Kennwort; erwartet war nur noch OK",
+            (Stand.Antwort, MyPakete.MehrDaten) when verfahren == "caching_sha2_password" => null,
+            (Stand.Antwort, MyPakete.MehrDaten) => $"beim Verfahren {verfahren}, das keine weiteren Daten kennt",
             _ => $"ein Paket mit dem Kennbyte 0x{kennung:X2}",
         };
         if (fehler is not null)
             throw MyFehler.Unlesbar(
                 (kennung == MyKommandos.Ok ? "OK "
-                 : kennung == MyPakete.KennungMehrDaten ? "AuthMoreData "
+                 : kennung == MyPakete.MehrDaten ? "AuthMoreData "
                  : kennung == MyPakete.KennungVerfahrenswechsel ? "AuthSwitchRequest " : "")
                 + fehler + " in der Anmeldung");
     }

@@ -260,7 +260,7 @@ internal sealed class MyAntwort
                 }
                 MengeEndet(inhalt);
                 _ausKopie = true;
-                return MyEreignis.Zeile;
+                return MyEreignis.Ausgabe;
             case Stand.Vorschau1:
                 // Ohne EOF-Pakete zeigt erst das Ende der Menge, ob sie die Ausgabeparameter enthält; darum wird die erste Zeile zurückgehalten.
                 if (IstFehler(inhalt))
@@ -289,7 +289,7 @@ internal sealed class MyAntwort
                 {
                     MengeEndet(inhalt);
                     _ausKopie = true;
-                    return MyEreignis.Zeile;
+                    return MyEreignis.Ausgabe;
                 }
                 // This is an ordinary set. With rows A and B, the events are Menge, then A from
                 // the copy, then B from the still-open packet.

@@ -63,7 +63,7 @@ internal sealed class MyFrist
                 // The timeout is raised through the run abort so the run records the reason;
                 // without a run abort it becomes a plain OperationCanceledException.
                 if (Sekunden > 0 && Rest <= TimeSpan.Zero)
-                    eigen.Ausloesen(MyAbbruchgrund.Zeitueberschreitung, default);
+                    eigen.Ausloesen(MyAbbruchgrund.Zeitlimit, default);
             }
             else if (Sekunden > 0 && Rest <= TimeSpan.Zero)
             {
@@ -152,7 +152,7 @@ internal sealed class MyFrist
         {
             // Deadline already past: the run is triggered at once, as caller abort if the token is
             // cancelled, else as timeout; the default observation disposes nothing.
-            lauf.Ausloesen(abbruch.IsCancellationRequested ? MyAbbruchgrund.Ausrichter : MyAbbruchgrund.Zeitueberschreitung, abbruch);
+            lauf.Ausloesen(abbruch.IsCancellationRequested ? MyAbbruchgrund.Token : MyAbbruchgrund.Zeitlimit, abbruch);
             return default;
         }
 

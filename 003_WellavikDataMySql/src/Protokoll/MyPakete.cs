@@ -19,6 +19,9 @@ internal static class MyPakete
     /// <summary>Das erste Byte der Bitte des Servers um eine lokale Datei.</summary>
     public const byte LokaleDatei = 0xfb;
 
+    /// <summary>Das erste Byte eines AuthSwitchRequest in der Anmeldung.</summary>
+    public const byte KennungVerfahrenswechsel = 0xfe;
+
     /// <summary>Die Länge, auf die Texte aus diesen Paketen gekürzt werden.</summary>
     public const int Textdeckel = 65_536;
 

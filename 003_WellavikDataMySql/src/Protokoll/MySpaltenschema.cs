@@ -116,7 +116,7 @@ internal static class MySpaltenschema
             MyFeldflag f = s.Flags;
             // Strings and byte sequences report characters via MyTypen.Zeichen. A vector reports
             // Laenge / 4, so Laenge 12 gives 3.
-            long Feldbreite = s.Art is MyArt.Zeichenkette or MyArt.Bytefolge
+            long Feldbreite = s.Art is MyArt.Text or MyArt.Bytes
                 ? MyTypen.Zeichen(s.Laenge, s.Zeichensatz)
                 : s.Art == MyArt.Vektor ? s.Laenge / 4 : s.Laenge;
             ColumnName = s.Name;

@@ -15,6 +15,12 @@ internal static class MyVerfahren
     /// </summary>
     public const int Salzlaenge = 20;
 
+    /// <summary>AuthMoreData von caching_sha2_password: der Schnellweg gelang.</summary>
+    public const byte SchnellwegEin = 3;
+
+    /// <summary>AuthMoreData von caching_sha2_password: das ganze Kennwort wird gebraucht.</summary>
+    public const byte VollwegFolgt = 4;
+
     /// <summary>
     /// Verknuepft das Kennwort nach mysql_native_password.
     /// </summary>
