@@ -38,10 +38,10 @@ public sealed class MySqlCommand : DbCommand
     /// </summary>
     private MySqlConnection? _quellVerbindung;
 
+    [System.Diagnostics.CodeAnalysis.AllowNull]
     public override string CommandText
     {
         get => _text;
-        [param: System.Diagnostics.CodeAnalysis.AllowNull]
         set => _text = value ?? string.Empty;
     }
 

@@ -60,17 +60,27 @@ public class AbfrageTests
         Assert.Equal(guid.ToString(), Convert.ToString(leser.GetValue(5)));
     }
 
-    [Fact]
-    public void Prozedur_gibt_OUT_Parameter_zurueck()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Prozedur_gibt_OUT_Parameter_zurueck(bool mitMenge)
     {
         using var v = Server.Offen();
         Server.Tue(v, "DROP PROCEDURE IF EXISTS verdopple");
-        Server.Tue(v, "CREATE PROCEDURE verdopple(IN x INT, INOUT y INT, OUT z VARCHAR(20)) BEGIN SET y = y + x * 2; SET z = CONCAT('x=', x); END");
+        Server.Tue(v, "CREATE PROCEDURE verdopple(IN x INT, INOUT y INT, OUT z VARCHAR(20), IN menge INT) " +
+            "BEGIN SET y = y + x * 2; SET z = CONCAT('x=', x); IF menge THEN SELECT x * 3 AS drei; END IF; END");
         using var befehl = new MySqlCommand("verdopple", v) { CommandType = CommandType.StoredProcedure };
         befehl.Parameters.AddWithValue("@x", 5);
         befehl.Parameters.Add(new MySqlParameter { ParameterName = "@y", Value = 1, Direction = ParameterDirection.InputOutput });
         befehl.Parameters.Add(new MySqlParameter { ParameterName = "@z", Direction = ParameterDirection.Output });
-        befehl.ExecuteNonQuery();
+        befehl.Parameters.AddWithValue("@menge", mitMenge ? 1 : 0);
+        using (var leser = befehl.ExecuteReader())
+        {
+            // Die Menge der Prozedur kommt vor den OUT-Parametern, die selbst keine Menge für den Aufrufer sind.
+            Assert.Equal(mitMenge, leser.Read());
+            if (mitMenge) Assert.Equal(15L, Convert.ToInt64(leser.GetValue(0)));
+            Assert.False(leser.NextResult());
+        }
         Assert.Equal(11, Convert.ToInt32(befehl.Parameters["@y"].Value));
         Assert.Equal("x=5", befehl.Parameters["@z"].Value);
     }
@@ -94,13 +104,16 @@ public class AbfrageTests
     }
 
     [Fact]
-    public void Transaktion_bestaetigt_und_zurueckgerollt()
+    public void Transaktion_bestaetigt_und_zurueckgerollt_mit_Sicherungspunkt()
     {
         using var v = Server.Offen();
         Server.Tue(v, "CREATE TEMPORARY TABLE konto (a INT) ENGINE=InnoDB");
         using (var t = v.BeginTransaction(IsolationLevel.ReadCommitted))
         {
             new MySqlCommand("INSERT INTO konto VALUES (1)", v) { Transaction = t }.ExecuteNonQuery();
+            t.Save("merke");
+            new MySqlCommand("INSERT INTO konto VALUES (3)", v) { Transaction = t }.ExecuteNonQuery();
+            t.Rollback("merke");
             t.Commit();
         }
         using (var t = v.BeginTransaction())
@@ -167,5 +180,64 @@ public class AbfrageTests
         var lader = new MySqlBulkLoader(v) { TableName = "massen", SourceStream = strom };
         Assert.Equal(3, lader.Load());
         Assert.Equal("eins,zwei,drei", Convert.ToString(Server.Wert(v, "SELECT GROUP_CONCAT(b ORDER BY a) FROM massen")));
+    }
+
+    [Fact]
+    public void Zeitlimit_bricht_ab_und_die_Verbindung_bleibt()
+    {
+        using var v = Server.Offen();
+        using var befehl = new MySqlCommand("SELECT SLEEP(20)", v) { CommandTimeout = 1 };
+        var dauer = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Throws<MySqlException>(() => befehl.ExecuteScalar());
+        Assert.True(dauer.Elapsed < TimeSpan.FromSeconds(10));
+        Assert.Equal(1L, Convert.ToInt64(Server.Wert(v, "SELECT 1")));
+    }
+
+    [Fact]
+    public void Lange_Parameter_gehen_vorbereitet_als_lange_Daten()
+    {
+        using var v = Server.Offen();
+        var gross = new byte[1_500_000];
+        new Random(3).NextBytes(gross);
+        using var befehl = new MySqlCommand("SELECT LENGTH(@p), MD5(@p)", v);
+        befehl.Parameters.AddWithValue("@p", gross);
+        befehl.Prepare();
+        for (var lauf = 0; lauf < 2; lauf++)
+        {
+            using var leser = befehl.ExecuteReader();
+            Assert.True(leser.Read());
+            Assert.Equal(gross.Length, Convert.ToInt32(leser.GetValue(0)));
+            Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(gross)), leser.GetString(1));
+        }
+    }
+
+    [Theory]
+    [InlineData("", false)]
+    [InlineData("", true)]
+    [InlineData("Convert Zero DateTime=true", false)]
+    [InlineData("Convert Zero DateTime=true", true)]
+    public void Nulldatum_wirft_oder_wird_Kleinstwert(string zusatz, bool vorbereitet)
+    {
+        using var v = Server.Offen(zusatz);
+        Server.Tue(v, "SET SESSION sql_mode = ''");
+        Server.Tue(v, "CREATE TEMPORARY TABLE nulldatum (d DATETIME); INSERT INTO nulldatum VALUES ('0000-00-00 00:00:00')");
+        using var befehl = new MySqlCommand("SELECT d FROM nulldatum", v);
+        if (vorbereitet) befehl.Prepare();
+        using var leser = befehl.ExecuteReader();
+        Assert.True(leser.Read());
+        if (zusatz.Length == 0)
+            Assert.Throws<InvalidCastException>(() => leser.GetDateTime(0));
+        else
+            Assert.Equal(DateTime.MinValue, leser.GetDateTime(0));
+    }
+
+    [Fact]
+    public void Warnungen_kommen_ueber_InfoMessage()
+    {
+        using var v = Server.Offen();
+        var meldungen = new List<MySqlError>();
+        v.InfoMessage += (_, e) => meldungen.AddRange(e.Errors);
+        Assert.Equal(12L, Convert.ToInt64(Server.Wert(v, "SELECT CAST('12abc' AS SIGNED)")));
+        Assert.Contains(meldungen, m => m.Code == 1292);
     }
 }
