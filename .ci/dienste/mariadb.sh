@@ -1,7 +1,9 @@
 # MariaDB für die Tests von Wellavik.Data.MySql (003) und dem MySQL-Plugin (008).
 # Wird von .ci/test.sh mit `source` geladen: startet einen eigenen mariadbd auf 127.0.0.1 mit eigenem
-# Datenordner unter $WELLAVIK_LAUF, legt die Testbenutzer an und exportiert WELLAVIK_MY_*.
-if ! command -v mariadbd >/dev/null || ! command -v mariadb-install-db >/dev/null; then
+# Datenordner unter $WELLAVIK_LAUF, legt die Testbenutzer an und exportiert WELLAVIK_MY_*:
+# HOST, PORT, DATABASE, USER/PASSWORD (mysql_native_password, alle Rechte), ED_USER/ED_PASSWORD (ed25519,
+# Rechte auf der Testdatenbank). TLS ist an (selbst signiert), local_infile ebenso.
+if ! command -v mariadbd >/dev/null || ! command -v mariadb-install-db >/dev/null || ! command -v openssl >/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server mariadb-client openssl >/dev/null
 fi
