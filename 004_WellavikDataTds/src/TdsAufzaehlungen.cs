@@ -23,6 +23,11 @@ public enum TdsAuthentication
     ActiveDirectoryDeviceCodeFlow = 6,
     ActiveDirectoryManagedIdentity = 7,
     ActiveDirectoryDefault = 8,
+    /// <summary>
+    /// Anmeldung mit einem Zugriffstoken, das die Anwendung an der Verbindung setzt
+    /// (AccessToken oder AccessTokenCallback).
+    /// </summary>
+    AccessToken = 9,
 }
 
 public enum TdsCommandColumnEncryptionSetting

@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Security.Principal;
-using Wellavik.Data;
 using Wellavik.Data.Gemeinsam;
 using Wellavik.Data.Tds.Protokoll;
 using Anschlussschieber = Wellavik.Data.Tds.Protokoll.TdsAnschluss;
@@ -171,7 +170,7 @@ namespace Wellavik.Data.Tds
             // This is used only to name the target in errors. A named pipe gives
             // "np:\\server\pipe\bank", a port gives "db1,1433", and an instance name gives
             // "db1\inst".
-            var ziel = TdsConnectionStringBuilder.Pipe(e.DataSource) is var np and not null ? $"np:\\\\{np.Value.server}\\pipe\\{np.Value.bank}" : e.Ziel() switch
+            var ziel = TdsConnectionStringBuilder.Pipe(e.DataSource) is var np and not null ? $"np:\\\\{np.Value.Rechner}\\pipe\\{np.Value.Name}" : e.Ziel() switch
             {
                 var (rechner, port, _) when port is int p => $"{rechner},{p}",
                 (var rechner, _, var bank) => $"{rechner}\\{bank}",

@@ -104,7 +104,7 @@ public sealed class TdsMassenkopierer
                 TdsSpaltenverschluesselung.PruefeChiffre(chiffre);
                 var cek = chiffre.Cek;
                 // The key is opened only once and then reused through the shared key object.
-                cek.Geoeffnet ??= TdsSchluesselring.Oeffne(chiffre.Cek, schluesselspeicher: _verbindung.Schluesselspeicher);
+                cek.Geoeffnet ??= TdsSchluesselring.Oeffne(chiffre.Cek, null, verbindung: _verbindung.Schluesselspeicher);
             }
             return ziel;
         }

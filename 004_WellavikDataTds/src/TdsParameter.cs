@@ -52,6 +52,11 @@ public class TdsParameter : DbParameter
     public string? UdtTypeName { get; set; }
 
     /// <summary>
+    /// Name des Tabellentyps eines tabellenwertigen Parameters (<see cref="TdsType.Structured"/>).
+    /// </summary>
+    public string? TypeName { get; set; }
+
+    /// <summary>
     /// Leitet den SQL-Typ aus dem Wert ab.
     /// </summary>
     internal virtual TdsType? AbgeleiteterTyp(object? wert) => Abgeleitet(wert);

@@ -185,7 +185,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                 await leitung.StarteStrictTlsAsync(rechner, pruefen, erwartet, pruefname, frist).ConfigureAwait(false);
             }
             await leitung.SendeAsync(TdsMessageType.PreLogin, TdsAnmeldung.Voranmeldung(
-                verschluesseln ? TdsAnmeldung.ENCRYPT_AN : TdsAnmeldung.ENCRYPT_AUS, foederiert,
+                verschluesseln ? TdsAnmeldung.An : TdsAnmeldung.Aus, foederiert,
                 verb.MultipleActiveResultSets), false, frist).ConfigureAwait(false);
             var adw = await leitung.GanzeAntwortAsync(4096, frist).ConfigureAwait(false);
             var vor = TdsAnmeldung.LiesVoranmeldungGanz(adw);
@@ -194,7 +194,7 @@ internal sealed class TdsAnschluss : IPoolleitung
             if (strict)
             {
                 // Der Kanal ist schon verschlüsselt.
-                angebot = TdsAnmeldung.ENCRYPT_AN;
+                angebot = TdsAnmeldung.An;
             }
             else if (angebot == 2) // keine Verschlüsselung angeboten
             {
@@ -208,7 +208,7 @@ internal sealed class TdsAnschluss : IPoolleitung
             }
             else
             {
-                if (verschluesseln && angebot == TdsAnmeldung.ENCRYPT_AUS)
+                if (verschluesseln && angebot == TdsAnmeldung.Aus)
                 {
                     throw new TdsException($"Der Server {anzeige} bietet nur die Verschlüsselung der " +
                      "Anmeldung an, die Verbindungszeichenfolge verlangt Encrypt=true.");
@@ -218,7 +218,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                  frist).ConfigureAwait(false);
             }
             // Verschlüsselt bleibt der Kanal nur, wo der Server Verschlüsselung zusagt (an oder verlangt).
-            verschluesseln &= angebot is TdsAnmeldung.ENCRYPT_AN or 3;
+            verschluesseln &= angebot is TdsAnmeldung.An or 3;
             // A check counts only on an encrypted stream whose certificate was verified, or
             // matched against the pinned certificate.
             var geprueft = verschluesseln && (pruefen || erwartet is not null);
@@ -260,7 +260,7 @@ internal sealed class TdsAnschluss : IPoolleitung
             // MARS only when both the connection string asks for it and the server's pre-login
             // reply allows it.
             var mars = verb.MultipleActiveResultSets && vor.Mars;
-            await leitung.SendeAsync(TdsMessageType.DatabaseLogin7, TdsAnmeldung.Login7(rechner, benutzer,
+            await leitung.SendeAsync(TdsMessageType.Login7, TdsAnmeldung.Login7(rechner, benutzer,
                 kennwort, verb.InitialCatalog, verb.ApplicationName, verb.PacketSize, sspiTokenErstes,
                 fed, verb.ApplicationIntent == TdsApplicationIntent.ReadOnly,
                 verb.SpaltenverschluesselungAn, sitzung.Wiederherstellung is null ? null :
@@ -268,7 +268,7 @@ internal sealed class TdsAnschluss : IPoolleitung
              false, frist).ConfigureAwait(false);
             // Only the Login7 travels under TLS when just the login is encrypted. This must stay
             // after that send and before the first read of the reply.
-            if (angebot == TdsAnmeldung.ENCRYPT_AUS)
+            if (angebot == TdsAnmeldung.Aus)
             {
                 leitung.TlsBeenden(); // ab hier sind die Bytes bloss
             }
@@ -311,7 +311,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                     // empty token sends nothing.
                     if (antworttoken.Length > 0 || !sspi.Fertig)
                     {
-                        await leitung.SendeAsync(TdsMessageType.Sspi, antworttoken, false, frist).ConfigureAwait(false);
+                        await leitung.SendeAsync(TdsNachricht.Sspi, antworttoken, false, frist).ConfigureAwait(false);
                     }
                     antwort.Beginne();
                     continue;
@@ -326,7 +326,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                     }
                     var token = Zugriffstoken(await HoleTokenAsync(verb, datenquelle, kontext, info,
                      frist).ConfigureAwait(false));
-                    await leitung.SendeAsync(TdsMessageType.FedAuthToken,
+                    await leitung.SendeAsync(TdsNachricht.FedAuth,
                      TdsAnmeldung.FedAuthToken(token, vor.Nonce), false, frist).ConfigureAwait(false);
                     tokenGesendet = true;
                     antwort.Beginne();

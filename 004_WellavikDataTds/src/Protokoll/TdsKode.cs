@@ -162,3 +162,32 @@ internal enum TdsSchritt
     Abschluss,
     Ende,
 }
+
+/// <summary>
+/// Tokenkennungen, die der Massenkopierstrom selbst schreibt (MS-TDS).
+/// </summary>
+internal enum TdsTokenart : byte
+{
+    Spaltenmetadaten = 0x81,
+    Zeile = 0xD1,
+    Stellenende = 0xFD, // DONE
+}
+
+/// <summary>
+/// Merkmale einer Spalte in COLMETADATA.
+/// </summary>
+[Flags]
+internal enum TdsColumnFlags : ushort
+{
+    None = 0,
+    Nullable = 0x0001,
+    Encrypted = 0x0800,
+}
+
+/// <summary>
+/// Status eines DONE-Tokens.
+/// </summary>
+internal enum TdsStellenart : ushort
+{
+    Keine = 0,
+}

@@ -30,7 +30,7 @@ internal sealed class TdsLeitung : IDisposable
     private SslStream? _tls;
     private Stream _strom;
     private readonly SemaphoreSlim _schreibsperre = new(1, 1);
-    private readonly byte[] _kopf = new byte[TdsHeader.Length];
+    private readonly byte[] _kopf = new byte[TdsHeader.HeaderSize];
 
     // Paketdaten der laufenden Nachricht
     private byte[] _puffer = new byte[Grundpuffer];
@@ -193,7 +193,7 @@ internal sealed class TdsLeitung : IDisposable
         {
             var paket = Paketgroesse;
             // Payload per packet, e.g. 4096 minus the 8-byte header gives 4088.
-            var nutz = paket - TdsHeader.Length;
+            var nutz = paket - TdsHeader.HeaderSize;
             var anmietung = ArrayPool<byte>.Shared.Rent(paket);
             try
             {
@@ -207,12 +207,12 @@ internal sealed class TdsLeitung : IDisposable
                     // Only the first packet carries the reset flag; the packet number wraps as a
                     // byte.
                     new TdsHeader(art,
-                        (byte)((letzter ? TdsStatus.EndOfMessage : 0)
-                             | (zuruecksetzen && nummer == 1 ? TdsStatus.ResetConnection : 0)),
-                        (ushort)(TdsHeader.Length + teil), 0, nummer++, 0)
+                        (byte)((letzter ? TdsHeader.StatusEndOfMessage : 0)
+                             | (zuruecksetzen && nummer == 1 ? TdsHeader.StatusResetConnection : 0)),
+                        (ushort)(TdsHeader.HeaderSize + teil), 0, nummer++, 0)
                         .Write(anmietung);
-                    nutzlast.Span.Slice(stelle, teil).CopyTo(anmietung.AsSpan(TdsHeader.Length));
-                    await _strom.WriteAsync(anmietung.AsMemory(0, TdsHeader.Length + teil), abbruch).ConfigureAwait(false);
+                    nutzlast.Span.Slice(stelle, teil).CopyTo(anmietung.AsSpan(TdsHeader.HeaderSize));
+                    await _strom.WriteAsync(anmietung.AsMemory(0, TdsHeader.HeaderSize + teil), abbruch).ConfigureAwait(false);
                     stelle += teil;
                 } while (stelle < nutzlast.Length);
 
@@ -227,8 +227,8 @@ internal sealed class TdsLeitung : IDisposable
     public async ValueTask SendeAttentionAsync()
     {
         // An Attention packet is only a header, with end of message and no payload.
-        var paket = new byte[TdsHeader.Length];
-        new TdsHeader(TdsMessageType.Attention, (byte)TdsStatus.EndOfMessage, TdsHeader.Length, 0, 1, 0).Write(paket);
+        var paket = new byte[TdsHeader.HeaderSize];
+        new TdsHeader(TdsMessageType.Attention, TdsHeader.StatusEndOfMessage, TdsHeader.HeaderSize, 0, 1, 0).Write(paket);
         // No token here: the cancel signal must still go out after the caller has given up.
         await _schreibsperre.WaitAsync().ConfigureAwait(false);
         try { await _strom.WriteAsync(paket).ConfigureAwait(false); await _strom.FlushAsync().ConfigureAwait(false); }
@@ -308,9 +308,9 @@ internal sealed class TdsLeitung : IDisposable
             if (kopf.MessageType is not (TdsMessageType.TabularResult or TdsMessageType.PreLogin))
             { throw TdsFehler.Unlesbar($"Paketkopf 0x{(byte)kopf.MessageType:X2} mit Länge {kopf.Length}"); }
             // A length shorter than the header would make the remaining count negative.
-            if (kopf.Length < TdsHeader.Length) { throw TdsFehler.Unlesbar($"Paketkopf 0x{(byte)kopf.MessageType:X2} mit Länge {kopf.Length}"); }
+            if (kopf.Length < TdsHeader.HeaderSize) { throw TdsFehler.Unlesbar($"Paketkopf 0x{(byte)kopf.MessageType:X2} mit Länge {kopf.Length}"); }
 
-            _restImPaket = kopf.Length - TdsHeader.Length;
+            _restImPaket = kopf.Length - TdsHeader.HeaderSize;
             if (_restImPaket == 0)
             {
                 if (++_aufeinanderFolgendeLeerpakete > LeerpaketDeckel)

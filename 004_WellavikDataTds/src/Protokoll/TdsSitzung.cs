@@ -34,6 +34,15 @@ internal sealed class TdsSitzung
         return Interlocked.Increment(ref _offenMitTransaktion);
     }
 
+    /// <summary>
+    /// Nimmt eine offene Anfrage aus der Zählung von <see cref="BeginneAnfrage"/>.
+    /// </summary>
+    public void BeendeAnfrage(bool mitTransaktion)
+    {
+        if (!mitTransaktion) Interlocked.Decrement(ref _offenOhneTransaktion);
+        else Interlocked.Decrement(ref _offenMitTransaktion);
+    }
+
     private int _offenMitTransaktion;
 
     private int _offenOhneTransaktion;

@@ -7,6 +7,6 @@ namespace Wellavik.Data.Tds.Protokoll;
 /// <param name="Skalierung">Nachkommastellen bei Dezimalwerten.</param>
 /// <param name="Udt">Typname des CLR-UDT.</param>
 /// <param name="Tabelle">Schema der Tabelle.</param>
-internal readonly record struct TdsTypWahl(TdsType Typ, int Groesse, byte Genauigkeit, byte Skalierung,
+internal readonly record struct TdsTypWahl(TdsType Typ, int Groesse = 0, byte Genauigkeit = 0, byte Skalierung = 0,
                                            TdsUdtName? Udt = null,
                                            TdsTabellenwert? Tabelle = null);

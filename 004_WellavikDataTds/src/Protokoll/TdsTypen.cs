@@ -407,6 +407,30 @@ internal static partial class TdsTypen
     };
 
     /// <summary>
+    /// Liest <c>decimal</c> und <c>numeric</c>: ein Vorzeichenbyte (1 positiv), dann 4, 8, 12 oder
+    /// 16 Byte Betrag, little-endian.
+    /// </summary>
+    /// <param name="s">Genauigkeit und Skalierung kommen von dieser Spalte.</param>
+    /// <param name="b">Der Wert.</param>
+    /// <returns>Der Wert.</returns>
+    public static SqlDecimal Dezimal(TdsSpalte s, System.ReadOnlySpan<byte> b)
+    {
+        if (b.Length is not (5 or 9 or 13 or 17))
+            throw TdsFehler.Unlesbar(s.Typname);
+        System.Span<int> teile = stackalloc int[4];
+        for (var i = 0; i < (b.Length - 1) / 4; i++)
+            teile[i] = BinaryPrimitives.ReadInt32LittleEndian(b[(1 + i * 4)..]);
+        try
+        {
+            return new SqlDecimal(s.Genauigkeit, s.Skalierung, b[0] == 1, teile[0], teile[1], teile[2], teile[3]);
+        }
+        catch (SqlTypeException)
+        {
+            throw TdsFehler.Unlesbar(s.Typname);
+        }
+    }
+
+    /// <summary>
     /// Liefert den Zeitpunkt.
     /// </summary>
     /// <param name="s">Der Zeitpunkt gehoert zu dieser Spalte.</param>

@@ -622,6 +622,40 @@ internal static partial class TdsWerteSchreiber
         SchreibeDezimal(s.Platz(bytes + 1), zahl, w.Genauigkeit, w.Skalierung, p);
     }
 
+    /// <summary>
+    /// Schreibt decimal/numeric: ein Vorzeichenbyte (1 positiv, 0 negativ), dann den auf
+    /// <paramref name="skal"/> Stellen gerundeten Betrag als ganze Zahl, little-endian.
+    /// </summary>
+    private static void SchreibeDezimal(Span<byte> ziel, decimal zahl, byte gen, byte skal, TdsParameter p)
+    {
+        Span<int> teile = stackalloc int[4];
+        decimal.GetBits(zahl, teile);
+        var betrag = ((UInt128)(uint)teile[2] << 64) | ((UInt128)(uint)teile[1] << 32) | (uint)teile[0];
+        var stellen = (teile[3] >> 16) & 0xFF;
+        if (skal < stellen)
+        {
+            // Kaufmännisch gerundet, wie decimal.Round mit AwayFromZero.
+            var teiler = Zehnerpotenz[stellen - skal];
+            var rest = betrag % teiler;
+            betrag /= teiler;
+            if (rest * 2 >= teiler) betrag++;
+        }
+        else
+        {
+            // 10^38 passt noch in UInt128; was darüber hinausgeht, passt in keine Genauigkeit.
+            try { betrag = checked(betrag * Zehnerpotenz[skal - stellen]); }
+            catch (OverflowException e) { throw Fehler(p, $"{zahl} passt nicht in decimal({gen},{skal})", e); }
+        }
+        if (betrag >= Zehnerpotenz[gen])
+            throw Fehler(p, $"{zahl} passt nicht in decimal({gen},{skal})");
+        ziel[0] = (byte)(zahl < 0 ? 0 : 1);
+        for (var i = 1; i < ziel.Length; i++)
+        {
+            ziel[i] = (byte)betrag;
+            betrag >>= 8;
+        }
+    }
+
     /// <summary>datetime über SqlDateTime (Tage und Ticks, 1753-9999); smalldatetime als Tage und Minuten (1900-2079).</summary>
     private static void AltesDatum(TdsSchreiber s, object v, TdsParameter p, bool klein)
     {
