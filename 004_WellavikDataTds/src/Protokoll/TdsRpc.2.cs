@@ -1,6 +1,5 @@
 using System;
 using System.Buffers;
-using Wellavik.Data.Protokoll;
 
 namespace Wellavik.Data.Tds.Protokoll;
 

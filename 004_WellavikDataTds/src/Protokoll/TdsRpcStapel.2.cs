@@ -1,4 +1,3 @@
-using Wellavik.Data.Protokoll;
 
 namespace Wellavik.Data.Tds.Protokoll;
 
