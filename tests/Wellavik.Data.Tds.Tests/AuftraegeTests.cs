@@ -134,6 +134,34 @@ public class AuftraegeTests
     }
 
     [Fact]
+    public void Zeitlimit_bricht_mit_Fehler_minus_2_ab()
+    {
+        using var verbindung = Offen();
+        using (var befehl = new TdsCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000000000) SELECT COUNT(*) FROM n", verbindung) { CommandTimeout = 1 })
+            Assert.Equal(-2, Assert.Throws<TdsException>(() => befehl.ExecuteScalar()).Number);
+        Assert.Equal(7L, Convert.ToInt64(Skalar(verbindung, "SELECT 7")));
+    }
+
+    [Fact]
+    public void Stapel_meldet_Zeilen_je_Befehl_und_den_fehlerhaften_Befehl()
+    {
+        using var verbindung = Offen();
+        using (var anlegen = new TdsCommand("CREATE TABLE posten (nr INTEGER)", verbindung))
+            anlegen.ExecuteNonQuery();
+        using var stapel = verbindung.CreateBatch();
+        var erster = new TdsBatchCommand { CommandText = "INSERT INTO posten VALUES (@a)" };
+        erster.Parameters.Add(new TdsParameter("@a", TdsType.Int) { Value = 1 });
+        var zweiter = new TdsBatchCommand { CommandText = "INSERT INTO posten SELECT nr FROM posten" };
+        stapel.BatchCommands.Add(erster);
+        stapel.BatchCommands.Add(zweiter);
+        Assert.Equal(2, stapel.ExecuteNonQuery());
+        Assert.Equal((1, 1), (erster.RecordsAffected, zweiter.RecordsAffected));
+        var falsch = new TdsBatchCommand { CommandText = "INSERT INTO fehlt VALUES (1)" };
+        stapel.BatchCommands.Add(falsch);
+        Assert.Same(falsch, Assert.Throws<TdsException>(() => stapel.ExecuteNonQuery()).BatchCommand);
+    }
+
+    [Fact]
     public void Transaktion_festgeschrieben_und_zurueckgenommen()
     {
         using var verbindung = Offen();
