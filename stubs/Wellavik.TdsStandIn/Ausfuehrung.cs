@@ -32,6 +32,9 @@ internal sealed partial class Sitzung
     [GeneratedRegex(@"^\s*(INSERT|UPDATE|DELETE|REPLACE|WITH)\b", RegexOptions.IgnoreCase)]
     private static partial Regex Aenderung();
 
+    [GeneratedRegex(@"\(\s*max\s*\)", RegexOptions.IgnoreCase)]
+    private static partial Regex Max();
+
     /// <summary>
     /// Führt den Text aus. Die Optionen <c>SET name ON|OFF</c> (FMTONLY, NOCOUNT; die übrigen ohne Wirkung) werden
     /// herausgetrennt; die Stücke dazwischen gehen Anweisung für Anweisung an SQLite. <paramref name="fertig"/>
@@ -89,7 +92,8 @@ internal sealed partial class Sitzung
             return Ausgang.Gut;
         }
 
-        var rest = sql;
+        // SQLite nimmt „(max)“ in einem Typnamen nicht; „(-1)“ geht und heisst hier dasselbe.
+        var rest = Max().Replace(sql, "(-1)");
         while (!string.IsNullOrWhiteSpace(rest))
         {
             if (Abgebrochen()) return Ausgang.Abbruch;

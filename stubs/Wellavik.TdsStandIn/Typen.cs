@@ -32,7 +32,7 @@ internal sealed record Spaltentyp(byte Code, int Laenge = 0, byte Genauigkeit = 
     public static Spaltentyp? AusDeklaration(string? deklaration)
     {
         if (string.IsNullOrWhiteSpace(deklaration)) return null;
-        var treffer = Regex.Match(deklaration.Trim().ToLowerInvariant(), @"^([a-z_ ]+?)\s*(?:\(\s*(\w+)\s*(?:,\s*(\d+)\s*)?\))?$");
+        var treffer = Regex.Match(deklaration.Trim().ToLowerInvariant(), @"^([a-z0-9_ ]+?)\s*(?:\(\s*(-?\w+)\s*(?:,\s*(\d+)\s*)?\))?$");
         if (!treffer.Success) return null;
         var arg = treffer.Groups[2].Value;
         int? zahl = arg == "max" ? -1 : int.TryParse(arg, out var n) ? n : null;
