@@ -64,7 +64,7 @@ internal sealed partial class Sitzung
             await foreach (var nachricht in _eingang.Reader.ReadAllAsync()) await BearbeiteAsync(nachricht);
             await leser;
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException or Protokollfehler)
+        catch (Exception e)
         {
             Console.Error.WriteLine($"SPID {_leitung.Spid}: {e.Message}");
         }
@@ -203,8 +203,9 @@ internal sealed partial class Sitzung
                 _ => throw new Protokollfehler($"Nachrichtenart 0x{nachricht.Art:X2}"),
             };
         }
-        catch (NotSupportedException e)
+        catch (Exception e) when (e is not (IOException or SocketException or ObjectDisposedException or Protokollfehler))
         {
+            // Was der Ersatz nicht kann (ein Parametertyp, eine Prozedur), geht als Fehler zurück, nicht als Abbruch der Leitung.
             _antwort.Meldung(0xAA, EigenerFehler, 1, 16, e.Message);
             schluss = new(Done, Fehlerbit);
         }
