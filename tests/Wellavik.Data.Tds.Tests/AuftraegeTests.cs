@@ -67,6 +67,9 @@ public class AuftraegeTests
         using var leser = befehl.ExecuteReader();
         Assert.Equal(4, leser.FieldCount);
         Assert.Equal("text", leser.GetName(1));
+        Assert.Equal(typeof(string), leser.GetFieldType(1));
+        Assert.Equal(typeof(double), leser.GetFieldType(2));
+        Assert.Equal("float", leser.GetDataTypeName(2));
         Assert.True(leser.Read());
         Assert.Equal(42L, Convert.ToInt64(leser.GetValue(leser.GetOrdinal("ZAHL"))));
         Assert.Equal("Wellavik", leser.GetString(1));

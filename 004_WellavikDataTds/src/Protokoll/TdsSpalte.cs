@@ -24,8 +24,35 @@ internal sealed class TdsSpalte
     /// <summary>Bei einer verschlüsselten Spalte: der Typ des verschlüsselten Werts auf der Leitung.</summary>
     public TdsSpalte? Leitung { get; set; }
 
-    public Type ClrTyp { get; set; } = typeof(object);
-    public string Typname { get; set; } = string.Empty;
+    /// <summary>Der CLR-Typ der Werte, wie TdsTypen.Wert sie liefert.</summary>
+    public Type ClrTyp => Art switch
+    {
+        TdsArt.Bit => typeof(bool),
+        TdsArt.TinyInt => typeof(byte),
+        TdsArt.SmallInt => typeof(short),
+        TdsArt.Int => typeof(int),
+        TdsArt.BigInt => typeof(long),
+        TdsArt.Real => typeof(float),
+        TdsArt.Float => typeof(double),
+        TdsArt.Money or TdsArt.SmallMoney or TdsArt.Decimal or TdsArt.Numeric => typeof(decimal),
+        TdsArt.UniqueIdentifier => typeof(Guid),
+        TdsArt.DateTime or TdsArt.SmallDateTime or TdsArt.Date or TdsArt.DateTime2 => typeof(DateTime),
+        TdsArt.Time => typeof(TimeSpan),
+        TdsArt.DateTimeOffset => typeof(DateTimeOffset),
+        TdsArt.Char or TdsArt.VarChar or TdsArt.Text or TdsArt.NChar or TdsArt.NVarChar or TdsArt.NText
+            or TdsArt.Xml => typeof(string),
+        TdsArt.Variant => typeof(object),
+        TdsArt.Udt when WellavikTyp => typeof(string),
+        _ => typeof(byte[]),
+    };
+
+    /// <summary>Der Typname auf dem Server, ein UDT mit seinem Namen.</summary>
+    public string Typname => Art switch
+    {
+        TdsArt.Udt => UdtTypname ?? UdtName,
+        TdsArt.Variant => "sql_variant",
+        _ => Art.ToString().ToLowerInvariant(),
+    };
 
     // Aus TABNAME und COLINFO.
     public byte Tabellennummer { get; set; }
