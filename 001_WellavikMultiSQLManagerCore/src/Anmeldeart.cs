@@ -39,4 +39,14 @@ public enum Anmeldeart
     /// Serverart ohne Anmeldung, etwa eine Datei.
     /// </summary>
     Keine,
+
+    /// <summary>
+    /// Microsoft Entra ID integriert – mit der Anmeldung der Windows-Sitzung, ohne Kennwort.
+    /// </summary>
+    EntraIntegriert,
+
+    /// <summary>
+    /// Ein Zugriffstoken, das der Aufrufer mitgibt.
+    /// </summary>
+    Zugriffstoken,
 }

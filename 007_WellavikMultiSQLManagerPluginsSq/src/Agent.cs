@@ -8,7 +8,7 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
 /// <summary>SQL-Server-Agent: Aufträge, Schritte, Zeitpläne und der <c>Verlauf</c>.</summary>
 /// <remarks>
 /// <para>
-/// Ein Auftrag ist ein vielteiliger Sammelstoff (<see cref="Knotenart.Auftrag"/>): die <c>sysjobs</c>-Zeile
+/// Ein Auftrag ist ein vielteiliger Sammelstoff (<see cref="Knotenart.Job"/>): die <c>sysjobs</c>-Zeile
 /// plus <c>sysjobsteps</c>- und <c>sysjobschedules</c>-Zeilen. <c>sp_delete_job</c> entfernt die verbundenen
 /// Schritte, Zeitpläne und Protokolle mit.
 /// </para>
@@ -42,7 +42,7 @@ internal static class Agent
 
         Befehl Bau(string kennung, string text, Befehlsziel ziel)
         {
-            var b = Befehlsbau.Mit(f, Faehigkeit.Vorlage, kennung, text, ziel);
+            var b = Befehlsbau.Mit(f, Faehigkeit.AgentJobs, kennung, text, ziel);
             // A command that is already disabled keeps its own reason. Only an enabled command is
             // disabled for a missing name, so a missing capability takes precedence over the
             // missing name.
@@ -66,9 +66,9 @@ internal static class Agent
     {
         // An enabled command without the agent-service capability is replaced by a disabled copy
         // with the same identifier, text and target, plus the reason for the missing capability.
-        return !befehl.Aktiv || f.Hat(Faehigkeit.Agentdienst) ? befehl
+        return !befehl.Aktiv || f.Hat(Faehigkeit.AgentLaeuft) ? befehl
             : Befehlsbau.Aus(befehl.Kennung, befehl.Text, befehl.Ziel,
-                Befehlsbau.GrundVon(f, Faehigkeit.Agentdienst));
+                Befehlsbau.GrundVon(f, Faehigkeit.AgentLaeuft));
     }
 
     private static string? Name(Knoten knoten)
@@ -91,12 +91,12 @@ internal static class Agent
             throw new NotSupportedException($"Für {objekt.Art} gibt es kein Skript der Art {art}.");
         }
 
-        Sicherheit.Verlange(k, Faehigkeit.Vorlage);
+        Sicherheit.Verlange(k, Faehigkeit.AgentJobs);
         // Mirrors Laeuft: only start and stop demand the agent service, while create and drop need
         // only the template capability.
         if (art is Skriptart.Starten or Skriptart.Beenden)
         {
-            Sicherheit.Verlange(k, Faehigkeit.Agentdienst);
+            Sicherheit.Verlange(k, Faehigkeit.AgentLaeuft);
         }
 
         // Name is resolved after the permission checks, so a node without a name fails with
@@ -447,7 +447,7 @@ internal static class Agent
         // The model must refer to a job node; any other kind is refused with ArgumentException.
         var knoten = modell.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).",
             nameof(modell));
-        if (knoten.Art != Knotenart.Auftrag)
+        if (knoten.Art != Knotenart.Job)
         {
             throw new ArgumentException(
                 $"Das Dialogmodell bezieht sich auf {knoten.Art}; der Verlauf gehört zu einem Auftrag.",
@@ -463,7 +463,7 @@ internal static class Agent
     }
 
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
-        .Seite("verlauf", ("auftrag", Feldart.Lesen), ("eintraege", Feldart.Raster));
+        .Seite("verlauf", ("auftrag", Feldart.Nurlesen), ("eintraege", Feldart.Raster));
 
     private static readonly string[] VerlaufSpalten =
         { "Zeitpunkt", "Schritt", "Schrittname", "Status", "Dauer", "Meldung" };

@@ -364,8 +364,8 @@ internal static class Aktivitaet
 
     internal static void Befehle(Sitzungskontext kontext, Knoten knoten, List<Befehl> liste)
     {
-        var schild = new SkriptZiel(Skriptart.NeueAbfrage);
-        var beenden = Befehlsbau.Mit(kontext.Faehigkeiten, Faehigkeit.Prozess, "prozess.beenden", "Prozess beenden", schild);
+        var schild = new SkriptZiel(Skriptart.Beenden);
+        var beenden = Befehlsbau.Mit(kontext.Faehigkeiten, Faehigkeit.SitzungBeenden, "prozess.beenden", "Prozess beenden", schild);
         if (beenden.Aktiv)
         {
             // When no number can be read or the session is the tool's own, the command stays in
@@ -385,14 +385,14 @@ internal static class Aktivitaet
     internal static ValueTask<string> SkriptAsync(Sitzungskontext kontext, Knoten objekt, Skriptart art, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        if (art != Skriptart.NeueAbfrage)
+        if (art != Skriptart.Beenden)
         {
             throw new NotSupportedException($"Für {objekt.Art} gibt es kein Skript der Art {art}.");
         }
 
         // SkriptAsync repeats the number and own-session checks, so a script cannot be built while
         // Befehle would disable the command.
-        Sicherheit.Verlange(kontext, Faehigkeit.Prozess);
+        Sicherheit.Verlange(kontext, Faehigkeit.SitzungBeenden);
         if (Nummer(objekt) is not { } nummer)
         {
             throw new ArgumentException($"Dem Knoten \"{objekt.Kennung}\" fehlt eine gültige Sitzungsnummer (1 bis {MaxSitzung.ToString(CultureInfo.InvariantCulture)}).", nameof(objekt));
@@ -466,7 +466,7 @@ internal static class Aktivitaet
     }
 
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
-        .Seite("prozesse", ("eigene_sitzung", Feldart.Lesen), ("sitzungen", Feldart.Raster))
+        .Seite("prozesse", ("eigene_sitzung", Feldart.Nurlesen), ("sitzungen", Feldart.Raster))
         .Seite("wartezeiten", ("wartetypen", Feldart.Raster))
         .Seite("abfragen", ("abfragen", Feldart.Raster))
         .Seite("graphql", ("anfragen", Feldart.Raster));

@@ -20,17 +20,17 @@ internal static class Baum
             case Knotenart.Server:
                 return ServerKinder(kontext.Faehigkeiten);
 
-            case Knotenart.Datenbanken:
+            case Knotenart.Datenbankordner:
             {
                 // The system databases pseudo-folder always comes first, followed by the
                 // non-system databases (flag false). The system ones are listed only under that
                 // folder (flag true).
-                List<Knoten> datenbanken = [new Knoten(Knotenart.Systemdatenbanken, "dbs/sys", "Systemdatenbanken", null, HatKinder: true)];
+                List<Knoten> datenbanken = [new Knoten(Knotenart.Systemdatenbankordner, "dbs/sys", "Systemdatenbanken", null, HatKinder: true)];
                 datenbanken.AddRange(await BaumKataloge.LadeDatenbankenAsync(kontext.Verbindung, false, ct).ConfigureAwait(false));
                 return datenbanken;
             }
 
-            case Knotenart.Systemdatenbanken:
+            case Knotenart.Systemdatenbankordner:
                 return await BaumKataloge.LadeDatenbankenAsync(kontext.Verbindung, true, ct).ConfigureAwait(false);
 
             case Knotenart.Datenbank:
@@ -40,7 +40,7 @@ internal static class Baum
             case Knotenart.Tabellenordner:
             {
                 var db = DatenbankVon(eltern);
-                List<Knoten> tabellen = [Ordner(Knotenart.SystemtabellenOrdner, db, "/tabs/sys", "Systemtabellen", true)];
+                List<Knoten> tabellen = [Ordner(Knotenart.Systemtabellenordner, db, "/tabs/sys", "Systemtabellen", true)];
                 var (objekte, geladen) = await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, db, Katalog.Tabellen, ct).ConfigureAwait(false);
                 // If the table catalog could not be loaded, the whole folder stays empty, and the
                 // system tables subfolder is dropped too.
@@ -52,33 +52,33 @@ internal static class Baum
                 return tabellen;
             }
 
-            case Knotenart.SystemtabellenOrdner:
+            case Knotenart.Systemtabellenordner:
                 // Unlike the table folder, these folders ignore the load flag and show whatever
                 // list came back.
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Systemtabellen, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.SichtenOrdner:
+            case Knotenart.Sichtenordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Sichten, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.SynonymeOrdner:
+            case Knotenart.Synonymordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Synonyme, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.Programmierbarkeit:
+            case Knotenart.Programmierbarkeitsordner:
                 return ProgrammierbarkeitKinder(kontext.Faehigkeiten, DatenbankVon(eltern));
 
-            case Knotenart.ProzedurenOrdner:
+            case Knotenart.Prozedurordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Prozeduren, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.FunktionenOrdner:
+            case Knotenart.Funktionsordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Funktionen, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.TypenOrdner:
+            case Knotenart.Typordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Typen, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.SequenzenOrdner:
+            case Knotenart.Sequenzordner:
                 return (await BaumKataloge.LadeObjekteAsync(kontext.Verbindung, DatenbankVon(eltern), Katalog.Sequenzen, ct).ConfigureAwait(false)).Item1;
 
-            case Knotenart.SicherheitOrdner:
+            case Knotenart.Sicherheitsordner:
                 // The same folder kind serves both the server and a database. A node carrying a
                 // database yields the database-level folders, any other node the server-level
                 // ones.
@@ -88,27 +88,27 @@ internal static class Baum
                 }
                 return [.. BaumSicherheit.ServerOrdner(kontext.Faehigkeiten), .. BaumSsms.SicherheitOrdner()];
 
-            case Knotenart.Anmeldungen:
+            case Knotenart.Anmeldungsordner:
                 return await BaumSicherheit.LadeAnmeldungenAsync(kontext.Verbindung, ct).ConfigureAwait(false);
 
-            case Knotenart.Serverrollen:
+            case Knotenart.Serverrollenordner:
                 return await BaumSicherheit.LadeServerrollenAsync(kontext.Verbindung, ct).ConfigureAwait(false);
 
-            case Knotenart.DatenbankSicherheit:
-            case Knotenart.DatenbankRollen:
-            case Knotenart.DatenbankUsers:
+            case Knotenart.Schemaordner:
+            case Knotenart.Rollenordner:
+            case Knotenart.Benutzerordner:
                 return await BaumSicherheit.LadeDatenbankAsync(kontext.Verbindung, eltern.Art, DatenbankVon(eltern), ct).ConfigureAwait(false);
 
-            case Knotenart.VerwaltungOrdner:
+            case Knotenart.Verwaltungsordner:
                 return [.. BaumSsms.VerwaltungKinder(), .. BaumSicherheit.VerwaltungKinder()];
 
-            case Knotenart.ReplikationOrdner:
+            case Knotenart.Replikationsordner:
                 return BaumSsms.ReplikationOrdner();
 
-            case Knotenart.EndpunktOrdner:
+            case Knotenart.Endpunktordner:
                 return BaumSsms.EndpunktOrdner();
 
-            case Knotenart.LinkedOrdner:
+            case Knotenart.Verbindungsserverordner:
             {
                 // The providers folder is listed before the loaded linked servers.
                 var anbieter = BaumSsms.Ordner("srvobj/linkedservers/providers", "Anbieter", true);
@@ -122,15 +122,15 @@ internal static class Baum
             // This Redis guard must stay above the general Linked case below, or Redis-dialect
             // linked servers would be handed to the Influx loader. A Linked node without children
             // matches neither case and falls through to default.
-            case Knotenart.Linked when eltern.HatKinder && string.Equals(eltern.Merkmale?.GetValueOrDefault("dialekt"), "redis", StringComparison.Ordinal):
+            case Knotenart.Zugang when eltern.HatKinder && string.Equals(eltern.Merkmale?.GetValueOrDefault("dialekt"), "redis", StringComparison.Ordinal):
                 return await BaumRedis.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
 
             // Every linked server with children that is not Redis-dialect goes to the Influx
             // loader.
-            case Knotenart.Linked when eltern.HatKinder:
+            case Knotenart.Zugang when eltern.HatKinder:
                 return await BaumInflux.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
 
-            case Knotenart.ServerobjektErweitert:
+            case Knotenart.Bereichsobjekt:
                 // Redis is checked before Influx, and anything claimed by neither goes to the
                 // generic folder loader.
                 if (BaumRedis.Ist(eltern))
@@ -143,36 +143,36 @@ internal static class Baum
                 }
                 return await BaumSsms.KinderAsync(kontext, eltern, ct).ConfigureAwait(false);
 
-            case Knotenart.SsmsOrdner:
+            case Knotenart.Bereichsordner:
                 return await BaumSsms.KinderAsync(kontext, eltern, ct).ConfigureAwait(false);
 
-            case Knotenart.ServerobjekteOrdner:
+            case Knotenart.Serverobjekteordner:
                 return BaumServerobjekte.Ordner();
 
-            case Knotenart.SicherungsmedienOrdner:
-            case Knotenart.ServertriggerOrdner:
+            case Knotenart.Sicherungsmedienordner:
+            case Knotenart.Servertriggerordner:
                 return await BaumServerobjekte.LadeAsync(kontext.Verbindung, eltern.Art, ct).ConfigureAwait(false);
 
-            case Knotenart.ProfilerSitzung:
+            case Knotenart.Profilerordner:
                 return BaumServerobjekte.ProfilerSitzungen();
 
             // A backup folder without children falls through to default.
-            case Knotenart.SicherungOrdner when eltern.HatKinder:
+            case Knotenart.Sicherungsverlauf when eltern.HatKinder:
                 return await Sicherung.LadeVerlaufAsync(kontext.Verbindung, null, ct).ConfigureAwait(false);
 
-            case Knotenart.AgentXpsOrdner:
+            case Knotenart.Agentordner:
                 return BaumSicherheit.AgentKinder();
 
-            case Knotenart.AgentJobsOrdner:
+            case Knotenart.Jobordner:
                 return await BaumSicherheit.LadeJobsAsync(kontext.Verbindung, ct).ConfigureAwait(false);
 
-            case Knotenart.ErweiterungOrdner:
+            case Knotenart.Erweiterungsordner:
                 return await BaumErweiterung.OrdnerKinderAsync(kontext, ct).ConfigureAwait(false);
 
-            case Knotenart.ErweiterungObjekt when eltern.HatKinder:
+            case Knotenart.Einstellungsgruppe when eltern.HatKinder:
                 return await BaumErweiterung.LadeEinstellungenAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
 
-            case Knotenart.ErweiterungSchema:
+            case Knotenart.Erweiterungsschema:
                 return await BaumErweiterung.LadeSchemaAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
 
             case Knotenart.Tabelle:
@@ -245,7 +245,7 @@ internal static class Baum
         return new Knoten(Knotenart.Server, ServerKennung,
             string.IsNullOrEmpty(rechner) ? "(Server)" : rechner,
             null, HatKinder: true,
-            Zustand: benutzer is null ? beschriftung : beschriftung + " – " + benutzer);
+            Untertitel: benutzer is null ? beschriftung : beschriftung + " – " + benutzer);
     }
 
     private static List<Knoten> ServerKinder(Faehigkeiten faehigkeiten)
@@ -254,26 +254,26 @@ internal static class Baum
         // nine entries.
         var ergebnis = new List<Knoten>(10)
         {
-            new(Knotenart.Datenbanken, "dbs", "Datenbanken", null, HatKinder: true),
-            new(Knotenart.SicherheitOrdner, "sec", "Sicherheit", null, HatKinder: true),
-            new(Knotenart.ServerobjekteOrdner, "srvobj", "Serverobjekte", null, HatKinder: true),
-            new(Knotenart.ReplikationOrdner, "repl", "Replikation", null, HatKinder: true),
-            new(Knotenart.HochverfuegbarkeitOrdner, "hadr", "Hochverfügbarkeit mit Always On", null, HatKinder: false),
-            new(Knotenart.VerwaltungOrdner, "adm", "Verwaltung", null, HatKinder: true),
+            new(Knotenart.Datenbankordner, "dbs", "Datenbanken", null, HatKinder: true),
+            new(Knotenart.Sicherheitsordner, "sec", "Sicherheit", null, HatKinder: true),
+            new(Knotenart.Serverobjekteordner, "srvobj", "Serverobjekte", null, HatKinder: true),
+            new(Knotenart.Replikationsordner, "repl", "Replikation", null, HatKinder: true),
+            new(Knotenart.Hochverfuegbarkeitsordner, "hadr", "Hochverfügbarkeit mit Always On", null, HatKinder: false),
+            new(Knotenart.Verwaltungsordner, "adm", "Verwaltung", null, HatKinder: true),
         };
         // The agent folder depends only on the capability. With Agent XPs switched off it is still
         // listed, just with a state hint.
-        if (faehigkeiten.Hat(Faehigkeit.Agent))
+        if (faehigkeiten.Hat(Faehigkeit.AgentJobs))
         {
-            ergebnis.Add(new Knoten(Knotenart.AgentXpsOrdner, "agent", "SQL Server-Agent", null, HatKinder: true,
-                Zustand: faehigkeiten.Server.AgentXpsAus ? "'Agent XPs' deaktiviert" : null));
+            ergebnis.Add(new Knoten(Knotenart.Agentordner, "agent", "SQL Server-Agent", null, HatKinder: true,
+                Untertitel: faehigkeiten.Server.AgentXpsAus ? "'Agent XPs' deaktiviert" : null));
         }
-        ergebnis.Add(new Knoten(Knotenart.ProfilerSitzung, "xeprofiler", "XEvent Profiler", null, HatKinder: true));
+        ergebnis.Add(new Knoten(Knotenart.Profilerordner, "xeprofiler", "XEvent Profiler", null, HatKinder: true));
         // The extension folder appears only when the server reports at least one additional
         // capability.
         if (faehigkeiten.Zusatz.Count > 0)
         {
-            ergebnis.Add(new Knoten(Knotenart.ErweiterungOrdner, "ext", "WellavikSQL", null, HatKinder: true));
+            ergebnis.Add(new Knoten(Knotenart.Erweiterungsordner, "ext", "WellavikSQL", null, HatKinder: true));
         }
         return ergebnis;
     }
@@ -288,15 +288,15 @@ internal static class Baum
         }
         if (faehigkeiten.Hat(Faehigkeit.Sichten))
         {
-            ergebnis.Add(Ordner(Knotenart.SichtenOrdner, db, "/views", "Sichten", true));
+            ergebnis.Add(Ordner(Knotenart.Sichtenordner, db, "/views", "Sichten", true));
         }
         if (faehigkeiten.Hat(Faehigkeit.Synonyme))
         {
-            ergebnis.Add(Ordner(Knotenart.SynonymeOrdner, db, "/syns", "Synonyme", true));
+            ergebnis.Add(Ordner(Knotenart.Synonymordner, db, "/syns", "Synonyme", true));
         }
         // Programmability and security are listed regardless of capabilities.
-        ergebnis.Add(Ordner(Knotenart.Programmierbarkeit, db, "/prog", "Programmierbarkeit", true));
-        ergebnis.Add(Ordner(Knotenart.SicherheitOrdner, db, "/sec", "Sicherheit", true));
+        ergebnis.Add(Ordner(Knotenart.Programmierbarkeitsordner, db, "/prog", "Programmierbarkeit", true));
+        ergebnis.Add(Ordner(Knotenart.Sicherheitsordner, db, "/sec", "Sicherheit", true));
         return ergebnis;
     }
 
@@ -305,18 +305,18 @@ internal static class Baum
         var ergebnis = new List<Knoten>(4);
         if (faehigkeiten.Hat(Faehigkeit.Prozeduren))
         {
-            ergebnis.Add(Ordner(Knotenart.ProzedurenOrdner, db, "/prog/procs", "Gespeicherte Prozeduren", true));
+            ergebnis.Add(Ordner(Knotenart.Prozedurordner, db, "/prog/procs", "Gespeicherte Prozeduren", true));
         }
         if (faehigkeiten.Hat(Faehigkeit.Funktionen))
         {
-            ergebnis.Add(Ordner(Knotenart.FunktionenOrdner, db, "/prog/funcs", "Funktionen", true));
+            ergebnis.Add(Ordner(Knotenart.Funktionsordner, db, "/prog/funcs", "Funktionen", true));
         }
         // Types are always listed. Procedures, functions and sequences depend on capabilities, for
         // at most four folders.
-        ergebnis.Add(Ordner(Knotenart.TypenOrdner, db, "/prog/types", "Typen", true));
+        ergebnis.Add(Ordner(Knotenart.Typordner, db, "/prog/types", "Typen", true));
         if (faehigkeiten.Hat(Faehigkeit.Sequenzen))
         {
-            ergebnis.Add(Ordner(Knotenart.SequenzenOrdner, db, "/prog/seqs", "Sequenzen", true));
+            ergebnis.Add(Ordner(Knotenart.Sequenzordner, db, "/prog/seqs", "Sequenzen", true));
         }
         return ergebnis;
     }

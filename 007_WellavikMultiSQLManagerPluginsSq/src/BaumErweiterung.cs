@@ -70,7 +70,7 @@ internal static class BaumErweiterung
                     liste.AddRange(await LadeDialekteAsync(kontext.Verbindung, ct).ConfigureAwait(false));
                 else
                     liste.Add(new Knoten(
-                        Knotenart.Dialekt, "ext/einstellungen", z.Anzeigename,
+                        Knotenart.Einstellungsgruppe, "ext/einstellungen", z.Anzeigename,
                         null, false, Kuerze(z.Grund)));
             }
 
@@ -169,8 +169,8 @@ internal static class BaumErweiterung
             else
                 liste.Add(new Befehl("zugang.starten", "Starten (Port öffnen)",
                     new AusfuehrenZiel(""),
-                    Ausfuehrbar: false,
-                    Begruendung: "Noch kein Port eingestellt; den Port in den Eigenschaften setzen."));
+                    Aktiv: false,
+                    Grund: "Noch kein Port eingestellt; den Port in den Eigenschaften setzen."));
         }
     }
 
@@ -194,8 +194,8 @@ internal static class BaumErweiterung
         // Only the "zugang:*" entry shows its reason when inactive. Other accesses show a fixed
         // text.
         string beschreibung = z.Aktiv ? "gestartet" : z.Kennung == "zugang:*" ? Kuerze(z.Grund)! : "nicht gestartet";
-        return new Knoten(Knotenart.ZugangGesetzt, "ext/" + BaumKataloge.Kennungsteil(z.Kennung), z.Anzeigename,
-            null, Ausbaubar: BaumInflux.IstInfluxZugang(dialekt) || dialekt == "redis", beschreibung, merkmale);
+        return new Knoten(Knotenart.Zugang, "ext/" + BaumKataloge.Kennungsteil(z.Kennung), z.Anzeigename,
+            null, HatKinder: BaumInflux.IstInfluxZugang(dialekt) || dialekt == "redis", beschreibung, merkmale);
     }
 
     /// <summary>
@@ -211,9 +211,9 @@ internal static class BaumErweiterung
         if (z.Grund is not null)
             merkmale["grund"] = Kuerze(z.Grund)!;
 
-        return new Knoten(Knotenart.Schema, "ext/schema:" + BaumKataloge.Kennungsteil(z.Kennung), z.Kennung,
+        return new Knoten(Knotenart.Erweiterungsschema, "ext/schema:" + BaumKataloge.Kennungsteil(z.Kennung), z.Kennung,
             new Objektname(string.IsNullOrEmpty(datenbank) ? null : datenbank, z.Kennung),
-            Ausbaubar: true, Beschreibung: z.Aktiv ? null : Kuerze(z.Grund), merkmale);
+            HatKinder: true, Untertitel: z.Aktiv ? null : Kuerze(z.Grund), merkmale);
     }
 
     /// <summary>Die Dialekte des Bestands der aktuellen Datenbank (sys.kuonensql_einstellungen).</summary>
@@ -242,8 +242,8 @@ internal static class BaumErweiterung
             };
             // The dialect sits in the Name position, which LadeEinstellungenAsync reads back. The
             // feature ebene=dialekt selects the prefix query there.
-            return new Knoten(Knotenart.Dialekt, "ext/dialekt:" + BaumKataloge.Kennungsteil(dialekt),
-                dialekt, new Objektname(null, null, dialekt), Ausbaubar: true,
+            return new Knoten(Knotenart.Einstellungsgruppe, "ext/dialekt:" + BaumKataloge.Kennungsteil(dialekt),
+                dialekt, new Objektname(null, null, dialekt), HatKinder: true,
                 Anzahl(Leserhilfen.Zahl(l, 1, n) ?? 0), merkmale);
         }, ct);
 
@@ -317,8 +317,8 @@ internal static class BaumErweiterung
             ["praefix"] = praefix,
         };
         // The prefix identifier nests under the dialect node's identifier.
-        return new Knoten(Knotenart.Dialekt, dialektKennung + "/praefix:" + BaumKataloge.Kennungsteil(praefix),
-            praefix, new Objektname(null, null, praefix, dialekt), Ausbaubar: true, Anzahl(anzahl), merkmale);
+        return new Knoten(Knotenart.Einstellungsgruppe, dialektKennung + "/praefix:" + BaumKataloge.Kennungsteil(praefix),
+            praefix, new Objektname(null, null, praefix, dialekt), HatKinder: true, Anzahl(anzahl), merkmale);
     }
 
     /// <summary>Eine Einstellung aus ihren Spalten ab der Spalte <paramref name="o"/>.</summary>
@@ -352,7 +352,7 @@ internal static class BaumErweiterung
         // An empty value shows as "(leer)".
         return new Knoten(Knotenart.Einstellung, "ext/dialekt:" + BaumKataloge.Kennungsteil(dialekt)
             + "/einst:" + BaumKataloge.Kennungsteil(name), name, new Objektname(null, null, name, dialekt),
-            Ausbaubar: false, wert.Length == 0 ? "(leer)" : wert, merkmale);
+            HatKinder: false, wert.Length == 0 ? "(leer)" : wert, merkmale);
     }
 
     /// <summary>Ob der Name auf einen geheimen Wert deutet; dessen Wert und Vorgabe bleiben verborgen.</summary>
@@ -434,7 +434,7 @@ internal static class BaumErweiterung
             return new Knoten(
                 art == "U" ? Knotenart.Tabelle : Knotenart.Sicht,
                 kennung + "/obj:" + BaumKataloge.Kennungsteil(objekt), name + "." + objekt,
-                new Objektname(datenbank, name, objekt), Ausbaubar: true,
+                new Objektname(datenbank, name, objekt), HatKinder: true,
                 null, merkmale);
         }, ct).ConfigureAwait(false)).Item1;
 

@@ -102,7 +102,7 @@ internal static class BaumInflux
 
 		// The account root lists databases with the plain query. Deeper levels query inside one
 		// database and go through the wrapped loader.
-		if (eltern.Art == Knotenart.Influx)
+		if (eltern.Art == Knotenart.Zugang)
 		{
 			return await BaumKataloge.LadeAsync(
 					verbindung, BaumInflux.DatenbankenAbfrage, null,
@@ -114,7 +114,7 @@ internal static class BaumInflux
 						return new Knoten(Knotenart.Datenbank,
 							$"{eltern.Kennung}/db:{BaumKataloge.Kennungsteil(datenbank)}", datenbank,
 							new Objektname(datenbank, null, datenbank), true,
-							merkmale: EbeneMerkmale("datenbank", "Datenbank"));
+							Merkmale: EbeneMerkmale("datenbank", "Datenbank"));
 					}, ct)
 				.ConfigureAwait(false);
 		}
@@ -169,7 +169,7 @@ internal static class BaumInflux
 							return new Knoten(Knotenart.Datenbank,
 								$"{eltern.Kennung}/m:{BaumKataloge.Kennungsteil(messung)}", messung,
 								new Objektname(datenbank, rp, messung), true,
-								merkmale: messungMerkmale);
+								Merkmale: messungMerkmale);
 						}, ct)
 					.ConfigureAwait(false)).Item1;
 				}

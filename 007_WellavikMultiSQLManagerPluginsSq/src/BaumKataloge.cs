@@ -168,7 +168,7 @@ internal static class BaumKataloge
             Katalog.Tabellen or Katalog.Systemtabellen => ("tab", Knotenart.Tabelle),
             Katalog.Sichten => ("view", Knotenart.Sicht),
             Katalog.Synonyme => ("syn", Knotenart.Synonym),
-            Katalog.Prozeduren => ("proc", Knotenart.Unterprogramm),
+            Katalog.Prozeduren => ("proc", Knotenart.Prozedur),
             Katalog.Funktionen => ("func", Knotenart.Funktion),
             Katalog.Typen => ("type", Knotenart.Typ),
             _ => ("seq", Knotenart.Sequenz),

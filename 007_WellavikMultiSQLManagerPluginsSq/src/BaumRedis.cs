@@ -29,7 +29,7 @@ internal static class BaumRedis
     /// Both the Redis kind and the "redis" attribute are required.
     /// </summary>
     internal static bool Ist(Knoten knoten)
-        => knoten.Art == Knotenart.Redis && (knoten.Merkmale?.ContainsKey(MerkmalEbene) ?? false);
+        => knoten.Art == Knotenart.Bereichsobjekt && (knoten.Merkmale?.ContainsKey(MerkmalEbene) ?? false);
 
     // Abfrage der Schlüssel: Name, Art, Gliederzahl und verbleibende Zeit in Millisekunden;
     // mit Präfix nur die Schlüssel, die mit @p beginnen.
@@ -45,7 +45,7 @@ internal static class BaumRedis
         // The start state is copied from the parent into every child and defaults to "0". Befehle
         // enables the Redis command only for "1".
         var aktiv = merkmale.GetValueOrDefault("aktiv") ?? "0";
-        var praefix = eltern.Art == Knotenart.Redis
+        var praefix = eltern.Art == Knotenart.Bereichsobjekt
             && merkmale.GetValueOrDefault(MerkmalEbene) == "gruppe"
             ? eltern.Objekt?.Name + ":"
             : null;
@@ -107,7 +107,7 @@ internal static class BaumRedis
             };
             // The sort name gets a colon appended, while Objekt.Name keeps the bare group.
             // Expanding the folder then re-queries with Objekt.Name + ":" as the prefix.
-            ordner.Add((name + ":", new Knoten(Knotenart.Redis,
+            ordner.Add((name + ":", new Knoten(Knotenart.Bereichsobjekt,
                 eltern.Kennung + "/rg:" + BaumKataloge.Kennungsteil(name), name + ":*",
                 new Objektname(null, null, name), true,
                 anzahl.ToString(CultureInfo.InvariantCulture) + " Schlüssel", merkmaleGruppe)));
@@ -140,7 +140,7 @@ internal static class BaumRedis
         // negative.
         if (z.Verbleibend >= 0)
             merkmale["verbleibend_ms"] = z.Verbleibend.ToString(CultureInfo.InvariantCulture);
-        return new Knoten(Knotenart.Redis, elternKennung + "/rk:" + BaumKataloge.Kennungsteil(z.Name),
+        return new Knoten(Knotenart.Bereichsobjekt, elternKennung + "/rk:" + BaumKataloge.Kennungsteil(z.Name),
             z.Name, new Objektname(null, MerkmalEbene, z.Name), false,
             Untertitel(z.Art, z.Glieder, z.Verbleibend), merkmale);
     }

@@ -28,10 +28,10 @@ internal static class BaumServerobjekte
         // even though LadeAsync does not load it.
         return
         [
-            new Knoten(Knotenart.SicherungsmedienOrdner, "srvobj/backupdevices", "Sicherungsmedien", null, true),
-            new Knoten(Knotenart.EndpunkteOrdner, "srvobj/endpoints", "Endpunkte", null, true),
-            new Knoten(Knotenart.VerbindungsserverOrdner, "srvobj/linkedservers", "Verbindungsserver", null, true),
-            new Knoten(Knotenart.ServertriggerOrdner, "srvobj/triggers", "Trigger", null, true),
+            new Knoten(Knotenart.Sicherungsmedienordner, "srvobj/backupdevices", "Sicherungsmedien", null, true),
+            new Knoten(Knotenart.Endpunktordner, "srvobj/endpoints", "Endpunkte", null, true),
+            new Knoten(Knotenart.Verbindungsserverordner, "srvobj/linkedservers", "Verbindungsserver", null, true),
+            new Knoten(Knotenart.Servertriggerordner, "srvobj/triggers", "Trigger", null, true),
         ];
     }
 
@@ -41,8 +41,8 @@ internal static class BaumServerobjekte
         // Each session node is created without children.
         return
         [
-            new Knoten(Knotenart.ProfilerSitzung, "xeprofiler/standard", ProfilerStandard, new Objektname(null, null, ProfilerStandard)),
-            new Knoten(Knotenart.ProfilerSitzung, "xeprofiler/tsql", ProfilerTsql, new Objektname(null, null, ProfilerTsql)),
+            new Knoten(Knotenart.Profilersitzung, "xeprofiler/standard", ProfilerStandard, new Objektname(null, null, ProfilerStandard)),
+            new Knoten(Knotenart.Profilersitzung, "xeprofiler/tsql", ProfilerTsql, new Objektname(null, null, ProfilerTsql)),
         ];
     }
 
@@ -67,11 +67,11 @@ internal static class BaumServerobjekte
     /// </summary>
     internal static ValueTask<List<Knoten>> LadeAsync(DbConnection verbindung, Knotenart ordner, CancellationToken ct) => ordner switch
     {
-        Knotenart.SicherungsmedienOrdner => Lade(verbindung, SicherungsmedienAbfrage,
+        Knotenart.Sicherungsmedienordner => Lade(verbindung, SicherungsmedienAbfrage,
             Knotenart.Sicherungsmedium, "backupdevice:", ["typ", "pfad"], ct),
-        Knotenart.VerbindungsserverOrdner => Lade(verbindung, VerbindungsserverAbfrage,
+        Knotenart.Verbindungsserverordner => Lade(verbindung, VerbindungsserverAbfrage,
             Knotenart.Verbindungsserver, "linkedserver:", ["produkt", "anbieter", "datenquelle"], ct),
-        Knotenart.ServertriggerOrdner => Lade(verbindung, ServertriggerAbfrage,
+        Knotenart.Servertriggerordner => Lade(verbindung, ServertriggerAbfrage,
             Knotenart.Servertrigger, "srvtrigger:", ["deaktiviert", "erstellt", "geaendert"], ct),
         _ => throw new ArgumentOutOfRangeException(nameof(ordner), ordner,
             "Kein Ordner der Serverobjekte."),

@@ -30,10 +30,10 @@ internal static class BaumSicherheit
     internal static List<Knoten> ServerOrdner(Faehigkeiten faehigkeiten)
     {
         var ordner = new List<Knoten>(2);
-        if (faehigkeiten.Hat(Faehigkeit.AnmeldungVerwalten))
-            ordner.Add(new Knoten(Knotenart.ServerAnmeldungen, "sec/logins", "Anmeldungen", null, true, zustand: null));
-        if (faehigkeiten.Hat(Faehigkeit.ServerrolleVerwalten))
-            ordner.Add(new Knoten(Knotenart.ServerRollen, "sec/srvroles", "Serverrollen", null, true, zustand: null));
+        if (faehigkeiten.Hat(Faehigkeit.Anmeldungen))
+            ordner.Add(new Knoten(Knotenart.Anmeldungsordner, "sec/logins", "Anmeldungen", null, true, Untertitel: null));
+        if (faehigkeiten.Hat(Faehigkeit.Serverrollen))
+            ordner.Add(new Knoten(Knotenart.Serverrollenordner, "sec/srvroles", "Serverrollen", null, true, Untertitel: null));
         return ordner;
     }
 
@@ -69,9 +69,9 @@ internal static class BaumSicherheit
                 // A missing is_disabled value counts as enabled, so the node only shows
                 // "deaktiviert" when the column holds a non-zero number.
                 var deaktiviert = Leserhilfen.Zahl(l, Deaktiv, n) is { } d && d != 0;
-                return new Knoten(Knotenart.Login, "login:" + BaumKataloge.Kennungsteil(name),
-                    name, new Objektname(null, null, name), false, zustand: deaktiviert ? "deaktiviert" : null,
-                    merkmale: PrinzipalMerkmale(l, n, Art, ID, -1));
+                return new Knoten(Knotenart.Anmeldung, "login:" + BaumKataloge.Kennungsteil(name),
+                    name, new Objektname(null, null, name), false, Untertitel: deaktiviert ? "deaktiviert" : null,
+                    Merkmale: PrinzipalMerkmale(l, n, Art, ID, -1));
             },
             ct);
     }
@@ -89,7 +89,7 @@ internal static class BaumSicherheit
                 if (name is not { Length: > 0 })
                     return null;
                 return new Knoten(Knotenart.Serverrolle, "srvrole:" + BaumKataloge.Kennungsteil(name),
-                    name, new Objektname(null, null, name), false, merkmale: PrinzipalMerkmale(l, n, Art, ID, Fest));
+                    name, new Objektname(null, null, name), false, Merkmale: PrinzipalMerkmale(l, n, Art, ID, Fest));
             },
             ct);
     }
@@ -124,9 +124,9 @@ internal static class BaumSicherheit
     /// </summary>
     internal static List<Knoten> DatenbankOrdner(string datenbank) =>
     [
-        new(Knotenart.DatenbankBenutzerordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/users"), "Benutzer", new Objektname(datenbank), true, zustand: null),
-        new(Knotenart.DatenbankRollenordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/roles"), "Rollen", new Objektname(datenbank), true, zustand: null),
-        new(Knotenart.Ordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/schemas"), "Schemas", new Objektname(datenbank), true, zustand: null)
+        new(Knotenart.Benutzerordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/users"), "Benutzer", new Objektname(datenbank), true, Untertitel: null),
+        new(Knotenart.Rollenordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/roles"), "Rollen", new Objektname(datenbank), true, Untertitel: null),
+        new(Knotenart.Schemaordner, BaumKataloge.DatenbankKennung(datenbank, "/sec/schemas"), "Schemas", new Objektname(datenbank), true, Untertitel: null)
     ];
 
     /// <summary>
@@ -142,14 +142,14 @@ internal static class BaumSicherheit
         string innen;
         switch (art)
         {
-            case Knotenart.DatenbankBenutzerordner:
+            case Knotenart.Benutzerordner:
             // The constant 0 in the fourth column keeps the user query in the same column layout
             // as the role query, so Prinzipal can read index 3 for both and never sets "fest" for
             // users.
             innen = Zeilen + "p.name, p.type, p.principal_id, CAST(0 AS int) FROM " + klammer +
                 ".sys.database_principals AS p WHERE p.type IN ('S', 'U', 'G', 'E', 'X', 'C', 'K') ORDER BY p.name";
             break;
-            case Knotenart.DatenbankRollenordner:
+            case Knotenart.Rollenordner:
             innen = Zeilen + "p.name, p.type, p.principal_id, p.is_fixed_role FROM " + klammer +
                 ".sys.database_principals AS p WHERE p.type IN ('R', 'A') ORDER BY p.name";
             break;
@@ -170,9 +170,9 @@ internal static class BaumSicherheit
         // positions each reader expects match the SELECT list built in DatenbankAbfrage.
         var zeile = art switch
         {
-            Knotenart.DatenbankBenutzerordner => (System.Func<DbDataReader, int, Knoten?>)
-                ((l, n) => Prinzipal(l, n, Knotenart.DatenbankBenutzer, "user:", datenbank)),
-            Knotenart.DatenbankRollenordner => (l, n) => Prinzipal(l, n, Knotenart.DatenbankRolle, "role:", datenbank),
+            Knotenart.Benutzerordner => (System.Func<DbDataReader, int, Knoten?>)
+                ((l, n) => Prinzipal(l, n, Knotenart.Benutzer, "user:", datenbank)),
+            Knotenart.Rollenordner => (l, n) => Prinzipal(l, n, Knotenart.Rolle, "role:", datenbank),
             _ => (l, n) => Schema(l, n, datenbank)
         };
         // The load runs in the context of the named database, and only the node list of the result
@@ -191,12 +191,12 @@ internal static class BaumSicherheit
         string? zustand = null;
         // Application roles (type A) come from the same query as ordinary roles and are told apart
         // only by this state text.
-        if (art == Knotenart.DatenbankRolle && merkmale.TryGetValue("typ", out var typ) && typ == "A")
+        if (art == Knotenart.Rolle && merkmale.TryGetValue("typ", out var typ) && typ == "A")
             zustand = "Anwendungsrolle";
         // The database is part of the key, so users or schemas with the same name in different
         // databases stay distinct nodes.
         return new Knoten(art, BaumKataloge.DatenbankKennung(datenbank, "/sec/" + vorsatz + BaumKataloge.Kennungsteil(name)),
-            name, new Objektname(datenbank, null, name), false, zustand: zustand, merkmale: merkmale);
+            name, new Objektname(datenbank, null, name), false, Untertitel: zustand, Merkmale: merkmale);
     }
 
     private static Knoten? Schema(DbDataReader l, int n, string datenbank)
@@ -212,7 +212,7 @@ internal static class BaumSicherheit
         // carry their name in the third.
         return new Knoten(Knotenart.Schema,
             BaumKataloge.DatenbankKennung(datenbank, "/sec/schema:" + BaumKataloge.Kennungsteil(name)),
-            name, new Objektname(datenbank, name), false, merkmale: merkmale);
+            name, new Objektname(datenbank, name), false, Merkmale: merkmale);
     }
 
     #endregion
@@ -222,12 +222,12 @@ internal static class BaumSicherheit
     /// <summary>Die Kinder des Verwaltungsordners: der Sicherungsverlauf.</summary>
     internal static List<Knoten> VerwaltungKinder() =>
     [
-        new(Knotenart.Sicherungshistorie, "adm/backuphistory", "Sicherungsverlauf", null, true, zustand: null)
+        new(Knotenart.Sicherungsverlauf, "adm/backuphistory", "Sicherungsverlauf", null, true, Untertitel: null)
     ];
 
     internal static List<Knoten> AgentKinder() =>
     [
-        new(Knotenart.AgentJobs, "agent/jobs", "Aufträge", null, true, zustand: null)
+        new(Knotenart.Jobordner, "agent/jobs", "Aufträge", null, true, Untertitel: null)
     ];
 
     /// <summary>Die Agent-Auftraege aus <c>msdb</c>, nach Namen sortiert.</summary>
@@ -263,8 +263,8 @@ internal static class BaumSicherheit
                     merkmale["date_created"] = angelegt;
                 if (Leserhilfen.Datum(l, Geaendert, n) is { } geaendert)
                     merkmale["date_modified"] = geaendert;
-                return new Knoten(Knotenart.AgentAuftrag, "agent/job:" + BaumKataloge.Kennungsteil(kennung),
-                    name, new Objektname(null, null, name), false, zustand: aktiv ? null : "deaktiviert", merkmale: merkmale);
+                return new Knoten(Knotenart.Job, "agent/job:" + BaumKataloge.Kennungsteil(kennung),
+                    name, new Objektname(null, null, name), false, Untertitel: aktiv ? null : "deaktiviert", Merkmale: merkmale);
             },
             ct).ConfigureAwait(false)).Knoten;
     }

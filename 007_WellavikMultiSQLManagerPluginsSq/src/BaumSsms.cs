@@ -30,7 +30,7 @@ internal static class BaumSsms
 
     /// <summary>Ein Ordnerknoten.</summary>
     internal static Knoten Ordner(string kennung, string name, bool kinder = true)
-        => new(Knotenart.Ordner, kennung, name, null, kinder);
+        => new(Knotenart.Bereichsordner, kennung, name, null, kinder);
 
     /// <summary>Ein Objektknoten mit dem Symbol als Merkmal.</summary>
     internal static Knoten Objekt(string kennung, string name, string symbol, bool kinder = false,
@@ -40,7 +40,7 @@ internal static class BaumSsms
         // entry is overwritten.
         var m = merkmale ?? new Dictionary<string, string>(1, StringComparer.Ordinal);
         m["symbol"] = symbol;
-        return new Knoten(Knotenart.Objekt, kennung, name,
+        return new Knoten(Knotenart.Bereichsobjekt, kennung, name,
             new Objektname(null, null, name, null), kinder, null, m);
     }
 
@@ -377,7 +377,7 @@ internal static class BaumSsms
 
     // Ein abgeschalteter Befehl mit Begründung
     private static Befehl Aus(string kennung, string text, string grund, int abschnitt)
-        => Befehlsbau.Aus(kennung, text, new DialogZiel(Dialogart.EigenesFenster), grund)
+        => Befehlsbau.Aus(kennung, text, new DialogZiel(Dialogart.Eigenschaften), grund)
             with { Abschnitt = abschnitt };
 
     /// <summary>
@@ -526,12 +526,10 @@ internal static class BaumSsms
                     liste.Add(llaeuft
                         ? Aus("xe.starten", "Sitzung starten", "Die Sitzung läuft schon.", 1)
                         : new Befehl("xe.starten", "Sitzung starten", new AbfrageZiel(
-                            "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = START;"),
-                            BrauchtVerbindung: true));
+                            "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = START;")));
                     liste.Add(llaeuft
                         ? new Befehl("xe.beenden", "Sitzung beenden", new AbfrageZiel(
-                            "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = STOP;"),
-                            BrauchtVerbindung: true)
+                            "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = STOP;"))
                         : Aus("xe.beenden", "Sitzung beenden", "Die Sitzung läuft nicht.", 1));
                     liste.Add(Aus("xe.livedaten", "Livedaten ansehen",
                         llaeuft ? "Livedaten zeigt der Profiler (XEvent Profiler)."

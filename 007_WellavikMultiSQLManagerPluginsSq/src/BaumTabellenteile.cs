@@ -5,9 +5,9 @@ using Wellavik.MultiSQLManager.Core;
 namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
 
 /// <summary>
-/// Grandkinder der Tabelle (<see cref="Knotenart.Spalten"/>, <see cref="Knotenart.Schluessel"/>,
-/// <see cref="Knotenart.Einschraenkungen"/>, <see cref="Knotenart.Trigger"/>,
-/// <see cref="Knotenart.Indizes"/>, <see cref="Knotenart.Statistiken"/>): Spalten, Schlüssel (Primär-
+/// Grandkinder der Tabelle (<see cref="Knotenart.Spaltenordner"/>, <see cref="Knotenart.Schluessel"/>,
+/// <see cref="Knotenart.Einschraenkungsordner"/>, <see cref="Knotenart.Trigger"/>,
+/// <see cref="Knotenart.Indexordner"/>, <see cref="Knotenart.Statistikordner"/>): Spalten, Schlüssel (Primär-
 /// und Unique-Constraints sowie Fremdschlüssel), Einschränkungen (Check- und Default-Constraints),
 /// Trigger, Indizes und Statistiken.
 /// </summary>
@@ -34,33 +34,33 @@ internal static class BaumTabellenteile
         // depending on parent kind and capabilities.
         var liste = new List<Knoten>(6)
         {
-            new(Knotenart.Spalten, eltern.Kennung + "/cols", "Spalten",
-                herkunft, zuweisbar: true)
+            new(Knotenart.Spaltenordner, eltern.Kennung + "/cols", "Spalten",
+                herkunft, HatKinder: true)
         };
         // Keys and constraints are offered only for a table. Other parents, such as a view, still
         // get columns, and triggers and indexes when the capabilities allow them.
         if (eltern.Art == Knotenart.Tabelle)
         {
             liste.Add(new Knoten(Knotenart.Schluessel, eltern.Kennung + "/keys",
-                "Schlüssel", herkunft, zuweisbar: true));
-            liste.Add(new Knoten(Knotenart.Einschraenkungen, eltern.Kennung + "/cons",
-                "Einschränkungen", herkunft, zuweisbar: true));
+                "Schlüssel", herkunft, HatKinder: true));
+            liste.Add(new Knoten(Knotenart.Einschraenkungsordner, eltern.Kennung + "/cons",
+                "Einschränkungen", herkunft, HatKinder: true));
         }
-        if (faehigkeiten.Hat(Faehigkeit.InspektorTrigger))
+        if (faehigkeiten.Hat(Faehigkeit.Trigger))
         {
             liste.Add(new Knoten(Knotenart.Trigger, eltern.Kennung + "/trigs",
-                "Trigger", herkunft, zuweisbar: true));
+                "Trigger", herkunft, HatKinder: true));
         }
-        if (faehigkeiten.Hat(Faehigkeit.InspektorIndizes))
+        if (faehigkeiten.Hat(Faehigkeit.Indizes))
         {
-            liste.Add(new Knoten(Knotenart.Indizes, eltern.Kennung + "/idxs",
-                "Indizes", herkunft, zuweisbar: true));
+            liste.Add(new Knoten(Knotenart.Indexordner, eltern.Kennung + "/idxs",
+                "Indizes", herkunft, HatKinder: true));
         }
         // Statistics need both a table parent and the capability.
-        if (eltern.Art == Knotenart.Tabelle && faehigkeiten.Hat(Faehigkeit.InspektorStatistiken))
+        if (eltern.Art == Knotenart.Tabelle && faehigkeiten.Hat(Faehigkeit.Statistiken))
         {
-            liste.Add(new Knoten(Knotenart.Statistiken, eltern.Kennung + "/stats",
-                "Statistiken", herkunft, zuweisbar: true));
+            liste.Add(new Knoten(Knotenart.Statistikordner, eltern.Kennung + "/stats",
+                "Statistiken", herkunft, HatKinder: true));
         }
 
         return liste;
@@ -71,12 +71,12 @@ internal static class BaumTabellenteile
     /// </summary>
     internal static Tabellenteil? TeilVon(Knotenart art) => art switch
     {
-        Knotenart.Spalten => Tabellenteil.Spalten,
+        Knotenart.Spaltenordner => Tabellenteil.Spalten,
         Knotenart.Schluessel => Tabellenteil.Schluessel,
-        Knotenart.Einschraenkungen => Tabellenteil.Einschraenkungen,
+        Knotenart.Einschraenkungsordner => Tabellenteil.Einschraenkungen,
         Knotenart.Trigger => Tabellenteil.Trigger,
-        Knotenart.Indizes => Tabellenteil.Indizes,
-        Knotenart.Statistiken => Tabellenteil.Statistiken,
+        Knotenart.Indexordner => Tabellenteil.Indizes,
+        Knotenart.Statistikordner => Tabellenteil.Statistiken,
         _ => null,
     };
 
@@ -175,7 +175,7 @@ internal static class BaumTabellenteile
         // Whether vector dimensions are queried follows the capability. Without it, a column that
         // the server may not know is never named.
         return Abfrage(teil, datenbank, schema, tabelle,
-            faehigkeiten.Hat(Faehigkeit.Vektordimensionen));
+            faehigkeiten.Hat(Faehigkeit.Vektor));
     }
 
     /// <summary>
@@ -309,7 +309,7 @@ internal static class BaumTabellenteile
             return null;
         }
         string schluesselart = Leserhilfen.Text(l, 1, n, 64) ?? "?";
-        return Teilknoten(Knotenart.EinzelSchluessel, ordnerKennung, "key:", db, schema, tabelle, name, null,
+        return Teilknoten(Knotenart.Schluessel, ordnerKennung, "key:", db, schema, tabelle, name, null,
             new Dictionary<string, string>(1, StringComparer.Ordinal) { ["schluesselart"] = schluesselart });
     }
 
@@ -336,7 +336,7 @@ internal static class BaumTabellenteile
         bool insteadOf = (Leserhilfen.Zahl(l, 2, n) ?? 0) != 0;
         // instead_of is stored as "1" or "0". A NULL value counts as "0".
         Dictionary<string, string> merkmale = new(2, StringComparer.Ordinal) { ["instead_of"] = insteadOf ? "1" : "0" };
-        return Teilknoten(Knotenart.EinzelTrigger, ordnerKennung, "trig:", db, schema, tabelle, name,
+        return Teilknoten(Knotenart.Trigger, ordnerKennung, "trig:", db, schema, tabelle, name,
             deaktiviert ? "deaktiviert" : null, merkmale);
     }
 
@@ -412,6 +412,6 @@ internal static class BaumTabellenteile
         string kennung = ordnerKennung[..(ordnerKennung.LastIndexOf('/') + 1)] + vorsatz + BaumKataloge.Kennungsteil(name);
         // The node carries the table as its parent object and cannot be assigned itself, unlike
         // the folders.
-        return new Knoten(art, kennung, name, new Objektname(db, schema, name, tabelle), zuweisbar: false, untertitel, merkmale);
+        return new Knoten(art, kennung, name, new Objektname(db, schema, name, tabelle), HatKinder: false, untertitel, merkmale);
     }
 }

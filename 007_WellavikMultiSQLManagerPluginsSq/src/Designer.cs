@@ -99,7 +99,7 @@ internal static class Designer
     {
         // A type's MinFassung of 0 is always met; json needs major version 17.
         return k.Faehigkeiten.Server.Hauptfassung >= t.MinFassung
-        && (t.Art != Typart.Vektor || k.Faehigkeiten.Hat(Faehigkeit.ServerGestuetzt));
+        && (t.Art != Typart.Vektor || k.Faehigkeiten.Hat(Faehigkeit.Vektor));
     }
 
     /// <summary>Den Dialog erzeugen: neu auf dem Tabellenordner, entwerfen auf einer Tabelle.</summary>
@@ -107,7 +107,7 @@ internal static class Designer
     CancellationToken ct)
     {
         // && binds tighter than ||, so this reads as two separate (kind, node) pairs.
-        if (art == Dialogart.Neu && knoten.Art != Knotenart.Tabellen
+        if (art == Dialogart.Neu && knoten.Art != Knotenart.Tabellenordner
         || art == Dialogart.Entwerfen && knoten.Art != Knotenart.Tabelle)
         {
             throw new NotSupportedException($"Der Dialog {art} gibt es für {knoten.Art} nicht.");
@@ -126,7 +126,7 @@ internal static class Designer
     {
         Knoten bezug = geaendert.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).",
         nameof(geaendert));
-        if (geaendert.Art == Dialogart.Neu && bezug.Art != Knotenart.Tabellen
+        if (geaendert.Art == Dialogart.Neu && bezug.Art != Knotenart.Tabellenordner
         || geaendert.Art == Dialogart.Entwerfen && bezug.Art != Knotenart.Tabelle)
         {
             throw new NotSupportedException($"Der Dialog {geaendert.Art} gibt es für {bezug.Art} nicht.");
@@ -159,12 +159,12 @@ internal static class Designer
     private static readonly Dialoge.Spezifikation NeuSpezifikation = new Dialoge.Spezifikation()
     .Seite("spalten", ("spalten", Feldart.Raster))
     .Seite("tabelle", ("schema", Feldart.Auswahl), ("name", Feldart.Text))
-    .Seite("primaerschluessel", ("name", Feldart.Text), ("gruppiert", Feldart.Schalter), ("spalten", Feldart.Raster));
+    .Seite("primaerschluessel", ("name", Feldart.Text), ("gruppiert", Feldart.Wahrheit), ("spalten", Feldart.Raster));
 
     private static readonly Dialoge.Spezifikation EntwerfenSpezifikation = new Dialoge.Spezifikation()
     .Seite("spalten", ("spalten", Feldart.Raster))
-    .Seite("tabelle", ("schema", Feldart.Nurlesung), ("name", Feldart.Nurlesung))
-    .Seite("primaerschluessel", ("name", Feldart.Text), ("gruppiert", Feldart.Schalter), ("spalten", Feldart.Raster));
+    .Seite("tabelle", ("schema", Feldart.Nurlesen), ("name", Feldart.Nurlesen))
+    .Seite("primaerschluessel", ("name", Feldart.Text), ("gruppiert", Feldart.Wahrheit), ("spalten", Feldart.Raster));
 
     internal static Dialogmodell Modell(Dialogart art, string titel, Knoten bezug, IReadOnlyList<string> typen,
     IReadOnlyList<IReadOnlyList<string>> spalten, string schema, IReadOnlyList<string> schemas, string name,
@@ -177,10 +177,10 @@ internal static class Designer
         // Schema und Name lassen sich nur beim Anlegen bearbeiten.
         Dialogfeld schemaFeld = art == Dialogart.Neu
         ? new("schema", "Schema", Feldart.Auswahl, schema, schema, schemas, null, null, true)
-        : new("schema", "Schema", Feldart.Nurlesung, schema, schema, null, null, null, false);
+        : new("schema", "Schema", Feldart.Nurlesen, schema, schema, null, null, null, false);
         Dialogfeld nameFeld = art == Dialogart.Neu
         ? new("name", "Name", Feldart.Text, name, name, null, null, null, true)
-        : new("name", "Name", Feldart.Nurlesung, name, name, null, null, null, false);
+        : new("name", "Name", Feldart.Nurlesen, name, name, null, null, null, false);
     return new Dialogmodell(art, titel, bezug, new Dialogseite[]
     {
             new("spalten", "Spalten", new[] { spaltenFeld }),
@@ -189,7 +189,7 @@ internal static class Designer
             {
                 new Dialogfeld("name", "Name", Feldart.Text, schluesselName, schluesselName, null, null, null,
                 false),
-                new Dialogfeld("gruppiert", "Gruppiert", Feldart.Schalter, gruppiert ? "1" : "0",
+                new Dialogfeld("gruppiert", "Gruppiert", Feldart.Wahrheit, gruppiert ? "1" : "0",
                 gruppiert ? "1" : "0", null, null, null, false),
                 new Dialogfeld("spalten", "Spalten", Feldart.Raster, schluesselRaster, schluesselRaster, null,
                 null, null, false, false, null, SchluesselKoepfe, schluessel)

@@ -46,7 +46,7 @@ internal static class DesignerAendern
         int version = k.Faehigkeiten.Server.Hauptfassung;
         List<object?[]> kopf = await Skripte.LiesAsync(k.Verbindung, z.Db,
             SkripteTabelle.KopfAbfrage(z, version,
-                k.Faehigkeiten.Hat(Faehigkeit.ElementeSchluessel)), ct).ConfigureAwait(false);
+                k.Faehigkeiten.Hat(Faehigkeit.Ledger)), ct).ConfigureAwait(false);
         if (kopf.Count == 0) throw new InvalidOperationException(
             $"Die Tabelle {z.Zweiteilig} wurde in der Datenbank \"{z.Db}\" nicht gefunden.");
         object?[] h = kopf[0];
@@ -167,7 +167,7 @@ internal static class DesignerAendern
             foreach ((string spalte, bool absteigend) in p.Spalten)
                 primaer.Add(new[] { spalte, absteigend ? "1" : "0" });
 
-        return Designer.Modell(Dialogart.Tabellendesigner, "Tabelle entwerfen: " +
+        return Designer.Modell(Dialogart.Entwerfen, "Tabelle entwerfen: " +
             ist.Ziel.Zweiteilig, knoten, typen, zellen, ist.Ziel.S, null, ist.Ziel.N,
             ist.Primaer?.Name, ist.Primaer?.Gruppiert ?? true, primaer);
     }

@@ -31,22 +31,22 @@ internal static class Dialoge
             return await Aktivitaet.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
 
-        if (art == Dialogart.AgentVerlauf)
+        if (art == Dialogart.Verlauf)
         {
             return await Agent.VerlaufAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
 
-        if (art is Dialogart.SicherheitsanmeldungDesigner or Dialogart.SicherheitsrolleDesigner)
+        if (art is Dialogart.Entwerfen or Dialogart.Entwerfen)
         {
             return await Designer.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
         }
 
-        if (art == Dialogart.SicherungAnlegen)
+        if (art == Dialogart.Sichern)
         {
             return await Sicherung.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
 
-        if (art == Dialogart.WiederherstellungAnlegen)
+        if (art == Dialogart.Wiederherstellen)
         {
             return await Wiederherstellung.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
@@ -64,7 +64,7 @@ internal static class Dialoge
             Knotenart.Datenbank => await DialogeDatenbank.DatenbankAsync(kontext, knoten, ct).ConfigureAwait(false),
             Knotenart.Tabelle => await DialogeDatenbank.TabelleAsync(kontext, knoten, ct).ConfigureAwait(false),
             Knotenart.Einstellung => await DialogeServer.EinstellungAsync(kontext, knoten, ct).ConfigureAwait(false),
-            Knotenart.Verbindung => await DialogeServer.ZugangAsync(kontext, knoten, ct).ConfigureAwait(false),
+            Knotenart.Zugang => await DialogeServer.ZugangAsync(kontext, knoten, ct).ConfigureAwait(false),
             _ => throw new NotSupportedException($"Für {knoten.Art} gibt es keinen Eigenschaftsdialog."),
         };
     }
@@ -90,22 +90,22 @@ internal static class Dialoge
             return Aktivitaet.Anwenden(geaendert);
         }
 
-        if (geaendert.Art == Dialogart.AgentVerlauf)
+        if (geaendert.Art == Dialogart.Verlauf)
         {
             return Agent.VerlaufAnwenden(geaendert);
         }
 
-        if (geaendert.Art is Dialogart.SicherheitsanmeldungDesigner or Dialogart.SicherheitsrolleDesigner)
+        if (geaendert.Art is Dialogart.Entwerfen or Dialogart.Entwerfen)
         {
             return await Designer.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
         }
 
-        if (geaendert.Art == Dialogart.SicherungAnlegen)
+        if (geaendert.Art == Dialogart.Sichern)
         {
             return await Sicherung.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
         }
 
-        if (geaendert.Art == Dialogart.WiederherstellungAnlegen)
+        if (geaendert.Art == Dialogart.Wiederherstellen)
         {
             return await Wiederherstellung.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
         }
@@ -128,7 +128,7 @@ internal static class Dialoge
                 return await DialogeServer.ServerAnwendenAsync(kontext, felderServer, ct).ConfigureAwait(false);
             }
 
-            case Knotenart.Verbindung:
+            case Knotenart.Zugang:
             {
                 Felder felderZugang = Pruefe(geaendert, DialogeServer.ZugangSpezifikation);
                 // The dialect of a connection comes from the node's Merkmale; if Merkmale or the
@@ -309,7 +309,7 @@ internal static class Dialoge
                 }
 
                 // Ein schreibgeschütztes oder gesperrtes Feld gibt nichts her; eine Änderung daran kann nicht stimmen.
-                if (feld.Geaendert && (erwartet == Feldart.Nurlesend || feld.Gesperrt))
+                if (feld.Geaendert && (erwartet == Feldart.Nurlesen || feld.Gesperrt))
                 {
                     // A non-empty Grund selects the "locked" text even when the field is only
                     // Nurlesend without Gesperrt, so the message follows Grund, not the flag.
@@ -379,19 +379,19 @@ internal static class Dialoge
     /// Value and original start out equal, so a newly built field does not count as changed.
     /// </summary>
     internal static Dialogfeld Lesen(string kennung, string beschriftung, string wert) =>
-        new(kennung, beschriftung, Feldart.Nurlesend, wert, wert);
+        new(kennung, beschriftung, Feldart.Nurlesen, wert, wert);
 
     internal static Dialogfeld Gesperrt(string kennung, string beschriftung, string wert, string grund) =>
-        new(kennung, beschriftung, Feldart.Nurlesend, wert, wert, Gesperrt: true, Grund: grund);
+        new(kennung, beschriftung, Feldart.Nurlesen, wert, wert, Gesperrt: true, Grund: grund);
 
     internal static Dialogfeld Schalter(string kennung, string beschriftung, string wert) =>
-        new(kennung, beschriftung, Feldart.Schalter, wert, wert);
+        new(kennung, beschriftung, Feldart.Wahrheit, wert, wert);
 
     internal static Dialogfeld Auswahl(string kennung, string beschriftung, string wert, IReadOnlyList<string> liste) =>
-        new(kennung, beschriftung, Feldart.Auswahl, wert, wert, Liste: liste);
+        new(kennung, beschriftung, Feldart.Auswahl, wert, wert, Auswahl: liste);
 
     internal static Dialogfeld Textfeld(string kennung, string beschriftung, string wert, bool pflicht = false) =>
-        new(kennung, beschriftung, Feldart.Text, Wert: wert, Original: wert, Pflicht: pflicht);
+        new(kennung, beschriftung, Feldart.Text, Wert: wert, Ursprung: wert, Pflicht: pflicht);
 
     /// <summary>
     /// Der Ja-Nein-Wert eines Schalters: nur <c>1</c> und <c>0</c> sind erlaubt.

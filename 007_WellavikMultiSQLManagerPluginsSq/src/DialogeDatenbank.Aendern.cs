@@ -91,7 +91,7 @@ internal static partial class DialogeDatenbank
     /// </summary>
     private static string OptionWert(Option o, Dialogfeld feld, int hauptfassung) => o.Art switch
     {
-        Feldart.Schalter => Dialoge.Wahrheit(feld) ? o.An : o.Aus,
+        Feldart.Wahrheit => Dialoge.Wahrheit(feld) ? o.An : o.Aus,
         Feldart.Auswahl when o.Kennung == "kompatibilitaet" => Dialoge.AusListe(feld, Dialoge.Kompatibilitaetsstufen(hauptfassung)),
         Feldart.Auswahl => Dialoge.AusListe(feld, o.Liste!),
         _ => feld.Wert is { } name && IstSortierung(name) ? name : throw Dialoge.Feldfehler(feld.Kennung, "braucht den Namen einer Sortierung (Buchstaben, Ziffern und Unterstrich, höchstens 128 Zeichen)."),

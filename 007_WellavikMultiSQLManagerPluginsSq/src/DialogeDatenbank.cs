@@ -11,25 +11,25 @@ internal static partial class DialogeDatenbank
         new("recovery", "Wiederherstellungsmodell", Feldart.Auswahl, "recovery_model_desc", "SET RECOVERY {0}", An: "ON", Aus: "OFF", Liste: ["FULL", "BULK_LOGGED", "SIMPLE"]),
         new("kompatibilitaet", "Kompatibilitätsstufe", Feldart.Auswahl, "compatibility_level", "SET COMPATIBILITY_LEVEL = {0}", An: "ON", Aus: "OFF"),
         new("sortierung", "Sortierung", Feldart.Text, "collation_name", "COLLATE {0}", An: "ON", Aus: "OFF"),
-        new("auto_close", "AUTO_CLOSE", Feldart.Schalter, "is_auto_close_on", "SET AUTO_CLOSE {0}", An: "ON", Aus: "OFF"),
-        new("auto_shrink", "AUTO_SHRINK", Feldart.Schalter, "is_auto_shrink_on", "SET AUTO_SHRINK {0}", An: "ON", Aus: "OFF"),
-        new("auto_create_stats", "AUTO_CREATE_STATISTICS", Feldart.Schalter, "is_auto_create_stats_on", "SET AUTO_CREATE_STATISTICS {0}", An: "ON", Aus: "OFF"),
-        new("auto_update_stats", "AUTO_UPDATE_STATISTICS", Feldart.Schalter, "is_auto_update_stats_on", "SET AUTO_UPDATE_STATISTICS {0}", An: "ON", Aus: "OFF"),
-        new("read_only", "Datenbank schreibgeschützt (READ_ONLY)", Feldart.Schalter, "is_read_only", "SET {0}", An: "READ_ONLY", Aus: "READ_WRITE"),
+        new("auto_close", "AUTO_CLOSE", Feldart.Wahrheit, "is_auto_close_on", "SET AUTO_CLOSE {0}", An: "ON", Aus: "OFF"),
+        new("auto_shrink", "AUTO_SHRINK", Feldart.Wahrheit, "is_auto_shrink_on", "SET AUTO_SHRINK {0}", An: "ON", Aus: "OFF"),
+        new("auto_create_stats", "AUTO_CREATE_STATISTICS", Feldart.Wahrheit, "is_auto_create_stats_on", "SET AUTO_CREATE_STATISTICS {0}", An: "ON", Aus: "OFF"),
+        new("auto_update_stats", "AUTO_UPDATE_STATISTICS", Feldart.Wahrheit, "is_auto_update_stats_on", "SET AUTO_UPDATE_STATISTICS {0}", An: "ON", Aus: "OFF"),
+        new("read_only", "Datenbank schreibgeschützt (READ_ONLY)", Feldart.Wahrheit, "is_read_only", "SET {0}", An: "READ_ONLY", Aus: "READ_WRITE"),
         new("benutzerzugriff", "Benutzerzugriff", Feldart.Auswahl, "user_access_desc", "SET {0}", An: "ON", Aus: "OFF", Liste: ["MULTI_USER", "SINGLE_USER", "RESTRICTED_USER"]),
         new("seitenpruefung", "Seitenprüfung (PAGE_VERIFY)", Feldart.Auswahl, "page_verify_option_desc", "SET PAGE_VERIFY {0}", An: "ON", Aus: "OFF", Liste: ["NONE", "TORN_PAGE_DETECTION", "CHECKSUM"]),
-        new("snapshot_isolation", "ALLOW_SNAPSHOT_ISOLATION", Feldart.Schalter, "snapshot_isolation_state", "SET ALLOW_SNAPSHOT_ISOLATION {0}", An: "ON", Aus: "OFF"),
-        new("read_committed_snapshot", "READ_COMMITTED_SNAPSHOT", Feldart.Schalter, "is_read_committed_snapshot_on", "SET READ_COMMITTED_SNAPSHOT {0}", An: "ON", Aus: "OFF"),
-        new("ansi_null_default", "ANSI_NULL_DEFAULT", Feldart.Schalter, "is_ansi_null_default_on", "SET ANSI_NULL_DEFAULT {0}", An: "ON", Aus: "OFF"),
-        new("ansi_nulls", "ANSI_NULLS", Feldart.Schalter, "is_ansi_nulls_on", "SET ANSI_NULLS {0}", An: "ON", Aus: "OFF"),
-        new("ansi_padding", "ANSI_PADDING", Feldart.Schalter, "is_ansi_padding_on", "SET ANSI_PADDING {0}", An: "ON", Aus: "OFF"),
-        new("ansi_warnings", "ANSI_WARNINGS", Feldart.Schalter, "is_ansi_warnings_on", "SET ANSI_WARNINGS {0}", An: "ON", Aus: "OFF"),
-        new("arithabort", "ARITHABORT", Feldart.Schalter, "is_arithabort_on", "SET ARITHABORT {0}", An: "ON", Aus: "OFF"),
-        new("concat_null_yields_null", "CONCAT_NULL_YIELDS_NULL", Feldart.Schalter, "is_concat_null_yields_null_on", "SET CONCAT_NULL_YIELDS_NULL {0}", An: "ON", Aus: "OFF"),
-        new("numeric_roundabort", "NUMERIC_ROUNDABORT", Feldart.Schalter, "is_numeric_roundabort_on", "SET NUMERIC_ROUNDABORT {0}", An: "ON", Aus: "OFF"),
-        new("quoted_identifier", "QUOTED_IDENTIFIER", Feldart.Schalter, "is_quoted_identifier_on", "SET QUOTED_IDENTIFIER {0}", An: "ON", Aus: "OFF"),
-        new("recursive_triggers", "RECURSIVE_TRIGGERS", Feldart.Schalter, "is_recursive_triggers_on", "SET RECURSIVE_TRIGGERS {0}", An: "ON", Aus: "OFF"),
-        new("cursor_close_on_commit", "CURSOR_CLOSE_ON_COMMIT", Feldart.Schalter, "is_cursor_close_on_commit_on", "SET CURSOR_CLOSE_ON_COMMIT {0}", An: "ON", Aus: "OFF"),
+        new("snapshot_isolation", "ALLOW_SNAPSHOT_ISOLATION", Feldart.Wahrheit, "snapshot_isolation_state", "SET ALLOW_SNAPSHOT_ISOLATION {0}", An: "ON", Aus: "OFF"),
+        new("read_committed_snapshot", "READ_COMMITTED_SNAPSHOT", Feldart.Wahrheit, "is_read_committed_snapshot_on", "SET READ_COMMITTED_SNAPSHOT {0}", An: "ON", Aus: "OFF"),
+        new("ansi_null_default", "ANSI_NULL_DEFAULT", Feldart.Wahrheit, "is_ansi_null_default_on", "SET ANSI_NULL_DEFAULT {0}", An: "ON", Aus: "OFF"),
+        new("ansi_nulls", "ANSI_NULLS", Feldart.Wahrheit, "is_ansi_nulls_on", "SET ANSI_NULLS {0}", An: "ON", Aus: "OFF"),
+        new("ansi_padding", "ANSI_PADDING", Feldart.Wahrheit, "is_ansi_padding_on", "SET ANSI_PADDING {0}", An: "ON", Aus: "OFF"),
+        new("ansi_warnings", "ANSI_WARNINGS", Feldart.Wahrheit, "is_ansi_warnings_on", "SET ANSI_WARNINGS {0}", An: "ON", Aus: "OFF"),
+        new("arithabort", "ARITHABORT", Feldart.Wahrheit, "is_arithabort_on", "SET ARITHABORT {0}", An: "ON", Aus: "OFF"),
+        new("concat_null_yields_null", "CONCAT_NULL_YIELDS_NULL", Feldart.Wahrheit, "is_concat_null_yields_null_on", "SET CONCAT_NULL_YIELDS_NULL {0}", An: "ON", Aus: "OFF"),
+        new("numeric_roundabort", "NUMERIC_ROUNDABORT", Feldart.Wahrheit, "is_numeric_roundabort_on", "SET NUMERIC_ROUNDABORT {0}", An: "ON", Aus: "OFF"),
+        new("quoted_identifier", "QUOTED_IDENTIFIER", Feldart.Wahrheit, "is_quoted_identifier_on", "SET QUOTED_IDENTIFIER {0}", An: "ON", Aus: "OFF"),
+        new("recursive_triggers", "RECURSIVE_TRIGGERS", Feldart.Wahrheit, "is_recursive_triggers_on", "SET RECURSIVE_TRIGGERS {0}", An: "ON", Aus: "OFF"),
+        new("cursor_close_on_commit", "CURSOR_CLOSE_ON_COMMIT", Feldart.Wahrheit, "is_cursor_close_on_commit_on", "SET CURSOR_CLOSE_ON_COMMIT {0}", An: "ON", Aus: "OFF"),
     ];
 
     /// <summary>
@@ -61,15 +61,15 @@ internal static partial class DialogeDatenbank
     /// </summary>
     internal static Dialoge.Spezifikation DatenbankSpezifikation { get; } = BaueDatenbankSpezifikation();
     internal static Dialoge.Spezifikation TabelleSpezifikation { get; } = new Dialoge.Spezifikation()
-        .Seite("allgemein", ("schema", Feldart.Anzeige), ("name", Feldart.Anzeige), ("erstellt", Feldart.Anzeige), ("zeilen", Feldart.Anzeige), ("datenraum_kb", Feldart.Anzeige), ("indexraum_kb", Feldart.Anzeige))
-        .Seite("berechtigungen", ("hinweis", Feldart.Anzeige));
+        .Seite("allgemein", ("schema", Feldart.Nurlesen), ("name", Feldart.Nurlesen), ("erstellt", Feldart.Nurlesen), ("zeilen", Feldart.Nurlesen), ("datenraum_kb", Feldart.Nurlesen), ("indexraum_kb", Feldart.Nurlesen))
+        .Seite("berechtigungen", ("hinweis", Feldart.Nurlesen));
 
     /// <summary>
     /// The options page takes its fields straight from Optionen, so a new entry there appears here
     /// without further changes.
     /// </summary>
     private static Dialoge.Spezifikation BaueDatenbankSpezifikation() => new Dialoge.Spezifikation()
-        .Seite("allgemein", ("name", Feldart.Anzeige), ("zustand", Feldart.Anzeige), ("besitzer", Feldart.Anzeige), ("erstellt", Feldart.Anzeige), ("groesse_mb", Feldart.Anzeige), ("platz_frei_mb", Feldart.Anzeige), ("letzte_sicherung", Feldart.Anzeige))
+        .Seite("allgemein", ("name", Feldart.Nurlesen), ("zustand", Feldart.Nurlesen), ("besitzer", Feldart.Nurlesen), ("erstellt", Feldart.Nurlesen), ("groesse_mb", Feldart.Nurlesen), ("platz_frei_mb", Feldart.Nurlesen), ("letzte_sicherung", Feldart.Nurlesen))
         .Seite("dateien", ("besitzer", Feldart.Text), ("dateien", Feldart.Raster))
         .Seite("optionen", [.. Optionen.Select(static o => (o.Kennung, o.Art))]);
 
@@ -155,7 +155,7 @@ internal static partial class DialogeDatenbank
         {
             // Most switches read a bit column; snapshot_isolation_state is a number instead, so it
             // needs its own mapping.
-            case Feldart.Schalter:
+            case Feldart.Wahrheit:
                 // Bei ALLOW_SNAPSHOT_ISOLATION gelten die Zustände 1 und 2 als eingeschaltet.
                 var ein = o.Kennung == "snapshot_isolation"
                     ? Skripte.Zahl(wert) is { } zustand ? (zustand is 1 or 2 ? "1" : "0") : null

@@ -75,7 +75,7 @@ internal static class DialogeServer
         var zugaenge = server.IstWellavikSql ? await ZugaengeSeiteAsync(k.Verbindung, ct).ConfigureAwait(false) : null;
         // The title falls back to the node's display name when the server name query returned
         // nothing.
-        return new Dialogmodell(Dialogart.Vorgaben, $"Servereigenschaften – {name ?? knoten.Anzeigename}",
+        return new Dialogmodell(Dialogart.Eigenschaften, $"Servereigenschaften – {name ?? knoten.Anzeigename}",
             knoten,
         [
             new("allgemein", "Allgemein", allgemein),
@@ -176,13 +176,12 @@ internal static class DialogeServer
         }
 
         yield return new Dialogfeld(
-            "zugang_" + dialekt + "_aktiv", name + " – aktiv", Feldart.Schalter,
-            aktiv, aktiv, null, null, null,
-            Nachgefragt: false, Gesperrt: pflicht, GesperrtGrund: pflicht ? PflichtGrund(dialekt) : null);
+            "zugang_" + dialekt + "_aktiv", name + " – aktiv", Feldart.Wahrheit,
+            aktiv, aktiv, null, null, null, Gesperrt: pflicht, Grund: pflicht ? PflichtGrund(dialekt) : null);
         yield return new Dialogfeld(
-            "zugang_" + dialekt + "_port", name + " – Port", Feldart.Ganzzahl,
-            port, port, null, Minimum: PortMin, Maximum: PortMax, Nachgefragt: false, Gesperrt: false,
-            GesperrtGrund: mssql ? "Ein neuer Port des T-SQL-Zugangs gilt erst nach dem Neustart des Servers." : null);
+            "zugang_" + dialekt + "_port", name + " – Port", Feldart.Zahl,
+            port, port, null, Minimum: PortMin, Maximum: PortMax, Gesperrt: false,
+            Grund: mssql ? "Ein neuer Port des T-SQL-Zugangs gilt erst nach dem Neustart des Servers." : null);
         yield return Dialoge.Lesen("zugang_" + dialekt + "_zustand", name + " – Zustand", zustand);
     }
 
@@ -196,17 +195,16 @@ internal static class DialogeServer
         // cannot be changed.
         if (werte.TryGetValue(name, out var wert) == false)
         {
-            return new Dialogfeld(kennung, beschriftung, schalter ? Feldart.Schalter : Feldart.Ganzzahl,
-                null, null, null, null, null, Nachgefragt: false, Gesperrt: true,
-                GesperrtGrund: "Der Server meldet diese Konfiguration nicht (sys.configurations).");
+            return new Dialogfeld(kennung, beschriftung, schalter ? Feldart.Wahrheit : Feldart.Zahl,
+                null, null, null, null, null, Gesperrt: true,
+                Grund: "Der Server meldet diese Konfiguration nicht (sys.configurations).");
         }
 
         // Switch fields get no minimum or maximum, while number fields take the server's limits.
         return schalter
-            ? new(kennung, beschriftung, Feldart.Schalter, wert.Wert, wert.Wert, null, null, null,
-                Nachgefragt: false, Gesperrt: false)
-            : new(kennung, beschriftung, Feldart.Ganzzahl, wert.Wert, wert.Wert, null,
-                wert.Minimum, wert.Maximum, Nachgefragt: false, Gesperrt: false);
+            ? new(kennung, beschriftung, Feldart.Wahrheit, wert.Wert, wert.Wert, null, null, null, Gesperrt: false)
+            : new(kennung, beschriftung, Feldart.Zahl, wert.Wert, wert.Wert, null,
+                wert.Minimum, wert.Maximum, Gesperrt: false);
     }
 
     // Das eine Skript für alle geänderten Einstellungen: je ein 'EXEC sys.sp_configure' mit dem
@@ -415,7 +413,7 @@ internal static class DialogeServer
         NurMitWellavikSql(k);
         var (dialekt, name) = Schluessel(knoten);
         var zeile = await LiesEinstellungAsync(k, dialekt, name, ct).ConfigureAwait(false);
-        return new Dialogmodell(Dialogart.Vorgaben, "Einstellung – " + name, knoten, [EinstellungSeite(zeile)]);
+        return new Dialogmodell(Dialogart.Eigenschaften, "Einstellung – " + name, knoten, [EinstellungSeite(zeile)]);
     }
 
     private static void NurMitWellavikSql(Sitzungskontext k)
@@ -496,17 +494,17 @@ internal static class DialogeServer
             Dialoge.Lesen("dialekt", "Dialekt", Skripte.Text(Dialoge.Wert(zeile, "dialekt"), 64)),
             new(
                 Kennung: "wert", Beschriftung: "Wert",
-                Art: zahl && geheim == false ? Feldart.Ganzzahl : Feldart.Text,
-                Wert: wert, AltWert: wert,
+                Art: zahl && geheim == false ? Feldart.Zahl : Feldart.Text,
+                Wert: wert, Ursprung: wert,
                 Minimum: zahl && geheim == false ? Dezimal(Dialoge.Wert(zeile, "minimum")) : null,
                 Maximum: zahl && geheim == false ? Dezimal(Dialoge.Wert(zeile, "maximum")) : null,
-                Gesperrt: grund is not null, GesperrtGrund: grund),
+                Gesperrt: grund is not null, Grund: grund),
             Dialoge.Lesen("typ", "Typ", typ),
             Dialoge.Lesen("bereich", "Bereich", global is null ? null : global == "1" ? "Global" : "Sitzung"),
             Dialoge.Lesen("einheit", "Einheit", Skripte.Text(Dialoge.Wert(zeile, "einheit"), 64)),
             Dialoge.Lesen("vorgabe", "Vorgabe", geheim ? null : Skripte.Text(Dialoge.Wert(zeile, "vorgabe"), 4000)),
             Dialoge.Gesperrt("wirkung", "Wirkung",
-                Dialoge.Ja(Dialoge.Wert(zeile, "wirkung")), "Vom Server vorgegeben.") with { Art = Feldart.Schalter },
+                Dialoge.Ja(Dialoge.Wert(zeile, "wirkung")), "Vom Server vorgegeben.") with { Art = Feldart.Wahrheit },
         ]);
     }
 
@@ -633,7 +631,7 @@ internal static class DialogeServer
                 """, [("@d", dialekt)], ct).ConfigureAwait(false);
         }
 
-        return new Dialogmodell(Dialogart.Vorgaben, "Zugang – " + knoten.Anzeigename, knoten,
+        return new Dialogmodell(Dialogart.Eigenschaften, "Zugang – " + knoten.Anzeigename, knoten,
             [ZugangSeite(dialekt, aktiv, zeile)]);
     }
 
@@ -671,13 +669,11 @@ internal static class DialogeServer
             [
                 Dialoge.Lesen("dialekt", "Dialekt", dialekt),
                 new Dialogfeld(
-                    "aktiv", "Aktiv", Feldart.Schalter,
-                    aktiv ? "1" : "0", aktiv ? "1" : "0", null, null, null,
-                    Nachgefragt: false, Gesperrt: true, GesperrtGrund: GrundOhneZugangsprozedur),
+                    "aktiv", "Aktiv", Feldart.Wahrheit,
+                    aktiv ? "1" : "0", aktiv ? "1" : "0", null, null, null, Gesperrt: true, Grund: GrundOhneZugangsprozedur),
                 new Dialogfeld(
-                    "port", "Port", Feldart.Ganzzahl, null, null, null,
-                    Minimum: PortMin, Maximum: PortMax,
-                    Nachgefragt: false, Gesperrt: true, GesperrtGrund: GrundOhneZugangsprozedur),
+                    "port", "Port", Feldart.Zahl, null, null, null,
+                    Minimum: PortMin, Maximum: PortMax, Gesperrt: true, Grund: GrundOhneZugangsprozedur),
             ]);
         }
 
@@ -690,13 +686,12 @@ internal static class DialogeServer
         [
             Dialoge.Lesen("dialekt", "Dialekt", dialekt),
             new Dialogfeld(
-                "aktiv", "Aktiv", Feldart.Schalter,
-                aktivText, aktivText, null, null, null,
-                Nachgefragt: false, Gesperrt: pflicht, GesperrtGrund: pflicht ? PflichtGrund(dialekt) : null),
+                "aktiv", "Aktiv", Feldart.Wahrheit,
+                aktivText, aktivText, null, null, null, Gesperrt: pflicht, Grund: pflicht ? PflichtGrund(dialekt) : null),
             new Dialogfeld(
-                "port", "Port", Feldart.Ganzzahl, port, port, null,
-                Minimum: PortMin, Maximum: PortMax, Nachgefragt: false, Gesperrt: false,
-                GesperrtGrund: mssql
+                "port", "Port", Feldart.Zahl, port, port, null,
+                Minimum: PortMin, Maximum: PortMax, Gesperrt: false,
+                Grund: mssql
                     ? "Ein neuer Port des T-SQL-Zugangs gilt erst nach dem Neustart des Servers." : null),
             // Der Port, an dem der Hörer gerade hört; meldet der Server keinen, bleibt das Feld leer.
             Dialoge.Lesen("port_laufend", "Port (laufend)",
@@ -815,24 +810,24 @@ internal static class DialogeServer
     internal static Dialoge.Spezifikation ServerSpezifikation { get; } = new Dialoge.Spezifikation()
         .Seite("allgemein",
         [
-            ("name", Feldart.Anzeige), ("produkt", Feldart.Anzeige), ("fassung", Feldart.Anzeige),
-            ("kuonensql_fassung", Feldart.Anzeige), ("ausgabe", Feldart.Anzeige), ("plattform", Feldart.Anzeige),
-            ("sortierung", Feldart.Anzeige), ("prozessoren", Feldart.Anzeige), ("speicher_mb", Feldart.Anzeige),
+            ("name", Feldart.Nurlesen), ("produkt", Feldart.Nurlesen), ("fassung", Feldart.Nurlesen),
+            ("kuonensql_fassung", Feldart.Nurlesen), ("ausgabe", Feldart.Nurlesen), ("plattform", Feldart.Nurlesen),
+            ("sortierung", Feldart.Nurlesen), ("prozessoren", Feldart.Nurlesen), ("speicher_mb", Feldart.Nurlesen),
         ])
-        .Seite("sicherheit", [("anmeldemodus", Feldart.Anzeige)])
-        .Seite("speicher", [("min_server_memory", Feldart.Ganzzahl), ("max_server_memory", Feldart.Ganzzahl)])
-        .Seite("prozessoren", [("max_degree_of_parallelism", Feldart.Ganzzahl)])
+        .Seite("sicherheit", [("anmeldemodus", Feldart.Nurlesen)])
+        .Seite("speicher", [("min_server_memory", Feldart.Zahl), ("max_server_memory", Feldart.Zahl)])
+        .Seite("prozessoren", [("max_degree_of_parallelism", Feldart.Zahl)])
         .Seite("erweitert",
         [
-            ("cost_threshold_for_parallelism", Feldart.Ganzzahl),
-            ("optimize_for_ad_hoc_workloads", Feldart.Schalter),
-            ("clr_enabled", Feldart.Schalter),
+            ("cost_threshold_for_parallelism", Feldart.Zahl),
+            ("optimize_for_ad_hoc_workloads", Feldart.Wahrheit),
+            ("clr_enabled", Feldart.Wahrheit),
         ])
         .Seite("zugaenge", Zugangsreihenfolge.SelectMany(d => new (string, Feldart)[]
         {
-            ("zugang_" + d + "_aktiv", Feldart.Schalter),
-            ("zugang_" + d + "_port", Feldart.Ganzzahl),
-            ("zugang_" + d + "_zustand", Feldart.Anzeige),
+            ("zugang_" + d + "_aktiv", Feldart.Wahrheit),
+            ("zugang_" + d + "_port", Feldart.Zahl),
+            ("zugang_" + d + "_zustand", Feldart.Nurlesen),
         }).ToArray());
 
     /// <summary>
@@ -852,17 +847,17 @@ internal static class DialogeServer
     internal static Dialoge.Spezifikation ZugangSpezifikation { get; } = new Dialoge.Spezifikation()
         .Seite("zugang",
         [
-            ("dialekt", Feldart.Anzeige), ("aktiv", Feldart.Schalter), ("port", Feldart.Ganzzahl),
-            ("port_laufend", Feldart.Anzeige), ("laeuft", Feldart.Anzeige), ("tls", Feldart.Anzeige),
-            ("tls_pflicht", Feldart.Anzeige), ("adresse", Feldart.Anzeige), ("neustart_noetig", Feldart.Anzeige),
+            ("dialekt", Feldart.Nurlesen), ("aktiv", Feldart.Wahrheit), ("port", Feldart.Zahl),
+            ("port_laufend", Feldart.Nurlesen), ("laeuft", Feldart.Nurlesen), ("tls", Feldart.Nurlesen),
+            ("tls_pflicht", Feldart.Nurlesen), ("adresse", Feldart.Nurlesen), ("neustart_noetig", Feldart.Nurlesen),
         ]);
 
     internal static Dialoge.Spezifikation EinstellungSpezifikation { get; } = new Dialoge.Spezifikation()
         .Seite("einstellung",
         [
-            ("name", Feldart.Anzeige), ("dialekt", Feldart.Anzeige), ("wert", Feldart.Text),
-            ("typ", Feldart.Anzeige), ("bereich", Feldart.Anzeige), ("einheit", Feldart.Anzeige),
-            ("vorgabe", Feldart.Anzeige), ("wirkung", Feldart.Schalter),
+            ("name", Feldart.Nurlesen), ("dialekt", Feldart.Nurlesen), ("wert", Feldart.Text),
+            ("typ", Feldart.Nurlesen), ("bereich", Feldart.Nurlesen), ("einheit", Feldart.Nurlesen),
+            ("vorgabe", Feldart.Nurlesen), ("wirkung", Feldart.Wahrheit),
         ]);
 
     /// <summary>

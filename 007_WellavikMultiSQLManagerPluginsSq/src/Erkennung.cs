@@ -8,7 +8,7 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
 /// <summary>
 /// Erkennt, was der angemeldete SQL Server hergibt. Fehlt eine Fähigkeit, steht ihr Grund im Befund.
 /// </summary>
-internal static class Erkennung
+internal static partial class Erkennung
 {
     private const int MaxDialekte = 64, MaxGrund = 500, MaxDialektname = 64, MaxText = 256;
 
@@ -35,9 +35,11 @@ internal static class Erkennung
     /// <summary>
     /// These are offered regardless of edition, version or permission.
     /// </summary>
-    private const Faehigkeit Immer = Faehigkeit.Abfragen | Faehigkeit.Wiederholen | Faehigkeit.StrukturAuslesen |
-        Faehigkeit.DatenAuslesen | Faehigkeit.Benutzerverwaltung | Faehigkeit.Diagnose |
-        Faehigkeit.Sitzungen | Faehigkeit.Abmelden;
+    private const Faehigkeit Immer = Faehigkeit.Datenbanken | Faehigkeit.Schemas | Faehigkeit.Tabellen |
+        Faehigkeit.Sichten | Faehigkeit.Prozeduren | Faehigkeit.Funktionen | Faehigkeit.Sequenzen | Faehigkeit.Synonyme |
+        Faehigkeit.Trigger | Faehigkeit.Indizes | Faehigkeit.Statistiken | Faehigkeit.Anmeldungen | Faehigkeit.Serverrollen |
+        Faehigkeit.Datenbankrollen | Faehigkeit.Berechtigungen | Faehigkeit.Verweigern | Faehigkeit.Wartung |
+        Faehigkeit.Aktivitaet | Faehigkeit.Tabellendesigner;
 
     internal const string Planspalte = "Microsoft SQL Server 2005 XML Showplan";
 
@@ -179,54 +181,54 @@ internal static class Erkennung
         bool express = server.EngineEdition == 4;
         if (azure) // Azure SQL Database sichert selbst
         {
-            begruendung[Faehigkeit.Datensicherung] = "Azure SQL Database sichert selbst";
+            begruendung[Faehigkeit.Sicherung] = "Azure SQL Database sichert selbst";
             begruendung[Faehigkeit.Wiederherstellung] = "Azure SQL Database sichert selbst";
         }
         else
-            { angeboten |= Faehigkeit.Datensicherung | Faehigkeit.Wiederherstellung; }
+            { angeboten |= Faehigkeit.Sicherung | Faehigkeit.Wiederherstellung; }
         if (e.KannSitzungBeenden)
             { angeboten |= Faehigkeit.SitzungBeenden; }
         else
             { begruendung[Faehigkeit.SitzungBeenden] = "Die Berechtigung ALTER ANY CONNECTION fehlt"; }
         if (express)
-            { begruendung[Faehigkeit.AufgabenZeitplan] = "SQL Server Express hat keinen SQL Server Agent"; }
+            { begruendung[Faehigkeit.AgentJobs] = "SQL Server Express hat keinen SQL Server Agent"; }
         else if (azure)
-            { begruendung[Faehigkeit.AufgabenZeitplan] = "Azure SQL Database hat keinen SQL Server Agent"; }
+            { begruendung[Faehigkeit.AgentJobs] = "Azure SQL Database hat keinen SQL Server Agent"; }
         else if (!e.AgentLesbar)
-            { begruendung[Faehigkeit.AufgabenZeitplan] = "msdb.dbo.sysjobs ist nicht lesbar"; }
+            { begruendung[Faehigkeit.AgentJobs] = "msdb.dbo.sysjobs ist nicht lesbar"; }
         else
-            { angeboten |= Faehigkeit.AufgabenZeitplan; }
+            { angeboten |= Faehigkeit.AgentJobs; }
         // Ohne Aufgabenplanung gilt ihr Grund auch für den laufenden Agenten.
-        if (((angeboten & Faehigkeit.AufgabenZeitplan) is not 0))
+        if (((angeboten & Faehigkeit.AgentJobs) is not 0))
         {
             if (e.AgentLaeuft)
-                { angeboten |= Faehigkeit.AufgabenLaufend; }
+                { angeboten |= Faehigkeit.AgentLaeuft; }
             else
-                { begruendung[Faehigkeit.AufgabenLaufend] = "Der SQL Server Agent läuft nicht"; }
+                { begruendung[Faehigkeit.AgentLaeuft] = "Der SQL Server Agent läuft nicht"; }
         }
         else
         {
             // Must follow the AufgabenZeitplan branch. Every branch that withholds it also stores
             // its reason, so this lookup finds a key.
-            begruendung[Faehigkeit.AufgabenLaufend] = begruendung[Faehigkeit.AufgabenZeitplan];
+            begruendung[Faehigkeit.AgentLaeuft] = begruendung[Faehigkeit.AgentJobs];
         }
 
         // Vektortyp und JSON-Index brauchen den 2025-Umfang; WellavikSQL erreicht ihn mit.
         if (server.Hauptfassung >= WellavikSqlSprachstufe)
-            { angeboten |= Faehigkeit.VektorWerkzeuge | Faehigkeit.JsonIndex; }
+            { angeboten |= Faehigkeit.Vektor | Faehigkeit.JsonIndex; }
         else
         {
-            begruendung[Faehigkeit.VektorWerkzeuge] = "Der Vektortyp gibt es ab SQL Server 2025 (Fassung 17)";
+            begruendung[Faehigkeit.Vektor] = "Der Vektortyp gibt es ab SQL Server 2025 (Fassung 17)";
             begruendung[Faehigkeit.JsonIndex] = "Der JSON-Index gibt es ab SQL Server 2025 (Fassung 17)";
         }
 
         // Ledger gibt es ab SQL Server 2022.
         if (server.Hauptfassung < 16)
-            { begruendung[Faehigkeit.LedgerZusammenfassung] = "Ledger gibt es ab SQL Server 2022 (Fassung 16)"; }
+            { begruendung[Faehigkeit.Ledger] = "Ledger gibt es ab SQL Server 2022 (Fassung 16)"; }
         else if (!e.LedgerVorhanden)
-            { begruendung[Faehigkeit.LedgerZusammenfassung] = "sys.database_ledger_transactions ist nicht vorhanden"; }
+            { begruendung[Faehigkeit.Ledger] = "sys.database_ledger_transactions ist nicht vorhanden"; }
         else
-            { angeboten |= Faehigkeit.LedgerZusammenfassung; }
+            { angeboten |= Faehigkeit.Ledger; }
 
         return new Faehigkeiten(server, angeboten, begruendung, zusatz);
     }

@@ -14,9 +14,9 @@ internal static class Loeschdialog
 
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
         .Seite("allgemein",
-            ("objekt", Feldart.Einzelzeile),
-            ("art", Feldart.Einzelzeile),
-            ("abhaengige", Feldart.Tabelle),
+            ("objekt", Feldart.Text),
+            ("art", Feldart.Text),
+            ("abhaengige", Feldart.Raster),
             ("mitloeschen", Feldart.Wahrheit));
 
     /// <summary>
@@ -38,18 +38,18 @@ internal static class Loeschdialog
         var zeilen = alle.Select(x => (IReadOnlyList<string>)[x.Abhaengiger.Art, x.Abhaengiger.Anzeige, namen.GetValueOrDefault(x.VonId, "?")]).ToList();
         var darauf = Dialogfeld.RasterText(zeilen);
         return new Dialogmodell(
-            Dialogart.Geander,
+            Dialogart.Loeschen,
             (tabelle ? "Tabelle" : "Sicht") + " löschen – " + beschreibung,
             knoten,
             [new Dialogseite("allgemein", "Allgemein",
             [
                 Dialoge.Lesen("objekt", "Objekt", beschreibung),
                 Dialoge.Lesen("art", "Art", tabelle ? "Tabelle" : "Sicht"),
-                new Dialogfeld("abhaengige", "Darauf verweisen", Feldart.Tabelle, darauf, darauf,
-                    Hinweis: zeilen.Count == 0 ? "Nichts verweist auf das Objekt." : null,
-                    Spalten: Spalten, Zeilen: zeilen),
+                new Dialogfeld("abhaengige", "Darauf verweisen", Feldart.Raster, darauf, darauf,
+                    Grund: zeilen.Count == 0 ? "Nichts verweist auf das Objekt." : null,
+                    Rasterspalten: Spalten, Rasterzeilen: zeilen),
                 zeilen.Count == 0
-                    ? new Dialogfeld("mitloeschen", "Abhängige Objekte mitlöschen", Feldart.Wahrheit, "0", "0", Hinweis: "Es gibt keine Abhängigen.")
+                    ? new Dialogfeld("mitloeschen", "Abhängige Objekte mitlöschen", Feldart.Wahrheit, "0", "0", Grund: "Es gibt keine Abhängigen.")
                     : Dialoge.Schalter("mitloeschen", "Abhängige Objekte mitlöschen", "0"),
             ])]);
     }
@@ -64,7 +64,7 @@ internal static class Loeschdialog
             _ => throw new NotSupportedException($"Für {knoten.Art} gibt es den Dialog Löschen nicht.")
         };
         // A table needs WriteData and a view needs WriteSchema.
-        Sicherheit.Verlange(k, tabelle ? Faehigkeit.WriteData : Faehigkeit.WriteSchema);
+        Sicherheit.Verlange(k, tabelle ? Faehigkeit.Tabellen : Faehigkeit.Sichten);
         if (knoten.Objekt is not { Datenbank.Length: > 0, Schema.Length: > 0, Name.Length: > 0 } o)
             throw new ArgumentException($"Dem Knoten \"{knoten.Kennung}\" ({knoten.Art}) fehlt Datenbank, Schema oder Name.", nameof(knoten));
         return (o.Datenbank, o.Schema, o.Name, tabelle);

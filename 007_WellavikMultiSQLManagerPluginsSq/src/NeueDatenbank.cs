@@ -30,15 +30,15 @@ internal static class NeueDatenbank
             "optionen",
             ("sortierung", Feldart.Text),
             ("wiederherstellungsmodell", Feldart.Auswahl),
-            ("hinweis", Feldart.Lesen));
+            ("hinweis", Feldart.Nurlesen));
 
     internal static async ValueTask<Dialogmodell> ErzeugeAsync(
         Sitzungskontext k, Knoten knoten, System.Threading.CancellationToken ct)
     {
         // Checked before the defaults query, so a caller without the right sends nothing to the
         // server.
-        Sicherheit.Verlange(k, Faehigkeit.ObjektAnlegen);
-        if (knoten.Art != Knotenart.DatenbankordnerKnoten)
+        Sicherheit.Verlange(k, Faehigkeit.Datenbanken);
+        if (knoten.Art != Knotenart.Datenbankordner)
         {
             // Die Datenbanken gehören an den Ordner, aus dem sie angelegt werden.
             throw new NotSupportedException($"Für {knoten.Art} gibt es den Dialog Neue Datenbank nicht.");
@@ -48,7 +48,7 @@ internal static class NeueDatenbank
         (string sortierung, string modell) = await VorgabenAsync(k, ct).ConfigureAwait(false);
 
         return new Dialogmodell(
-            Dialogart.Assistent,
+            Dialogart.Neu,
             "Neue Datenbank",
             knoten,
             new[]
@@ -79,10 +79,10 @@ internal static class NeueDatenbank
     internal static async ValueTask<Aenderungsskript> AnwendenAsync(
         Sitzungskontext k, Dialogmodell m, System.Threading.CancellationToken ct)
     {
-        Sicherheit.Verlange(k, Faehigkeit.ObjektAnlegen);
+        Sicherheit.Verlange(k, Faehigkeit.Datenbanken);
         Knoten knoten = m.Bezug
             ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(m));
-        if (knoten.Art != Knotenart.DatenbankordnerKnoten)
+        if (knoten.Art != Knotenart.Datenbankordner)
         {
             throw new ArgumentException(
                 $"Das Dialogmodell bezieht sich auf {knoten.Art}; eine neue Datenbank entsteht am Ordner Datenbanken.",

@@ -19,12 +19,12 @@ internal static class Sicherheit
 	/// </summary>
 	public static bool Gehoert(Knotenart knoten, Dialogart art) => art switch
 	{
-		Dialogart.Sicherheit => knoten is Knotenart.Anmeldung or Knotenart.Serverrolle
+		Dialogart.Eigenschaften => knoten is Knotenart.Anmeldung or Knotenart.Serverrolle
 			or Knotenart.Benutzer or Knotenart.Rolle,
-		Dialogart.Neu => knoten is Knotenart.Anmeldungen or Knotenart.Anmeldung
-			or Knotenart.Serverrollen or Knotenart.Serverrolle
-			or Knotenart.BenutzerOrdner or Knotenart.Benutzer
-			or Knotenart.Rollen or Knotenart.Rolle,
+		Dialogart.Neu => knoten is Knotenart.Anmeldungsordner or Knotenart.Anmeldung
+			or Knotenart.Serverrollenordner or Knotenart.Serverrolle
+			or Knotenart.Benutzerordner or Knotenart.Benutzer
+			or Knotenart.Rollenordner or Knotenart.Rolle,
 		_ => false
 	};
 
@@ -35,16 +35,16 @@ internal static class Sicherheit
 		// unsupported server fails without running a query.
 		switch (knoten.Art)
 		{
-			case Knotenart.Serverrollen or Knotenart.Serverrolle:
+			case Knotenart.Serverrollenordner or Knotenart.Serverrolle:
 				Verlange(k, Faehigkeit.Serverrollen);
 				return ServerrolleAsync(k, knoten, neu, ct);
-			case Knotenart.Rollen or Knotenart.Rolle:
-				Verlange(k, Faehigkeit.Datenbanksicherheit);
+			case Knotenart.Rollenordner or Knotenart.Rolle:
+				Verlange(k, Faehigkeit.Datenbankrollen);
 				return RolleAsync(k, knoten, neu, ct);
-			case Knotenart.BenutzerOrdner or Knotenart.Benutzer:
-				Verlange(k, Faehigkeit.Datenbanksicherheit);
+			case Knotenart.Benutzerordner or Knotenart.Benutzer:
+				Verlange(k, Faehigkeit.Datenbankrollen);
 				return SicherheitBenutzer.ErzeugeAsync(k, knoten, neu, ct);
-			case Knotenart.Anmeldungen or Knotenart.Anmeldung:
+			case Knotenart.Anmeldungsordner or Knotenart.Anmeldung:
 				Verlange(k, Faehigkeit.Anmeldungen);
 				return SicherheitAnmeldung.ErzeugeAsync(k, knoten, neu, ct);
 			default:
@@ -60,13 +60,13 @@ internal static class Sicherheit
 		// errors are reported before the server is queried a second time. Read-only fields are
 		// skipped; any other field whose original value now differs on a fresh read aborts with an
 		// error.
-		if (standPruefen && m.Art == Dialogart.Sicherheit && m.Bezug is { } bezug)
+		if (standPruefen && m.Art == Dialogart.Eigenschaften && m.Bezug is { } bezug)
 		{
-			var frisch = await ErzeugeAsync(k, bezug, Dialogart.Sicherheit, ct).ConfigureAwait(false);
+			var frisch = await ErzeugeAsync(k, bezug, Dialogart.Eigenschaften, ct).ConfigureAwait(false);
 			foreach (var seite in m.Seiten)
 			{
 				var stand = frisch.Seiten.FirstOrDefault(s => s.Kennung == seite.Kennung);
-				foreach (var feld in seite.Felder.Where(f => f.Art is not Feldart.Lesen))
+				foreach (var feld in seite.Felder.Where(f => f.Art is not Feldart.Nurlesen))
 				{
 					var frischesFeld = stand?.Felder.FirstOrDefault(f => f.Kennung == feld.Kennung);
 					// A field or page that no longer exists in the fresh model is not treated as a
@@ -89,16 +89,16 @@ internal static class Sicherheit
 		// applied after the connection's capabilities have changed.
 		switch (bezug.Art)
 		{
-			case Knotenart.Serverrollen or Knotenart.Serverrolle:
+			case Knotenart.Serverrollenordner or Knotenart.Serverrolle:
 				Verlange(k, Faehigkeit.Serverrollen);
 				return ServerrolleAnwendenAsync(k, m, bezug, neu, ct);
-			case Knotenart.Rollen or Knotenart.Rolle:
-				Verlange(k, Faehigkeit.Datenbanksicherheit);
+			case Knotenart.Rollenordner or Knotenart.Rolle:
+				Verlange(k, Faehigkeit.Datenbankrollen);
 				return RolleAnwendenAsync(k, m, bezug, neu, ct);
-			case Knotenart.BenutzerOrdner or Knotenart.Benutzer:
-				Verlange(k, Faehigkeit.Datenbanksicherheit);
+			case Knotenart.Benutzerordner or Knotenart.Benutzer:
+				Verlange(k, Faehigkeit.Datenbankrollen);
 				return SicherheitBenutzer.AnwendenAsync(k, m, bezug, neu, ct);
-			case Knotenart.Anmeldungen or Knotenart.Anmeldung:
+			case Knotenart.Anmeldungsordner or Knotenart.Anmeldung:
 				Verlange(k, Faehigkeit.Anmeldungen);
 				return SicherheitAnmeldung.AnwendenAsync(k, m, bezug, neu, ct);
 			default:
@@ -178,7 +178,7 @@ internal static class Sicherheit
 		// content differences count; a null value or a null original counts as the empty string.
 		var geaendert = !string.Equals(feld.Rasterzeilen is { } z ? Dialogfeld.RasterText(z) : (feld.Wert ?? string.Empty),
 			feld.Ursprung ?? string.Empty, StringComparison.Ordinal);
-		if (geaendert && (feld.Gesperrt || feld.Art == Feldart.Lesen))
+		if (geaendert && (feld.Gesperrt || feld.Art == Feldart.Nurlesen))
 			throw Dialoge.Feldfehler(feld.Kennung, feld.Grund is { Length: > 0 } grund
 				? "ist gesperrt und lässt sich nicht ändern: " + grund
 				: "ist nur lesbar und lässt sich nicht ändern.");
@@ -253,14 +253,14 @@ internal static class Sicherheit
 		// unchanged.
 		foreach (var name in namen) zeilen.Add([name]);
 		var text = Dialogfeld.RasterText(zeilen);
-		return new Dialogfeld("mitglieder", "Mitglieder", Feldart.Gitter, text, text, null, null, null, false,
+		return new Dialogfeld("mitglieder", "Mitglieder", Feldart.Raster, text, text, null, null, null, false,
 			gesperrt, grund, MitgliedKopf, zeilen);
 	}
 
 	private static Dialoge.Spezifikation ServerrolleSpezifikation(bool neu)
 		=> SicherheitBerechtigungen.Erweitere(new Dialoge.Spezifikation()
-			.Seite("allgemein", ("name", neu ? Feldart.Text : Feldart.Lesen), ("besitzer", Feldart.Text))
-			.Seite("mitglieder", ("mitglieder", Feldart.Gitter)));
+			.Seite("allgemein", ("name", neu ? Feldart.Text : Feldart.Nurlesen), ("besitzer", Feldart.Text))
+			.Seite("mitglieder", ("mitglieder", Feldart.Raster)));
 
 	/// <summary>Der Dialog einer Serverrolle; eine feste Rolle hat einen gesperrten Besitzer.</summary>
 	private static async ValueTask<Dialogmodell> ServerrolleAsync(Sitzungskontext k, Knoten knoten,
@@ -311,7 +311,7 @@ internal static class Sicherheit
 		var rollenliste = new Dialogseite("mitglieder", "Mitglieder",
 			[MitgliederFeld(mitglieder, gesperrt: istPublic, grund: istPublic ? "public hat alle Anmeldungen als Mitglieder" : null)]);
 		var berechtigungen = await SicherheitBerechtigungen.SeiteAsync(k, true, null, name, ct).ConfigureAwait(false);
-		return new Dialogmodell(Dialogart.Sicherheit, "Serverrolleneigenschaften – " + name, knoten,
+		return new Dialogmodell(Dialogart.Eigenschaften, "Serverrolleneigenschaften – " + name, knoten,
 			[allgemein, rollenliste, berechtigungen]);
 	}
 
@@ -415,7 +415,7 @@ internal static class Sicherheit
 		var rollenliste = new Dialogseite("mitglieder", "Mitglieder",
 			[MitgliederFeld(mitglieder, gesperrt: istPublic, grund: istPublic ? "public hat alle Benutzer als Mitglieder" : null)]);
 		var berechtigungen = await SicherheitBerechtigungen.SeiteAsync(k, false, db, name, ct).ConfigureAwait(false);
-		return new Dialogmodell(Dialogart.Sicherheit, "Datenbankrolleneigenschaften – " + name, knoten,
+		return new Dialogmodell(Dialogart.Eigenschaften, "Datenbankrolleneigenschaften – " + name, knoten,
 			[allgemein, rollenliste, berechtigungen]);
 	}
 

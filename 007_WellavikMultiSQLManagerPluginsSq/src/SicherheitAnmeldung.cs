@@ -50,19 +50,19 @@ internal static class SicherheitAnmeldung
     /// </summary>
     private static Dialoge.Spezifikation Spezifikation(bool neu) => SicherheitBerechtigungen.Erweitere(new Dialoge.Spezifikation()
         .Seite("allgemein",
-        ("name", neu ? Feldart.Text : Feldart.Lesen),
-        ("art", neu ? Feldart.Auswahl : Feldart.Lesen),
+        ("name", neu ? Feldart.Text : Feldart.Nurlesen),
+        ("art", neu ? Feldart.Auswahl : Feldart.Nurlesen),
         // Nur SQL-Anmeldungen brauchen ein Kennwort; bei Windows-Anmeldungen entscheidet Windows über die Anmeldung.
         ("kennwort", Feldart.Kennwort),
         ("kennwort_bestaetigung", Feldart.Kennwort),
-        ("muss_aendern", Feldart.Schalter),
-        ("richtlinie", Feldart.Schalter),
-        ("ablauf", Feldart.Schalter),
+        ("muss_aendern", Feldart.Wahrheit),
+        ("richtlinie", Feldart.Wahrheit),
+        ("ablauf", Feldart.Wahrheit),
         ("standarddatenbank", Feldart.Auswahl),
         ("standardsprache", Feldart.Auswahl))
-        .Dynamisch("serverrollen", VorsatzRolle, Feldart.Schalter)
+        .Dynamisch("serverrollen", VorsatzRolle, Feldart.Wahrheit)
         .Seite("zuordnung", ("zuordnung", Feldart.Raster))
-        .Seite("status", ("verbindung", Feldart.Auswahl), ("aktiviert", Feldart.Schalter)));
+        .Seite("status", ("verbindung", Feldart.Auswahl), ("aktiviert", Feldart.Wahrheit)));
 
     /// <summary>Die Namen einer Liste in ihrer Anzeigeform (Mehrfachwerte getrennt).</summary>
     internal static string RollenText(IEnumerable<string> rollen)
@@ -221,7 +221,7 @@ internal static class SicherheitAnmeldung
         // A NULL or 0 in is_disabled counts as enabled.
         var status = StatusSeite(verweigert ? "Verweigern" : "Erteilen", aktiviert: Skripte.Zahl(Dialoge.Zelle(z, 2)) is null or 0);
         var sicherheit = await SicherheitBerechtigungen.SeiteAsync(k, neu: true, null, name, ct).ConfigureAwait(false);
-        return new Dialogmodell(Dialogart.Bearbeiten, $"Anmeldungseigenschaften – {name}", knoten, [eigenschaften, rollen, seitenZuordnung, status, sicherheit]);
+        return new Dialogmodell(Dialogart.Eigenschaften, $"Anmeldungseigenschaften – {name}", knoten, [eigenschaften, rollen, seitenZuordnung, status, sicherheit]);
     }
 
     private static Dialogseite ZuordnungSeite(List<IReadOnlyList<string>> zeilen)

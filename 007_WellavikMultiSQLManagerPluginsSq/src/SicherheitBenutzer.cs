@@ -34,8 +34,8 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
         private static Dialoge.Spezifikation Spezifikation(bool neu) =>
             SicherheitBerechtigungen.Erweitere(new Dialoge.Spezifikation()
                 .Seite("allgemein",
-                    ("name", neu ? Feldart.Text : Feldart.Nur),
-                    ("art", neu ? Feldart.Auswahl : Feldart.Nur),
+                    ("name", neu ? Feldart.Text : Feldart.Nurlesen),
+                    ("art", neu ? Feldart.Auswahl : Feldart.Nurlesen),
                     ("anmeldung", Feldart.Text),
                     ("standardschema", Feldart.Text))
                 .Dynamisch("schemas", VorsatzSchema, Feldart.Wahrheit)
@@ -144,11 +144,11 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
                 mitglied.Add(r);
 
             Dialogfeld anmeldungFeld = new("anmeldung", "Anmeldung", Feldart.Text, anmeldungAlt, anmeldungAlt,
-                Nur: besonders || ohneAnmeldung,
+                Gesperrt: besonders || ohneAnmeldung,
                 Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" :
                     ohneAnmeldung ? "Der Benutzer hat keine Anmeldung" : null);
             Dialogfeld schemaFeld = new("standardschema", "Standardschema", Feldart.Text, schemaAlt, schemaAlt,
-                Nur: besonders, Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" : null);
+                Gesperrt: besonders, Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" : null);
             Dialogseite allgemein = new("allgemein", "Allgemein", new[]
             {
                 Dialoge.Lesen("name", "Name", name),

@@ -43,8 +43,8 @@ internal static class SicherheitBerechtigungen
         => spez.Seite(Seitenkennung,
             ("berechtigungen", Feldart.Text),             // Die vergebenen Rechte
             ("moegliche_rechte", Feldart.Text),           // Die je Klasse moeglichen Rechte
-            ("nicht_angezeigt", Feldart.Anzeige),
-            ("spaltenrechte", Feldart.Anzeige));
+            ("nicht_angezeigt", Feldart.Nurlesen),
+            ("spaltenrechte", Feldart.Nurlesen));
 
     /// <summary>
     /// Die Seite: das Raster der vergebenen Rechte des Prinzipals (leer ohne Prinzipal), die Liste
@@ -57,7 +57,7 @@ internal static class SicherheitBerechtigungen
         List<IReadOnlyList<string>> moeglich = [];
         List<IReadOnlyList<string>> zeilen = [];
         int unbekannt = 0, mehrere = 0, spalten = 0;
-        bool erlaubt = k.Faehigkeiten.Hat(Faehigkeit.BerechtigungenFein);
+        bool erlaubt = k.Faehigkeiten.Hat(Faehigkeit.Berechtigungen);
         if (erlaubt)
         {
             moeglich = await MoeglicheRechteAsync(k, server ? ServerKlassen : DatenbankKlassen, ct).ConfigureAwait(false);
@@ -403,7 +403,7 @@ internal static class SicherheitBerechtigungen
             return;
         // The capability is only demanded once a change is present, and it is demanded before any
         // rows are parsed.
-        Sicherheit.Verlange(k, Faehigkeit.BerechtigungenFein);
+        Sicherheit.Verlange(k, Faehigkeit.Berechtigungen);
         string[] klassen = server ? ServerKlassen : DatenbankKlassen;
         List<Zeile> nachher = LiesZeilen(feld, ursprung: false, klassen);
         Dictionary<string, Zeile> alt = new(StringComparer.Ordinal);
@@ -465,7 +465,7 @@ internal static class SicherheitBerechtigungen
         // DENY needs a capability of its own on top of BerechtigungenFein. The check runs before
         // the statement is built, so a refused DENY writes nothing.
         if (nachher == Zustand.Verweigert)
-            Sicherheit.Verlange(k, Faehigkeit.BerechtigungVerweigern);
+            Sicherheit.Verlange(k, Faehigkeit.Verweigern);
         // SERVER and DATABASE permissions take no ON clause. Every other class is written as
         // Klasse::Element, for example OBJECT::[dbo].[T].
         string ziel = z.Klasse is "SERVER" or "DATABASE" ? string.Empty : " ON " + z.Klasse + "::" + z.Element;
@@ -489,7 +489,7 @@ internal static class SicherheitBerechtigungen
             b.AufServerebene();
         // Only restricting changes are placed in the VoreilendAendernd phase; all others go into
         // the normal phase.
-        b.Anweisung(anweisung, Schraenkt(vorher, nachher) ? Skriptphase.VoreilendAendernd : Skriptphase.Normal);
+        b.Anweisung(anweisung, Schraenkt(vorher, nachher) ? Skriptphase.Einschraenkend : Skriptphase.Erweiternd);
         // Rechte auf Spalten zeigt der Dialog nicht; ein Recht auf Tabellenebene ersetzt sie.
         if (spalten && z.Klasse == "OBJECT")
             b.Hinweise.Add($"Auf {z.Element} können Spaltenrechte liegen, die der Dialog nicht zeigt: {z.Recht} auf Tabellenebene löscht die Spaltenrechte {z.Recht} dieses Objekts.");

@@ -52,7 +52,7 @@ internal static class Sicherung
     {
         // The right is checked here and again when the dialog is applied, because the apply step
         // can receive a model that did not pass through this dialog.
-        Sicherheit.Verlange(k, Faehigkeit.DatenbankSichern);
+        Sicherheit.Verlange(k, Faehigkeit.Sicherung);
         if (knoten.Art != Datenbank)
             throw new NotSupportedException($"Für {knoten.Art} gibt es den Dialog Sichern nicht.");
         var db = knoten.Objekt?.Datenbank;
@@ -87,7 +87,7 @@ internal static class Sicherung
             ? Dialoge.Auswahl("komprimierung", "Komprimierung", ServerVorgabe, KompressionenListe)
             : new Dialogfeld("komprimierung", "Komprimierung", Auswahl, ServerVorgabe, ServerVorgabe, KompressionenListe,
                 Gesperrt: true, Grund: "Diese Ausgabe des Servers unterstützt keine Komprimierung von Sicherungen");
-        return new Dialogmodell(Dialogart.Vorbereitung, "Datenbank sichern – " + db, knoten, new[]
+        return new Dialogmodell(Dialogart.Sichern, "Datenbank sichern – " + db, knoten, new[]
         {
             new Dialogseite("allgemein", "Allgemein", new[]
             {
@@ -129,7 +129,7 @@ internal static class Sicherung
     internal static ValueTask<Aenderungsskript> AnwendenAsync(Sitzungskontext k, Dialogmodell m, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        Sicherheit.Verlange(k, Faehigkeit.DatenbankSichern);
+        Sicherheit.Verlange(k, Faehigkeit.Sicherung);
         var knoten = m.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(m));
         if (knoten.Art != Datenbank)
             throw new ArgumentException($"Das Dialogmodell bezieht sich auf {knoten.Art}; sichern lässt sich nur eine Datenbank.", nameof(m));

@@ -43,7 +43,7 @@ internal static class Skripte
         || skript == (skalar ? Skriptart.Ausfuehren : Skriptart.Auswaehlen),
       Knotenart.Trigger => rechner || skript == Skriptart.Aendern,
       Knotenart.Datenbank or Knotenart.Schema or Knotenart.Index or Knotenart.Synonym or Knotenart.Sequenz
-        or Knotenart.Datentyp or Knotenart.Anmeldung or Knotenart.Verbindungsserver or Knotenart.Benutzer
+        or Knotenart.Typ or Knotenart.Anmeldung or Knotenart.Verbindungsserver or Knotenart.Benutzer
         or Knotenart.Rolle => rechner,
       _ => false,
     };

@@ -21,9 +21,9 @@ internal static class SkripteModule
 
   private static string ObjektartName(Knotenart art) => art switch
   {
-    Knotenart.Ansicht => "View",
-    Knotenart.GespeicherteProzedur => "StoredProcedure",
-    Knotenart.BenutzerdefinierteFunktion => "UserDefinedFunction",
+    Knotenart.Sicht => "View",
+    Knotenart.Prozedur => "StoredProcedure",
+    Knotenart.Funktion => "UserDefinedFunction",
     _ => "Trigger",
   };
 
@@ -33,10 +33,10 @@ internal static class SkripteModule
   /// </summary>
   private static string Typen(Knotenart art) => art switch
   {
-    Knotenart.Ansicht => "'V'",
+    Knotenart.Sicht => "'V'",
     // T-SQL-, CLR-, Replikationsfilter- und erweiterte Prozeduren.
-    Knotenart.GespeicherteProzedur => "'P', 'PC', 'RF', 'X'",
-    Knotenart.BenutzerdefinierteFunktion => "'FN', 'IF', 'TF', 'FS', 'FT', 'AF'",
+    Knotenart.Prozedur => "'P', 'PC', 'RF', 'X'",
+    Knotenart.Funktion => "'FN', 'IF', 'TF', 'FS', 'FT', 'AF'",
     _ => "'TR', 'TA'",
   };
 
@@ -397,7 +397,7 @@ internal static class SkripteModule
         parameter.Add(eintrag);
     }
 
-    if (art == Knotenart.GespeicherteProzedur)
+    if (art == Knotenart.Prozedur)
     {
       Skripte.Kopf(b, "StoredProcedure", z.Zweiteilig, zeit);
       Ausfuehren(b, z, parameter);
@@ -407,7 +407,7 @@ internal static class SkripteModule
       Skripte.Kopf(b, "UserDefinedFunction", z.Zweiteilig, zeit);
       // SELECT produces the scalar form; any other script type produces the table form, with the
       // column list read from the function.
-      if (skript == Skriptart.SELECT)
+      if (skript == Skriptart.Auswaehlen)
       {
         // Eine Tabellenwertfunktion steht nur in einer FROM-Klausel; eine Skalarfunktion nur in
         // einem Ausdruck. Die andere Abfrage läuft mit einer Meldung des Servers auf.

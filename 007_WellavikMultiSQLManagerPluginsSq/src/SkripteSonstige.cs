@@ -17,16 +17,16 @@ internal static class SkripteSonstige
     private static (string Kopf, string Schluessel) Art(Knotenart art) => art switch
     {
         Knotenart.Tabelle => ("Table", "TABLE"),
-        Knotenart.View => ("View", "VIEW"),
-        Knotenart.StoredProcedure => ("StoredProcedure", "PROCEDURE"),
-        Knotenart.UserDefinedFunction => ("UserDefinedFunction", "FUNCTION"),
+        Knotenart.Sicht => ("View", "VIEW"),
+        Knotenart.Prozedur => ("StoredProcedure", "PROCEDURE"),
+        Knotenart.Funktion => ("UserDefinedFunction", "FUNCTION"),
         Knotenart.Trigger => ("Trigger", "TRIGGER"),
-        Knotenart.Sequence => ("Sequence", "SEQUENCE"),
+        Knotenart.Sequenz => ("Sequence", "SEQUENCE"),
         Knotenart.Synonym => ("Synonym", "SYNONYM"),
-        Knotenart.UserDefinedType => ("UserDefinedType", "TYPE"),
+        Knotenart.Typ => ("UserDefinedType", "TYPE"),
         Knotenart.Schema => ("Schema", "SCHEMA"),
-        Knotenart.User => ("User", "USER"),
-        Knotenart.DatabaseRole => ("DatabaseRole", "ROLE"),
+        Knotenart.Benutzer => ("User", "USER"),
+        Knotenart.Rolle => ("DatabaseRole", "ROLE"),
         Knotenart.Datenbank => ("Database", "DATABASE"),
         Knotenart.Anmeldung => ("Login", "LOGIN"),
         Knotenart.Serverrolle => ("ServerRole", "SERVER ROLE"),
@@ -61,11 +61,11 @@ internal static class SkripteSonstige
                 Skripte.Kopf(b, kopf, TsqlText.Klammer(z.S), zeit);
                 b.Append("DROP SCHEMA IF EXISTS ").Append(TsqlText.Klammer(z.S)).Append("\r\n").Append("GO\r\n");
                 return;
-            case Knotenart.User:
+            case Knotenart.Benutzer:
                 Skripte.Kopf(b, kopf, TsqlText.Klammer(z.N), zeit);
                 b.Append("DROP USER IF EXISTS ").Append(TsqlText.Klammer(z.N)).Append("\r\n").Append("GO\r\n");
                 return;
-            case Knotenart.DatabaseRole:
+            case Knotenart.Rolle:
                 // A fixed database role is refused before any text is written.
                 if (await IstFesteDatenbankrolleAsync(k, z, ct).ConfigureAwait(false))
                     throw new InvalidOperationException("Die Datenbankrolle " + TsqlText.Klammer(z.N) + " ist fest und lässt sich nicht löschen.");
@@ -137,12 +137,12 @@ internal static class SkripteSonstige
     {
         Knotenart.Datenbank => DatenbankAsync(b, k, z, zeit, ct),
         Knotenart.Index => IndexAsync(b, k, z, zeit, ct),
-        Knotenart.Sequence => SequenzAsync(b, k, z, zeit, ct),
+        Knotenart.Sequenz => SequenzAsync(b, k, z, zeit, ct),
         Knotenart.Synonym => SynonymAsync(b, k, z, zeit, ct),
-        Knotenart.UserDefinedType => TypAsync(b, k, z, zeit, ct),
+        Knotenart.Typ => TypAsync(b, k, z, zeit, ct),
         Knotenart.Schema => SchemaAsync(b, k, z, zeit, ct),
-        Knotenart.User => BenutzerAsync(b, k, z, zeit, ct),
-        Knotenart.DatabaseRole => RolleAsync(b, k, z, zeit, ct),
+        Knotenart.Benutzer => BenutzerAsync(b, k, z, zeit, ct),
+        Knotenart.Rolle => RolleAsync(b, k, z, zeit, ct),
         Knotenart.Anmeldung => AnmeldungAsync(b, k, z, zeit, ct),
         Knotenart.Serverrolle => ServerrolleAsync(b, k, z, zeit, ct),
         _ => throw new NotSupportedException($"Für {art} gibt es kein Erstellen-Skript.")

@@ -57,12 +57,12 @@ internal static partial class SkripteTabelle
         List<Spalte> schreibbar = spalten.FindAll(Beschreibbar);
         switch (skript)
         {
-            case Skriptart.AuswahlZu:
+            case Skriptart.Auswaehlen:
                 b.Append("SELECT ").Append(Auswahlliste(spalten)).Append("\r\n")
                  .Append("  FROM ").Append(z.Zweiteilig).Append("\r\n");
                 break;
 
-            case Skriptart.EinfuegenZu:
+            case Skriptart.Einfuegen:
                 b.Append("INSERT INTO ").Append(z.Zweiteilig).Append("\r\n");
                 // With no writable column INSERT needs DEFAULT VALUES, since an empty column list
                 // is invalid.

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Wellavik.Data.Ksql;
 using Wellavik.Data.Tds;
 using Wellavik.MultiSQLManager.Core;
 
@@ -52,7 +51,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
 
     public PluginInfo Info => InfoWert;
 
-    private static readonly PluginInfo InfoWert = new("sqlserver", "SQL Server / WellavikSQL", "Wellavik.Data.Ksql", Standardport, "T-SQL");
+    private static readonly PluginInfo InfoWert = new("sqlserver", "SQL Server / WellavikSQL", "Wellavik.Data.Tds", Standardport, "T-SQL");
 
     /// <summary>
     /// Setzt das Profil zur Verbindungszeichenfolge zusammen. Bilden die Felder
@@ -84,22 +83,22 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         // for example an integer cast to the enum, is rejected.
         switch (profil.Anmeldeart)
         {
-            case Anmeldeart.Integriert:
+            case Anmeldeart.Windows:
                 zeichenfolge.IntegratedSecurity = true;
                 break;
-            case Anmeldeart.Microsoft:
+            case Anmeldeart.EntraIntegriert:
                 zeichenfolge.AuthenticationMethod = TdsAuthentication.ActiveDirectoryIntegrated;
                 break;
-            case Anmeldeart.Passwort:
+            case Anmeldeart.EntraKennwort:
                 zeichenfolge.AuthenticationMethod = TdsAuthentication.ActiveDirectoryPassword;
                 break;
-            case Anmeldeart.Browser:
+            case Anmeldeart.EntraInteraktiv:
                 zeichenfolge.AuthenticationMethod = TdsAuthentication.ActiveDirectoryInteractive;
                 break;
             case Anmeldeart.Zugriffstoken:
                 zeichenfolge.AuthenticationMethod = TdsAuthentication.AccessToken;
                 break;
-            case Anmeldeart.SqlServer:
+            case Anmeldeart.Kennwort:
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(profil), "Unbekannte Anmeldeart.");
@@ -107,7 +106,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
 
         // Bei integrierter Anmeldung bleiben Benutzer und Kennwort außen vor:
         // sonst entstünde die mehrdeutige Mischung (UID samt Integrated Security).
-        if (profil.Anmeldeart is not Anmeldeart.Integriert)
+        if (profil.Anmeldeart is not Anmeldeart.Windows)
         {
             // Empty user or password stays unset rather than being written as an empty value.
             if (!string.IsNullOrEmpty(profil.Benutzer))
@@ -168,7 +167,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         PruefeFeld(geprueft.InitialCatalog.Length > 0, schluessel, wert, profil.Datenbank, "Datenbank", profil);
         // With integrated sign-in the user field counts as absent, so any non-empty User ID option
         // is rejected.
-        PruefeFeld(geprueft.UserID.Length > 0, schluessel, wert, profil.Anmeldeart is Anmeldeart.Integriert ? null : profil.Benutzer, "Benutzer", profil);
+        PruefeFeld(geprueft.UserID.Length > 0, schluessel, wert, profil.Anmeldeart is Anmeldeart.Windows ? null : profil.Benutzer, "Benutzer", profil);
         // The profile has no failover field, so any non-empty Failover Partner is rejected. An
         // empty value still passes.
         PruefeFeld(geprueft.FailoverPartner.Length > 0, schluessel, wert, null, "Failover Partner", profil);
@@ -235,16 +234,16 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         // Read from the finished string, so the values reflect options and the switch together.
         var verfahren = zeichenfolge.AuthenticationMethod;
         var integriert = zeichenfolge.IntegratedSecurity;
-        // Example: Anmeldeart.Passwort with the option "Authentication=ActiveDirectoryPassword"
-        // passes. The same option under Anmeldeart.SqlServer is rejected.
+        // Example: Anmeldeart.EntraKennwort with the option "Authentication=ActiveDirectoryPassword"
+        // passes. The same option under Anmeldeart.Kennwort is rejected.
         var passt = profil.Anmeldeart switch
         {
-            Anmeldeart.Integriert => integriert && verfahren is TdsAuthentication.NotSpecified,
+            Anmeldeart.Windows => integriert && verfahren is TdsAuthentication.NotSpecified,
             // SQL-Anmeldung: kein Verfahren oder das SQL-Kennwortverfahren.
-            Anmeldeart.SqlServer => !integriert && verfahren is (TdsAuthentication.NotSpecified or TdsAuthentication.SqlPassword),
-            Anmeldeart.Microsoft => !integriert && verfahren is TdsAuthentication.ActiveDirectoryIntegrated,
-            Anmeldeart.Passwort => !integriert && verfahren is TdsAuthentication.ActiveDirectoryPassword,
-            Anmeldeart.Browser => !integriert && verfahren is TdsAuthentication.ActiveDirectoryInteractive,
+            Anmeldeart.Kennwort => !integriert && verfahren is (TdsAuthentication.NotSpecified or TdsAuthentication.SqlPassword),
+            Anmeldeart.EntraIntegriert => !integriert && verfahren is TdsAuthentication.ActiveDirectoryIntegrated,
+            Anmeldeart.EntraKennwort => !integriert && verfahren is TdsAuthentication.ActiveDirectoryPassword,
+            Anmeldeart.EntraInteraktiv => !integriert && verfahren is TdsAuthentication.ActiveDirectoryInteractive,
             Anmeldeart.Zugriffstoken => !integriert && verfahren is TdsAuthentication.AccessToken,
             _ => false,
         };
@@ -254,7 +253,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         }
         // User ID neben integrierter Anmeldung ist eine mehrdeutige Mischung;
         // sonst muss sie dem Benutzer des Profils gleichen.
-        if (profil.Anmeldeart is Anmeldeart.Integriert
+        if (profil.Anmeldeart is Anmeldeart.Windows
             ? zeichenfolge.UserID.Length > 0
             : profil.Benutzer is { Length: > 0 } benutzer && !string.Equals(zeichenfolge.UserID, benutzer, StringComparison.OrdinalIgnoreCase))
         {
@@ -268,8 +267,8 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         // object exists.
         var zeichenfolge = BaueZeichenfolge(profil, kennwort);
         // Ohne Port in der Adresse gilt der Standardport.
-        zeichenfolge.DataSource = KsqlConnectionStringBuilder.WithDefaultPort(zeichenfolge.DataSource, Standardport);
-        return new KsqlConnection(zeichenfolge.ConnectionString);
+        zeichenfolge.DataSource = TdsConnectionStringBuilder.MitStandardport(zeichenfolge.DataSource, Standardport);
+        return new TdsConnection(zeichenfolge.ConnectionString);
     }
 
     public ValueTask<Faehigkeiten> ErkenneAsync(DbConnection verbindung, CancellationToken ct = default) => Erkennung.ErkenneAsync(verbindung, ct);
@@ -323,7 +322,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         var server = kontext.Faehigkeiten.Server;
         // A null reason allows the plan. Parse-only always works, and so does any server without
         // IstWellavikSql. With IstWellavikSql, the server must report the feature value "1".
-        return art is Planart.Geparst || !server.IstWellavikSql || server.Merkmale.TryGetValue("kuonensql_showplan", out var wert) && wert == "1" ? null : "Dieser WellavikSQL liefert im T-SQL-Zugang noch keinen Ausführungsplan (SET SHOWPLAN_XML und SET STATISTICS XML kommen mit WellavikSQL-Roadmap PR27.21a). Über den PostgreSQL- oder MariaDB-Zugang geht EXPLAIN.";
+        return art is Planart.Analysieren || !server.IstWellavikSql || server.Merkmale.TryGetValue("kuonensql_showplan", out var wert) && wert == "1" ? null : "Dieser WellavikSQL liefert im T-SQL-Zugang noch keinen Ausführungsplan (SET SHOWPLAN_XML und SET STATISTICS XML kommen mit WellavikSQL-Roadmap PR27.21a). Über den PostgreSQL- oder MariaDB-Zugang geht EXPLAIN.";
     }
 
     public Planlauf Plane(Sitzungskontext kontext, string text, Planart art)
@@ -331,7 +330,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         ArgumentNullException.ThrowIfNull(text);
         // Der Plan kommt über SET SHOWPLAN_XML, die Prüfung über SET PARSEONLY, sonst über SET STATISTICS XML;
         // der Schalter umschließt die Stapel des Texts.
-        var vorher = $"SET {art switch { Planart.Plan => "SHOWPLAN_XML", Planart.Geparst => "PARSEONLY", _ => "STATISTICS XML" }} ";
+        var vorher = $"SET {art switch { Planart.Geschaetzt => "SHOWPLAN_XML", Planart.Analysieren => "PARSEONLY", _ => "STATISTICS XML" }} ";
         // The switch gets its own batch because SQL Server requires SET SHOWPLAN_XML to stand
         // alone in its batch.
         var an = new Stapel(vorher + "ON", 1, 1);
@@ -423,19 +422,19 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         ArgumentNullException.ThrowIfNull(kontext);
         ArgumentNullException.ThrowIfNull(objekt);
         // Activity and agent nodes have their own script paths, whatever script kind is asked for.
-        if (objekt.Art == Knotenart.Aktivitaet)
+        if (objekt.Art == Knotenart.Prozess)
         {
             return Aktivitaet.SkriptAsync(kontext, objekt, art, ct);
         }
-        if (objekt.Art == Knotenart.Agent)
+        if (objekt.Art == Knotenart.Job)
         {
             // The clock goes along so generated scripts take their time from _zeit.
             return Agent.SkriptAsync(kontext, objekt, art, _zeit, ct);
         }
         return art switch
         {
-            Skriptart.AuswahlOeffnen => Befehlsbau.AuswahlTextAsync(kontext.Verbindung, objekt, 1000, ct),
-            Skriptart.AuswahlBinden => Befehlsbau.AuswahlTextAsync(kontext.Verbindung, objekt, 200, ct),
+            Skriptart.ErsteZeilen => Befehlsbau.AuswahlTextAsync(kontext.Verbindung, objekt, 1000, ct),
+            Skriptart.ZeilenBearbeiten => Befehlsbau.AuswahlTextAsync(kontext.Verbindung, objekt, 200, ct),
             _ => Skripte.ErzeugeAsync(kontext, objekt, art, _zeit, ct),
         };
     }

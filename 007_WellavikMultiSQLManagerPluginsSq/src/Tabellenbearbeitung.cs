@@ -88,7 +88,7 @@ internal static class Tabellenbearbeitung
         return liste;
     }
 
-    internal static readonly Core.SqlDialekt Dialekt = new(TsqlText.Klammer, Literal, Core.Zeilenbegrenzung.KeinKeyword, "DEFAULT VALUES");
+    internal static readonly Core.SqlDialekt Dialekt = new(TsqlText.Klammer, Literal, Core.Zeilenbegrenzung.Top, "DEFAULT VALUES");
 
     /// <summary>
     /// Schemata, Objekte und Spalten samt Datentyp aus der Informationsschemasicht;

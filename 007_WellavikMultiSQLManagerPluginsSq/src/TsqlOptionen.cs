@@ -37,7 +37,7 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
                     continue;
                 // Only "1" turns a switch on, and any other value writes OFF. Numbers and choices
                 // are appended as they stand, so LOCK_TIMEOUT -1 gives "SET LOCK_TIMEOUT -1;".
-                var anweisung = option.Art == Optionsart.EinAus
+                var anweisung = option.Art == Optionsart.Wahrheit
                     ? option.Text + (wert == "1" ? " ON;" : " OFF;")
                     : option.Text + " " + wert + ";";
                 switch (option.Schluessel)
@@ -88,45 +88,45 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
         internal static readonly IReadOnlyList<Abfrageoption> Liste =
         [
             new("ROWCOUNT", Allgemein, "SET ROWCOUNT", Optionsart.Zahl, "0",
-                Grenze: 0, Obergrenze: int.MaxValue,
-                Beschreibung: "Nach so vielen Zeilen endet eine Abfrage; 0 heisst ohne Grenze."),
+                Minimum: 0, Maximum: int.MaxValue,
+                Hilfe: "Nach so vielen Zeilen endet eine Abfrage; 0 heisst ohne Grenze."),
             new("TEXTSIZE", Allgemein, "SET TEXTSIZE", Optionsart.Zahl, int.MaxValue.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                Grenze: 0, Obergrenze: int.MaxValue,
-                Beschreibung: "Grösste Länge von varchar(max), nvarchar(max), varbinary(max), text und image in Bytes."),
+                Minimum: 0, Maximum: int.MaxValue,
+                Hilfe: "Grösste Länge von varchar(max), nvarchar(max), varbinary(max), text und image in Bytes."),
 
-            new("NOCOUNT", Erweitert, "SET NOCOUNT", Optionsart.EinAus, "0",
-                Beschreibung: "Keine Meldung „(n Zeilen betroffen)“."),
-            new("NOEXEC", Erweitert, "SET NOEXEC", Optionsart.EinAus, "0",
-                Beschreibung: "Abfragen nur übersetzen, nicht ausführen."),
-            new("PARSEONLY", Erweitert, "SET PARSEONLY", Optionsart.EinAus, "0",
-                Beschreibung: "Abfragen nur auf die Syntax prüfen."),
-            new("CONCAT_NULL_YIELDS_NULL", Erweitert, "SET CONCAT_NULL_YIELDS_NULL", Optionsart.EinAus, "1"),
-            new("ARITHABORT", Erweitert, "SET ARITHABORT", Optionsart.EinAus, "1",
-                Beschreibung: "Abbruch bei Überlauf und Division durch null."),
-            new("STATISTICS_TIME", Erweitert, "SET STATISTICS TIME", Optionsart.EinAus, "0",
-                Beschreibung: "Zeiten für Übersetzen und Ausführen als Meldung."),
-            new("STATISTICS_IO", Erweitert, "SET STATISTICS IO", Optionsart.EinAus, "0",
-                Beschreibung: "Lesevorgänge je Tabelle als Meldung."),
+            new("NOCOUNT", Erweitert, "SET NOCOUNT", Optionsart.Wahrheit, "0",
+                Hilfe: "Keine Meldung „(n Zeilen betroffen)“."),
+            new("NOEXEC", Erweitert, "SET NOEXEC", Optionsart.Wahrheit, "0",
+                Hilfe: "Abfragen nur übersetzen, nicht ausführen."),
+            new("PARSEONLY", Erweitert, "SET PARSEONLY", Optionsart.Wahrheit, "0",
+                Hilfe: "Abfragen nur auf die Syntax prüfen."),
+            new("CONCAT_NULL_YIELDS_NULL", Erweitert, "SET CONCAT_NULL_YIELDS_NULL", Optionsart.Wahrheit, "1"),
+            new("ARITHABORT", Erweitert, "SET ARITHABORT", Optionsart.Wahrheit, "1",
+                Hilfe: "Abbruch bei Überlauf und Division durch null."),
+            new("STATISTICS_TIME", Erweitert, "SET STATISTICS TIME", Optionsart.Wahrheit, "0",
+                Hilfe: "Zeiten für Übersetzen und Ausführen als Meldung."),
+            new("STATISTICS_IO", Erweitert, "SET STATISTICS IO", Optionsart.Wahrheit, "0",
+                Hilfe: "Lesevorgänge je Tabelle als Meldung."),
             new("ISOLATION", Erweitert, "SET TRANSACTION ISOLATION LEVEL", Optionsart.Auswahl, "READ COMMITTED",
-                Zulaessig: Isolationsstufen),
+                Werte: Isolationsstufen),
             new("DEADLOCK_PRIORITY", Erweitert, "SET DEADLOCK_PRIORITY", Optionsart.Auswahl, "NORMAL",
-                Zulaessig: new[] { "LOW", "NORMAL", "HIGH" }),
+                Werte: new[] { "LOW", "NORMAL", "HIGH" }),
             new("LOCK_TIMEOUT", Erweitert, "SET LOCK_TIMEOUT", Optionsart.Zahl, "-1",
-                Grenze: -1, Obergrenze: int.MaxValue,
-                Beschreibung: "Wartezeit auf eine Sperre in Millisekunden; -1 heisst ohne Grenze."),
+                Minimum: -1, Maximum: int.MaxValue,
+                Hilfe: "Wartezeit auf eine Sperre in Millisekunden; -1 heisst ohne Grenze."),
             new("QUERY_GOVERNOR_COST_LIMIT", Erweitert, "SET QUERY_GOVERNOR_COST_LIMIT", Optionsart.Zahl, "0",
-                Grenze: 0, Obergrenze: int.MaxValue,
-                Beschreibung: "Höchste geschätzte Kosten einer Abfrage; 0 heisst ohne Grenze."),
-            new("XACT_ABORT", Erweitert, "SET XACT_ABORT", Optionsart.EinAus, "0",
-                Beschreibung: "Bei einem Laufzeitfehler die ganze Transaktion zurücksetzen."),
-            new("IMPLICIT_TRANSACTIONS", Erweitert, "SET IMPLICIT_TRANSACTIONS", Optionsart.EinAus, "0"),
+                Minimum: 0, Maximum: int.MaxValue,
+                Hilfe: "Höchste geschätzte Kosten einer Abfrage; 0 heisst ohne Grenze."),
+            new("XACT_ABORT", Erweitert, "SET XACT_ABORT", Optionsart.Wahrheit, "0",
+                Hilfe: "Bei einem Laufzeitfehler die ganze Transaktion zurücksetzen."),
+            new("IMPLICIT_TRANSACTIONS", Erweitert, "SET IMPLICIT_TRANSACTIONS", Optionsart.Wahrheit, "0"),
 
-            new("QUOTED_IDENTIFIER", Ansi, "SET QUOTED_IDENTIFIER", Optionsart.EinAus, "1"),
-            new("ANSI_PADDING", Ansi, "SET ANSI_PADDING", Optionsart.EinAus, "1"),
-            new("ANSI_WARNINGS", Ansi, "SET ANSI_WARNINGS", Optionsart.EinAus, "1"),
-            new("ANSI_NULLS", Ansi, "SET ANSI_NULLS", Optionsart.EinAus, "1"),
-            new("ANSI_NULL_DFLT_ON", Ansi, "SET ANSI_NULL_DFLT_ON", Optionsart.EinAus, "1"),
-            new("CURSOR_CLOSE_ON_COMMIT", Ansi, "SET CURSOR_CLOSE_ON_COMMIT", Optionsart.EinAus, "0"),
+            new("QUOTED_IDENTIFIER", Ansi, "SET QUOTED_IDENTIFIER", Optionsart.Wahrheit, "1"),
+            new("ANSI_PADDING", Ansi, "SET ANSI_PADDING", Optionsart.Wahrheit, "1"),
+            new("ANSI_WARNINGS", Ansi, "SET ANSI_WARNINGS", Optionsart.Wahrheit, "1"),
+            new("ANSI_NULLS", Ansi, "SET ANSI_NULLS", Optionsart.Wahrheit, "1"),
+            new("ANSI_NULL_DFLT_ON", Ansi, "SET ANSI_NULL_DFLT_ON", Optionsart.Wahrheit, "1"),
+            new("CURSOR_CLOSE_ON_COMMIT", Ansi, "SET CURSOR_CLOSE_ON_COMMIT", Optionsart.Wahrheit, "0"),
         ];
     }
 }

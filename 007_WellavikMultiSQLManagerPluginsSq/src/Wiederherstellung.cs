@@ -291,10 +291,10 @@ internal static class Wiederherstellung
     internal static async ValueTask<Aenderungsskript> AnwendenAsync(Sitzungskontext k, Dialogmodell m, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        Sicherheit.Verlange(k, Faehigkeit.Wiederherstellen);
+        Sicherheit.Verlange(k, Faehigkeit.Wiederherstellung);
         var bezug = m.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(m));
         // Only database and backup-history nodes may open this dialog.
-        if (bezug.Art is not (Knotenart.Datenbank or Knotenart.Verlaufseintrag))
+        if (bezug.Art is not (Knotenart.Datenbank or Knotenart.Sicherungseintrag))
         {
             throw new ArgumentException($"Das Dialogmodell bezieht sich auf {bezug.Art}; wiederherstellen lässt sich eine Datenbank oder ein Eintrag des Sicherungsverlaufs.", nameof(m));
         }
@@ -617,19 +617,19 @@ internal static class Wiederherstellung
 
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
         .Seite("allgemein",
-            ("datenbank", Feldart.Ausloeser),
-            ("quelle", Feldart.MehrfachAuswahl),
-            ("verlaufseintrag", Feldart.Einzeiler),
-            ("datei", Feldart.Einzeiler),
-            ("position", Feldart.Zaehler),
-            ("zieldatenbank", Feldart.Einzeiler),
+            ("datenbank", Feldart.Nurlesen),
+            ("quelle", Feldart.Auswahl),
+            ("verlaufseintrag", Feldart.Text),
+            ("datei", Feldart.Text),
+            ("position", Feldart.Zahl),
+            ("zieldatenbank", Feldart.Text),
             ("verlauf", Feldart.Raster))
         .Seite("dateien",
             ("dateien", Feldart.Raster),
-            ("quellhinweis", Feldart.Ausloeser))
+            ("quellhinweis", Feldart.Nurlesen))
         .Seite("optionen",
-            ("ersetzen", Feldart.Abhaken),
-            ("zustand", Feldart.MehrfachAuswahl),
-            ("zeitpunkt", Feldart.Einzeiler),
-            ("hinweis", Feldart.Ausloeser));
+            ("ersetzen", Feldart.Wahrheit),
+            ("zustand", Feldart.Auswahl),
+            ("zeitpunkt", Feldart.Text),
+            ("hinweis", Feldart.Nurlesen));
 }

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.IO;
 using System.Text;
 using System.Text.Json;
-using Wellavik.Data.Ksql;
 using Wellavik.Data.Tds;
 using Wellavik.Data.Zugaenge;
 using Wellavik.Data.Zugaenge.Http;
@@ -37,7 +36,7 @@ internal static class Zugangssprachen
         // An unknown or missing dialect yields no commands.
         foreach (var (kennung, bezeichnung) in Sprachen(zugang.Merkmale?.GetValueOrDefault("dialekt")))
             liste.Add(new Befehl("sprache." + kennung, bezeichnung, new SprachabfrageZiel(kennung, anfangstext?.Invoke(kennung)),
-                Erreichbar: aktiv, UnerreichbarWeil: aktiv ? null : "Der Zugang ist nicht gestartet; einschalten in seinen Eigenschaften."));
+                Aktiv: aktiv, Grund: aktiv ? null : "Der Zugang ist nicht gestartet; einschalten in seinen Eigenschaften."));
     }
 
     /// <summary>Führt einen Stapel auf dem Zugang mit der gewählten Sprache aus.</summary>
