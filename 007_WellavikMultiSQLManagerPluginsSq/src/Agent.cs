@@ -424,6 +424,53 @@ internal static class Agent
         null => null,
     };
 
+    /// <summary>Der Verlaufsdialog eines Auftrags: die letzten <see cref="MaxVerlauf"/> Einträge aus
+    /// <c>msdb.dbo.sysjobhistory</c>, der neueste zuerst.</summary>
+    internal static async ValueTask<Dialogmodell> VerlaufAsync(Sitzungskontext k, Knoten knoten, CancellationToken ct)
+    {
+        Sicherheit.Verlange(k, Faehigkeit.AgentJobs);
+        if (knoten.Art != Knotenart.Job || Name(knoten) is not { } name)
+        {
+            throw new ArgumentException($"Dem Knoten \"{knoten.Kennung}\" fehlt der Name des Auftrags.", nameof(knoten));
+        }
+
+        var zeilen = new List<IReadOnlyList<string>>();
+        await using (var befehl = k.Verbindung.CreateCommand())
+        {
+            befehl.CommandText =
+                "SELECT TOP (@max) h.run_date, h.run_time, h.step_id, h.step_name, h.run_status, h.run_duration, h.message " +
+                "FROM msdb.dbo.sysjobhistory AS h JOIN msdb.dbo.sysjobs AS j ON j.job_id = h.job_id " +
+                "WHERE j.name = @n ORDER BY h.instance_id DESC";
+            var max = befehl.CreateParameter();
+            max.ParameterName = "@max";
+            max.Value = MaxVerlauf;
+            befehl.Parameters.Add(max);
+            var n = befehl.CreateParameter();
+            n.ParameterName = "@n";
+            n.Value = name;
+            befehl.Parameters.Add(n);
+            await using var leser = await befehl.ExecuteReaderAsync(ct).ConfigureAwait(false);
+            while (await leser.ReadAsync(ct).ConfigureAwait(false))
+            {
+                var w = new object?[7];
+                for (var i = 0; i < w.Length && i < leser.FieldCount; i++)
+                {
+                    w[i] = leser.IsDBNull(i) ? null : leser.GetValue(i);
+                }
+                zeilen.Add([
+                    Zeitpunkt(Skripte.Zahl(w[0]), Skripte.Zahl(w[1])) ?? "",
+                    Skripte.Zahl(w[2])?.ToString(CultureInfo.InvariantCulture) ?? "",
+                    Skripte.Text(w[3], 128) ?? "",
+                    Status(Skripte.Zahl(w[4])) ?? "",
+                    Dauer(Skripte.Zahl(w[5])) ?? "",
+                    Skripte.Text(w[6], 4000) ?? "",
+                ]);
+            }
+        }
+
+        return VerlaufModell(knoten, name, zeilen, "Der Verlauf ist nur zu lesen.");
+    }
+
     internal static Dialogmodell VerlaufModell(Knoten knoten, string name,
         IReadOnlyList<IReadOnlyList<string>> zeilen, string grund)
     {

@@ -256,9 +256,9 @@ internal static class Aktivitaet
         var text = Dialogfeld.RasterText(zeilen);
         return new(kennung, beschriftung, Feldart.Raster, text, text)
         {
-            Listenspalten = spalten,
-            Listenzeilen = zeilen,
-            Nurlesen = true,
+            Rasterspalten = spalten,
+            Rasterzeilen = zeilen,
+            Gesperrt = true,
             Grund = grund,
         };
     }

@@ -217,7 +217,7 @@ internal static class Baum
             await using var leser = await befehl.ExecuteReaderAsync(ct).ConfigureAwait(false);
             if (await leser.ReadAsync(ct).ConfigureAwait(false))
             {
-                benutzer = Leserhilfen.Text(leser, 0, leser.FieldCount);
+                benutzer = Leserhilfen.Text(leser, 0, leser.FieldCount, 512);
             }
         }
         catch (Exception ausnahme) when (ausnahme is System.Data.Common.DbException or InvalidOperationException)

@@ -178,7 +178,7 @@ internal static class BaumSicherheit
         // The load runs in the context of the named database, and only the node list of the result
         // is returned.
         return (await BaumKataloge.LadeVerpacktAsync(
-            verbindung, datenbank, DatenbankAbfrage(art, datenbank), zeile, ct).ConfigureAwait(false)).Knoten;
+            verbindung, datenbank, DatenbankAbfrage(art, datenbank), zeile, ct).ConfigureAwait(false)).Eintraege;
     }
 
     private static Knoten? Prinzipal(DbDataReader l, int n, Knotenart art, string vorsatz, string datenbank)
@@ -266,7 +266,7 @@ internal static class BaumSicherheit
                 return new Knoten(Knotenart.Job, "agent/job:" + BaumKataloge.Kennungsteil(kennung),
                     name, new Objektname(null, null, name), false, Untertitel: aktiv ? null : "deaktiviert", Merkmale: merkmale);
             },
-            ct).ConfigureAwait(false)).Knoten;
+            ct).ConfigureAwait(false)).Eintraege;
     }
 
     #endregion

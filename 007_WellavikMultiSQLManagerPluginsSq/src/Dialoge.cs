@@ -36,9 +36,19 @@ internal static class Dialoge
             return await Agent.VerlaufAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
 
-        if (art is Dialogart.Entwerfen or Dialogart.Entwerfen)
+        if (art == Dialogart.Entwerfen || art == Dialogart.Neu && knoten.Art == Knotenart.Tabellenordner)
         {
             return await Designer.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
+        }
+
+        if (art == Dialogart.Neu && knoten.Art == Knotenart.Datenbankordner)
+        {
+            return await NeueDatenbank.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
+        }
+
+        if (art == Dialogart.Loeschen)
+        {
+            return await Loeschdialog.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
         }
 
         if (art == Dialogart.Sichern)
@@ -95,9 +105,19 @@ internal static class Dialoge
             return Agent.VerlaufAnwenden(geaendert);
         }
 
-        if (geaendert.Art is Dialogart.Entwerfen or Dialogart.Entwerfen)
+        if (geaendert.Art == Dialogart.Entwerfen || geaendert.Art == Dialogart.Neu && geaendert.Bezug?.Art == Knotenart.Tabellenordner)
         {
             return await Designer.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
+        }
+
+        if (geaendert.Art == Dialogart.Neu && geaendert.Bezug?.Art == Knotenart.Datenbankordner)
+        {
+            return await NeueDatenbank.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
+        }
+
+        if (geaendert.Art == Dialogart.Loeschen)
+        {
+            return await Loeschdialog.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
         }
 
         if (geaendert.Art == Dialogart.Sichern)

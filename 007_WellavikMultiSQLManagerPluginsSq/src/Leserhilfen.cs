@@ -16,6 +16,12 @@ internal static class Leserhilfen
     /// </summary>
     private const int MaxDatum = 64;
 
+    /// <summary>Die vier Spalten von sys.kuonensql_zugang: Dialekt, ob aktiv, Port und TLS.</summary>
+    internal const string Vier = "dialekt, aktiv, port, tls";
+
+    /// <summary>Die Spaltenzahl des Lesers.</summary>
+    internal static int Spalten(DbDataReader leser) => leser.FieldCount;
+
     /// <summary>Ein Text aus einer Spalte; <see langword="null"/> bei NULL, bei einem leeren oder einem zu langen Text.</summary>
     internal static string? Text(DbDataReader leser, int spalte, int spalten, int max)
     {
@@ -40,7 +46,11 @@ internal static class Leserhilfen
 
     /// <summary>Ein Text, mit Pünktchen gekürzt, wenn er länger als die Anzeige ist; <see langword="null"/> bei NULL.</summary>
     /// <param name="markieren">Hängt an, dass ein Text gekürzt worden ist.</param>
-    internal static string? TextGekuerzt(DbDataReader leser, int spalte, int spalten, int max, bool markieren = true)
+    /// <param name="kuerze">Ohne Kürzen kommt der Text ganz zurück.</param>
+    /// <param name="zeilenumbruch">Zeilenumbrüche werden zu Leerzeichen, der Text steht auf einer Zeile.</param>
+    /// <param name="sauberziehen">Die Grenze zerreißt kein Ersatzzeichenpaar.</param>
+    internal static string? TextGekuerzt(DbDataReader leser, int spalte, int spalten, int max, bool markieren = true,
+        bool kuerze = true, bool zeilenumbruch = false, bool sauberziehen = true)
     {
         if (spalte >= spalten || leser.IsDBNull(spalte))
         {
@@ -50,7 +60,12 @@ internal static class Leserhilfen
         try
         {
             string? wert = Convert.ToString(leser.GetValue(spalte), CultureInfo.InvariantCulture);
-            if (wert is null || wert.Length <= max)
+            if (zeilenumbruch && wert is not null)
+            {
+                wert = wert.Replace("\r\n", " ", StringComparison.Ordinal).Replace('\r', ' ').Replace('\n', ' ');
+            }
+
+            if (wert is null || wert.Length <= max || !kuerze)
             {
                 return wert;
             }
@@ -61,7 +76,7 @@ internal static class Leserhilfen
 
             // Eine Grenze, die ein Ersatzzeichenpaar zerreißt, ließe eine halbe Hoch-
             // Ersatzeinheit liegen.
-            if (ende > 0 && char.IsHighSurrogate(wert[ende - 1]))
+            if (sauberziehen && ende > 0 && char.IsHighSurrogate(wert[ende - 1]))
             {
                 // The result is then one character shorter than max.
                 ende--;

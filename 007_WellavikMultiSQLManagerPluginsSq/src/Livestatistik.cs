@@ -47,6 +47,15 @@ internal static class Livestatistik
         return null;
     }
 
+    /// <summary>Die Nummer der eigenen Sitzung (<c>@@SPID</c>); <see langword="null"/>, wenn der Server keine nennt.</summary>
+    internal static async ValueTask<int?> SitzungsnummerAsync(DbConnection verbindung, CancellationToken ct)
+    {
+        await using var befehl = verbindung.CreateCommand();
+        befehl.CommandText = "SELECT @@SPID";
+        var wert = await befehl.ExecuteScalarAsync(ct).ConfigureAwait(false);
+        return wert is null or DBNull ? null : Convert.ToInt32(wert, CultureInfo.InvariantCulture);
+    }
+
     /// <summary>
     /// Die Pläne der laufenden Abfrage einer Sitzung; lehnt der Server die Anfrage ab, steht
     /// seine Meldung als Plan in der Liste. <paramref name="sitzung"/> liegt zwischen 1 und 32767.

@@ -156,7 +156,7 @@ internal static class SicherheitAnmeldung
 
         if (neu) {
             var allgemein = new Dialogseite("allgemein", "Allgemein", new[] {
-                Dialoge.Textfeld("name", "Name", pflicht: true),
+                Dialoge.Textfeld("name", "Name", "", pflicht: true),
                 new Dialogfeld("art", "Art", Feldart.Auswahl, "SQL", "SQL", Arten),
                 kennwort, bestaetigung,
                 Dialoge.Schalter("muss_aendern", "Benutzer muss das Kennwort bei der nächsten Anmeldung ändern", "0"),
@@ -164,11 +164,11 @@ internal static class SicherheitAnmeldung
                 Dialoge.Schalter("ablauf", "Kennwortablauf erzwingen", "1"),
                 Dialoge.Auswahl("standarddatenbank", "Standarddatenbank", "master", Mit(datenbanken, "master")),
                 Dialoge.Auswahl("standardsprache", "Standardsprache", StandardSprache, [StandardSprache, .. sprachen])});
-            var rollen = new Dialogseite("serverrollen", "Serverrollen", alleRollen.Select(r => Dialoge.Schalter(VorsatzRolle + r, r, "0")).ToArray());
-            var zuordnung = ZuordnungSeite([]);
-            var status = StatusSeite("Erteilen", aktiviert: true);
-            var neuSicherheit = await SicherheitBerechtigungen.SeiteAsync(k, neu: true, null, null, ct).ConfigureAwait(false);
-            return new Dialogmodell(Dialogart.Neu, "Neue Anmeldung", knoten, [allgemein, rollen, zuordnung, status, neuSicherheit]);
+            var neuRollen = new Dialogseite("serverrollen", "Serverrollen", alleRollen.Select(r => Dialoge.Schalter(VorsatzRolle + r, r, "0")).ToArray());
+            var neuZuordnung = ZuordnungSeite([]);
+            var neuStatus = StatusSeite("Erteilen", aktiviert: true);
+            var neuSicherheit = await SicherheitBerechtigungen.SeiteAsync(k, server: true, null, null, ct).ConfigureAwait(false);
+            return new Dialogmodell(Dialogart.Neu, "Neue Anmeldung", knoten, [allgemein, neuRollen, neuZuordnung, neuStatus, neuSicherheit]);
         }
 
         var name = knoten.Objekt?.Name;
@@ -220,7 +220,7 @@ internal static class SicherheitAnmeldung
         var seitenZuordnung = ZuordnungSeite(zuordnung);
         // A NULL or 0 in is_disabled counts as enabled.
         var status = StatusSeite(verweigert ? "Verweigern" : "Erteilen", aktiviert: Skripte.Zahl(Dialoge.Zelle(z, 2)) is null or 0);
-        var sicherheit = await SicherheitBerechtigungen.SeiteAsync(k, neu: true, null, name, ct).ConfigureAwait(false);
+        var sicherheit = await SicherheitBerechtigungen.SeiteAsync(k, server: true, null, name, ct).ConfigureAwait(false);
         return new Dialogmodell(Dialogart.Eigenschaften, $"Anmeldungseigenschaften – {name}", knoten, [eigenschaften, rollen, seitenZuordnung, status, sicherheit]);
     }
 
@@ -229,7 +229,7 @@ internal static class SicherheitAnmeldung
         // Value and original get the same text, so an untouched raster does not count as changed.
         var text = Dialogfeld.RasterText(zeilen);
         return new Dialogseite("zuordnung", "Benutzerzuordnung",
-            new Dialogfeld("zuordnung", "Zuordnung zu Datenbanken", Feldart.Raster, text, text, null, null, null, false, false, null, Zuordnungskopf, zeilen));
+            [new Dialogfeld("zuordnung", "Zuordnung zu Datenbanken", Feldart.Raster, text, text, null, null, null, false, false, null, Zuordnungskopf, zeilen)]);
     }
 
     private static Dialogseite StatusSeite(string verbindung, bool aktiviert) => new("status", "Status", new[] {
@@ -383,13 +383,13 @@ internal static class SicherheitAnmeldung
             if (aktiviert is not null && !Dialoge.Wahrheit(aktiviert)) b.Anweisung("ALTER LOGIN " + login + " DISABLE", Skriptphase.Einschraenkend);
             foreach (var (rolle, aktiv, _) in rollen)
                 if (aktiv) b.Anweisung("ALTER SERVER ROLE " + TsqlText.Klammer(rolle) + " ADD MEMBER " + login, Skriptphase.Erweiternd);
-            SicherheitBerechtigungen.Anweisungen(k, felder, neu: true, null, name, b);
+            SicherheitBerechtigungen.Anweisungen(k, felder, server: true, null, name, b);
             if (zuordnung is not null)
                 foreach (var e in LiesZuordnung(zuordnung, ursprung: false)) NeuerBenutzer(b, e, login);
         }
         else {
             Aendern(felder, b, name, login, rollen);
-            SicherheitBerechtigungen.Anweisungen(k, felder, neu: true, null, name, b);
+            SicherheitBerechtigungen.Anweisungen(k, felder, server: true, null, name, b);
             // The mapping is compared and scripted only when the raster was edited.
             if (zuordnung is not null && Sicherheit.RasterGeaendert(zuordnung)) ZuordnungAendern(zuordnung, b, login);
         }

@@ -80,20 +80,20 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
 
             if (neu)
             {
-                Dialogseite allgemein = new("allgemein", "Allgemein", new[]
+                Dialogseite neuAllgemein = new("allgemein", "Allgemein", new[]
                 {
                     Dialoge.Textfeld("name", "Name", null, true),
                     new Dialogfeld("art", "Art", Feldart.Auswahl, MitAnmeldung, MitAnmeldung, Arten),
-                    Dialoge.Textfeld("anmeldung", "Anmeldung"),
+                    Dialoge.Textfeld("anmeldung", "Anmeldung", ""),
                     Dialoge.Textfeld("standardschema", "Standardschema", "dbo"),
                 });
                 // A new user starts with every schema and role switch off.
-                Dialogseite besessen = new("schemas", "Besessene Schemas",
+                Dialogseite neuBesessen = new("schemas", "Besessene Schemas",
                     [.. schemas.Select(s => Dialoge.Schalter(VorsatzSchema + s, s, "0"))]);
-                Dialogseite rollenSeite = new("rollen", "Mitglied von",
+                Dialogseite neuRollen = new("rollen", "Mitglied von",
                     [.. rollen.Select(r => Dialoge.Schalter(VorsatzRolle + r, r, "0"))]);
-                Dialogseite sicherheit = await SicherheitBerechtigungen.SeiteAsync(k, false, db, null, ct).ConfigureAwait(false);
-                return new Dialogmodell(Dialogart.Neu, "Neuer Benutzer", knoten, new[] { allgemein, besessen, rollenSeite, sicherheit });
+                Dialogseite neuSicherheit = await SicherheitBerechtigungen.SeiteAsync(k, false, db, null, ct).ConfigureAwait(false);
+                return new Dialogmodell(Dialogart.Neu, "Neuer Benutzer", knoten, new[] { neuAllgemein, neuBesessen, neuRollen, neuSicherheit });
             }
 
             // Only an existing user with a name can be edited; without a name no query is built.

@@ -30,19 +30,19 @@ internal static class Sicherung
 
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
         .Seite("allgemein",
-            ("datenbank", Freitext),
-            ("wiederherstellungsmodell", Freitext),
+            ("datenbank", Nurlesen),
+            ("wiederherstellungsmodell", Nurlesen),
             ("art", Auswahl),
-            ("protokollsicherung", Freitext),
-            ("ziel", DateipfadSpeichern))
+            ("protokollsicherung", Nurlesen),
+            ("ziel", Text))
         .Seite("optionen",
-            ("nur_kopie", Kippschalter),
-            ("ueberschreiben", Kippschalter),
-            ("pruefsumme", Kippschalter),
+            ("nur_kopie", Wahrheit),
+            ("ueberschreiben", Wahrheit),
+            ("pruefsumme", Wahrheit),
             // Gesperrt, wenn der Server keine Backup-Komprimierung schreiben kann.
             ("komprimierung", Auswahl),
-            ("pruefen", Kippschalter),
-            ("hinweis", Freitext));
+            ("pruefen", Wahrheit),
+            ("hinweis", Nurlesen));
 
     /// <summary>Baut den Dialog der Sicherung für die Datenbank des Knotens. Liest den
     /// Vorschlag für den Backup-Ort vom Server und das Wiederherstellungsmodell der Datenbank aus
@@ -95,15 +95,15 @@ internal static class Sicherung
                 Dialoge.Lesen("wiederherstellungsmodell", "Wiederherstellungsmodell", modell),
                 Dialoge.Auswahl("art", "Art der Sicherung", Vollstaendig, ArtenListe),
                 protokollsicherung,
-                Dialoge.Textfeld("ziel", "Ziel (Datei)", zielVorschlag, laufwerk: true)
+                Dialoge.Textfeld("ziel", "Ziel (Datei)", zielVorschlag)
             }),
             new Dialogseite("optionen", "Optionen", new[]
             {
-                Dialoge.Schalter("nur_kopie", "Nur Kopie (COPY_ONLY)"),
-                Dialoge.Schalter("ueberschreiben", "Vorhandene Sicherungen in der Datei überschreiben (INIT)"),
-                Dialoge.Schalter("pruefsumme", "Prüfsumme (CHECKSUM)", Vorgabe: "1"),
+                Dialoge.Schalter("nur_kopie", "Nur Kopie (COPY_ONLY)", "0"),
+                Dialoge.Schalter("ueberschreiben", "Vorhandene Sicherungen in der Datei überschreiben (INIT)", "0"),
+                Dialoge.Schalter("pruefsumme", "Prüfsumme (CHECKSUM)", "1"),
                 kompressionsfeld,
-                Dialoge.Schalter("pruefen", "Nach der Sicherung überprüfen (RESTORE VERIFYONLY)", Vorgabe: "1"),
+                Dialoge.Schalter("pruefen", "Nach der Sicherung überprüfen (RESTORE VERIFYONLY)", "1"),
                 Dialoge.Lesen("hinweis", "Hinweis", wellavikSql ? HinweisWellavikSql : null)
             })
         });
@@ -296,7 +296,7 @@ internal static class Sicherung
             var k = Eintrag(l, n);
             if (k != null) gebaut++;
             return k;
-        }, ct).ConfigureAwait(false)).Zeilen;
+        }, ct).ConfigureAwait(false)).Eintraege;
     }
 
     /// <summary>Baut den Knoten einer Sicherung aus einer Zeile der Verlaufsabfrage; ohne Id oder
@@ -324,7 +324,7 @@ internal static class Sicherung
         // null size part gives "", so Length is safe, and an empty text becomes a null detail.
         var speicher = (groesse is { } g2 ? Dialoge.MegabyteText(g2 / 1024) + " MB" : null)
             + (nurKopie ? (groesse is null ? string.Empty : ", ") + "nur Kopie" : string.Empty);
-        return new Knoten(Sicherungsprotokoll, "adm/backuphistory/" + satz.ToString(CultureInfo.InvariantCulture),
+        return new Knoten(Sicherungseintrag, "adm/backuphistory/" + satz.ToString(CultureInfo.InvariantCulture),
             bezeichnung, new Objektname(datenbank), false, speicher.Length == 0 ? null : speicher, eigenschaften);
     }
 }

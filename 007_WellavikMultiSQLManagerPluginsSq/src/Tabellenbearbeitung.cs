@@ -88,6 +88,20 @@ internal static class Tabellenbearbeitung
         return liste;
     }
 
+    /// <summary>Die Fremdschlüssel einer Tabelle, je Schlüssel mit seinen Spalten und den Zielspalten.</summary>
+    internal static async ValueTask<IReadOnlyList<Core.Fremdschluessel>> FremdschluesselAsync(Core.Sitzungskontext kontext, Core.Knoten tabelle, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(kontext);
+        // Called only for its checks, as in SpaltenAsync.
+        Tabellenname(tabelle);
+        var z = Skripte.Ziel.Von(tabelle);
+        var zeilen = await Skripte.LiesAsync(kontext.Verbindung, z.Db, SkripteTabelle.FremdschluesselAbfrage(z), ct).ConfigureAwait(false);
+        return Core.Fremdschluessel.Aus(zeilen.Select(r => (
+            Skripte.Text(Dialoge.Zelle(r, 0)) ?? "", Skripte.Text(Dialoge.Zelle(r, 7)) ?? "",
+            Skripte.Text(Dialoge.Zelle(r, 5)) ?? "", Skripte.Text(Dialoge.Zelle(r, 6)) ?? "",
+            Skripte.Text(Dialoge.Zelle(r, 8)) ?? "")));
+    }
+
     internal static readonly Core.SqlDialekt Dialekt = new(TsqlText.Klammer, Literal, Core.Zeilenbegrenzung.Top, "DEFAULT VALUES");
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -285,6 +286,89 @@ internal static class Wiederherstellung
         // NumberStyles.None accepts only plain digits, no sign or whitespace; a missing or
         // malformed value yields null.
         return merkmale is null || !long.TryParse(merkmale.GetValueOrDefault("backup_set_id"), NumberStyles.None, CultureInfo.InvariantCulture, out var wert) ? null : wert;
+    }
+
+    // Der Dialog für eine Datenbank oder einen Eintrag des Sicherungsverlaufs: Quelle ist der Eintrag selbst, sonst die neueste
+    // vollständige Sicherung der Datenbank im Verlauf, ohne sie eine Datei. Ziel ist eine Datenbank, die schon wiederhergestellt wird,
+    // sonst der erste freie Name. Das Dateiraster zeigt die Dateien der Sicherung mit ihren Standardpfaden.
+    internal static async ValueTask<Dialogmodell> ErzeugeAsync(Sitzungskontext k, Knoten knoten, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        Sicherheit.Verlange(k, Faehigkeit.Wiederherstellung);
+        if (knoten.Art is not (Knotenart.Datenbank or Knotenart.Sicherungseintrag) || knoten.Objekt?.Datenbank is not { Length: > 0 } db)
+        {
+            throw new ArgumentException($"Der Knoten \"{knoten.Kennung}\" ({knoten.Art}) nennt keine Datenbank; wiederherstellen lässt sich eine Datenbank oder ein Eintrag des Sicherungsverlaufs.", nameof(knoten));
+        }
+        var verlauf = await Sicherung.LadeVerlaufAsync(k.Verbindung, db, ct).ConfigureAwait(false);
+        var eintrag = knoten.Art == Knotenart.Sicherungseintrag ? knoten : verlauf.Find(e => e.Merkmale?.GetValueOrDefault("typ") == "D");
+        var nummer = eintrag is null ? null : Nummer(eintrag);
+        var verlaufZeilen = verlauf.Select(e => (IReadOnlyList<string>)
+        [
+            e.Merkmale?.GetValueOrDefault("backup_set_id") ?? string.Empty,
+            Sicherung.ArtName(e.Merkmale?.GetValueOrDefault("typ")),
+            e.Merkmale?.GetValueOrDefault("beginn") ?? string.Empty,
+            long.TryParse(e.Merkmale?.GetValueOrDefault("groesse"), NumberStyles.None, CultureInfo.InvariantCulture, out var groesse) ? Dialoge.MegabyteText(groesse / 1024) : string.Empty,
+            e.Merkmale?.GetValueOrDefault("datei") ?? string.Empty,
+        ]).ToList();
+        var ziel = await WiederherstellendeAsync(k.Verbindung, db, ct).ConfigureAwait(false)
+            ?? await FreierNameAsync(k.Verbindung, db, ct).ConfigureAwait(false);
+        var dateiZeilen = new List<IReadOnlyList<string>>();
+        string quellhinweis;
+        if (nummer is { } satz)
+        {
+            try
+            {
+                var quelle = await LeseSatzAsync(k.Verbindung, satz, ct).ConfigureAwait(false);
+                if (quelle.Typ == 'D')
+                {
+                    var dateien = await LeseDateienAsync(k.Verbindung, quelle, ct).ConfigureAwait(false);
+                    var pfade = StandardPfade(dateien, ziel, await Instanz.LiesAsync(k.Verbindung, ct).ConfigureAwait(false));
+                    for (var i = 0; i < dateien.Count; i++)
+                    {
+                        dateiZeilen.Add([dateien[i].Logisch, dateien[i].Ursprung, pfade[i], dateien[i].Art]);
+                    }
+                }
+                quellhinweis = "Satz " + satz.ToString(CultureInfo.InvariantCulture) + " aus dem Sicherungsverlauf.";
+            }
+            catch (Exception fehler) when (fehler is InvalidOperationException or ArgumentException or DbException)
+            {
+                ct.ThrowIfCancellationRequested();
+                quellhinweis = "Die Sicherung lässt sich nicht lesen: " + Dialoge.Kuerze(fehler.Message);
+            }
+        }
+        else
+        {
+            quellhinweis = "Der Sicherungsverlauf nennt keine vollständige Sicherung; wählen Sie eine Datei.";
+        }
+        var verlaufText = Dialogfeld.RasterText(verlaufZeilen);
+        var dateiText = Dialogfeld.RasterText(dateiZeilen);
+        var eintragText = nummer?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+        return new Dialogmodell(Dialogart.Wiederherstellen, "Datenbank wiederherstellen – " + db, knoten, new[]
+        {
+            new Dialogseite("allgemein", "Allgemein", new[]
+            {
+                Dialoge.Lesen("datenbank", "Datenbank", db),
+                Dialoge.Auswahl("quelle", "Quelle", nummer is null ? QuelleDatei : QuelleVerlauf, QuellenListe),
+                Dialoge.Textfeld("verlaufseintrag", "Satz aus dem Sicherungsverlauf", eintragText),
+                Dialoge.Textfeld("datei", "Sicherungsdatei", string.Empty),
+                new Dialogfeld("position", "Position in der Datei", Feldart.Zahl, "1", "1", Minimum: 1, Maximum: MaxZeilen),
+                Dialoge.Textfeld("zieldatenbank", "Zieldatenbank", ziel, pflicht: true),
+                new Dialogfeld("verlauf", "Sicherungsverlauf", Feldart.Raster, verlaufText, verlaufText, Gesperrt: true,
+                    Rasterspalten: VerlaufKopf, Rasterzeilen: verlaufZeilen),
+            }),
+            new Dialogseite("dateien", "Dateien", new[]
+            {
+                new Dialogfeld("dateien", "Dateien", Feldart.Raster, dateiText, dateiText, Rasterspalten: DateiKopf, Rasterzeilen: dateiZeilen),
+                Dialoge.Lesen("quellhinweis", "Quelle", quellhinweis),
+            }),
+            new Dialogseite("optionen", "Optionen", new[]
+            {
+                Dialoge.Schalter("ersetzen", "Vorhandene Datenbank überschreiben (REPLACE)", "0"),
+                Dialoge.Auswahl("zustand", "Zustand nach der Wiederherstellung", "RECOVERY", ZustandListe),
+                Dialoge.Textfeld("zeitpunkt", "Zeitpunkt (STOPAT)", string.Empty),
+                Dialoge.Lesen("hinweis", "Hinweis", HinweisWechselNachMaster),
+            }),
+        });
     }
 
     // Prüft den Dialog und baut das Skript der Wiederherstellung.

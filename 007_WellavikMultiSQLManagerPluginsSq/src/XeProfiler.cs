@@ -438,7 +438,7 @@ internal static partial class XeProfiler
         if (optionen.Ereignisse.Count == 0)
         {
             var beachtet = Arten
-                .Where(a => a.Vorgabe)
+                .Where(a => a.Standard)
                 .Select(a => a.Kennung)
                 .ToList();
 
