@@ -125,7 +125,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         {
             // A fresh builder holding only this key shows what the key maps to. If Password is
             // filled, the key is Password under any spelling the builder accepts for it.
-            var probe = new TdsConnectionStringBuilder { [schluessel] = "x" };
+            var probe = Probe(schluessel, wert);
             if (probe.Password.Length > 0)
             {
                 throw new ArgumentException($"Der Schlüssel \"{schluessel}\" ist in den Optionen nicht erlaubt: ein Kennwort wird nicht im Profil abgelegt.", nameof(profil));
@@ -139,6 +139,23 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
         // finished string shows whether they still match the sign-in kind.
         PruefeWidersprueche(profil, zeichenfolge);
         return zeichenfolge;
+    }
+
+    /// <summary>
+    /// Ein Zeichenfolgensteller mit nur diesem Schlüssel. Der Probewert "x" zeigt, welches Textfeld der
+    /// Schlüssel trifft; ein Schlüssel mit festem Werttyp (Zahl, Wahrheit, Aufzählung) nimmt "x" nicht an,
+    /// trifft keines der Textfelder und bekommt den Wert selbst, der auch so geprüft wird.
+    /// </summary>
+    private static TdsConnectionStringBuilder Probe(string schluessel, string wert)
+    {
+        try
+        {
+            return new TdsConnectionStringBuilder { [schluessel] = "x" };
+        }
+        catch (ArgumentException) when (TdsConnectionStringBuilder.Schluessel(schluessel).Length > 0)
+        {
+            return new TdsConnectionStringBuilder { [schluessel] = wert };
+        }
     }
 
     /// <summary>
@@ -161,7 +178,7 @@ public sealed partial class SqlServerPlugin : IServerPlugin,
     {
         // The same one-key probe: whichever property comes out non-empty is the field the key
         // names, whatever synonym was used.
-        var geprueft = new TdsConnectionStringBuilder { [schluessel] = "x" };
+        var geprueft = Probe(schluessel, wert);
 
         PruefeFeld(geprueft.DataSource.Length > 0, schluessel, wert, profil.Server, "Server", profil);
         PruefeFeld(geprueft.InitialCatalog.Length > 0, schluessel, wert, profil.Datenbank, "Datenbank", profil);
