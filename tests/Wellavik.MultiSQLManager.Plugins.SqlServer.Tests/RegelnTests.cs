@@ -140,8 +140,8 @@ public class RegelnTests
         Assert.Null(plan.Fehler);
         Assert.Equal("SELECT * FROM t WHERE id = 1", plan.Anweisung);
         Assert.Equal(0.25, plan.Kosten);
-        var join = Assert.Single(plan.Wurzel.Kinder);
-        Assert.Equal(["Index Seek", "Key Lookup"], join.Kinder.Select(k => k.Operator));
+        var join = Assert.Single(plan.Wurzel.Kinder!);
+        Assert.Equal(["Index Seek", "Key Lookup"], join.Kinder!.Select(k => k.Operator));
 
         var kaputt = Assert.Single(Plugin.LiesPlan(Planmenge("<ShowPlanXML"), Planart.Geschaetzt));
         Assert.NotNull(kaputt.Fehler);
@@ -210,4 +210,33 @@ public class RegelnTests
     [InlineData("[::1],1433", "::1")]
     public void Rechner_eines_weiteren_Zugangs(string server, string rechner)
         => Assert.Equal(rechner, Zugangssprachen.Rechner(server));
+
+    [Fact]
+    public async Task Sprachzugang_meldet_seine_Stoerung_als_Lauf()
+    {
+        // Ein SQL Server ohne WellavikSQL hat keine weiteren Zugänge: der Lauf meldet das als Fehler seines einen Stapels.
+        var zugang = new Knoten(Knotenart.Zugang, "ext/redis", "Redis", null, true, null,
+            new Dictionary<string, string> { ["dialekt"] = "redis", ["aktiv"] = "1" });
+        var ereignisse = new List<Laufereignis>();
+        await foreach (var e in Plugin.SpracheAusfuehrenAsync(Kontext(), Profil(), "geheim", zugang, "redis", "PING",
+                           new Laufoptionen(10, 100, true, 10, 10)))
+            ereignisse.Add(e);
+        Assert.IsType<StapelBegonnen>(ereignisse[0]);
+        var fehler = Assert.IsType<Meldungsereignis>(ereignisse[1]).Meldung;
+        Assert.Equal((50000, true, "Weitere Zugänge hat nur WellavikSQL."), (fehler.Nummer, fehler.IstFehler, fehler.Text));
+        Assert.True(Assert.IsType<StapelBeendet>(ereignisse[2]).Fehlgeschlagen);
+        Assert.Equal(1, Assert.IsType<LaufBeendet>(ereignisse[3]).Fehler);
+    }
+
+    [Fact]
+    public void Zugangsmenge_wird_auf_die_Grenzen_gekuerzt()
+    {
+        var menge = Zugangssprachen.Menge(new Wellavik.Data.Zugaenge.Ergebnismenge(["schluessel", "wert"],
+            [["a", "abcdefgh"], ["b", null], ["c", "x"]]), new Laufoptionen(2, 5, true, null, 10));
+        Assert.Equal(["schluessel", "wert"], menge.Spalten.Select(s => s.Name));
+        Assert.Equal(["a", "abcde…"], menge.Zeilen[0]);
+        Assert.Equal(["b", null], menge.Zeilen[1]);
+        Assert.Equal(3, menge.ZeilenGesamt);
+        Assert.True(menge.Abgeschnitten);
+    }
 }
