@@ -33,6 +33,10 @@ internal static class Baum
             case Knotenart.Systemdatenbankordner:
                 return await BaumKataloge.LadeDatenbankenAsync(kontext.Verbindung, true, ct).ConfigureAwait(false);
 
+            // Die Knoten des InfluxDB-Baums tragen die Art Datenbank und ihre Ebene als Merkmal.
+            case Knotenart.Datenbank when BaumInflux.Ist(eltern):
+                return await BaumInflux.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
+
             case Knotenart.Datenbank:
                 // A database node marked without children yields no folders and runs no query.
                 return eltern.HatKinder ? DatenbankKinder(kontext.Faehigkeiten, DatenbankVon(eltern)) : [];
