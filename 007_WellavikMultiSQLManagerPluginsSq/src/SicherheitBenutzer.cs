@@ -34,8 +34,8 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
         private static Dialoge.Spezifikation Spezifikation(bool neu) =>
             SicherheitBerechtigungen.Erweitere(new Dialoge.Spezifikation()
                 .Seite("allgemein",
-                    ("name", neu ? Feldart.Text : Feldart.Nur),
-                    ("art", neu ? Feldart.Auswahl : Feldart.Nur),
+                    ("name", neu ? Feldart.Text : Feldart.Nurlesen),
+                    ("art", neu ? Feldart.Auswahl : Feldart.Nurlesen),
                     ("anmeldung", Feldart.Text),
                     ("standardschema", Feldart.Text))
                 .Dynamisch("schemas", VorsatzSchema, Feldart.Wahrheit)
@@ -80,20 +80,20 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
 
             if (neu)
             {
-                Dialogseite allgemein = new("allgemein", "Allgemein", new[]
+                Dialogseite neuAllgemein = new("allgemein", "Allgemein", new[]
                 {
                     Dialoge.Textfeld("name", "Name", null, true),
                     new Dialogfeld("art", "Art", Feldart.Auswahl, MitAnmeldung, MitAnmeldung, Arten),
-                    Dialoge.Textfeld("anmeldung", "Anmeldung"),
+                    Dialoge.Textfeld("anmeldung", "Anmeldung", ""),
                     Dialoge.Textfeld("standardschema", "Standardschema", "dbo"),
                 });
                 // A new user starts with every schema and role switch off.
-                Dialogseite besessen = new("schemas", "Besessene Schemas",
+                Dialogseite neuBesessen = new("schemas", "Besessene Schemas",
                     [.. schemas.Select(s => Dialoge.Schalter(VorsatzSchema + s, s, "0"))]);
-                Dialogseite rollenSeite = new("rollen", "Mitglied von",
+                Dialogseite neuRollen = new("rollen", "Mitglied von",
                     [.. rollen.Select(r => Dialoge.Schalter(VorsatzRolle + r, r, "0"))]);
-                Dialogseite sicherheit = await SicherheitBerechtigungen.SeiteAsync(k, false, db, null, ct).ConfigureAwait(false);
-                return new Dialogmodell(Dialogart.Neu, "Neuer Benutzer", knoten, new[] { allgemein, besessen, rollenSeite, sicherheit });
+                Dialogseite neuSicherheit = await SicherheitBerechtigungen.SeiteAsync(k, false, db, null, ct).ConfigureAwait(false);
+                return new Dialogmodell(Dialogart.Neu, "Neuer Benutzer", knoten, new[] { neuAllgemein, neuBesessen, neuRollen, neuSicherheit });
             }
 
             // Only an existing user with a name can be edited; without a name no query is built.
@@ -144,11 +144,11 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer
                 mitglied.Add(r);
 
             Dialogfeld anmeldungFeld = new("anmeldung", "Anmeldung", Feldart.Text, anmeldungAlt, anmeldungAlt,
-                Nur: besonders || ohneAnmeldung,
+                Gesperrt: besonders || ohneAnmeldung,
                 Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" :
                     ohneAnmeldung ? "Der Benutzer hat keine Anmeldung" : null);
             Dialogfeld schemaFeld = new("standardschema", "Standardschema", Feldart.Text, schemaAlt, schemaAlt,
-                Nur: besonders, Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" : null);
+                Gesperrt: besonders, Grund: besonders ? "Dieser Benutzer gehört zur Datenbank selbst" : null);
             Dialogseite allgemein = new("allgemein", "Allgemein", new[]
             {
                 Dialoge.Lesen("name", "Name", name),
