@@ -1,0 +1,136 @@
+using Microsoft.Data.Sqlite;
+using Wellavik.MultiSQLManager.Core;
+using Wellavik.MultiSQLManager.Plugins.Sqlite;
+
+namespace Wellavik.MultiSQLManager.Plugins.Sqlite.Tests;
+
+/// <summary>Die Aufgaben des SQLite-Plugins, über Serververbindung und Abfragelauf wie Core es einbindet.</summary>
+public sealed class SqlitePluginTests : IAsyncLifetime
+{
+    private readonly string _datei = Path.Combine(Path.GetTempPath(), $"wellavik-sqlite-{Guid.NewGuid():N}.db");
+    private Serververbindung _v = null!;
+
+    private static Verbindungsprofil Profil(string datei, Dictionary<string, string>? optionen = null) =>
+        new("p", "Test", "sqlite", datei, "", "", Anmeldeart.Keine, optionen ?? new Dictionary<string, string>());
+
+    public async Task InitializeAsync()
+    {
+        await using (var anlegen = new SqliteConnection("Data Source=" + _datei))
+        {
+            await anlegen.OpenAsync();
+            await using var befehl = anlegen.CreateCommand();
+            befehl.CommandText = """
+                CREATE TABLE kunde (id INTEGER PRIMARY KEY, name TEXT NOT NULL);
+                CREATE INDEX ix_kunde_name ON kunde (name);
+                CREATE TRIGGER tr_kunde AFTER INSERT ON kunde BEGIN SELECT 1; END;
+                CREATE VIEW v_kunde AS SELECT name FROM kunde;
+                INSERT INTO kunde (name) VALUES ('Ada'), ('Bea');
+                """;
+            await befehl.ExecuteNonQueryAsync();
+        }
+        _v = await Serververbindung.OeffneAsync(new SqlitePlugin(), Profil(_datei), null, CancellationToken.None);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _v.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        File.Delete(_datei);
+    }
+
+    private Task<List<Laufereignis>> LaufAsync(string text) =>
+        Abfragelauf.AusfuehrenAsync(_v.Plugin, _v.Kontext, text, Laufoptionen.Vorgabe, CancellationToken.None).ToListAsync().AsTask();
+
+    private static Knoten Tabelle(string name) => new(Knotenart.Tabelle, "tabelle:" + name, name, new Objektname("main", null, name));
+
+    [Fact]
+    public void Verbinden_erkennt_SQLite_und_seine_Fassung()
+    {
+        Assert.Equal("SQLite", _v.Faehigkeiten.Server.Produkt);
+        Assert.Equal(((SqliteConnection)_v.Verbindung).ServerVersion, _v.Faehigkeiten.Server.Fassung);
+        Assert.Equal(3, _v.Faehigkeiten.Server.Hauptfassung);
+    }
+
+    [Theory]
+    [InlineData("/gibt/es/nicht/x.db", null, "unable to open")]
+    [InlineData(null, "Password", "Kennwort")]
+    [InlineData(null, "Data Source", "Feld Server")]
+    public async Task Falsche_Datei_oder_Optionen_werden_als_Verbindungsfehler_gemeldet(string? datei, string? schluessel, string teil)
+    {
+        var optionen = schluessel is null ? null : new Dictionary<string, string> { [schluessel] = "anders.db" };
+        var fehler = await Assert.ThrowsAsync<Verbindungsfehler>(async () =>
+            await Serververbindung.OeffneAsync(new SqlitePlugin(), Profil(datei ?? _datei, optionen), null, CancellationToken.None));
+        Assert.Contains(teil, fehler.Message);
+    }
+
+    [Fact]
+    public async Task Skript_mit_mehreren_Anweisungen_liefert_jede_Ergebnismenge()
+    {
+        var ereignisse = await LaufAsync("UPDATE kunde SET name = name || '!';\nSELECT name FROM kunde ORDER BY id;\nSELECT count(*) AS n FROM kunde;");
+        var mengen = ereignisse.OfType<Ergebnismenge>().ToList();
+        Assert.Equal(2, mengen.Count);
+        Assert.Equal(["Ada!", "Bea!"], mengen[0].Zeilen.Select(z => (string)z[0]!));
+        Assert.Equal(2L, mengen[1].Zeilen[0][0]);
+        Assert.Equal(2, Assert.Single(ereignisse.OfType<ZeilenBetroffen>()).Anzahl);
+        Assert.Equal(0, Assert.IsType<LaufBeendet>(ereignisse[^1]).Fehler);
+
+        var fehlgeschlagen = await LaufAsync("SELECT * FROM fehlt;");
+        Assert.True(Assert.Single(fehlgeschlagen.OfType<Meldungsereignis>()).Meldung.IstFehler);
+        Assert.Equal(1, Assert.IsType<LaufBeendet>(fehlgeschlagen[^1]).Fehler);
+    }
+
+    [Fact]
+    public async Task Baum_zeigt_Tabellen_Sichten_Spalten_Indizes_und_Trigger()
+    {
+        async Task<IReadOnlyList<Knoten>> Kinder(Knoten? k) => await _v.Plugin.KinderAsync(_v.Kontext, k, CancellationToken.None);
+        var wurzel = await Kinder(null);
+        Assert.Equal([Knotenart.Tabellenordner, Knotenart.Sichtenordner], wurzel.Select(k => k.Art));
+        var tabelle = Assert.Single(await Kinder(wurzel[0]));
+        Assert.Equal("kunde", tabelle.Anzeigename);
+        var ordner = await Kinder(tabelle);
+        Assert.Equal([Knotenart.Spaltenordner, Knotenart.Indexordner, Knotenart.Triggerordner], ordner.Select(k => k.Art));
+        Assert.Equal(["id INTEGER", "name TEXT"], (await Kinder(ordner[0])).Select(k => k.Anzeigename + " " + k.Untertitel));
+        Assert.Equal("ix_kunde_name", Assert.Single(await Kinder(ordner[1])).Anzeigename);
+        Assert.Equal("tr_kunde", Assert.Single(await Kinder(ordner[2])).Anzeigename);
+        var sicht = Assert.Single(await Kinder(wurzel[1]));
+        Assert.Equal([Knotenart.Spaltenordner, Knotenart.Triggerordner], (await Kinder(sicht)).Select(k => k.Art));
+    }
+
+    [Fact]
+    public async Task Befehle_einer_Tabelle_fuehren_zu_ausfuehrbaren_ersten_Zeilen()
+    {
+        var befehle = _v.Plugin.Befehle(_v.Kontext, Tabelle("kunde"));
+        Assert.Equal(["abfrage.top1000", "abfrage.bearbeiten200", "skript.erstellen", "skript.loeschen", "skript.loeschenunderstellen",
+            "skript.auswaehlen", "skript.einfuegen", "skript.aktualisieren", "skript.entfernen", "aktualisieren"], befehle.Select(b => b.Kennung));
+        var text = await Befehlsausfuehrung.LoeseAufAsync(_v.Plugin, _v.Kontext, Tabelle("kunde"), befehle[0], CancellationToken.None);
+        Assert.Equal(2, Assert.Single((await LaufAsync(text)).OfType<Ergebnismenge>()).Zeilen.Count);
+        Assert.DoesNotContain(_v.Plugin.Befehle(_v.Kontext, new Knoten(Knotenart.Sicht, "s", "v_kunde", new Objektname("main", null, "v_kunde"))),
+            b => b.Kennung == "abfrage.bearbeiten200");
+    }
+
+    [Theory]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Erstellen, "CREATE TABLE kunde (id INTEGER PRIMARY KEY, name TEXT NOT NULL);\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Loeschen, "DROP TABLE IF EXISTS \"kunde\";\n")]
+    [InlineData(Knotenart.Index, "ix_kunde_name", Skriptart.LoeschenUndErstellen, "DROP INDEX IF EXISTS \"ix_kunde_name\";\nCREATE INDEX ix_kunde_name ON kunde (name);\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Auswaehlen, "SELECT \"id\"\n      ,\"name\"\n  FROM \"kunde\";\n")]
+    [InlineData(Knotenart.Sicht, "v_kunde", Skriptart.ErsteZeilen, "SELECT \"name\"\n  FROM \"v_kunde\"\n LIMIT 1000;\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.ZeilenBearbeiten, "SELECT \"id\"\n      ,\"name\"\n  FROM \"kunde\"\n LIMIT 200;\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Einfuegen, "INSERT INTO \"kunde\"\n           (\"id\"\n           ,\"name\")\n     VALUES\n           (<id, INTEGER,>\n           ,<name, TEXT,>);\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Aktualisieren, "UPDATE \"kunde\"\n   SET \"id\" = <id, INTEGER,>\n      ,\"name\" = <name, TEXT,>\n WHERE <Suchbedingungen,,>;\n")]
+    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Entfernen, "DELETE FROM \"kunde\"\n      WHERE <Suchbedingungen,,>;\n")]
+    public async Task Jede_Skriptart_ergibt_ihren_Text(Knotenart art, string name, Skriptart skript, string erwartet)
+    {
+        var knoten = new Knoten(art, name, name, new Objektname("main", null, name));
+        Assert.Equal(erwartet, await _v.Plugin.SkriptAsync(_v.Kontext, knoten, skript, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Skript_eines_verschwundenen_Objekts_und_ein_Dialog_sind_Fehler()
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(async () =>
+            await _v.Plugin.SkriptAsync(_v.Kontext, Tabelle("fehlt"), Skriptart.Erstellen, CancellationToken.None));
+        var fehler = await Assert.ThrowsAsync<NotSupportedException>(async () =>
+            await _v.Plugin.DialogAsync(_v.Kontext, Tabelle("kunde"), Dialogart.Eigenschaften, CancellationToken.None));
+        Assert.Equal("Das SQLite-Plugin bietet keine Dialoge an.", fehler.Message);
+    }
+}
