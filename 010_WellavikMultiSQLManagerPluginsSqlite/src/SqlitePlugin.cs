@@ -67,10 +67,36 @@ public sealed class SqlitePlugin : IServerPlugin
     }
 
     /// <summary>
-    /// Der ganze Text ist ein Stapel: der Treiber führt die Anweisungen nacheinander aus und
-    /// liefert ihre Ergebnismengen der Reihe nach.
+    /// Jede Anweisung ist ein Stapel, mit der Zeile, in der sie beginnt. Wo eine Anweisung endet,
+    /// sagt SQLite selbst (<c>sqlite3_complete</c>): ein Semikolon in einer Zeichenkette, einem
+    /// Kommentar oder im Körper eines Triggers beendet keine. Ein Lauf lässt sich so zwischen den
+    /// Anweisungen abbrechen; eine laufende Anweisung bricht der Treiber nicht ab.
     /// </summary>
-    public IReadOnlyList<Stapel> TeileInStapel(string text) => [new Stapel(text, 1, 1)];
+    public IReadOnlyList<Stapel> TeileInStapel(string text)
+    {
+        ArgumentNullException.ThrowIfNull(text);
+        var stapel = new List<Stapel>();
+        var anfang = 0;
+        for (var i = 0; i < text.Length; i++)
+        {
+            if (text[i] != ';' || SQLitePCL.raw.sqlite3_complete(text[anfang..(i + 1)]) == 0)
+                continue;
+            Hinzu(text, anfang, i + 1, stapel);
+            anfang = i + 1;
+        }
+        // A last statement without a semicolon still runs; blank text after the last one does not.
+        Hinzu(text, anfang, text.Length, stapel);
+        return stapel;
+    }
+
+    /// <summary>Nimmt den Abschnitt ohne führenden Leerraum auf; ein leerer Abschnitt fällt weg.</summary>
+    private static void Hinzu(string text, int anfang, int ende, List<Stapel> stapel)
+    {
+        while (anfang < ende && char.IsWhiteSpace(text[anfang]))
+            anfang++;
+        if (anfang < ende)
+            stapel.Add(new Stapel(text[anfang..ende], 1 + text.AsSpan(0, anfang).Count('\n'), 1));
+    }
 
     /// <summary>SQLite sendet keine Meldungen: das Abonnement bleibt leer.</summary>
     public IDisposable MeldungenAbonnieren(DbConnection verbindung, Action<Meldung> ziel) => KeinAbo.Instanz;

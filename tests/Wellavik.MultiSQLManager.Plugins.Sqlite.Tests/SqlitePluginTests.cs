@@ -74,8 +74,12 @@ public sealed class SqlitePluginTests : IAsyncLifetime
         Assert.Equal(2, Assert.Single(ereignisse.OfType<ZeilenBetroffen>()).Anzahl);
         Assert.Equal(0, Assert.IsType<LaufBeendet>(ereignisse[^1]).Fehler);
 
-        var fehlgeschlagen = await LaufAsync("SELECT * FROM fehlt;");
-        Assert.True(Assert.Single(fehlgeschlagen.OfType<Meldungsereignis>()).Meldung.IstFehler);
+        // A trigger body's semicolons end no statement; an error points at its statement's line.
+        var fehlgeschlagen = await LaufAsync("CREATE TRIGGER t2 AFTER DELETE ON kunde BEGIN SELECT ';'; SELECT 2; END;\n\n  SELECT * FROM fehlt; SELECT 3");
+        Assert.Equal([1, 3, 3], fehlgeschlagen.OfType<StapelBegonnen>().Select(s => s.Startzeile));
+        var meldung = Assert.Single(fehlgeschlagen.OfType<Meldungsereignis>());
+        Assert.True(meldung.Meldung.IstFehler);
+        Assert.Equal(3, meldung.ZeileImSkript);
         Assert.Equal(1, Assert.IsType<LaufBeendet>(fehlgeschlagen[^1]).Fehler);
     }
 
