@@ -12,7 +12,7 @@ internal sealed record BefehlBeschreibung(
     string Kennung,
     string Text,
     bool Aktiv,
-    string Grund,
+    string? Grund,
     string Ziel,
     Skriptart? Skriptart = null,
     Dialogart? Dialogart = null,

@@ -25,5 +25,13 @@ namespace Wellavik.MultiSQLManager.Dienst
     [JsonSerializable(typeof(Abfrageoption[]))]
     [JsonSerializable(typeof(string))]
     [JsonSerializable(typeof(bool))]
+    [JsonSerializable(typeof(Dialogmodell))]
+    [JsonSerializable(typeof(Skriptart))]
+    [JsonSerializable(typeof(Dialogart))]
+    [JsonSerializable(typeof(Planart))]
+    [JsonSerializable(typeof(Profileroptionen))]
+    [JsonSerializable(typeof(IReadOnlyDictionary<string, string>))]
+    [JsonSerializable(typeof(Ausfuehrungsplan))]
+    [JsonSerializable(typeof(Profilerereignis[]))]
     internal sealed partial class ProtokollJson : JsonSerializerContext { }
 }

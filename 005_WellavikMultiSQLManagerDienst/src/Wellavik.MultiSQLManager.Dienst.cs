@@ -1,8 +1,5 @@
 using Wellavik.Global.Licensing;
 using Wellavik.MultiSQLManager.Core;
-using Wellavik.MultiSQLManager.Plugins.MySql.Plugin;
-using Wellavik.MultiSQLManager.Plugins.PostgreSql.Plugin;
-using Wellavik.MultiSQLManager.Plugins.Sqlite.Plugin;
 using Wellavik.MultiSQLManager.Plugins.SqlServer;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -20,7 +17,7 @@ namespace Wellavik.MultiSQLManager.Dienst;
 internal sealed record Dialogergebnis(string Dialog, Dialogmodell Modell);
 
 /// <summary>Das Ergebnis einer Anwendung mit Skript, Text und Hinweisen.</summary>
-internal sealed record Anwendeergebnis(string Skript, string Text, IReadOnlyList<string> Hinweise, bool Leer);
+internal sealed record Anwendeergebnis(string? Skript, string Text, IReadOnlyList<string> Hinweise, bool Leer);
 
 /// <summary>Die Spalten einer Tabelle und ob sie bearbeitbar ist.</summary>
 internal sealed record Tabellenergebnis(
