@@ -363,7 +363,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
         if (o.ValueKind != JsonValueKind.Object)
             throw new Anfragefehler("Der Parameter „optionen“ ist kein JSON-Objekt.");
         int? Zahl(string name) => o.TryGetProperty(name, out var z) && z.ValueKind != JsonValueKind.Null
-            ? z.TryGetInt32(out var n) ? n : throw new Anfragefehler($"Die Option „{name}“ ist keine ganze Zahl.")
+            ? z.ValueKind == JsonValueKind.Number && z.TryGetInt32(out var n) ? n : throw new Anfragefehler($"Die Option „{name}“ ist keine ganze Zahl.")
             : null;
         bool? Schalter(string name) => o.TryGetProperty(name, out var s) && s.ValueKind != JsonValueKind.Null
             ? s.ValueKind is JsonValueKind.True or JsonValueKind.False ? s.GetBoolean() : throw new Anfragefehler($"Die Option „{name}“ ist kein Wahrheitswert.")
