@@ -63,9 +63,18 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
     public async ValueTask<string> BearbeiteAsync(string zeile, CancellationToken ct)
     {
         string? id = null;
+        JsonDocument dokument;
         try
         {
-            using var dokument = JsonDocument.Parse(zeile);
+            dokument = JsonDocument.Parse(zeile);
+        }
+        catch (JsonException ex)
+        {
+            return Fehlerantwort(null, "Die Anfrage ist kein lesbares JSON: " + ex.Message);
+        }
+        using var _ = dokument;
+        try
+        {
             var anfrage = dokument.RootElement;
             if (anfrage.ValueKind != JsonValueKind.Object)
                 throw new Anfragefehler("Die Anfrage ist kein JSON-Objekt.");
@@ -87,10 +96,6 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                 w.WritePropertyName("ergebnis");
                 JsonSerializer.Serialize(w, wert, typ);
             });
-        }
-        catch (JsonException ex)
-        {
-            return Fehlerantwort(id, "Die Anfrage ist kein lesbares JSON: " + ex.Message);
         }
         catch (Exception ex)
         {
@@ -135,7 +140,15 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                 return (register.Alle.Select(x => new PluginBeschreibung(
                     x.Info.Kennung, x.Info.Anzeigename, x.Info.Standardport, x.Info.Abfragesprache)).ToArray(), Json.PluginBeschreibungArray);
             case "profile":
-                return (await LiesProfileAsync(ct).ConfigureAwait(false), Json.VerbindungsprofilArray);
+                await _profilsperre.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    return (await LiesProfileAsync(ct).ConfigureAwait(false), Json.VerbindungsprofilArray);
+                }
+                finally
+                {
+                    _profilsperre.Release();
+                }
             case "profilSpeichern":
                 {
                     var profil = Wert(p, "profil", Json.Verbindungsprofil);
@@ -238,14 +251,14 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             case "ausfuehren":
                 {
                     var text = Text(p, "text");
-                    var optionen = Laufoptionen(p);
+                    var optionen = LiesLaufoptionen(p);
                     return Starte(p, (v, c) => Abfragelauf.AusfuehrenAsync(v.Plugin, v.Kontext, text, optionen, c), optionen);
                 }
             case "plan":
                 {
                     var text = Text(p, "text");
                     var art = Wert(p, "art", Json.Planart);
-                    var optionen = Laufoptionen(p);
+                    var optionen = LiesLaufoptionen(p);
                     return Starte(p, (v, c) => Abfragelauf.PlanAsync(v.Plugin, v.Kontext, text, art, optionen, c), optionen);
                 }
             case "sprachabfrage":
@@ -253,7 +266,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                     var knoten = Wert(p, "knoten", Json.Knoten);
                     var sprache = Text(p, "sprache");
                     var text = Text(p, "text");
-                    var optionen = Laufoptionen(p);
+                    var optionen = LiesLaufoptionen(p);
                     return Starte(p, (v, c) => Optional<ISprachzugaenge>(v, "Zugangssprachen")
                         .SpracheAusfuehrenAsync(v.Kontext, v.Profil, v.Kennwort, knoten, sprache, text, optionen, c), optionen);
                 }
@@ -355,9 +368,9 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
     /// <summary>
     /// Die Obergrenzen eines Laufs: die Vorgaben, überschrieben von den Feldern, die „optionen“ nennt.
     /// </summary>
-    private static Laufoptionen Laufoptionen(JsonElement p)
+    private static Laufoptionen LiesLaufoptionen(JsonElement p)
     {
-        var vorgabe = Core.Laufoptionen.Vorgabe;
+        var vorgabe = Laufoptionen.Vorgabe;
         if (p.ValueKind != JsonValueKind.Object || !p.TryGetProperty("optionen", out var o) || o.ValueKind == JsonValueKind.Null)
             return vorgabe;
         if (o.ValueKind != JsonValueKind.Object)
@@ -385,10 +398,23 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
         Func<Serververbindung, CancellationToken, IAsyncEnumerable<Laufereignis>> quelle, Laufoptionen optionen)
     {
         var verbindung = Text(p, "verbindung");
-        if (!_verbindungen.Versuche(verbindung, out _))
+        if (!_verbindungen.Versuche(verbindung, out var offen))
             throw new Anfragefehler($"Die Verbindung „{Kuerze(verbindung)}“ ist nicht offen.");
+        var abbruch = CancellationTokenSource.CreateLinkedTokenSource(_ende.Token);
+        IAsyncEnumerable<Laufereignis> ereignisse;
+        try
+        {
+            // Built here, so arguments the run refuses (a negative limit …) are answered as fehler;
+            // the run itself touches the connection only under its lock below.
+            ereignisse = quelle(offen.Verbindung, abbruch.Token);
+        }
+        catch (Exception)
+        {
+            abbruch.Dispose();
+            throw;
+        }
         var kennung = "l" + Interlocked.Increment(ref _naechsterLauf).ToString(CultureInfo.InvariantCulture);
-        var lauf = new Lauf(verbindung, CancellationTokenSource.CreateLinkedTokenSource(_ende.Token));
+        var lauf = new Lauf(verbindung, abbruch);
         _laeufe[kennung] = lauf;
         lauf.Aufgabe = Task.Run(async () =>
         {
@@ -397,7 +423,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             try
             {
                 await using var sperre = await _verbindungen.SperreAsync(verbindung, lauf.Abbruch.Token).ConfigureAwait(false);
-                await foreach (var ereignis in quelle(sperre.Verbindung, lauf.Abbruch.Token).ConfigureAwait(false))
+                await foreach (var ereignis in ereignisse.ConfigureAwait(false))
                 {
                     beendet |= ereignis is LaufBeendet;
                     await SendeAsync(Ereigniszeile(kennung, ereignis, optionen)).ConfigureAwait(false);
@@ -444,6 +470,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
         {
             var uhr = Stopwatch.StartNew();
             var token = lauf.Abbruch.Token;
+            var fehler = 0;
             try
             {
                 while (!token.IsCancellationRequested)
@@ -466,8 +493,9 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             }
             catch (Exception ex) when (!token.IsCancellationRequested)
             {
+                fehler = 1;
                 await SendeAsync(Ereigniszeile(kennung, new Meldungsereignis(0,
-                    new Meldung(ex.Message, 0, 16, 1, 0, "", true), 1), Core.Laufoptionen.Vorgabe)).ConfigureAwait(false);
+                    new Meldung(ex.Message, 0, 16, 1, 0, "", true), 1), Laufoptionen.Vorgabe)).ConfigureAwait(false);
             }
             catch (Exception)
             {
@@ -476,19 +504,29 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             finally
             {
                 // The profiler is closed under the connection's lock when it can be had within 30
-                // seconds, since closing it may talk to the server.
+                // seconds (closing may talk to the server), else without it.
+                Verbindungssperre? sperre = null;
                 try
                 {
                     using var frist = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                    await using (await _verbindungen.SperreAsync(verbindung, frist.Token).ConfigureAwait(false))
-                        await profilerlauf.DisposeAsync().ConfigureAwait(false);
+                    sperre = await _verbindungen.SperreAsync(verbindung, frist.Token).ConfigureAwait(false);
                 }
                 catch (Exception)
                 {
+                    // Ohne Sperre: die Verbindung ist getrennt oder belegt.
+                }
+                try
+                {
                     await profilerlauf.DisposeAsync().ConfigureAwait(false);
                 }
-                await SendeAsync(Ereigniszeile(kennung, new LaufBeendet(uhr.Elapsed, 0, token.IsCancellationRequested),
-                    Core.Laufoptionen.Vorgabe)).ConfigureAwait(false);
+                catch (Exception)
+                {
+                    // Ein Profiler, der sich nicht schließen lässt, endet mit seiner Verbindung.
+                }
+                if (sperre is not null)
+                    await sperre.DisposeAsync().ConfigureAwait(false);
+                await SendeAsync(Ereigniszeile(kennung, new LaufBeendet(uhr.Elapsed, fehler, token.IsCancellationRequested),
+                    Laufoptionen.Vorgabe)).ConfigureAwait(false);
                 _laeufe.TryRemove(kennung, out _);
                 lauf.Abbruch.Dispose();
             }
@@ -614,8 +652,8 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
     }
 
     /// <summary>
-    /// Ändert die Liste der Profile und schreibt die Datei, wenn sich etwas geändert hat; eine
-    /// Änderung zur Zeit.
+    /// Ändert die Liste der Profile und schreibt die Datei, wenn sich etwas geändert hat; unter der
+    /// Sperre der Profildatei, wie das Lesen.
     /// </summary>
     private async ValueTask<bool> AendereProfileAsync(Func<List<Verbindungsprofil>, bool> aendern, CancellationToken ct)
     {

@@ -120,6 +120,7 @@ public sealed class DienstTests
         Assert.Equal(2, meldung.GetProperty("zeileImSkript").GetInt32());
         Assert.Equal(1, fehler[^1].GetProperty("fehler").GetInt32());
         Assert.Contains("maxMeldungen", await s.FehlerAsync("ausfuehren", $$$"""{"verbindung":"{{{v}}}","text":"SELECT 1","optionen":{"maxMeldungen":"viele"}}"""));
+        Assert.Contains("MaxZeilenJeMenge", await s.FehlerAsync("ausfuehren", $$$"""{"verbindung":"{{{v}}}","text":"SELECT 1","optionen":{"maxZeilenJeMenge":-1}}"""));
     }
 
     [Fact]
@@ -170,6 +171,7 @@ public sealed class DienstTests
     [InlineData("optionen", "{}", "Das Plugin „SQLite“ bietet Abfrageoptionen nicht an.")]
     [InlineData("optionenSkript", """{"werte":{}}""", "Das Plugin „SQLite“ bietet Abfrageoptionen nicht an.")]
     [InlineData("profilerStarten", """{"optionen":{"ereignisse":[],"datenbank":"","benutzer":"","anwendung":"","mindestdauerMs":null,"textEnthaelt":""}}""", "Das Plugin „SQLite“ bietet einen Profiler nicht an.")]
+    [InlineData("sprachabfrage", $$"""{"knoten":{{Tabelle}},"sprache":"x","text":"y"}""", "Das Plugin „SQLite“ bietet Zugangssprachen nicht an.")]
     [InlineData("sprachkatalog", $$"""{"knoten":{{Tabelle}},"sprache":"x"}""", "Das Plugin „SQLite“ bietet Zugangssprachen nicht an.")]
     public async Task Was_das_Plugin_nicht_anbietet_ist_ein_schlichter_Fehler(string methode, string parameter, string fehler)
     {
