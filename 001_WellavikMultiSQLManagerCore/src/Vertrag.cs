@@ -34,6 +34,7 @@ public enum Dialogart
 {
     Eigenschaften, Neu, Entwerfen, Sichern, Wiederherstellen,
     Berechtigungen, Aktivitaet, Verlauf, Loeschen,
+    Wartung,
 }
 
 public enum Skriptart
@@ -61,7 +62,7 @@ public enum Verknuepfungsart { Innen, Links, Rechts, Voll }
 public enum Gruppierung { Keine, GruppierenNach, Anzahl, Summe, Minimum, Maximum, Mittelwert }
 
 /// <summary>Feldart eines Eingabefelds.</summary>
-public enum Feldart { Text, Zahl, Wahrheit, Auswahl, Kennwort, Raster, Nurlesen }
+public enum Feldart { Text, Zahl, Wahrheit, Auswahl, Kennwort, Raster, Nurlesen, Aktion }
 
 public enum Optionsart { Wahrheit, Zahl, Auswahl }
 
@@ -86,6 +87,7 @@ public enum Faehigkeit : long
     /// a bit would make two capabilities indistinguishable.
     /// </summary>
     Tabellendesigner = 1L << 25, AgentLaeuft = 1L << 26,
+    Abfragen = 1L << 27, Objektbaum = 1L << 28, Ausfuehrungsplan = 1L << 29,
 }
 
 public interface IServerPlugin

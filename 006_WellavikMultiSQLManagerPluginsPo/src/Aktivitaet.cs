@@ -49,7 +49,7 @@ internal static class Aktivitaet
 
     /// <summary>Die Spez der beiden Seiten (<see cref="Dialoge.Pruefe(Dialogmodell, Dialoge.Spezifikation)"/>): nur Anzeigefelder.</summary>
     private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
-        .Seite("prozesse", ("eigene_sitzung", Feldart.Lesen), ("sitzungen", Feldart.Raster))
+        .Seite("prozesse", ("eigene_sitzung", Feldart.Nurlesen), ("sitzungen", Feldart.Raster))
         .Seite("wartende", ("wartende", Feldart.Raster));
 
     /// <summary>Die Abfrage der Sitzungen auf dem Postgres-Zugang.</summary>
@@ -194,7 +194,7 @@ internal static class Aktivitaet
             }),
             new Dialogseite("wartende", "Wartende", new Dialogfeld[] { wartende }),
         };
-        return new Dialogmodell(Dialogart.Vorgangsmonitor, "Aktivitätsmonitor", knoten, seiten);
+        return new Dialogmodell(Dialogart.Aktivitaet, "Aktivitätsmonitor", knoten, seiten);
     }
 
     /// <summary>
@@ -225,10 +225,10 @@ internal static class Aktivitaet
 
     private static void Verlange(Sitzungskontext k)
     {
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Aktivitaetsmonitor))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Aktivitaet))
         {
             // The server's own reason is used only if it is present and not blank.
-            throw new NotSupportedException((k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Aktivitaetsmonitor, out string? grund) && !string.IsNullOrWhiteSpace(grund)) ? grund : "Der Server unterstützt den Aktivitätsmonitor nicht.");
+            throw new NotSupportedException((k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Aktivitaet, out string? grund) && !string.IsNullOrWhiteSpace(grund)) ? grund : "Der Server unterstützt den Aktivitätsmonitor nicht.");
         }
     }
 
@@ -278,8 +278,8 @@ internal static class Aktivitaet
         // The same text goes in as both the original and the current value, so a fresh grid never
         // counts as changed.
         string text = Dialogfeld.RasterText(zeilen);
-        return new Dialogfeld(kennung, beschriftung, Feldart.Raster, text, text, RasterZeilen: zeilen,
-            RasterSpalten: spalten, Grund: grund);
+        return new Dialogfeld(kennung, beschriftung, Feldart.Raster, text, text, Rasterzeilen: zeilen,
+            Rasterspalten: spalten, Grund: grund);
     }
 
     private static string? Z(DbDataReader l, int spalte, int n)
@@ -400,9 +400,9 @@ internal static class Aktivitaet
     /// </summary>
     internal static void Befehle(Sitzungskontext k, Knoten knoten, List<Befehl> liste)
     {
-        string? grund = k.Faehigkeiten.Hat(Faehigkeit.Aktivitaetsmonitor)
+        string? grund = k.Faehigkeiten.Hat(Faehigkeit.Aktivitaet)
             ? k.Faehigkeiten.Server.IstWellavikSql ? GrundWellavikSql : Sperre(k, knoten)
-            : k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Aktivitaetsmonitor, out string? g) && !string.IsNullOrWhiteSpace(g) ? g : "Der Server unterstützt den Aktivitätsmonitor nicht.";
+            : k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Aktivitaet, out string? g) && !string.IsNullOrWhiteSpace(g) ? g : "Der Server unterstützt den Aktivitätsmonitor nicht.";
         bool gesperrt = grund is not null;
         // The cancel statement is built right away, but only when the command is not locked. A
         // null grund means Sperre returned null, which proves that Nummer and Beginn are present,
@@ -411,7 +411,7 @@ internal static class Aktivitaet
         liste.Add(new Befehl("prozess.abbrechen", "Abfrage abbrechen (pg_cancel_backend)", new AbfrageZiel(gesperrt ? string.Empty : SignalText("pg_cancel_backend", Nummer(knoten)!.Value, Beginn(knoten)!), false), !gesperrt, grund));
         // Terminating is not built here. It goes through SkriptAsync, which queries the session
         // again and checks the user's rights before it returns the statement.
-        liste.Add(new Befehl("prozess.beenden", "Prozess beenden (pg_terminate_backend)", new SkriptZiel(Skriptart.Vorschau), !gesperrt, grund));
+        liste.Add(new Befehl("prozess.beenden", "Prozess beenden (pg_terminate_backend)", new SkriptZiel(Skriptart.Beenden), !gesperrt, grund));
     }
 
     /// <summary>
@@ -422,7 +422,7 @@ internal static class Aktivitaet
     {
         ct.ThrowIfCancellationRequested();
         // Only a preview exists. The statement is shown to the user, not run from here.
-        if (art != Skriptart.Vorschau)
+        if (art != Skriptart.Beenden)
         {
             throw new NotSupportedException($"Für {objekt.Art} gibt es kein Skript der Art {art}.");
         }
@@ -483,7 +483,7 @@ internal static class Aktivitaet
             // Either the current user has USAGE on the session's role, or the capability
             // AktivitaetsmonitorRecht is there. Only when both are missing is the statement
             // refused.
-            if (!(abfrage.Count == 1 && Dialoge.Wahr(Dialoge.Zelle(abfrage[0], 0)) is true) && !k.Faehigkeiten.Hat(Faehigkeit.AktivitaetsmonitorRecht))
+            if (!(abfrage.Count == 1 && Dialoge.Wahr(Dialoge.Zelle(abfrage[0], 0)) is true) && !k.Faehigkeiten.Hat(Faehigkeit.SitzungBeenden))
             {
                 throw new InvalidOperationException("Die Sitzung " + nummerText + " gehört einer anderen Rolle; sie zu beenden braucht ihre Rechte (pg_has_role … USAGE), pg_signal_backend oder Superuser.");
             }

@@ -82,20 +82,20 @@ internal static class Baum
             case Knotenart.Programmierbarkeitsordner:
                 return ProgrammierbarkeitKinder(f, DatenbankVon(eltern), null, "/prog");
 
-            case Knotenart.Prozedurenordner:
+            case Knotenart.Prozedurordner:
                 // Checked again here as well as when the folder is built, so a procedures folder
                 // whose capability is absent yields no entries.
                 return f.Hat(Faehigkeit.Prozeduren)
                     ? await LadeAsync(kontext, eltern, Katalog.Prozeduren, Bereich(eltern), rechte, ct).ConfigureAwait(false)
                     : [];
 
-            case Knotenart.Funktionenordner:
+            case Knotenart.Funktionsordner:
                 return await LadeAsync(kontext, eltern, Katalog.Funktionen, Bereich(eltern), rechte, ct).ConfigureAwait(false);
 
-            case Knotenart.Typenordner:
+            case Knotenart.Typordner:
                 return await LadeAsync(kontext, eltern, Katalog.Typen, Bereich(eltern), rechte, ct).ConfigureAwait(false);
 
-            case Knotenart.Sequenzenordner:
+            case Knotenart.Sequenzordner:
                 return await LadeAsync(kontext, eltern, Katalog.Sequenzen, Bereich(eltern), rechte, ct).ConfigureAwait(false);
 
             case Knotenart.Sicherheitsordner:
@@ -223,15 +223,15 @@ internal static class Baum
     {
         var ergebnis = new List<Knoten>(4);
         if (f.Hat(Faehigkeit.Prozeduren))
-            ergebnis.Add(Ordner(Knotenart.Prozedurenordner, db, schema, vor + "/procs", "Prozeduren"));
-        if (f.Hat(Faehigkeit.SkalareFunktionen))
-            ergebnis.Add(Ordner(Knotenart.Funktionenordner, db, schema, vor + "/funcs", "Funktionen"));
+            ergebnis.Add(Ordner(Knotenart.Prozedurordner, db, schema, vor + "/procs", "Prozeduren"));
+        if (f.Hat(Faehigkeit.Funktionen))
+            ergebnis.Add(Ordner(Knotenart.Funktionsordner, db, schema, vor + "/funcs", "Funktionen"));
 
         // Types and the programmability folder are added regardless of capabilities.
-        ergebnis.Add(Ordner(Knotenart.Typenordner, db, schema, vor + "/types", "Typen"));
+        ergebnis.Add(Ordner(Knotenart.Typordner, db, schema, vor + "/types", "Typen"));
 
         if (f.Hat(Faehigkeit.Sequenzen))
-            ergebnis.Add(Ordner(Knotenart.Sequenzenordner, db, schema, vor + "/seqs", "Sequenzen"));
+            ergebnis.Add(Ordner(Knotenart.Sequenzordner, db, schema, vor + "/seqs", "Sequenzen"));
         return ergebnis;
     }
 }

@@ -37,24 +37,24 @@ internal static class BaumTabellenteile
         // triggers and indexes.
         var ordner = new List<Knoten>(5)
         {
-            new Knoten(Knotenart.ColsGen, $"{eltern.Kennung}/cols", "Spalten", tab),
+            new Knoten(Knotenart.Spaltenordner, $"{eltern.Kennung}/cols", "Spalten", tab),
         };
 
         // Der Schlüssel- und der Einschränkungsordner nur an einer Tabelle.
-        if (eltern.Art == Knotenart.TblG)
+        if (eltern.Art == Knotenart.Tabelle)
         {
-            ordner.Add(new Knoten(Knotenart.KeysGen, $"{eltern.Kennung}/keys", "Schlüssel", tab));
-            ordner.Add(new Knoten(Knotenart.ConsGen, $"{eltern.Kennung}/cons", "Einschränkungen", tab));
+            ordner.Add(new Knoten(Knotenart.Schluesselordner, $"{eltern.Kennung}/keys", "Schlüssel", tab));
+            ordner.Add(new Knoten(Knotenart.Einschraenkungsordner, $"{eltern.Kennung}/cons", "Einschränkungen", tab));
         }
 
         // Trigger- und Indexordner nur, wenn der Treiber sie kann.
         if (faehigkeiten.Hat(Faehigkeit.Trigger))
         {
-            ordner.Add(new Knoten(Knotenart.TrigsGen, $"{eltern.Kennung}/trigs", "Trigger", tab));
+            ordner.Add(new Knoten(Knotenart.Triggerordner, $"{eltern.Kennung}/trigs", "Trigger", tab));
         }
         if (faehigkeiten.Hat(Faehigkeit.Indizes))
         {
-            ordner.Add(new Knoten(Knotenart.IdxsGen, $"{eltern.Kennung}/idxs", "Indizes", tab));
+            ordner.Add(new Knoten(Knotenart.Indexordner, $"{eltern.Kennung}/idxs", "Indizes", tab));
         }
         return ordner;
     }
@@ -62,11 +62,11 @@ internal static class BaumTabellenteile
     /// <summary>Welches Teil die Knotenart liefert.</summary>
     internal static Tabellenteil? TeilVon(Knotenart art) => art switch
     {
-            Knotenart.ColsGen => Tabellenteil.Spalten,
-            Knotenart.KeysGen => Tabellenteil.Schluessel,
-            Knotenart.ConsGen => Tabellenteil.Einschraenkungen,
-            Knotenart.TrigsGen => Tabellenteil.Trigger,
-            Knotenart.IdxsGen => Tabellenteil.Indizes,
+            Knotenart.Spaltenordner => Tabellenteil.Spalten,
+            Knotenart.Schluesselordner => Tabellenteil.Schluessel,
+            Knotenart.Einschraenkungsordner => Tabellenteil.Einschraenkungen,
+            Knotenart.Triggerordner => Tabellenteil.Trigger,
+            Knotenart.Indexordner => Tabellenteil.Indizes,
             _ => null,
     };
 
@@ -144,9 +144,9 @@ internal static class BaumTabellenteile
         {
                 Tabellenteil.Spalten => Spaltenleser(db, schema, tabelle, kennung),
                 Tabellenteil.Schluessel => (System.Data.Common.DbDataReader l, int n) =>
-                    Art(l, n, Knotenart.Key, "key:", "schluesselart", db, schema, tabelle, kennung),
+                    Art(l, n, Knotenart.Schluessel, "key:", "schluesselart", db, schema, tabelle, kennung),
                 Tabellenteil.Einschraenkungen => (System.Data.Common.DbDataReader l, int n) =>
-                    Art(l, n, Knotenart.Con, "con:", "einschraenkungsart", db, schema, tabelle, kennung),
+                    Art(l, n, Knotenart.Einschraenkung, "con:", "einschraenkungsart", db, schema, tabelle, kennung),
                 Tabellenteil.Trigger => (System.Data.Common.DbDataReader l, int n) =>
                     Trigger(l, n, db, schema, tabelle, kennung),
                 _ => (System.Data.Common.DbDataReader l, int n) =>
@@ -214,7 +214,7 @@ internal static class BaumTabellenteile
         {
             merkmale["identitaet"] = identitaet;
         }
-        return Teilknoten(Knotenart.Col, ordnerKennung, "col:", db, schema, tabelle,
+        return Teilknoten(Knotenart.Spalte, ordnerKennung, "col:", db, schema, tabelle,
             name, untertitel, merkmale);
     }
 
@@ -280,7 +280,7 @@ internal static class BaumTabellenteile
         {
             ["tgenabled"] = art ?? string.Empty,
         };
-        return Teilknoten(Knotenart.Trg, ordnerKennung, "trig:", db, schema, tabelle,
+        return Teilknoten(Knotenart.Trigger, ordnerKennung, "trig:", db, schema, tabelle,
             name, art == "D" ? "deaktiviert" : null, merkmale);
     }
 
@@ -311,7 +311,7 @@ internal static class BaumTabellenteile
         // method "(Nicht eindeutig)".
         var untertitel = $"({(eindeutig ? "Eindeutig" : "Nicht eindeutig")}"
                          + (typ is null ? string.Empty : ", " + typ) + ")";
-        return Teilknoten(Knotenart.Idx, ordnerKennung, "idx:", db, schema, tabelle,
+        return Teilknoten(Knotenart.Index, ordnerKennung, "idx:", db, schema, tabelle,
             name, untertitel, merkmale);
     }
 

@@ -24,7 +24,7 @@ internal static class Befehlsbau
         {
             case Knotenart.Server:
                 liste.Add(Ein("dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
-                liste.Add(Mit(f, Faehigkeit.AktivitaetsmonitorAnzeigbar, "dialog.aktivitaet", "Aktivitätsmonitor", new DialogZiel(Dialogart.Aktivitaet)));
+                liste.Add(Mit(f, Faehigkeit.Aktivitaet, "dialog.aktivitaet", "Aktivitätsmonitor", new DialogZiel(Dialogart.Aktivitaet)));
                 liste.Add(Ein("abfrage.neu", "Neue Abfrage", new AbfrageZiel(string.Empty, false)));
                 break;
 
@@ -32,8 +32,8 @@ internal static class Befehlsbau
                 Datenbank(f, knoten, liste);
                 break;
 
-            case Knotenart.Datenbanktabellen:
-                liste.Add(Mit(f, Faehigkeit.Aendert, "dialog.neu", "Neue Tabelle…", new DialogZiel(Dialogart.Neu)));
+            case Knotenart.Tabellenordner:
+                liste.Add(Mit(f, Faehigkeit.Tabellendesigner, "dialog.neu", "Neue Tabelle…", new DialogZiel(Dialogart.Neu)));
                 break;
 
             case Knotenart.Tabelle:
@@ -41,23 +41,23 @@ internal static class Befehlsbau
                 break;
 
             case Knotenart.Sicht:
-                liste.Add(Zeilen(f, Faehigkeit.HatSichten, Unvollstaendig(knoten), "abfrage.top1000", "Erste 1000 Zeilen auswählen",
+                liste.Add(Zeilen(f, Faehigkeit.Sichten, Unvollstaendig(knoten), "abfrage.top1000", "Erste 1000 Zeilen auswählen",
                     Skriptart.ErsteZeilen));
                 // Materialized views get no Aendern entry, because CREATE OR REPLACE does not
                 // apply to them.
-                SkriptBefehle(f, Faehigkeit.HatSichten, "Sicht",
+                SkriptBefehle(f, Faehigkeit.Sichten, "Sicht",
                     Skripte.IstMaterialisiert(knoten) ? MatSichtSkripte : SichtSkripte, liste);
-                liste.Add(Mit(f, Faehigkeit.HatSichten, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
+                liste.Add(Mit(f, Faehigkeit.Sichten, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
                 break;
 
             case Knotenart.Prozedur:
-                SkriptBefehle(f, Faehigkeit.IstAnfrageziel, "Prozedur", ProzedurSkripte, liste);
+                SkriptBefehle(f, Faehigkeit.Prozeduren, "Prozedur", ProzedurSkripte, liste);
                 break;
 
             case Knotenart.Funktion:
                 // A function that returns a set is offered as Auswaehlen (SELECT) and any other
                 // function as Ausfuehren; the last entry is chosen per node.
-                SkriptBefehle(f, Faehigkeit.HatFunktionen, "Funktion",
+                SkriptBefehle(f, Faehigkeit.Funktionen, "Funktion",
                     new[]
                     {
                         Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen,
@@ -67,38 +67,38 @@ internal static class Befehlsbau
                 break;
 
             case Knotenart.Trigger:
-                SkriptBefehle(f, Faehigkeit.HatTrigger, "Trigger", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Trigger, "Trigger", ErstellenLoeschen, liste);
                 break;
 
             case Knotenart.Index:
-                SkriptBefehle(f, Faehigkeit.HatIndizes, "Index", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Indizes, "Index", ErstellenLoeschen, liste);
                 Wartung.Index(f, knoten, Unvollstaendig(knoten), liste);
                 break;
 
-            case Knotenart.Aktivitaetstabelle:
+            case Knotenart.Prozess:
                 Aktivitaet.Befehle(kontext, knoten, liste);
                 break;
 
             case Knotenart.Sequenz:
-                SkriptBefehle(f, Faehigkeit.HatSequenzen, "Sequenz", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Sequenzen, "Sequenz", ErstellenLoeschen, liste);
                 break;
 
-            case Knotenart.UserDefinedType:
+            case Knotenart.Typ:
                 // Faehigkeit.Keine is passed as the capability, so whether these commands are
                 // enabled depends entirely on what Faehigkeiten.Hat reports for it.
                 SkriptBefehle(f, Faehigkeit.Keine, "Typ", ErstellenLoeschen, liste);
                 break;
 
             case Knotenart.Schema:
-                SkriptBefehle(f, Faehigkeit.HatSchemata, "Schema", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Schemas, "Schema", ErstellenLoeschen, liste);
                 break;
 
             case Knotenart.Anmeldungsordner:
             case Knotenart.Rollenordner:
             {
                 var neuFaehigkeit = knoten.Art == Knotenart.Anmeldungsordner
-                    ? Faehigkeit.HatAnmeldungen
-                    : Faehigkeit.HatRollenmitgliedschaft;
+                    ? Faehigkeit.Anmeldungen
+                    : Faehigkeit.Datenbankrollen;
 
                 liste.Add(Mit(f, neuFaehigkeit, "dialog.neu", knoten.Art == Knotenart.Anmeldungsordner
                     ? "Neue Anmeldung…" : "Neue Rolle…", new DialogZiel(Dialogart.Neu)));
@@ -109,7 +109,7 @@ internal static class Befehlsbau
             case Knotenart.Rolle:
             {
                 var faehigkeit = knoten.Art == Knotenart.Anmeldung
-                    ? Faehigkeit.HatAnmeldungen : Faehigkeit.HatRollenmitgliedschaft;
+                    ? Faehigkeit.Anmeldungen : Faehigkeit.Datenbankrollen;
 
                 liste.Add(Mit(f, faehigkeit, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
                 liste.Add(Mit(f, faehigkeit, "dialog.neu", knoten.Art == Knotenart.Anmeldung
@@ -223,8 +223,8 @@ internal static class Befehlsbau
         liste.Add(erreichbar ? Ein("abfrage.neu", "Neue Abfrage", vonHier)
                              : Aus("abfrage.neu", "Neue Abfrage", vonHier, grund));
         liste.Add(Ein("dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
-        liste.Add(Mit(f, Faehigkeit.Sichern, "dialog.sichern", "Sichern…", new DialogZiel(Dialogart.Sichern)));
-        liste.Add(Mit(f, Faehigkeit.WiederherstellenBietetAn, "dialog.wiederherstellen", "Wiederherstellen…", new DialogZiel(Dialogart.Wiederherstellen)));
+        liste.Add(Mit(f, Faehigkeit.Sicherung, "dialog.sichern", "Sichern…", new DialogZiel(Dialogart.Sichern)));
+        liste.Add(Mit(f, Faehigkeit.Wiederherstellung, "dialog.wiederherstellen", "Wiederherstellen…", new DialogZiel(Dialogart.Wiederherstellen)));
 
         // Passing null as the reason signals a reachable database; otherwise Wartung receives the
         // text that explains why the database is unavailable.
@@ -242,24 +242,24 @@ internal static class Befehlsbau
     {
         var unvollstaendig = Unvollstaendig(knoten);
 
-        liste.Add(Zeilen(f, Faehigkeit.LiefertZeilen, unvollstaendig, "abfrage.top1000",
+        liste.Add(Zeilen(f, Faehigkeit.Tabellen, unvollstaendig, "abfrage.top1000",
             "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilen));
-        liste.Add(Zeilen(f, Faehigkeit.LiefertZeilen, unvollstaendig, "abfrage.bearbeiten200",
-            "Erste 200 Zeilen bearbeiten", Skriptart.Bearbeiten));
+        liste.Add(Zeilen(f, Faehigkeit.Tabellen, unvollstaendig, "abfrage.bearbeiten200",
+            "Erste 200 Zeilen bearbeiten", Skriptart.ZeilenBearbeiten));
 
         // Der Entwurfsdialog ändert Spalten (ALTER TABLE).
-        var entwurf = new DialogZiel(Dialogart.Entwurf);
+        var entwurf = new DialogZiel(Dialogart.Entwerfen);
 
         // An incomplete node disables Design with its own reason before the capability is checked,
         // so the user sees what the node lacks rather than a server limitation.
         liste.Add(unvollstaendig is null
-            ? Mit(f, Faehigkeit.Aendert, "dialog.entwerfen", "Entwerfen", entwurf)
+            ? Mit(f, Faehigkeit.Tabellendesigner, "dialog.entwerfen", "Entwerfen", entwurf)
             : Aus("dialog.entwerfen", "Entwerfen", entwurf, unvollstaendig));
 
-        SkriptBefehle(f, Faehigkeit.LiefertZeilen, "Tabelle", TabellenSkripte, liste);
+        SkriptBefehle(f, Faehigkeit.Tabellen, "Tabelle", TabellenSkripte, liste);
         Wartung.Tabelle(f, knoten, unvollstaendig, liste);
         liste.Add(unvollstaendig is null
-            ? Mit(f, Faehigkeit.LiefertZeilen, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften))
+            ? Mit(f, Faehigkeit.Tabellen, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften))
             : Aus("dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften), unvollstaendig));
     }
 

@@ -28,14 +28,14 @@ internal static class Designer
     internal static readonly string[] Identitaeten = ["ALWAYS", "BY DEFAULT"];
 
     private static readonly Dialoge.Spezifikation NeuSpezifikation = new Dialoge.Spezifikation()
-        .Seite("spalten", ("spalten", Feldart.Tabelle), ("datentypen", Feldart.Tabelle))
+        .Seite("spalten", ("spalten", Feldart.Raster), ("datentypen", Feldart.Raster))
         .Seite("tabelle", ("schema", Feldart.Auswahl), ("name", Feldart.Text))
-        .Seite("primaerschluessel", ("name", Feldart.Text), ("spalten", Feldart.Tabelle));
+        .Seite("primaerschluessel", ("name", Feldart.Text), ("spalten", Feldart.Raster));
 
     internal static readonly Dialoge.Spezifikation EntwerfenSpezifikation = new Dialoge.Spezifikation()
-        .Seite("spalten", ("spalten", Feldart.Tabelle), ("datentypen", Feldart.Tabelle))
-        .Seite("tabelle", ("schema", Feldart.NurLesen), ("name", Feldart.NurLesen))
-        .Seite("primaerschluessel", ("name", Feldart.Text), ("spalten", Feldart.Tabelle));
+        .Seite("spalten", ("spalten", Feldart.Raster), ("datentypen", Feldart.Raster))
+        .Seite("tabelle", ("schema", Feldart.Nurlesen), ("name", Feldart.Nurlesen))
+        .Seite("primaerschluessel", ("name", Feldart.Text), ("spalten", Feldart.Raster));
 
     internal static async ValueTask<Dialogmodell> ErzeugeAsync(Sitzungskontext k, Knoten knoten, Dialogart art, CancellationToken ct)
     {
@@ -46,7 +46,7 @@ internal static class Designer
         // The database is required here even for editing.
         string datenbank = knoten.Objekt?.Datenbank is { Length: > 0 } d
             ? d : throw new ArgumentException($"Dem Knoten \"{knoten.Kennung}\" fehlt die Datenbank.", nameof(knoten));
-        if (art == Dialogart.Ändern)
+        if (art == Dialogart.Entwerfen)
         {
             return await DesignerAendern.ModellAsync(k, knoten, ct).ConfigureAwait(false);
         }
@@ -56,7 +56,7 @@ internal static class Designer
             foreach (object[] zeile in await Skripte.LiesAsync(v,
                 "SELECT n.nspname FROM pg_catalog.pg_namespace AS n " +
                 "WHERE n.nspname NOT LIKE 'pg\\_%' AND n.nspname <> 'information_schema' ORDER BY 1 LIMIT 10000",
-                Array.Empty<string>(), c, Faehigkeit.Tabellendesigner).ConfigureAwait(false))
+                Array.Empty<string>(), c).ConfigureAwait(false))
             {
                 string n = Skripte.Text(Dialoge.Zelle(zeile, 0), 512) ?? string.Empty;
                 // Empty schema names are skipped.
@@ -67,7 +67,7 @@ internal static class Designer
         // A schema from the node wins; otherwise "public" if it exists, else the first listed
         // schema, else "public" even when the list is empty.
         string schema = knoten.Objekt?.Schema is { Length: > 0 } s ? s : (schemas.Contains("public") ? "public" : (schemas.Count > 0 ? schemas[0] : "public"));
-        return Modell(Dialogart.Erzeugen, "Neue Tabelle", knoten, Typauswahl(k, namentlich),
+        return Modell(Dialogart.Neu, "Neue Tabelle", knoten, Typauswahl(k, namentlich),
             [], schemas, schema, default, default, []);
     }
 
@@ -76,7 +76,7 @@ internal static class Designer
         Knoten bezug = m.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(m));
         PruefeArt(bezug, m.Art);
         Verlange(k);
-        if (m.Art == Dialogart.Ändern)
+        if (m.Art == Dialogart.Entwerfen)
         {
             return await DesignerAendern.AnwendenAsync(k, bezug, Dialoge.Pruefe(m, EntwerfenSpezifikation), ct).ConfigureAwait(false);
         }
@@ -112,8 +112,8 @@ internal static class Designer
 
     private static void PruefeArt(Knoten knoten, Dialogart art)
     {
-        if (art == Dialogart.Erzeugen && knoten.Art != Knotenart.RelationenOrdner ||
-            art == Dialogart.Ändern && knoten.Art != Knotenart.Tabelle)
+        if (art == Dialogart.Neu && knoten.Art != Knotenart.Tabellenordner ||
+            art == Dialogart.Entwerfen && knoten.Art != Knotenart.Tabelle)
         {
             throw new NotSupportedException($"Den Dialog {art} gibt es für {knoten.Art} nicht.");
         }
@@ -136,7 +136,7 @@ internal static class Designer
         {
             typzeilen.Add([t]);
         }
-        bool neu = art == Dialogart.Erzeugen;
+        bool neu = art == Dialogart.Neu;
         return new Dialogmodell(
             art,
             titel,
@@ -186,7 +186,7 @@ internal static class Designer
                 "WHERE t.typtype IN ('d', 'e', 'r', 'c') AND n.nspname NOT LIKE 'pg\\_%' " +
                 "AND n.nspname <> 'information_schema' " +
                 "AND (t.typtype <> 'c' OR EXISTS (SELECT 1 FROM pg_catalog.pg_class AS c WHERE c.oid = t.typrelid AND c.relkind = 'c')) " +
-                "ORDER BY 1, 2 LIMIT 10000", Array.Empty<string>(), ct, Faehigkeit.Tabellendesigner).ConfigureAwait(false))
+                "ORDER BY 1, 2 LIMIT 10000", Array.Empty<string>(), ct).ConfigureAwait(false))
             {
                 string n = Skripte.Text(Dialoge.Zelle(zeile, 0), 512) ?? string.Empty;
                 if (n.Length > 0)

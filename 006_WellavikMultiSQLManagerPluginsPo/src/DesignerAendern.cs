@@ -791,7 +791,7 @@ internal static class DesignerAendern
         }, ct).ConfigureAwait(false);
         var zeilen = new List<IReadOnlyList<string>>(ist.Zellen.Length);
         foreach (var z2 in ist.Zellen) zeilen.Add(z2);
-        return Designer.Modell(Dialogart.Tabelle, "Tabelle entwerfen: " + z.Zweiteilig, knoten,
+        return Designer.Modell(Dialogart.Entwerfen, "Tabelle entwerfen: " + z.Zweiteilig, knoten,
             Designer.Typauswahl(k, typen), zeilen, null, z.S, z.N, ist.PkName, PkZeilen(ist));
     }
 

@@ -33,7 +33,7 @@ internal static class Dialoge
         // reach the designer or property branches, even for Neu or Aendern.
         if (Sicherheit.Gehoert(knoten.Art, art))
             return await Sicherheit.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
-        if (art is Dialogart.Neu or Dialogart.Aendern)
+        if (art is Dialogart.Neu or Dialogart.Entwerfen)
             return await Designer.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
         if (art == Dialogart.Aktivitaet)
             return await Aktivitaet.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
@@ -61,7 +61,7 @@ internal static class Dialoge
         var knoten = geaendert.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(geaendert));
         if (Sicherheit.Gehoert(knoten.Art, geaendert.Art))
             return await Sicherheit.AnwendenAsync(kontext, geaendert, standPruefen, ct).ConfigureAwait(false);
-        if (geaendert.Art is Dialogart.Neu or Dialogart.Aendern)
+        if (geaendert.Art is Dialogart.Neu or Dialogart.Entwerfen)
             return await Designer.AnwendenAsync(kontext, geaendert, ct).ConfigureAwait(false);
         if (geaendert.Art == Dialogart.Aktivitaet)
             return Aktivitaet.Anwenden(geaendert);
@@ -83,8 +83,8 @@ internal static class Dialoge
             return;
         Faehigkeit faehigkeit = art switch
         {
-            Dialogart.Sicherung => Faehigkeit.Sicherung,
-            Dialogart.Wiederherstellung => Faehigkeit.Wiederherstellung,
+            Dialogart.Sichern => Faehigkeit.Sicherung,
+            Dialogart.Wiederherstellen => Faehigkeit.Wiederherstellung,
             Dialogart.Wartung => Faehigkeit.Wartung,
             _ => default
         };
@@ -121,7 +121,7 @@ internal static class Dialoge
                     throw Feldfehler(feld.Kennung, $"hat die Art {feld.Art}, erwartet wird {erwartet.Value}.");
                 // Nur lesbare und gesperrte Felder dürfen nicht geändert zurückkommen; bei gesperrten nennt die
                 // Meldung den Grund der Sperre.
-                if ((erwartet.Value == Feldart.Lesen || feld.Gesperrt)
+                if ((erwartet.Value == Feldart.Nurlesen || feld.Gesperrt)
                     && (erwartet.Value == Feldart.Raster ? RasterGeaendert(feld) : feld.Geaendert))
                     throw Feldfehler(feld.Kennung, feld.Grund is { Length: > 0 } grund ? "ist gesperrt und lässt sich nicht ändern: " + grund
                         : "ist nur lesbar und lässt sich nicht ändern.");
@@ -148,19 +148,19 @@ internal static class Dialoge
     }
 
     internal static Dialogfeld Lesen(string kennung, string beschriftung, string wert) =>
-        new(kennung, beschriftung, Feldart.Lesen, wert, wert, null, null, null, false, false, null, null, null);
+        new(kennung, beschriftung, Feldart.Nurlesen, wert, wert, null, null, null, false, false, null, null, null);
 
     /// <summary>
     /// A locked field is read-only and carries a reason, which Pruefe puts into its error message.
     /// </summary>
     internal static Dialogfeld Gesperrt(string kennung, string beschriftung, string wert, string grund) =>
-        new(kennung, beschriftung, Feldart.Lesen, wert, wert, null, null, null, false, true, grund, null, null);
+        new(kennung, beschriftung, Feldart.Nurlesen, wert, wert, null, null, null, false, true, grund, null, null);
 
     internal static Dialogfeld Schalter(string kennung, string beschriftung, bool wert) =>
-        new(kennung, beschriftung, Feldart.Schalter, wert ? "1" : "0", wert ? "1" : "0", null, null, null, false, false, null, null, null);
+        new(kennung, beschriftung, Feldart.Wahrheit, wert ? "1" : "0", wert ? "1" : "0", null, null, null, false, false, null, null, null);
 
     internal static Dialogfeld Textfeld(string kennung, string beschriftung, string? wert, bool pflicht = false) =>
-        new(kennung, beschriftung, Feldart.Freitext, wert, wert, null, null, null, pflicht, false, null, null, null);
+        new(kennung, beschriftung, Feldart.Text, wert, wert, null, null, null, pflicht, false, null, null, null);
 
     internal static Dialogfeld Raster(string kennung, string beschriftung, string[] koepfe, List<IReadOnlyList<string>> zeilen, bool gesperrt = false, string? grund = null)
     {
@@ -268,7 +268,7 @@ internal static class Dialoge
             {
                 // Actions, read-only fields and locked fields cannot be edited, so they take no
                 // part in the check.
-                if (feld.Art is Feldart.Aktion or Feldart.Lesen || feld.Gesperrt) continue;
+                if (feld.Art is Feldart.Aktion or Feldart.Nurlesen || feld.Gesperrt) continue;
                 // If field IDs repeat, the last field with the ID is compared. A missing page
                 // counts as having no fields.
                 var neuFeld = (neu?.Felder ?? Array.Empty<Dialogfeld>()).LastOrDefault(f => f.Kennung == feld.Kennung);

@@ -32,18 +32,18 @@ internal static class DialogeDatenbank
     /// </summary>
     internal static readonly (string Name, Feldart Art, string Anzeige, string[]? Wahl, bool ErstNachNeustart)[] Aenderbar =
     [
-        ("max_connections", Feldart.Ganzzahl, "Höchstzahl der Verbindungen", null, true),
-        ("shared_buffers", Feldart.Ganzzahl, "Gemeinsamer Puffer", null, true),
-        ("work_mem", Feldart.Ganzzahl, "Arbeitsspeicher je Sortierung", null, false),
-        ("maintenance_work_mem", Feldart.Ganzzahl, "Arbeitsspeicher für Wartung", null, false),
-        ("effective_cache_size", Feldart.Ganzzahl, "Angenommener Cache des Systems", null, false),
-        ("max_parallel_workers_per_gather", Feldart.Ganzzahl, "Parallele Arbeiter je Abfrage", null, false),
+        ("max_connections", Feldart.Zahl, "Höchstzahl der Verbindungen", null, true),
+        ("shared_buffers", Feldart.Zahl, "Gemeinsamer Puffer", null, true),
+        ("work_mem", Feldart.Zahl, "Arbeitsspeicher je Sortierung", null, false),
+        ("maintenance_work_mem", Feldart.Zahl, "Arbeitsspeicher für Wartung", null, false),
+        ("effective_cache_size", Feldart.Zahl, "Angenommener Cache des Systems", null, false),
+        ("max_parallel_workers_per_gather", Feldart.Zahl, "Parallele Arbeiter je Abfrage", null, false),
         ("random_page_cost", Feldart.Text, "Kosten eines zufälligen Seitenzugriffs", null, false),
-        ("statement_timeout", Feldart.Ganzzahl, "Zeitlimit einer Anweisung", null, false),
-        ("idle_in_transaction_session_timeout", Feldart.Ganzzahl, "Untätig in einer Transaktion", null, false),
-        ("log_min_duration_statement", Feldart.Ganzzahl, "Anweisungen protokollieren ab Dauer", null, false),
-        ("log_statement", Feldart.Wahl, "Anweisungen protokollieren", ["none", "ddl", "mod", "all"], false),
-        ("autovacuum", Feldart.Schalter, "Autovacuum", null, false),
+        ("statement_timeout", Feldart.Zahl, "Zeitlimit einer Anweisung", null, false),
+        ("idle_in_transaction_session_timeout", Feldart.Zahl, "Untätig in einer Transaktion", null, false),
+        ("log_min_duration_statement", Feldart.Zahl, "Anweisungen protokollieren ab Dauer", null, false),
+        ("log_statement", Feldart.Auswahl, "Anweisungen protokollieren", ["none", "ddl", "mod", "all"], false),
+        ("autovacuum", Feldart.Wahrheit, "Autovacuum", null, false),
     ];
 
     /// <summary>
@@ -51,7 +51,7 @@ internal static class DialogeDatenbank
     /// moved below, AendernSpezifikation would read it while it is still null.
     /// </summary>
     private static readonly Dialoge.Spezifikation ServerSpezifikation = AendernSpezifikation(new Dialoge.Spezifikation()
-        .Seite("allgemein", ("produkt", Feldart.ReadOnly), ("fassung", Feldart.ReadOnly), ("fassungsnummer", Feldart.ReadOnly), ("superuser", Feldart.ReadOnly))
+        .Seite("allgemein", ("produkt", Feldart.Nurlesen), ("fassung", Feldart.Nurlesen), ("fassungsnummer", Feldart.Nurlesen), ("superuser", Feldart.Nurlesen))
         .Seite("einstellungen", ("serverweit", Feldart.Raster)));
 
     /// <summary>Ergänzt die Spezifikation um die Seite „Ändern" mit je einem Feld pro änderbarer Einstellung.</summary>
@@ -89,7 +89,7 @@ internal static class DialogeDatenbank
                 continue;
             // A switch field holds "1" or "0"; only the exact server text "on" becomes "1", and
             // any other text becomes "0".
-            var wert = art == Feldart.Schalter ? (zeile.Wert == "on" ? "1" : "0") : zeile.Wert;
+            var wert = art == Feldart.Wahrheit ? (zeile.Wert == "on" ? "1" : "0") : zeile.Wert;
             var beschriftung = anzeige + " (" + name
                 + (string.IsNullOrEmpty(zeile.Einheit) ? string.Empty : ", " + zeile.Einheit)
                 + (nachNeustart ? ", wirkt nach Neustart" : string.Empty) + ")";
@@ -98,8 +98,8 @@ internal static class DialogeDatenbank
             // fields.
             felder.Add(new Dialogfeld(name, beschriftung, art, wert, wert, wahl,
                 Grenze(zeile.Minimum), Grenze(zeile.Maximum), false,
-                ZusatzVerboten: !darf,
-                Verbotsgrund: darf ? null : GrundOhneSuperuser));
+                Gesperrt: !darf,
+                Grund: darf ? null : GrundOhneSuperuser));
         }
         return new Dialogseite("aendern", "Ändern (ALTER SYSTEM)", felder);
     }
@@ -133,10 +133,10 @@ internal static class DialogeDatenbank
                 continue;
             var wert = art switch
             {
-                Feldart.Ganzzahl => Dialoge.Ganzzahl(feld, Begrenze(feld.Minimum, long.MinValue),
+                Feldart.Zahl => Dialoge.Ganzzahl(feld, Begrenze(feld.Minimum, long.MinValue),
                     Begrenze(feld.Maximum, long.MaxValue)).ToString(CultureInfo.InvariantCulture),
-                Feldart.Schalter => Dialoge.Wahrheit(feld) ? "on" : "off",
-                Feldart.Wahl => wahl!.Contains(feld.Wert)
+                Feldart.Wahrheit => Dialoge.Wahrheit(feld) ? "on" : "off",
+                Feldart.Auswahl => wahl!.Contains(feld.Wert)
                     ? feld.Wert
                     : throw Dialoge.Feldfehler(name, "erlaubt nur " + string.Join(", ", wahl!) + "."),
                 // Kommazahl: endlich, ab 0, höchstens 32 Zeichen, mit Punkt als Dezimalzeichen.
@@ -401,7 +401,7 @@ internal static class DialogeDatenbank
                 ]),
                 new Dialogseite("optionen", "Optionen",
                 [
-                    new Dialogfeld("verbindungsgrenze", "Verbindungsgrenze (-1 = keine)", Feldart.Ganzzahl, grenze.ToString(CultureInfo.InvariantCulture), grenze.ToString(CultureInfo.InvariantCulture), Minimum: verbindungsGrenze, Maximum: verbindungsHoechstgrenze),
+                    new Dialogfeld("verbindungsgrenze", "Verbindungsgrenze (-1 = keine)", Feldart.Zahl, grenze.ToString(CultureInfo.InvariantCulture), grenze.ToString(CultureInfo.InvariantCulture), Minimum: verbindungsGrenze, Maximum: verbindungsHoechstgrenze),
                     Dialoge.Schalter("verbindungen_erlaubt", "Verbindungen erlaubt (ALLOW_CONNECTIONS)", Dialoge.Wahr(Dialoge.Zelle(zeile, 6)) ?? true),
                     Dialoge.Schalter("vorlage", "Vorlage (IS_TEMPLATE)", Dialoge.Wahr(Dialoge.Zelle(zeile, 7)) ?? false),
                 ]),
@@ -514,15 +514,15 @@ internal static class DialogeDatenbank
 
     // Felder des Datenbankdialogs.
     private static readonly Dialoge.Spezifikation DatenbankSpezifikation = new Dialoge.Spezifikation()
-        .Seite("allgemein", ("name", Feldart.ReadOnly), ("besitzer", Feldart.Text),
-            ("kodierung", Feldart.ReadOnly), ("sortierung", Feldart.ReadOnly), ("zeichentyp", Feldart.ReadOnly))
-        .Seite("optionen", ("verbindungsgrenze", Feldart.Ganzzahl), ("verbindungen_erlaubt", Feldart.Schalter), ("vorlage", Feldart.Schalter))
-        .Seite("einstellungen", ("einstellungen", Feldart.Raster), ("erlaubt", Feldart.ReadOnly));
+        .Seite("allgemein", ("name", Feldart.Nurlesen), ("besitzer", Feldart.Text),
+            ("kodierung", Feldart.Nurlesen), ("sortierung", Feldart.Nurlesen), ("zeichentyp", Feldart.Nurlesen))
+        .Seite("optionen", ("verbindungsgrenze", Feldart.Zahl), ("verbindungen_erlaubt", Feldart.Wahrheit), ("vorlage", Feldart.Wahrheit))
+        .Seite("einstellungen", ("einstellungen", Feldart.Raster), ("erlaubt", Feldart.Nurlesen));
 
     /// <summary>Felder des Objektdialogs, alle nur lesbar.</summary>
     private static readonly Dialoge.Spezifikation ObjektSpezifikation = new Dialoge.Spezifikation()
-        .Seite("allgemein", ("schema", Feldart.ReadOnly), ("name", Feldart.ReadOnly), ("art", Feldart.ReadOnly), ("besitzer", Feldart.ReadOnly), ("kommentar", Feldart.ReadOnly))
-        .Seite("speicher", ("zeilen", Feldart.ReadOnly), ("groesse_daten", Feldart.ReadOnly), ("groesse_indizes", Feldart.ReadOnly), ("persistenz", Feldart.ReadOnly), ("optionen", Feldart.ReadOnly), ("partitionierung", Feldart.ReadOnly), ("befuellt", Feldart.ReadOnly));
+        .Seite("allgemein", ("schema", Feldart.Nurlesen), ("name", Feldart.Nurlesen), ("art", Feldart.Nurlesen), ("besitzer", Feldart.Nurlesen), ("kommentar", Feldart.Nurlesen))
+        .Seite("speicher", ("zeilen", Feldart.Nurlesen), ("groesse_daten", Feldart.Nurlesen), ("groesse_indizes", Feldart.Nurlesen), ("persistenz", Feldart.Nurlesen), ("optionen", Feldart.Nurlesen), ("partitionierung", Feldart.Nurlesen), ("befuellt", Feldart.Nurlesen));
 
     /// <summary>Eine änderbare Einstellung aus <c>pg_settings</c> mit Einheit, Grenzen und Kontext.</summary>
     internal sealed record Servereinstellung(string Name, string Wert, string Einheit, string Minimum, string Maximum, string Kontext);

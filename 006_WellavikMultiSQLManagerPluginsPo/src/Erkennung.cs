@@ -65,12 +65,12 @@ internal static class Erkennung
         | Faehigkeit.Trigger
         | Faehigkeit.Indizes
         | Faehigkeit.Sequenzen
-        | Faehigkeit.Schemata
-        | Faehigkeit.Rollen
-        | Faehigkeit.Benutzer
-        | Faehigkeit.DatenbankRechte
-        | Faehigkeit.StatistikenPflegen
-        | Faehigkeit.Sitzungen
+        | Faehigkeit.Schemas
+        | Faehigkeit.Datenbankrollen
+        | Faehigkeit.Anmeldungen
+        | Faehigkeit.Berechtigungen
+        | Faehigkeit.Wartung
+        | Faehigkeit.Aktivitaet
         | Faehigkeit.Ausfuehrungsplan;
 
     /// <summary>
@@ -157,17 +157,17 @@ internal static class Erkennung
         var grunde = new Dictionary<Faehigkeit, string>()
         {
             [Faehigkeit.Verweigern] = "PostgreSQL kennt kein DENY: ein Recht wird nur vergeben (GRANT) oder entzogen (REVOKE).",
-            [Faehigkeit.DatensicherungErstellen] =
+            [Faehigkeit.Sicherung] =
                 "Sichern braucht bei PostgreSQL pg_dump; das ist ein eigener späterer Punkt.",
-            [Faehigkeit.DatensicherungEinspielen] =
+            [Faehigkeit.Wiederherstellung] =
                 "Wiederherstellen braucht bei PostgreSQL pg_dump bzw. pg_restore; das ist ein eigener späterer Punkt.",
-            [Faehigkeit.Aufgabenplan] = "PostgreSQL hat keinen Agent für zeitgesteuerte Aufträge.",
-            [Faehigkeit.AgentAnlauf] = "PostgreSQL hat keinen Agent für zeitgesteuerte Aufträge.",
+            [Faehigkeit.AgentJobs] = "PostgreSQL hat keinen Agent für zeitgesteuerte Aufträge.",
+            [Faehigkeit.AgentLaeuft] = "PostgreSQL hat keinen Agent für zeitgesteuerte Aufträge.",
             [Faehigkeit.Synonyme] = "PostgreSQL kennt keine Synonyme.",
-            [Faehigkeit.Ledgertabellen] = "PostgreSQL kennt keine Ledger-Tabellen.",
-            [Faehigkeit.JsonIndizes] =
+            [Faehigkeit.Ledger] = "PostgreSQL kennt keine Ledger-Tabellen.",
+            [Faehigkeit.JsonIndex] =
                 "PostgreSQL hat keinen eigenen JSON-Index; jsonb wird über GIN-Indizes indiziert (unter Indizes).",
-            [Faehigkeit.Statistikobjekte] = "Statistiken pflegt PostgreSQL mit ANALYZE (unter Wartung); eigene Statistikobjekte zeigt das Plugin nicht.",
+            [Faehigkeit.Statistiken] = "Statistiken pflegt PostgreSQL mit ANALYZE (unter Wartung); eigene Statistikobjekte zeigt das Plugin nicht.",
         };
 
         // 110000 is PostgreSQL 11 in server_version_num form, the first release with CREATE
@@ -207,11 +207,11 @@ internal static class Erkennung
 
         if (hatVektor)
         {
-            faehigkeiten |= Faehigkeit.VektorIndex;
+            faehigkeiten |= Faehigkeit.Vektor;
         }
         else
         {
-            grunde[Faehigkeit.VektorIndex] =
+            grunde[Faehigkeit.Vektor] =
                 "Der Vektortyp braucht die Erweiterung vector (pgvector); sie ist in dieser Datenbank nicht installiert.";
         }
 

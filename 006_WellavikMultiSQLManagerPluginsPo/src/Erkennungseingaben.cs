@@ -10,4 +10,5 @@ internal readonly record struct Erkennungseingaben(
     bool CreateRole,
     bool CreateDb,
     bool SignalBackend,
-    IReadOnlyList<string> Erweiterungen);
+    IReadOnlyList<string> Erweiterungen,
+    string? Grund);

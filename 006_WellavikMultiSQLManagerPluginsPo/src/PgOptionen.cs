@@ -59,7 +59,7 @@ internal static class PgOptionen
             "default_transaction_isolation",
             Erweitert,
             "Isolationsstufe (default_transaction_isolation)",
-            Optionsart.Liste,
+            Optionsart.Auswahl,
             "read committed",
             [
                 "read uncommitted", "read committed", "repeatable read", "serializable",
@@ -72,7 +72,7 @@ internal static class PgOptionen
             "default_transaction_read_only",
             Erweitert,
             "Transaktionen nur lesend (default_transaction_read_only)",
-            Optionsart.Schalter,
+            Optionsart.Wahrheit,
             "0",
             null,
             null,
@@ -83,7 +83,7 @@ internal static class PgOptionen
             "client_min_messages",
             Erweitert,
             "Meldungen ab Stufe (client_min_messages)",
-            Optionsart.Liste,
+            Optionsart.Auswahl,
             "notice",
             [
                 "debug5", "debug4", "debug3", "debug2", "debug1",
@@ -118,8 +118,8 @@ internal static class PgOptionen
             // A switch writes "on" only for exactly "1"; any other value writes "off".
             var anzeige = option.Art switch
             {
-                Optionsart.Schalter => wert == "1" ? "on" : "off",
-                Optionsart.Liste => "'" + wert.Replace("'", "''") + "'",
+                Optionsart.Wahrheit => wert == "1" ? "on" : "off",
+                Optionsart.Auswahl => "'" + wert.Replace("'", "''") + "'",
                 _ => wert,
             };
 

@@ -28,16 +28,16 @@ internal static class PgProfiler
         // auf die gewartet wird.
         string? sperre = aktiv && Text(8) == "Lock" ? "Lock: " + Text(9) : null;
         return new Stichprobe(
-            pid: Convert.ToInt64(werte[0], CultureInfo.InvariantCulture),
-            datenbank: Text(1),
-            benutzer: Text(2),
-            anwendung: Text(3),
-            host: Text(4),
-            anfang: Zeit(werte[5]),
-            ende: aktiv ? null : Zeit(werte[6]),
-            aktiv: aktiv,
-            text: Text(10),
-            warten: sperre);
+            Sitzung: Convert.ToInt64(werte[0], CultureInfo.InvariantCulture),
+            Datenbank: Text(1),
+            Benutzer: Text(2),
+            Anwendung: Text(3),
+            Rechner: Text(4),
+            Beginn: Zeit(werte[5]),
+            Ende: aktiv ? null : Zeit(werte[6]),
+            Aktiv: aktiv,
+            Text: Text(10),
+            Warten: sperre);
 
         // Der Text einer Spalte; leer oder NULL ergibt keinen Text.
         string? Text(int i)

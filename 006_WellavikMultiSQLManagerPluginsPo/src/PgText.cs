@@ -101,7 +101,7 @@ public static class PgText
     /// <remarks>
     /// Steuerzeichen und Zeilentrenner werden zu <c>?</c>; <c>/*</c>, <c>*/</c> und <c>--</c> werden getrennt.
     /// </remarks>
-    public static string Entschaerfe(string text)
+    public static string Entschaerfe(this string text)
     {
         ArgumentNullException.ThrowIfNull(text);
         StringBuilder ausgabe = new(text.Length);

@@ -80,13 +80,13 @@ internal static class Pgplan
                 // An unlabelled wrapper node holds the entry's own properties and takes its cost
                 // and row counts from the root node.
                 Planknoten zusammen = Planbau.Knoten(
-                    schildtext: string.Empty,
+                    op: string.Empty,
                     detail: null,
                     objekt: null,
-                    objektkosten: wurzel.Teilbaumkosten,
-                    objektzeilen: wurzel.ZeilenGeschaetzt,
-                    objektzeilenTatsaechlich: wurzel.ZeilenTatsaechlich,
-                    schleifen: null,
+                    teilbaum: wurzel.Teilbaumkosten,
+                    geschaetzt: wurzel.ZeilenGeschaetzt,
+                    tatsaechlich: wurzel.ZeilenTatsaechlich,
+                    ausfuehrungen: null,
                     eigenschaften: eigenschaften,
                     kinder: [wurzel]);
                 ergebnis.Add(new Ausfuehrungsplan(string.Empty, wurzel.Teilbaumkosten, zusammen, "json", json));
@@ -164,13 +164,13 @@ internal static class Pgplan
         // is taken as 1. For example, 5 rows over 200 loops gives 1000.
         double? gesamt = tatsaechlich is null ? null : tatsaechlich.Value * (schleifen ?? 1);
         return Planbau.Knoten(
-            schildtext: art.GetString()!,
+            op: art.GetString()!,
             detail: Detail(plan),
             objekt: Objekt(plan),
-            objektkosten: Zahl(plan, "Total Cost"),
-            objektzeilen: Zahl(plan, "Plan Rows"),
-            objektzeilenTatsaechlich: gesamt,
-            schleifen: schleifen is null ? null : (long)schleifen.Value,
+            teilbaum: Zahl(plan, "Total Cost"),
+            geschaetzt: Zahl(plan, "Plan Rows"),
+            tatsaechlich: gesamt,
+            ausfuehrungen: schleifen is null ? null : (long)schleifen.Value,
             eigenschaften: eigenschaften,
             kinder: kinder);
     }

@@ -10,9 +10,9 @@ namespace Wellavik.MultiSQLManager.Plugins.PostgreSql;
 /// Das Plugin, das PostgreSQL an den Manager anbindet. Neben <see cref="Wellavik.MultiSQLManager.Core.IServerPlugin" />
 /// bedient es die Nebenschnittstellen <see cref="IFehlernummern" />, <see cref="IZeilenzuordnung" />,
 /// <see cref="IZustandspruefung" />, <see cref="IAusnahmemeldung" />, <see cref="ITabellenbearbeitung" />,
-/// <see cref="IKatalog" />, <see cref="IAbfrageoptionen" />, <see cref="IAusfuehrungsplan" /> und
-/// <see cref="IProfiler" />.</summary>
-public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuordnung, IZustandspruefung, IAusnahmemeldung, ITabellenbearbeitung, IKatalog, IAusfuehrungsplan, IProfiler, IAbfrageoptionen
+/// <see cref="IKatalog" />, <see cref="IAbfrageoptionen" />, <see cref="IAusfuehrungsplan" />, <see cref="IProfiler" />,
+/// <see cref="IUmbenennen" /> und <see cref="IFremdschluessel" />.</summary>
+public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuordnung, IZustandspruefung, IAusnahmemeldung, ITabellenbearbeitung, IKatalog, IAusfuehrungsplan, IProfiler, IAbfrageoptionen, IUmbenennen, IFremdschluessel
 {
     /// <summary>
     /// Default port 5432 in the plugin info matches Profilabbildung.Standardport, which is used
@@ -60,6 +60,17 @@ public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuo
 
     /// <summary>Baut den Namen einer Tabelle.</summary>
     public string Tabellenname(Knoten tabelle) => Tabellenbearbeitung.Tabellenname(tabelle);
+
+    /// <summary>Liest die Fremdschlüssel einer Tabelle.</summary>
+    public ValueTask<IReadOnlyList<Fremdschluessel>> FremdschluesselAsync(Sitzungskontext kontext, Knoten tabelle, CancellationToken ct)
+        => Tabellenbearbeitung.FremdschluesselAsync(kontext, tabelle, ct);
+
+    /// <summary>Warum sich der Knoten nicht umbenennen lässt; <see langword="null" />, wenn er es lässt.</summary>
+    public string? UmbenennenGrund(Sitzungskontext kontext, Knoten knoten) => Umbenennen.Grund(kontext, knoten);
+
+    /// <summary>Das Skript, das den Knoten umbenennt.</summary>
+    public ValueTask<Aenderungsskript> UmbenennenAsync(Sitzungskontext kontext, Knoten knoten, string neuerName, CancellationToken ct)
+        => Umbenennen.SkriptAsync(kontext, knoten, neuerName, ct);
 
     /// <summary>Liest den Katalog des Servers.</summary>
     public ValueTask<IReadOnlyList<Katalogspalte>> KatalogAsync(Sitzungskontext kontext, CancellationToken ct)
@@ -136,7 +147,7 @@ public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuo
         }
         var plaene = new List<Stapel>();
         var anweisungen = new List<string>();
-        string vorsatz = art == Planart.Schaetzung ? "EXPLAIN (FORMAT JSON) " : "EXPLAIN (ANALYZE, FORMAT JSON) ";
+        string vorsatz = art == Planart.Geschaetzt ? "EXPLAIN (FORMAT JSON) " : "EXPLAIN (ANALYZE, FORMAT JSON) ";
         foreach ((int _, int start, int ende) in grenzen)
         {
             // A negative start marks a range without statement text of its own; it yields neither
@@ -301,7 +312,7 @@ public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuo
         ArgumentNullException.ThrowIfNull(objekt);
         // The activity node builds its script itself for every script kind, before the general
         // selection runs.
-        if (objekt.Art == Knotenart.Aktivitaet)
+        if (objekt.Art == Knotenart.Prozess)
         {
             // Der Aktivitätsknoten hat sein eigenes Skript.
             return Aktivitaet.SkriptAsync(kontext, objekt, art, ct);
@@ -309,10 +320,10 @@ public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuo
         return art switch
         {
             // Die ersten 1000 Zeilen einer Tabelle oder Sicht.
-            Skriptart.Wiedergewinnen when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht
+            Skriptart.ErsteZeilen when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht
                 => SkripteTabelle.ErsteZeilenAsync(kontext, objekt, 1000, ct),
             // Die ersten 200 Zeilen einer Tabelle.
-            Skriptart.ErsteZeilen when objekt.Art == Knotenart.Tabelle
+            Skriptart.ZeilenBearbeiten when objekt.Art == Knotenart.Tabelle
                 => SkripteTabelle.ErsteZeilenAsync(kontext, objekt, 200, ct),
             _ => Skripte.ErzeugeAsync(kontext, objekt, art, _zeit, ct),
         };

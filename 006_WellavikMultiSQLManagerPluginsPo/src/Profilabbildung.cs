@@ -25,7 +25,7 @@ internal static class Profilabbildung
     {
         ArgumentNullException.ThrowIfNull(profil);
         // Checked first, so an unsupported login method fails before the Server field is parsed.
-        if (profil.Anmeldeart != Anmeldeart.Passwort)
+        if (profil.Anmeldeart != Anmeldeart.Kennwort)
         {
             throw new ArgumentException(
                 $"Die Anmeldeart {profil.Anmeldeart} gibt es für PostgreSQL nicht: das Plugin meldet sich mit Benutzer und Kennwort an (SCRAM-SHA-256, MD5 oder Klartext über TLS); Windows- und Entra-Anmeldung kennt PostgreSQL so nicht.",

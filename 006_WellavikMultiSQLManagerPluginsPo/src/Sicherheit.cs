@@ -109,14 +109,14 @@ internal static partial class Sicherheit
     internal static bool Gehoert(Knotenart knoten, Dialogart art) =>
         art switch
         {
-            Dialogart.Neu   => knoten is Knotenart.GruppeAnmeldungen or Knotenart.Anmeldung
-                or Knotenart.GruppeRollen or Knotenart.Rolle,
-            Dialogart.Aendern => knoten is Knotenart.Anmeldung or Knotenart.Rolle,
+            Dialogart.Neu   => knoten is Knotenart.Anmeldungsordner or Knotenart.Anmeldung
+                or Knotenart.Rollenordner or Knotenart.Rolle,
+            Dialogart.Eigenschaften => knoten is Knotenart.Anmeldung or Knotenart.Rolle,
             _                 => false,
         };
 
     private static bool IstAnmeldung(Knoten knoten) =>
-        knoten.Art is Knotenart.GruppeAnmeldungen or Knotenart.Anmeldung;
+        knoten.Art is Knotenart.Anmeldungsordner or Knotenart.Anmeldung;
 
     // --- Möglichkeiten -------------------------------------------------------
 
@@ -131,34 +131,34 @@ internal static partial class Sicherheit
         if (anmeldung)
         {
             spezifikation.Seite("allgemein",
-                ("name", neu ? Feldart.Kurztext : Feldart.Lesen),
-                ("kennwort", Feldart.Geheim),
-                ("gueltig_bis", Feldart.Kurztext),
-                ("verbindungsgrenze", Feldart.Ganzzahl),
-                ("erben", Feldart.Schalter));
+                ("name", neu ? Feldart.Text : Feldart.Nurlesen),
+                ("kennwort", Feldart.Kennwort),
+                ("gueltig_bis", Feldart.Text),
+                ("verbindungsgrenze", Feldart.Zahl),
+                ("erben", Feldart.Wahrheit));
         }
         else
         {
             spezifikation.Seite("allgemein",
-                ("name", neu ? Feldart.Kurztext : Feldart.Lesen),
-                ("erben", Feldart.Schalter));
+                ("name", neu ? Feldart.Text : Feldart.Nurlesen),
+                ("erben", Feldart.Wahrheit));
             spezifikation.Seite("mitglieder",
                 ("mitglieder", Feldart.Raster),
                 ("erteiler", Feldart.Raster),
-                ("bestaetigung_gefaehrlich", Feldart.Schalter));
+                ("bestaetigung_gefaehrlich", Feldart.Wahrheit));
         }
 
         spezifikation
-            .Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Schalter),
+            .Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Wahrheit),
                 ("erteiler", Feldart.Raster))
-            .Dynamisch("serverrollen", "merkmal:", Feldart.Schalter)
-            .Dynamisch("serverrollen", "rolle:", Feldart.Schalter)
+            .Dynamisch("serverrollen", "merkmal:", Feldart.Wahrheit)
+            .Dynamisch("serverrollen", "rolle:", Feldart.Wahrheit)
             .Seite(Seitenkennung,
                 ("berechtigungen", Feldart.Raster),
                 ("moegliche_rechte", Feldart.Raster),
-                ("datenbank", Feldart.Lesen),
-                ("nicht_angezeigt", Feldart.Lesen),
-                ("verweigern", Feldart.Lesen));
+                ("datenbank", Feldart.Nurlesen),
+                ("nicht_angezeigt", Feldart.Nurlesen),
+                ("verweigern", Feldart.Nurlesen));
         return spezifikation;
     }
 
@@ -171,7 +171,7 @@ internal static partial class Sicherheit
 
         // Fehlt dem Server die Fähigkeit, meldet es das Fenster, bevor ein
         // Feld entsteht.
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Rollen);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Datenbankrollen);
 
         var neu = art == Dialogart.Neu;
         string? name = null;
@@ -271,15 +271,15 @@ internal static partial class Sicherheit
         }
 
         rollenfelder.Add(Dialoge.Schalter("bestaetigung_gefaehrlich",
-            "Gefährliche Rolle ausdrücklich erteilen (Bestätigung)"));
+            "Gefährliche Rolle ausdrücklich erteilen (Bestätigung)", false));
         rollenfelder.Add(Dialoge.Raster("erteiler",
             "Erteiler der Mitgliedschaften (für REVOKE … GRANTED BY)",
-            ErteilerKopf, erteilerVon, vorhandener: true, hinweis: "Nur zur Anzeige"));
+            ErteilerKopf, erteilerVon, gesperrt: true, grund: "Nur zur Anzeige"));
 
         var allgemein = new List<Dialogfeld>
         {
             neu
-                ? Dialoge.Textfeld("name", "Name")
+                ? Dialoge.Textfeld("name", "Name", null)
                 : Dialoge.Lesen("name", "Name", name),
         };
         if (anmeldung)
@@ -289,12 +289,12 @@ internal static partial class Sicherheit
                 .ToString(CultureInfo.InvariantCulture);
             var gueltigVor = rolle is null ? null : Zeitpunkt(rolle[6]);
             allgemein.Add(new("kennwort",
-                neu ? "Kennwort" : "Neues Kennwort (leer: unverändert)", Feldart.Geheim));
+                neu ? "Kennwort" : "Neues Kennwort (leer: unverändert)", Feldart.Kennwort));
             allgemein.Add(Dialoge.Textfeld("gueltig_bis",
                 "Gültig bis (VALID UNTIL; leer oder infinity: unbegrenzt)", gueltigVor, false));
             allgemein.Add(new("verbindungsgrenze",
-                "Verbindungsgrenze (-1 = keine)", Feldart.Ganzzahl,
-                Wert: grenzeVor, Vorherwert: grenzeVor, Minimum: grenzeMinimum, Maximum: grenzeMaximum));
+                "Verbindungsgrenze (-1 = keine)", Feldart.Zahl,
+                Wert: grenzeVor, Ursprung: grenzeVor, Minimum: grenzeMinimum, Maximum: grenzeMaximum));
         }
 
         allgemein.Add(Dialoge.Schalter("erben",
@@ -342,16 +342,16 @@ internal static partial class Sicherheit
             var mitgliedfelder = new List<Dialogfeld>
             {
                 Dialoge.Raster("mitglieder", "Mitglieder", MitgliedKopf, mitglieder,
-                    vorhandener: false),
+                    gesperrt: false),
                 Dialoge.Raster("erteiler",
                     "Erteiler der Mitgliedschaften (für REVOKE … GRANTED BY)",
-                    ErteilerKopf, erteilerAn, vorhandener: true, hinweis: "Nur zur Anzeige"),
+                    ErteilerKopf, erteilerAn, gesperrt: true, grund: "Nur zur Anzeige"),
             };
             // The confirmation box is shown only on the members page of a dangerous role.
             if (name is not null && Gefaehrlich(name))
             {
                 mitgliedfelder.Add(Dialoge.Schalter("bestaetigung_gefaehrlich",
-                    "Neue Mitglieder der gefährlichen Rolle ausdrücklich aufnehmen (Bestätigung)"));
+                    "Neue Mitglieder der gefährlichen Rolle ausdrücklich aufnehmen (Bestätigung)", false));
             }
 
             seiten.Add(new Dialogseite("mitglieder", "Mitglieder", mitgliedfelder));
@@ -383,7 +383,7 @@ internal static partial class Sicherheit
         {
             // Original rows of the grid are read, three columns each; rows without a grantor are
             // skipped.
-            foreach (var zeile in Dialoge.Zeilen(erteilerFeld, 3, vorhandener: false))
+            foreach (var zeile in Dialoge.Zeilen(erteilerFeld, 3, ursprung: false))
             {
                 if (zeile[0] == gruppe && zeile[1] == mitglied && !string.IsNullOrEmpty(zeile[2]))
                 {
@@ -436,7 +436,7 @@ internal static partial class Sicherheit
     {
         var bezug = m.Bezug;
         var anmeldung = IstAnmeldung(bezug);
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Rollen);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Datenbankrollen);
 
         var neu = m.Art == Dialogart.Neu;
         var felder = Dialoge.Pruefe(m, Spezifikation(anmeldung, neu));
@@ -661,7 +661,7 @@ internal static partial class Sicherheit
         // first.
         if (standPruefen && !neu)
         {
-            var erwartet = await ErzeugeAsync(k, bezug, Dialogart.Aendern, ct).ConfigureAwait(false);
+            var erwartet = await ErzeugeAsync(k, bezug, Dialogart.Eigenschaften, ct).ConfigureAwait(false);
             Dialoge.PruefeStand(m, erwartet, "Die Rolle \"" + PgText.Entschaerfe(Dialoge.Kuerze(name!)) + "\"");
         }
 
@@ -772,18 +772,18 @@ internal static partial class Sicherheit
             (vorhanden, nichtAngezeigt) = await VorhandeneAsync(k, rolle, ct).ConfigureAwait(false);
         }
 
-        var keine = k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Verweigerung, out var grund) &&
+        var keine = k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Verweigern, out var grund) &&
             !string.IsNullOrWhiteSpace(grund) ? grund : "PostgreSQL kennt kein DENY.";
 
         return new(Seitenkennung, "Sicherungsfähige Elemente",
         [
-            Dialoge.Raster("berechtigungen", "Berechtigungen", Koepfe, vorhanden, vorhandener: !erlaubt,
-                hinweis: erlaubt ? null : "Der Server unterstützt Berechtigungen nicht"),
+            Dialoge.Raster("berechtigungen", "Berechtigungen", Koepfe, vorhanden, gesperrt: !erlaubt,
+                grund: erlaubt ? null : "Der Server unterstützt Berechtigungen nicht"),
             Dialoge.Raster("moegliche_rechte", "Mögliche Rechte", RechteKoepfe, moeglich,
-                vorhandener: true, hinweis: "Nur zur Auswahl"),
+                gesperrt: true, grund: "Nur zur Auswahl"),
             Dialoge.Lesen("datenbank", "Rechte auf Objekte in der Datenbank", k.Verbindung.Database),
             Dialoge.Lesen("nicht_angezeigt", "Nicht angezeigt", nichtAngezeigt),
-            Dialoge.Gesperrt("verweigern", "Verweigern (DENY)", hinweis: keine),
+            Dialoge.Gesperrt("verweigern", "Verweigern (DENY)", string.Empty, keine),
         ]);
     }
 
@@ -1125,7 +1125,7 @@ internal static partial class Sicherheit
             // Any row that asks for DENY is rejected at once, since PostgreSQL has no DENY.
             if (Schalter(ZVerweigern))
             {
-                var mit = k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Verweigerung, out var grund) &&
+                var mit = k.Faehigkeiten.Gruende.TryGetValue(Faehigkeit.Verweigern, out var grund) &&
                     !string.IsNullOrWhiteSpace(grund) ? grund : "PostgreSQL kennt kein DENY.";
                 throw Dialoge.Feldfehler(feld.Kennung,
                     "verlangt Verweigern (DENY), das ist deaktiviert: " + mit);

@@ -62,11 +62,11 @@ internal static partial class SkripteObjekte
             : null;
         // The Ändern script never drops; it only creates or replaces. Löschen alone writes no
         // create part.
-        if (art is Skriptart.LöschenUndErstellen or Skriptart.Löschen)
+        if (art is Skriptart.LoeschenUndErstellen or Skriptart.Loeschen)
             await LoeschenAsync(b, v, objekt, z, funktion, zeit, ct).ConfigureAwait(false);
-        if (art is Skriptart.LöschenUndErstellen or Skriptart.Erstellen or Skriptart.Ändern)
+        if (art is Skriptart.LoeschenUndErstellen or Skriptart.Erstellen or Skriptart.Aendern)
         {
-            bool änderbar = art == Skriptart.Ändern;
+            bool änderbar = art == Skriptart.Aendern;
             switch (objekt.Art)
             {
                 case Knotenart.Tabelle:
@@ -216,14 +216,14 @@ internal static partial class SkripteObjekte
 
         string db = PgText.Bezeichner(z.Db);
         StringBuilder b = new(256);
-        if (art is Skriptart.LöschenUndErstellen or Skriptart.Löschen)
+        if (art is Skriptart.LoeschenUndErstellen or Skriptart.Loeschen)
         {
             Skripte.Kopf(b, "Database", db, zeit);
             b.Append(HinweisLoeschen);
             b.Append("DROP DATABASE IF EXISTS ").Append(db).Append(';').Append('\n');
         }
 
-        if (art is Skriptart.LöschenUndErstellen or Skriptart.Erstellen)
+        if (art is Skriptart.LoeschenUndErstellen or Skriptart.Erstellen)
         {
             object?[] daten = zeilen[0];
             Skripte.Kopf(b, "Database", db, zeit);

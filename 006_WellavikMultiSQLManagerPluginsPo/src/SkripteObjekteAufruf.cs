@@ -9,7 +9,7 @@ internal static partial class SkripteObjekte
     /// <summary>
     /// Das Aufrufskript einer Funktion oder Prozedur mit Platzhaltern für die Argumente. Eine Funktion
     /// nennt nur ihre Eingabeparameter; eine Prozedur erhält für jeden Ausgabeparameter <c>NULL</c>.
-    /// <paramref name="art"/> <see cref="Skriptart.Ausgaben"/> verlangt den Aufruf als Tabellenausdruck.
+    /// <paramref name="art"/> <see cref="Skriptart.Auswaehlen"/> verlangt den Aufruf als Tabellenausdruck.
     /// </summary>
     internal static async ValueTask AufrufAsync(StringBuilder b, DbConnection v, Knoten objekt, Skripte.Ziel z, Skriptart art, TimeProvider zeit, CancellationToken ct)
     {
@@ -41,7 +41,7 @@ internal static partial class SkripteObjekte
         // Tabellenausdruck hinter FROM.
         b.Append(prozedur
                 ? "CALL "
-                : art == Skriptart.Ausgaben
+                : art == Skriptart.Auswaehlen
                     ? "SELECT * FROM "
                     : "SELECT ")
             .Append(z.Zweiteilig).Append('(').Append(argumente).Append(");").Append('\n');

@@ -569,10 +569,10 @@ internal static class SkripteTabelle
 
         switch (skript)
         {
-            case Skriptart.SelectTo:
+            case Skriptart.Auswaehlen:
                 b.Append(Auswahl(spalten, z.Zweiteilig, null)).Append(';').Append('\n');
                 break;
-            case Skriptart.InsertTo:
+            case Skriptart.Einfuegen:
                 b.Append("INSERT INTO ").Append(z.Zweiteilig).Append('\n');
                 if (beschreibbar.Count == 0)
                 {
@@ -597,7 +597,7 @@ internal static class SkripteTabelle
                     }
                 }
                 break;
-            case Skriptart.UpdateTo:
+            case Skriptart.Aktualisieren:
                 if (beschreibbar.Count == 0)
                 {
                     // An UPDATE needs at least one SET item, so this case fails instead of writing

@@ -93,7 +93,7 @@ internal static class Tabellenbearbeitung
 	{
 		ArgumentNullException.ThrowIfNull(tabelle);
 		// Only the two table kinds are accepted; every other node throws before any name is built.
-		if (tabelle.Art is not (Knotenart.TabelleR or Knotenart.TabelleX))
+		if (tabelle.Art is not (Knotenart.Tabelle or Knotenart.Tabelle))
 		{
 			throw new ArgumentException($"Der Knoten \"{tabelle.Kennung}\" ist keine Tabelle.", nameof(tabelle));
 		}

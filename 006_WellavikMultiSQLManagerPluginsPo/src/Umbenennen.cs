@@ -32,7 +32,7 @@ internal static class Umbenennen
 		// Any node without a database, schema or name is refused. Column and index nodes must also
 		// name their parent.
 		if (name == null || name.Datenbank == null || name.Schema == null || name.Name == null
-			|| (knoten.Art is Knotenart.SpalteR or Knotenart.IndexR) && name.Eltern == null)
+			|| (knoten.Art is Knotenart.Spalte or Knotenart.Index) && name.Eltern == null)
 		{
 			return "Der Knoten nennt sein Objekt nicht vollständig.";
 		}
@@ -77,10 +77,10 @@ internal static class Umbenennen
 		string anweisung;
 		switch (knoten.Art)
 		{
-			case Knotenart.SpalteR:
+			case Knotenart.Spalte:
 				anweisung = $"ALTER TABLE {schema}{PgText.Bezeichner(o.Eltern)} RENAME COLUMN {PgText.Bezeichner(o.Name)}";
 				break;
-			case Knotenart.IndexR:
+			case Knotenart.Index:
 				anweisung = $"ALTER INDEX {schema}{PgText.Bezeichner(o.Name)} RENAME";
 				break;
 			// Every node kind other than column and index is renamed with ALTER TABLE.
@@ -93,7 +93,7 @@ internal static class Umbenennen
 
 		string hinweis;
 		// The index hint takes precedence even on an WellavikSql server.
-		if (knoten.Art == Knotenart.IndexR)
+		if (knoten.Art == Knotenart.Index)
 		{
 			hinweis = "Der Index behält Spalten und Einschränkung; nur sein Name ändert sich.";
 		}
