@@ -41,7 +41,7 @@ static class Skripte
 			Knotenart.Funktion => ddl || skript == Skriptart.Aendern ||
 				skript == (LiefertMenge(knoten) ? Skriptart.Auswaehlen : Skriptart.Ausfuehren),
 			Knotenart.Datenbank or Knotenart.Schema or Knotenart.Index or Knotenart.Einschraenkung
-				or Knotenart.Sequenz or Knotenart.Typ => ddl,
+				or Knotenart.Sequenz or Knotenart.Typ or Knotenart.Trigger => ddl,
 			_ => false,
 		};
 	}

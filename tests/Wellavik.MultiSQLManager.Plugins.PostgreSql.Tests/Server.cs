@@ -79,6 +79,28 @@ public sealed class Server : IAsyncLifetime
         return ereignisse;
     }
 
+    /// <summary>Ein Dialogmodell mit einem geänderten Feld.</summary>
+    public static Dialogmodell Setze(Dialogmodell modell, string seite, string feld, string wert) =>
+        modell with
+        {
+            Seiten = modell.Seiten.Select(s => s.Kennung != seite ? s : s with
+            {
+                Felder = s.Felder.Select(f => f.Kennung != feld ? f : f with { Wert = wert }).ToList(),
+            }).ToList(),
+        };
+
+    /// <summary>Öffnet den Dialog, ändert die Felder, wendet ihn an und führt das Änderungsskript aus.</summary>
+    public async Task<Aenderungsskript> AnwendenAsync(Sitzungskontext kontext, Knoten knoten, Dialogart art, params (string Seite, string Feld, string Wert)[] aenderungen)
+    {
+        var modell = await Plugin.DialogAsync(kontext, knoten, art, CancellationToken.None);
+        foreach (var (seite, feld, wert) in aenderungen)
+            modell = Setze(modell, seite, feld, wert);
+        var skript = await Plugin.AnwendenAsync(kontext, modell, CancellationToken.None);
+        if (!skript.Leer)
+            await LaufeAsync(skript.AusfuehrbarerText);
+        return skript;
+    }
+
     /// <summary>Geht den Baum von der Wurzel entlang der Anzeigenamen hinab.</summary>
     public async Task<Knoten> KnotenAsync(params string[] pfad)
     {
