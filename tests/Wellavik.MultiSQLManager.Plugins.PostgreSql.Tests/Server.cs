@@ -10,6 +10,7 @@ public sealed class Server : IAsyncLifetime
 {
     internal const string Aufbau = """
         DROP SCHEMA IF EXISTS plug CASCADE;
+        DROP TABLE IF EXISTS public.plug_neu;
         DROP ROLE IF EXISTS plug_leser;
         DROP ROLE IF EXISTS plug_anmeldung;
         DROP ROLE IF EXISTS plug_neu;

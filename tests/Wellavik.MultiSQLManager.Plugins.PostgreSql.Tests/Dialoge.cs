@@ -1,0 +1,103 @@
+using Wellavik.MultiSQLManager.Core;
+
+namespace Wellavik.MultiSQLManager.Plugins.PostgreSql.Tests;
+
+/// <summary>Jede Dialogart geöffnet und angewandt; das Änderungsskript läuft auf dem Server.</summary>
+[Collection(nameof(Server))]
+public sealed class Dialoge(Server s)
+{
+    private static string Wert(Dialogmodell m, string seite, string feld) =>
+        m.Seiten.Single(x => x.Kennung == seite).Felder.Single(f => f.Kennung == feld).Wert;
+
+    [Fact]
+    public async Task ServereigenschaftenAlterSystem()
+    {
+        var server = await s.KnotenAsync();
+        var alt = Wert(await s.Plugin.DialogAsync(s.Kontext, server, Dialogart.Eigenschaften, default), "aendern", "work_mem");
+        var neu = alt == "8192" ? "4096" : "8192";
+        var skript = await s.AnwendenAsync(s.Kontext, server, Dialogart.Eigenschaften, ("aendern", "work_mem", neu));
+        Assert.Contains("ALTER SYSTEM SET work_mem", skript.Text);
+        Assert.Equal(neu, Wert(await s.Plugin.DialogAsync(s.Kontext, server, Dialogart.Eigenschaften, default), "aendern", "work_mem"));
+    }
+
+    [Fact]
+    public async Task DatenbankeigenschaftenVerbindungsgrenze()
+    {
+        var db = await s.KnotenAsync("Datenbanken", "wellavik");
+        var alt = Wert(await s.Plugin.DialogAsync(s.Kontext, db, Dialogart.Eigenschaften, default), "optionen", "verbindungsgrenze");
+        var neu = alt == "-1" ? "50" : "-1";
+        var skript = await s.AnwendenAsync(s.Kontext, db, Dialogart.Eigenschaften, ("optionen", "verbindungsgrenze", neu));
+        Assert.Contains("CONNECTION LIMIT " + neu, skript.Text);
+        Assert.Equal(neu, Wert(await s.Plugin.DialogAsync(s.Kontext, db, Dialogart.Eigenschaften, default), "optionen", "verbindungsgrenze"));
+    }
+
+    [Fact]
+    public async Task TabelleneigenschaftenNurLesbar()
+    {
+        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen", "plug.kunde");
+        Assert.True((await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften)).Leer);
+        var fehler = await Assert.ThrowsAsync<ArgumentException>(async () =>
+            await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften, ("allgemein", "besitzer", "plug_leser")));
+        Assert.Contains("nur lesbar", fehler.Message);
+    }
+
+    [Fact]
+    public async Task NeueAnmeldungUndRolleneigenschaften()
+    {
+        var skript = await s.AnwendenAsync(s.Kontext, await s.KnotenAsync("Sicherheit", "Anmeldungen"), Dialogart.Neu,
+            ("allgemein", "name", "plug_neu"), ("allgemein", "kennwort", "geheim-1"), ("serverrollen", "rolle:plug_leser", "1"));
+        Assert.Contains("CREATE ROLE", skript.Text);
+        var anmeldung = await s.KnotenAsync("Sicherheit", "Anmeldungen", "plug_neu");
+        Assert.Equal("1", Wert(await s.Plugin.DialogAsync(s.Kontext, anmeldung, Dialogart.Eigenschaften, default), "serverrollen", "rolle:plug_leser"));
+
+        var rolle = await s.KnotenAsync("Sicherheit", "Rollen", "plug_leser");
+        var alt = Wert(await s.Plugin.DialogAsync(s.Kontext, rolle, Dialogart.Eigenschaften, default), "allgemein", "erben");
+        var neu = alt == "1" ? "0" : "1";
+        Assert.Contains("INHERIT", (await s.AnwendenAsync(s.Kontext, rolle, Dialogart.Eigenschaften, ("allgemein", "erben", neu))).Text);
+        Assert.Equal(neu, Wert(await s.Plugin.DialogAsync(s.Kontext, rolle, Dialogart.Eigenschaften, default), "allgemein", "erben"));
+    }
+
+    [Fact]
+    public async Task TabellendesignerNeuUndEntwerfen()
+    {
+        // Die Erkennung setzt Faehigkeit.Tabellendesigner nie (siehe Bericht); der Designer selbst wird hier mit
+        // der Fähigkeit geprüft.
+        var kontext = s.Kontext with { Faehigkeiten = s.Kontext.Faehigkeiten with { Vorhanden = s.Kontext.Faehigkeiten.Vorhanden | Faehigkeit.Tabellendesigner } };
+        var ordner = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen");
+        var neu = await s.Plugin.DialogAsync(kontext, ordner, Dialogart.Neu, default);
+        neu = Raster(Server.Setze(Server.Setze(neu, "tabelle", "schema", "public"), "tabelle", "name", "plug_neu"),
+            "spalten", "spalten", [["nr", "integer", "0", null, "ALWAYS", null, null], ["text", "text", "1", "'x'", null, null, null]]);
+        neu = Raster(Server.Setze(neu, "primaerschluessel", "name", "plug_neu_pk"), "primaerschluessel", "spalten", [["nr"]]);
+        var skript = await s.Plugin.AnwendenAsync(kontext, neu, default);
+        Assert.Contains("CREATE TABLE \"public\".\"plug_neu\"", skript.Text);
+        await s.LaufeAsync(skript.AusfuehrbarerText);
+
+        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen", "public.plug_neu");
+        var entwurf = await s.Plugin.DialogAsync(kontext, tabelle, Dialogart.Entwerfen, default);
+        var spalten = entwurf.Seiten[0].Felder[0];
+        entwurf = Raster(entwurf, "spalten", "spalten", [.. spalten.Rasterzeilen!, ["neu", "bigint", "1", null, null, null, null]]);
+        skript = await s.Plugin.AnwendenAsync(kontext, entwurf, default);
+        Assert.Contains("ADD COLUMN", skript.Text);
+        await s.LaufeAsync(skript.AusfuehrbarerText);
+        Assert.Equal(3, (await s.LaufeAsync("SELECT * FROM public.plug_neu;")).OfType<Ergebnismenge>().Single().Spalten.Count);
+    }
+
+    [Fact]
+    public async Task AktivitaetsmonitorNurAnzeige()
+    {
+        var server = await s.KnotenAsync();
+        var modell = await s.Plugin.DialogAsync(s.Kontext, server, Dialogart.Aktivitaet, default);
+        Assert.Contains(Wert(modell, "prozesse", "eigene_sitzung"), Wert(modell, "prozesse", "sitzungen"));
+        Assert.True((await s.Plugin.AnwendenAsync(s.Kontext, modell, default)).Leer);
+        await Assert.ThrowsAsync<ArgumentException>(async () =>
+            await s.Plugin.AnwendenAsync(s.Kontext, Raster(modell, "prozesse", "sitzungen", []), default));
+    }
+
+    private static Dialogmodell Raster(Dialogmodell m, string seite, string feld, IReadOnlyList<IReadOnlyList<string?>> zeilen) => m with
+    {
+        Seiten = m.Seiten.Select(x => x.Kennung != seite ? x : x with
+        {
+            Felder = x.Felder.Select(f => f.Kennung == feld ? f.MitRasterzeilen(zeilen) : f).ToList(),
+        }).ToList(),
+    };
+}
