@@ -99,8 +99,9 @@ public sealed class Zugaenge(Server s)
             await using var befehl = zweite.Verbindung.CreateCommand();
             befehl.CommandText = "SELECT pg_backend_pid()";
             var pid = Convert.ToInt64(await befehl.ExecuteScalarAsync());
+            // Eine neue Sitzung meldet sich an; kommt die Verbindung aus dem Pool, zeigt sich ihre neue Abfrage.
             var ereignisse = await lauf.LiesAsync(default);
-            Assert.Contains(ereignisse, e => e.Ereignis == "anmeldung" && e.Sitzung == pid);
+            Assert.Contains(ereignisse, e => e.Sitzung == pid && e.Ereignis is "anmeldung" or "abfrage_begonnen" or "abfrage_beendet");
         }
     }
 
