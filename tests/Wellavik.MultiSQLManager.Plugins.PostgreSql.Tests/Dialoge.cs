@@ -17,7 +17,10 @@ public sealed class Dialoge(Server s)
         var neu = alt == "8192" ? "4096" : "8192";
         var skript = await s.AnwendenAsync(s.Kontext, server, Dialogart.Eigenschaften, ("aendern", "work_mem", neu));
         Assert.Contains("ALTER SYSTEM SET work_mem", skript.Text);
-        Assert.Equal(neu, Wert(await s.Plugin.DialogAsync(s.Kontext, server, Dialogart.Eigenschaften, default), "aendern", "work_mem"));
+        // pg_reload_conf() wirkt erst später; was ALTER SYSTEM geschrieben hat, zeigt pg_file_settings sofort.
+        var datei = (await s.LaufeAsync("SELECT setting FROM pg_catalog.pg_file_settings WHERE name = 'work_mem' ORDER BY seqno DESC LIMIT 1;"))
+            .OfType<Ergebnismenge>().Single().Zeilen;
+        Assert.Equal(neu, Assert.Single(datei)[0]);
     }
 
     [Fact]
@@ -91,6 +94,28 @@ public sealed class Dialoge(Server s)
         Assert.True((await s.Plugin.AnwendenAsync(s.Kontext, modell, default)).Leer);
         await Assert.ThrowsAsync<ArgumentException>(async () =>
             await s.Plugin.AnwendenAsync(s.Kontext, Raster(modell, "prozesse", "sitzungen", []), default));
+    }
+
+    [Fact]
+    public async Task ProzessBeendenAusDemAktivitaetsmonitor()
+    {
+        await using var zweite = await Serververbindung.OeffneAsync(s.Plugin, Server.Profil(), Server.Variable("WELLAVIK_PG_PASSWORD"), default);
+        await using var befehl = zweite.Verbindung.CreateCommand();
+        befehl.CommandText = "SELECT pg_backend_pid()";
+        var pid = Convert.ToInt32(await befehl.ExecuteScalarAsync());
+        var modell = await s.Plugin.DialogAsync(s.Kontext, await s.KnotenAsync(), Dialogart.Aktivitaet, default);
+        var zeile = modell.Seiten[0].Felder.Single(f => f.Kennung == "sitzungen").Rasterzeilen!.Single(z => z[0] == pid.ToString());
+        // Der Knoten, den der Manager aus der Zeile des Monitors baut (Sitzung und Anmeldezeit).
+        var prozess = Knoten.Prozess(pid, false, zeile[5]);
+        var beenden = s.Plugin.Befehle(s.Kontext, prozess).Single(b => b.Kennung == "prozess.beenden");
+        Assert.True(beenden.Aktiv, beenden.Grund);
+        var skript = await s.Plugin.SkriptAsync(s.Kontext, prozess, ((SkriptZiel)beenden.Ziel).Art, default);
+        Assert.Contains("pg_terminate_backend", skript);
+        await s.LaufeAsync(skript);
+        await Assert.ThrowsAnyAsync<Exception>(async () => await befehl.ExecuteScalarAsync());
+        // Die eigene Sitzung beendet der Befehl nicht.
+        var eigen = Knoten.Prozess(int.Parse(modell.Seiten[0].Felder[0].Wert), true, zeile[5]);
+        Assert.False(s.Plugin.Befehle(s.Kontext, eigen).Single(b => b.Kennung == "prozess.beenden").Aktiv);
     }
 
     private static Dialogmodell Raster(Dialogmodell m, string seite, string feld, IReadOnlyList<IReadOnlyList<string?>> zeilen) => m with

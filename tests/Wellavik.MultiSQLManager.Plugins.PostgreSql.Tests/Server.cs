@@ -46,8 +46,9 @@ public sealed class Server : IAsyncLifetime
         "pg", "PostgreSQL", "postgresql",
         Variable("WELLAVIK_PG_HOST") + ":" + Variable("WELLAVIK_PG_PORT"),
         Variable("WELLAVIK_PG_DATABASE"), Variable("WELLAVIK_PG_USER"), Anmeldeart.Kennwort,
-        // Der Server hat ein selbstsigniertes Zertifikat.
-        new Dictionary<string, string> { ["Trust Server Certificate"] = "true" });
+        // Der Server hat ein selbstsigniertes Zertifikat. Ohne Pool: ein Test beendet eine Sitzung, die sonst
+        // in den Pool zurückginge.
+        new Dictionary<string, string> { ["Trust Server Certificate"] = "true", ["Pooling"] = "false" });
 
     public async Task InitializeAsync()
     {
