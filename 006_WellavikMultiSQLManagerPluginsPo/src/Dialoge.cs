@@ -44,7 +44,7 @@ internal static class Dialoge
         {
             Knotenart.Server => await DialogeDatenbank.ServerAsync(kontext, knoten, ct).ConfigureAwait(false),
             Knotenart.Datenbank => await DialogeDatenbank.DatenbankAsync(kontext, knoten, ct).ConfigureAwait(false),
-            Knotenart.Tabelle or Knotenart.Sequenz => await DialogeDatenbank.ObjektAsync(kontext, knoten, ct).ConfigureAwait(false),
+            Knotenart.Tabelle or Knotenart.Sequenz or Knotenart.Sicht => await DialogeDatenbank.ObjektAsync(kontext, knoten, ct).ConfigureAwait(false),
             _ => throw new NotSupportedException($"Für {knoten.Art} gibt es bei PostgreSQL keinen Eigenschaftsdialog.")
         };
     }
@@ -70,7 +70,7 @@ internal static class Dialoge
         {
             Knotenart.Server => DialogeDatenbank.ServerAnwenden(geaendert, kontext.Faehigkeiten.Server.IstWellavikSql),
             Knotenart.Datenbank => await DialogeDatenbank.DatenbankAnwendenAsync(kontext, geaendert, standPruefen, ct).ConfigureAwait(false),
-            Knotenart.Tabelle or Knotenart.Sequenz => DialogeDatenbank.ObjektAnwenden(geaendert),
+            Knotenart.Tabelle or Knotenart.Sequenz or Knotenart.Sicht => DialogeDatenbank.ObjektAnwenden(geaendert),
             _ => throw new NotSupportedException($"Für {knoten.Art} gibt es bei PostgreSQL keinen Eigenschaftsdialog.")
         };
     }

@@ -34,10 +34,15 @@ public sealed class Dialoge(Server s)
         Assert.Equal(neu, Wert(await s.Plugin.DialogAsync(s.Kontext, db, Dialogart.Eigenschaften, default), "optionen", "verbindungsgrenze"));
     }
 
-    [Fact]
-    public async Task TabelleneigenschaftenNurLesbar()
+    [Theory]
+    [InlineData("Tabellen", "plug.kunde", "Tabelle")]
+    [InlineData("Sichten", "plug.kundensicht", "Sicht")]
+    public async Task ObjekteigenschaftenNurLesbar(string ordner, string name, string art)
     {
-        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen", "plug.kunde");
+        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", ordner, name);
+        var befehl = s.Plugin.Befehle(s.Kontext, tabelle).Single(b => b.Kennung == "dialog.eigenschaften");
+        var modell = await s.Plugin.DialogAsync(s.Kontext, tabelle, ((DialogZiel)befehl.Ziel).Art, default);
+        Assert.Equal(art, Wert(modell, "allgemein", "art"));
         Assert.True((await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften)).Leer);
         var fehler = await Assert.ThrowsAsync<ArgumentException>(async () =>
             await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften, ("allgemein", "besitzer", "plug_leser")));
