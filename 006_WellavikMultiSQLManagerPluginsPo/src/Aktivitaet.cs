@@ -481,7 +481,7 @@ internal static class Aktivitaet
             // the server and may contain any characters.
             List<object[]> abfrage = await Skripte.LiesAsync(k.Verbindung, "SELECT pg_catalog.pg_has_role(current_user, $1, 'USAGE')", new string[] { benutzer }, ct, 32 * 1024 * 1024).ConfigureAwait(false);
             // Either the current user has USAGE on the session's role, or the capability
-            // AktivitaetsmonitorRecht is there. Only when both are missing is the statement
+            // SitzungBeenden is there. Only when both are missing is the statement
             // refused.
             if (!(abfrage.Count == 1 && Dialoge.Wahr(Dialoge.Zelle(abfrage[0], 0)) is true) && !k.Faehigkeiten.Hat(Faehigkeit.SitzungBeenden))
             {
