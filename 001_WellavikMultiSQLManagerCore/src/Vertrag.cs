@@ -25,6 +25,7 @@ public enum Knotenart
     Replikationsordner, Hochverfuegbarkeitsordner,
     Profilerordner, Profilersitzung,
     Bereichsordner, Bereichsobjekt,
+    Ereignisordner, Ereignis, Systemtabelle,
 }
 
 /// <summary>

@@ -71,7 +71,7 @@ internal static class Aktivitaet
 	];
 
 	private static readonly Dialoge.Spezifikation Spezifikation = new Dialoge.Spezifikation()
-		.Seite("prozesse", ("eigene_sitzung", Feldart.Lesen), ("hinweis", Feldart.Lesen), ("sitzungen", Feldart.Raster))
+		.Seite("prozesse", ("eigene_sitzung", Feldart.Nurlesen), ("hinweis", Feldart.Nurlesen), ("sitzungen", Feldart.Raster))
 		.Seite("wartende", ("wartende", Feldart.Raster));
 
 	/// <summary>
@@ -150,7 +150,7 @@ internal static class Aktivitaet
 				"Sitzungsmerkmal trägt darum nur Benutzer und Rechner mit Port, ohne THREAD_ID.");
 		}
 
-		return new Dialogmodell(Dialogart.Arbeit, "Aktivitätsmonitor", knoten,
+		return new Dialogmodell(Dialogart.Aktivitaet, "Aktivitätsmonitor", knoten,
 		[
 			new Dialogseite("prozesse", "Prozesse",
 			[
@@ -189,7 +189,7 @@ internal static class Aktivitaet
 
 	private static void Verlange(Sitzungskontext k)
 	{
-		if (!k.Faehigkeiten.Hat(Faehigkeit.TransaktionenPruefen))
+		if (!k.Faehigkeiten.Hat(Faehigkeit.Aktivitaet))
 		{
 			throw new NotSupportedException(GrundOhneAktivitaet(k.Faehigkeiten));
 		}
@@ -197,7 +197,7 @@ internal static class Aktivitaet
 
 	private static string GrundOhneAktivitaet(Faehigkeiten f)
 	{
-		return f.Gruende.TryGetValue(Faehigkeit.TransaktionenPruefen, out string? grund) &&
+		return f.Gruende.TryGetValue(Faehigkeit.Aktivitaet, out string? grund) &&
 			!string.IsNullOrWhiteSpace(grund)
 				? grund
 				: "Der Server unterstützt den Aktivitätsmonitor nicht.";
@@ -504,7 +504,7 @@ internal static class Aktivitaet
 	private static string? Sperre(Sitzungskontext k, Knoten knoten)
 	{
 		Faehigkeiten f = k.Faehigkeiten;
-		if (!f.Hat(Faehigkeit.TransaktionenPruefen))
+		if (!f.Hat(Faehigkeit.Aktivitaet))
 		{
 			return GrundOhneAktivitaet(f);
 		}
@@ -535,10 +535,10 @@ internal static class Aktivitaet
 				MyText.Entschaerfe(Dialoge.Kuerze(rechner)) + ") und ohne THREAD_ID: dann unterscheidet " +
 				"nur der Benutzer eine neu vergebene ID; Abbrechen und Beenden bleiben aus.";
 		}
-		if (!f.Hat(Faehigkeit.Verwalten) &&
+		if (!f.Hat(Faehigkeit.SitzungBeenden) &&
 			!string.Equals(EigenerBenutzer(f), benutzer, StringComparison.Ordinal))
 		{
-			string grund = f.Gruende.TryGetValue(Faehigkeit.Verwalten, out string? geprueft) &&
+			string grund = f.Gruende.TryGetValue(Faehigkeit.SitzungBeenden, out string? geprueft) &&
 				!string.IsNullOrWhiteSpace(geprueft)
 					? geprueft
 					: "Fremde Sitzungen beenden braucht das Recht CONNECTION_ADMIN oder SUPER.";
@@ -558,7 +558,7 @@ internal static class Aktivitaet
 			new AbfrageZiel(verweigert is not null ? string.Empty : SignalText("KILL QUERY", Nummer(knoten)!.Value, MerkmalText(knoten)!)),
 			verweigert is null, verweigert));
 		liste.Add(new Befehl("prozess.beenden", "Prozess beenden (KILL CONNECTION)",
-			new SkriptZiel(Skriptart.BeendenSitzung), verweigert is null, verweigert));
+			new SkriptZiel(Skriptart.Beenden), verweigert is null, verweigert));
 	}
 
 	/// <summary>Holt die Zeile und bestätigt, dass sie noch das Ziel der Änderung ist.</summary>
@@ -566,7 +566,7 @@ internal static class Aktivitaet
 		CancellationToken ct)
 	{
 		ct.ThrowIfCancellationRequested();
-		if (art != Skriptart.BeendenSitzung)
+		if (art != Skriptart.Beenden)
 		{
 			throw new NotSupportedException($"Für {objekt.Art} gibt es kein Skript der Art {art}.");
 		}
@@ -588,7 +588,7 @@ internal static class Aktivitaet
 			: "SELECT p.USER, p.HOST, t.THREAD_ID, " + start0 +
 				" FROM information_schema.PROCESSLIST AS p LEFT JOIN performance_schema.threads AS t " +
 				"ON t.PROCESSLIST_ID = p.ID WHERE p.ID = " + id;
-		List<string?[]> zeilen = (await Skripte.LiesAsync(k.Verbindung, gegenwart, [], ct).ConfigureAwait(false)).zeilen;
+		List<string?[]> zeilen = (await Skripte.LiesAsync(k.Verbindung, gegenwart, [], ct).ConfigureAwait(false)).Zeilen;
 		if (zeilen.Count == 0)
 		{
 			throw new InvalidOperationException("Die Sitzung " + id + " gibt es nicht (mehr); nichts beendet.");

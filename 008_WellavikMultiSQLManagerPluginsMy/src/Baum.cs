@@ -40,10 +40,10 @@ internal static class Baum
                 return
                 [
                     new Knoten(
-                        Knotenart.Ordner, "dbs", "Datenbanken", null, true
+                        Knotenart.Datenbankordner, "dbs", "Datenbanken", null, true
                     ),
                     new Knoten(
-                        Knotenart.SicherheitsOrdner,
+                        Knotenart.Sicherheitsordner,
                         "sec",
                         "Sicherheit",
                         null,
@@ -51,7 +51,7 @@ internal static class Baum
                     ),
                 ];
 
-            case Knotenart.Ordner:
+            case Knotenart.Datenbankordner:
                 // The system database folder always comes first, followed by the loaded user
                 // databases.
                 var ergebnis = new List<Knoten>
@@ -78,7 +78,7 @@ internal static class Baum
             case Knotenart.Datenbank:
                 return DatenbankKinder(DatenbankVon(eltern));
 
-            case Knotenart.ProgrammierbarkeitsOrdner:
+            case Knotenart.Programmierbarkeitsordner:
                 return ProgrammierbarkeitKinder(
                     f, DatenbankVon(eltern));
 
@@ -94,13 +94,13 @@ internal static class Baum
                     Katalog.Sichten, ct)
                     .ConfigureAwait(false);
 
-            case Knotenart.Prozedurenordner:
+            case Knotenart.Prozedurordner:
                 return await LadeAsync(
                     kontext, eltern,
                     Katalog.Prozeduren, ct)
                     .ConfigureAwait(false);
 
-            case Knotenart.Funktionenordner:
+            case Knotenart.Funktionsordner:
                 return await LadeAsync(
                     kontext, eltern,
                     Katalog.Funktionen, ct)
@@ -112,7 +112,7 @@ internal static class Baum
                     Katalog.Ereignisse, ct)
                     .ConfigureAwait(false);
 
-            case Knotenart.Sequenzenordner:
+            case Knotenart.Sequenzordner:
                 // The capability is checked again on load, so a sequence folder on a server
                 // without sequences yields an empty list rather than a query.
                 return f.Hat(Faehigkeit.Sequenzen)
@@ -125,7 +125,7 @@ internal static class Baum
             // A trigger folder with an object name belongs to a table, so it leaves the switch and
             // goes to the table-part lookup below. Only a folder without a name loads the triggers
             // of the whole database.
-            case Knotenart.TriggerOrdner:
+            case Knotenart.Triggerordner:
                 // Ohne Objektnamen ist es der Triggerordner einer
                 // Datenbank; sonst entscheiden die Tabellenteile.
                 if (eltern.Objekt?.Name is null)
@@ -137,10 +137,10 @@ internal static class Baum
                 }
                 break;
 
-            case Knotenart.SicherheitsOrdner:
+            case Knotenart.Sicherheitsordner:
                 // The roles folder appears only with user management; the users folder is always
                 // present.
-                return f.Hat(Faehigkeit.Nutzerverwaltung)
+                return f.Hat(Faehigkeit.Serverrollen)
                     ? [Benutzerordner(), new Knoten(
                         Knotenart.Rollenordner, "sec/roles",
                         "Rollen", null, true)]
@@ -157,8 +157,8 @@ internal static class Baum
                     .LadeKontenAsync(kontext, true, ct)
                     .ConfigureAwait(false);
 
-            case Knotenart.Spaltenordner
-                or Knotenart.SchluesselOrdner:
+            case Knotenart.Tabelle
+                or Knotenart.Sicht:
                 return BaumTabellenteile.Ordner(
                     eltern, f);
         }
@@ -303,7 +303,7 @@ internal static class Baum
                 db, "/tabs", "Tabellen"),
             Ordner(Knotenart.Sichtenordner,
                 db, "/views", "Sichten"),
-            Ordner(Knotenart.ProgrammierbarkeitsOrdner,
+            Ordner(Knotenart.Programmierbarkeitsordner,
                 db, "/prog", "Programmierbarkeit"),
             Ordner(Knotenart.Ereignisordner,
                 db, "/events", "Ereignisse"),
@@ -317,11 +317,11 @@ internal static class Baum
     {
         var ergebnis = new List<Knoten>(4)
         {
-            Ordner(Knotenart.Prozedurenordner,
+            Ordner(Knotenart.Prozedurordner,
                 db, "/prog/procs", "Prozeduren"),
-            Ordner(Knotenart.Funktionenordner,
+            Ordner(Knotenart.Funktionsordner,
                 db, "/prog/funcs", "Funktionen"),
-            Ordner(Knotenart.TriggerOrdner,
+            Ordner(Knotenart.Triggerordner,
                 db, "/prog/trigs", "Trigger"),
         };
 
@@ -329,7 +329,7 @@ internal static class Baum
         // that maximum.
         if (f.Hat(Faehigkeit.Sequenzen))
         {
-            ergebnis.Add(Ordner(Knotenart.Sequenzenordner,
+            ergebnis.Add(Ordner(Knotenart.Sequenzordner,
                 db, "/prog/seqs", "Sequenzen"));
         }
 

@@ -255,7 +255,7 @@ internal static partial class BaumKataloge
     internal static ValueTask<List<Knoten>> LadeObjekteAsync(DbConnection verbindung, string datenbank, Katalog katalog, CancellationToken ct)
     {
         (string kurz, Knotenart art) = Objektart(katalog);
-        return LadeInDatenbankAsync(verbindung, ObjektAbfrage(katalog), [("@db", datenbank)], (DbDataReader l, int n) =>
+        return LadeAsync(verbindung, ObjektAbfrage(katalog), [("@db", datenbank)], (DbDataReader l, int n) =>
         {
             string? name = Leserhilfen.Text(l, 0, n, MaxName);
             if (name is null)
@@ -405,7 +405,7 @@ internal static partial class BaumKataloge
             string kenner = (istRolle ? "role:" : "login:") + Kennungsteil(benutzer) + "@" + Kennungsteil(rechner);
             // Only logins carry the "gesperrt" info text. Roles never get it, even though every
             // MySql role passed the same "Y" check.
-            return new Knoten(istRolle ? Knotenart.Rolle : Knotenart.Konto, kenner, name, new Objektname(null, null, benutzer, rechner), false, !istRolle && ohneKennwort ? "gesperrt" : null, merkmale);
+            return new Knoten(istRolle ? Knotenart.Rolle : Knotenart.Benutzer, kenner, name, new Objektname(null, null, benutzer, rechner), false, !istRolle && ohneKennwort ? "gesperrt" : null, merkmale);
         }, ct);
     }
 }

@@ -24,21 +24,21 @@ internal static class BaumTabellenteile
     {
         var (db, name) = Namen(eltern);
         var objekt = new Objektname(db, null, name);
-        var kinder = new List<Knoten>(5) { new Knoten(Knotenart.TabellenSpalten, eltern.Kennung + "/cols", "Spalten", objekt, HatKinder: true, Untertitel: null, Merkmale: null) };
+        var kinder = new List<Knoten>(5) { new Knoten(Knotenart.Spaltenordner, eltern.Kennung + "/cols", "Spalten", objekt, HatKinder: true, Untertitel: null, Merkmale: null) };
 
         // Views stop after the column folder; keys, checks, triggers and indexes are only offered
         // for tables.
         if (eltern.Art != Knotenart.Tabelle)
             return kinder;
-        kinder.Add(new Knoten(Knotenart.TabellenSchluessel, eltern.Kennung + "/keys", "Schlüssel", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
+        kinder.Add(new Knoten(Knotenart.Schluesselordner, eltern.Kennung + "/keys", "Schlüssel", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
         // The check folder is left out entirely on servers too old for CHECK constraints, instead
         // of showing an empty folder.
         if (KenntCheck(faehigkeiten))
-            kinder.Add(new Knoten(Knotenart.TabellenEinschraenkungen, eltern.Kennung + "/cons", "Einschränkungen", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
+            kinder.Add(new Knoten(Knotenart.Einschraenkungsordner, eltern.Kennung + "/cons", "Einschränkungen", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
         if (faehigkeiten.Hat(Faehigkeit.Trigger))
-            kinder.Add(new Knoten(Knotenart.TabellenTriggerOrdner, eltern.Kennung + "/trigs", "Trigger", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
+            kinder.Add(new Knoten(Knotenart.Triggerordner, eltern.Kennung + "/trigs", "Trigger", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
         if (faehigkeiten.Hat(Faehigkeit.Indizes))
-            kinder.Add(new Knoten(Knotenart.TabellenIndizes, eltern.Kennung + "/idxs", "Indizes", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
+            kinder.Add(new Knoten(Knotenart.Indexordner, eltern.Kennung + "/idxs", "Indizes", objekt, HatKinder: true, Untertitel: null, Merkmale: null));
         return kinder;
     }
 
@@ -47,15 +47,15 @@ internal static class BaumTabellenteile
     {
         switch (ordner.Art)
         {
-            case Knotenart.TabellenSpalten:
+            case Knotenart.Spaltenordner:
                 return Tabellenteil.Spalten;
-            case Knotenart.TabellenSchluessel:
+            case Knotenart.Schluesselordner:
                 return Tabellenteil.Schluessel;
-            case Knotenart.TabellenEinschraenkungen:
+            case Knotenart.Einschraenkungsordner:
                 return Tabellenteil.Einschraenkungen;
-            case Knotenart.TabellenIndizes:
+            case Knotenart.Indexordner:
                 return Tabellenteil.Indizes;
-            case Knotenart.TabellenTriggerOrdner:
+            case Knotenart.Triggerordner:
             {
                 // A trigger folder without a table name yields no part, so nothing is loaded under
                 // it.
@@ -109,12 +109,12 @@ internal static class BaumTabellenteile
         Func<DbDataReader, int, Knoten?> zeile = teil switch
         {
             Tabellenteil.Spalten => (l, n) => Spalte(l, n, db, tabelle, elternKennung),
-            Tabellenteil.Schluessel => (l, n) => Art(l, n, Knotenart.TabellenSchluesselEintrag, "key:", "schluesselart", db, tabelle, elternKennung),
-            Tabellenteil.Einschraenkungen => (l, n) => Art(l, n, Knotenart.TabellenEinschraenkung, "con:", "einschraenkungsart", db, tabelle, elternKennung),
+            Tabellenteil.Schluessel => (l, n) => Art(l, n, Knotenart.Schluessel, "key:", "schluesselart", db, tabelle, elternKennung),
+            Tabellenteil.Einschraenkungen => (l, n) => Art(l, n, Knotenart.Einschraenkung, "con:", "einschraenkungsart", db, tabelle, elternKennung),
             Tabellenteil.Trigger => (l, n) => Trigger(l, n, db, tabelle, elternKennung),
             _ => Indexleser(db, tabelle, elternKennung)
         };
-        return BaumKataloge.LadeInDatenbankAsync(kontext.Verbindung, Abfrage(teil), [
+        return BaumKataloge.LadeAsync(kontext.Verbindung, Abfrage(teil), [
            (DbParameter, db),
            (TabParameter, tabelle)
        ], zeile, ct);
@@ -139,7 +139,7 @@ internal static class BaumTabellenteile
         var untertitel = SpaltenUntertitel(typ, nullbar, berechnet, primaer, fremd);
         var merkmale = new Dictionary<string, string>(StringComparer.Ordinal) { ["datentyp"] = typ };
         if (extra.Length > 0) merkmale["extra"] = extra;
-        return Teilknoten(Knotenart.TabellenSpalte, ordnerKennung, "col:", db, tabelle, name, untertitel, merkmale);
+        return Teilknoten(Knotenart.Spalte, ordnerKennung, "col:", db, tabelle, name, untertitel, merkmale);
     }
 
     /// <summary>Kurzkommentar einer Spalte: „(PK, Typ, not null)"; berechnete nennen es.</summary>
@@ -184,7 +184,7 @@ internal static class BaumTabellenteile
         if (name is null) return null;
         var zeitpunkt = Leserhilfen.Text(l, 2, n, 16) ?? "?";
         var ereignis = Leserhilfen.Text(l, 3, n, 16) ?? "?";
-        return Teilknoten(Knotenart.TabellenTrigger, ordnerKennung, "trig:", db, tabelle, name, "(" + zeitpunkt + " " + ereignis + ")", new Dictionary<string, string>(StringComparer.Ordinal) { ["zeitpunkt"] = zeitpunkt, ["ereignis"] = ereignis });
+        return Teilknoten(Knotenart.Trigger, ordnerKennung, "trig:", db, tabelle, name, "(" + zeitpunkt + " " + ereignis + ")", new Dictionary<string, string>(StringComparer.Ordinal) { ["zeitpunkt"] = zeitpunkt, ["ereignis"] = ereignis });
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ internal static class BaumTabellenteile
             };
             if (indextyp is not null) merkmale["indextyp"] = indextyp;
             var untertitel = "(" + (eindeutig ? "Eindeutig" : "Nicht eindeutig") + (indextyp is null ? string.Empty : ", " + indextyp) + ")";
-            return Teilknoten(Knotenart.TabellenIndex, kennung, "idx:", db, tabelle, name, untertitel, merkmale);
+            return Teilknoten(Knotenart.Index, kennung, "idx:", db, tabelle, name, untertitel, merkmale);
         };
     }
 

@@ -22,7 +22,7 @@ internal static class Befehlsbau
         // Node kinds not listed add nothing here; they can still get the refresh command below.
         switch (knoten.Art)
         {
-            case Knotenart.Verbindung:
+            case Knotenart.Server:
                 liste.Add(Ein("abfrage.neu", "Neue Abfrage", new AbfrageZiel(string.Empty, false)));
                 liste.Add(Ein("dialog.eigenschaften", "Eigenschaften",
                     new DialogZiel(Dialogart.Eigenschaften)));
@@ -30,7 +30,7 @@ internal static class Befehlsbau
                     new DialogZiel(Dialogart.Aktivitaet)));
                 break;
 
-            case Knotenart.Aktivitaet:
+            case Knotenart.Prozess:
                 Aktivitaet.Befehle(kontext, knoten, liste);
                 break;
 
@@ -38,86 +38,86 @@ internal static class Befehlsbau
                 Datenbank(f, knoten, liste);
                 break;
 
-            case Knotenart.Tabellen:
-                liste.Add(Mit(f, Faehigkeit.TabelleAendern, "dialog.neu", "Neue Tabelle…",
+            case Knotenart.Tabellenordner:
+                liste.Add(Mit(f, Faehigkeit.Tabellen, "dialog.neu", "Neue Tabelle…",
                     new DialogZiel(Dialogart.Neu)));
                 break;
 
             case Knotenart.Tabelle:
                 {
                     var fehlt = Unvollstaendig(knoten);
-                    liste.Add(Zeilen(f, Faehigkeit.TabelleAuswaehlen, fehlt,
-                        "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.TopAuswaehlen));
-                    liste.Add(Zeilen(f, Faehigkeit.TabelleAuswaehlen, fehlt,
-                        "abfrage.bearbeiten200", "Erste 200 Zeilen bearbeiten", Skriptart.TopAendern));
-                    liste.Add(Dialog(f, Faehigkeit.TabelleAendern, fehlt,
+                    liste.Add(Zeilen(f, Faehigkeit.Tabellen, fehlt,
+                        "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilen));
+                    liste.Add(Zeilen(f, Faehigkeit.Tabellen, fehlt,
+                        "abfrage.bearbeiten200", "Erste 200 Zeilen bearbeiten", Skriptart.ZeilenBearbeiten));
+                    liste.Add(Dialog(f, Faehigkeit.Tabellen, fehlt,
                         "dialog.entwerfen", "Entwerfen", Dialogart.Entwerfen));
                     // Script commands are gated only by the capability, not by a missing database
                     // or name.
-                    SkriptBefehle(f, Faehigkeit.TabelleAuswaehlen, "Tabelle", TabellenSkripte, liste);
+                    SkriptBefehle(f, Faehigkeit.Tabellen, "Tabelle", TabellenSkripte, liste);
                     // Maintenance commands go between the script commands and Eigenschaften, so
                     // Eigenschaften stays last before the refresh.
                     Wartung.Tabelle(f, knoten, fehlt, liste);
-                    liste.Add(Dialog(f, Faehigkeit.TabelleAuswaehlen, fehlt,
+                    liste.Add(Dialog(f, Faehigkeit.Tabellen, fehlt,
                         "dialog.eigenschaften", "Eigenschaften", Dialogart.Eigenschaften));
                     break;
                 }
 
-            case Knotenart.Sichten:
-                liste.Add(Zeilen(f, Faehigkeit.SichtAuswaehlen, Unvollstaendig(knoten),
-                    "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.TopAuswaehlen));
-                SkriptBefehle(f, Faehigkeit.SichtAuswaehlen, "Sicht", SichtSkripte, liste);
-                liste.Add(Dialog(f, Faehigkeit.SichtAuswaehlen, Unvollstaendig(knoten),
+            case Knotenart.Sicht:
+                liste.Add(Zeilen(f, Faehigkeit.Sichten, Unvollstaendig(knoten),
+                    "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilen));
+                SkriptBefehle(f, Faehigkeit.Sichten, "Sicht", SichtSkripte, liste);
+                liste.Add(Dialog(f, Faehigkeit.Sichten, Unvollstaendig(knoten),
                     "dialog.eigenschaften", "Eigenschaften", Dialogart.Eigenschaften));
                 break;
 
-            case Knotenart.Prozeduren:
-                SkriptBefehle(f, Faehigkeit.ProzedurAuswaehlen, "Prozedur", RoutinenSkripte, liste);
+            case Knotenart.Prozedur:
+                SkriptBefehle(f, Faehigkeit.Prozeduren, "Prozedur", RoutinenSkripte, liste);
                 break;
 
-            case Knotenart.Funktionen:
-                SkriptBefehle(f, Faehigkeit.FunktionAuswaehlen, "Funktion", RoutinenSkripte, liste);
+            case Knotenart.Funktion:
+                SkriptBefehle(f, Faehigkeit.Funktionen, "Funktion", RoutinenSkripte, liste);
                 break;
 
-            case Knotenart.Ausloeser:
-                SkriptBefehle(f, Faehigkeit.Ausloeser, "Trigger", ErstellenLoeschen, liste);
+            case Knotenart.Trigger:
+                SkriptBefehle(f, Faehigkeit.Trigger, "Trigger", ErstellenLoeschen, liste);
                 break;
 
-            case Knotenart.Indizes:
-                SkriptBefehle(f, Faehigkeit.IndexAuswaehlen, "Index", ErstellenLoeschen, liste);
+            case Knotenart.Index:
+                SkriptBefehle(f, Faehigkeit.Indizes, "Index", ErstellenLoeschen, liste);
                 break;
 
-            case Knotenart.Ereignisse:
+            case Knotenart.Ereignis:
                 // Event commands come before the event scripts and receive the missing-data reason
                 // themselves.
                 Ereignisse.Befehle(f, knoten, Unvollstaendig(knoten), liste);
-                SkriptBefehle(f, Faehigkeit.EreignisAuswaehlen, "Ereignis", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.AgentLaeuft, "Ereignis", ErstellenLoeschen, liste);
                 break;
 
-            case Knotenart.Sequenzen:
-                SkriptBefehle(f, Faehigkeit.SequenzAuswaehlen, "Sequenz", ErstellenLoeschen, liste);
+            case Knotenart.Sequenz:
+                SkriptBefehle(f, Faehigkeit.Sequenzen, "Sequenz", ErstellenLoeschen, liste);
+                break;
+
+            case Knotenart.Benutzerordner:
+                liste.Add(Mit(f, Faehigkeit.Anmeldungen, "dialog.neu", "Neuer Benutzer…",
+                    new DialogZiel(Dialogart.Neu)));
+                break;
+
+            case Knotenart.Rollenordner:
+                liste.Add(Mit(f, Faehigkeit.Serverrollen, "dialog.neu", "Neue Rolle…",
+                    new DialogZiel(Dialogart.Neu)));
                 break;
 
             case Knotenart.Benutzer:
-                liste.Add(Mit(f, Faehigkeit.BenutzerAnlegen, "dialog.neu", "Neuer Benutzer…",
-                    new DialogZiel(Dialogart.Neu)));
-                break;
-
-            case Knotenart.Rollen:
-                liste.Add(Mit(f, Faehigkeit.RolleAnlegen, "dialog.neu", "Neue Rolle…",
-                    new DialogZiel(Dialogart.Neu)));
-                break;
-
-            case Knotenart.Benutzerkonto:
             case Knotenart.Rolle:
                 {
                     // Users and roles share this branch; only the capability and the label of the
                     // new-item command differ.
-                    var faehigkeit = knoten.Art == Knotenart.Benutzerkonto ? Faehigkeit.BenutzerAnlegen : Faehigkeit.RolleAnlegen;
+                    var faehigkeit = knoten.Art == Knotenart.Benutzer ? Faehigkeit.Anmeldungen : Faehigkeit.Serverrollen;
                     liste.Add(Mit(f, faehigkeit, "dialog.eigenschaften", "Eigenschaften",
                         new DialogZiel(Dialogart.Eigenschaften)));
                     liste.Add(Mit(f, faehigkeit, "dialog.neu",
-                        knoten.Art == Knotenart.Benutzerkonto ? "Neuer Benutzer…" : "Neue Rolle…",
+                        knoten.Art == Knotenart.Benutzer ? "Neuer Benutzer…" : "Neue Rolle…",
                         new DialogZiel(Dialogart.Neu)));
                     break;
                 }
@@ -134,10 +134,10 @@ internal static class Befehlsbau
     }
 
     private static Befehl Ein(string kennung, string text, Befehlsziel ziel)
-        => new(kennung, text, ziel);
+        => new(kennung, text, ziel, Aktiv: true);
 
     private static Befehl Aus(string kennung, string text, Befehlsziel ziel, string grund)
-        => new(kennung, text, ziel, gueltig: false, grund: grund);
+        => new(kennung, text, ziel, Aktiv: false, Grund: grund);
 
     /// <summary>
     /// Sieht der Server die Fähigkeit nicht, ist der Befehl zu zeigen und zu
@@ -162,7 +162,7 @@ internal static class Befehlsbau
     private static readonly Skriptart[] TabellenSkripte =
     [
         Skriptart.Erstellen, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen,
-        Skriptart.Select, Skriptart.Insert, Skriptart.Update, Skriptart.Delete,
+        Skriptart.Auswaehlen, Skriptart.Einfuegen, Skriptart.Aktualisieren, Skriptart.Entfernen,
     ];
 
     private static readonly Skriptart[] ErstellenLoeschen =
@@ -173,7 +173,7 @@ internal static class Befehlsbau
     private static readonly Skriptart[] SichtSkripte =
     [
         Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen,
-        Skriptart.LoeschenUndErstellen, Skriptart.Select,
+        Skriptart.LoeschenUndErstellen, Skriptart.Auswaehlen,
     ];
 
     private static readonly Skriptart[] RoutinenSkripte =
@@ -213,10 +213,10 @@ internal static class Befehlsbau
         Skriptart.Aendern             => "Ändern (CREATE OR REPLACE)",
         Skriptart.Loeschen            => "Löschen (DROP)",
         Skriptart.LoeschenUndErstellen => "Löschen und Erstellen (DROP und CREATE)",
-        Skriptart.Select              => "Auswählen (SELECT)",
-        Skriptart.Insert              => "Einfügen (INSERT)",
-        Skriptart.Update              => "Aktualisieren (UPDATE)",
-        Skriptart.Delete              => "Entfernen (DELETE)",
+        Skriptart.Auswaehlen              => "Auswählen (SELECT)",
+        Skriptart.Einfuegen              => "Einfügen (INSERT)",
+        Skriptart.Aktualisieren              => "Aktualisieren (UPDATE)",
+        Skriptart.Entfernen              => "Entfernen (DELETE)",
         _                             => "Ausführen (CALL bzw. SELECT)",
     };
 
@@ -231,11 +231,11 @@ internal static class Befehlsbau
             : Ein("abfrage.neu", "Neue Abfrage", new AbfrageZiel($"USE {MyText.Bezeichner(db)};\n", false)));
         liste.Add(Ein("dialog.eigenschaften", "Eigenschaften",
             new DialogZiel(Dialogart.Eigenschaften)));
-        liste.Add(Mit(f, Faehigkeit.SichernDatenbank, "dialog.sichern", "Sichern…",
-            new DialogZiel(Dialogart.Backup)));
-        liste.Add(Mit(f, Faehigkeit.WiederherstellenDatenbank, "dialog.wiederherstellen", "Wiederherstellen…",
-            new DialogZiel(Dialogart.Restore)));
-        SkriptBefehle(f, Faehigkeit.DatenbankAuswaehlen, "Datenbank", ErstellenLoeschen, liste);
+        liste.Add(Mit(f, Faehigkeit.Sicherung, "dialog.sichern", "Sichern…",
+            new DialogZiel(Dialogart.Sichern)));
+        liste.Add(Mit(f, Faehigkeit.Wiederherstellung, "dialog.wiederherstellen", "Wiederherstellen…",
+            new DialogZiel(Dialogart.Wiederherstellen)));
+        SkriptBefehle(f, Faehigkeit.Datenbanken, "Datenbank", ErstellenLoeschen, liste);
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ using Wellavik.MultiSQLManager.Core;
 namespace Wellavik.MultiSQLManager.Plugins.MySql;
 
 /// <summary>
-/// Der Tabellendesigner (<see cref="Dialogart.TabelleAnlegen"/>/<see cref="Dialogart.TabelleEntwerfen"/>):
+/// Der Tabellendesigner (<see cref="Dialogart.Neu"/>/<see cref="Dialogart.Entwerfen"/>):
 /// eine Tabelle anlegen oder ändern.
 /// </summary>
 /// <remarks>
@@ -35,14 +35,14 @@ internal static partial class Designer
 
     private static readonly Dialoge.Spezifikation NeuSpezifikation = new Dialoge.Spezifikation()
         .Seite("spalten", ("spalten", Feldart.Raster), ("merkmale", Feldart.Raster), ("datentypen", Feldart.Raster),
-            ("bestaetigung_runden", Feldart.Schalter))
-        .Seite("tabelle", ("datenbank", Feldart.Eintrag), ("name", Feldart.Text))
+            ("bestaetigung_runden", Feldart.Wahrheit))
+        .Seite("tabelle", ("datenbank", Feldart.Text), ("name", Feldart.Text))
         .Seite("primaerschluessel", ("spalten", Feldart.Raster));
 
     private static readonly Dialoge.Spezifikation EntwerfenSpezifikation = new Dialoge.Spezifikation()
         .Seite("spalten", ("spalten", Feldart.Raster), ("merkmale", Feldart.Raster), ("datentypen", Feldart.Raster),
-            ("bestaetigung_runden", Feldart.Schalter))
-        .Seite("tabelle", ("datenbank", Feldart.Eintrag), ("name", Feldart.Eintrag))
+            ("bestaetigung_runden", Feldart.Wahrheit))
+        .Seite("tabelle", ("datenbank", Feldart.Text), ("name", Feldart.Text))
         .Seite("primaerschluessel", ("spalten", Feldart.Raster));
 
     /// <summary>Die Variable, in der das Skript sql_mode der Sitzung aufbewahrt und aus der es ihn wiederherstellt.</summary>
@@ -86,10 +86,10 @@ internal static partial class Designer
             throw new ArgumentException(
                 "Dem Knoten \"" + knoten.Kennung + "\" fehlt die Datenbank.", nameof(knoten));
         // A new table needs no reading from the server, so the grids start empty.
-        if (art == Dialogart.TabelleAnlegen)
+        if (art == Dialogart.Neu)
             return Modell(k, art, "Neue Tabelle", knoten, db, null, [], [], []);
         var ist = await LeseAsync(k, Skripte.Ziel.Von(knoten), ct).ConfigureAwait(false);
-        return Modell(k, Dialogart.TabelleEntwerfen, "Tabelle entwerfen: " + ist.Ziel.Zweiteilig, knoten, db, ist.Ziel.N,
+        return Modell(k, Dialogart.Entwerfen, "Tabelle entwerfen: " + ist.Ziel.Zweiteilig, knoten, db, ist.Ziel.N,
             Liste(ist.Zellen), ist.Merkmale, PkZeilen(ist.Pk));
     }
 
@@ -103,8 +103,8 @@ internal static partial class Designer
         var bezug = m.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(m));
         PruefeArt(bezug, m.Art);
         Verlange(k);
-        var vektor = k.Faehigkeiten.Hat(Faehigkeit.Vektoren);
-        if (m.Art == Dialogart.TabelleEntwerfen)
+        var vektor = k.Faehigkeiten.Hat(Faehigkeit.Vektor);
+        if (m.Art == Dialogart.Entwerfen)
             return await EntwerfenAsync(k, bezug, Dialoge.Pruefe(m, EntwerfenSpezifikation), vektor, ct)
                 .ConfigureAwait(false);
         var felder = Dialoge.Pruefe(m, NeuSpezifikation);
@@ -134,17 +134,17 @@ internal static partial class Designer
 
     private static void PruefeArt(Knoten knoten, Dialogart art)
     {
-        if ((art == Dialogart.TabelleAnlegen && knoten.Art != Knotenart.Schemaordner) ||
-            (art == Dialogart.TabelleEntwerfen && knoten.Art != Knotenart.Tabelle))
+        if ((art == Dialogart.Neu && knoten.Art != Knotenart.Tabellenordner) ||
+            (art == Dialogart.Entwerfen && knoten.Art != Knotenart.Tabelle))
             throw new NotSupportedException($"Den Dialog {art} gibt es für {knoten.Art} nicht.");
     }
 
     /// <summary>Hat der Server keinen Tabellendesigner, nennt der Fehler den Grund aus den Fähigkeiten.</summary>
     private static void Verlange(Sitzungskontext k)
     {
-        if (!k.Faehigkeiten.Hat(Faehigkeit.TabelleEntwerfen))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Tabellen))
             throw new NotSupportedException(k.Faehigkeiten.Gruende.TryGetValue(
-                Faehigkeit.TabelleEntwerfen, out var grund) && !string.IsNullOrWhiteSpace(grund)
+                Faehigkeit.Tabellen, out var grund) && !string.IsNullOrWhiteSpace(grund)
                     ? grund : "Der Server hat keinen Tabellendesigner.");
     }
 
@@ -170,19 +170,19 @@ internal static partial class Designer
         List<IReadOnlyList<string>> zeilen, List<IReadOnlyList<string>> merkmale, List<IReadOnlyList<string>> pk)
     {
         var typen = new List<IReadOnlyList<string>>();
-        foreach (var t in Datentyp.Auswahl(k.Faehigkeiten.Hat(Faehigkeit.Vektoren)))
+        foreach (var t in Datentyp.Auswahl(k.Faehigkeiten.Hat(Faehigkeit.Vektor)))
             typen.Add(new[] { t });
-        var neu = art == Dialogart.TabelleAnlegen;
+        var neu = art == Dialogart.Neu;
         return new Dialogmodell(art, titel, knoten, new Dialogseite[]
         {
             new("spalten", "Spalten", new Dialogfeld[]
             {
                 Dialoge.Raster("spalten", "Spalten", SpaltenKoepfe, zeilen),
                 Dialoge.Raster("merkmale", "Weitere Teile der Spalten (Zeichensatz, Kollation, "
-                    + "ON UPDATE, generiert, unsichtbar, CHECK)", MerkmalKoepfe, merkmale, sonstFeste: true,
-                    mussLeer: "Nur zur Anzeige; bleibt bei jeder Änderung erhalten"),
+                    + "ON UPDATE, generiert, unsichtbar, CHECK)", MerkmalKoepfe, merkmale, gesperrt: true,
+                    grund: "Nur zur Anzeige; bleibt bei jeder Änderung erhalten"),
                 Dialoge.Raster("datentypen", "Datentypen zur Auswahl", TypKoepfe, typen,
-                    sonstFeste: true, mussLeer: "Nur zur Auswahl"),
+                    gesperrt: true, grund: "Nur zur Auswahl"),
                 Dialoge.Schalter("bestaetigung_runden", "Runden ausdrücklich zulassen "
                     + "(weniger Nachkommastellen oder Bruchsekunden, double → float, Dezimalzahl → "
                     + "Ganzzahl; Bestätigung)", false),
@@ -875,6 +875,51 @@ internal static partial class Designer
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Was an den gelöschten oder umbenannten Spalten und am Primärschlüssel hängt: Sichten,
+    /// Trigger, Fremdschlüssel anderer Tabellen und Indizes. Jeder Fund wird ein Hinweis.
+    /// </summary>
+    private static async ValueTask AbhaengigeAsync(Sitzungskontext k, Ist ist, List<string> geloescht,
+        List<string> umbenannt, bool pkGeaendert, List<string> hinweise, CancellationToken ct)
+    {
+        var p = new[] { ("@db", (string?)ist.Ziel.Db), ("@t", (string?)ist.Ziel.N) };
+        var betroffen = new HashSet<string>(geloescht.Concat(umbenannt), StringComparer.OrdinalIgnoreCase);
+        var tabelle = MyText.Entschaerfe(ist.Ziel.N);
+        var sichten = await Skripte.LiesAsync(k.Verbindung, "SELECT TABLE_NAME FROM information_schema.VIEWS "
+            + "WHERE TABLE_SCHEMA = @db AND VIEW_DEFINITION LIKE CONCAT('%`', @t, '`%') ORDER BY TABLE_NAME", p, ct)
+            .ConfigureAwait(false);
+        foreach (var r in sichten.Zeilen)
+            hinweise.Add("Die Sicht \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" liest die Tabelle \""
+                + tabelle + "\"; gelöschte oder umbenannte Spalten machen sie ungültig.");
+        var trigger = await Skripte.LiesAsync(k.Verbindung, "SELECT TRIGGER_NAME, ACTION_STATEMENT FROM "
+            + "information_schema.TRIGGERS WHERE EVENT_OBJECT_SCHEMA = @db AND EVENT_OBJECT_TABLE = @t "
+            + "ORDER BY TRIGGER_NAME", p, ct).ConfigureAwait(false);
+        foreach (var r in trigger.Zeilen)
+            foreach (var spalte in betroffen)
+                if ((Dialoge.Zelle(r, 1) ?? "").Contains(spalte, StringComparison.OrdinalIgnoreCase))
+                {
+                    hinweise.Add("Der Trigger \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" nennt die Spalte \""
+                        + MyText.Entschaerfe(spalte) + "\", die gelöscht oder umbenannt wird.");
+                    break;
+                }
+        var fremd = await Skripte.LiesAsync(k.Verbindung, "SELECT CONSTRAINT_NAME, TABLE_SCHEMA, TABLE_NAME, "
+            + "REFERENCED_COLUMN_NAME FROM information_schema.KEY_COLUMN_USAGE WHERE REFERENCED_TABLE_SCHEMA = @db "
+            + "AND REFERENCED_TABLE_NAME = @t ORDER BY TABLE_SCHEMA, TABLE_NAME, CONSTRAINT_NAME", p, ct)
+            .ConfigureAwait(false);
+        foreach (var r in fremd.Zeilen)
+            if (pkGeaendert || betroffen.Contains(Dialoge.Zelle(r, 3) ?? ""))
+                hinweise.Add("Der Fremdschlüssel \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" der Tabelle \""
+                    + MyText.Entschaerfe(Dialoge.Zelle(r, 1) + "." + Dialoge.Zelle(r, 2)) + "\" verweist auf die Spalte \""
+                    + MyText.Entschaerfe(Dialoge.Zelle(r, 3) ?? "") + "\"; der Server kann die Änderung ablehnen.");
+        var indizes = await Skripte.LiesAsync(k.Verbindung, "SELECT INDEX_NAME, COLUMN_NAME FROM "
+            + "information_schema.STATISTICS WHERE TABLE_SCHEMA = @db AND TABLE_NAME = @t "
+            + "ORDER BY INDEX_NAME, SEQ_IN_INDEX", p, ct).ConfigureAwait(false);
+        foreach (var r in indizes.Zeilen)
+            if (Dialoge.Zelle(r, 0) != "PRIMARY" && geloescht.Contains(Dialoge.Zelle(r, 1) ?? "", StringComparer.OrdinalIgnoreCase))
+                hinweise.Add("Der Index \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" enthält die Spalte \""
+                    + MyText.Entschaerfe(Dialoge.Zelle(r, 1) ?? "") + "\", die gelöscht wird; der Server nimmt sie aus dem Index.");
     }
 
     /// <summary>Klein geschrieben, Leerraum zusammengezogen; für Vergleiche der Wiedergaben.</summary>

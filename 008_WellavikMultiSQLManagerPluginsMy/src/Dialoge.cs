@@ -22,8 +22,8 @@ internal static class Dialoge
     // Security dialogs are dispatched before Verweigere, so the nodes that Sicherheit claims never
     // hit the blanket refusal of the security range.
     if (Sicherheit.Gehoert(knoten.Art, art)) return await Sicherheit.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
-    if (art == Dialogart.Entwurf || art == Dialogart.EntwurfEinfuegen) return await Designer.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
-    if (art == Dialogart.Aktivitaetsmonitor) return await Aktivitaet.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
+    if (art == Dialogart.Entwerfen || art == Dialogart.Neu) return await Designer.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
+    if (art == Dialogart.Aktivitaet) return await Aktivitaet.ErzeugeAsync(kontext, knoten, ct).ConfigureAwait(false);
     // Throws for every dialog kind except Eigenschaften, so the switch below only sees properties
     // dialogs.
     Verweigere(kontext, knoten, art);
@@ -45,9 +45,9 @@ internal static class Dialoge
     // The node decides the dispatch, so a model without its reference cannot be applied.
     Knoten knoten = geaendert.Bezug ?? throw new ArgumentException("Dem Dialogmodell fehlt der Bezug (Knoten).", nameof(geaendert));
     if (Sicherheit.Gehoert(knoten.Art, geaendert.Art)) return await Sicherheit.AnwendenAsync(kontext, geaendert, standPruefen, ct).ConfigureAwait(false);
-    if (geaendert.Art == Dialogart.Entwurf || geaendert.Art == Dialogart.EntwurfEinfuegen) return await Designer.AnwendenAsync(kontext, geaendert, standPruefen, ct).ConfigureAwait(false);
+    if (geaendert.Art == Dialogart.Entwerfen || geaendert.Art == Dialogart.Neu) return await Designer.AnwendenAsync(kontext, geaendert, standPruefen, ct).ConfigureAwait(false);
     // The activity dialog is applied without database access, hence no await.
-    if (geaendert.Art == Dialogart.Aktivitaetsmonitor) return Aktivitaet.Anwenden(geaendert);
+    if (geaendert.Art == Dialogart.Aktivitaet) return Aktivitaet.Anwenden(geaendert);
     Verweigere(kontext, knoten, geaendert.Art);
     return knoten.Art switch
     {
@@ -64,15 +64,15 @@ internal static class Dialoge
     // Only a properties dialog on a node outside the security range passes. Every other
     // combination that reaches this point throws, so the switches after the calls only ever build
     // or apply properties dialogs. The range test relies on the declaration order of Knotenart
-    // from Sicherheit to Rollenmitgliedschaft.
+    // from Sicherheitsordner to Rolle.
     if (art == Dialogart.Eigenschaften &&
-        knoten.Art is not (>= Knotenart.Sicherheit and <= Knotenart.Rollenmitgliedschaft)) return;
-    if (knoten.Art is >= Knotenart.Sicherheit and <= Knotenart.Rollenmitgliedschaft)
+        knoten.Art is not (>= Knotenart.Sicherheitsordner and <= Knotenart.Rolle)) return;
+    if (knoten.Art is >= Knotenart.Sicherheitsordner and <= Knotenart.Rolle)
       throw new NotSupportedException(GrundDatenbankbenutzer);
     Faehigkeit konto = art switch
     {
-      Dialogart.Anlegen => Faehigkeit.DatenbankAnlegen,
-      Dialogart.Entfernen => Faehigkeit.ObjektEntfernen,
+      Dialogart.Neu => Faehigkeit.Datenbanken,
+      Dialogart.Loeschen => Faehigkeit.Keine,
       _ => 0
     };
     // A value of 0 means the dialog kind has no capability. A capability's reason is used only
@@ -99,7 +99,7 @@ internal static class Dialoge
         if (feld.Art != erwartet) throw Feldfehler(feld.Kennung, $"hat die Art {feld.Art}, erwartet wird {erwartet}.");
         // Fixed or locked fields must come back unchanged. A grid is compared by its text form,
         // other fields by their change flag.
-        if ((feld.Art == Feldart.Fest || feld.Gesperrt) && (feld.Art == Feldart.Raster ? RasterGeaendert(feld) : feld.Geaendert))
+        if ((feld.Art == Feldart.Nurlesen || feld.Gesperrt) && (feld.Art == Feldart.Raster ? RasterGeaendert(feld) : feld.Geaendert))
           throw Feldfehler(feld.Kennung, feld.Grund is { Length: > 0 } ? "ist gesperrt und lässt sich nicht ändern: " + feld.Grund : "ist nur lesbar und lässt sich nicht ändern.");
         felder.Hinzu(seite.Kennung, feld);
       }
@@ -114,7 +114,7 @@ internal static class Dialoge
   internal static string Kuerze(string text) => text.Length <= MaxName ? text : text[..MaxName] + '…';
 
   /// <summary>Fremder Text in einer Fehlermeldung entschärft und auf 64 Zeichen gekürzt.</summary>
-  internal static string Zeige(string? text) => Kuerze(text ?? string.Empty).Entschaerfe();
+  internal static string Zeige(string? text) => MyText.Entschaerfe(Kuerze(text ?? string.Empty));
 
   /// <summary>Stellt sicher, dass ein Feld der Seite dem Bezug noch entspricht – sonst ging etwas am Modell verloren.</summary>
   internal static void Gleich(Felder felder, string seite, string feld, string erwartet)
@@ -130,29 +130,29 @@ internal static class Dialoge
   /// alters it.
   /// </summary>
   internal static Dialogfeld Lesen(string kennung, string beschriftung, string wert)
-    => new(kennung, beschriftung, Feldart.Fest, wert, wert);
+    => new(kennung, beschriftung, Feldart.Nurlesen, wert, wert);
 
   /// <summary>Ein gesperrtes Feld; ein anderes lässt sich an derselben Stelle nicht wählen.</summary>
   internal static Dialogfeld Gesperrt(string kennung, string beschriftung, string wert, string? grund)
-    => new(kennung, beschriftung, Feldart.Fest, wert, wert, Ganzzahlfeld: null, Hoechstwert: null, Kleinstwert: null,
-           Pflichtfeld: false, Gesperrt: true, Grund: grund, Kennzeichner: null, Rasterzeilen: null);
+    => new(kennung, beschriftung, Feldart.Nurlesen, wert, wert, Maximum: null, Minimum: null,
+           Pflicht: false, Gesperrt: true, Grund: grund, Rasterspalten: null, Rasterzeilen: null);
 
   /// <summary>
   /// Encodes the flag as "1"/"0", the only values Wahrheit accepts.
   /// </summary>
   internal static Dialogfeld Schalter(string kennung, string beschriftung, bool wert)
-    => new(kennung, beschriftung, Feldart.Schalter, wert ? "1" : "0", wert ? "1" : "0");
+    => new(kennung, beschriftung, Feldart.Wahrheit, wert ? "1" : "0", wert ? "1" : "0");
 
   internal static Dialogfeld Textfeld(string kennung, string beschriftung, string wert, bool pflicht = false)
-    => new(kennung, beschriftung, Feldart.Text, wert, wert, Pflichtfeld: pflicht);
+    => new(kennung, beschriftung, Feldart.Text, wert, wert, Pflicht: pflicht);
 
   /// <summary>Ein Raster mit den Spaltenköpfen <paramref name="koepfe"/>.</summary>
   internal static Dialogfeld Raster(string kennung, string beschriftung, string[] koepfe, List<IReadOnlyList<string>> zeilen, bool gesperrt = false, string? grund = null)
   {
     // Value and original share the same text, so RasterGeaendert is false until rows are edited.
     string text = Dialogfeld.RasterText(zeilen);
-    return new Dialogfeld(kennung, beschriftung, Feldart.Raster, text, text, Ganzzahlfeld: null, Hoechstwert: null, Kleinstwert: null,
-                          Pflichtfeld: false, Gesperrt: gesperrt, Grund: grund, Kennzeichner: koepfe, Rasterzeilen: zeilen);
+    return new Dialogfeld(kennung, beschriftung, Feldart.Raster, text, text, Maximum: null, Minimum: null,
+                          Pflicht: false, Gesperrt: gesperrt, Grund: grund, Rasterspalten: koepfe, Rasterzeilen: zeilen);
   }
 
   /// <summary>
@@ -230,7 +230,7 @@ internal static class Dialoge
       foreach (Dialogfeld feld in seite.Felder)
       {
         // Only editable fields are compared; passwords, fixed and locked fields are ignored.
-        if (feld.Art is Feldart.Kennwort or Feldart.Fest || feld.Gesperrt) continue;
+        if (feld.Art is Feldart.Kennwort or Feldart.Nurlesen || feld.Gesperrt) continue;
         Dialogfeld? neuesFeld = null;
         foreach (Dialogfeld kandidat in neueSeite?.Felder ?? Array.Empty<Dialogfeld>())
           if (kandidat.Kennung == feld.Kennung) neuesFeld = kandidat;

@@ -100,10 +100,10 @@ internal static class DialogeDatenbank
         // field keys must stay in step with ObjektSpezifikation, which ObjektAnwenden checks
         // against.
         return new Dialogmodell(
-            art: Dialogart.Eigenschaften,
-            titel: (sicht ? "Sichteigenschaften – " : "Tabelleneigenschaften – ") + z.Zweiteilig,
-            bezug: knoten,
-            seiten:
+            Art: Dialogart.Eigenschaften,
+            Titel: (sicht ? "Sichteigenschaften – " : "Tabelleneigenschaften – ") + z.Zweiteilig,
+            Bezug: knoten,
+            Seiten:
             [
                 new Dialogseite("allgemein", "Allgemein",
                     [
@@ -216,22 +216,22 @@ internal static class DialogeDatenbank
 
     /// <summary>Die Spezifikation des Datenbank-Dialogs.</summary>
     private static readonly Dialoge.Spezifikation DatenbankSpezifikation = new Dialoge.Spezifikation()
-        .Seite("allgemein", ("name", Feldart.Lesestoff), ("zeichensatz", Feldart.Liste), ("kollation", Feldart.Liste),
-            ("groesse", Feldart.Lesestoff), ("tabellen", Feldart.Lesestoff));
+        .Seite("allgemein", ("name", Feldart.Nurlesen), ("zeichensatz", Feldart.Auswahl), ("kollation", Feldart.Auswahl),
+            ("groesse", Feldart.Nurlesen), ("tabellen", Feldart.Nurlesen));
 
     /// <summary>
     /// Die Spezifikation des Objekt-Dialogs.
     /// </summary>
     private static readonly Dialoge.Spezifikation ObjektSpezifikation = new Dialoge.Spezifikation()
-        .Seite("allgemein", ("datenbank", Feldart.Lesestoff), ("name", Feldart.Lesestoff),
-            ("art", Feldart.Lesestoff), ("kommentar", Feldart.Lesestoff),
-            ("erstellt", Feldart.Lesestoff))
-        .Seite("speicher", ("engine", Feldart.Lesestoff), ("zeilen", Feldart.Lesestoff),
-            ("groesse_daten", Feldart.Lesestoff), ("groesse_indizes", Feldart.Lesestoff),
-            ("kollation", Feldart.Lesestoff), ("auto_increment", Feldart.Lesestoff),
-            ("zeilenformat", Feldart.Lesestoff))
-        .Seite("sicht", ("check_option", Feldart.Lesestoff), ("aktualisierbar", Feldart.Lesestoff),
-            ("definer", Feldart.Lesestoff), ("sicherheit", Feldart.Lesestoff));
+        .Seite("allgemein", ("datenbank", Feldart.Nurlesen), ("name", Feldart.Nurlesen),
+            ("art", Feldart.Nurlesen), ("kommentar", Feldart.Nurlesen),
+            ("erstellt", Feldart.Nurlesen))
+        .Seite("speicher", ("engine", Feldart.Nurlesen), ("zeilen", Feldart.Nurlesen),
+            ("groesse_daten", Feldart.Nurlesen), ("groesse_indizes", Feldart.Nurlesen),
+            ("kollation", Feldart.Nurlesen), ("auto_increment", Feldart.Nurlesen),
+            ("zeilenformat", Feldart.Nurlesen))
+        .Seite("sicht", ("check_option", Feldart.Nurlesen), ("aktualisierbar", Feldart.Nurlesen),
+            ("definer", Feldart.Nurlesen), ("sicherheit", Feldart.Nurlesen));
 
     /// <summary>
     /// Prüft das Modell des Objekt-Dialogs; da alle Felder nur zu lesen sind, gibt es nichts anzuwenden.
@@ -306,18 +306,18 @@ internal static class DialogeDatenbank
             kollationenF.Insert(0, koll);
         }
         return new Dialogmodell(
-            art: Dialogart.Eigenschaften,
-            titel: "Datenbankeigenschaften – " + db,
-            bezug: knoten,
-            seiten:
+            Art: Dialogart.Eigenschaften,
+            Titel: "Datenbankeigenschaften – " + db,
+            Bezug: knoten,
+            Seiten:
             [
                 new Dialogseite("allgemein", "Allgemein",
                     [
                         Dialoge.Lesen("name", "Name", db),
                         new Dialogfeld("zeichensatz", "Zeichensatz (Vorgabe für neue Tabellen)",
-                            Feldart.Liste, zw, zw, zeichensaetzeF),
+                            Feldart.Auswahl, zw, zw, zeichensaetzeF),
                         new Dialogfeld("kollation", "Kollation (Vorgabe für neue Tabellen)",
-                            Feldart.Liste, koll, koll, kollationenF),
+                            Feldart.Auswahl, koll, koll, kollationenF),
                         // Ohne Tabellen liefert SUM keinen Wert; das zählt als 0.
                         Dialoge.Lesen("groesse", "Grösse (Daten und Indizes)",
                             Dialoge.Megabyte(g.Zeilen.Count > 0 ? Dialoge.Zahl(Dialoge.Zelle(g.Zeilen[0], 0)) ?? 0 : null)),

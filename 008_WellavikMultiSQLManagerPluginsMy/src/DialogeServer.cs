@@ -17,18 +17,18 @@ internal static class DialogeServer
     /// <summary>Ein änderbarer Punkt: Name im Katalog, Feldart, Beschriftung und — bei Zahlen — Grenzen.</summary>
     internal static readonly (string Name, Feldart Art, string Text, long Kleinst, long Grösst, string[]? Werte, Engine Nur)[] Aenderbar =
     [
-        ("max_connections", Feldart.Ganzzahl, "Höchstzahl der Verbindungen", 1L, 100000L, null, Engine.Beide),
-        ("max_allowed_packet", Feldart.Ganzzahl, "Grösstes Paket (Bytes)", 1024L, 1073741824L, null, Engine.Beide),
-        ("wait_timeout", Feldart.Ganzzahl, "Untätige Verbindung schliessen nach (s)", 1L, 31536000L, null, Engine.Beide),
-        ("interactive_timeout", Feldart.Ganzzahl, "Untätige interaktive Verbindung schliessen nach (s)", 1L, 31536000L, null, Engine.Beide),
-        ("innodb_lock_wait_timeout", Feldart.Ganzzahl, "Wartezeit auf eine Zeilensperre (s)", 1L, 1073741824L, null, Engine.Beide),
-        ("table_open_cache", Feldart.Ganzzahl, "Offene Tabellen im Cache", 1L, 524288L, null, Engine.Beide),
-        ("max_execution_time", Feldart.Ganzzahl, "Zeitlimit eines SELECT (ms, 0 = ohne)", 0L, 4294967295L, null, Engine.NurMySql),
-        ("max_statement_time", Feldart.Dezimalzahl, "Zeitlimit einer Anweisung (s, 0 = ohne)", 0L, 31536000L, null, Engine.NurMariaDb),
-        ("long_query_time", Feldart.Dezimalzahl, "Langsame Abfrage ab (s)", 0L, 31536000L, null, Engine.Beide),
-        ("slow_query_log", Feldart.Schalter, "Protokoll langsamer Abfragen", 0L, 0L, null, Engine.Beide),
-        ("general_log", Feldart.Schalter, "Allgemeines Anweisungsprotokoll", 0L, 0L, null, Engine.Beide),
-        ("event_scheduler", Feldart.Wahl, "Ereignisplaner", 0L, 0L, ["ON", "OFF"], Engine.Beide),
+        ("max_connections", Feldart.Zahl, "Höchstzahl der Verbindungen", 1L, 100000L, null, Engine.Beide),
+        ("max_allowed_packet", Feldart.Zahl, "Grösstes Paket (Bytes)", 1024L, 1073741824L, null, Engine.Beide),
+        ("wait_timeout", Feldart.Zahl, "Untätige Verbindung schliessen nach (s)", 1L, 31536000L, null, Engine.Beide),
+        ("interactive_timeout", Feldart.Zahl, "Untätige interaktive Verbindung schliessen nach (s)", 1L, 31536000L, null, Engine.Beide),
+        ("innodb_lock_wait_timeout", Feldart.Zahl, "Wartezeit auf eine Zeilensperre (s)", 1L, 1073741824L, null, Engine.Beide),
+        ("table_open_cache", Feldart.Zahl, "Offene Tabellen im Cache", 1L, 524288L, null, Engine.Beide),
+        ("max_execution_time", Feldart.Zahl, "Zeitlimit eines SELECT (ms, 0 = ohne)", 0L, 4294967295L, null, Engine.NurMySql),
+        ("max_statement_time", Feldart.Zahl, "Zeitlimit einer Anweisung (s, 0 = ohne)", 0L, 31536000L, null, Engine.NurMariaDb),
+        ("long_query_time", Feldart.Zahl, "Langsame Abfrage ab (s)", 0L, 31536000L, null, Engine.Beide),
+        ("slow_query_log", Feldart.Wahrheit, "Protokoll langsamer Abfragen", 0L, 0L, null, Engine.Beide),
+        ("general_log", Feldart.Wahrheit, "Allgemeines Anweisungsprotokoll", 0L, 0L, null, Engine.Beide),
+        ("event_scheduler", Feldart.Auswahl, "Ereignisplaner", 0L, 0L, ["ON", "OFF"], Engine.Beide),
     ];
 
     /// <summary>
@@ -87,7 +87,7 @@ internal static class DialogeServer
         ]);
         // The page and field identifiers here must match those declared in Spezifikation, which
         // Anwenden checks against.
-        return new Dialogmodell(Dialogart.Servereigenschaften, "Servereigenschaften", knoten, [allgemein, AendernSeite(werte, mariaDb)]);
+        return new Dialogmodell(Dialogart.Eigenschaften, "Servereigenschaften", knoten, [allgemein, AendernSeite(werte, mariaDb)]);
     }
 
     private static Dialogfeld Lesen(string kennung, string text, string wert) =>
@@ -106,12 +106,12 @@ internal static class DialogeServer
             string beschriftung = text + " (" + name + ")";
             switch (art)
             {
-                case Feldart.Schalter:
+                case Feldart.Wahrheit:
                     // Der Server kennt ON/OFF und 1/0.
                     string einaus = string.Equals(wert, "ON", StringComparison.OrdinalIgnoreCase) || wert == "1" ? "1" : "0";
                     felder.Add(new Dialogfeld(name, beschriftung, art, einaus, einaus));
                     break;
-                case Feldart.Wahl:
+                case Feldart.Auswahl:
                     // Ein Wert außerhalb der Wertliste kann nur angezeigt, nicht gewählt werden.
                     string gross = wert?.ToUpperInvariant();
                     // Every Wahl entry in Aenderbar must carry a value list. A null value, or one
@@ -120,7 +120,7 @@ internal static class DialogeServer
                     felder.Add(new Dialogfeld(name, beschriftung, art, gross, gross, weitere, null, null, false, andere,
                         andere ? "Der Wert „" + MyText.Entschaerfe(gross ?? string.Empty) + "“ lässt sich nur beim Start des Servers ändern." : null));
                     break;
-                case Feldart.Ganzzahl:
+                case Feldart.Zahl:
                     felder.Add(new Dialogfeld(name, beschriftung, art, wert, wert, null, kleinst, grösst));
                     break;
                 default:
@@ -175,17 +175,17 @@ internal static class DialogeServer
             string text;
             switch (art)
             {
-                case Feldart.Schalter:
+                case Feldart.Wahrheit:
                     text = feld.Wert switch { "1" => "ON", "0" => "OFF", _ => throw Dialoge.Feldfehler(name, "erlaubt nur 1 oder 0.") };
                     break;
-                case Feldart.Wahl:
+                case Feldart.Auswahl:
                     // The value must equal a list entry exactly, including case, which is why the
                     // displayed value was uppercased.
                     if (Array.IndexOf(weitere!, feld.Wert) < 0)
                         throw Dialoge.Feldfehler(name, "erlaubt nur " + string.Join(", ", weitere!) + ".");
                     text = feld.Wert!;
                     break;
-                case Feldart.Ganzzahl:
+                case Feldart.Zahl:
                     // Accepts 1 to 20 characters of plain digits: no sign, spaces or separators. A
                     // 20-digit number overflows long and fails parsing. Bounds are inclusive, so
                     // max_allowed_packet takes 1024 through 1073741824.

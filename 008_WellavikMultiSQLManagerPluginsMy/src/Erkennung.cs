@@ -20,11 +20,11 @@ internal static class Erkennung
    /// Fähigkeiten, die jeder Server hat.
    /// </para>
    /// </summary>
-   private const Faehigkeit Immer = Faehigkeit.Datenbanken | Faehigkeit.Tabellen | Faehigkeit.Ansichten
-                                    | Faehigkeit.GespeicherteVerfahren | Faehigkeit.Tabellenfunktionen
-                                    | Faehigkeit.Ausloeser | Faehigkeit.Indizes | Faehigkeit.Benutzer
-                                    | Faehigkeit.Berechtigungen | Faehigkeit.Abfragen | Faehigkeit.Einschraenkungen
-                                    | Faehigkeit.Datenbankeigenschaften | Faehigkeit.Partitionen;
+   private const Faehigkeit Immer = Faehigkeit.Datenbanken | Faehigkeit.Tabellen | Faehigkeit.Sichten
+                                    | Faehigkeit.Prozeduren | Faehigkeit.Funktionen
+                                    | Faehigkeit.Trigger | Faehigkeit.Indizes | Faehigkeit.Anmeldungen
+                                    | Faehigkeit.Berechtigungen | Faehigkeit.Aktivitaet | Faehigkeit.Tabellen
+                                    | Faehigkeit.Datenbanken | Faehigkeit.Tabellen | Faehigkeit.Wartung;
 
    #region Grenzen
 
@@ -137,7 +137,7 @@ internal static class Erkennung
       {
          // Cancellation passes through to the caller. Any other failure of the command or reader
          // becomes the basic set, with the message as the reason.
-         return Faehigkeiten.Grundumfang(Grund(ausnahme));
+         return Ableiten(new Erkennungseingaben(null, Grund(ausnahme), false, false, null, null, null, null, [], []));
       }
 
       // MariaDB is recognised from the version the driver reports for the connection, not from the
@@ -145,7 +145,7 @@ internal static class Erkennung
       return Ableiten(new Erkennungseingaben(fassung, kommentar,
                                              IstMariaDb: VersionDerVerbindung(verbindung as MySqlConnection) is string v
                                                          && v.Contains("MariaDB", StringComparison.OrdinalIgnoreCase),
-                                             WellavikSqlVerbindung.Ist(verbindung),
+                                             (verbindung as MySqlConnection)?.IsWellavikSql == true,
                                              lowerCaseTableNames, sqlMode, benutzer, ereignisplaner,
                                              Rechteliste(rechte), Rechteliste(schemaRechte)));
    }
@@ -180,25 +180,25 @@ internal static class Erkennung
       // initializer are never added to the flags.
       Dictionary<Faehigkeit, string> fehlt = new()
       {
-         [Faehigkeit.AngemeldeteBenutzer] = "MySQL und MariaDB kennen kein DENY: ein Recht wird nur vergeben (GRANT) oder entzogen (REVOKE).",
+         [Faehigkeit.Verweigern] = "MySQL und MariaDB kennen kein DENY: ein Recht wird nur vergeben (GRANT) oder entzogen (REVOKE).",
          [Faehigkeit.Schemas] = "Bei MySQL und MariaDB fällt ein Schema mit der Datenbank zusammen; Schemas zeigt das Plugin nicht eigens.",
-         [Faehigkeit.Sichern] = "Sichern ist bei MySQL und MariaDB ein eigener späterer Punkt (mysqldump bzw. mariadb-dump).",
-         [Faehigkeit.Wiederherstellen] = "Wiederherstellen ist bei MySQL und MariaDB ein eigener späterer Punkt.",
+         [Faehigkeit.Sicherung] = "Sichern ist bei MySQL und MariaDB ein eigener späterer Punkt (mysqldump bzw. mariadb-dump).",
+         [Faehigkeit.Wiederherstellung] = "Wiederherstellen ist bei MySQL und MariaDB ein eigener späterer Punkt.",
          [Faehigkeit.Synonyme] = "MySQL und MariaDB kennen keine Synonyme.",
-         [Faehigkeit.Vorversionen] = "MySQL und MariaDB kennen keine Ledger-Tabellen.",
-         [Faehigkeit.JsonIndizes] = "MySQL und MariaDB haben keinen eigenen JSON-Index; JSON wird über generierte Spalten bzw. mehrwertige Indizes indiziert (unter Indizes).",
-         [Faehigkeit.Statistik] = "Statistiken pflegen MySQL und MariaDB mit ANALYZE TABLE (unter Wartung); eigene Statistikobjekte zeigt das Plugin nicht.",
+         [Faehigkeit.Ledger] = "MySQL und MariaDB kennen keine Ledger-Tabellen.",
+         [Faehigkeit.JsonIndex] = "MySQL und MariaDB haben keinen eigenen JSON-Index; JSON wird über generierte Spalten bzw. mehrwertige Indizes indiziert (unter Indizes).",
+         [Faehigkeit.Statistiken] = "Statistiken pflegen MySQL und MariaDB mit ANALYZE TABLE (unter Wartung); eigene Statistikobjekte zeigt das Plugin nicht.",
          [Faehigkeit.Datenbankrollen] = "Rollen gelten bei MySQL und MariaDB serverweit (unter Serverrollen); Rollen je Datenbank gibt es nicht.",
       };
 
       // Rollen: MySQL ab 8.0, MariaDB ab 10.0.5.
       if (eingaben.IstMariaDb ? fassungsnummer >= 10_00_05 : fassungsnummer >= 8_00_00)
       {
-         faehigkeiten |= Faehigkeit.Rollen;
+         faehigkeiten |= Faehigkeit.Serverrollen;
       }
       else
       {
-         fehlt[Faehigkeit.Rollen] = (eingaben.IstMariaDb ? "Rollen gibt es ab MariaDB 10.0.5; " : "Rollen gibt es ab MySQL 8.0; ") + fassungsangabe;
+         fehlt[Faehigkeit.Serverrollen] = (eingaben.IstMariaDb ? "Rollen gibt es ab MariaDB 10.0.5; " : "Rollen gibt es ab MySQL 8.0; ") + fassungsangabe;
       }
 
       // Sequenzen: in MariaDB ab 10.3, in MySQL gibt es sie nicht.
@@ -216,11 +216,11 @@ internal static class Erkennung
       // VECTOR: MySQL ab 9.0, MariaDB ab 11.7.1.
       if (eingaben.IstMariaDb ? fassungsnummer >= 11_07_01 : fassungsnummer >= 9_00_00)
       {
-         faehigkeiten |= Faehigkeit.VektorSpalten;
+         faehigkeiten |= Faehigkeit.Vektor;
       }
       else
       {
-         fehlt[Faehigkeit.VektorSpalten] = "Den Typ VECTOR gibt es ab MySQL 9.0 bzw. MariaDB 11.7; " + fassungsangabe;
+         fehlt[Faehigkeit.Vektor] = "Den Typ VECTOR gibt es ab MySQL 9.0 bzw. MariaDB 11.7; " + fassungsangabe;
       }
 
       // SUPER counts differently per server. On MariaDB it counts only when the version is known
@@ -233,11 +233,11 @@ internal static class Erkennung
              ? Hat(eingaben.Rechte, "CONNECTION ADMIN") || höchstesRecht && fassungsnummer > 0 && fassungsnummer < 11_00_00
              : Hat(eingaben.Rechte, "CONNECTION_ADMIN") | höchstesRecht)
       {
-         faehigkeiten |= Faehigkeit.Sitzungen;
+         faehigkeiten |= Faehigkeit.SitzungBeenden;
       }
       else
       {
-         fehlt[Faehigkeit.Sitzungen] = eingaben.IstMariaDb
+         fehlt[Faehigkeit.SitzungBeenden] = eingaben.IstMariaDb
                                           ? "Fremde Sitzungen beenden braucht bei MariaDB das Recht CONNECTION ADMIN (vor MariaDB 11.0 genügt auch SUPER)."
                                           : "Fremde Sitzungen beenden braucht bei MySQL das Recht CONNECTION_ADMIN oder SUPER.";
       }
@@ -250,12 +250,12 @@ internal static class Erkennung
 
       if (ereignisplanerAn)
       {
-         faehigkeiten |= Faehigkeit.Ereignisse;
+         faehigkeiten |= Faehigkeit.AgentLaeuft;
       }
       else
       {
          // The reason shows the raw value, not the normalised one.
-         fehlt[Faehigkeit.Ereignisse] = "Der Ereignisplaner läuft nicht (event_scheduler = "
+         fehlt[Faehigkeit.AgentLaeuft] = "Der Ereignisplaner läuft nicht (event_scheduler = "
                                         + (string.IsNullOrEmpty(eingaben.Ereignisplaner) ? "unbekannt" : eingaben.Ereignisplaner)
                                         + "); Ereignisse werden nicht ausgeführt.";
       }

@@ -67,4 +67,26 @@ internal static class Leserhilfen
          return null;
       }
    }
+
+   /// <summary>
+   /// <para>
+   /// Gelesene Zelle als ganze Zahl bis 64 Bit; was sich nicht umwandeln lässt, gilt als NULL.
+   /// </para>
+   /// </summary>
+   internal static long? Zahl(DbDataReader leser, int spalte, int spalten)
+   {
+      if(spalte >= spalten || leser.IsDBNull(spalte))
+      {
+         return null;
+      }
+
+      try
+      {
+         return Convert.ToInt64(leser.GetValue(spalte), CultureInfo.InvariantCulture);
+      }
+      catch(Exception ausnahme) when(ausnahme is InvalidCastException or FormatException or OverflowException)
+      {
+         return null;
+      }
+   }
 }

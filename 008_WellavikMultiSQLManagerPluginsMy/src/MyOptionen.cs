@@ -25,18 +25,18 @@ internal static class MyOptionen
     private static readonly IReadOnlyList<Abfrageoption> Gemeinsam = new[]
     {
         new Abfrageoption("ISOLATION", Erweitert, "SET SESSION TRANSACTION ISOLATION LEVEL",
-            Optionsart.AuswahlOderFrei, "REPEATABLE READ", Isolationsstufen),
-        new Abfrageoption("autocommit", Erweitert, "Automatisch bestätigen (autocommit)", Optionsart.Umschalter, "1"),
+            Optionsart.Auswahl, "REPEATABLE READ", Isolationsstufen),
+        new Abfrageoption("autocommit", Erweitert, "Automatisch bestätigen (autocommit)", Optionsart.Wahrheit, "1"),
         new Abfrageoption("innodb_lock_wait_timeout", Erweitert, "Wartezeit auf eine Zeilensperre (innodb_lock_wait_timeout, s)",
             Optionsart.Zahl, "50", null, 1, 1073741824L),
         new Abfrageoption("lock_wait_timeout", Erweitert, "Wartezeit auf eine Metadatensperre (lock_wait_timeout, s)",
             Optionsart.Zahl, "31536000", null, 1, 31536000L),
         new Abfrageoption("sql_safe_updates", Erweitert, "Sichere Änderungen (sql_safe_updates)",
-            Optionsart.Umschalter, "0", null, null, null, "UPDATE und DELETE nur mit Schlüssel in WHERE oder mit LIMIT."),
+            Optionsart.Wahrheit, "0", null, null, null, "UPDATE und DELETE nur mit Schlüssel in WHERE oder mit LIMIT."),
         new Abfrageoption("foreign_key_checks", Erweitert, "Fremdschlüssel prüfen (foreign_key_checks)",
-            Optionsart.Umschalter, "1"),
+            Optionsart.Wahrheit, "1"),
         new Abfrageoption("unique_checks", Erweitert, "Eindeutigkeit prüfen (unique_checks)",
-            Optionsart.Umschalter, "1"),
+            Optionsart.Wahrheit, "1"),
     };
 
     /// <summary>Die MySQL-Liste: Zeitlimit in Millisekunden (<c>max_execution_time</c>).</summary>

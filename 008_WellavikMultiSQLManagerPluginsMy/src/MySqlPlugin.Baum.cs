@@ -30,11 +30,11 @@ public sealed partial class MySqlPlugin
         // type, and everything else to Skripte with the injected clock.
         return art switch
         {
-            Skriptart.ZeilenAuswaehlen when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht
+            Skriptart.ErsteZeilen when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht
                 => SkripteObjekte.ErsteZeilenAsync(kontext, objekt, 1000, ct),
             Skriptart.ZeilenBearbeiten when objekt.Art is Knotenart.Tabelle
                 => SkripteObjekte.ErsteZeilenAsync(kontext, objekt, 200, ct),
-            _ when objekt.Art == Knotenart.Ablaufplan
+            _ when objekt.Art == Knotenart.Prozess
                 => Aktivitaet.SkriptAsync(kontext, objekt, art, ct),
             _ => Skripte.ErzeugeAsync(kontext, objekt, art, _zeit, ct),
         };

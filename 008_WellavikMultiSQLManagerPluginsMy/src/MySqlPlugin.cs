@@ -137,7 +137,7 @@ public sealed partial class MySqlPlugin :
     {
         ArgumentNullException.ThrowIfNull(kontext);
         // A comparison plan is never supported here, whatever the server version.
-        if (art == Planart.Vergleich) return
+        if (art == Planart.Analysieren) return
             "Dieser Server kennt kein Analysieren ohne Ausführung; der geschätzte "
             + "Ausführungsplan prüft die Anweisungen, die er erklären kann.";
         if (art != Planart.Tatsaechlich) return null;
@@ -283,7 +283,7 @@ public sealed partial class MySqlPlugin :
             _designerLaeufe.Remove(verbindung);
             zurueck = await SqlModeZurueckAsync(my, ct).ConfigureAwait(false);
         }
-        var offen = (my.Sitzung.Status & Wellavik.Data.MySql.ServerStatusFlags.InTransaction) != 0
+        var offen = (my.Sitzung.Status & Wellavik.Data.MySql.Protokoll.MyStatus.InTransaktion) != 0
             ? "Das Skript hat eine Transaktion offen gelassen. Die Verbindung bleibt in ihr; "
             + "schliessen Sie sie mit COMMIT oder ROLLBACK ab (DDL bestätigt sie implizit)."
             : null;

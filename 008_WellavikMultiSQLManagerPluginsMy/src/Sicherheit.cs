@@ -201,45 +201,45 @@ internal static class Sicherheit
         art switch
         {
             Dialogart.Eigenschaften => knoten is Knotenart.Benutzer or Knotenart.Rolle,
-            Dialogart.Anlegen => knoten is Knotenart.BenutzerOrdner or Knotenart.Benutzer
-                or Knotenart.RollenOrdner or Knotenart.Rolle,
+            Dialogart.Neu => knoten is Knotenart.Benutzerordner or Knotenart.Benutzer
+                or Knotenart.Rollenordner or Knotenart.Rolle,
             _ => false,
         };
 
     // Ein Benutzer (Anmeldung) und nicht eine Rolle.
     private static bool IstAnmeldung(Knoten knoten) =>
-        knoten.Art is Knotenart.Benutzer or Knotenart.BenutzerOrdner;
+        knoten.Art is Knotenart.Benutzer or Knotenart.Benutzerordner;
 
     private static Dialoge.Spezifikation Spezifikation(bool anmeldung, bool neu, bool rollen)
     {
         var spez = new Dialoge.Spezifikation();
-        var stil = neu ? Feldart.Text : Feldart.Lesen;
+        var stil = neu ? Feldart.Text : Feldart.Nurlesen;
         if (anmeldung)
         {
             var felder = new List<(string, Feldart)>
             {
-                ("name", stil), ("rechner", stil), ("kennwort", Feldart.Geheim),
-                ("gesperrt", Feldart.Schalter), ("verbindungsgrenze", Feldart.Ganzzahl),
+                ("name", stil), ("rechner", stil), ("kennwort", Feldart.Kennwort),
+                ("gesperrt", Feldart.Wahrheit), ("verbindungsgrenze", Feldart.Zahl),
             };
             // Die Standardrolle nur, wenn der Server Rollen kennt.
-            if (rollen) { felder.Add(("standardrolle", Feldart.Auswahlbox)); }
+            if (rollen) { felder.Add(("standardrolle", Feldart.Auswahl)); }
             spez.Seite("allgemein", felder.ToArray());
         }
         else
         {
             spez.Seite("allgemein", ("name", stil));
-            spez.Seite("mitglieder", ("mitglieder", Feldart.Tabelle),
-                ("bestaetigung_gefaehrlich", Feldart.Schalter));
+            spez.Seite("mitglieder", ("mitglieder", Feldart.Raster),
+                ("bestaetigung_gefaehrlich", Feldart.Wahrheit));
         }
         // The pages and fields must match those ErzeugeAsync builds. Dialoge.Pruefe compares the
         // returned model against this specification.
-        return spez.Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Schalter))
-            .Dynamisch("serverrollen", "merkmal:", Feldart.Schalter)
-            .Dynamisch("serverrollen", "rolle:", Feldart.Schalter)
+        return spez.Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Wahrheit))
+            .Dynamisch("serverrollen", "merkmal:", Feldart.Wahrheit)
+            .Dynamisch("serverrollen", "rolle:", Feldart.Wahrheit)
             .Seite(Seitenkennung,
-                ("berechtigungen", Feldart.Tabelle), ("moegliche_rechte", Feldart.Tabelle),
-                ("nicht_angezeigt", Feldart.Lesen), ("verweigern", Feldart.Lesen),
-                ("bestaetigung_gefaehrlich", Feldart.Schalter));
+                ("berechtigungen", Feldart.Raster), ("moegliche_rechte", Feldart.Raster),
+                ("nicht_angezeigt", Feldart.Nurlesen), ("verweigern", Feldart.Nurlesen),
+                ("bestaetigung_gefaehrlich", Feldart.Wahrheit));
     }
 
     /// <summary>
@@ -267,7 +267,7 @@ internal static class Sicherheit
         // The host of the account is the parent name of the node. A node without a parent gives an
         // empty host.
         return new(name, knoten.Objekt?.Eltern ?? string.Empty,
-            knoten.Art is Knotenart.Rolle or Knotenart.RollenOrdner);
+            knoten.Art is Knotenart.Rolle or Knotenart.Rollenordner);
     }
 
     /// <summary>
@@ -291,7 +291,7 @@ internal static class Sicherheit
     {
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
         var liste = new List<Konto>();
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Benutzer))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen))
         {
             // Der Server kennt keine Rollen.
             return liste;
@@ -494,10 +494,10 @@ internal static class Sicherheit
         Dialogart art, CancellationToken ct)
     {
         var anmeldung = IstAnmeldung(knoten);
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Benutzer);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Anmeldungen);
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
-        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Benutzer);
-        var neu = art == Dialogart.Anlegen;
+        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen);
+        var neu = art == Dialogart.Neu;
         var konto = neu ? null : KontoVon(knoten);
 
         var daten = konto is null ? null : await KontodatenAsync(k, konto, ct).ConfigureAwait(false);
@@ -538,7 +538,7 @@ internal static class Sicherheit
             // If the rights on *.* are unreadable, each switch is locked at "0". AnwendenAsync
             // skips locked switches, so nothing is granted or revoked for them.
             feldernInReihe.Add(globalRechte is null
-                ? new($"merkmal:{serverrolle}", titel, Feldart.Schalter, "0", "0", null, null, null, false, true, GrundMerkmaleUnlesbar)
+                ? new($"merkmal:{serverrolle}", titel, Feldart.Wahrheit, "0", "0", null, null, null, false, true, GrundMerkmaleUnlesbar)
                 : Dialoge.Schalter($"merkmal:{serverrolle}", titel, !abSysadmin && Merkmal(serverrolle, globalRechte)));
         }
         foreach (var rolle in rollen)
@@ -568,15 +568,15 @@ internal static class Sicherheit
         {
             felder.Add(neu ? Dialoge.Textfeld("rechner", "Rechner (% für jeden)", "%", true)
                 : Dialoge.Lesen("rechner", "Rechner", konto!.Rechner));
-            felder.Add(new("kennwort", neu ? "Kennwort" : "Neues Kennwort (leer: unverändert)", Feldart.Geheim, null, null, null, null, null, false, false));
+            felder.Add(new("kennwort", neu ? "Kennwort" : "Neues Kennwort (leer: unverändert)", Feldart.Kennwort, null, null, null, null, null, false, false));
             felder.Add(daten is null || daten.Gesperrt is not null
                 ? Dialoge.Schalter("gesperrt", "Gesperrt (ACCOUNT LOCK)", daten?.Gesperrt is true)
-                : new("gesperrt", "Gesperrt (ACCOUNT LOCK)", Feldart.Schalter, null, null, null, null, null, false, true, "Die Sperre lässt sich nicht lesen"));
+                : new("gesperrt", "Gesperrt (ACCOUNT LOCK)", Feldart.Wahrheit, null, null, null, null, null, false, true, "Die Sperre lässt sich nicht lesen"));
             var grenze = (daten?.Grenze).GetValueOrDefault().ToString(CultureInfo.InvariantCulture);
             var grenzeUnlesbar = daten is not null && daten.Grenze is null;
             felder.Add(new("verbindungsgrenze",
                 "Gleichzeitige Verbindungen (MAX_USER_CONNECTIONS, 0 = keine Grenze)",
-                Feldart.Ganzzahl, grenze, grenze, null, 0m, int.MaxValue, false, grenzeUnlesbar,
+                Feldart.Zahl, grenze, grenze, null, 0m, int.MaxValue, false, grenzeUnlesbar,
                 grenzeUnlesbar ? "Die Grenze lässt sich nicht lesen" : null));
             if (kannRollen)
             {
@@ -590,11 +590,11 @@ internal static class Sicherheit
                 // Mehrere Standardrollen werden gesperrt gezeigt, statt still nur die erste zu
                 // nennen; Speichern setzt nur eine.
                 felder.Add(daten?.Standardrollen.Count > 1
-                    ? new("standardrolle", "Standardrolle", Feldart.Auswahlbox, string.Join(", ", daten.Standardrollen),
+                    ? new("standardrolle", "Standardrolle", Feldart.Auswahl, string.Join(", ", daten.Standardrollen),
                         string.Join(", ", daten.Standardrollen), optionen, null, null, false, true,
                         "Mehrere Standardrollen; das Plugin setzt nur eine")
                     : new("standardrolle", "Standardrolle (SET DEFAULT ROLE; leer: keine)",
-                        Feldart.Auswahlbox, standard, standard, optionen, null, null, false, false));
+                        Feldart.Auswahl, standard, standard, optionen, null, null, false, false));
             }
         }
 
@@ -827,7 +827,7 @@ internal static class Sicherheit
 
         // With no role support, the standard role list, roles and members stay empty. The dialog
         // builds no role fields from them.
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Benutzer))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen))
         {
             // Ohne Rollen: Grenze und Sperre, mehr nicht.
             return new(gesperrt, grenze, standard, rollen, mitglieder);
@@ -915,10 +915,10 @@ internal static class Sicherheit
     {
         var bezug = m.Bezug;
         var anmeldung = IstAnmeldung(bezug);
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Benutzer);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Anmeldungen);
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
-        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Benutzer);
-        var neu = m.Art == Dialogart.Anlegen;
+        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen);
+        var neu = m.Art == Dialogart.Neu;
         var felder = Dialoge.Pruefe(m, Spezifikation(anmeldung, neu, kannRollen));
         var konto = KontoAusModell(felder, bezug, neu, anmeldung, mariaDb);
         var text = Text(konto, mariaDb);

@@ -30,13 +30,13 @@ internal static class Skripte
     {
         // Create, drop, and drop-and-create apply to every supported kind; alter is offered only
         // for views.
-        bool ddl = skript is Skriptart.Create or Skriptart.Loeschen or Skriptart.LoeschenUndCreate;
+        bool ddl = skript is Skriptart.Erstellen or Skriptart.Loeschen or Skriptart.LoeschenUndErstellen;
         return knoten.Art switch
         {
-            Knotenart.Tabelle => ddl || skript is Skriptart.Select or Skriptart.Insert or Skriptart.Update or Skriptart.Delete,
-            Knotenart.Ansicht => ddl || skript is Skriptart.Aendern or Skriptart.Select,
-            Knotenart.Prozedur or Knotenart.Funktion => ddl || skript is Skriptart.Aufruf,
-            Knotenart.Schemaordner or Knotenart.Indexspalte or Knotenart.Fremdschluesselzielspalte
+            Knotenart.Tabelle => ddl || skript is Skriptart.Auswaehlen or Skriptart.Einfuegen or Skriptart.Aktualisieren or Skriptart.Entfernen,
+            Knotenart.Sicht => ddl || skript is Skriptart.Aendern or Skriptart.Auswaehlen,
+            Knotenart.Prozedur or Knotenart.Funktion => ddl || skript is Skriptart.Ausfuehren,
+            Knotenart.Datenbank or Knotenart.Index or Knotenart.Schluessel
                 or Knotenart.Trigger or Knotenart.Ereignis => ddl,
             _ => false,
         };
@@ -65,7 +65,7 @@ internal static class Skripte
 
         // USE in Anführungszeichen nimmt der Server für einen Datenbanknamen; dem Client schreibt
         // ein Zeilenumbruch den Befehl entzwei, und wie er den Namen dann liest, ist nicht festgelegt.
-        if (objekt.Art != Knotenart.Schemaordner)
+        if (objekt.Art != Knotenart.Datenbank)
         {
             // The name is checked before anything is appended. A rejected name throws, so no
             // partial script is returned.
@@ -74,10 +74,10 @@ internal static class Skripte
         }
         switch (art)
         {
-            case Skriptart.Create or Skriptart.Aendern or Skriptart.Loeschen or Skriptart.LoeschenUndCreate:
+            case Skriptart.Erstellen or Skriptart.Aendern or Skriptart.Loeschen or Skriptart.LoeschenUndErstellen:
                 await SkripteObjekte.DdlAsync(b, verbindung, objekt.Art, z, art, zeit, ct).ConfigureAwait(false);
                 break;
-            case Skriptart.Aufruf:
+            case Skriptart.Ausfuehren:
                 await SkripteObjekte.AufrufAsync(b, verbindung, objekt.Art, z, zeit, ct).ConfigureAwait(false);
                 break;
             default:
@@ -256,8 +256,8 @@ internal static class Skripte
             // the owning table, while a schema folder needs only the database.
             bool genug = knoten.Art switch
             {
-                Knotenart.Schemaordner => ziel.Datenbank is { Length: > 0 },
-                Knotenart.Indexspalte or Knotenart.Fremdschluesselzielspalte
+                Knotenart.Datenbank => ziel.Datenbank is { Length: > 0 },
+                Knotenart.Index or Knotenart.Schluessel
                     => ziel.Datenbank is { Length: > 0 } && ziel.Name is { Length: > 0 } && ziel.Eltern is { Length: > 0 },
                 _ => ziel.Datenbank is { Length: > 0 } && ziel.Name is { Length: > 0 },
             };

@@ -54,7 +54,7 @@ internal static class SkripteObjekte
     {
         (string objektart, string kopfname) = Kopfangaben(art, z);
 
-        if (skript is Skriptart.DropSkript or Skriptart.BeideSkripte)
+        if (skript is Skriptart.Loeschen or Skriptart.LoeschenUndErstellen)
         {
             Skripte.Kopf(b, objektart, kopfname, zeit);
             // The DROP comes before the CREATE, so running the "both" script recreates the object
@@ -62,12 +62,12 @@ internal static class SkripteObjekte
             b.Append(Loeschen(art, z)).Append(';').Append('\n');
         }
 
-        if (skript is Skriptart.CreateSkript or Skriptart.BeideSkripte or Skriptart.CreateSkriptaenderung)
+        if (skript is Skriptart.Erstellen or Skriptart.LoeschenUndErstellen or Skriptart.Aendern)
         {
             // The definition is fetched before the header is written. A failure from the server or
             // the checks therefore leaves no orphaned header in b, though in the "both" case the
             // DROP block is already written.
-            string vorgabe = await ErstellenAsync(v, art, z, skript == Skriptart.CreateSkriptaenderung, ct).ConfigureAwait(false);
+            string vorgabe = await ErstellenAsync(v, art, z, skript == Skriptart.Aendern, ct).ConfigureAwait(false);
             Skripte.Kopf(b, objektart, kopfname, zeit);
             b.Append(vorgabe);
         }
@@ -329,12 +329,12 @@ internal static class SkripteObjekte
 
         switch (skript)
         {
-            case Skriptart.SelectSkript:
+            case Skriptart.Auswaehlen:
                 // The SELECT lists all columns, including generated ones, and is given no row
                 // limit.
                 b.Append(Auswahl(spalten, tabelle, null)).Append(';').Append('\n');
                 break;
-            case Skriptart.InsertSkript:
+            case Skriptart.Einfuegen:
                 // When every column is generated, the only valid insert is the empty column list
                 // with default values.
                 if (beschreibbar.Count == 0)
@@ -362,7 +362,7 @@ internal static class SkripteObjekte
                 }
 
                 break;
-            case Skriptart.UpdateSkript:
+            case Skriptart.Aktualisieren:
                 // An UPDATE with no SET list would not be valid SQL, so this case throws instead
                 // of writing a template.
                 if (beschreibbar.Count == 0)
