@@ -24,8 +24,8 @@ internal static class Profilabbildung
     internal static MySqlConnectionStringBuilder Baue(Verbindungsprofil profil, string kennwort)
     {
         ArgumentNullException.ThrowIfNull(profil);
-        // Every value other than Keine is rejected before any other field of the profile is read.
-        if (profil.Anmeldeart != Anmeldeart.Keine)
+        // Every value other than Kennwort is rejected before any other field of the profile is read.
+        if (profil.Anmeldeart != Anmeldeart.Kennwort)
             throw new ArgumentException($"Die Anmeldeart {profil.Anmeldeart} gibt es für MySQL und MariaDB nicht: das Plugin meldet sich mit Benutzer und Kennwort an (caching_sha2_password, mysql_native_password, client_ed25519); Windows- und Entra-Anmeldung kennt der Treiber nicht.", nameof(profil));
 
         // The server field is split first because each option is checked against the parsed host
