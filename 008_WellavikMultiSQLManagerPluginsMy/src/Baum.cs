@@ -128,7 +128,7 @@ internal static class Baum
             case Knotenart.Triggerordner:
                 // Ohne Objektnamen ist es der Triggerordner einer
                 // Datenbank; sonst entscheiden die Tabellenteile.
-                if (eltern.Objekt?.Name is null)
+                if (string.IsNullOrEmpty(eltern.Objekt?.Name))
                 {
                     return await LadeAsync(
                         kontext, eltern,
