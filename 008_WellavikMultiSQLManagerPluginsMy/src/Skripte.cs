@@ -37,7 +37,7 @@ internal static class Skripte
             Knotenart.Sicht => ddl || skript is Skriptart.Aendern or Skriptart.Auswaehlen,
             Knotenart.Prozedur or Knotenart.Funktion => ddl || skript is Skriptart.Ausfuehren,
             Knotenart.Datenbank or Knotenart.Index or Knotenart.Schluessel
-                or Knotenart.Trigger or Knotenart.Ereignis => ddl,
+                or Knotenart.Trigger or Knotenart.Ereignis or Knotenart.Sequenz => ddl,
             _ => false,
         };
     }
