@@ -36,13 +36,13 @@ internal static partial class Designer
     private static readonly Dialoge.Spezifikation NeuSpezifikation = new Dialoge.Spezifikation()
         .Seite("spalten", ("spalten", Feldart.Raster), ("merkmale", Feldart.Raster), ("datentypen", Feldart.Raster),
             ("bestaetigung_runden", Feldart.Wahrheit))
-        .Seite("tabelle", ("datenbank", Feldart.Text), ("name", Feldart.Text))
+        .Seite("tabelle", ("datenbank", Feldart.Nurlesen), ("name", Feldart.Text))
         .Seite("primaerschluessel", ("spalten", Feldart.Raster));
 
     private static readonly Dialoge.Spezifikation EntwerfenSpezifikation = new Dialoge.Spezifikation()
         .Seite("spalten", ("spalten", Feldart.Raster), ("merkmale", Feldart.Raster), ("datentypen", Feldart.Raster),
             ("bestaetigung_runden", Feldart.Wahrheit))
-        .Seite("tabelle", ("datenbank", Feldart.Text), ("name", Feldart.Text))
+        .Seite("tabelle", ("datenbank", Feldart.Nurlesen), ("name", Feldart.Nurlesen))
         .Seite("primaerschluessel", ("spalten", Feldart.Raster));
 
     /// <summary>Die Variable, in der das Skript sql_mode der Sitzung aufbewahrt und aus der es ihn wiederherstellt.</summary>
