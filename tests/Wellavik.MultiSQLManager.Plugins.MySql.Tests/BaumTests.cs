@@ -12,7 +12,10 @@ public class BaumTests
         "CREATE PROCEDURE pr() SELECT 1;\n" +
         "CREATE FUNCTION fu() RETURNS INT RETURN 1;\n" +
         "CREATE EVENT ev ON SCHEDULE EVERY 1 DAY DO SELECT 1;\n" +
-        "CREATE SEQUENCE sq;\n" +
+        "CREATE SEQUENCE sq;\n";
+
+    /// <summary>Users and roles are server-wide, so only this class creates them.</summary>
+    private const string Konten =
         "DROP USER IF EXISTS 'pm_nutzer'@'%';\nCREATE USER 'pm_nutzer'@'%' IDENTIFIED BY 'x';\n" +
         "DROP ROLE IF EXISTS pm_rolle;\nCREATE ROLE pm_rolle;\n";
 
@@ -22,7 +25,7 @@ public class BaumTests
     [Fact]
     public async Task Baum_auf_jeder_Ebene()
     {
-        await using var v = await Server.OeffneAsync("pm_baum", Aufbau);
+        await using var v = await Server.OeffneAsync("pm_baum", Aufbau + Konten);
         var wurzel = (await v.Plugin.KinderAsync(v.Kontext, null, default))[0];
         Assert.Equal(Knotenart.Server, wurzel.Art);
         Assert.Equal("Datenbankordner:Datenbanken,Sicherheitsordner:Sicherheit", await KinderAsync(v, wurzel));

@@ -32,10 +32,12 @@ public class BefehleTests
     public async Task Wartungsbefehle_laufen()
     {
         await using var v = await Server.OeffneAsync("pm_wartung", "CREATE TABLE w (a INT) ENGINE=MyISAM;");
+        var w = await Server.PfadAsync(v, "Datenbanken", "pm_wartung", "Tabellen", "w");
         foreach (var kennung in new[] { "wartung.analyze", "wartung.check", "wartung.optimize", "wartung.repair" })
         {
             var b = await BefehlAsync(v, "Datenbanken/pm_wartung/Tabellen/w", kennung);
-            var menge = (await Server.LaufAsync(v, ((AbfrageZiel)b.Ziel).Text, ohneFehler: true)).OfType<Ergebnismenge>().Single();
+            var text = await Befehlsausfuehrung.LoeseAufAsync(v.Plugin, v.Kontext, w, b, default);
+            var menge = (await Server.LaufAsync(v, text, ohneFehler: true)).OfType<Ergebnismenge>().Single();
             Assert.Equal("pm_wartung.w", menge.Zeilen[0][0]);
         }
     }
