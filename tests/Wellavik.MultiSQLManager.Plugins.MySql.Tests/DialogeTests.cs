@@ -86,6 +86,20 @@ public class DialogeTests
     }
 
     [Fact]
+    public async Task Designer_nennt_Abhaengige_einer_umbenannten_Spalte()
+    {
+        await using var v = await Server.OeffneAsync("pm_abhaengig",
+            "CREATE TABLE k (id INT PRIMARY KEY, x INT, INDEX ix_x (x));\nCREATE TABLE r (kid INT, CONSTRAINT fk_r FOREIGN KEY (kid) REFERENCES k (id));\nCREATE VIEW kv AS SELECT id FROM k;");
+        var m = await OeffneAsync(v, "Datenbanken/pm_abhaengig/Tabellen/k", Dialogart.Entwerfen);
+        m = Setze(m, "spalten", "spalten", zeilen: [["ident", "int(11)", "0", null, "0", null, "1"]]);
+        m = Setze(m, "primaerschluessel", "spalten", zeilen: [["ident"]]);
+        var hinweise = (await v.Plugin.AnwendenAsync(v.Kontext, m, default)).Hinweise;
+        Assert.Contains(hinweise, h => h.StartsWith("Die Sicht \"kv\""));
+        Assert.Contains(hinweise, h => h.StartsWith("Der Fremdschlüssel \"fk_r\""));
+        Assert.Contains(hinweise, h => h.StartsWith("Der Index \"ix_x\""));
+    }
+
+    [Fact]
     public async Task Benutzer_und_Rollen()
     {
         await using var v = await Server.OeffneAsync("pm_dialog_sec",
@@ -102,5 +116,9 @@ public class DialogeTests
         m = await OeffneAsync(v, "Sicherheit/Benutzer/pm_d_nutzer@%", Dialogart.Eigenschaften);
         await AnwendenAsync(v, Setze(m, "allgemein", "verbindungsgrenze", "7"));
         Assert.Equal(7L, Convert.ToInt64(await Server.WertAsync(v, "SELECT max_user_connections FROM mysql.user WHERE User = 'pm_d_nutzer'")));
+        m = await OeffneAsync(v, "Sicherheit/Rollen/pm_d_rolle2", Dialogart.Eigenschaften);
+        var mitglieder = Dialogfeld.RasterAusText(m.Seiten.Single(s => s.Kennung == "mitglieder").Felder.Single(f => f.Kennung == "mitglieder").Wert);
+        await AnwendenAsync(v, Setze(m, "mitglieder", "mitglieder", zeilen: [.. mitglieder.Select(z => z.ToArray()), ["pm_d_nutzer", "%"]]));
+        Assert.Equal(1L, Convert.ToInt64(await Server.WertAsync(v, "SELECT COUNT(*) FROM mysql.roles_mapping WHERE User = 'pm_d_nutzer' AND Role = 'pm_d_rolle2'")));
     }
 }

@@ -10,9 +10,14 @@ internal static class Server
     private static string Wert(string name) => Environment.GetEnvironmentVariable(name)
         ?? throw new InvalidOperationException($"{name} fehlt: der Test braucht den Server aus .ci/dienste/mariadb.sh.");
 
-    public static Verbindungsprofil Profil(string datenbank = "", Anmeldeart art = Anmeldeart.Kennwort) =>
+    public static Verbindungsprofil Profil(string datenbank = "", Anmeldeart art = Anmeldeart.Kennwort, string benutzer = "WELLAVIK_MY_USER") =>
         new("test", "Test", "mysql", Wert("WELLAVIK_MY_HOST") + ":" + Wert("WELLAVIK_MY_PORT"), datenbank,
-            Wert("WELLAVIK_MY_USER"), art, new Dictionary<string, string>());
+            Wert(benutzer), art, new Dictionary<string, string>());
+
+    /// <summary>Der zweite Testbenutzer: ed25519, Rechte nur auf seine Datenbank.</summary>
+    public static Task<Serververbindung> OeffneEingeschraenktAsync()
+        => Serververbindung.OeffneAsync(Plugin, Profil(Wert("WELLAVIK_MY_DATABASE"), benutzer: "WELLAVIK_MY_ED_USER"),
+            Wert("WELLAVIK_MY_ED_PASSWORD"), default).AsTask();
 
     /// <summary>Öffnet die Verbindung, wie der Manager sie öffnet; mit <paramref name="datenbank"/> wird sie vorher frisch angelegt.</summary>
     public static async Task<Serververbindung> OeffneAsync(string datenbank = "", string? aufbau = null)

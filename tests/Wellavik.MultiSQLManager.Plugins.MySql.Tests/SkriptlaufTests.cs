@@ -37,4 +37,18 @@ public class SkriptlaufTests
         e = await Server.LaufAsync(v, "COMMIT;\n");
         Assert.DoesNotContain(e.OfType<Meldungsereignis>(), m => m.Meldung.Text.Contains("Transaktion offen"));
     }
+
+    [Fact]
+    public async Task Abgebrochenes_Designerskript_stellt_sql_mode_wieder_her()
+    {
+        await using var v = await Server.OeffneAsync("pm_designerlauf", "CREATE TABLE t (a INT);");
+        var vorher = await Server.WertAsync(v, "SELECT @@SESSION.sql_mode");
+        var e = await Server.LaufAsync(v,
+            "SET @msm_designer_sql_mode = @@SESSION.sql_mode;\n" +
+            "SET SESSION sql_mode = 'STRICT_ALL_TABLES';\n" +
+            "ALTER TABLE t ADD COLUMN a INT;\n" +
+            "SET SESSION sql_mode = @msm_designer_sql_mode;\n");
+        Assert.Contains(e.OfType<Meldungsereignis>(), m => m.Meldung.Text.Contains("sql_mode der Sitzung ist wieder"));
+        Assert.Equal(vorher, await Server.WertAsync(v, "SELECT @@SESSION.sql_mode"));
+    }
 }
