@@ -213,10 +213,10 @@ internal static class Befehlsbau
         Skriptart.Aendern             => "Ändern (CREATE OR REPLACE)",
         Skriptart.Loeschen            => "Löschen (DROP)",
         Skriptart.LoeschenUndErstellen => "Löschen und Erstellen (DROP und CREATE)",
-        Skriptart.Auswaehlen              => "Auswählen (SELECT)",
-        Skriptart.Einfuegen              => "Einfügen (INSERT)",
-        Skriptart.Aktualisieren              => "Aktualisieren (UPDATE)",
-        Skriptart.Entfernen              => "Entfernen (DELETE)",
+        Skriptart.Auswaehlen          => "Auswählen (SELECT)",
+        Skriptart.Einfuegen           => "Einfügen (INSERT)",
+        Skriptart.Aktualisieren       => "Aktualisieren (UPDATE)",
+        Skriptart.Entfernen           => "Entfernen (DELETE)",
         _                             => "Ausführen (CALL bzw. SELECT)",
     };
 

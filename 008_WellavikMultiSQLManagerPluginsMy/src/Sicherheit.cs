@@ -291,7 +291,7 @@ internal static class Sicherheit
     {
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
         var liste = new List<Konto>();
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Serverrollen))
         {
             // Der Server kennt keine Rollen.
             return liste;
@@ -494,9 +494,9 @@ internal static class Sicherheit
         Dialogart art, CancellationToken ct)
     {
         var anmeldung = IstAnmeldung(knoten);
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Anmeldungen);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Serverrollen);
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
-        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen);
+        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Serverrollen);
         var neu = art == Dialogart.Neu;
         var konto = neu ? null : KontoVon(knoten);
 
@@ -827,7 +827,7 @@ internal static class Sicherheit
 
         // With no role support, the standard role list, roles and members stay empty. The dialog
         // builds no role fields from them.
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Serverrollen))
         {
             // Ohne Rollen: Grenze und Sperre, mehr nicht.
             return new(gesperrt, grenze, standard, rollen, mitglieder);
@@ -915,9 +915,9 @@ internal static class Sicherheit
     {
         var bezug = m.Bezug;
         var anmeldung = IstAnmeldung(bezug);
-        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Anmeldungen);
+        Verlange(k, anmeldung ? Faehigkeit.Anmeldungen : Faehigkeit.Serverrollen);
         var mariaDb = k.Faehigkeiten.Server.IstMariaDb;
-        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Anmeldungen);
+        var kannRollen = k.Faehigkeiten.Hat(Faehigkeit.Serverrollen);
         var neu = m.Art == Dialogart.Neu;
         var felder = Dialoge.Pruefe(m, Spezifikation(anmeldung, neu, kannRollen));
         var konto = KontoAusModell(felder, bezug, neu, anmeldung, mariaDb);
