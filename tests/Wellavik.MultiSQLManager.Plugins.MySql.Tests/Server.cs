@@ -14,6 +14,10 @@ internal static class Server
         new("test", "Test", "mysql", Wert("WELLAVIK_MY_HOST") + ":" + Wert("WELLAVIK_MY_PORT"), datenbank,
             Wert(benutzer), art, new Dictionary<string, string>());
 
+    /// <summary>Die Verbindungszeichenfolge für eine Verbindung am Manager vorbei, direkt mit dem Treiber.</summary>
+    public static string Zeichenfolge() =>
+        $"Server={Wert("WELLAVIK_MY_HOST")};Port={Wert("WELLAVIK_MY_PORT")};User ID={Wert("WELLAVIK_MY_USER")};Password={Wert("WELLAVIK_MY_PASSWORD")}";
+
     /// <summary>Der zweite Testbenutzer: ed25519, Rechte nur auf seine Datenbank.</summary>
     public static Task<Serververbindung> OeffneEingeschraenktAsync()
         => Serververbindung.OeffneAsync(Plugin, Profil(Wert("WELLAVIK_MY_DATABASE"), benutzer: "WELLAVIK_MY_ED_USER"),
