@@ -84,7 +84,7 @@ public enum Faehigkeit : long
     Aktivitaet = 1L << 19, SitzungBeenden = 1L << 20,
     AgentJobs = 1L << 21, Ledger = 1L << 22, Vektor = 1L << 23, JsonIndex = 1L << 24,
     /// <summary>
-    /// Bits 0 to 26 are taken. A new flag takes the next free bit, 1L &lt;&lt; 27, because reusing
+    /// Bits 0 to 29 are taken. A new flag takes the next free bit, 1L &lt;&lt; 30, because reusing
     /// a bit would make two capabilities indistinguishable.
     /// </summary>
     Tabellendesigner = 1L << 25, AgentLaeuft = 1L << 26,

@@ -71,7 +71,8 @@ internal static class Erkennung
         | Faehigkeit.Berechtigungen
         | Faehigkeit.Wartung
         | Faehigkeit.Aktivitaet
-        | Faehigkeit.Ausfuehrungsplan;
+        | Faehigkeit.Ausfuehrungsplan
+        | Faehigkeit.Tabellendesigner;
 
     /// <summary>
     /// Erkennt die brauchbaren Fähigkeiten.

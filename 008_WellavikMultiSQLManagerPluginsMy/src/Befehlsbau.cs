@@ -39,7 +39,7 @@ internal static class Befehlsbau
                 break;
 
             case Knotenart.Tabellenordner:
-                liste.Add(Mit(f, Faehigkeit.Tabellen, "dialog.neu", "Neue Tabelle…",
+                liste.Add(Mit(f, Faehigkeit.Tabellendesigner, "dialog.neu", "Neue Tabelle…",
                     new DialogZiel(Dialogart.Neu)));
                 break;
 
@@ -50,7 +50,7 @@ internal static class Befehlsbau
                         "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilen));
                     liste.Add(Zeilen(f, Faehigkeit.Tabellen, fehlt,
                         "abfrage.bearbeiten200", "Erste 200 Zeilen bearbeiten", Skriptart.ZeilenBearbeiten));
-                    liste.Add(Dialog(f, Faehigkeit.Tabellen, fehlt,
+                    liste.Add(Dialog(f, Faehigkeit.Tabellendesigner, fehlt,
                         "dialog.entwerfen", "Entwerfen", Dialogart.Entwerfen));
                     // Script commands are gated only by the capability, not by a missing database
                     // or name.

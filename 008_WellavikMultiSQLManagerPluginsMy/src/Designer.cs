@@ -142,9 +142,9 @@ internal static partial class Designer
     /// <summary>Hat der Server keinen Tabellendesigner, nennt der Fehler den Grund aus den Fähigkeiten.</summary>
     private static void Verlange(Sitzungskontext k)
     {
-        if (!k.Faehigkeiten.Hat(Faehigkeit.Tabellen))
+        if (!k.Faehigkeiten.Hat(Faehigkeit.Tabellendesigner))
             throw new NotSupportedException(k.Faehigkeiten.Gruende.TryGetValue(
-                Faehigkeit.Tabellen, out var grund) && !string.IsNullOrWhiteSpace(grund)
+                Faehigkeit.Tabellendesigner, out var grund) && !string.IsNullOrWhiteSpace(grund)
                     ? grund : "Der Server hat keinen Tabellendesigner.");
     }
 

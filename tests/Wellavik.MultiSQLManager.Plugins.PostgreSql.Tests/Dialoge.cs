@@ -68,9 +68,8 @@ public sealed class Dialoge(Server s)
     [Fact]
     public async Task TabellendesignerNeuUndEntwerfen()
     {
-        // Die Erkennung setzt Faehigkeit.Tabellendesigner nie (siehe Bericht); der Designer selbst wird hier mit
-        // der Fähigkeit geprüft.
-        var kontext = s.Kontext with { Faehigkeiten = s.Kontext.Faehigkeiten with { Vorhanden = s.Kontext.Faehigkeiten.Vorhanden | Faehigkeit.Tabellendesigner } };
+        var kontext = s.Kontext;
+        Assert.True(kontext.Faehigkeiten.Hat(Faehigkeit.Tabellendesigner));
         var ordner = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen");
         var neu = await s.Plugin.DialogAsync(kontext, ordner, Dialogart.Neu, default);
         neu = Raster(Server.Setze(Server.Setze(neu, "tabelle", "schema", "public"), "tabelle", "name", "plug_neu"),
