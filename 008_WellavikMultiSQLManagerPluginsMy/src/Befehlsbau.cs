@@ -91,7 +91,7 @@ internal static class Befehlsbau
                 // Event commands come before the event scripts and receive the missing-data reason
                 // themselves.
                 Ereignisse.Befehle(f, knoten, Unvollstaendig(knoten), liste);
-                SkriptBefehle(f, Faehigkeit.AgentLaeuft, "Ereignis", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.AgentJobs, "Ereignis", ErstellenLoeschen, liste);
                 break;
 
             case Knotenart.Sequenz:

@@ -58,8 +58,8 @@ internal static class Ereignisse
     {
         // The capability check comes first, and a blank reason from Gruende falls back to the
         // fixed text. Locked commands carry an empty query target.
-        if (!f.Hat(Faehigkeit.AgentLaeuft))
-            return new Befehl(kennung, text, new AbfrageZiel(string.Empty), false, f.Gruende.TryGetValue(Faehigkeit.AgentLaeuft, out string? g) && !string.IsNullOrWhiteSpace(g) ? g : "Der Server unterstützt keine Ereignisse.");
+        if (!f.Hat(Faehigkeit.AgentJobs))
+            return new Befehl(kennung, text, new AbfrageZiel(string.Empty), false, f.Gruende.TryGetValue(Faehigkeit.AgentJobs, out string? g) && !string.IsNullOrWhiteSpace(g) ? g : "Der Server unterstützt keine Ereignisse.");
         // Ein Befehl, den die bekannte Lage verbietet, kommt gesperrt und mit seinem Grund.
         return sperre is not null ? new Befehl(kennung, text, new AbfrageZiel(string.Empty), false, sperre) : new Befehl(kennung, text, new AbfrageZiel(skript()), true);
     }

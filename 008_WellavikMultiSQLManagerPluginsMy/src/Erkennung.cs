@@ -23,8 +23,8 @@ internal static class Erkennung
    private const Faehigkeit Immer = Faehigkeit.Datenbanken | Faehigkeit.Tabellen | Faehigkeit.Sichten
                                     | Faehigkeit.Prozeduren | Faehigkeit.Funktionen
                                     | Faehigkeit.Trigger | Faehigkeit.Indizes | Faehigkeit.Anmeldungen
-                                    | Faehigkeit.Berechtigungen | Faehigkeit.Aktivitaet | Faehigkeit.Tabellendesigner
-                                    | Faehigkeit.Wartung;
+                                    | Faehigkeit.Berechtigungen | Faehigkeit.Abfragen | Faehigkeit.AgentJobs
+                                    | Faehigkeit.Aktivitaet | Faehigkeit.Tabellendesigner | Faehigkeit.Wartung;
 
    #region Grenzen
 

@@ -10,7 +10,7 @@ public class BefehleTests
     [Fact]
     public async Task Befehle_eines_Knotens()
     {
-        await using var v = await Server.OeffneAsync("pm_befehle", BaumTests.Aufbau + "SET GLOBAL event_scheduler = ON;\n");
+        await using var v = await Server.OeffneAsync("pm_befehle", BaumTests.Aufbau);
         var tabelle = v.Plugin.Befehle(v.Kontext, await Server.PfadAsync(v, "Datenbanken", "pm_befehle", "Tabellen", "t"));
         Assert.Equal(["abfrage.top1000", "abfrage.bearbeiten200", "dialog.entwerfen", "skript.erstellen", "skript.loeschen",
             "skript.loeschenunderstellen", "skript.auswaehlen", "skript.einfuegen", "skript.aktualisieren", "skript.entfernen",
@@ -21,9 +21,10 @@ public class BefehleTests
         var sichern = await BefehlAsync(v, "Datenbanken/pm_befehle", "dialog.sichern");
         Assert.False(sichern.Aktiv);
         Assert.Contains("mysqldump", sichern.Grund);
-        // Disabling an event runs as a query.
+        // Disabling an event runs as a query; the stopped event scheduler (the server's default) only adds a note.
         var aus = await BefehlAsync(v, "Datenbanken/pm_befehle/Ereignisse/ev", "ereignis.deaktivieren");
         Assert.True(aus.Aktiv, aus.Grund);
+        Assert.Contains("Der Ereignisplaner läuft nicht", ((AbfrageZiel)aus.Ziel).Text);
         await Server.LaufAsync(v, ((AbfrageZiel)aus.Ziel).Text, ohneFehler: true);
         Assert.Equal("DISABLED", await Server.WertAsync(v, "SELECT STATUS FROM information_schema.EVENTS WHERE EVENT_SCHEMA = 'pm_befehle' AND EVENT_NAME = 'ev'"));
     }
