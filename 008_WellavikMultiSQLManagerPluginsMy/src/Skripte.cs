@@ -36,7 +36,7 @@ internal static class Skripte
             Knotenart.Tabelle => ddl || skript is Skriptart.Auswaehlen or Skriptart.Einfuegen or Skriptart.Aktualisieren or Skriptart.Entfernen,
             Knotenart.Sicht => ddl || skript is Skriptart.Aendern or Skriptart.Auswaehlen,
             Knotenart.Prozedur or Knotenart.Funktion => ddl || skript is Skriptart.Ausfuehren,
-            Knotenart.Datenbank or Knotenart.Index or Knotenart.Schluessel
+            Knotenart.Datenbank or Knotenart.Index
                 or Knotenart.Trigger or Knotenart.Ereignis or Knotenart.Sequenz => ddl,
             _ => false,
         };
@@ -252,12 +252,12 @@ internal static class Skripte
             Objektname objekt = knoten.Objekt
                 ?? throw new ArgumentException($"Der Knoten \"{knoten.Kennung}\" ({knoten.Art}) trägt kein Objekt.", nameof(knoten));
             Ziel ziel = new(objekt.Datenbank, objekt.Name, objekt.Eltern);
-            // Empty strings fail like null. Index columns and foreign-key target columns also need
-            // the owning table, while a schema folder needs only the database.
+            // Empty strings fail like null. An index also needs the owning table, while a database
+            // needs only its name.
             bool genug = knoten.Art switch
             {
                 Knotenart.Datenbank => ziel.Datenbank is { Length: > 0 },
-                Knotenart.Index or Knotenart.Schluessel
+                Knotenart.Index
                     => ziel.Datenbank is { Length: > 0 } && ziel.Name is { Length: > 0 } && ziel.Eltern is { Length: > 0 },
                 _ => ziel.Datenbank is { Length: > 0 } && ziel.Name is { Length: > 0 },
             };

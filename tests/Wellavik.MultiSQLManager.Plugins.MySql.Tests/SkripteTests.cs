@@ -34,7 +34,8 @@ public class SkripteTests
         Assert.Contains("DELETE FROM `t`", await v.Plugin.SkriptAsync(v.Kontext, t, Skriptart.Entfernen, default));
         var db = await Server.PfadAsync(v, "Datenbanken", "pm_skripte");
         Assert.StartsWith("-- Object: Database `pm_skripte`", await v.Plugin.SkriptAsync(v.Kontext, db, Skriptart.Erstellen, default));
-        // A kind without that script is refused.
-        await Assert.ThrowsAsync<NotSupportedException>(async () => await v.Plugin.SkriptAsync(v.Kontext, db, Skriptart.Ausfuehren, default));
+        // A kind without that script is refused: a key, whose foreign key no index script could drop.
+        var fk = await Server.PfadAsync(v, "Datenbanken", "pm_skripte", "Tabellen", "t", "Schlüssel", "fk_k");
+        await Assert.ThrowsAsync<NotSupportedException>(async () => await v.Plugin.SkriptAsync(v.Kontext, fk, Skriptart.Loeschen, default));
     }
 }
