@@ -887,18 +887,19 @@ internal static partial class Designer
         var p = new[] { ("@db", (string?)ist.Ziel.Db), ("@t", (string?)ist.Ziel.N) };
         var betroffen = new HashSet<string>(geloescht.Concat(umbenannt), StringComparer.OrdinalIgnoreCase);
         var tabelle = MyText.Entschaerfe(ist.Ziel.N);
-        var sichten = await Skripte.LiesAsync(k.Verbindung, "SELECT TABLE_NAME FROM information_schema.VIEWS "
+        var sichten = await Skripte.LiesAsync(k.Verbindung, "SELECT TABLE_NAME, VIEW_DEFINITION FROM information_schema.VIEWS "
             + "WHERE TABLE_SCHEMA = @db AND VIEW_DEFINITION LIKE CONCAT('%`', @t, '`%') ORDER BY TABLE_NAME", p, ct)
             .ConfigureAwait(false);
         foreach (var r in sichten.Zeilen)
-            hinweise.Add("Die Sicht \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" liest die Tabelle \""
-                + tabelle + "\"; gelöschte oder umbenannte Spalten machen sie ungültig.");
+            if (betroffen.Any(spalte => Wort(Dialoge.Zelle(r, 1) ?? "", spalte)))
+                hinweise.Add("Die Sicht \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" liest die Tabelle \""
+                    + tabelle + "\"; gelöschte oder umbenannte Spalten machen sie ungültig.");
         var trigger = await Skripte.LiesAsync(k.Verbindung, "SELECT TRIGGER_NAME, ACTION_STATEMENT FROM "
             + "information_schema.TRIGGERS WHERE EVENT_OBJECT_SCHEMA = @db AND EVENT_OBJECT_TABLE = @t "
             + "ORDER BY TRIGGER_NAME", p, ct).ConfigureAwait(false);
         foreach (var r in trigger.Zeilen)
             foreach (var spalte in betroffen)
-                if ((Dialoge.Zelle(r, 1) ?? "").Contains(spalte, StringComparison.OrdinalIgnoreCase))
+                if (Wort(Dialoge.Zelle(r, 1) ?? "", spalte))
                 {
                     hinweise.Add("Der Trigger \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" nennt die Spalte \""
                         + MyText.Entschaerfe(spalte) + "\", die gelöscht oder umbenannt wird.");

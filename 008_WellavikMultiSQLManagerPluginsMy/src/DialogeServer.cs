@@ -31,6 +31,9 @@ internal static class DialogeServer
         ("event_scheduler", Feldart.Auswahl, "Ereignisplaner", 0L, 0L, ["ON", "OFF"], Engine.Beide),
     ];
 
+    /// <summary>Die Punkte mit Dezimalzahl; sie tragen wie die ganzen Zahlen <see cref="Feldart.Zahl"/>.</summary>
+    private static readonly string[] Dezimal = ["max_statement_time", "long_query_time"];
+
     /// <summary>
     /// These run at type initialization and read Aenderbar, so Aenderbar must stay declared above
     /// them. Static fields initialize in text order, and an Aenderbar declared later would still be
@@ -120,11 +123,11 @@ internal static class DialogeServer
                     felder.Add(new Dialogfeld(name, beschriftung, art, gross, gross, weitere, null, null, false, andere,
                         andere ? "Der Wert „" + MyText.Entschaerfe(gross ?? string.Empty) + "“ lässt sich nur beim Start des Servers ändern." : null));
                     break;
-                case Feldart.Zahl:
+                case Feldart.Zahl when Array.IndexOf(Dezimal, name) < 0:
                     felder.Add(new Dialogfeld(name, beschriftung, art, wert, wert, null, kleinst, grösst));
                     break;
                 default:
-                    // Covers Dezimalzahl. Keeps at most six fraction digits and drops trailing
+                    // Covers the items in Dezimal. Keeps at most six fraction digits and drops trailing
                     // zeros: "10.000000" shows as "10" and "0.500000" as "0.5". A value that does
                     // not parse is shown unchanged.
                     string zahl = decimal.TryParse(wert, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal d)
@@ -185,7 +188,7 @@ internal static class DialogeServer
                         throw Dialoge.Feldfehler(name, "erlaubt nur " + string.Join(", ", weitere!) + ".");
                     text = feld.Wert!;
                     break;
-                case Feldart.Zahl:
+                case Feldart.Zahl when Array.IndexOf(Dezimal, name) < 0:
                     // Accepts 1 to 20 characters of plain digits: no sign, spaces or separators. A
                     // 20-digit number overflows long and fails parsing. Bounds are inclusive, so
                     // max_allowed_packet takes 1024 through 1073741824.

@@ -34,16 +34,16 @@ public class DialogeTests
     {
         await using var v = await Server.OeffneAsync();
         var m = await OeffneAsync(v, "", Dialogart.Eigenschaften);
-        var alt = m.Seiten.Single(s => s.Kennung == "aendern").Felder.Single(f => f.Kennung == "max_connections").Wert;
+        string Alt(string feld) => m.Seiten.Single(s => s.Kennung == "aendern").Felder.Single(f => f.Kennung == feld).Wert!;
         try
         {
-            var skript = await AnwendenAsync(v, Setze(m, "aendern", "max_connections", "163"));
+            var skript = await AnwendenAsync(v, Setze(Setze(m, "aendern", "max_connections", "163"), "aendern", "long_query_time", "2.5"));
             Assert.Contains("SET GLOBAL", skript.Text);
-            Assert.Equal(163L, Convert.ToInt64(await Server.WertAsync(v, "SELECT @@GLOBAL.max_connections")));
+            Assert.Equal("163|2.500000", await Server.WertAsync(v, "SELECT CONCAT(@@GLOBAL.max_connections, '|', @@GLOBAL.long_query_time)"));
         }
         finally
         {
-            await Server.LaufAsync(v, "SET GLOBAL max_connections = " + long.Parse(alt));
+            await Server.LaufAsync(v, $"SET GLOBAL max_connections = {Alt("max_connections")};\nSET GLOBAL long_query_time = {Alt("long_query_time")};");
         }
     }
 
@@ -89,12 +89,14 @@ public class DialogeTests
     public async Task Designer_nennt_Abhaengige_einer_umbenannten_Spalte()
     {
         await using var v = await Server.OeffneAsync("pm_abhaengig",
-            "CREATE TABLE k (id INT PRIMARY KEY, x INT, INDEX ix_x (x));\nCREATE TABLE r (kid INT, CONSTRAINT fk_r FOREIGN KEY (kid) REFERENCES k (id));\nCREATE VIEW kv AS SELECT id FROM k;");
+            "CREATE TABLE k (id INT PRIMARY KEY, x INT, INDEX ix_x (x));\nCREATE TABLE r (kid INT, CONSTRAINT fk_r FOREIGN KEY (kid) REFERENCES k (id));\nCREATE VIEW kv AS SELECT id FROM k;\nCREATE VIEW kn AS SELECT 1 AS idx FROM k;");
         var m = await OeffneAsync(v, "Datenbanken/pm_abhaengig/Tabellen/k", Dialogart.Entwerfen);
         m = Setze(m, "spalten", "spalten", zeilen: [["ident", "int(11)", "0", null, "0", null, "1"]]);
         m = Setze(m, "primaerschluessel", "spalten", zeilen: [["ident"]]);
         var hinweise = (await v.Plugin.AnwendenAsync(v.Kontext, m, default)).Hinweise;
         Assert.Contains(hinweise, h => h.StartsWith("Die Sicht \"kv\""));
+        // A view that reads the table but none of its changed columns is no dependant.
+        Assert.DoesNotContain(hinweise, h => h.StartsWith("Die Sicht \"kn\""));
         Assert.Contains(hinweise, h => h.StartsWith("Der Fremdschlüssel \"fk_r\""));
         Assert.Contains(hinweise, h => h.StartsWith("Der Index \"ix_x\""));
     }
