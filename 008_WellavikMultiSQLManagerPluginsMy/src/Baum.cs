@@ -138,8 +138,8 @@ internal static class Baum
                 break;
 
             case Knotenart.Sicherheitsordner:
-                // The roles folder appears only with user management; the users folder is always
-                // present.
+                // The roles folder appears only where the server knows roles; the users folder is
+                // always present.
                 return f.Hat(Faehigkeit.Serverrollen)
                     ? [Benutzerordner(), new Knoten(
                         Knotenart.Rollenordner, "sec/roles",

@@ -26,7 +26,7 @@ public sealed partial class MySqlPlugin
         ArgumentNullException.ThrowIfNull(kontext);
         ArgumentNullException.ThrowIfNull(objekt);
         // Arms are tried in order. Table and view rows come first, with 1000 rows for selecting
-        // and 200 for editing (tables only). Ablaufplan nodes go to Aktivitaet for every script
+        // and 200 for editing (tables only). Process nodes go to Aktivitaet for every script
         // type, and everything else to Skripte with the injected clock.
         return art switch
         {

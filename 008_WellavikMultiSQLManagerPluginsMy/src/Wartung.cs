@@ -5,8 +5,6 @@ namespace Wellavik.MultiSQLManager.Plugins.MySql;
 /// <summary>Die Wartungsbefehle einer Tabelle: Statistiken, Prüfen, Neu ordnen, Reparieren.</summary>
 internal static class Wartung
 {
-    internal const string HinweisReparieren = "Hinweis: REPAIR TABLE gilt nur für MyISAM, ARIA, ARCHIVE und CSV; InnoDB meldet, dass die Engine es nicht unterstützt.";
-
     internal static void Tabelle(Faehigkeiten f, Knoten knoten, string? unvollstaendig, List<Befehl> liste)
     {
         var o = knoten.Objekt;
@@ -20,7 +18,7 @@ internal static class Wartung
         liste.Add(Befehl(f, sperre, "wartung.optimize", "Wartung > Neu ordnen (OPTIMIZE TABLE)",
             () => Skript(o!, "OPTIMIZE TABLE")));
         liste.Add(Befehl(f, sperre, "wartung.repair", "Wartung > Reparieren (REPAIR TABLE)",
-            () => Skript(o!, "REPAIR TABLE", HinweisReparieren)));
+            () => Skript(o!, "REPAIR TABLE")));
     }
 
     private static Befehl Befehl(Faehigkeiten f, string? sperre, string kennung, string text, Func<string> skript)
@@ -39,13 +37,6 @@ internal static class Wartung
         return new Befehl(kennung, text, new AbfrageZiel(skript(), false), true, null);
     }
 
-    private static string Skript(Objektname o, string anweisung, params string[] hinweise)
-    {
-        var sb = new System.Text.StringBuilder(256);
-        sb.Append("USE ").Append(MyText.Bezeichner(o.Datenbank)).Append(';').Append('\n');
-        sb.Append(anweisung).Append(' ').Append(MyText.Bezeichner(o.Name)).Append(';').Append('\n');
-        foreach (var hinweis in hinweise)
-            sb.Append("-- ").Append(MyText.Entschaerfe(hinweis)).Append('\n');
-        return sb.ToString();
-    }
+    private static string Skript(Objektname o, string anweisung)
+        => "USE " + MyText.Bezeichner(o.Datenbank) + ";\n" + anweisung + " " + MyText.Bezeichner(o.Name) + ";\n";
 }

@@ -28,8 +28,7 @@ public class AktivitaetTests
             zeile = Dialogfeld.RasterAusText(raster.Wert).FirstOrDefault(z => z[0] == id && z[8]?.Contains("SLEEP") == true)?.ToArray();
         }
         Assert.NotNull(zeile);
-        var prozess = new Knoten(Knotenart.Prozess, "prozess/" + id, id, new Objektname("", null, id), false, null,
-            new Dictionary<string, string> { ["anmeldezeit"] = zeile[7]! });
+        var prozess = Knoten.Prozess(int.Parse(id), anmeldezeit: zeile[7]);
         var befehle = v.Plugin.Befehle(v.Kontext, prozess);
         var abbrechen = Assert.Single(befehle, b => b.Kennung == "prozess.abbrechen");
         Assert.True(abbrechen.Aktiv, abbrechen.Grund);
