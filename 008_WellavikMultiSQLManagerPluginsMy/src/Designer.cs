@@ -888,10 +888,11 @@ internal static partial class Designer
         var betroffen = new HashSet<string>(geloescht.Concat(umbenannt), StringComparer.OrdinalIgnoreCase);
         var tabelle = MyText.Entschaerfe(ist.Ziel.N);
         var sichten = await Skripte.LiesAsync(k.Verbindung, "SELECT TABLE_NAME, VIEW_DEFINITION FROM information_schema.VIEWS "
-            + "WHERE TABLE_SCHEMA = @db AND VIEW_DEFINITION LIKE CONCAT('%`', @t, '`%') ORDER BY TABLE_NAME", p, ct)
-            .ConfigureAwait(false);
+            + "WHERE TABLE_SCHEMA = @db ORDER BY TABLE_NAME", p, ct).ConfigureAwait(false);
+        // The server stores a view's text with two-part names, so the table shows as `db`.`t`.
         foreach (var r in sichten.Zeilen)
-            if (betroffen.Any(spalte => Wort(Dialoge.Zelle(r, 1) ?? "", spalte)))
+            if ((Dialoge.Zelle(r, 1) ?? "").Contains(Qualifiziert(ist.Ziel.Db, ist.Ziel.N), StringComparison.OrdinalIgnoreCase)
+                && betroffen.Any(spalte => Wort(Dialoge.Zelle(r, 1) ?? "", spalte)))
                 hinweise.Add("Die Sicht \"" + MyText.Entschaerfe(Dialoge.Zelle(r, 0) ?? "") + "\" liest die Tabelle \""
                     + tabelle + "\"; gelöschte oder umbenannte Spalten machen sie ungültig.");
         var trigger = await Skripte.LiesAsync(k.Verbindung, "SELECT TRIGGER_NAME, ACTION_STATEMENT FROM "
