@@ -136,7 +136,7 @@ public sealed partial class MySqlPlugin :
     public string? PlanGrund(Sitzungskontext kontext, Planart art)
     {
         ArgumentNullException.ThrowIfNull(kontext);
-        // A comparison plan is never supported here, whatever the server version.
+        // Analysing without running is never supported here, whatever the server version.
         if (art == Planart.Analysieren) return
             "Dieser Server kennt kein Analysieren ohne Ausführung; der geschätzte "
             + "Ausführungsplan prüft die Anweisungen, die er erklären kann.";
