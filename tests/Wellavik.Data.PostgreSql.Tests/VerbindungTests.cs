@@ -13,9 +13,11 @@ public class VerbindungTests
         Assert.Equal(false, Server.Skalar(verbindung, "SELECT ssl FROM pg_stat_ssl WHERE pid = pg_backend_pid()"));
     }
 
+    /// <summary>Require checks the certificate unless Trust Server Certificate is set (PgAnmeldung.Entscheide).</summary>
     [Fact]
     public void Oeffnet_mit_Tls_bei_Require()
     {
+        Assert.Throws<PgException>(() => Server.Offen("SSL Mode=Require;Pooling=false"));
         using var verbindung = Server.Offen("SSL Mode=Require;Trust Server Certificate=true");
         Assert.Equal(true, Server.Skalar(verbindung, "SELECT ssl FROM pg_stat_ssl WHERE pid = pg_backend_pid()"));
     }

@@ -187,7 +187,7 @@ internal static class PgWerte
   }
 
   private static InvalidCastException Sonderzahl(PgTyp t, string wert)
-    => new($"Der {t.Name}-Wert {wert} lässt sich nicht als decimal darstellen; GetFieldValue<string> oder GetDouble liefern ihn.");
+    => new($"Der {t.Name}-Wert {wert} lässt sich nicht als decimal darstellen; GetFieldValue<string> liefert ihn.");
 
   /// <summary>
   /// inet und cidr als Adresse mit Präfixlänge: im Textformat «addr» oder «addr/bits» (ohne
