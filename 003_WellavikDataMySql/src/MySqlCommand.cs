@@ -142,12 +142,6 @@ public sealed class MySqlCommand : DbCommand
 
     public new MySqlDataReader ExecuteReader(CommandBehavior behavior) => (MySqlDataReader)ExecuteDbDataReader(behavior);
 
-    public new async Task<MySqlDataReader> ExecuteReaderAsync(CancellationToken cancellationToken = default)
-        => await StarteAsync(CommandBehavior.Default, cancellationToken).ConfigureAwait(false);
-
-    public new async Task<MySqlDataReader> ExecuteReaderAsync(CommandBehavior behavior, CancellationToken cancellationToken = default)
-        => await StarteAsync(behavior, cancellationToken).ConfigureAwait(false);
-
     protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         => ExecuteDbDataReaderAsync(behavior, CancellationToken.None).GetAwaiter().GetResult();
 

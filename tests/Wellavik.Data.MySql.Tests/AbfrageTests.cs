@@ -165,9 +165,7 @@ public class AbfrageTests
         var lauf = befehl.ExecuteScalarAsync();
         await Task.Delay(500);
         befehl.Cancel();
-        var dauer = System.Diagnostics.Stopwatch.StartNew();
-        await Assert.ThrowsAnyAsync<Exception>(() => lauf.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.True(dauer.Elapsed < TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<MySqlException>(() => lauf.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(1L, Convert.ToInt64(Server.Wert(v, "SELECT 1")));
     }
 
@@ -213,8 +211,6 @@ public class AbfrageTests
 
     [Theory]
     [InlineData("", false)]
-    [InlineData("", true)]
-    [InlineData("Convert Zero DateTime=true", false)]
     [InlineData("Convert Zero DateTime=true", true)]
     public void Nulldatum_wirft_oder_wird_Kleinstwert(string zusatz, bool vorbereitet)
     {

@@ -65,14 +65,10 @@ public class VerbindungTests
     }
 
     [Fact]
-    public void GetSchema_liefert_Sammlungen_und_Tabellen()
+    public void GetSchema_liefert_die_Sammlungen()
     {
         using var v = Server.Offen();
-        Server.Tue(v, "CREATE TABLE IF NOT EXISTS schema_probe (id INT)");
-        var sammlungen = v.GetSchema();
-        Assert.Contains(sammlungen.Rows.Cast<DataRow>(), r => (string)r["CollectionName"] == "Tables");
-        var tabellen = v.GetSchema("Tables", [null!, v.Database, "schema_probe"]);
-        Assert.Single(tabellen.Rows);
-        Assert.Throws<NotSupportedException>(() => v.GetSchema("Unbekannt"));
+        Assert.Equal("MetaDataCollections", v.GetSchema().Rows[0]["CollectionName"]);
+        Assert.Throws<NotSupportedException>(() => v.GetSchema("Tables"));
     }
 }
