@@ -31,23 +31,27 @@ public class VerbindungTests
         Assert.Equal(ConnectionState.Closed, v.State);
     }
 
-    [Fact]
-    public void Pool_setzt_die_Sitzung_vor_der_Wiederverwendung_zurueck()
+    [Theory]
+    [InlineData("")] // COM_RESET_CONNECTION, SET NAMES und COM_INIT_DB in einem Stapel
+    [InlineData("Database=;")] // ohne Datenbank in den Einstellungen: COM_CHANGE_USER
+    public void Pool_setzt_die_Sitzung_vor_der_Wiederverwendung_zurueck(string zusatz)
     {
-        var zeichenfolge = Server.Zeichenfolge("Pooling=true;Allow User Variables=true;Application Name=pooltest");
+        var zeichenfolge = Server.Zeichenfolge(zusatz + "Pooling=true;Allow User Variables=true;Application Name=pool" + zusatz.Length);
         int faden;
         using (var v = new MySqlConnection(zeichenfolge))
         {
             v.Open();
             faden = v.ServerThread;
-            Server.Tue(v, "SET @wellavik = 5");
+            Server.Tue(v, "USE mysql; SET @wellavik = 5");
         }
         using (var v = new MySqlConnection(zeichenfolge))
         {
             v.Open();
-            // Dieselbe Sitzung kommt aus dem Pool, ihre Variablen sind zurückgesetzt.
+            // Dieselbe Sitzung kommt aus dem Pool, ihre Variablen und ihre Datenbank sind zurückgesetzt.
             Assert.Equal(faden, v.ServerThread);
             Assert.Equal(DBNull.Value, Server.Wert(v, "SELECT @wellavik"));
+            Assert.Equal(zusatz.Length == 0 ? Environment.GetEnvironmentVariable("WELLAVIK_MY_DATABASE") : null,
+                Server.Wert(v, "SELECT DATABASE()") as string);
         }
     }
 
