@@ -92,8 +92,8 @@ internal static class Tabellenbearbeitung
 	internal static string Tabellenname(Knoten tabelle)
 	{
 		ArgumentNullException.ThrowIfNull(tabelle);
-		// Only the two table kinds are accepted; every other node throws before any name is built.
-		if (tabelle.Art is not (Knotenart.Tabelle or Knotenart.Tabelle))
+		// Only a table node is accepted; every other node throws before any name is built.
+		if (tabelle.Art is not Knotenart.Tabelle)
 		{
 			throw new ArgumentException($"Der Knoten \"{tabelle.Kennung}\" ist keine Tabelle.", nameof(tabelle));
 		}
