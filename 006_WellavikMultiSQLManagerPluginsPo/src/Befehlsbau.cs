@@ -81,6 +81,7 @@ internal static class Befehlsbau
 
             case Knotenart.Sequenz:
                 SkriptBefehle(f, Faehigkeit.Sequenzen, "Sequenz", ErstellenLoeschen, liste);
+                liste.Add(Mit(f, Faehigkeit.Sequenzen, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
                 break;
 
             case Knotenart.Typ:

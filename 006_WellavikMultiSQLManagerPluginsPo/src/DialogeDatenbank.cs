@@ -297,13 +297,13 @@ internal static class DialogeDatenbank
                 ? Math.Round(dd) : zeile[2] is float ff ? (double)Math.Round(ff) : zeile[2];
             var zeilen1 = Skripte.Zahl(zahl);
             return new Dialogmodell(Dialogart.Eigenschaften,
-                (sicht ? "Sichteigenschaften – " : "Tabelleneigenschaften – ") + z.Zweiteilig, knoten,
+                (sicht ? "Sichteigenschaften – " : art == "S" ? "Sequenzeigenschaften – " : "Tabelleneigenschaften – ") + z.Zweiteilig, knoten,
             [
                 new Dialogseite("allgemein", "Allgemein",
                 [
                     Dialoge.Lesen("schema", "Schema", z.S),
                     Dialoge.Lesen("name", "Name", z.N),
-                    Dialoge.Lesen("art", "Art", art switch { "p" => "partitionierte Tabelle", "f" => "Fremdtabelle", "v" => "Sicht", "m" => "materialisierte Sicht", _ => "Tabelle" }),
+                    Dialoge.Lesen("art", "Art", art switch { "p" => "partitionierte Tabelle", "f" => "Fremdtabelle", "v" => "Sicht", "m" => "materialisierte Sicht", "S" => "Sequenz", _ => "Tabelle" }),
                     Dialoge.Lesen("besitzer", "Besitzer", Skripte.Text(zeile[0], 512)),
                     Dialoge.Lesen("kommentar", "Kommentar", Skripte.Text(zeile[3], 33554432)),
                 ]),

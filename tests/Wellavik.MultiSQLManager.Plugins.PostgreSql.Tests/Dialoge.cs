@@ -35,14 +35,16 @@ public sealed class Dialoge(Server s)
     }
 
     [Theory]
-    [InlineData("Tabellen", "plug.kunde", "Tabelle")]
-    [InlineData("Sichten", "plug.kundensicht", "Sicht")]
-    public async Task ObjekteigenschaftenNurLesbar(string ordner, string name, string art)
+    [InlineData("Tabelle", "Tabellen", "plug.kunde")]
+    [InlineData("Sicht", "Sichten", "plug.kundensicht")]
+    [InlineData("Sequenz", "Programmierbarkeit", "Sequenzen", "plug.zaehler")]
+    public async Task ObjekteigenschaftenNurLesbar(string art, params string[] pfad)
     {
-        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", ordner, name);
+        var tabelle = await s.KnotenAsync(["Datenbanken", "wellavik", .. pfad]);
         var befehl = s.Plugin.Befehle(s.Kontext, tabelle).Single(b => b.Kennung == "dialog.eigenschaften");
         var modell = await s.Plugin.DialogAsync(s.Kontext, tabelle, ((DialogZiel)befehl.Ziel).Art, default);
         Assert.Equal(art, Wert(modell, "allgemein", "art"));
+        Assert.StartsWith(art, modell.Titel);
         Assert.True((await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften)).Leer);
         var fehler = await Assert.ThrowsAsync<ArgumentException>(async () =>
             await s.AnwendenAsync(s.Kontext, tabelle, Dialogart.Eigenschaften, ("allgemein", "besitzer", "plug_leser")));
