@@ -30,7 +30,7 @@ internal static class Dialoge
         ArgumentNullException.ThrowIfNull(knoten);
         ct.ThrowIfCancellationRequested();
         // Security dialogs are checked first, so a node and dialog kind that belong to them never
-        // reach the designer or property branches, even for Neu or Aendern.
+        // reach the designer or property branches, even for Neu or Eigenschaften.
         if (Sicherheit.Gehoert(knoten.Art, art))
             return await Sicherheit.ErzeugeAsync(kontext, knoten, art, ct).ConfigureAwait(false);
         if (art is Dialogart.Neu or Dialogart.Entwerfen)
