@@ -40,6 +40,13 @@ public sealed class Auftraege(Server s)
     }
 
     [Fact]
+    public void StapelBleibtGanzWennDieLesartenDesRueckstrichsAbweichen()
+    {
+        // Ohne Flucht endet 'a\' am zweiten Hochkomma, mit Flucht nicht: die Grenzen sind unsicher, VACUUM bleibt im einen Stapel.
+        Assert.Single(s.Plugin.TeileInStapel("SELECT 'a\\';\nVACUUM;"));
+    }
+
+    [Fact]
     public async Task FehlerWirdMeldungMitSqlstateUndOffeneTransaktionWirdGemeldet()
     {
         var ereignisse = await s.LaufAsync("BEGIN;\nSELECT 1;\nSELECT * FROM plug.gibtsnicht;");
