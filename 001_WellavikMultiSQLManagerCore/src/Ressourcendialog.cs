@@ -5,7 +5,7 @@ namespace Wellavik.MultiSQLManager.Core;
 /// bleiben <c>null</c>.
 /// </summary>
 public sealed record Objektname(
-    string? Datenbank, string? Schema = null, string Name = "", string? Eltern = null);
+    string? Datenbank, string? Schema = null, string? Name = "", string? Eltern = null);
 
 /// <summary>
 /// Ein Knoten des Ressourcen-Explorers.

@@ -37,7 +37,9 @@ public sealed class DienstTests
     public async Task Plugins_nennt_jedes_registrierte_Plugin()
     {
         await using var s = new Sitzung();
-        var plugin = Assert.Single((await s.ErgebnisAsync("plugins")).EnumerateArray());
+        var plugins = (await s.ErgebnisAsync("plugins")).EnumerateArray().ToList();
+        Assert.Equal(["mysql", "postgresql", "sqlite", "sqlserver"], plugins.Select(p => p.GetProperty("kennung").GetString()).Order(StringComparer.Ordinal));
+        var plugin = plugins.Single(p => p.GetProperty("kennung").GetString() == "sqlite");
         Assert.Equal("""{"kennung":"sqlite","anzeigename":"SQLite","standardport":0,"abfragesprache":"SQL"}""", plugin.GetRawText());
     }
 

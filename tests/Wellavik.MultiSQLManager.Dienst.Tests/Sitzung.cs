@@ -3,13 +3,16 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Wellavik.MultiSQLManager.Core;
+using Wellavik.MultiSQLManager.Plugins.MySql;
+using Wellavik.MultiSQLManager.Plugins.PostgreSql;
 using Wellavik.MultiSQLManager.Plugins.Sqlite;
+using Wellavik.MultiSQLManager.Plugins.SqlServer;
 
 namespace Wellavik.MultiSQLManager.Dienst.Tests;
 
 /// <summary>
-/// Ein Dienst wie Program ihn aufbaut (Register, Verwaltungsdienst, Dienstschleife), über zwei Pipes
-/// statt stdio, mit dem SQLite-Plugin und einer SQLite-Datei, die die Sitzung anlegt.
+/// Ein Dienst wie Program ihn aufbaut (Register mit den vier Plugins, Verwaltungsdienst, Dienstschleife),
+/// über zwei Pipes statt stdio, mit einer SQLite-Datei, die die Sitzung anlegt.
 /// </summary>
 internal sealed class Sitzung : IAsyncDisposable
 {
@@ -32,6 +35,23 @@ internal sealed class Sitzung : IAsyncDisposable
     public string Profil(string? datei = null) => JsonSerializer.Serialize(new Verbindungsprofil("demo", "Demo", "sqlite",
         datei ?? Datei, "", "", Anmeldeart.Keine, new Dictionary<string, string>()), ProtokollJson.Default.Verbindungsprofil);
 
+    /// <summary>Eine Variable, die ein Skript in .ci/dienste/ setzt; fehlt sie, scheitert der Test.</summary>
+    public static string Variable(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } wert
+        ? wert : throw new InvalidOperationException($"{name} fehlt: .ci/test.sh startet den Server.");
+
+    /// <summary>
+    /// Ein Profil des PostgreSQL aus .ci/dienste/postgres.sh: selbstsigniertes Zertifikat, ohne Pool.
+    /// </summary>
+    public static string PostgreSqlProfil() => JsonSerializer.Serialize(new Verbindungsprofil("pg", "PostgreSQL", "postgresql",
+        Variable("WELLAVIK_PG_HOST") + ":" + Variable("WELLAVIK_PG_PORT"), Variable("WELLAVIK_PG_DATABASE"), Variable("WELLAVIK_PG_USER"),
+        Anmeldeart.Kennwort, new Dictionary<string, string> { ["Trust Server Certificate"] = "true", ["Pooling"] = "false" }),
+        ProtokollJson.Default.Verbindungsprofil);
+
+    /// <summary>Ein Profil des MariaDB aus .ci/dienste/mariadb.sh, ohne Datenbank.</summary>
+    public static string MariaDbProfil() => JsonSerializer.Serialize(new Verbindungsprofil("my", "MariaDB", "mysql",
+        Variable("WELLAVIK_MY_HOST") + ":" + Variable("WELLAVIK_MY_PORT"), "", Variable("WELLAVIK_MY_USER"),
+        Anmeldeart.Kennwort, new Dictionary<string, string>()), ProtokollJson.Default.Verbindungsprofil);
+
     public Sitzung(int maximaleZeile = Zeilenleser.Standardlaenge)
     {
         using (var anlegen = new SqliteConnection("Data Source=" + Datei + ";Pooling=False"))
@@ -42,7 +62,8 @@ internal sealed class Sitzung : IAsyncDisposable
             befehl.ExecuteNonQuery();
         }
         var register = new PluginRegister();
-        register.Registriere(new SqlitePlugin());
+        foreach (var plugin in new IServerPlugin[] { new SqlServerPlugin(), new PostgreSqlPlugin(), new MySqlPlugin(), new SqlitePlugin() })
+            register.Registriere(plugin);
         Dienst = new Verwaltungsdienst(register, Profildatei);
         _schleife = Dienstschleife.LaufeAsync(Dienst, _ein.Reader.AsStream(), _aus.Writer.AsStream(), maximaleZeile, _ende.Token);
         _leser = Task.Run(async () =>
@@ -100,6 +121,36 @@ internal sealed class Sitzung : IAsyncDisposable
         await WarteAsync(z => Ereignis(z, lauf) == "laufBeendet");
         lock (_zeilen)
             return _zeilen.Where(z => Ereignis(z, lauf) is not null).ToList();
+    }
+
+    /// <summary>Verbindet mit dem Profil und liefert die Kennung der Verbindung.</summary>
+    public async Task<string> VerbindeAsync(string profil, string kennwort) =>
+        (await ErgebnisAsync("verbinden", JsonSerializer.Serialize(new { profil = JsonDocument.Parse(profil).RootElement, kennwort })))
+            .GetProperty("verbindung").GetString()!;
+
+    /// <summary>Führt den Text mit „ausfuehren“ aus; ein Fehler im Lauf lässt den Test scheitern.</summary>
+    public async Task<List<JsonElement>> LaufeAsync(string verbindung, string text)
+    {
+        var ereignisse = await LaufAsync((await ErgebnisAsync("ausfuehren", JsonSerializer.Serialize(new { verbindung, text }))).GetProperty("lauf").GetString()!);
+        Assert.True(ereignisse[^1].GetProperty("fehler").GetInt32() == 0, string.Join("\n", ereignisse.Select(e => e.GetRawText())));
+        return ereignisse;
+    }
+
+    /// <summary>Der erste Wert der ersten Ergebnismenge des Textes.</summary>
+    public async Task<string?> WertAsync(string verbindung, string text) =>
+        (await LaufeAsync(verbindung, text)).First(e => e.GetProperty("ereignis").GetString() == "ergebnismenge").GetProperty("zeilen")[0][0].GetString();
+
+    /// <summary>Geht den Baum von der (ersten) Wurzel entlang der Anzeigenamen hinab; der Knoten so, wie er kam.</summary>
+    public async Task<string> KnotenAsync(string verbindung, params string[] pfad)
+    {
+        var knoten = (await ErgebnisAsync("kinder", $$"""{"verbindung":"{{verbindung}}"}"""))[0];
+        foreach (var name in pfad)
+        {
+            var kinder = (await ErgebnisAsync("kinder", $$"""{"verbindung":"{{verbindung}}","knoten":{{knoten.GetRawText()}}}""")).EnumerateArray().ToList();
+            knoten = kinder.FirstOrDefault(k => k.GetProperty("anzeigename").GetString() == name);
+            Assert.True(knoten.ValueKind == JsonValueKind.Object, $"„{name}“ fehlt: " + string.Join(", ", kinder.Select(k => k.GetProperty("anzeigename").GetString())));
+        }
+        return knoten.GetRawText();
     }
 
     private static string? Ereignis(JsonElement z, string lauf) =>
