@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Wellavik.MultiSQLManager.Dienst.Tests;
@@ -17,10 +16,6 @@ public sealed class PostgreSqlDienstTests
         await s.LaufeAsync(v, $"DROP SCHEMA IF EXISTS {schema} CASCADE;\nCREATE SCHEMA {schema};\nSET search_path = {schema};\n{aufbau}");
         return (s, v);
     }
-
-    /// <summary>Was der Client von einem Anwendeergebnis ausführt: das Skript, fehlt es, den Text.</summary>
-    internal static string Ausfuehrbar(JsonElement ergebnis) =>
-        ergebnis.GetProperty("skript").GetString() ?? ergebnis.GetProperty("text").GetString()!;
 
     private static Task<string> TabelleAsync(Sitzung s, string v, string name) =>
         s.KnotenAsync(v, "Datenbanken", Sitzung.Variable("WELLAVIK_PG_DATABASE"), "Tabellen", name);
@@ -45,7 +40,7 @@ public sealed class PostgreSqlDienstTests
         Assert.True((await s.ErgebnisAsync("umbenennen", $$"""{"verbindung":"{{v}}","knoten":{{t}},"name":"t"}""")).GetProperty("leer").GetBoolean());
         var ergebnis = await s.ErgebnisAsync("umbenennen", $$"""{"verbindung":"{{v}}","knoten":{{t}},"name":"t2"}""");
         Assert.Contains("RENAME TO", ergebnis.GetProperty("text").GetString());
-        await s.LaufeAsync(v, Ausfuehrbar(ergebnis));
+        await s.LaufeAsync(v, Sitzung.Ausfuehrbar(ergebnis));
         Assert.Equal("t2", await s.WertAsync(v, "SELECT string_agg(tablename, ',') FROM pg_tables WHERE schemaname = 'dienst_umbenennen';"));
     }
 
@@ -145,7 +140,7 @@ public sealed class MariaDbDienstTests
         feld["wert"] = "latin1_bin";
         var ergebnis = await s.ErgebnisAsync("anwenden", $$"""{"dialog":"{{dialog.GetProperty("dialog").GetString()}}","modell":{{modell.ToJsonString()}}}""");
         Assert.False(ergebnis.GetProperty("leer").GetBoolean());
-        await s.LaufeAsync(v, PostgreSqlDienstTests.Ausfuehrbar(ergebnis));
+        await s.LaufeAsync(v, Sitzung.Ausfuehrbar(ergebnis));
         Assert.Equal("latin1_bin", await s.WertAsync(v, "SELECT DEFAULT_COLLATION_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = 'dienst_dialog'"));
     }
 

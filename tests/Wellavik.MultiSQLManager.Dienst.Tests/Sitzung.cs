@@ -136,6 +136,10 @@ internal sealed class Sitzung : IAsyncDisposable
         return ereignisse;
     }
 
+    /// <summary>Was der Client von einem Anwendeergebnis ausführt: das Skript, ohne eins den Text.</summary>
+    public static string Ausfuehrbar(JsonElement anwendeergebnis) =>
+        anwendeergebnis.GetProperty("skript").GetString() ?? anwendeergebnis.GetProperty("text").GetString()!;
+
     /// <summary>Der erste Wert der ersten Ergebnismenge des Textes.</summary>
     public async Task<string?> WertAsync(string verbindung, string text) =>
         (await LaufeAsync(verbindung, text)).First(e => e.GetProperty("ereignis").GetString() == "ergebnismenge").GetProperty("zeilen")[0][0].GetString();
