@@ -27,7 +27,7 @@ public sealed class PostgreSqlDienstTests
         var ergebnis = await s.ErgebnisAsync("verbinden", $$"""{"profil":{{Sitzung.PostgreSqlProfil()}},"kennwort":"{{Sitzung.Variable("WELLAVIK_PG_PASSWORD")}}"}""");
         Assert.Equal("PostgreSQL", ergebnis.GetProperty("produkt").GetString());
         Assert.Contains("password authentication failed", await s.FehlerAsync("verbinden", $$"""{"profil":{{Sitzung.PostgreSqlProfil()}},"kennwort":"falsch"}"""));
-        // The failed attempt takes no connection id and leaves the open one usable.
+        // The open connection stays usable after the failed attempt.
         Assert.Single((await s.ErgebnisAsync("kinder", """{"verbindung":"v1"}""")).EnumerateArray());
     }
 
