@@ -45,14 +45,7 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
             ["Authentication"] = "Authentication",
             ["Column Encryption Setting"] = "Column Encryption Setting",
             ["Persist Security Info"] = "Persist Security Info", ["PersistSecurityInfo"] = "Persist Security Info",
-            // Bekannt, aber nicht unterstützt: PruefeUnterstuetzt weist sie beim Öffnen ab.
-            ["AttachDBFilename"] = "AttachDBFilename", ["Initial File Name"] = "AttachDBFilename",
-            ["User Instance"] = "User Instance",
-            ["Network Library"] = "Network Library", ["Net"] = "Network Library",
         };
-
-    /// <summary>Die Schlüssel, die die Zeichenfolge kennt, der Treiber aber nicht umsetzt.</summary>
-    private static readonly string[] NichtUnterstuetzt = ["AttachDBFilename", "User Instance", "Network Library"];
 
     /// <summary>Leere Verbindungsdaten, die nachfolgend gesetzt werden.</summary>
     public TdsConnectionStringBuilder()
@@ -180,12 +173,12 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
     /// <summary>Die Anmeldeart, wie <see cref="AuthenticationMethod"/>.</summary>
     public TdsAuthentication Authentication { get => AuthenticationMethod; set => AuthenticationMethod = value; }
 
-    /// <summary>Weist Schlüssel ab, die der Treiber nicht umsetzt, und prüft, was mehrere Schlüssel betrifft.</summary>
+    /// <summary>
+    /// Prüft, was mehrere Schlüssel betrifft (wie PruefeGesamt der anderen Treiber); unbekannte Schlüssel
+    /// und einzelne Werte weist schon <see cref="this[string]"/> ab.
+    /// </summary>
     internal void PruefeUnterstuetzt()
     {
-        foreach (var schluessel in NichtUnterstuetzt)
-            if (base.ContainsKey(schluessel))
-                throw new NotSupportedException($"Der Schlüssel \"{schluessel}\" wird nicht unterstützt.");
         if (MinPoolSize > MaxPoolSize)
             throw new ArgumentException($"Min Pool Size ({MinPoolSize}) darf nicht grösser sein als Max Pool Size ({MaxPoolSize}).");
     }
@@ -287,7 +280,6 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
             case "Multiple Active Result Sets":
             case "Trust Server Certificate":
             case "Persist Security Info":
-            case "User Instance":
                 Wahrheit(schluessel, wert);
                 break;
             case "Encrypt":
@@ -330,11 +322,11 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
         return ergebnis;
     }
 
-    /// <summary>Encrypt: true/yes/Mandatory, false/no/Optional oder Strict.</summary>
+    /// <summary>Encrypt: true/yes/1/Mandatory, false/no/0/Optional oder Strict.</summary>
     private static TdsEncrypt Verschluesselung(string wert) => wert.Trim().ToUpperInvariant() switch
     {
-        "TRUE" or "YES" or "MANDATORY" => TdsEncrypt.Mandatory,
-        "FALSE" or "NO" or "OPTIONAL" => TdsEncrypt.Optional,
+        "TRUE" or "YES" or "1" or "MANDATORY" => TdsEncrypt.Mandatory,
+        "FALSE" or "NO" or "0" or "OPTIONAL" => TdsEncrypt.Optional,
         "STRICT" => TdsEncrypt.Strict,
         _ => throw new ArgumentException($"Encrypt={wert} ist ungültig; erlaubt sind Optional (false), Mandatory (true) und Strict."),
     };

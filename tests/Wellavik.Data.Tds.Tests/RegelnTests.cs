@@ -34,10 +34,9 @@ public class RegelnTests
         => Assert.Throws<ArgumentException>(() => new TdsConnectionStringBuilder(zeichenfolge));
 
     [Fact]
-    public void Pruefungen_ueber_mehrere_Schluessel_und_nicht_unterstuetzte()
+    public void Pruefung_ueber_mehrere_Schluessel()
     {
         Assert.Throws<ArgumentException>(() => new TdsConnectionStringBuilder("Min Pool Size=20;Max Pool Size=10").PruefeUnterstuetzt());
-        Assert.Throws<NotSupportedException>(() => new TdsConnectionStringBuilder("Server=a;AttachDBFilename=x.mdf").PruefeUnterstuetzt());
         new TdsConnectionStringBuilder("Server=a;Max Pool Size=10").PruefeUnterstuetzt();
     }
 
