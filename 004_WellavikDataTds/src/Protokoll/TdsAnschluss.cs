@@ -302,14 +302,14 @@ internal sealed class TdsAnschluss : IPoolleitung
                          " Runden kein Ende gefunden; der Server wird nicht weiter bedient.");
                     }
                     var antworttoken = sspi.Weiter(sspiTokenAnders);
-                    if (antworttoken.Length > SspiTokenDeckel)
+                    if (antworttoken?.Length > SspiTokenDeckel)
                     {
                         throw new TdsException("Ein Token der Windows-Anmeldung ist grösser als " +
                          SspiTokenDeckel + " Byte.");
                     }
                     // An empty token is still sent while SSPI is not finished. Once finished, an
-                    // empty token sends nothing.
-                    if (antworttoken.Length > 0 || !sspi.Fertig)
+                    // empty token sends nothing; null (no answer needed) never does.
+                    if (antworttoken is not null && (antworttoken.Length > 0 || !sspi.Fertig))
                     {
                         await leitung.SendeAsync(TdsNachricht.Sspi, antworttoken, false, frist).ConfigureAwait(false);
                     }
