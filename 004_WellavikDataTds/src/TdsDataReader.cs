@@ -90,7 +90,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
                 throw TdsFehler.Abbruch(_grund, _zeitlimit, _aufrufer);
     }
 
-    /// <summary>Die Anfrage ist gesendet: ab hier gilt das Zeitlimit, und ein Abbruch geht als Attention hinaus.</summary>
+    /// <summary>Die Anfrage ist gesendet: ab hier gilt das Zeitlimit (je Warten, <see cref="WeiterAsync"/>), und ein Abbruch geht als Attention hinaus.</summary>
     internal void AnfrageGesendet()
     {
         bool abbrechen;
@@ -103,9 +103,23 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
         if (abbrechen)
             _ = SendeAbbruchAsync();
         if (_zeitlimit > 0)
-        {
             _zeitmeldung = _zeitwaechter.Token.UnsafeRegister(static l => ((TdsDataReader)l!).Abbrechen(Abbruchgrund.Zeitlimit), this);
-            _zeitwaechter.CancelAfter(TimeSpan.FromSeconds(_zeitlimit));
+    }
+
+    /// <summary>
+    /// Ein Schritt der Antwort. Das Zeitlimit gilt je Warten auf den Server, nicht für die Zeit, die
+    /// der Aufrufer zwischen den Zeilen braucht.
+    /// </summary>
+    private async ValueTask<TdsSchritt> WeiterAsync()
+    {
+        if (_zeitlimit > 0) _zeitwaechter.CancelAfter(TimeSpan.FromSeconds(_zeitlimit));
+        try
+        {
+            return await _antwort.WeiterAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        finally
+        {
+            if (_zeitlimit > 0) _zeitwaechter.CancelAfter(Timeout.InfiniteTimeSpan);
         }
     }
 
@@ -190,7 +204,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
         {
             while (!_zuEnde)
             {
-                if (await _antwort.WeiterAsync(CancellationToken.None).ConfigureAwait(false) == TdsSchritt.Ende)
+                if (await WeiterAsync().ConfigureAwait(false) == TdsSchritt.Ende)
                     await AmEndeAsync().ConfigureAwait(false);
             }
         }
@@ -339,7 +353,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
     private async ValueTask<TdsSchritt> SchrittAsync()
     {
         if (_zuEnde) return TdsSchritt.Ende;
-        var schritt = await _antwort.WeiterAsync(CancellationToken.None).ConfigureAwait(false);
+        var schritt = await WeiterAsync().ConfigureAwait(false);
         if (schritt == TdsSchritt.Ende)
             await AmEndeAsync().ConfigureAwait(false);
         if (_antwort.Bestaetigt && _grund != Abbruchgrund.Keiner)
@@ -456,7 +470,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
                 {
                     while (!_zuEnde)
                     {
-                        if (await _antwort.WeiterAsync(CancellationToken.None).ConfigureAwait(false) == TdsSchritt.Ende)
+                        if (await WeiterAsync().ConfigureAwait(false) == TdsSchritt.Ende)
                             await AmEndeAsync().ConfigureAwait(false);
                     }
                 }

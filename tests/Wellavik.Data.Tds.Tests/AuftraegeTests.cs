@@ -140,6 +140,14 @@ public class AuftraegeTests
     public void Zeitlimit_bricht_mit_Fehler_minus_2_ab()
     {
         using var verbindung = Offen();
+        // Das Zeitlimit gilt je Warten auf den Server, nicht für die Zeit zwischen zwei Read.
+        using (var befehl = new TdsCommand("SELECT 1 UNION ALL SELECT 2", verbindung) { CommandTimeout = 1 })
+        using (var leser = befehl.ExecuteReader())
+        {
+            Assert.True(leser.Read());
+            Thread.Sleep(1500);
+            Assert.True(leser.Read());
+        }
         using (var befehl = new TdsCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1000000000) SELECT COUNT(*) FROM n", verbindung) { CommandTimeout = 1 })
             Assert.Equal(-2, Assert.Throws<TdsException>(() => befehl.ExecuteScalar()).Number);
         Assert.Equal(7L, Convert.ToInt64(Skalar(verbindung, "SELECT 7")));
