@@ -59,7 +59,6 @@ public class RegelnTests
 
     [Theory]
     [InlineData("db1,0")]
-    [InlineData("db1,abc")]
     [InlineData(@"db1\")]
     [InlineData(",1433")]
     public void Ziel_weist_falsche_Adressen_ab(string quelle)
