@@ -34,7 +34,6 @@ internal static class Befehlsbau
         {
             case Knotenart.Tabelle:
                 liste.Add(new Befehl("abfrage.top1000", "Erste 1000 Zeilen auswählen", new SkriptAbfrageZiel(Skriptart.ErsteZeilen, true)));
-                liste.Add(new Befehl("abfrage.bearbeiten200", "Erste 200 Zeilen bearbeiten", new SkriptAbfrageZiel(Skriptart.ZeilenBearbeiten, true)));
                 SkriptBefehle("Tabelle", TabellenSkripte, liste);
                 break;
             case Knotenart.Sicht:

@@ -38,9 +38,9 @@ internal static class Skripte
                 b.Append("DROP ").Append(typ).Append(" IF EXISTS ").Append(Bezeichner(name)).Append(";\n")
                  .Append(create).Append(";\n");
                 break;
-            case Skriptart.Auswaehlen or Skriptart.ErsteZeilen or Skriptart.ZeilenBearbeiten
+            case Skriptart.Auswaehlen or Skriptart.ErsteZeilen
                 when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht:
-                int? zeilen = art == Skriptart.ErsteZeilen ? 1000 : art == Skriptart.ZeilenBearbeiten ? 200 : null;
+                int? zeilen = art == Skriptart.ErsteZeilen ? 1000 : null;
                 b.Append("SELECT ");
                 var spalten = await SpaltenAsync(kontext, name, ct).ConfigureAwait(false);
                 for (var i = 0; i < spalten.Count; i++)

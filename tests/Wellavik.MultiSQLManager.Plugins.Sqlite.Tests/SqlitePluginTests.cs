@@ -104,12 +104,12 @@ public sealed class SqlitePluginTests : IAsyncLifetime
     public async Task Befehle_einer_Tabelle_fuehren_zu_ausfuehrbaren_ersten_Zeilen()
     {
         var befehle = _v.Plugin.Befehle(_v.Kontext, Tabelle("kunde"));
-        Assert.Equal(["abfrage.top1000", "abfrage.bearbeiten200", "skript.erstellen", "skript.loeschen", "skript.loeschenunderstellen",
+        Assert.Equal(["abfrage.top1000", "skript.erstellen", "skript.loeschen", "skript.loeschenunderstellen",
             "skript.auswaehlen", "skript.einfuegen", "skript.aktualisieren", "skript.entfernen", "aktualisieren"], befehle.Select(b => b.Kennung));
         var text = await Befehlsausfuehrung.LoeseAufAsync(_v.Plugin, _v.Kontext, Tabelle("kunde"), befehle[0], CancellationToken.None);
         Assert.Equal(2, Assert.Single((await LaufAsync(text)).OfType<Ergebnismenge>()).Zeilen.Count);
         Assert.DoesNotContain(_v.Plugin.Befehle(_v.Kontext, new Knoten(Knotenart.Sicht, "s", "v_kunde", new Objektname("main", null, "v_kunde"))),
-            b => b.Kennung == "abfrage.bearbeiten200");
+            b => b.Kennung == "skript.aendern");
     }
 
     [Theory]
@@ -118,7 +118,6 @@ public sealed class SqlitePluginTests : IAsyncLifetime
     [InlineData(Knotenart.Index, "ix_kunde_name", Skriptart.LoeschenUndErstellen, "DROP INDEX IF EXISTS \"ix_kunde_name\";\nCREATE INDEX ix_kunde_name ON kunde (name);\n")]
     [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Auswaehlen, "SELECT \"id\"\n      ,\"name\"\n  FROM \"kunde\";\n")]
     [InlineData(Knotenart.Sicht, "v_kunde", Skriptart.ErsteZeilen, "SELECT \"name\"\n  FROM \"v_kunde\"\n LIMIT 1000;\n")]
-    [InlineData(Knotenart.Tabelle, "kunde", Skriptart.ZeilenBearbeiten, "SELECT \"id\"\n      ,\"name\"\n  FROM \"kunde\"\n LIMIT 200;\n")]
     [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Einfuegen, "INSERT INTO \"kunde\"\n           (\"id\"\n           ,\"name\")\n     VALUES\n           (<id, INTEGER,>\n           ,<name, TEXT,>);\n")]
     [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Aktualisieren, "UPDATE \"kunde\"\n   SET \"id\" = <id, INTEGER,>\n      ,\"name\" = <name, TEXT,>\n WHERE <Suchbedingungen,,>;\n")]
     [InlineData(Knotenart.Tabelle, "kunde", Skriptart.Entfernen, "DELETE FROM \"kunde\"\n      WHERE <Suchbedingungen,,>;\n")]
