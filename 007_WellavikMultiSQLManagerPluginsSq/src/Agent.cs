@@ -93,7 +93,7 @@ internal static class Agent
 
         Sicherheit.Verlange(k, Faehigkeit.AgentJobs);
         // Mirrors Laeuft: only start and stop demand the agent service, while create and drop need
-        // only the template capability.
+        // only AgentJobs.
         if (art is Skriptart.Starten or Skriptart.Beenden)
         {
             Sicherheit.Verlange(k, Faehigkeit.AgentLaeuft);

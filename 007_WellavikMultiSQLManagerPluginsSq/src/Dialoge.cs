@@ -332,7 +332,7 @@ internal static class Dialoge
                 if (feld.Geaendert && (erwartet == Feldart.Nurlesen || feld.Gesperrt))
                 {
                     // A non-empty Grund selects the "locked" text even when the field is only
-                    // Nurlesend without Gesperrt, so the message follows Grund, not the flag.
+                    // Nurlesen without Gesperrt, so the message follows Grund, not the flag.
                     throw Feldfehler(feld.Kennung, feld.Grund is not null and { Length: > 0 }
                         ? "ist gesperrt und lässt sich nicht ändern: " + feld.Grund
                         : "ist nur lesbar und lässt sich nicht ändern.");

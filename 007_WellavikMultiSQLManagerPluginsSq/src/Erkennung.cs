@@ -208,7 +208,7 @@ internal static partial class Erkennung
         }
         else
         {
-            // Must follow the AufgabenZeitplan branch. Every branch that withholds it also stores
+            // Must follow the AgentJobs branch. Every branch that withholds it also stores
             // its reason, so this lookup finds a key.
             begruendung[Faehigkeit.AgentLaeuft] = begruendung[Faehigkeit.AgentJobs];
         }

@@ -63,7 +63,7 @@ internal static class Loeschdialog
             Knotenart.Sicht => false,
             _ => throw new NotSupportedException($"Für {knoten.Art} gibt es den Dialog Löschen nicht.")
         };
-        // A table needs WriteData and a view needs WriteSchema.
+        // A table needs Tabellen and a view needs Sichten.
         Sicherheit.Verlange(k, tabelle ? Faehigkeit.Tabellen : Faehigkeit.Sichten);
         if (knoten.Objekt is not { Datenbank.Length: > 0, Schema.Length: > 0, Name.Length: > 0 } o)
             throw new ArgumentException($"Dem Knoten \"{knoten.Kennung}\" ({knoten.Art}) fehlt Datenbank, Schema oder Name.", nameof(knoten));
