@@ -123,13 +123,13 @@ internal static class Baum
                 ];
             }
 
-            // This Redis guard must stay above the general Linked case below, or Redis-dialect
-            // linked servers would be handed to the Influx loader. A Linked node without children
+            // This Redis guard must stay above the general Zugang case below, or Redis-dialect
+            // endpoints would be handed to the Influx loader. A Zugang node without children
             // matches neither case and falls through to default.
             case Knotenart.Zugang when eltern.HatKinder && string.Equals(eltern.Merkmale?.GetValueOrDefault("dialekt"), "redis", StringComparison.Ordinal):
                 return await BaumRedis.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);
 
-            // Every linked server with children that is not Redis-dialect goes to the Influx
+            // Every endpoint with children that is not Redis-dialect goes to the Influx
             // loader.
             case Knotenart.Zugang when eltern.HatKinder:
                 return await BaumInflux.KinderAsync(kontext.Verbindung, eltern, ct).ConfigureAwait(false);

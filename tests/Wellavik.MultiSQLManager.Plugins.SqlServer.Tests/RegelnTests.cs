@@ -204,6 +204,20 @@ public class RegelnTests
         Assert.All(sprachen, b => Assert.False(b.Aktiv));
     }
 
+    [Fact]
+    public async Task Loeschen_und_Neue_Datenbank_gehen_an_ihre_Dialoge()
+    {
+        // Der Löschdialog lehnt eine Sicht ohne Datenbank ab, ehe er den Server fragt.
+        var sicht = new Knoten(Knotenart.Sicht, "v", "v", null);
+        var ohneName = await Assert.ThrowsAsync<ArgumentException>(() => Plugin.DialogAsync(Kontext(Faehigkeit.Sichten), sicht, Dialogart.Loeschen).AsTask());
+        Assert.Contains("fehlt Datenbank, Schema oder Name", ohneName.Message);
+        // Neue Datenbank verlangt die Fähigkeit Datenbanken und nennt ihren Grund.
+        var ordner = new Knoten(Knotenart.Datenbankordner, "dbs", "Datenbanken", null, true);
+        var verweigert = await Assert.ThrowsAsync<NotSupportedException>(() => Plugin.DialogAsync(
+            Kontext(Faehigkeit.Keine, new() { [Faehigkeit.Datenbanken] = "Nur lesen" }), ordner, Dialogart.Neu).AsTask());
+        Assert.Equal("Nur lesen", verweigert.Message);
+    }
+
     [Theory]
     [InlineData("tcp:host\\SQL,1433", "host")]
     [InlineData("(local)", "127.0.0.1")]
