@@ -5,8 +5,8 @@ using Wellavik.MultiSQLManager.Core;
 namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
 
 /// <summary>
-/// Grandkinder der Tabelle (<see cref="Knotenart.Spaltenordner"/>, <see cref="Knotenart.Schluessel"/>,
-/// <see cref="Knotenart.Einschraenkungsordner"/>, <see cref="Knotenart.Trigger"/>,
+/// Grandkinder der Tabelle (<see cref="Knotenart.Spaltenordner"/>, <see cref="Knotenart.Schluesselordner"/>,
+/// <see cref="Knotenart.Einschraenkungsordner"/>, <see cref="Knotenart.Triggerordner"/>,
 /// <see cref="Knotenart.Indexordner"/>, <see cref="Knotenart.Statistikordner"/>): Spalten, Schlüssel (Primär-
 /// und Unique-Constraints sowie Fremdschlüssel), Einschränkungen (Check- und Default-Constraints),
 /// Trigger, Indizes und Statistiken.
@@ -41,14 +41,14 @@ internal static class BaumTabellenteile
         // get columns, and triggers and indexes when the capabilities allow them.
         if (eltern.Art == Knotenart.Tabelle)
         {
-            liste.Add(new Knoten(Knotenart.Schluessel, eltern.Kennung + "/keys",
+            liste.Add(new Knoten(Knotenart.Schluesselordner, eltern.Kennung + "/keys",
                 "Schlüssel", herkunft, HatKinder: true));
             liste.Add(new Knoten(Knotenart.Einschraenkungsordner, eltern.Kennung + "/cons",
                 "Einschränkungen", herkunft, HatKinder: true));
         }
         if (faehigkeiten.Hat(Faehigkeit.Trigger))
         {
-            liste.Add(new Knoten(Knotenart.Trigger, eltern.Kennung + "/trigs",
+            liste.Add(new Knoten(Knotenart.Triggerordner, eltern.Kennung + "/trigs",
                 "Trigger", herkunft, HatKinder: true));
         }
         if (faehigkeiten.Hat(Faehigkeit.Indizes))
@@ -72,9 +72,9 @@ internal static class BaumTabellenteile
     internal static Tabellenteil? TeilVon(Knotenart art) => art switch
     {
         Knotenart.Spaltenordner => Tabellenteil.Spalten,
-        Knotenart.Schluessel => Tabellenteil.Schluessel,
+        Knotenart.Schluesselordner => Tabellenteil.Schluessel,
         Knotenart.Einschraenkungsordner => Tabellenteil.Einschraenkungen,
-        Knotenart.Trigger => Tabellenteil.Trigger,
+        Knotenart.Triggerordner => Tabellenteil.Trigger,
         Knotenart.Indexordner => Tabellenteil.Indizes,
         Knotenart.Statistikordner => Tabellenteil.Statistiken,
         _ => null,
