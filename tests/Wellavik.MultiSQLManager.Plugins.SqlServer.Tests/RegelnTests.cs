@@ -205,6 +205,17 @@ public class RegelnTests
     }
 
     [Fact]
+    public async Task Teile_einer_Tabelle_als_Ordner()
+    {
+        var kontext = Kontext(Faehigkeit.Tabellen | Faehigkeit.Trigger);
+        var ordner = await Plugin.KinderAsync(kontext, new Knoten(Knotenart.Tabelle, "t", "t", new Objektname("db", "dbo", "t"), true));
+        Assert.Equal([Knotenart.Spaltenordner, Knotenart.Schluesselordner, Knotenart.Einschraenkungsordner, Knotenart.Triggerordner],
+            ordner.Select(o => o.Art));
+        // Der Triggerordner bietet keine Skripte eines Triggers an, nur das Aktualisieren.
+        Assert.Equal(["aktualisieren"], Plugin.Befehle(kontext, ordner[3]).Select(b => b.Kennung));
+    }
+
+    [Fact]
     public async Task Loeschen_und_Neue_Datenbank_gehen_an_ihre_Dialoge()
     {
         // Der Löschdialog lehnt eine Sicht ohne Datenbank ab, ehe er den Server fragt.
