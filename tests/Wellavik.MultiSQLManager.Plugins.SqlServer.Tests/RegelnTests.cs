@@ -167,6 +167,21 @@ public class RegelnTests
     }
 
     [Fact]
+    public void Auftragsskript_aus_den_Auftragsdaten()
+    {
+        var schritt = new Agent.SchrittDaten(2, "Laden", "TSQL", "EXEC dbo.lade N'x'", 0, null, 0, 1, 0, 2, 0, "Verkauf", null, 0, 0, 0, null);
+        var skript = Agent.ErstellenText(new Agent.JobDaten("Nacht'lauf", true, null, "Wartung", null, 0, 0, 0, 0, 0, [schritt], []), TimeProvider.System);
+        // Eine fehlende Kategorie wird angelegt; Namen und Befehl stehen als Literale im Skript.
+        Assert.Contains("FROM msdb.dbo.syscategories WHERE name=N'Wartung' AND category_class=1)", skript);
+        Assert.Contains("msdb.dbo.sp_add_job @job_name=N'Nacht''lauf',", skript);
+        Assert.Contains("@step_name=N'Laden', @step_id=2,", skript);
+        Assert.Contains("@command=N'EXEC dbo.lade N''x''', @database_name=N'Verkauf', @flags=0", skript);
+        Assert.Contains("@start_step_id = 2", skript);
+        // Jeder Aufruf springt bei einem Fehler zum Zurücksetzen der einen Transaktion.
+        Assert.Equal(5, skript.Split("GOTO QuitWithRollback").Length - 1);
+    }
+
+    [Fact]
     public void Faehigkeiten_aus_Kennung_und_Rechten()
     {
         var express = SqlServerKennung.Neu("Microsoft SQL Server", "16.0.1000.6", 16, "Express Edition", 4, false, null);
