@@ -45,6 +45,13 @@ public class RegelnTests
         => Assert.Throws<ArgumentException>(() => SqlServerPlugin.BaueZeichenfolge(Profil(art, new() { [schluessel] = wert }), "geheim"));
 
     [Fact]
+    public void Hinweise_zu_einem_unsicheren_Profil()
+    {
+        Assert.Equal(2, SqlServerPlugin.HinweiseZumProfil(Profil(optionen: new() { ["Encrypt"] = "Optional", ["Trust_Server_Certificate"] = "yes" })).Count);
+        Assert.Empty(SqlServerPlugin.HinweiseZumProfil(Profil(optionen: new() { ["Encrypt"] = "Strict", ["TrustServerCertificate"] = "false" })));
+    }
+
+    [Fact]
     public void Stapel_an_GO_getrennt()
     {
         const string text = "SELECT 1\nGO\n\nSELECT 'a\nGO\n'\ngo 3\n/* GO */ SELECT 2\nGO x\nGOTO ende\nGO 0";
