@@ -174,6 +174,22 @@ public class RegelnTests
     }
 
     [Fact]
+    public async Task Prozess_beenden_als_Skript()
+    {
+        var kontext = Kontext(Faehigkeit.SitzungBeenden);
+        var prozess = new Knoten(Knotenart.Prozess, "p57", "57", new Objektname(null, null, "57"), false, null,
+            new Dictionary<string, string> { ["anmeldezeit"] = "2026-12-14T05:00:00.123" });
+        var skript = await Plugin.SkriptAsync(kontext, prozess, Skriptart.Beenden);
+        Assert.StartsWith("IF EXISTS (SELECT 1 FROM sys.dm_exec_sessions WHERE session_id = 57 AND is_user_process = 1 "
+            + "AND login_time = CAST(N'2026-12-14T05:00:00.123' AS datetime))\r\n    KILL 57\r\n", skript);
+        Assert.True(Plugin.Befehle(kontext, prozess).Single(b => b.Kennung == "prozess.beenden").Aktiv);
+        // Die eigene Sitzung lässt sich nicht beenden: der Befehl ist aus, das Skript wird verweigert.
+        var eigen = prozess with { Merkmale = new Dictionary<string, string> { ["eigen"] = "1" } };
+        Assert.False(Plugin.Befehle(kontext, eigen).Single(b => b.Kennung == "prozess.beenden").Aktiv);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Plugin.SkriptAsync(kontext, eigen, Skriptart.Beenden).AsTask());
+    }
+
+    [Fact]
     public void Auftragsskript_aus_den_Auftragsdaten()
     {
         var schritt = new Agent.SchrittDaten(2, "Laden", "TSQL", "EXEC dbo.lade N'x'", 0, null, 0, 1, 0, 2, 0, "Verkauf", null, 0, 0, 0, null);
