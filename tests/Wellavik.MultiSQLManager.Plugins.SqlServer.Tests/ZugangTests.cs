@@ -27,20 +27,30 @@ public class ZugangTests
     }
 
     [Fact]
-    public async Task Redis_Befehl_ueber_den_Zugang()
+    public async Task Redis_Befehl_und_Katalog_ueber_den_Zugang()
     {
         using var hoerer = new TcpListener(IPAddress.Loopback, 0);
         hoerer.Start();
         var port = ((IPEndPoint)hoerer.LocalEndpoint).Port;
-        var redis = Task.Run(async () =>
+        // Je Befehl eine Antwort; ein Befehl, den der Hörer nicht kennt (etwa AUTH: Redis hat keine Anmeldung), ist ein Fehler.
+        async Task BedieneAsync(TcpClient gast)
         {
-            using var gast = await hoerer.AcceptTcpClientAsync();
+            using var _ = gast;
             var strom = gast.GetStream();
             var puffer = new byte[256];
-            var n = await strom.ReadAsync(puffer);
-            // Redis ohne Anmeldung: der erste Befehl ist das PING selbst, kein AUTH.
-            var antwort = Encoding.ASCII.GetString(puffer, 0, n) == "*1\r\n$4\r\nPING\r\n" ? "+PONG\r\n" : "-ERR erwartet PING\r\n";
-            await strom.WriteAsync(Encoding.ASCII.GetBytes(antwort));
+            for (int n; (n = await strom.ReadAsync(puffer)) > 0;)
+                await strom.WriteAsync(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(puffer, 0, n).Split("\r\n")[2] switch
+                {
+                    "PING" => "+PONG\r\n",
+                    "SCAN" => "*2\r\n$1\r\n0\r\n*1\r\n$5\r\nkunde\r\n",
+                    "TYPE" => "+hash\r\n",
+                    var wort => "-ERR " + wort + "\r\n",
+                }));
+        }
+        var redis = Task.Run(async () =>
+        {
+            for (var i = 0; i < 2; i++)
+                await BedieneAsync(await hoerer.AcceptTcpClientAsync());
         });
 
         await using var verbindung = new Zugangsstand(port);
@@ -54,11 +64,13 @@ public class ZugangTests
         await foreach (var e in new SqlServerPlugin().SpracheAusfuehrenAsync(kontext, profil, "geheim", zugang, "redis", "PING",
                            new Laufoptionen(10, 100, true, 10, 10)))
             ereignisse.Add(e);
+        var katalog = await new SqlServerPlugin().SpracheKatalogAsync(kontext, profil, "geheim", zugang, "redis", null);
         await redis.WaitAsync(TimeSpan.FromSeconds(10));
 
         var menge = Assert.Single(ereignisse.OfType<Ergebnismenge>());
         Assert.Equal(["wert"], menge.Spalten.Select(s => s.Name));
         Assert.Equal("PONG", menge.Zeilen[0][0]);
         Assert.Equal(0, Assert.IsType<LaufBeendet>(ereignisse[^1]).Fehler);
+        Assert.Equal("""{"schluessel":[{"name":"kunde","typ":"hash"}]}""", katalog);
     }
 }
