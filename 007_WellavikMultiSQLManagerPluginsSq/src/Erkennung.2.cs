@@ -15,6 +15,11 @@ namespace Wellavik.MultiSQLManager.Plugins.SqlServer;
 internal static partial class Erkennung
 {
     /// <summary>
+    /// Die Fähigkeiten, die jeder Server mitbringt.
+    /// </summary>
+    private const Faehigkeit Immer = (Faehigkeit)34406399L;
+
+    /// <summary>
     /// Erkennt Server, Profil und Fähigkeiten über eine offene Verbindung.
     /// </summary>
     /// <param name="verbindung">Die offene Verbindung.</param>

@@ -32,15 +32,6 @@ internal static partial class Erkennung
         // Nullbar: SQL Server Express hat den Agenten nicht.
         "       (SELECT CAST(c.value_in_use AS int) FROM sys.configurations AS c WHERE c.name = N'Agent XPs')";
 
-    /// <summary>
-    /// These are offered regardless of edition, version or permission.
-    /// </summary>
-    private const Faehigkeit Immer = Faehigkeit.Datenbanken | Faehigkeit.Schemas | Faehigkeit.Tabellen |
-        Faehigkeit.Sichten | Faehigkeit.Prozeduren | Faehigkeit.Funktionen | Faehigkeit.Sequenzen | Faehigkeit.Synonyme |
-        Faehigkeit.Trigger | Faehigkeit.Indizes | Faehigkeit.Statistiken | Faehigkeit.Anmeldungen | Faehigkeit.Serverrollen |
-        Faehigkeit.Datenbankrollen | Faehigkeit.Berechtigungen | Faehigkeit.Verweigern | Faehigkeit.Wartung |
-        Faehigkeit.Aktivitaet | Faehigkeit.Tabellendesigner;
-
     internal const string Planspalte = "Microsoft SQL Server 2005 XML Showplan";
 
     /// <summary>Die Sprachstufe von SQL Server 2025 (Fassung 17), die WellavikSQL mindestens
