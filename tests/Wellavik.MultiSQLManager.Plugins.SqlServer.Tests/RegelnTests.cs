@@ -45,6 +45,13 @@ public class RegelnTests
         => Assert.Throws<ArgumentException>(() => SqlServerPlugin.BaueZeichenfolge(Profil(art, new() { [schluessel] = wert }), "geheim"));
 
     [Fact]
+    public void Hinweise_zu_einem_unsicheren_Profil()
+    {
+        Assert.Equal(2, SqlServerPlugin.HinweiseZumProfil(Profil(optionen: new() { ["Encrypt"] = "Optional", ["Trust_Server_Certificate"] = "yes" })).Count);
+        Assert.Empty(SqlServerPlugin.HinweiseZumProfil(Profil(optionen: new() { ["Encrypt"] = "Strict", ["TrustServerCertificate"] = "false" })));
+    }
+
+    [Fact]
     public void Stapel_an_GO_getrennt()
     {
         const string text = "SELECT 1\nGO\n\nSELECT 'a\nGO\n'\ngo 3\n/* GO */ SELECT 2\nGO x\nGOTO ende\nGO 0";
@@ -167,6 +174,37 @@ public class RegelnTests
     }
 
     [Fact]
+    public async Task Prozess_beenden_als_Skript()
+    {
+        var kontext = Kontext(Faehigkeit.SitzungBeenden);
+        var prozess = new Knoten(Knotenart.Prozess, "p57", "57", new Objektname(null, null, "57"), false, null,
+            new Dictionary<string, string> { ["anmeldezeit"] = "2026-12-14T05:00:00.123" });
+        var skript = await Plugin.SkriptAsync(kontext, prozess, Skriptart.Beenden);
+        Assert.StartsWith("IF EXISTS (SELECT 1 FROM sys.dm_exec_sessions WHERE session_id = 57 AND is_user_process = 1 "
+            + "AND login_time = CAST(N'2026-12-14T05:00:00.123' AS datetime))\r\n    KILL 57\r\n", skript);
+        Assert.True(Plugin.Befehle(kontext, prozess).Single(b => b.Kennung == "prozess.beenden").Aktiv);
+        // Die eigene Sitzung lässt sich nicht beenden: der Befehl ist aus, das Skript wird verweigert.
+        var eigen = prozess with { Merkmale = new Dictionary<string, string> { ["eigen"] = "1" } };
+        Assert.False(Plugin.Befehle(kontext, eigen).Single(b => b.Kennung == "prozess.beenden").Aktiv);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Plugin.SkriptAsync(kontext, eigen, Skriptart.Beenden).AsTask());
+    }
+
+    [Fact]
+    public void Auftragsskript_aus_den_Auftragsdaten()
+    {
+        var schritt = new Agent.SchrittDaten(2, "Laden", "TSQL", "EXEC dbo.lade N'x'", 0, null, 0, 1, 0, 2, 0, "Verkauf", null, 0, 0, 0, null);
+        var skript = Agent.ErstellenText(new Agent.JobDaten("Nacht'lauf", true, null, "Wartung", null, 0, 0, 0, 0, 0, [schritt], []), TimeProvider.System);
+        // Eine fehlende Kategorie wird angelegt; Namen und Befehl stehen als Literale im Skript.
+        Assert.Contains("FROM msdb.dbo.syscategories WHERE name=N'Wartung' AND category_class=1)", skript);
+        Assert.Contains("msdb.dbo.sp_add_job @job_name=N'Nacht''lauf',", skript);
+        Assert.Contains("@step_name=N'Laden', @step_id=2,", skript);
+        Assert.Contains("@command=N'EXEC dbo.lade N''x''', @database_name=N'Verkauf', @flags=0", skript);
+        Assert.Contains("@start_step_id = 2", skript);
+        // Jeder Aufruf springt bei einem Fehler zum Zurücksetzen der einen Transaktion.
+        Assert.Equal(5, skript.Split("GOTO QuitWithRollback").Length - 1);
+    }
+
+    [Fact]
     public void Faehigkeiten_aus_Kennung_und_Rechten()
     {
         var express = SqlServerKennung.Neu("Microsoft SQL Server", "16.0.1000.6", 16, "Express Edition", 4, false, null);
@@ -202,6 +240,31 @@ public class RegelnTests
         var sprachen = Plugin.Befehle(kontext, zugang).Where(b => b.Kennung.StartsWith("sprache.", StringComparison.Ordinal)).ToList();
         Assert.Equal(["sprache.influxql", "sprache.flux"], sprachen.Select(b => b.Kennung));
         Assert.All(sprachen, b => Assert.False(b.Aktiv));
+    }
+
+    [Fact]
+    public async Task Teile_einer_Tabelle_als_Ordner()
+    {
+        var kontext = Kontext(Faehigkeit.Tabellen | Faehigkeit.Trigger);
+        var ordner = await Plugin.KinderAsync(kontext, new Knoten(Knotenart.Tabelle, "t", "t", new Objektname("db", "dbo", "t"), true));
+        Assert.Equal([Knotenart.Spaltenordner, Knotenart.Schluesselordner, Knotenart.Einschraenkungsordner, Knotenart.Triggerordner],
+            ordner.Select(o => o.Art));
+        // Der Triggerordner bietet keine Skripte eines Triggers an, nur das Aktualisieren.
+        Assert.Equal(["aktualisieren"], Plugin.Befehle(kontext, ordner[3]).Select(b => b.Kennung));
+    }
+
+    [Fact]
+    public async Task Loeschen_und_Neue_Datenbank_gehen_an_ihre_Dialoge()
+    {
+        // Der Löschdialog lehnt eine Sicht ohne Datenbank ab, ehe er den Server fragt.
+        var sicht = new Knoten(Knotenart.Sicht, "v", "v", null);
+        var ohneName = await Assert.ThrowsAsync<ArgumentException>(() => Plugin.DialogAsync(Kontext(Faehigkeit.Sichten), sicht, Dialogart.Loeschen).AsTask());
+        Assert.Contains("fehlt Datenbank, Schema oder Name", ohneName.Message);
+        // Neue Datenbank verlangt die Fähigkeit Datenbanken und nennt ihren Grund.
+        var ordner = new Knoten(Knotenart.Datenbankordner, "dbs", "Datenbanken", null, true);
+        var verweigert = await Assert.ThrowsAsync<NotSupportedException>(() => Plugin.DialogAsync(
+            Kontext(Faehigkeit.Keine, new() { [Faehigkeit.Datenbanken] = "Nur lesen" }), ordner, Dialogart.Neu).AsTask());
+        Assert.Equal("Nur lesen", verweigert.Message);
     }
 
     [Theory]
