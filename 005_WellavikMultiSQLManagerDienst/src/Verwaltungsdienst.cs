@@ -34,11 +34,17 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
     /// </summary>
     private static readonly JsonWriterOptions Schreiboptionen = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
+    /// <summary>
+    /// Plans go out as Core and the plugins build them: a plan that could not be read has no tree
+    /// (Wurzel null, the reason in Fehler), though Core's record does not mark Wurzel nullable.
+    /// </summary>
+    private static readonly JsonSerializerOptions Planoptionen = new(ProtokollJson.Default.Options) { RespectNullableAnnotations = false };
+
     private static ProtokollJson Json => ProtokollJson.Default;
 
     private readonly Verbindungsverwaltung _verbindungen = new(register);
     private readonly ConcurrentDictionary<string, Lauf> _laeufe = new(StringComparer.Ordinal);
-    private readonly ConcurrentDictionary<string, (string Verbindung, Dialogmodell Modell)> _dialoge = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, string> _dialoge = new(StringComparer.Ordinal);
     private readonly SemaphoreSlim _profilsperre = new(1, 1);
     private readonly CancellationTokenSource _ende = new();
     private int _naechsterLauf;
@@ -179,10 +185,12 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                 {
                     var verbindung = Text(p, "verbindung");
                     foreach (var (_, lauf) in _laeufe)
-                        if (lauf.Verbindung == verbindung)
-                            await BrichAbAsync(lauf).ConfigureAwait(false);
+                        if (lauf.Verbindung == verbindung && await BrichAbAsync(lauf).ConfigureAwait(false))
+                            // A cancelled profiler closes under the connection's lock before the
+                            // connection goes; waited for at most 30 seconds, as in DisposeAsync.
+                            await Task.WhenAny(lauf.Aufgabe, Task.Delay(TimeSpan.FromSeconds(30))).ConfigureAwait(false);
                     foreach (var (dialog, eintrag) in _dialoge)
-                        if (eintrag.Verbindung == verbindung)
+                        if (eintrag == verbindung)
                             _dialoge.TryRemove(dialog, out _);
                     return (await _verbindungen.TrenneAsync(verbindung).ConfigureAwait(false), Json.Boolean);
                 }
@@ -222,7 +230,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                     var art = Wert(p, "art", Json.Dialogart);
                     var modell = await MitAsync(p, (v, c) => v.Plugin.DialogAsync(v.Kontext, knoten, art, c), ct).ConfigureAwait(false);
                     var dialog = "d" + Interlocked.Increment(ref _naechsterDialog).ToString(CultureInfo.InvariantCulture);
-                    _dialoge[dialog] = (verbindung, modell);
+                    _dialoge[dialog] = verbindung;
                     return (new Dialogergebnis(dialog, modell), Json.Dialogergebnis);
                 }
             case "anwenden":
@@ -231,7 +239,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                     var modell = Wert(p, "modell", Json.Dialogmodell);
                     if (!_dialoge.TryGetValue(dialog, out var offen))
                         throw new Anfragefehler($"Den Dialog „{dialog}“ gibt es nicht (mehr).");
-                    var skript = await _verbindungen.MitVerbindungAsync(offen.Verbindung,
+                    var skript = await _verbindungen.MitVerbindungAsync(offen,
                         (v, c) => v.Plugin.AnwendenAsync(v.Kontext, modell, c), ct).ConfigureAwait(false);
                     return (Anwendeergebnis(skript), Json.Anwendeergebnis);
                 }
@@ -595,9 +603,9 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                 {
                     w.WriteStartArray();
                     // Abfragelauf has already cut long texts to the limit plus "…"; the extra
-                    // character keeps that mark.
+                    // character keeps that mark (and no limit stays none: int.MaxValue does not wrap).
                     foreach (var wert in zeile)
-                        w.WriteStringValue(Werttext.Text(wert, optionen.MaxZeichenJeWert + 1));
+                        w.WriteStringValue(Werttext.Text(wert, (int)Math.Min(optionen.MaxZeichenJeWert + 1L, int.MaxValue)));
                     w.WriteEndArray();
                 }
                 w.WriteEndArray();
@@ -630,7 +638,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             case PlanErmittelt e:
                 w.WriteNumber("stapel", e.Stapel);
                 w.WritePropertyName("plan");
-                JsonSerializer.Serialize(w, e.Plan, Json.Ausfuehrungsplan);
+                JsonSerializer.Serialize(w, e.Plan, Planoptionen.GetTypeInfo(typeof(Ausfuehrungsplan)));
                 break;
             case LaufBeendet l:
                 w.WriteString("dauer", l.Dauer.ToString("c", CultureInfo.InvariantCulture));

@@ -115,6 +115,10 @@ public sealed class DienstTests
         Assert.Equal("""[["1","Ada"]]""", menge.GetProperty("zeilen").GetRawText());
         Assert.True(menge.GetProperty("abgeschnitten").GetBoolean());
         Assert.Equal(0, ereignisse[^1].GetProperty("fehler").GetInt32());
+        // A cut text keeps its mark "…"; int.MaxValue (no limit) cuts nothing.
+        async Task<string> Zelle(int grenze) => (await s.LaufAsync((await s.ErgebnisAsync("ausfuehren", $$$"""{"verbindung":"{{{v}}}","text":"SELECT 'Ada';","optionen":{"maxZeichenJeWert":{{{grenze}}}}}""")).GetProperty("lauf").GetString()!))
+            .Single(e => e.GetProperty("ereignis").GetString() == "ergebnismenge").GetProperty("zeilen")[0][0].GetString()!;
+        Assert.Equal(("Ad…", "Ada"), (await Zelle(2), await Zelle(int.MaxValue)));
 
         var fehler = await s.LaufAsync((await s.ErgebnisAsync("ausfuehren", $$"""{"verbindung":"{{v}}","text":"SELECT 1;\nSELECT * FROM fehlt;"}""")).GetProperty("lauf").GetString()!);
         var meldung = Assert.Single(fehler, e => e.GetProperty("ereignis").GetString() == "meldungsereignis");
