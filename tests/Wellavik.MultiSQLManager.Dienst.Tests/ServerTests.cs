@@ -142,6 +142,14 @@ public sealed class MariaDbDienstTests
         Assert.False(ergebnis.GetProperty("leer").GetBoolean());
         await s.LaufeAsync(v, Sitzung.Ausfuehrbar(ergebnis));
         Assert.Equal("latin1_bin", await s.WertAsync(v, "SELECT DEFAULT_COLLATION_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = 'dienst_dialog'"));
+
+        // A new account's dialog holds fields without a value (null), which go out and come back as received.
+        var neu = await s.ErgebnisAsync("dialog", $$"""{"verbindung":"{{v}}","knoten":{{await s.KnotenAsync(v, "Sicherheit", "Benutzer")}},"art":"Neu"}""");
+        var konto = JsonNode.Parse(neu.GetProperty("modell").GetRawText())!;
+        var name = konto["seiten"]![0]!["felder"]!.AsArray().Single(f => (string?)f!["kennung"] == "name")!;
+        Assert.Null((string?)name["wert"]);
+        name["wert"] = "dienst_neu";
+        Assert.Contains("CREATE USER", Sitzung.Ausfuehrbar(await s.ErgebnisAsync("anwenden", $$"""{"dialog":"{{neu.GetProperty("dialog").GetString()}}","modell":{{konto.ToJsonString()}}}""")));
     }
 
     [Fact]
