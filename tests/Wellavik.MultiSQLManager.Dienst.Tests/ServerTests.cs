@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Wellavik.MultiSQLManager.Dienst.Tests;
@@ -167,7 +168,7 @@ public sealed class MariaDbDienstTests
     [Fact]
     public async Task Plan_meldet_den_ermittelten_Plan()
     {
-        var (s, v) = await VerbundenAsync("dienst_plan", "CREATE TABLE t (id INT PRIMARY KEY);");
+        var (s, v) = await VerbundenAsync("dienst_plan", "CREATE TABLE t (id INT PRIMARY KEY);\nCREATE PROCEDURE p() SELECT '{kaputt' AS `EXPLAIN`;");
         await using var _ = s;
         var lauf = (await s.ErgebnisAsync("plan", $$"""{"verbindung":"{{v}}","text":"SELECT * FROM t WHERE id = 1","art":"Geschaetzt"}""")).GetProperty("lauf").GetString()!;
         var ereignisse = await s.LaufAsync(lauf);
@@ -175,5 +176,11 @@ public sealed class MariaDbDienstTests
         Assert.Equal("SELECT * FROM t WHERE id = 1", plan.GetProperty("anweisung").GetString());
         Assert.Equal("SELECT", plan.GetProperty("wurzel").GetProperty("operator").GetString());
         Assert.Equal(0, ereignisse[^1].GetProperty("fehler").GetInt32());
+
+        // A plan the plugin cannot read goes out without a tree, with the reason.
+        var kaputt = await s.LaufAsync((await s.ErgebnisAsync("plan", $$"""{"verbindung":"{{v}}","text":"CALL p()","art":"Tatsaechlich"}""")).GetProperty("lauf").GetString()!);
+        var ohneBaum = Assert.Single(kaputt, e => e.GetProperty("ereignis").GetString() == "planErmittelt").GetProperty("plan");
+        Assert.Equal(JsonValueKind.Null, ohneBaum.GetProperty("wurzel").ValueKind);
+        Assert.StartsWith("Der Plan ist kein gültiges EXPLAIN-JSON", ohneBaum.GetProperty("fehler").GetString());
     }
 }
