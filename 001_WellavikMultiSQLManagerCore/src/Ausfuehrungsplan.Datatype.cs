@@ -6,7 +6,7 @@ namespace Wellavik.MultiSQLManager.Core
 	 /// <param name="Anweisung">Das auf seinen Plan analysierte Statement.</param>
 	 /// <param name="Kosten">Gesamtkosten/-Dauer (engine-spezifisch, sofern
 	 /// verfügbar).</param>
-	 /// <param name="Wurzel">Der Wurzelknoten des Planbaums.</param>
+	 /// <param name="Wurzel">Der Wurzelknoten des Planbaums; <c>null</c>, wo es keinen Planbaum gibt.</param>
 	 /// <param name="Format">Das verwendete Format.</param>
 	 /// <param name="Rohtext">Der vollständige Rohtext des Plans, wie ihn die
 	 /// Engine lieferte.</param>
@@ -15,7 +15,7 @@ namespace Wellavik.MultiSQLManager.Core
 	 public sealed record Ausfuehrungsplan(
 	 	 string Anweisung
 	 	,double? Kosten
-	 	,Planknoten Wurzel
+	 	,Planknoten? Wurzel
 	 	,string Format
 	 	,string Rohtext
 	 	,string? Fehler = null)

@@ -42,7 +42,7 @@ namespace Wellavik.MultiSQLManager.Core;
 /// </param>
 public sealed record Dialogfeld(
     string Kennung, string Beschriftung, Feldart Art,
-    string Wert = "", string Ursprung = "",
+    string? Wert = "", string? Ursprung = "",
     IReadOnlyList<string>? Auswahl = null,
     decimal? Minimum = null, decimal? Maximum = null,
     bool Pflicht = false, bool Gesperrt = false, string? Grund = null,
