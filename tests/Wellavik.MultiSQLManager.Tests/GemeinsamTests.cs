@@ -1,3 +1,6 @@
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Time.Testing;
 using Wellavik.Data.Gemeinsam;
 
@@ -95,5 +98,54 @@ public class GemeinsamTests
         // Ohne Frist gilt das Token des Aufrufers.
         using var ohne = new Wartefrist(0, zeit, CancellationToken.None);
         Assert.False(ohne.Token.CanBeCanceled);
+    }
+
+    [Fact]
+    public void Poolschluessel_nimmt_ein_fehlendes_Kennwort_als_leeres()
+    {
+        Assert.Equal(Poolschluessel.Kennwortmerkmal(""), Poolschluessel.Kennwortmerkmal(null));
+        Assert.NotEqual(Poolschluessel.Kennwortmerkmal(""), Poolschluessel.Kennwortmerkmal("x"));
+    }
+
+    [Fact]
+    public void Tls_laedt_das_Zertifikat_und_prueft_Pin_und_Namen()
+    {
+        using var schluessel = ECDsa.Create();
+        var anfrage = new CertificateRequest("CN=db.wellavik.test", schluessel, HashAlgorithmName.SHA256);
+        var namen = new SubjectAlternativeNameBuilder();
+        namen.AddDnsName("db.wellavik.test");
+        anfrage.CertificateExtensions.Add(namen.Build());
+        using var zert = anfrage.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var pfad = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(pfad, "Server\n" + zert.ExportCertificatePem());
+            Assert.True(Tlsaufbau.LadeDer(pfad, out var der, out _));
+            Assert.Equal(zert.RawData, der);
+            File.WriteAllText(pfad, "kein Zertifikat");
+            Assert.False(Tlsaufbau.LadeDer(pfad, out _, out var fehler));
+            Assert.NotNull(fehler.Ursache);
+            File.WriteAllBytes(pfad, new byte[Tlsaufbau.MaxDateigroesse + 1]);
+            Assert.False(Tlsaufbau.LadeDer(pfad, out _, out fehler));
+            Assert.Null(fehler.Ursache);
+        }
+        finally
+        {
+            File.Delete(pfad);
+        }
+
+        // Gepinnt zählen nur die Bytes und der Prüfname, nicht die Kettenfehler.
+        var kette = SslPolicyErrors.RemoteCertificateChainErrors;
+        Assert.True(Tlsaufbau.Gueltig(zert, kette, true, zert.RawData, "db.wellavik.test"));
+        Assert.False(Tlsaufbau.Gueltig(zert, kette, true, zert.RawData, "anders.test"));
+        Assert.False(Tlsaufbau.Gueltig(zert, SslPolicyErrors.None, false, [1, 2, 3]));
+        // Ohne Pin: mit Prüfname gilt der eigene Namensvergleich statt des Namensfehlers von SslStream.
+        var name = SslPolicyErrors.RemoteCertificateNameMismatch;
+        Assert.True(Tlsaufbau.Gueltig(zert, name, true, null, "db.wellavik.test"));
+        Assert.False(Tlsaufbau.Gueltig(zert, name | kette, true, null, "db.wellavik.test"));
+        Assert.False(Tlsaufbau.Gueltig(zert, name, true));
+        Assert.True(Tlsaufbau.Gueltig(null, kette, false));
+        Assert.True(Tlsaufbau.NameGueltig("db.wellavik.test"));
+        Assert.False(Tlsaufbau.NameGueltig("db wellavik"));
     }
 }
