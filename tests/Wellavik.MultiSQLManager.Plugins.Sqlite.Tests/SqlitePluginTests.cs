@@ -64,6 +64,49 @@ public sealed class SqlitePluginTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Scheitert_das_Erkennen_ist_die_Verbindung_wieder_geschlossen()
+    {
+        // Eine Datei, die keine Datenbank ist, lässt sich öffnen; erst die Abfrage des Erkennens scheitert.
+        var datei = Path.GetTempFileName();
+        File.WriteAllText(datei, new string('x', 4096));
+        var fehler = await Assert.ThrowsAsync<Verbindungsfehler>(async () =>
+            await Serververbindung.OeffneAsync(new SqlitePlugin(), Profil(datei, new() { ["Pooling"] = "False" }), null, CancellationToken.None));
+        Assert.Contains("not a database", fehler.Message);
+        // Ohne Pool hielte eine nicht geschlossene Verbindung die Datei offen (/proc/self/fd).
+        Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos(), f => f.LinkTarget == datei);
+        File.Delete(datei);
+    }
+
+    [Fact]
+    public async Task Verwaltung_begrenzt_die_Zahl_der_Verbindungen()
+    {
+        var register = new PluginRegister();
+        register.Registriere(new SqlitePlugin());
+        await using var verwaltung = new Verbindungsverwaltung(register, hoechstens: 1);
+        var offen = await verwaltung.VerbindeAsync(Profil(_datei), null, CancellationToken.None);
+        var fehler = await Assert.ThrowsAsync<Verbindungsfehler>(async () => await verwaltung.VerbindeAsync(Profil(_datei), null, CancellationToken.None));
+        Assert.Equal("Es sind schon 1 Verbindungen offen.", fehler.Message);
+        Assert.True(await verwaltung.TrenneAsync(offen.Kennung));
+        Assert.Equal(System.Data.ConnectionState.Closed, offen.Verbindung.Verbindung.State);
+        await Assert.ThrowsAsync<Verbindungsfehler>(async () => await verwaltung.SperreAsync(offen.Kennung, CancellationToken.None));
+        // Nach dem Trennen ist der Platz wieder frei.
+        Assert.Equal("v2", (await verwaltung.VerbindeAsync(Profil(_datei), null, CancellationToken.None)).Kennung);
+    }
+
+    [Fact]
+    public async Task Lauf_kuerzt_auf_die_Grenzen_und_haelt_nach_einem_Fehler_an()
+    {
+        var ereignisse = await Abfragelauf.AusfuehrenAsync(_v.Plugin, _v.Kontext,
+            "SELECT 'abcdef', x'0102030405' FROM kunde;\nSELECT * FROM fehlt;\nSELECT 1;", new Laufoptionen(1, 4, false, null, 10), CancellationToken.None).ToListAsync();
+        var menge = Assert.Single(ereignisse.OfType<Ergebnismenge>());
+        Assert.Equal((1, 2L, true), (menge.Zeilen.Count, menge.ZeilenGesamt, menge.Abgeschnitten));
+        Assert.Equal(["abcd…", "0x01…"], menge.Zeilen[0]);
+        // Ohne Weiterlaufen nach einem Fehler endet der Lauf mit dem zweiten Stapel.
+        Assert.Equal(2, ereignisse.OfType<StapelBegonnen>().Count());
+        Assert.Equal(1, Assert.IsType<LaufBeendet>(ereignisse[^1]).Fehler);
+    }
+
+    [Fact]
     public async Task Skript_mit_mehreren_Anweisungen_liefert_jede_Ergebnismenge()
     {
         var ereignisse = await LaufAsync("UPDATE kunde SET name = name || '!';\nSELECT name FROM kunde ORDER BY id;\nSELECT count(*) AS n FROM kunde;");
