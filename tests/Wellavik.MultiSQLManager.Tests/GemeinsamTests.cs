@@ -12,7 +12,7 @@ public class GemeinsamTests
     {
         public int Poolstand { get; } = stand;
         public bool Ruhig { get; set; } = true;
-        public long Geboren { get; } = Environment.TickCount64;
+        public long Geboren { get; set; } = Environment.TickCount64;
         public long LetzteNutzung { get; set; }
         public bool Entsorgt { get; private set; }
         public void Zuruecksetzen() { }
@@ -30,8 +30,11 @@ public class GemeinsamTests
         }
     }
 
-    private sealed class TestPool(Poolregeln regeln) : Pool<Leitung>("basis", regeln, TimeProvider.System)
+    private sealed class TestPool(string basis, Poolregeln regeln, TimeProvider zeit) : Pool<Leitung>(basis, regeln, zeit)
     {
+        public TestPool(Poolregeln regeln) : this("basis", regeln, TimeProvider.System) { }
+        public static TestPool HoleAus(string schluessel, Poolregeln regeln, TimeProvider zeit) =>
+            Hole(schluessel, (regeln, zeit), static (k, a) => new TestPool(k, a.regeln, a.zeit));
         protected override Exception ErschoepftFehler() => new TimeoutException("erschöpft");
     }
 
@@ -68,6 +71,28 @@ public class GemeinsamTests
         pool.Gib(leitung, heil: true);
         Assert.True(leitung.Entsorgt);
         Assert.Equal(0, pool.Frei);
+    }
+
+    [Fact]
+    public async Task Pool_entsorgt_zu_alte_und_zu_lange_ruhende_Leitungen()
+    {
+        var zeit = new FakeTimeProvider();
+        var regeln = new Poolregeln(0, 2, 60_000, 0, false, 1000);
+        var pool = TestPool.HoleAus("ruhe", regeln, zeit);
+        var anmeldung = new Anmeldung();
+        var alt = await pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None);
+        var jung = await pool.NimmAsync(anmeldung, CancellationToken.None, CancellationToken.None);
+        alt.Geboren -= 61_000;
+        pool.Gib(alt, heil: true);
+        pool.Gib(jung, heil: true);
+        Assert.True(alt.Entsorgt);
+        Assert.Equal(1, pool.Frei);
+
+        // Der Takt räumt, was über dem Minimum länger als die Leerlaufzeit ruht; ohne Leitungen wird der Pool abgebaut.
+        zeit.Advance(TimeSpan.FromSeconds(2));
+        Pool<Leitung>.Raeume();
+        Assert.True(jung.Entsorgt);
+        Assert.NotSame(pool, TestPool.HoleAus("ruhe", regeln, zeit));
     }
 
     [Fact]
