@@ -82,6 +82,7 @@ public sealed class SqlitePluginTests : IAsyncLifetime
     {
         var register = new PluginRegister();
         register.Registriere(new SqlitePlugin());
+        Assert.Throws<InvalidOperationException>(() => register.Registriere(new SqlitePlugin()));
         await using var verwaltung = new Verbindungsverwaltung(register, hoechstens: 1);
         var offen = await verwaltung.VerbindeAsync(Profil(_datei), null, CancellationToken.None);
         var fehler = await Assert.ThrowsAsync<Verbindungsfehler>(async () => await verwaltung.VerbindeAsync(Profil(_datei), null, CancellationToken.None));
