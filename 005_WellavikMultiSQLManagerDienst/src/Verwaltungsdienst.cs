@@ -34,14 +34,6 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
     /// </summary>
     private static readonly JsonWriterOptions Schreiboptionen = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    /// <summary>
-    /// The context's options without its null check, for the Core records that Core and the plugins
-    /// fill with null where the record declares none: a plan that could not be read has no tree
-    /// (Ausfuehrungsplan.Wurzel), a dialog field without a value (Dialogfeld.Wert, Ursprung). Such
-    /// plans and dialog models go out, and come back, as built.
-    /// </summary>
-    private static readonly JsonSerializerOptions Nachsichtig = new(ProtokollJson.Default.Options) { RespectNullableAnnotations = false };
-
     private static ProtokollJson Json => ProtokollJson.Default;
 
     private readonly Verbindungsverwaltung _verbindungen = new(register);
@@ -233,12 +225,12 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
                     var modell = await MitAsync(p, (v, c) => v.Plugin.DialogAsync(v.Kontext, knoten, art, c), ct).ConfigureAwait(false);
                     var dialog = "d" + Interlocked.Increment(ref _naechsterDialog).ToString(CultureInfo.InvariantCulture);
                     _dialoge[dialog] = verbindung;
-                    return (new Dialogergebnis(dialog, modell), Nachsichtig.GetTypeInfo(typeof(Dialogergebnis)));
+                    return (new Dialogergebnis(dialog, modell), Json.Dialogergebnis);
                 }
             case "anwenden":
                 {
                     var dialog = Text(p, "dialog");
-                    var modell = Wert(p, "modell", (JsonTypeInfo<Dialogmodell>)Nachsichtig.GetTypeInfo(typeof(Dialogmodell)));
+                    var modell = Wert(p, "modell", Json.Dialogmodell);
                     if (!_dialoge.TryGetValue(dialog, out var offen))
                         throw new Anfragefehler($"Den Dialog „{dialog}“ gibt es nicht (mehr).");
                     var skript = await _verbindungen.MitVerbindungAsync(offen,
@@ -640,7 +632,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             case PlanErmittelt e:
                 w.WriteNumber("stapel", e.Stapel);
                 w.WritePropertyName("plan");
-                JsonSerializer.Serialize(w, e.Plan, Nachsichtig.GetTypeInfo(typeof(Ausfuehrungsplan)));
+                JsonSerializer.Serialize(w, e.Plan, Json.Ausfuehrungsplan);
                 break;
             case LaufBeendet l:
                 w.WriteString("dauer", l.Dauer.ToString("c", CultureInfo.InvariantCulture));
