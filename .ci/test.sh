@@ -4,6 +4,7 @@
 # runs every test project and stops the servers again.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+export PATH="$PATH:/usr/sbin:/sbin"
 export WELLAVIK_LAUF
 WELLAVIK_LAUF=$(mktemp -d)
 stoppe=()
