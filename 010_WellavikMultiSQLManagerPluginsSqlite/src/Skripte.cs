@@ -22,7 +22,6 @@ internal static class Skripte
             Knotenart.Trigger => "TRIGGER",
             _ => throw new NotSupportedException($"Für einen Knoten der Art {objekt.Art} gibt es kein Skript."),
         };
-        var v = kontext.Verbindung;
         var b = new StringBuilder();
         switch (art)
         {
