@@ -39,14 +39,13 @@ internal static class Skripte
                 break;
             case Skriptart.Auswaehlen or Skriptart.ErsteZeilen
                 when objekt.Art is Knotenart.Tabelle or Knotenart.Sicht:
-                int? zeilen = art == Skriptart.ErsteZeilen ? 1000 : null;
                 b.Append("SELECT ");
                 var spalten = await SpaltenAsync(kontext, name, ct).ConfigureAwait(false);
                 for (var i = 0; i < spalten.Count; i++)
                     b.Append(i == 0 ? "" : "\n      ,").Append(Bezeichner(spalten[i].Name));
                 b.Append("\n  FROM ").Append(Bezeichner(name));
-                if (zeilen is { } z)
-                    b.Append("\n LIMIT ").Append(z);
+                if (art == Skriptart.ErsteZeilen)
+                    b.Append("\n LIMIT 1000");
                 b.Append(";\n");
                 break;
             case Skriptart.Einfuegen when objekt.Art == Knotenart.Tabelle:
