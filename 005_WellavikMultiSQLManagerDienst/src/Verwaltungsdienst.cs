@@ -435,8 +435,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             {
                 // A run that could not start or broke off reports why, as a run's error would.
                 if (!lauf.Abbruch.IsCancellationRequested)
-                    await SendeAsync(Ereigniszeile(kennung, new Meldungsereignis(0,
-                        new Meldung(ex.Message, 0, 16, 1, 0, "", true), 1), optionen)).ConfigureAwait(false);
+                    await SendeAsync(Fehlerzeile(kennung, ex)).ConfigureAwait(false);
             }
             finally
             {
@@ -496,8 +495,7 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             catch (Exception ex) when (!token.IsCancellationRequested)
             {
                 fehler = 1;
-                await SendeAsync(Ereigniszeile(kennung, new Meldungsereignis(0,
-                    new Meldung(ex.Message, 0, 16, 1, 0, "", true), 1), Laufoptionen.Vorgabe)).ConfigureAwait(false);
+                await SendeAsync(Fehlerzeile(kennung, ex)).ConfigureAwait(false);
             }
             catch (Exception)
             {
@@ -565,6 +563,10 @@ internal sealed class Verwaltungsdienst(PluginRegister register, string profilPf
             // Die Leitung ist weg oder die Schleife beendet: der Lauf geht ohne Zuhörer zu Ende.
         }
     }
+
+    /// <summary>Die Fehlermeldung eines Laufs oder Profilers, der nicht starten konnte oder abbrach, wie ein Fehler des Laufs sie meldet.</summary>
+    private static string Fehlerzeile(string lauf, Exception ex) => Ereigniszeile(lauf,
+        new Meldungsereignis(0, new Meldung(ex.Message, 0, 16, 1, 0, "", true), 1), Laufoptionen.Vorgabe);
 
     /// <summary>
     /// Die Benachrichtigung zu einem Laufereignis: <c>ereignis</c> ist der Name des Records in camel
