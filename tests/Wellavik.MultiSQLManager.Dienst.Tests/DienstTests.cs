@@ -22,6 +22,15 @@ public sealed class DienstTests
         return (s, ergebnis.GetProperty("verbindung").GetString()!);
     }
 
+    /// <summary>Startet einen Lauf, der lange dauert, und wartet auf seine erste Ergebnismenge.</summary>
+    private static async Task<string> LangerLaufAsync(Sitzung s, string v)
+    {
+        var langsam = string.Concat(Enumerable.Repeat("WITH RECURSIVE r(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM r LIMIT 100000) SELECT count(*) FROM r;\n", 2000));
+        var lauf = (await s.ErgebnisAsync("ausfuehren", JsonSerializer.Serialize(new { verbindung = v, text = langsam }))).GetProperty("lauf").GetString()!;
+        await s.WarteAsync(z => z.TryGetProperty("lauf", out var l) && l.GetString() == lauf && z.GetProperty("ereignis").GetString() == "ergebnismenge");
+        return lauf;
+    }
+
     [Theory]
     [InlineData("--tcp", "0")]
     [InlineData("--tcp", "x")]
@@ -134,9 +143,7 @@ public sealed class DienstTests
     {
         var (s, v) = await VerbundenAsync();
         await using var _ = s;
-        var langsam = string.Concat(Enumerable.Repeat("WITH RECURSIVE r(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM r LIMIT 100000) SELECT count(*) FROM r;\n", 2000));
-        var lauf = (await s.ErgebnisAsync("ausfuehren", JsonSerializer.Serialize(new { verbindung = v, text = langsam }))).GetProperty("lauf").GetString()!;
-        await s.WarteAsync(z => z.TryGetProperty("lauf", out var l) && l.GetString() == lauf && z.GetProperty("ereignis").GetString() == "ergebnismenge");
+        var lauf = await LangerLaufAsync(s, v);
         Assert.True((await s.ErgebnisAsync("abbrechen", $$"""{"lauf":"{{lauf}}"}""")).GetBoolean());
         var ende = (await s.LaufAsync(lauf))[^1];
         Assert.True(ende.GetProperty("abgebrochen").GetBoolean());
@@ -150,9 +157,7 @@ public sealed class DienstTests
     {
         var (s, v) = await VerbundenAsync();
         await using var _ = s;
-        var langsam = string.Concat(Enumerable.Repeat("WITH RECURSIVE r(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM r LIMIT 100000) SELECT count(*) FROM r;\n", 2000));
-        var lauf = (await s.ErgebnisAsync("ausfuehren", JsonSerializer.Serialize(new { verbindung = v, text = langsam }))).GetProperty("lauf").GetString()!;
-        await s.WarteAsync(z => z.TryGetProperty("lauf", out var l) && l.GetString() == lauf && z.GetProperty("ereignis").GetString() == "ergebnismenge");
+        var lauf = await LangerLaufAsync(s, v);
         await s.BeendeDienstAsync();
         Assert.True((await s.LaufAsync(lauf))[^1].GetProperty("abgebrochen").GetBoolean());
     }
