@@ -18,8 +18,7 @@ public sealed class DienstTests
     private static async Task<(Sitzung Sitzung, string Verbindung)> VerbundenAsync()
     {
         var s = new Sitzung();
-        var ergebnis = await s.ErgebnisAsync("verbinden", $$"""{"profil":{{s.Profil()}}}""");
-        return (s, ergebnis.GetProperty("verbindung").GetString()!);
+        return (s, await s.VerbindeAsync(s.Profil(), null));
     }
 
     /// <summary>Startet einen Lauf, der lange dauert, und wartet auf seine erste Ergebnismenge.</summary>

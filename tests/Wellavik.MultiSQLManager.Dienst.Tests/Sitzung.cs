@@ -124,7 +124,7 @@ internal sealed class Sitzung : IAsyncDisposable
     }
 
     /// <summary>Verbindet mit dem Profil und liefert die Kennung der Verbindung.</summary>
-    public async Task<string> VerbindeAsync(string profil, string kennwort) =>
+    public async Task<string> VerbindeAsync(string profil, string? kennwort) =>
         (await ErgebnisAsync("verbinden", JsonSerializer.Serialize(new { profil = JsonDocument.Parse(profil).RootElement, kennwort })))
             .GetProperty("verbindung").GetString()!;
 
