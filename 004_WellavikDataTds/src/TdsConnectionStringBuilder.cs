@@ -166,7 +166,7 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
     /// <summary>Die Anmeldeart (Authentication).</summary>
     public TdsAuthentication AuthenticationMethod
     {
-        get => Anmeldeart(Text("Authentication", nameof(TdsAuthentication.NotSpecified)));
+        get => Aufzaehlung("Authentication", TdsAuthentication.NotSpecified);
         set => this["Authentication"] = value.ToString();
     }
 
@@ -286,7 +286,7 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
                 Verschluesselung(wert);
                 break;
             case "Authentication":
-                Anmeldeart(wert);
+                Aufzaehlung<TdsAuthentication>(schluessel, wert);
                 break;
             case "Application Intent":
                 Aufzaehlung<TdsApplicationIntent>(schluessel, wert);
@@ -315,7 +315,8 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
 
     private static T Aufzaehlung<T>(string schluessel, string wert) where T : struct, Enum
     {
-        // .NET parst auch "2" für eine Aufzählung — in Schlüsseln nicht.
+        // Mit oder ohne Leerzeichen geschrieben („Active Directory Password“). .NET parst auch "2" für
+        // eine Aufzählung — in Schlüsseln nicht.
         if (!Enum.TryParse<T>(wert.Replace(" ", string.Empty, StringComparison.Ordinal), ignoreCase: true, out var ergebnis)
             || !Enum.IsDefined(ergebnis) || int.TryParse(wert, out _))
             throw new ArgumentException($"{schluessel}={wert} ist ungültig; erlaubt sind {string.Join(", ", Enum.GetNames<T>())}.");
@@ -330,9 +331,6 @@ public sealed class TdsConnectionStringBuilder : DbConnectionStringBuilder
         "STRICT" => TdsEncrypt.Strict,
         _ => throw new ArgumentException($"Encrypt={wert} ist ungültig; erlaubt sind Optional (false), Mandatory (true) und Strict."),
     };
-
-    /// <summary>Authentication, mit oder ohne Leerzeichen geschrieben („Active Directory Password“).</summary>
-    private static TdsAuthentication Anmeldeart(string wert) => Aufzaehlung<TdsAuthentication>("Authentication", wert);
 
     private static void Bereich(string schluessel, string wert, int von, int bis)
     {
