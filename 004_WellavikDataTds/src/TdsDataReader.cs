@@ -465,23 +465,14 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
             // seine Fehler bleiben ungemeldet.
             if (_gesendet && !_zuEnde)
             {
-                await _lesesperre.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    while (!_zuEnde)
-                    {
-                        if (await WeiterAsync().ConfigureAwait(false) == TdsSchritt.Ende)
-                            await AmEndeAsync().ConfigureAwait(false);
-                    }
+                    await VerwerfeRestAsync().ConfigureAwait(false);
                 }
                 catch (Exception)
                 {
                     _zuEnde = true;
                     _verbindung.Abreissen(_leitung, _ausgabe);
-                }
-                finally
-                {
-                    _lesesperre.Release();
                 }
             }
         }
