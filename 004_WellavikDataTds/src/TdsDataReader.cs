@@ -669,7 +669,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
         if (typeof(T) == typeof(object)) return (T)GetValue(ordinal);
         if (IsDBNull(ordinal))
         {
-            if (default(T) is not null || Nullable.GetUnderlyingType(typeof(T)) is null && typeof(T).IsValueType)
+            if (default(T) is not null)
                 throw new InvalidCastException($"Die Spalte {ordinal} ({_spalten[ordinal].Name}) ist NULL.");
             return default!;
         }
