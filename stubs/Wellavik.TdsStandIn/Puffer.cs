@@ -52,8 +52,6 @@ internal class Puffer
         Buffer.BlockCopy(_daten, anzahl, _daten, 0, _laenge - anzahl);
         _laenge -= anzahl;
     }
-
-    public void Kuerze(int laenge) => _laenge = laenge;
 }
 
 /// <summary>Liest eine Anfrage Byte für Byte (Little-Endian).</summary>
