@@ -233,7 +233,7 @@ internal sealed partial class Sitzung
         {
             befehl.CommandText = "SELECT type, name FROM temp.sqlite_master WHERE type IN ('table', 'view')";
             using var leser = befehl.ExecuteReader();
-            while (leser.Read()) weg.Add($"DROP {leser.GetString(0).ToUpperInvariant()} temp.\"{leser.GetString(1).Replace("\"", "\"\"")}\"");
+            while (leser.Read()) weg.Add($"DROP {leser.GetString(0).ToUpperInvariant()} temp.{Bezeichner(leser.GetString(1))}");
         }
         foreach (var sql in weg) Fuehre(sql);
         _datenbank = _anfangsdatenbank;
@@ -248,6 +248,9 @@ internal sealed partial class Sitzung
         befehl.CommandText = sql;
         befehl.ExecuteNonQuery();
     }
+
+    /// <summary>Ein Name in SQLite-Anführungszeichen.</summary>
+    private static string Bezeichner(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     /// <summary>Überspringt ALL_HEADERS (die Gesamtlänge zählt sich selbst mit).</summary>
     private static Leser OhneKopf(byte[] daten)
@@ -341,7 +344,7 @@ internal sealed partial class Sitzung
         var art = l.U16();
         if (art == 5) l.Byte(); // Isolationsstufe: SQLite kennt nur eine
         var name = art is 5 or 7 or 8 or 9 ? l.Unicode(l.Byte() / 2) : string.Empty;
-        var bezeichner = "\"" + name.Replace("\"", "\"\"") + "\"";
+        var bezeichner = Bezeichner(name);
         var sql = art switch
         {
             5 => "BEGIN",
@@ -391,7 +394,7 @@ internal sealed partial class Sitzung
             return new(Done, Fehlerbit);
         }
         using var befehl = _sqlite.CreateCommand();
-        befehl.CommandText = $"INSERT INTO {ziel} ({string.Join(", ", namen.Select(n => "\"" + n.Replace("\"", "\"\"") + "\""))}) " +
+        befehl.CommandText = $"INSERT INTO {ziel} ({string.Join(", ", namen.Select(Bezeichner))}) " +
                              $"VALUES ({string.Join(", ", Enumerable.Range(0, anzahl).Select(i => "@p" + i))})";
         for (var i = 0; i < anzahl; i++) befehl.Parameters.Add(new SqliteParameter("@p" + i, null));
         long zeilen = 0;
