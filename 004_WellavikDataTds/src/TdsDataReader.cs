@@ -257,13 +257,8 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
                     case TdsSchritt.Zeile:
                         _hatZeilen = true;
                         return _aufZeile = true;
-                    case TdsSchritt.Spalten:
-                        // Eine neue Menge ohne DONE davor: die aktuelle ist zu Ende.
-                        _vorgemerkt = false;
-                        _mengeZuEnde = true;
-                        _naechste = _antwort.Spalten;
-                        break;
                     default:
+                        // Auch eine neue Menge ohne DONE davor beendet die aktuelle.
                         _mengeZuEnde = true;
                         break;
                 }
@@ -296,9 +291,7 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
             // Die Zeilen der aktuellen Menge werden übergangen.
             while (!_mengeZuEnde)
             {
-                var schritt = await SchrittAsync().ConfigureAwait(false);
-                if (schritt == TdsSchritt.Spalten) _naechste = _antwort.Spalten;
-                if (schritt != TdsSchritt.Zeile) _mengeZuEnde = true;
+                if (await SchrittAsync().ConfigureAwait(false) != TdsSchritt.Zeile) _mengeZuEnde = true;
             }
             return await NaechsteMengeAsync().ConfigureAwait(false);
         }
@@ -312,44 +305,33 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
         }
     }
 
-    // Die Spalten einer Menge, deren COLMETADATA schon beim Übergehen der vorigen kam.
+    // Die Spalten der nächsten Menge, deren COLMETADATA schon gelesen ist.
     private TdsSpalte[]? _naechste;
 
     /// <summary>Liest bis zur nächsten COLMETADATA und merkt deren erste Zeile vor (HasRows).</summary>
     private async ValueTask<bool> NaechsteMengeAsync()
     {
         _hatZeilen = false;
-        var spalten = _naechste;
-        _naechste = null;
-        while (spalten == null)
+        while (_naechste == null)
         {
             if (_zuEnde)
             {
                 _spalten = [];
                 return false;
             }
-            if (await SchrittAsync().ConfigureAwait(false) == TdsSchritt.Spalten)
-                spalten = _antwort.Spalten;
+            await SchrittAsync().ConfigureAwait(false);
         }
-        _spalten = spalten;
+        _spalten = _naechste;
+        _naechste = null;
         _mengeZuEnde = false;
-        switch (await SchrittAsync().ConfigureAwait(false))
-        {
-            case TdsSchritt.Zeile:
-                _vorgemerkt = _hatZeilen = true;
-                break;
-            case TdsSchritt.Spalten:
-                _naechste = _antwort.Spalten;
-                _mengeZuEnde = true;
-                break;
-            default:
-                _mengeZuEnde = true;
-                break;
-        }
+        if (await SchrittAsync().ConfigureAwait(false) == TdsSchritt.Zeile)
+            _vorgemerkt = _hatZeilen = true;
+        else
+            _mengeZuEnde = true;
         return true;
     }
 
-    /// <summary>Ein Schritt der Antwort; wertet an jedem DONE die neuen Fehler aus und am Ende die Antwort.</summary>
+    /// <summary>Ein Schritt der Antwort; wertet an jedem DONE die neuen Fehler aus und am Ende die Antwort, und merkt neue Spalten vor.</summary>
     private async ValueTask<TdsSchritt> SchrittAsync()
     {
         if (_zuEnde) return TdsSchritt.Ende;
@@ -368,6 +350,8 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
         }
         if (schritt is TdsSchritt.Abschluss or TdsSchritt.Ende)
             MeldeFehler();
+        else if (schritt == TdsSchritt.Spalten)
+            _naechste = _antwort.Spalten;
         return schritt;
     }
 
