@@ -41,8 +41,7 @@ internal static partial class Ed25519
             var k = Skalar(Hash(R, A, m));
             var signatur = new byte[64];
             R.CopyTo(signatur, 0);
-            SchreibeSkalar((rWert + k * new System.Numerics.BigInteger(s, isUnsigned: true, isBigEndian: false)) % L,
-                signatur.AsSpan(32));
+            SchreibeSkalar((rWert + k * Skalar(s)) % L, signatur.AsSpan(32));
             return signatur;
         }
         finally
