@@ -131,13 +131,17 @@ internal static class PgWerte
 
     var z = Numerisch.Lies(t, b);
     if (z.Besonders is { } sonder) return sonder;
+    return Zahltext(z, z.Dscale);
+  }
 
-    var laenge = z.Textlaenge(z.Dscale);
+  /// <summary>Die Zahl als Text mit so vielen Nachkommastellen wie <c>nachkomma</c>.</summary>
+  private static string Zahltext(Numerisch z, int nachkomma)
+  {
     // The rented buffer may be longer than requested, so only the n written chars are used.
-    var puffer = ArrayPool<char>.Shared.Rent(laenge);
+    var puffer = ArrayPool<char>.Shared.Rent(z.Textlaenge(nachkomma));
     try
     {
-      var n = z.Schreibe(puffer, z.Dscale);
+      var n = z.Schreibe(puffer, nachkomma);
       return new string(puffer, 0, n);
     }
     finally
@@ -159,16 +163,7 @@ internal static class PgWerte
       if (z.Besonders is { } sonder) throw Sonderzahl(t, sonder);
       // Fraction digits beyond what decimal holds only decide its rounding, so the text stops
       // after DezimalNachkomma of them.
-      var nachkomma = Math.Min(z.Dscale, DezimalNachkomma);
-      var puffer = ArrayPool<char>.Shared.Rent(z.Textlaenge(nachkomma));
-      try
-      {
-        text = new string(puffer, 0, z.Schreibe(puffer, nachkomma));
-      }
-      finally
-      {
-        ArrayPool<char>.Shared.Return(puffer);
-      }
+      text = Zahltext(z, Math.Min(z.Dscale, DezimalNachkomma));
     }
     else
     {
