@@ -42,6 +42,12 @@ public sealed class PgCommand : DbCommand
     // Der zuletzt geplante Auftrag des Befehls.
     internal PgAuftrag? Plan => _plan;
 
+    /// <summary>
+    /// Die Daten für COPY … FROM STDIN: ein COPY läuft als einfache Anfrage, und deren Antwort liest sie von hier;
+    /// ohne Strom weist der Treiber die Kopie ab.
+    /// </summary>
+    internal Stream? KopierStrom { get; set; }
+
     public sealed override string CommandText
     {
         get => _text;

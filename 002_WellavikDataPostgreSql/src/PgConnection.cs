@@ -498,6 +498,7 @@ public sealed class PgConnection : DbConnection
         await WarteAufAbbruchAsync().ConfigureAwait(false);
 
         var antwort = Bereit(sekunden, besitzer);
+        antwort.KopierStrom = (besitzer as PgCommand)?.KopierStrom;
         PgDataReader leser = null;
 
         try

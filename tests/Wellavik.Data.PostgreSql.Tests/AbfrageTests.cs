@@ -1,5 +1,6 @@
 using System.Data;
 using System.Net;
+using System.Text;
 
 namespace Wellavik.Data.PostgreSql.Tests;
 
@@ -191,17 +192,22 @@ public class AbfrageTests
     }
 
     [Fact]
-    public void Kopie_zum_Client_und_vom_Client_abgewiesen()
+    public void Kopie_zum_und_vom_Client()
     {
         using var verbindung = Server.Offen();
         var tabelle = Server.Tabelle();
         Server.Skalar(verbindung, $"CREATE TABLE {tabelle} (n int, t text)");
-        Server.Skalar(verbindung, $"INSERT INTO {tabelle} VALUES (1, 'eins'), (2, 'zwei')");
+        using (var befehl = new PgCommand($"COPY {tabelle} FROM STDIN", verbindung))
+        {
+            befehl.KopierStrom = new MemoryStream(Encoding.UTF8.GetBytes("1\teins\n2\tzwei\n"));
+            Assert.Equal(2, befehl.ExecuteNonQuery());
+        }
         using (var befehl = new PgCommand($"COPY {tabelle} TO STDOUT", verbindung))
         {
             Assert.Equal(2, befehl.ExecuteNonQuery());
         }
-        // COPY FROM STDIN is refused (the driver offers no stream for it), and the connection stays usable.
+        Assert.Equal("zwei", Server.Skalar(verbindung, $"SELECT t FROM {tabelle} WHERE n = 2"));
+        // Without a stream the copy is refused, and the connection stays usable.
         using (var befehl = new PgCommand($"COPY {tabelle} FROM STDIN", verbindung))
         {
             Assert.Equal("57014", Assert.Throws<PgException>(() => befehl.ExecuteNonQuery()).SqlState);
