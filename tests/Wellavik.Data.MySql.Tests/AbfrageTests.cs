@@ -163,9 +163,14 @@ public class AbfrageTests
         using var v = Server.Offen();
         using var befehl = new MySqlCommand("SELECT SLEEP(30)", v);
         var lauf = befehl.ExecuteScalarAsync();
-        await Task.Delay(500);
-        befehl.Cancel();
-        await Assert.ThrowsAsync<MySqlException>(() => lauf.WaitAsync(TimeSpan.FromSeconds(10)));
+        // Cancel until the query is out; a cancel before it starts has nothing to hit.
+        var uhr = System.Diagnostics.Stopwatch.StartNew();
+        while (!lauf.IsCompleted && uhr.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            befehl.Cancel();
+            await Task.WhenAny(lauf, Task.Delay(200));
+        }
+        await Assert.ThrowsAsync<MySqlException>(() => lauf);
         Assert.Equal(1L, Convert.ToInt64(Server.Wert(v, "SELECT 1")));
     }
 
