@@ -43,7 +43,7 @@ internal static class Befehlsbau
 
             case Knotenart.Datenbank:
                 liste.Add(Ein("abfrage.neu", "Neue Abfrage", new AbfrageZiel(string.Empty, false)));
-                SkriptBefehle(f, Faehigkeit.Datenbanken, "Datenbank", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Datenbanken, "Datenbank", knoten, liste);
                 liste.Add(Mit(f, Faehigkeit.Sicherung, "dialog.sichern", "Sichern…", new DialogZiel(Dialogart.Sichern)));
                 liste.Add(Mit(f, Faehigkeit.Wiederherstellung, "dialog.wiederherstellen", "Wiederherstellen…",
                     new DialogZiel(Dialogart.Wiederherstellen)));
@@ -58,60 +58,51 @@ internal static class Befehlsbau
                 liste.Add(Mit(f, Faehigkeit.Tabellen, "abfrage.top1000", "Oberste 1000 Zeilen auswählen", new SkriptAbfrageZiel(Skriptart.ErsteZeilen, true)));
                 liste.Add(Mit(f, Faehigkeit.Tabellen, "abfrage.top200", "Oberste 200 Zeilen bearbeiten", new SkriptAbfrageZiel(Skriptart.ZeilenBearbeiten, true)));
                 liste.Add(Mit(f, Faehigkeit.Tabellendesigner, "dialog.entwerfen", "Entwerfen", new DialogZiel(Dialogart.Entwerfen)));
-                SkriptBefehle(f, Faehigkeit.Tabellen, "Tabelle", TabellenSkripte, liste);
+                SkriptBefehle(f, Faehigkeit.Tabellen, "Tabelle", knoten, liste);
                 liste.Add(Mit(f, Faehigkeit.Tabellen, "dialog.loeschen", "Löschen…", new DialogZiel(Dialogart.Loeschen)));
                 liste.Add(Ein("dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
                 break;
 
             case Knotenart.Sicht:
                 liste.Add(Mit(f, Faehigkeit.Sichten, "abfrage.top1000", "Oberste 1000 Zeilen auswählen", new SkriptAbfrageZiel(Skriptart.ErsteZeilen, true)));
-                SkriptBefehle(f, Faehigkeit.Sichten, "Sicht", SichtSkripte, liste);
+                SkriptBefehle(f, Faehigkeit.Sichten, "Sicht", knoten, liste);
                 liste.Add(Mit(f, Faehigkeit.Sichten, "dialog.loeschen", "Löschen…", new DialogZiel(Dialogart.Loeschen)));
                 break;
 
             case Knotenart.Prozedur:
-                SkriptBefehle(f, Faehigkeit.Prozeduren, "Prozedur", ProzedurSkripte, liste);
+                SkriptBefehle(f, Faehigkeit.Prozeduren, "Prozedur", knoten, liste);
                 break;
 
             case Knotenart.Funktion:
-            {
-                // A scalar function (FN, FS) is executed, any other function is selected from, as
-                // in Skripte.Unterstuetzt.
-                var skalar = knoten.Merkmale?.GetValueOrDefault("objekttyp")?.Trim() is "FN" or "FS";
-                SkriptBefehle(f, Faehigkeit.Funktionen, "Funktion",
-                [
-                    Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen,
-                    skalar ? Skriptart.Ausfuehren : Skriptart.Auswaehlen,
-                ], liste);
+                SkriptBefehle(f, Faehigkeit.Funktionen, "Funktion", knoten, liste);
                 break;
-            }
 
             case Knotenart.Trigger:
-                SkriptBefehle(f, Faehigkeit.Trigger, "Trigger", TriggerSkripte, liste);
+                SkriptBefehle(f, Faehigkeit.Trigger, "Trigger", knoten, liste);
                 break;
 
             case Knotenart.Index:
-                SkriptBefehle(f, Faehigkeit.Indizes, "Index", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Indizes, "Index", knoten, liste);
                 break;
 
             case Knotenart.Schema:
-                SkriptBefehle(f, Faehigkeit.Schemas, "Schema", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Schemas, "Schema", knoten, liste);
                 break;
 
             case Knotenart.Synonym:
-                SkriptBefehle(f, Faehigkeit.Synonyme, "Synonym", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Synonyme, "Synonym", knoten, liste);
                 break;
 
             case Knotenart.Sequenz:
-                SkriptBefehle(f, Faehigkeit.Sequenzen, "Sequenz", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Sequenzen, "Sequenz", knoten, liste);
                 break;
 
             case Knotenart.Typ:
-                SkriptBefehle(f, Faehigkeit.Keine, "Typ", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Keine, "Typ", knoten, liste);
                 break;
 
             case Knotenart.Verbindungsserver:
-                SkriptBefehle(f, Faehigkeit.Keine, "Verbindungsserver", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Keine, "Verbindungsserver", knoten, liste);
                 break;
 
             case Knotenart.Anmeldungsordner:
@@ -132,7 +123,7 @@ internal static class Befehlsbau
 
             case Knotenart.Anmeldung:
                 liste.Add(Mit(f, Faehigkeit.Anmeldungen, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
-                SkriptBefehle(f, Faehigkeit.Anmeldungen, "Anmeldung", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Anmeldungen, "Anmeldung", knoten, liste);
                 break;
 
             case Knotenart.Serverrolle:
@@ -142,7 +133,7 @@ internal static class Befehlsbau
             case Knotenart.Benutzer:
             case Knotenart.Rolle:
                 liste.Add(Mit(f, Faehigkeit.Datenbankrollen, "dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
-                SkriptBefehle(f, Faehigkeit.Datenbankrollen, knoten.Art == Knotenart.Benutzer ? "Benutzer" : "Rolle", ErstellenLoeschen, liste);
+                SkriptBefehle(f, Faehigkeit.Datenbankrollen, knoten.Art == Knotenart.Benutzer ? "Benutzer" : "Rolle", knoten, liste);
                 break;
 
             // Der Sicherheitsordner des Servers; der einer Datenbank trägt sie in Objekt.Datenbank.
@@ -295,39 +286,17 @@ internal static class Befehlsbau
     };
 
     /// <summary>
-    /// The command key comes from the lowercased enum name, for example
-    /// Skriptart.LoeschenUndErstellen gives "skript.loeschenunderstellen".
+    /// One command per script kind that Skripte.Unterstuetzt allows for the node, in enum order; a
+    /// scalar function (FN, FS) is executed, any other function is selected from. The command key
+    /// comes from the lowercased enum name, for example Skriptart.LoeschenUndErstellen gives
+    /// "skript.loeschenunderstellen".
     /// </summary>
-    private static void SkriptBefehle(Faehigkeiten f, Faehigkeit fh, string objektart, Skriptart[] arten, List<Befehl> liste)
+    private static void SkriptBefehle(Faehigkeiten f, Faehigkeit fh, string objektart, Knoten knoten, List<Befehl> liste)
     {
-        foreach (var art in arten)
-            liste.Add(Mit(f, fh, "skript." + art.ToString().ToLowerInvariant(),
-                $"Skript für {objektart} als > {Name(art)}", new SkriptZiel(art)));
+        var skalar = knoten.Merkmale?.GetValueOrDefault("objekttyp")?.Trim() is "FN" or "FS";
+        foreach (var art in Enum.GetValues<Skriptart>())
+            if (Skripte.Unterstuetzt(knoten.Art, art, skalar))
+                liste.Add(Mit(f, fh, "skript." + art.ToString().ToLowerInvariant(),
+                    $"Skript für {objektart} als > {Name(art)}", new SkriptZiel(art)));
     }
-
-    private static readonly Skriptart[] TabellenSkripte =
-    [
-        Skriptart.Erstellen, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen,
-        Skriptart.Auswaehlen, Skriptart.Einfuegen, Skriptart.Aktualisieren, Skriptart.Entfernen,
-    ];
-
-    private static readonly Skriptart[] ErstellenLoeschen =
-    [
-        Skriptart.Erstellen, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen,
-    ];
-
-    private static readonly Skriptart[] TriggerSkripte =
-    [
-        Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen,
-    ];
-
-    private static readonly Skriptart[] SichtSkripte =
-    [
-        Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen, Skriptart.Auswaehlen,
-    ];
-
-    private static readonly Skriptart[] ProzedurSkripte =
-    [
-        Skriptart.Erstellen, Skriptart.Aendern, Skriptart.Loeschen, Skriptart.LoeschenUndErstellen, Skriptart.Ausfuehren,
-    ];
 }
