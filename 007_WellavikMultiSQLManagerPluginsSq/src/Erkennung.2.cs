@@ -50,10 +50,6 @@ internal static partial class Erkennung
         return werte;
     }
 
-    private static string? Wert(object? w) => w is null ? null : Convert.ToString(w, CultureInfo.InvariantCulture);
-
-    private static bool Eins(object? w) => w is not null && Convert.ToInt64(w, CultureInfo.InvariantCulture) == 1;
-
     /// <summary>
     /// Die Kennung des Servers: Fassung, Ausgabe, Engine-Ausgabe, ob WellavikSQL (PRELOGIN des Treibers oder
     /// SERVERPROPERTY), bei WellavikSQL ob SHOWPLAN geht, und der Stand von „Agent XPs“.
@@ -61,14 +57,14 @@ internal static partial class Erkennung
     internal static async ValueTask<Serverkennung> ErkenneServerAsync(DbConnection verbindung, CancellationToken ct)
     {
         var kopf = await LiesKopfAsync(verbindung, ct).ConfigureAwait(false);
-        var fassung = Wert(kopf[0]) ?? "";
-        var wellavikFassung = Wert(kopf[4]);
+        var fassung = Skripte.Text(kopf[0]) ?? "";
+        var wellavikFassung = Skripte.Text(kopf[4]);
         var engine = kopf[3] is null ? (int?)null : Convert.ToInt32(kopf[3], CultureInfo.InvariantCulture);
         var (istWellavik, _) = BestimmeWellavikSql((verbindung as Wellavik.Data.Tds.TdsConnection)?.IsWellavikSql, wellavikFassung is not null);
         var server = SqlServerKennung.Neu(Produktname(istWellavik, engine) ?? "Microsoft SQL Server", fassung,
-            Hauptfassung(Wert(kopf[1]) ?? "", fassung, istWellavik), Wert(kopf[2]) ?? "", engine, istWellavik, wellavikFassung);
+            Hauptfassung(Skripte.Text(kopf[1]) ?? "", fassung, istWellavik), Skripte.Text(kopf[2]) ?? "", engine, istWellavik, wellavikFassung);
         var merkmale = new Dictionary<string, string>(server.Merkmale, StringComparer.Ordinal);
-        if (Wert(kopf[10]) is { } agentXps)
+        if (Skripte.Text(kopf[10]) is { } agentXps)
             merkmale[SqlServerKennung.AgentXpsSchluessel] = agentXps;
         if (istWellavik)
             merkmale[SqlServerKennung.ShowplanSchluessel] = await KenntShowplanAsync(verbindung, ct).ConfigureAwait(false) ? "1" : "0";
@@ -81,12 +77,12 @@ internal static partial class Erkennung
     internal static async ValueTask<Erkennungseingaben> FrageEingabenAsync(DbConnection verbindung, CancellationToken ct)
     {
         var kopf = await LiesKopfAsync(verbindung, ct).ConfigureAwait(false);
-        var agentLesbar = Eins(kopf[8]);
+        var agentLesbar = Skripte.Zahl(kopf[8]) == 1;
         return new Erkennungseingaben(
-            KannSitzungBeenden: Eins(kopf[7]),
+            KannSitzungBeenden: Skripte.Zahl(kopf[7]) == 1,
             AgentLesbar: agentLesbar,
             LedgerVorhanden: kopf[9] is not null,
-            IstSysadmin: Eins(kopf[6]),
+            IstSysadmin: Skripte.Zahl(kopf[6]) == 1,
             AgentLaeuft: !agentLesbar || await AgentLaeuftAsync(verbindung, ct).ConfigureAwait(false));
     }
 }
