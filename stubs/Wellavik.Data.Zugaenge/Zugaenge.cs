@@ -6,7 +6,7 @@ namespace Wellavik.Data.Zugaenge;
 /// <summary>Ziel eines weiteren Zugangs (Redis, GraphQL, Influx).</summary>
 public sealed record Zugangsziel
 {
-    public string Adresse { get; init; } = "127.0.0.1";
+    public required string Adresse { get; init; }
     public int Port { get; init; }
     public bool Tls { get; init; }
     public bool ZertifikatVertrauen { get; init; }
