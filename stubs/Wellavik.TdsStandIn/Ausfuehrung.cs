@@ -14,8 +14,8 @@ internal sealed partial class Sitzung
     /// <summary>Zeilen, die vor der Spaltenbeschreibung gelesen werden, um Spalten ohne Deklaration einen Typ zu geben.</summary>
     private const int Vorschau = 50;
 
-    [GeneratedRegex(@"\bSET\s+([A-Z_]+)\s+(ON|OFF)\b\s*;?", RegexOptions.IgnoreCase)]
-    private static partial Regex SetOption();
+    [GeneratedRegex(@"\bSET\s+([A-Z_]+)\s+(ON|OFF)\b\s*;?|\bPRINT\s+N?'((?:[^']|'')*)'\s*;?", RegexOptions.IgnoreCase)]
+    private static partial Regex SetOderPrint();
 
     [GeneratedRegex(@"^\s*USE\s+(?:\[((?:[^\]]|\]\])+)\]|(\w+))\s*;?\s*$", RegexOptions.IgnoreCase)]
     private static partial Regex Use();
@@ -36,17 +36,18 @@ internal sealed partial class Sitzung
     private static partial Regex Max();
 
     /// <summary>
-    /// Führt den Text aus. Die Optionen <c>SET name ON|OFF</c> (FMTONLY, NOCOUNT; die übrigen ohne Wirkung) werden
-    /// herausgetrennt; die Stücke dazwischen gehen Anweisung für Anweisung an SQLite. <paramref name="fertig"/>
+    /// Führt den Text aus. Die Optionen <c>SET name ON|OFF</c> (FMTONLY, NOCOUNT; die übrigen ohne Wirkung) und
+    /// <c>PRINT 'text'</c> (als INFO) werden herausgetrennt; die Stücke dazwischen gehen Anweisung für Anweisung an SQLite. <paramref name="fertig"/>
     /// nimmt das DONE jeder Anweisung (Status, Befehl, Zeilen).
     /// </summary>
     private async Task<Ausgang> FuehreAusAsync(string text, IReadOnlyDictionary<string, object?> werte, Action<int, int, long> fertig)
     {
         var stelle = 0;
-        foreach (Match option in SetOption().Matches(text))
+        foreach (Match option in SetOderPrint().Matches(text))
         {
             var ausgang = await StueckAsync(text[stelle..option.Index], werte, fertig);
             if (ausgang != Ausgang.Gut) return ausgang;
+            if (option.Groups[3].Success) _antwort.Meldung(0xAB, 0, 1, 0, option.Groups[3].Value.Replace("''", "'"));
             var an = option.Groups[2].Value.Equals("ON", StringComparison.OrdinalIgnoreCase);
             switch (option.Groups[1].Value.ToUpperInvariant())
             {
@@ -93,7 +94,7 @@ internal sealed partial class Sitzung
         }
 
         // SQLite nimmt „(max)“ in einem Typnamen nicht; „(-1)“ geht und heisst hier dasselbe.
-        var rest = Max().Replace(sql, "(-1)");
+        var rest = AlsSqlite(Max().Replace(sql, "(-1)"));
         while (!string.IsNullOrWhiteSpace(rest))
         {
             if (Abgebrochen()) return Ausgang.Abbruch;

@@ -3,7 +3,9 @@
 // dem, was der Treiber sendet und liest: PRELOGIN (ohne Verschlüsselung), LOGIN7 gegen Benutzer und Kennwort
 // vom Start, SQL-Stapel und sp_executesql-RPCs an eine SQLite-Datenbank im Speicher (eine je Verbindung),
 // Ergebnisse als COLMETADATA/ROW/DONE, Fehler als ERROR, ATTENTION, Transaktionsanfragen und Massenkopie.
-// T-SQL, das SQLite nicht versteht, schlägt mit einem Fehler fehl.
+// Für das SQL-Server-Plugin (007) beantwortet er, was es beim Verbinden, an der Wurzel des Baums und nach jedem Lauf
+// fragt (SERVERPROPERTY, @@VERSION, @@SPID, @@TRANCOUNT, SUSER_SNAME, Rechte, OBJECT_ID, SCHEMA_ID, sys.configurations),
+// N'…' und PRINT (Funktionen.cs). Anderes T-SQL, das SQLite nicht versteht, schlägt mit einem Fehler fehl.
 // Aufruf: Wellavik.TdsStandIn PORT BENUTZER KENNWORT
 using System.Net;
 using System.Net.Sockets;

@@ -59,6 +59,7 @@ internal sealed partial class Sitzung
             _sqlite = new SqliteConnection("Data Source=:memory:");
             _sqlite.Open();
             _db = _sqlite.Handle!;
+            RichteEin();
             var leser = LiesAsync();
             await foreach (var nachricht in _eingang.Reader.ReadAllAsync()) await BearbeiteAsync(nachricht);
             await leser;

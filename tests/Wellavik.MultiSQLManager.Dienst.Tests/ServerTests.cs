@@ -184,3 +184,33 @@ public sealed class MariaDbDienstTests
         Assert.StartsWith("Der Plan ist kein gültiges EXPLAIN-JSON", ohneBaum.GetProperty("fehler").GetString());
     }
 }
+
+/// <summary>Der Dienst mit dem SQL-Server-Plugin auf dem TDS-Stellvertreter aus .ci/dienste/tds.sh.</summary>
+public sealed class SqlServerDienstTests
+{
+    [Fact]
+    public async Task Verbinden_Baum_Skript_mit_Meldungen_und_offener_Transaktion()
+    {
+        await using var s = new Sitzung();
+        var ergebnis = await s.ErgebnisAsync("verbinden", $$"""{"profil":{{Sitzung.TdsProfil()}},"kennwort":"{{Sitzung.Variable("WELLAVIK_TDS_PASSWORD")}}"}""");
+        Assert.Equal("Microsoft SQL Server", ergebnis.GetProperty("produkt").GetString());
+        Assert.Equal("16.0.1000.0", ergebnis.GetProperty("fassung").GetString());
+        var v = ergebnis.GetProperty("verbindung").GetString()!;
+        var wurzel = Assert.Single((await s.ErgebnisAsync("kinder", $$"""{"verbindung":"{{v}}"}""")).EnumerateArray());
+        Assert.EndsWith("– " + Sitzung.Variable("WELLAVIK_TDS_USER"), wurzel.GetProperty("untertitel").GetString());
+        var ordner = await s.ErgebnisAsync("kinder", $$"""{"verbindung":"{{v}}","knoten":{{wurzel.GetRawText()}}}""");
+        Assert.Contains(ordner.EnumerateArray(), k => k.GetProperty("anzeigename").GetString() == "Datenbanken");
+
+        const string skript = "CREATE TABLE t (id int);\nPRINT N'angelegt';\nBEGIN TRANSACTION;\nINSERT INTO t VALUES (1);\nGO\nTHROW 51000, N'kaputt', 1;";
+        var lauf = (await s.ErgebnisAsync("ausfuehren", JsonSerializer.Serialize(new { verbindung = v, text = skript }))).GetProperty("lauf").GetString()!;
+        var ereignisse = await s.LaufAsync(lauf);
+        Assert.Equal(2, ereignisse.Count(e => e.GetProperty("ereignis").GetString() == "stapelBegonnen"));
+        var meldungen = ereignisse.Where(e => e.GetProperty("ereignis").GetString() == "meldungsereignis").Select(e => e.GetProperty("meldung")).ToList();
+        Assert.Equal(["angelegt", "kaputt"], meldungen.Take(2).Select(m => m.GetProperty("text").GetString()));
+        Assert.Equal(51000, meldungen[1].GetProperty("nummer").GetInt32());
+        Assert.True(meldungen[1].GetProperty("istFehler").GetBoolean());
+        Assert.Contains("@@TRANCOUNT = 1", meldungen[2].GetProperty("text").GetString());
+        Assert.Equal(1, ereignisse[^1].GetProperty("fehler").GetInt32());
+        Assert.True((await s.ErgebnisAsync("trennen", $$"""{"verbindung":"{{v}}"}""")).GetBoolean());
+    }
+}

@@ -52,6 +52,11 @@ internal sealed class Sitzung : IAsyncDisposable
         Variable("WELLAVIK_MY_HOST") + ":" + Variable("WELLAVIK_MY_PORT"), "", Variable("WELLAVIK_MY_USER"),
         Anmeldeart.Kennwort, new Dictionary<string, string>()), ProtokollJson.Default.Verbindungsprofil);
 
+    /// <summary>Ein Profil des TDS-Stellvertreters aus .ci/dienste/tds.sh für das SQL-Server-Plugin.</summary>
+    public static string TdsProfil() => JsonSerializer.Serialize(new Verbindungsprofil("tds", "SQL Server", "sqlserver",
+        Variable("WELLAVIK_TDS_HOST") + "," + Variable("WELLAVIK_TDS_PORT"), "", Variable("WELLAVIK_TDS_USER"),
+        Anmeldeart.Kennwort, new Dictionary<string, string>()), ProtokollJson.Default.Verbindungsprofil);
+
     public Sitzung(int maximaleZeile = Zeilenleser.Standardlaenge)
     {
         using (var anlegen = new SqliteConnection("Data Source=" + Datei + ";Pooling=False"))

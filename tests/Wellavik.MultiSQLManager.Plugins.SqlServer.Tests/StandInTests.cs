@@ -19,18 +19,21 @@ public class StandInTests
         $"{Umgebung("WELLAVIK_TDS_HOST")},{Umgebung("WELLAVIK_TDS_PORT")}", "", Umgebung("WELLAVIK_TDS_USER"),
         Anmeldeart.Kennwort, new Dictionary<string, string> { ["Encrypt"] = "Optional", ["Pooling"] = "false", ["Connect Timeout"] = "10" });
 
-    internal static Sitzungskontext Kontext(System.Data.Common.DbConnection verbindung) => new(verbindung,
-        new Faehigkeiten(new Serverkennung("Microsoft SQL Server", "16.0.1000.6", 16, "Developer Edition"), Faehigkeit.Keine,
-            new Dictionary<Faehigkeit, string>(), []));
+    /// <summary>Öffnet und erkennt die Verbindung, wie das Programm es tut.</summary>
+    private static ValueTask<Serververbindung> OeffneAsync()
+        => Serververbindung.OeffneAsync(Plugin, Profil(), Umgebung("WELLAVIK_TDS_PASSWORD"), CancellationToken.None);
 
     [Fact]
     public async Task Skript_mit_GO_laeuft_durch_den_Abfragelauf()
     {
-        await using var verbindung = Plugin.ErzeugeVerbindung(Profil(), Umgebung("WELLAVIK_TDS_PASSWORD"));
-        await verbindung.OpenAsync();
+        await using var verbindung = await OeffneAsync();
+        // Die Erkennung lief gegen den Stellvertreter: Fassung 16, kein msdb, kein Ledger.
+        Assert.Equal(16, verbindung.Faehigkeiten.Server.Hauptfassung);
+        Assert.Equal("msdb.dbo.sysjobs ist nicht lesbar", verbindung.Faehigkeiten.Gruende[Faehigkeit.AgentJobs]);
+        Assert.Equal("sys.database_ledger_transactions ist nicht vorhanden", verbindung.Faehigkeiten.Gruende[Faehigkeit.Ledger]);
         const string skript = "SELECT 1 AS a;\nGO\n\nTHROW 50001, 'kaputt', 1;\nGO\nSELECT 2 AS b;";
         var ereignisse = new List<Laufereignis>();
-        await foreach (var e in Abfragelauf.AusfuehrenAsync(Plugin, Kontext(verbindung), skript,
+        await foreach (var e in Abfragelauf.AusfuehrenAsync(Plugin, verbindung.Kontext, skript,
                            new Laufoptionen(100, 1000, true, 10, 100), CancellationToken.None))
             ereignisse.Add(e);
 
@@ -50,9 +53,8 @@ public class StandInTests
     [Fact]
     public async Task Fehlernummer_der_Ausnahme()
     {
-        await using var verbindung = Plugin.ErzeugeVerbindung(Profil(), Umgebung("WELLAVIK_TDS_PASSWORD"));
-        await verbindung.OpenAsync();
-        await using var befehl = verbindung.CreateCommand();
+        await using var verbindung = await OeffneAsync();
+        await using var befehl = verbindung.Verbindung.CreateCommand();
         befehl.CommandText = "THROW 50002, 'nein', 1;";
         var ausnahme = await Assert.ThrowsAsync<TdsException>(() => befehl.ExecuteNonQueryAsync());
         Assert.True(Plugin.TraegtNummer(ausnahme, 50002));
