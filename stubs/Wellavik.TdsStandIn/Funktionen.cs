@@ -32,7 +32,7 @@ internal sealed partial class Sitzung
         _sqlite.CreateFunction("SERVERPROPERTY", (string? name) => name?.ToUpperInvariant() switch
         {
             "PRODUCTVERSION" => Fassung,
-            "PRODUCTMAJORVERSION" => "16",
+            "PRODUCTMAJORVERSION" => Fassung[..Fassung.IndexOf('.')],
             "EDITION" => Programmname,
             "ENGINEEDITION" => 2L,
             _ => (object?)null,
@@ -42,7 +42,7 @@ internal sealed partial class Sitzung
         _sqlite.CreateFunction("HAS_PERMS_BY_NAME", (string? sicherbar, string? klasse, string? recht) =>
             sicherbar is null ? 1L : string.Equals(klasse, "OBJECT", StringComparison.OrdinalIgnoreCase) && ObjektId(sicherbar) is not null ? 1L : (long?)null);
         _sqlite.CreateFunction("OBJECT_ID", (string? name) => name is null ? null : ObjektId(name));
-        _sqlite.CreateFunction("SCHEMA_ID", (string? name) => Skalar("SELECT seq FROM pragma_database_list WHERE name = $name", name));
+        _sqlite.CreateFunction("SCHEMA_ID", (string? name) => SchemaId(name));
     }
 
     /// <summary>Die Zeilennummer im Katalog des Schemas (ohne Schema: main); NULL, wo Schema oder Objekt fehlen.</summary>
@@ -50,9 +50,12 @@ internal sealed partial class Sitzung
     {
         var teile = name.Split('.').Select(t => t.Trim().TrimStart('[').TrimEnd(']')).ToArray();
         var schema = teile.Length > 1 ? teile[^2] : "main";
-        if (Skalar("SELECT seq FROM pragma_database_list WHERE name = $name", schema) is null) return null;
+        if (SchemaId(schema) is null) return null;
         return Skalar($"SELECT rowid FROM {Bezeichner(schema)}.sqlite_schema WHERE name = $name", teile[^1]);
     }
+
+    /// <summary>Die Nummer des SQLite-Schemas (main, temp, sys, …); NULL, wo es keins gibt.</summary>
+    private long? SchemaId(string? name) => Skalar("SELECT seq FROM pragma_database_list WHERE name = $name", name);
 
     private long? Skalar(string sql, string? name)
     {
