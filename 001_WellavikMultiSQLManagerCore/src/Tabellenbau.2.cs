@@ -357,6 +357,7 @@ public static class Tabellenbau
     private static void PruefeAnhang(string filter, string spalte)
     {
         char? begrenzt = null;
+        var tiefe = 0;
         for (var nr = 0; nr < filter.Length; nr++)
         {
             var zeichen = filter[nr];
@@ -383,6 +384,20 @@ public static class Tabellenbau
                     begrenzt = ']';
                     break;
 
+                case '(':
+                    tiefe++;
+                    break;
+
+                case ')':
+                    if (--tiefe < 0)
+                    {
+                        throw new ArgumentException(
+                            $"Im Filter der Spalte „{spalte}“ sind die Klammern nicht ausgeglichen.",
+                            nameof(filter));
+                    }
+
+                    break;
+
                 case ';':
                     throw new ArgumentException(
                         $"Der Filter der Spalte „{spalte}“ darf keine weitere Anweisung anhängen (;).",
@@ -403,6 +418,13 @@ public static class Tabellenbau
                         $"Der Filter der Spalte „{spalte}“ darf keinen Kommentar enthalten (#).",
                         nameof(filter));
             }
+        }
+
+        if (tiefe != 0)
+        {
+            throw new ArgumentException(
+                $"Im Filter der Spalte „{spalte}“ sind die Klammern nicht ausgeglichen.",
+                nameof(filter));
         }
 
         // An unclosed quote would make everything after the filter in the statement part of the

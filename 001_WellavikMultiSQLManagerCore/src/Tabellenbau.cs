@@ -404,6 +404,7 @@ public static class Tabellenbau
     private static void PruefeAnhang(string filter, string spalte)
     {
         char? zitat = null;
+        var tiefe = 0;
         for (var i = 0; i < filter.Length; i++)
         {
             var c = filter[i];
@@ -416,6 +417,14 @@ public static class Tabellenbau
             {
                 case '\'' or '"' or '`': zitat = c; break;
                 case '[': zitat = ']'; break;
+                case '(': tiefe++; break;
+                case ')':
+                    if (--tiefe < 0)
+                    {
+                        throw new ArgumentException(
+                            "Im Filter der Spalte „" + spalte + "“ sind die Klammern nicht ausgeglichen.", nameof(filter));
+                    }
+                    break;
                 case ';':
                     throw new ArgumentException(
                         "Der Filter der Spalte „" + spalte + "“ darf keine weitere Anweisung anhängen (;).", nameof(filter));
@@ -429,6 +438,11 @@ public static class Tabellenbau
                     throw new ArgumentException(
                         "Der Filter der Spalte „" + spalte + "“ darf keinen Kommentar enthalten (#).", nameof(filter));
             }
+        }
+        if (tiefe != 0)
+        {
+            throw new ArgumentException(
+                "Im Filter der Spalte „" + spalte + "“ sind die Klammern nicht ausgeglichen.", nameof(filter));
         }
         // An unclosed quote or bracket is rejected.
         if (zitat != null)

@@ -42,6 +42,7 @@ public class TabellenbauTests
     [InlineData("= 1; DROP TABLE t")]
     [InlineData("= 1 -- x")]
     [InlineData("LIKE 'a")]
+    [InlineData("< 5)")]
     public void Auswahl_lehnt_Filter_ab_die_mehr_als_vergleichen(string filter) =>
         Assert.Throws<ArgumentException>(() => Tabellenbau.Auswahl(Pg, "t", Spalten,
             new Abfrageentwurf([Spalte("preis", filter: filter)], false, null, false)));
