@@ -135,6 +135,12 @@ public sealed class Verbindungsverwaltung : IAsyncDisposable
             // Das Trennen hat die Sperre schon abgeräumt.
             throw new Verbindungsfehler("Die Verbindung „" + Kuerze(kennung) + "“ wurde getrennt.");
         }
+        if (!_verbindungen.ContainsKey(kennung))
+        {
+            // Das Trennen hat die Sperre weitergereicht; sie geht an den nächsten Wartenden weiter.
+            eintrag.Sperre.Release();
+            throw new Verbindungsfehler("Die Verbindung „" + Kuerze(kennung) + "“ wurde getrennt.");
+        }
         // From here the caller owns the release, through disposing the returned lock.
         return new Verbindungssperre(eintrag.Offen.Verbindung, eintrag.Sperre);
     }
@@ -148,7 +154,7 @@ public sealed class Verbindungsverwaltung : IAsyncDisposable
         // close it once and the others return false. From here on, SperreAsync no longer finds the
         // ID.
         if (!_verbindungen.TryRemove(kennung, out var eintrag)) return false;
-        // Ein paralleler Aufruf wartet noch, er merkt das Schließen an der ObjectDisposedException.
+        // Ein paralleler Aufruf wartet noch, er merkt das Schließen nach der Freigabe an der fehlenden Kennung.
         var frei = await eintrag.Sperre.WaitAsync(TimeSpan.FromSeconds(30)).ConfigureAwait(false);
         // The wait above lasts at most 30 seconds. After that, teardown continues without holding
         // the semaphore, and frei stays false.
@@ -163,8 +169,8 @@ public sealed class Verbindungsverwaltung : IAsyncDisposable
         }
         finally
         {
-            // Ohne erlangte Sperre hält ein hängender Aufruf sie noch, sie wird dann nicht abgeräumt.
-            if (frei) eintrag.Sperre.Dispose();
+            // Die erlangte Sperre wird freigegeben, damit Wartende das Trennen merken; ohne sie gibt der hängende Aufruf sie frei.
+            if (frei) eintrag.Sperre.Release();
         }
         return true;
     }
