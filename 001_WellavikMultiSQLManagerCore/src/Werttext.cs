@@ -24,7 +24,7 @@ public static class Werttext
             bool logisch => logisch ? "1" : "0",
             byte[] binaer => Hex(binaer, maximal),
             // invariant, damit der Text unabhängig von der eingestellten Kultur derselbe Wert bleibt.
-            DateTime zeitpunkt => zeitpunkt.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
+            DateTime zeitpunkt => zeitpunkt.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
             DateTimeOffset versetzt => versetzt.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture),
             DateOnly tag => tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             TimeOnly uhrzeit => uhrzeit.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture),

@@ -16,7 +16,7 @@ internal static class Wertformat
             string s => s,
             bool b => b ? "1" : "0",
             byte[] daten => Hex(daten, maximal),
-            DateTime zeit => zeit.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
+            DateTime zeit => zeit.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
             DateTimeOffset zonenzeit => zonenzeit.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz",
                 CultureInfo.InvariantCulture),
             DateOnly datum => datum.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),

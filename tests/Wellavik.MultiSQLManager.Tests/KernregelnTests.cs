@@ -94,7 +94,7 @@ public class KernregelnTests
         Assert.Null(Werttext.Text(DBNull.Value, 10));
         Assert.Equal("1", Werttext.Text(true, 10));
         Assert.Equal("1.5", Werttext.Text(1.5m, 10));
-        Assert.Equal("2026-01-02 03:04:05.006", Werttext.Text(new DateTime(2026, 1, 2, 3, 4, 5, 6), 100));
+        Assert.Equal("2026-01-02 03:04:05.0060000", Werttext.Text(new DateTime(2026, 1, 2, 3, 4, 5, 6), 100));
         Assert.Equal("0x0102", Werttext.Text(new byte[] { 1, 2, 3 }, 6));
         Assert.Equal("abc", Werttext.Text("abcdef", 3));
         Assert.True(Werttext.IstZahl(typeof(decimal)));
