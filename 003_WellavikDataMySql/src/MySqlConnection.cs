@@ -276,8 +276,14 @@ public sealed class MySqlConnection : DbConnection
         {
             // Unpooled connections say goodbye with COM_QUIT. The connection is then discarded as
             // lost because it cannot be reused.
-            await MyAnmeldung.SendeQuitAsync(anschluss.Leitung).ConfigureAwait(false);
-            GibAb(verloren: true);
+            try
+            {
+                await MyAnmeldung.SendeQuitAsync(anschluss.Leitung).ConfigureAwait(false);
+            }
+            finally
+            {
+                GibAb(verloren: true);
+            }
             return;
         }
 
