@@ -318,8 +318,8 @@ public sealed class PgDataReader : DbDataReader, IDbColumnSchemaGenerator
 		if (IsDBNull(ordinal))
 		{
 			if (typeof(T) == typeof(System.DBNull)) return (T)(object)System.DBNull.Value;
-			// NULL nimmt nur ein Nullable-Typ als default auf.
-			if (default(T) is not null || Nullable.GetUnderlyingType(typeof(T)) is null)
+			// NULL nimmt nur ein NULL-fähiger Typ (Verweistyp oder Nullable) als default auf.
+			if (default(T) is not null)
 				throw new InvalidCastException($"Die Spalte {ordinal} ({_spalten[ordinal].Name}) ist NULL; lesen lässt sie sich als NULL-fähiger Typ oder als object.");
 			return default!;
 		}

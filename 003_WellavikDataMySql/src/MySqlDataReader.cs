@@ -375,7 +375,7 @@ namespace Wellavik.Data.MySql
                 }
                 // For NULL only reference types and Nullable<T> may be read; they get default,
                 // i.e. null.
-                if (default(T) is not null || Nullable.GetUnderlyingType(typeof(T)) is null)
+                if (default(T) is not null)
                 {
                     throw new InvalidCastException(
                         $"Die Spalte {ordinal} ({_spalten[ordinal].Name}) ist NULL; lesen lässt sie sich als NULL-fähiger Typ oder als object.");

@@ -31,6 +31,7 @@ public class AbfrageTests
         Assert.Equal(5UL, leser.GetValue(7));
         Assert.Equal(new byte[] { 1, 2 }, (byte[])leser.GetValue(8));
         Assert.True(leser.IsDBNull(9));
+        Assert.Null(leser.GetFieldValue<string>(9));
         Assert.Equal(new DateTime(2024, 1, 2), leser.GetDateTime(10));
         Assert.False(leser.Read());
     }
