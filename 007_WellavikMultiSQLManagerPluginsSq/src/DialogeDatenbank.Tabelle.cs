@@ -11,7 +11,7 @@ internal static partial class DialogeDatenbank
     /// </summary>
     internal static string TabelleAbfrage(string db, string schema, string name) =>
         "SELECT s.name, t.name, t.create_date, SUM(CASE WHEN ps.index_id IN (0, 1) THEN ps.row_count ELSE 0 END)," +
-        " SUM(ps.in_row_data_page_count + ps.lob_used_page_count + ps.row_overflow_used_page_count), SUM(ps.used_page_count)" +
+        " SUM(CASE WHEN ps.index_id IN (0, 1) THEN ps.in_row_data_page_count + ps.lob_used_page_count + ps.row_overflow_used_page_count ELSE 0 END), SUM(ps.used_page_count)" +
         " FROM " + TsqlText.Klammer(db) + ".sys.tables AS t" +
         " JOIN " + TsqlText.Klammer(db) + ".sys.schemas AS s ON s.schema_id = t.schema_id" +
         " LEFT JOIN " + TsqlText.Klammer(db) + ".sys.dm_db_partition_stats AS ps ON ps.object_id = t.object_id" +
