@@ -314,7 +314,7 @@ internal static class Showplan
         {
             var reihenfolge = sortierung.Elements(Ns + "OrderByColumn")
                 .Select(o => (o.Element(Ns + "ColumnReference") is { } spalte ? Spaltenbezug(spalte) : "?")
-                    + ((string?)o.Attribute("Ascending") == "0" ? " Absteigend" : " Aufsteigend"));
+                    + ((string?)o.Attribute("Ascending") is "0" or "false" ? " Absteigend" : " Aufsteigend"));
             eigen.Add(new Planeigenschaft("Sortierreihenfolge",
                 Planbau.Kuerze(string.Join(", ", reihenfolge))));
         }

@@ -149,6 +149,16 @@ public class RegelnTests
         Assert.Equal(0.25, plan.Kosten);
         var join = Assert.Single(plan.Wurzel.Kinder!);
         Assert.Equal(["Index Seek", "Key Lookup"], join.Kinder!.Select(k => k.Operator));
+        // Der Server schreibt Ascending als xs:boolean, also "false" für eine absteigende Spalte.
+        var sortiert = Assert.Single(Plugin.LiesPlan(Planmenge("""
+            <ShowPlanXML xmlns="http://schemas.microsoft.com/sqlserver/2004/07/showplan"><BatchSequence><Batch><Statements>
+              <StmtSimple StatementText="SELECT * FROM t ORDER BY id DESC" StatementType="SELECT"><QueryPlan>
+                <RelOp NodeId="0" PhysicalOp="Sort" LogicalOp="Sort"><Sort><OrderBy>
+                  <OrderByColumn Ascending="false"><ColumnReference Column="id" /></OrderByColumn>
+                </OrderBy></Sort></RelOp>
+              </QueryPlan></StmtSimple></Statements></Batch></BatchSequence></ShowPlanXML>
+            """), Planart.Geschaetzt));
+        Assert.Contains(new Planeigenschaft("Sortierreihenfolge", "id Absteigend"), Assert.Single(sortiert.Wurzel.Kinder!).Eigenschaften);
 
         var kaputt = Assert.Single(Plugin.LiesPlan(Planmenge("<ShowPlanXML"), Planart.Geschaetzt));
         Assert.NotNull(kaputt.Fehler);
