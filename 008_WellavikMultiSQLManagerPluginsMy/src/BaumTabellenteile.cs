@@ -130,9 +130,9 @@ internal static class BaumTabellenteile
         // Only an explicit "NO" means not nullable; a missing or other value is shown as nullable.
         var nullbar = !string.Equals(Leserhilfen.Text(l, 2, n, 8), "NO", StringComparison.OrdinalIgnoreCase);
         // EXTRA is read raw and kept whole as a property; a column counts as computed when it
-        // mentions GENERATED.
+        // mentions GENERATED other than in an expression default's DEFAULT_GENERATED.
         var extra = Leserhilfen.Roh(l, 3, n, 1024) ?? string.Empty;
-        var berechnet = extra.Contains("GENERATED", StringComparison.OrdinalIgnoreCase);
+        var berechnet = extra.Replace("DEFAULT_GENERATED", string.Empty, StringComparison.OrdinalIgnoreCase).Contains("GENERATED", StringComparison.OrdinalIgnoreCase);
         var primaer = Leserhilfen.Zahl(l, 5, n) == 1;
         var fremd = Leserhilfen.Zahl(l, 6, n) == 1;
 
