@@ -39,7 +39,7 @@ internal static class Tlsaufbau
                     // rejected without reading the rest.
                     if (!Deckel.Passt(anzahl, MaxDateigroesse))
                     {
-                        fehler = new Tlsfehler($"die Datei \"{pfad}\" ist grösser als {MaxDateigroesse / 1024} KB und kein Zertifikat.");
+                        fehler = new Tlsfehler($"die Datei \"{pfad}\" ist grösser als {MaxDateigroesse / 1024} KB und kein Zertifikat.", null);
                         return false;
                     }
                     // The bytes are copied out before the rented array goes back to the pool,
