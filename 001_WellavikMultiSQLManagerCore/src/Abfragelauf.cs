@@ -94,7 +94,7 @@ public static class Abfragelauf
 		IServerPlugin plugin, Sitzungskontext kontext, string text, Planart art, Laufoptionen optionen,
 		[EnumeratorCancellation] CancellationToken ct)
 	{
-		var schwanzstueck = Stopwatch.StartNew();
+		var uhr = Stopwatch.StartNew();
 
 		Planlauf? lauf = null;
 		var planer = plugin as IAusfuehrungsplan;
@@ -118,11 +118,11 @@ public static class Abfragelauf
 			// Without a plan run the call ends at once with one error and no cleanup.
 			yield return new Meldungsereignis(0,
 				new Meldung(grund ?? "Kein Plan.", 0, 16, 1, 0, null, true, null), 1);
-			yield return new LaufBeendet(schwanzstueck.Elapsed, 1, false);
+			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
 		}
 
-		LaufBeendet? schwanzstuek = null;
+		LaufBeendet? zurueckgehaltenesEnde = null;
 		var fehler = new List<Meldungsereignis>();
 		var nummer = 0;
 		try
@@ -134,7 +134,7 @@ public static class Abfragelauf
 				// to its count and its duration can include the cleanup.
 				if (ereignis is LaufBeendet beendet)
 				{
-					schwanzstuek = beendet;
+					zurueckgehaltenesEnde = beendet;
 					break;
 				}
 
@@ -176,9 +176,9 @@ public static class Abfragelauf
 			yield return meldung;
 
 		// Without an end event from the run, cancellation is read from the token.
-		yield return schwanzstuek is not null
-			? schwanzstuek with { Dauer = schwanzstueck.Elapsed, Fehler = schwanzstuek.Fehler + fehler.Count }
-			: new LaufBeendet(schwanzstueck.Elapsed, fehler.Count, ct.IsCancellationRequested);
+		yield return zurueckgehaltenesEnde is not null
+			? zurueckgehaltenesEnde with { Dauer = uhr.Elapsed, Fehler = zurueckgehaltenesEnde.Fehler + fehler.Count }
+			: new LaufBeendet(uhr.Elapsed, fehler.Count, ct.IsCancellationRequested);
 	}
 
 	/// <summary>
@@ -237,7 +237,7 @@ public static class Abfragelauf
 		IServerPlugin plugin, Sitzungskontext kontext, Func<IReadOnlyList<Stapel>> teile,
 		Laufoptionen optionen, [EnumeratorCancellation] CancellationToken ct)
 	{
-		var schwanzstueck = Stopwatch.StartNew();
+		var uhr = Stopwatch.StartNew();
 		var fehlerGesamt = 0L;
 		// The options take precedence; otherwise the plugin's default, and true if the plugin has
 		// none or fails to give it.
@@ -259,7 +259,7 @@ public static class Abfragelauf
 			// A null teilfehler means the plugin returned no batches; MeldungAus then gives a
 			// general text.
 			yield return new Meldungsereignis(0, MeldungAus(teilfehler), 1);
-			yield return new LaufBeendet(schwanzstueck.Elapsed, 1, false);
+			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
 		}
 
@@ -280,12 +280,12 @@ public static class Abfragelauf
 
 		if (unausfuehrbar > 0)
 		{
-			yield return new LaufBeendet(schwanzstueck.Elapsed, unausfuehrbar, false);
+			yield return new LaufBeendet(uhr.Elapsed, unausfuehrbar, false);
 			yield break;
 		}
 
 		// The cap applies separately to errors and notes.
-		var weiche = new Meldungspuffer(optionen.MaxMeldungen);
+		var puffer = new Meldungspuffer(optionen.MaxMeldungen);
 
 		IDisposable? abo = null;
 		Exception? abofehler = null;
@@ -293,7 +293,7 @@ public static class Abfragelauf
 		{
 			// The subscription can deliver messages from another thread, which is why the buffer
 			// locks.
-			abo = plugin.MeldungenAbonnieren(kontext.Verbindung, weiche.Hinzu);
+			abo = plugin.MeldungenAbonnieren(kontext.Verbindung, puffer.Hinzu);
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException)
 		{
@@ -303,40 +303,40 @@ public static class Abfragelauf
 		if (abofehler is not null)
 		{
 			yield return new Meldungsereignis(0, MeldungAus(abofehler), 1);
-			yield return new LaufBeendet(schwanzstueck.Elapsed, 1, false);
+			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
 		}
 
-		var vorherlaufend = false;
+		var abgebrochen = false;
 		try
 		{
-			for (var i = 0; i < stapel.Count && !vorherlaufend; i++)
+			for (var i = 0; i < stapel.Count && !abgebrochen; i++)
 			{
 				var z = stapel[i];
 				var nummer = i + 1;
 				if (ct.IsCancellationRequested)
 				{
-					vorherlaufend = true;
+					abgebrochen = true;
 					break;
 				}
 
 				yield return new StapelBegonnen(nummer, z.Startzeile);
 
 				var dauer = Stopwatch.StartNew();
-				var zeilen = 0L;
+				var fehlerImStapel = 0L;
 				var verbindungWeg = false;
-				for (var ordinal = 0; ordinal < z.Wiederholungen; ordinal++)
+				for (var wiederholung = 0; wiederholung < z.Wiederholungen; wiederholung++)
 				{
 					if (ct.IsCancellationRequested)
 					{
-						vorherlaufend = true;
+						abgebrochen = true;
 						break;
 					}
 
 					// The repetition loop below stops as soon as this count grows, so a repetition
 					// that raised any error, even one only counted as discarded, ends the batch.
-					var fehlerVorher = zeilen;
-					List<(int Nummer, string Sqlstate, string Text)>? auffaellige = null;
+					var fehlerVorher = fehlerImStapel;
+					List<(int Nummer, string Sqlstate, string Text)>? gemerkteFehler = null;
 					Exception? ausnahme = null;
 					var ausfuehrung = new Ausfuehrung(kontext.Verbindung, z.Text, optionen.Zeitlimit, ct);
 					try
@@ -349,8 +349,8 @@ public static class Abfragelauf
 							// Errors the buffer dropped over its cap are added to the batch's
 							// error count, so a batch whose every error was discarded still counts
 							// as failed.
-							var geholt = weiche.Nimm(out var verworfen);
-							zeilen += verworfen;
+							var geholt = puffer.Nimm(out var verworfen);
+							fehlerImStapel += verworfen;
 							if (geholt is not null)
 							{
 								foreach (var meldung in geholt)
@@ -358,12 +358,12 @@ public static class Abfragelauf
 									// Die Fehlerzahl umfasst auch, was verworfen wurde.
 									if (meldung.IstFehler)
 									{
-										zeilen++;
+										fehlerImStapel++;
 										// At most 1000 errors are remembered for the duplicate
 										// check; later ones are still reported but cannot match a
 										// thrown exception.
-										if (auffaellige is null || auffaellige.Count < MaximaleMerkeFehler)
-											(auffaellige ??= []).Add((meldung.Nummer, meldung.Sqlstate, meldung.Text));
+										if (gemerkteFehler is null || gemerkteFehler.Count < MaximaleMerkeFehler)
+											(gemerkteFehler ??= []).Add((meldung.Nummer, meldung.Sqlstate, meldung.Text));
 									}
 
 									yield return new Meldungsereignis(nummer, meldung,
@@ -404,20 +404,20 @@ public static class Abfragelauf
 						// batch.
 						if (ausnahme is not null && ct.IsCancellationRequested)
 						{
-							vorherlaufend = true;
+							abgebrochen = true;
 						}
 						else if (ausnahme is not null)
 						{
 							// Servers often send an error as a message and then throw it as well;
 							// only the first of the two is reported and counted.
-							if (!SchonGemeldet(plugin, ausnahme, auffaellige))
+							if (!SchonGemeldet(plugin, ausnahme, gemerkteFehler))
 							{
-								zeilen++;
-								var opfer = AusnahmemeldungSicher(plugin, z, ausnahme);
-								yield return opfer is null
+								fehlerImStapel++;
+								var aufbereitet = AusnahmemeldungSicher(plugin, z, ausnahme);
+								yield return aufbereitet is null
 									? new Meldungsereignis(nummer, MeldungAus(ausnahme), z.Startzeile)
 									// Eine vom Plugin aufbereitete Meldung wird wie eine Meldung vom Server zugeordnet.
-									: new Meldungsereignis(nummer, opfer, ZeileImSkript(plugin, z, opfer));
+									: new Meldungsereignis(nummer, aufbereitet, ZeileImSkript(plugin, z, aufbereitet));
 							}
 
 							// A closed connection ends the whole run, even when errors are set to
@@ -431,8 +431,8 @@ public static class Abfragelauf
 					}
 
 					// Meldungen, die erst beim Schliessen eintreffen.
-					var nachgereicht = weiche.Nimm(out var spaeter);
-					zeilen += spaeter;
+					var nachgereicht = puffer.Nimm(out var spaeter);
+					fehlerImStapel += spaeter;
 					if (nachgereicht is not null)
 					{
 						foreach (var meldung in nachgereicht)
@@ -443,21 +443,21 @@ public static class Abfragelauf
 							    SchonGemeldet(plugin, ausnahme, [(meldung.Nummer, meldung.Sqlstate, meldung.Text)]))
 								continue;
 							if (meldung.IstFehler)
-								zeilen++;
+								fehlerImStapel++;
 							yield return new Meldungsereignis(nummer, meldung, ZeileImSkript(plugin, z, meldung));
 						}
 					}
 
 					// Any error in this repetition ends the remaining repetitions of the batch.
-					if (ausnahme is not null || zeilen > fehlerVorher)
+					if (ausnahme is not null || fehlerImStapel > fehlerVorher)
 						break;
 				}
 
-				fehlerGesamt += zeilen;
-				yield return new StapelBeendet(nummer, dauer.Elapsed, zeilen > 0L);
+				fehlerGesamt += fehlerImStapel;
+				yield return new StapelBeendet(nummer, dauer.Elapsed, fehlerImStapel > 0L);
 				// The run goes on after a failed batch only when continuing on error is enabled
 				// and the connection is still open.
-				if (verbindungWeg || zeilen > 0L && !weiterBeiFehler)
+				if (verbindungWeg || fehlerImStapel > 0L && !weiterBeiFehler)
 					break;
 			}
 		}
@@ -479,7 +479,7 @@ public static class Abfragelauf
 
 		// The error total is a long across all batches and is capped at int.MaxValue for the
 		// event.
-		yield return new LaufBeendet(schwanzstueck.Elapsed, (int)Math.Min(fehlerGesamt, int.MaxValue), vorherlaufend);
+		yield return new LaufBeendet(uhr.Elapsed, (int)Math.Min(fehlerGesamt, int.MaxValue), abgebrochen);
 	}
 
 	/// <summary>
@@ -490,7 +490,7 @@ public static class Abfragelauf
 	{
 		try
 		{
-			return plugin is not IFehlerverhalten fahrt || fahrt.BeiFehlerWeiter;
+			return plugin is not IFehlerverhalten verhalten || verhalten.BeiFehlerWeiter;
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException)
 		{
@@ -565,13 +565,13 @@ public static class Abfragelauf
 	/// </summary>
 	private static Meldung? AusnahmemeldungSicher(IServerPlugin plugin, Stapel stapel, Exception ex)
 	{
-		if (plugin is not IAusnahmemeldung umzeichner)
+		if (plugin is not IAusnahmemeldung aufbereiter)
 			return null;
 		try
 		{
-			var opfer = umzeichner.MeldungAus(stapel, ex);
+			var aufbereitet = aufbereiter.MeldungAus(stapel, ex);
 			// Whatever the plugin returns for an exception is marked as an error.
-			return opfer is null || opfer.IstFehler ? opfer : opfer with { IstFehler = true };
+			return aufbereitet is null || aufbereitet.IstFehler ? aufbereitet : aufbereitet with { IstFehler = true };
 		}
 		catch (Exception ex2) when (ex2 is not OutOfMemoryException)
 		{
