@@ -85,7 +85,7 @@ public static class Abfragelauf
 		return PlanlaufAsync(plugin, kontext, text, art, optionen with
 		{
 			// Der Plan kommt als Text zurueck – wer dort die Grenze kappt, macht ihn nutzlos.
-			MaxZeichenJeWert = Math.Max(optionen.MaxZeichenJeWert, 8_000_000),
+			MaxZeichenJeWert = Math.Max(optionen.MaxZeichenJeWert, Planbau.MaxRohtext),
 		}, ct);
 	}
 
@@ -116,7 +116,7 @@ public static class Abfragelauf
 		if (lauf is null || planer is null)
 		{
 			// Without a plan run the call ends at once with one error and no cleanup.
-			yield return new Meldungsereignis(0,
+			yield return new Meldungsereignis(NummerStapeltrenner,
 				new Meldung(grund ?? "Kein Plan.", 0, 16, 1, 0, null, true, null), 1);
 			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
@@ -258,7 +258,7 @@ public static class Abfragelauf
 		{
 			// A null teilfehler means the plugin returned no batches; MeldungAus then gives a
 			// general text.
-			yield return new Meldungsereignis(0, MeldungAus(teilfehler), 1);
+			yield return new Meldungsereignis(NummerStapeltrenner, MeldungAus(teilfehler), 1);
 			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
 		}
@@ -302,7 +302,7 @@ public static class Abfragelauf
 
 		if (abofehler is not null)
 		{
-			yield return new Meldungsereignis(0, MeldungAus(abofehler), 1);
+			yield return new Meldungsereignis(NummerStapeltrenner, MeldungAus(abofehler), 1);
 			yield return new LaufBeendet(uhr.Elapsed, 1, false);
 			yield break;
 		}
