@@ -198,7 +198,7 @@ public static class Abfragelauf
 			// message.
 			return
 			[
-				new Ausfuehrungsplan(string.Empty, (double?)null, null, "text", string.Empty, ex.Message),
+				new Ausfuehrungsplan(string.Empty, null, null, "text", string.Empty, ex.Message),
 			];
 		}
 	}
