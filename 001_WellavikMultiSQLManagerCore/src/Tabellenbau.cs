@@ -188,16 +188,16 @@ public static class Tabellenbau
         {
             var roh = entwurf.Spalten[i] ?? throw new ArgumentException(
                 "Der Entwurf enthält eine leere Spalte.", nameof(entwurf));
-            var (tabelle, name) = spalte(roh.Spalte);
+            var (tabellenspalte, ausdruck) = spalte(roh.Spalte);
             // When grouping, a column without an aggregate becomes a GROUP BY column. Aggregat
             // leaves GruppierenNach unchanged.
             var art = entwurf.Gruppieren && roh.Gruppierung == Gruppierung.Keine
                 ? Gruppierung.GruppierenNach : roh.Gruppierung;
-            var text = entwurf.Gruppieren ? Aggregat(art, name) : name;
+            var text = entwurf.Gruppieren ? Aggregat(art, ausdruck) : ausdruck;
             var fasst = entwurf.Gruppieren && art != Gruppierung.GruppierenNach;
             if (entwurf.Gruppieren && art == Gruppierung.GruppierenNach)
             {
-                gruppe.Add(name);
+                gruppe.Add(ausdruck);
             }
             if (roh.Ausgabe)
             {
@@ -205,12 +205,12 @@ public static class Tabellenbau
                 // aggregate and the column, e.g. "Summe von Preis". Plain columns get no AS.
                 var als = !string.IsNullOrWhiteSpace(roh.Alias)
                     ? roh.Alias.Trim()
-                    : fasst ? Aggregatname(art) + " von " + tabelle.Name : null;
+                    : fasst ? Aggregatname(art) + " von " + tabellenspalte.Name : null;
                 ausgabe.Add(als == null ? text : text + " AS " + d.Bezeichner(als));
             }
             if (!string.IsNullOrWhiteSpace(roh.Filter))
             {
-                (fasst ? nachDerGruppe : wo).Add("(" + Bedingung(d, tabelle, text, roh.Filter) + ")");
+                (fasst ? nachDerGruppe : wo).Add("(" + Bedingung(d, tabellenspalte, text, roh.Filter) + ")");
             }
             if (roh.Sortierung != Sortierung.Keine)
             {
