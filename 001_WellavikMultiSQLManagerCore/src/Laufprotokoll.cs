@@ -43,26 +43,26 @@ public static class Planbau
         if (teilbaum is { } gesamt && double.IsFinite(gesamt))
         {
             // Eigene Kosten gibt es nur, wenn Teilbaum und alle Kinder Kosten haben.
-            double kindzeit = 0;
+            double kinderkosten = 0;
             foreach (var kind in kinder)
             {
-                if (kind.Teilbaumkosten is not { } kindzahl || !double.IsFinite(kindzahl))
+                if (kind.Teilbaumkosten is not { } kindkosten || !double.IsFinite(kindkosten))
                 {
                     // NaN marks a child without a finite cost. If even one child lacks a cost, the
                     // own cost stays null and is not a partial sum.
-                    kindzeit = double.NaN;
+                    kinderkosten = double.NaN;
                     break;
                 }
 
-                kindzeit += kindzahl;
+                kinderkosten += kindkosten;
             }
 
-            if (!double.IsNaN(kindzeit))
+            if (!double.IsNaN(kinderkosten))
             {
                 // This is clamped at zero. For example, subtree 10 with children 4 and 7 gives 0,
                 // not -1. Children 3 and 2 give 5. With no children the own cost equals the
                 // subtree cost.
-                eigen = Math.Max(0, gesamt - kindzeit);
+                eigen = Math.Max(0, gesamt - kinderkosten);
             }
         }
 
@@ -92,8 +92,8 @@ public static class Planbau
             }
             else if (zeichen == '/' && a + 1 < schranke && anweisung[a + 1] == '*')
             {
-                int kommtende = anweisung.IndexOf("*/", a + 2, StringComparison.Ordinal);
-                a = kommtende < 0 ? schranke : kommtende + 2;
+                int kommentarende = anweisung.IndexOf("*/", a + 2, StringComparison.Ordinal);
+                a = kommentarende < 0 ? schranke : kommentarende + 2;
             }
             else
             {
