@@ -232,10 +232,9 @@ public static partial class Sqlvorschlaege
             return liste;
         }
 
-        var vorWort = WortDavor();
         // Only the last 40 characters before the prefix are searched for the preceding keyword.
         var vor = text[Math.Max(0, anfang - 40)..anfang];
-        var aufruf = vorWort.Match(vor);
+        var aufruf = WortDavor().Match(vor);
         if (aufruf.Success && Aufrufwoerter.Contains(aufruf.Groups[1].Value))
         {
             foreach (var routine in katalog.Routinen)
