@@ -234,8 +234,8 @@ public static partial class Sqlvorschlaege
 
         // Only the last 40 characters before the prefix are searched for the preceding keyword.
         var vor = text[Math.Max(0, anfang - 40)..anfang];
-        var aufruf = WortDavor().Match(vor);
-        if (aufruf.Success && Aufrufwoerter.Contains(aufruf.Groups[1].Value))
+        var wortDavor = WortDavor().Match(vor);
+        if (wortDavor.Success && Aufrufwoerter.Contains(wortDavor.Groups[1].Value))
         {
             foreach (var routine in katalog.Routinen)
             {
@@ -243,7 +243,7 @@ public static partial class Sqlvorschlaege
             }
             return liste;
         }
-        if (aufruf.Success && Tabellenwoerter.Contains(aufruf.Groups[1].Value))
+        if (wortDavor.Success && Tabellenwoerter.Contains(wortDavor.Groups[1].Value))
         {
             foreach (var tabelle in objekte)
             {
@@ -343,11 +343,11 @@ public static partial class Sqlvorschlaege
         // Without an open parenthesis, the EXEC/EXECUTE/CALL form is tried, and the commas typed
         // after the routine name give the parameter index. The pattern needs whitespace after the
         // name, so a cursor still on the name yields null.
-        var anweisung = Aufruf().Match(text[anfang..index]);
-        if (anweisung.Success && FindeRoutine(anweisung.Groups[1].Value, katalog.Routinen) is { } angewiesen)
+        var aufruf = Aufruf().Match(text[anfang..index]);
+        if (aufruf.Success && FindeRoutine(aufruf.Groups[1].Value, katalog.Routinen) is { } aufgerufen)
         {
-            return new Sqlsignatur(angewiesen.Name, angewiesen.Parameter,
-                anweisung.Groups[2].Value.Count(c => c == ','), angewiesen.Rueckgabe);
+            return new Sqlsignatur(aufgerufen.Name, aufgerufen.Parameter,
+                aufruf.Groups[2].Value.Count(c => c == ','), aufgerufen.Rueckgabe);
         }
 
         return null;
