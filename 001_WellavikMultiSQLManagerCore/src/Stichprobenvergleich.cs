@@ -40,12 +40,12 @@ public sealed class Stichprobenvergleich
 			return ergebnis;
 		}
 
-		Stichprobe? gestern;
+		Stichprobe? vorige;
 		foreach (var s in sitzungen.Values)
 		{
-			alt.TryGetValue(s.Sitzung, out gestern);
+			alt.TryGetValue(s.Sitzung, out vorige);
 
-			if (gestern is null)
+			if (vorige is null)
 			{
 				ergebnis.Add(Ereignis("anmeldung", s, jetzt));
 
@@ -63,28 +63,28 @@ public sealed class Stichprobenvergleich
 			{
 				// Begin times within Toleranz count as the same query. For example, 10:00:00.0 and
 				// 10:00:01.2 are the same query; 10:00:00.0 and 10:00:01.6 are not.
-				if (!gestern.Aktiv || !Gleich(gestern.Beginn, s.Beginn))
+				if (!vorige.Aktiv || !Gleich(vorige.Beginn, s.Beginn))
 				{
 					// Bevor eine neue Abfrage beginnt, wird die vorige beendet.
-					if (gestern.Aktiv)
+					if (vorige.Aktiv)
 					{
-						ergebnis.Add(Beendet(gestern, gestern, null, jetzt));
+						ergebnis.Add(Beendet(vorige, vorige, null, jetzt));
 					}
 
 					ergebnis.Add(Ereignis("abfrage_begonnen", s, s.Beginn ?? jetzt));
 				}
 			}
-			else if (gestern.Aktiv)
+			else if (vorige.Aktiv)
 			{
-				if (s.Beginn is null || Gleich(gestern.Beginn, s.Beginn))
+				if (s.Beginn is null || Gleich(vorige.Beginn, s.Beginn))
 				{
 					// The finished query keeps its old begin but takes the newer text when one was
 					// sampled.
-					ergebnis.Add(Beendet(gestern with { Text = s.Text ?? gestern.Text }, gestern, s.Ende, jetzt));
+					ergebnis.Add(Beendet(vorige with { Text = s.Text ?? vorige.Text }, vorige, s.Ende, jetzt));
 				}
 				else
 				{
-					ergebnis.Add(Beendet(gestern, gestern, null, jetzt));
+					ergebnis.Add(Beendet(vorige, vorige, null, jetzt));
 
 					if (s.Text is not null)
 					{
@@ -94,7 +94,7 @@ public sealed class Stichprobenvergleich
 					}
 				}
 			}
-			else if (s.Beginn is not null && s.Text is not null && !Gleich(gestern.Beginn, s.Beginn))
+			else if (s.Beginn is not null && s.Text is not null && !Gleich(vorige.Beginn, s.Beginn))
 			{
 				// Eine kurz laufende Abfrage zwischen zwei Stichproben.
 				ergebnis.Add(Ereignis("abfrage_begonnen", s, s.Beginn.Value));
@@ -103,7 +103,7 @@ public sealed class Stichprobenvergleich
 
 			// A wait is reported once per query, and again only after the wait had cleared or the
 			// query changed.
-			if (s.Aktiv && s.Warten is not null && (gestern is null || gestern.Warten is null || !Gleich(gestern.Beginn, s.Beginn)))
+			if (s.Aktiv && s.Warten is not null && (vorige is null || vorige.Warten is null || !Gleich(vorige.Beginn, s.Beginn)))
 			{
 				ergebnis.Add(Ereignis("warten", s, jetzt, ergebnis: s.Warten));
 			}
