@@ -32,7 +32,7 @@ public static class Werttext
             Guid kennung => kennung.ToString("D").ToUpperInvariant(),
             double reell => reell.ToString("R", CultureInfo.InvariantCulture),
             float klein => klein.ToString("R", CultureInfo.InvariantCulture),
-            IFormattable rahmt => rahmt.ToString(null, CultureInfo.InvariantCulture),
+            IFormattable formatierbar => formatierbar.ToString(null, CultureInfo.InvariantCulture),
             _ => wert.ToString(),
         };
         // Truncation happens after conversion, and null stays null. Example: maximal 5 turns
