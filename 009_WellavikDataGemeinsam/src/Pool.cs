@@ -312,17 +312,17 @@ internal abstract class Pool<TLeitung> where TLeitung : class, IPoolleitung
         var stand = Volatile.Read(in _stand);
         if (leitung.Poolstand == stand)
             return;
-        var guteLeute = new List<TLeitung>();
+        var gleicherStand = new List<TLeitung>();
         while (_frei.TryPop(out var alt))
         {
             if (alt.Poolstand == stand)
-                guteLeute.Add(alt);
+                gleicherStand.Add(alt);
             else
                 Entsorge(alt);
         }
         // Iterating the list in order reverses the kept connections on the stack. The order of
         // good connections is not kept here.
-        foreach (var gut in guteLeute) _frei.Push(gut);
+        foreach (var gut in gleicherStand) _frei.Push(gut);
     }
 
     /// <summary>Leitung unter dem aktuellen Poolstand anmelden und zählen.</summary>
