@@ -109,13 +109,13 @@ internal class Program
                 // The same stream serves as input and output. 16 * 1024 * 1024 = 16,777,216 bytes
                 // is the longest accepted request line.
                 await Dienstschleife.LaufeAsync(dienst, ns, ns,
-                    16 * 1024 * 1024, ende.Token).ConfigureAwait(false);
+                    Zeilenleser.Standardlaenge, ende.Token).ConfigureAwait(false);
             }
             else
             {
                 // Stdio-Modus (Test-Harness, manueller Aufruf).
                 await using Stream ein = Console.OpenStandardInput();
-                await Dienstschleife.LaufeAsync(dienst, ein, stdout, 16 * 1024 * 1024, ende.Token)
+                await Dienstschleife.LaufeAsync(dienst, ein, stdout, Zeilenleser.Standardlaenge, ende.Token)
                     .ConfigureAwait(false);
             }
         }
