@@ -1,40 +1,40 @@
 namespace Wellavik.MultiSQLManager.Core;
 
 /// <summary>
-/// Ein Feld des modalen Eingabedialogs (§4.4.2). Gearbeitet wird mit der Kopie; die Originalfelder
-/// bleiben unberührt (§4.4.3).
+/// Ein Feld des modalen Eingabedialogs. Gearbeitet wird mit der Kopie; die Originalfelder
+/// bleiben unberührt.
 /// </summary>
 /// <remarks>
-/// Der Wert ist textförmig, weil jeder Code-Baustein des Dialogs (§4.0) außerhalb des ersetzten
-/// Bereichs steht und textförmig bleibt (§4.4.3b); die Ersetzung schreibt ihn unverändert ein.
+/// Der Wert ist textförmig, weil jeder Code-Baustein des Dialogs außerhalb des ersetzten
+/// Bereichs steht und textförmig bleibt; die Ersetzung schreibt ihn unverändert ein.
 /// <br/>
 /// <see cref="Rasterspalten"/> und <see cref="Rasterzeilen"/> sind die Spalten- und Zeilendaten
-/// einer Rasterereignis-Variable (§4.2 Nr. 6): Zeilen aus Spaltenwerten, nicht abfragbar wie eine
-/// Tabelle (§3.6). Ihr derzeitiger Wert kommt als textförmige Serialisierung in
+/// einer Rasterereignis-Variable: Zeilen aus Spaltenwerten, nicht abfragbar wie eine
+/// Tabelle. Ihr derzeitiger Wert kommt als textförmige Serialisierung in
 /// <see cref="Wert"/>. Die Kopie eines Dialogfelds behält sie; nur die Werte sind bearbeitbar.
 /// </remarks>
 /// <param name="Kennung">Eindeutig innerhalb des Dialogs.</param>
-/// <param name="Beschriftung">Der Ersetzungsgegenstand aus der jeweiligen Suchkette (§4.4.3a).</param>
-/// <param name="Art">Bedienelement und Prüfweise — erkannt aus dem Parametertyp (§4.2).</param>
+/// <param name="Beschriftung">Der Ersetzungsgegenstand aus der jeweiligen Suchkette.</param>
+/// <param name="Art">Bedienelement und Prüfweise — erkannt aus dem Parametertyp.</param>
 /// <param name="Wert">Bearbeitbare, textförmige Kopie ab Dialogbeginn.</param>
 /// <param name="Ursprung">
 /// Der gegenwärtige Feldwert zur Änderungserkennung — beim ersten Öffnen derselbe Wert wie
-/// <see cref="Wert"/> (§4.4.2).
+/// <see cref="Wert"/>.
 /// </param>
-/// <param name="Auswahl">Auswahlfeld: Liste nach Mengentyp-Grund, beschränkt nach Ausgabeart (§4.4.3c).</param>
-/// <param name="Minimum">Nummernfeld: untere Schranke (§4.2).</param>
-/// <param name="Maximum">Nummernfeld: obere Schranke (§4.2).</param>
-/// <param name="Pflicht">Das Pflichtfeldsymbol; leere Pflichtfelder sind erkennbar (§4.4.2c).</param>
+/// <param name="Auswahl">Auswahlfeld: Liste nach Mengentyp-Grund, beschränkt nach Ausgabeart.</param>
+/// <param name="Minimum">Nummernfeld: untere Schranke.</param>
+/// <param name="Maximum">Nummernfeld: obere Schranke.</param>
+/// <param name="Pflicht">Das Pflichtfeldsymbol; leere Pflichtfelder sind erkennbar.</param>
 /// <param name="Gesperrt">
-/// Wird die Variable nur teilweise genutzt, liegen die nicht genutzten Felder gesperrt vor (§4.2).
+/// Wird die Variable nur teilweise genutzt, liegen die nicht genutzten Felder gesperrt vor.
 /// </param>
 /// <param name="Grund">
-/// Schriftliche Begründung der Sperre; sie wird geführt, angezeigt wird sie zunächst nicht
-/// (§4.2, §0.4 ebenda). <see langword="null"/>, solange nichts gesperrt ist.
+/// Schriftliche Begründung der Sperre; sie wird geführt, angezeigt wird sie zunächst nicht.
+/// <see langword="null"/>, solange nichts gesperrt ist.
 /// </param>
 /// <param name="Rasterspalten">
 /// Nur Rasterereignis-Felder (<see cref="Feldart.Raster"/>): die Spaltennamen, in der Reihenfolge
-/// ihrer Verwendung; <c>null</c> unter jeder anderen Art (§4.2).
+/// ihrer Verwendung; <c>null</c> unter jeder anderen Art.
 /// </param>
 /// <param name="Rasterzeilen">
 /// Dieselbe Spaltenanzahl in jeder Zeile — Spalten aus Variablen mehrerer Blätter. Eine Zeile kann
@@ -49,7 +49,7 @@ public sealed record Dialogfeld(
     IReadOnlyList<string>? Rasterspalten = null,
     IReadOnlyList<IReadOnlyList<string>>? Rasterzeilen = null)
 {
-    /// <summary>Ob der Wert vom Ursprungswert abweicht (§4.4.2, §0.4 Wirkung 1).</summary>
+    /// <summary>Ob der Wert vom Ursprungswert abweicht.</summary>
     public bool Geaendert => !string.Equals(Wert, Ursprung, StringComparison.Ordinal);
 
     /// <summary>
@@ -60,7 +60,7 @@ public sealed record Dialogfeld(
     private bool PrintMembers(System.Text.StringBuilder builder)
     {
         // Der Wert eines Kennworts gehört nicht in das Protokoll: der Bildschirm zeigt ihn nie, und die
-        // Ausgabe darf ihn nicht preisgeben (§0.16 Wirkung 20).
+        // Ausgabe darf ihn nicht preisgeben.
         var kennwort = Art == Feldart.Kennwort;
         builder.Append("Kennung = ").Append(Kennung)
             .Append(", Beschriftung = ").Append(Beschriftung)
@@ -78,7 +78,7 @@ public sealed record Dialogfeld(
     /// Serialisiert Spaltenwerte zur Raster-Dialogvariable: je Zeile die durch Tabulatoren getrennten
     /// Feldwerte, die Zeilen durch Zeilenvorschübe getrennt. Leere Zellen bleiben ein leeres Feld —
     /// <c>null</c>- und <c>""</c>-Werte dürfen nicht zusammenfallen: eine Menge
-    /// „Bestellungen mit gefüllter Bemerkung" unterscheidet beide Werte (§4.2 Nr. 6).
+    /// „Bestellungen mit gefüllter Bemerkung" unterscheidet beide Werte.
     /// </summary>
     public static string RasterText(IReadOnlyList<IReadOnlyList<string?>> zeilen)
     {
@@ -96,7 +96,7 @@ public sealed record Dialogfeld(
                 if (s > 0)
                     builder.Append('\t');
                 var zelle = zeile[s];
-                // null und "" dürfen nicht zusammenfallen (§4.2 Nr. 6).
+                // null und "" dürfen nicht zusammenfallen.
                 if (zelle is null)
                 {
                     // The null marker is not escaped. Any real backslash in a cell is doubled, so
@@ -165,7 +165,7 @@ public sealed record Dialogfeld(
             // The pre-increment consumes the character after the backslash, so the loop resumes
             // behind the whole escape pair.
             if (++i >= roh.Length)
-                break; // ein zurückbleibendes "\" ohne Fortsetzung entfällt (D92)
+                break; // ein zurückbleibendes "\" ohne Fortsetzung entfällt
             var nächstes = roh[i];
             switch (nächstes)
             { 
@@ -181,7 +181,7 @@ public sealed record Dialogfeld(
         return builder.ToString();
     }
 
-    /// <summary>Kopie mit neuen Rasterzeilen (serialisiert); <see cref="Wert"/> folgt mit (§4.4.3a).</summary>
+    /// <summary>Kopie mit neuen Rasterzeilen (serialisiert); <see cref="Wert"/> folgt mit.</summary>
     public Dialogfeld MitRasterzeilen(IReadOnlyList<IReadOnlyList<string?>> zeilen)
     {
         ArgumentNullException.ThrowIfNull(zeilen);
