@@ -214,31 +214,31 @@ internal static partial class Ed25519
         {
             // Each limb of b is multiplied by 19 ahead of time, because 2^255 ≡ 19 (mod p).
             // Product terms that reach past limb 4 wrap around with a factor of 19.
-            var b19 = b._1 * 19;
-            var b4_19 = b._2 * 19;
+            var b1_19 = b._1 * 19;
+            var b2_19 = b._2 * 19;
             var b3_19 = b._3 * 19;
-            var b2_19 = b._4 * 19;
+            var b4_19 = b._4 * 19;
 
             var r0 = (System.UInt128)a._0 * b._0
-                   + (System.UInt128)a._1 * b2_19
+                   + (System.UInt128)a._1 * b4_19
                    + (System.UInt128)a._2 * b3_19
-                   + (System.UInt128)a._3 * b4_19
-                   + (System.UInt128)a._4 * b19;
+                   + (System.UInt128)a._3 * b2_19
+                   + (System.UInt128)a._4 * b1_19;
             var r1 = (System.UInt128)a._0 * b._1
                    + (System.UInt128)a._1 * b._0
-                   + (System.UInt128)a._2 * b2_19
+                   + (System.UInt128)a._2 * b4_19
                    + (System.UInt128)a._3 * b3_19
-                   + (System.UInt128)a._4 * b4_19;
+                   + (System.UInt128)a._4 * b2_19;
             var r2 = (System.UInt128)a._0 * b._2
                    + (System.UInt128)a._1 * b._1
                    + (System.UInt128)a._2 * b._0
-                   + (System.UInt128)a._3 * b2_19
+                   + (System.UInt128)a._3 * b4_19
                    + (System.UInt128)a._4 * b3_19;
             var r3 = (System.UInt128)a._0 * b._3
                    + (System.UInt128)a._1 * b._2
                    + (System.UInt128)a._2 * b._1
                    + (System.UInt128)a._3 * b._0
-                   + (System.UInt128)a._4 * b2_19;
+                   + (System.UInt128)a._4 * b4_19;
             var r4 = (System.UInt128)a._0 * b._4
                    + (System.UInt128)a._1 * b._3
                    + (System.UInt128)a._2 * b._2
