@@ -163,17 +163,17 @@ internal static partial class Ed25519
     {
         // −121665 is formed as 0 − 121665, because field elements hold no sign.
         var negD = Fe.Minus(Fe.Null, Fe.Klein(121665));
-        var zweiNenner = Fe.Invers(Fe.Klein(121666));
-        var drei = Fe.Mal(negD, zweiNenner);
-        return Fe.Plus(drei, drei);
+        var nennerInvers = Fe.Invers(Fe.Klein(121666));
+        var d = Fe.Mal(negD, nennerInvers);
+        return Fe.Plus(d, d);
     }
 
     private static Punkt BildeBasis()
     {
         // Der Basispunkt nach RFC 8032 Abschnitt 5.1: y = 4/5, x fest vorgegeben.
-        var viertelVonFuenf = Fe.Mal(Fe.Klein(4), Fe.Invers(Fe.Klein(5)));
+        var vierFuenftel = Fe.Mal(Fe.Klein(4), Fe.Invers(Fe.Klein(5)));
         var x = Fe.Lies(Convert.FromHexString("1AD5258F602D56C9B2A7259560C72C695CDCD6FD31E2A4C0FE536ECDD3366921"));
-        return new Punkt(x, viertelVonFuenf, Fe.Eins, Fe.Mal(x, viertelVonFuenf));
+        return new Punkt(x, vierFuenftel, Fe.Eins, Fe.Mal(x, vierFuenftel));
     }
 
     /// <summary>Ein Punkt der Kurve in erweiterten Koordinaten.</summary>
