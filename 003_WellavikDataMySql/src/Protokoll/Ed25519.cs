@@ -78,8 +78,8 @@ internal static partial class Ed25519
     private static void Klemme(ReadOnlySpan<byte> h, Span<byte> s)
     {
         h[..32].CopyTo(s);
-        // Clears the low 3 bits so the scalar is a multiple of 8. Line 306 clears bit 255 and line
-        // 307 sets bit 254, which gives every scalar the same highest bit.
+        // Clears the low 3 bits so the scalar is a multiple of 8. s[31] &= 127 clears bit 255 and
+        // s[31] |= 64 sets bit 254, which gives every scalar the same highest bit.
         s[0] &= 248;
         s[31] &= 127;
         s[31] |= 64;
