@@ -66,12 +66,12 @@ internal static class PgErweitert
     /// Schreibt je Anweisung Parse (nur ohne vorbereiteten Satz), Bind, Describe und Execute, zum Schluss Sync.
     /// Liefert die erwarteten Antwortkennungen und die Anweisung, zu der jede gehört (−1 für Sync).
     /// </summary>
-    public static (byte[] Geraete, int[] Geraeteteil) BaueAusfuehrung(PgSchreiber s, PgAuftrag auftrag, ReadOnlySpan<byte> werte, (int Anfang, int Laenge)[] stellen)
+    public static (byte[] Schritte, int[] SchrittAnweisung) BaueAusfuehrung(PgSchreiber s, PgAuftrag auftrag, ReadOnlySpan<byte> werte, (int Anfang, int Laenge)[] stellen)
     {
         // At most four expected replies per statement (Parse, Bind, Describe, Execute) plus one
         // for Sync.
-        List<byte> geraete = new(auftrag.Anweisungen.Count * 4 + 1);
-        List<int> geraeteteil = new(geraete.Capacity);
+        List<byte> schritte = new(auftrag.Anweisungen.Count * 4 + 1);
+        List<int> schrittAnweisung = new(schritte.Capacity);
         for (int i = 0; i < auftrag.Anweisungen.Count; i++)
         {
             PgAnweisung anweisung = auftrag.Anweisungen[i];
@@ -88,8 +88,8 @@ internal static class PgErweitert
                 // Marks the formats as coming from the cache so that an error can drop them again.
                 anweisung.FormateAusCache = formate.Length > 0;
                 Parse(s, string.Empty, anweisung);
-                geraete.Add((byte)'P');
-                geraeteteil.Add(i);
+                schritte.Add((byte)'P');
+                schrittAnweisung.Add(i);
             }
 
             // Unnamed portal; the name is empty for the unnamed statement that Parse has just
@@ -104,54 +104,54 @@ internal static class PgErweitert
             s.Beginne((byte)'D').Byte((byte)'P').Text(string.Empty).Ende();
             // A row limit of 0 fetches every row.
             s.Beginne((byte)'E').Text(string.Empty).Int32(0).Ende();
-            geraete.Add((byte)'B');
+            schritte.Add((byte)'B');
             // Describe of a portal answers with a row description or NoData, so one marker stands
             // for either.
-            geraete.Add((byte)'R');
-            geraete.Add((byte)'X');
-            geraeteteil.Add(i);
-            geraeteteil.Add(i);
-            geraeteteil.Add(i);
+            schritte.Add((byte)'R');
+            schritte.Add((byte)'X');
+            schrittAnweisung.Add(i);
+            schrittAnweisung.Add(i);
+            schrittAnweisung.Add(i);
         }
 
         s.Beginne((byte)'S').Ende();
-        geraete.Add((byte)'Y');
-        geraeteteil.Add(-1);
-        return (geraete.ToArray(), geraeteteil.ToArray());
+        schritte.Add((byte)'Y');
+        schrittAnweisung.Add(-1);
+        return (schritte.ToArray(), schrittAnweisung.ToArray());
     }
 
     /// <summary>
     /// Schreibt Close für die zu schließenden Sätze, Parse und Describe für die vorzubereitenden Anweisungen und Sync.
     /// </summary>
-    public static (byte[] Geraete, int[] Geraeteteil) BaueBeschreibung(PgSchreiber s, IReadOnlyList<string> schliessen, IReadOnlyList<(string Name, PgAnweisung Wert)> liste)
+    public static (byte[] Schritte, int[] SchrittAnweisung) BaueBeschreibung(PgSchreiber s, IReadOnlyList<string> schliessen, IReadOnlyList<(string Name, PgAnweisung Wert)> liste)
     {
-        List<byte> geraete = [];
-        List<int> geraeteteil = [];
+        List<byte> schritte = [];
+        List<int> schrittAnweisung = [];
         foreach (string name in schliessen)
         {
             s.Beginne((byte)'C').Byte((byte)'S').Text(name).Ende();
             // Closes go first, so names that are freed can be reused by the Parse messages that
             // follow in the same round trip.
-            geraete.Add((byte)'K');
-            geraeteteil.Add(-1);
+            schritte.Add((byte)'K');
+            schrittAnweisung.Add(-1);
         }
 
         for (int i = 0; i < liste.Count; i++)
         {
             Parse(s, liste[i].Name, liste[i].Wert);
             s.Beginne((byte)'D').Byte((byte)'S').Text(liste[i].Name).Ende();
-            geraete.Add((byte)'P');
-            geraete.Add((byte)'t');
-            geraete.Add((byte)'R');
-            geraeteteil.Add(i);
-            geraeteteil.Add(i);
-            geraeteteil.Add(i);
+            schritte.Add((byte)'P');
+            schritte.Add((byte)'t');
+            schritte.Add((byte)'R');
+            schrittAnweisung.Add(i);
+            schrittAnweisung.Add(i);
+            schrittAnweisung.Add(i);
         }
 
         s.Beginne((byte)'S').Ende();
-        geraete.Add((byte)'Y');
-        geraeteteil.Add(-1);
-        return (geraete.ToArray(), geraeteteil.ToArray());
+        schritte.Add((byte)'Y');
+        schrittAnweisung.Add(-1);
+        return (schritte.ToArray(), schrittAnweisung.ToArray());
     }
 
     /// <summary>
