@@ -88,7 +88,7 @@ internal static class PgErweitert
                 // Marks the formats as coming from the cache so that an error can drop them again.
                 anweisung.FormateAusCache = formate.Length > 0;
                 Parse(s, string.Empty, anweisung);
-                schritte.Add((byte)'P');
+                schritte.Add(PgAntwort.Schritt.Parse);
                 schrittAnweisung.Add(i);
             }
 
@@ -104,18 +104,18 @@ internal static class PgErweitert
             s.Beginne((byte)'D').Byte((byte)'P').Text(string.Empty).Ende();
             // A row limit of 0 fetches every row.
             s.Beginne((byte)'E').Text(string.Empty).Int32(0).Ende();
-            schritte.Add((byte)'B');
+            schritte.Add(PgAntwort.Schritt.Bind);
             // Describe of a portal answers with a row description or NoData, so one marker stands
             // for either.
-            schritte.Add((byte)'R');
-            schritte.Add((byte)'X');
+            schritte.Add(PgAntwort.Schritt.Beschreibung);
+            schritte.Add(PgAntwort.Schritt.Execute);
             schrittAnweisung.Add(i);
             schrittAnweisung.Add(i);
             schrittAnweisung.Add(i);
         }
 
         s.Beginne((byte)'S').Ende();
-        schritte.Add((byte)'Y');
+        schritte.Add(PgAntwort.Schritt.Sync);
         schrittAnweisung.Add(-1);
         return (schritte.ToArray(), schrittAnweisung.ToArray());
     }
@@ -132,7 +132,7 @@ internal static class PgErweitert
             s.Beginne((byte)'C').Byte((byte)'S').Text(name).Ende();
             // Closes go first, so names that are freed can be reused by the Parse messages that
             // follow in the same round trip.
-            schritte.Add((byte)'K');
+            schritte.Add(PgAntwort.Schritt.Schliessen);
             schrittAnweisung.Add(-1);
         }
 
@@ -140,16 +140,16 @@ internal static class PgErweitert
         {
             Parse(s, liste[i].Name, liste[i].Wert);
             s.Beginne((byte)'D').Byte((byte)'S').Text(liste[i].Name).Ende();
-            schritte.Add((byte)'P');
-            schritte.Add((byte)'t');
-            schritte.Add((byte)'R');
+            schritte.Add(PgAntwort.Schritt.Parse);
+            schritte.Add(PgAntwort.Schritt.Parametertypen);
+            schritte.Add(PgAntwort.Schritt.Beschreibung);
             schrittAnweisung.Add(i);
             schrittAnweisung.Add(i);
             schrittAnweisung.Add(i);
         }
 
         s.Beginne((byte)'S').Ende();
-        schritte.Add((byte)'Y');
+        schritte.Add(PgAntwort.Schritt.Sync);
         schrittAnweisung.Add(-1);
         return (schritte.ToArray(), schrittAnweisung.ToArray());
     }
