@@ -567,8 +567,8 @@ public sealed class PgConnection : DbConnection
         PruefeZustand(auftrag);
 
         // Die Werte zuerst kodieren, danach die Zahl der vorzubereitenden Anweisungen prüfen.
-        using var blattwert = new PgSchreiber();
-        var wörter = PgErweitert.KodiereWerte(auftrag, blattwert);
+        using var werte = new PgSchreiber();
+        var stellen = PgErweitert.KodiereWerte(auftrag, werte);
         PruefeVorbereitung(auftrag);
         await WarteAufAbbruchAsync().ConfigureAwait(false);
 
@@ -608,11 +608,11 @@ public sealed class PgConnection : DbConnection
                     // The formats must be set before the execute message is built, because
                     // BaueAusfuehrung reads them.
                     auftrag.Formate = _anschluss.Formate;
-                    var (nachricht, formate) = PgErweitert.BaueAusfuehrung(
-                        schreiber, auftrag, blattwert.Inhalt.Span, wörter);
+                    var (schritte, schrittAnweisung) = PgErweitert.BaueAusfuehrung(
+                        schreiber, auftrag, werte.Inhalt.Span, stellen);
 
                     auftrag.Beginne();
-                    antwort.Erwarte(nachricht, formate);
+                    antwort.Erwarte(schritte, schrittAnweisung);
                     // Completion and description callbacks are wired to the response before the
                     // message is sent, so replies arriving early are not missed.
                     antwort.Fertig = auftrag.Fertig;
@@ -878,8 +878,8 @@ public sealed class PgConnection : DbConnection
         var schliessen = _vorbereitungen.ZuSchliessen.Count;
         using (var schreiber = new PgSchreiber())
         {
-            var (nachricht, formate) = PgErweitert.BaueBeschreibung(schreiber, _vorbereitungen.ZuSchliessen, neu);
-            antwort.Erwarte(nachricht, formate);
+            var (schritte, schrittAnweisung) = PgErweitert.BaueBeschreibung(schreiber, _vorbereitungen.ZuSchliessen, neu);
+            antwort.Erwarte(schritte, schrittAnweisung);
             await antwort.SendeAsync(schreiber.Inhalt, abbruch).ConfigureAwait(false);
         }
 
@@ -902,8 +902,8 @@ public sealed class PgConnection : DbConnection
             else
             {
                 // The failing statement keeps a placeholder unless the error step is 80.
-                var platzhaltung = i == anweisungsZeiger && antwort.FehlerSchritt != 80;
-                _vorbereitungen.Verwirf(neuVorbereitet[i], platzhaltung);
+                var schliessenNoetig = i == anweisungsZeiger && antwort.FehlerSchritt != 80;
+                _vorbereitungen.Verwirf(neuVorbereitet[i], schliessenNoetig);
             }
         }
 
@@ -951,8 +951,8 @@ public sealed class PgConnection : DbConnection
 
         using (var schreiber = new PgSchreiber())
         {
-            var (nachricht, formate) = PgErweitert.BaueBeschreibung(schreiber, Array.Empty<string>(), zeichen);
-            antwort.Erwarte(nachricht, formate);
+            var (schritte, schrittAnweisung) = PgErweitert.BaueBeschreibung(schreiber, Array.Empty<string>(), zeichen);
+            antwort.Erwarte(schritte, schrittAnweisung);
             await antwort.SendeAsync(schreiber.Inhalt, abbruch).ConfigureAwait(false);
         }
 
