@@ -826,7 +826,7 @@ public sealed class PgConnection : DbConnection
     {
         // The limit applies only to prepared commands. For example, a batch of 257 statements with
         // preparation on is rejected before anything is sent.
-        if (auftrag.Vorbereiten && auftrag.Anweisungen.Count > 256)
+        if (auftrag.Vorbereiten && auftrag.Anweisungen.Count > PgVorbereitungen.Hoechstens)
         {
             throw new NotSupportedException(
                 "Ein vorbereiteter Befehl oder Stapel hat höchstens 256 Anweisungen "
@@ -901,8 +901,8 @@ public sealed class PgConnection : DbConnection
             }
             else
             {
-                // The failing statement keeps a placeholder unless the error step is 80.
-                var schliessenNoetig = i == anweisungsZeiger && antwort.FehlerSchritt != 80;
+                // The failing statement keeps a placeholder unless the error step is Parse.
+                var schliessenNoetig = i == anweisungsZeiger && antwort.FehlerSchritt != PgAntwort.Schritt.Parse;
                 _vorbereitungen.Verwirf(neuVorbereitet[i], schliessenNoetig);
             }
         }
