@@ -256,8 +256,8 @@ public sealed class PgBatch : DbBatch
 
         // Own-connection branch: no CloseConnection is added, so the caller's connection stays
         // open after the reader is closed.
-        var (leser, eigenerAuftrag) = Plane(_vorbereitet);
-        return await leser.StarteErweitertAsync(eigenerAuftrag, behavior, Timeout, cancellationToken, this)
+        var (eigeneVerbindung, eigenerAuftrag) = Plane(_vorbereitet);
+        return await eigeneVerbindung.StarteErweitertAsync(eigenerAuftrag, behavior, Timeout, cancellationToken, this)
             .ConfigureAwait(false);
     }
 
