@@ -499,10 +499,10 @@ public sealed class MySqlConnection : DbConnection
             }
 
             // This reader has no run and no deadline. It only exposes the described columns.
-            MySqlDataReader abfahrtsleser = new(this, null, null, verhalten, spalten);
-            _leser = abfahrtsleser;
-            await abfahrtsleser.ErsteMengeAsync(abbruch).ConfigureAwait(false);
-            return abfahrtsleser;
+            MySqlDataReader schemaleser = new(this, null, null, verhalten, spalten);
+            _leser = schemaleser;
+            await schemaleser.ErsteMengeAsync(abbruch).ConfigureAwait(false);
+            return schemaleser;
         }
 
         MySqlDataReader leser = new(this, ablauf, frist, verhalten, null);
@@ -511,7 +511,7 @@ public sealed class MySqlConnection : DbConnection
         {
             await leser.ErsteMengeAsync(abbruch).ConfigureAwait(false);
         }
-        catch (Exception schlagen) when (schlagen is MySqlException { Harmlos: true } || IstHeilerAbbruch(schlagen))
+        catch (Exception ausnahme) when (ausnahme is MySqlException { Harmlos: true } || IstHeilerAbbruch(ausnahme))
         {
             LeserFertig(leser);
             throw;
@@ -568,9 +568,9 @@ public sealed class MySqlConnection : DbConnection
                 await ZuruecksetzenAsync(leitung, sitzung, anweisung, frist, abbruch).ConfigureAwait(false);
             }
 
-            foreach ((int Spaltennr, ReadOnlyMemory<byte> Daten) zeigung in werte.Lang)
+            foreach ((int Spaltennr, ReadOnlyMemory<byte> Daten) langerWert in werte.Lang)
             {
-                int rest = zeigung.Daten.Length;
+                int rest = langerWert.Daten.Length;
                 int offset = 0;
                 // The flag is set before the first chunk is sent. If sending fails partway, the
                 // next execution still resets the half-sent data.
@@ -579,10 +579,10 @@ public sealed class MySqlConnection : DbConnection
                 {
                     // Math.Min keeps the last slice inside the data, so the slice never runs past
                     // the end.
-                    ReadOnlyMemory<byte> fluss = zeigung.Daten.Slice(offset, Math.Min(_langdeckel, rest - offset));
+                    ReadOnlyMemory<byte> stueck = langerWert.Daten.Slice(offset, Math.Min(_langdeckel, rest - offset));
                     using (MySchreiber sprecher = new())
                     {
-                        sprecher.Byte(24).UInt32(anweisung.Id).UInt16((ushort)zeigung.Spaltennr).Bytes(fluss.Span); // COM_STMT_SEND_LONG_DATA
+                        sprecher.Byte(24).UInt32(anweisung.Id).UInt16((ushort)langerWert.Spaltennr).Bytes(stueck.Span); // COM_STMT_SEND_LONG_DATA
                         // The server sends no reply to COM_STMT_SEND_LONG_DATA, so nothing is
                         // awaited here (antwort false).
                         await SendeBefehlAsync(leitung, sprecher.Inhalt, frist, false, abbruch).ConfigureAwait(false);
@@ -595,12 +595,12 @@ public sealed class MySqlConnection : DbConnection
                 }
             }
 
-            using (MySchreiber sprecher2 = new())
+            using (MySchreiber schreiber = new())
             {
                 // The long-data parameters were already sent above. The value block follows the
                 // statement id.
-                sprecher2.Byte(23).UInt32(anweisung.Id).Bytes(werte.Rumpf); // COM_STMT_EXECUTE
-                await SendeBefehlAsync(leitung, sprecher2.Inhalt, frist, true, abbruch).ConfigureAwait(false);
+                schreiber.Byte(23).UInt32(anweisung.Id).Bytes(werte.Rumpf); // COM_STMT_EXECUTE
+                await SendeBefehlAsync(leitung, schreiber.Inhalt, frist, true, abbruch).ConfigureAwait(false);
             }
 
             // Results of prepared statements always come back as binary rows. The last flag marks
@@ -1318,15 +1318,15 @@ public sealed class MySqlConnection : DbConnection
 
         // The kill connection bypasses the pool, so it neither takes a pool slot nor goes back
         // into the pool.
-        MySqlConnectionStringBuilder verdeckt = new(zeichenfolge) { Pooling = false };
+        MySqlConnectionStringBuilder killEinstellungen = new(zeichenfolge) { Pooling = false };
         // Abbruchfaehig = false keeps the kill connection's own commands from arming another
         // server cancel. Zieladresse pins it to the same server endpoint as the cancelled
         // connection.
-        MySqlConnection ueberschuss = new(verdeckt.ConnectionString) { Zeit = zeit, Abbruchfaehig = false, Zieladresse = ziel };
-        await using (ueberschuss.ConfigureAwait(false))
+        MySqlConnection killVerbindung = new(killEinstellungen.ConnectionString) { Zeit = zeit, Abbruchfaehig = false, Zieladresse = ziel };
+        await using (killVerbindung.ConfigureAwait(false))
         {
-            await ueberschuss.OpenAsync(frist).ConfigureAwait(false);
-            MyErgebnis liste = await ueberschuss.FrageAsync("SHOW PROCESSLIST", frist).ConfigureAwait(false);
+            await killVerbindung.OpenAsync(frist).ConfigureAwait(false);
+            MyErgebnis liste = await killVerbindung.FrageAsync("SHOW PROCESSLIST", frist).ConfigureAwait(false);
             // SHOW PROCESSLIST is checked first so that a thread which has already finished its
             // statement, or has been reused, is not killed.
             if (Laeuft(liste, faden, eigene))
@@ -1337,7 +1337,7 @@ public sealed class MySqlConnection : DbConnection
                 vorKill();
                 try
                 {
-                    await ueberschuss.FrageAsync("KILL QUERY " + faden.ToString(CultureInfo.InvariantCulture), frist).ConfigureAwait(false);
+                    await killVerbindung.FrageAsync("KILL QUERY " + faden.ToString(CultureInfo.InvariantCulture), frist).ConfigureAwait(false);
                 }
                 catch (MySqlException vergangen) when (vergangen.Number == UnbekannterFaden) // der Faden ist schon beendet
                 {
@@ -1498,14 +1498,14 @@ public sealed class MySqlConnection : DbConnection
             return fehler;
         }
 
-        MyAbbruch blatt = _lauf;
+        MyAbbruch lauf = _lauf;
         // If the run was cancelled or timed out, the wire state is unknown. The connection is
         // abandoned and the cancel's own exception is reported.
-        if (blatt is not null && blatt.Grund != MyAbbruchgrund.Keiner)
+        if (lauf is not null && lauf.Grund != MyAbbruchgrund.Keiner)
         {
             // This reuses the cancel's result if it is the error being handled, so the same
             // exception is not wrapped twice.
-            Exception verloren = ReferenceEquals(blatt.Ergebnis, fehler) ? fehler : blatt.Verloren(fehler);
+            Exception verloren = ReferenceEquals(lauf.Ergebnis, fehler) ? fehler : lauf.Verloren(fehler);
             GibAb(verloren: true);
             return verloren;
         }
