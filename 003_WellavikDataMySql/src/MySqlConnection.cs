@@ -428,7 +428,7 @@ public sealed class MySqlConnection : DbConnection
                     {
                         // Rows beyond 100,000 are read and dropped. They cannot stay unread on the
                         // wire.
-                        if (ergebnis.Zeilen.Count < 100_000)
+                        if (ergebnis.Zeilen.Count < MyErgebnis.Zeilendeckel)
                         {
                             string[] zeile = new string[ergebnis.Spalten.Length];
                             for (int i = 0; i < zeile.Length; i++)
@@ -773,7 +773,7 @@ public sealed class MySqlConnection : DbConnection
     {
         // A first byte of 255 marks an ERR packet. A pending cancel can replace it with its own
         // exception.
-        if (inhalt.Length > 0 && inhalt[0] == 255)
+        if (inhalt.Length > 0 && inhalt[0] == MyPakete.Err)
         {
             MySqlException fehler = MyPakete.LiesFehler(inhalt);
             throw frist.Abbruch?.Bereit(fehler) ?? fehler;
@@ -916,7 +916,7 @@ public sealed class MySqlConnection : DbConnection
 
     private static (uint Id, int Spalten, int Parameter) Vorbereitet(ReadOnlySpan<byte> kopf)
     {
-        if (kopf.Length > 0 && kopf[0] == 255)
+        if (kopf.Length > 0 && kopf[0] == MyPakete.Err)
         {
             throw MyPakete.LiesFehler(kopf);
         }
@@ -1222,12 +1222,12 @@ public sealed class MySqlConnection : DbConnection
             // && binds tighter than ||, so this throws only on an empty reply or a first byte that
             // is neither OK (0) nor ERR (255). An ERR is accepted without throwing because a late
             // KILL QUERY may have interrupted exactly this statement.
-            if (antwort.Length == 0 || antwort[0] != 0 && antwort[0] != 255)
+            if (antwort.Length == 0 || antwort[0] != MyPakete.Ok && antwort[0] != MyPakete.Err)
             {
                 throw MyFehler.Unlesbar("die Antwort auf DO SLEEP(0) ist weder OK noch ERR");
             }
 
-            if (antwort[0] == 0 && _sitzung is { } sitzung)
+            if (antwort[0] == MyPakete.Ok && _sitzung is { } sitzung)
             {
                 MyOk ok = MyPakete.LiesOk(antwort, sitzung.Faehigkeiten);
                 sitzung.Merke(in ok);
