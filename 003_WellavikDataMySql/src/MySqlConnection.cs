@@ -455,8 +455,7 @@ public sealed class MySqlConnection : DbConnection
     {
         MyErgebnis ergebnis = await FrageAsync(sql, abbruch).ConfigureAwait(false);
         // With no row, or a row with no cells, the result is null, just as for a NULL cell.
-        string text = ergebnis.Zeilen.Count <= 0 || ergebnis.Zeilen[0].Length == 0 ? null : ergebnis.Zeilen[0][0];
-        return text;
+        return ergebnis.Zeilen.Count <= 0 || ergebnis.Zeilen[0].Length == 0 ? null : ergebnis.Zeilen[0][0];
     }
 
     internal Task<MySqlDataReader> StarteAsync(
@@ -1585,10 +1584,9 @@ public sealed class MySqlConnection : DbConnection
     public static void ClearPool(MySqlConnection connection)
     {
         ArgumentNullException.ThrowIfNull(connection);
-        MySqlConnection mitteilung = connection;
         // The key is computed and cached the same way as in OpenAsync, so this clears the group
         // that connection would use.
-        Pool<MyAnschluss>.LeereGruppe(mitteilung._poolSchluessel ?? (mitteilung._poolSchluessel = MyPool.Schluessel(connection._zeichenfolge, connection._poolZusatz)));
+        Pool<MyAnschluss>.LeereGruppe(connection._poolSchluessel ?? (connection._poolSchluessel = MyPool.Schluessel(connection._zeichenfolge, connection._poolZusatz)));
     }
 
     /// <inheritdoc/>
