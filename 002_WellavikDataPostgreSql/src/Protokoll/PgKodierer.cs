@@ -263,13 +263,12 @@ internal static partial class PgKodierer
     /// </summary>
     private static int Tage(object wert)
     {
-        int tage = wert switch
+        return wert switch
         {
             DateTime d => d == DateTime.MaxValue ? int.MaxValue : d == DateTime.MinValue ? int.MinValue : DateOnly.FromDateTime(d).DayNumber - AnfangTag,
             DateOnly d => d == DateOnly.MaxValue ? int.MaxValue : d == DateOnly.MinValue ? int.MinValue : d.DayNumber - AnfangTag,
             _ => throw Falsch(wert, "date"),
         };
-        return tage;
     }
 
     /// <summary>
