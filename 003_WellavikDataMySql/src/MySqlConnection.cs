@@ -874,7 +874,7 @@ public sealed class MySqlConnection : DbConnection
         }
 
         MyWerteblock werte = MyKodierer.Baue(
-            new List<MySqlParameter> { new MySqlParameter((string)null, (object)schema), new MySqlParameter((string)null, (object)name) },
+            new List<MySqlParameter> { new MySqlParameter(null, schema), new MySqlParameter(null, name) },
             new int[] { 0, 1 },
             _einstellungen.GuidFormat,
             Langdeckel);
@@ -1027,7 +1027,7 @@ public sealed class MySqlConnection : DbConnection
     }
 
     /// <inheritdoc cref="DbConnection.CreateCommand"/>
-    public new MySqlCommand CreateCommand() => new MySqlCommand((string)null, this);
+    public new MySqlCommand CreateCommand() => new MySqlCommand(null, this);
 
     /// <inheritdoc/>
     protected override DbCommand CreateDbCommand() => CreateCommand();

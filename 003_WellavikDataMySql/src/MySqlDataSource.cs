@@ -92,7 +92,7 @@ public sealed class MySqlDataSource : DbDataSource
 
     /// <inheritdoc/>
     public new MySqlCommand CreateCommand(string? commandText = null)
-       => new(commandText, (MySqlConnection?)null) { Quelle = PruefeOffen() };
+       => new(commandText, null) { Quelle = PruefeOffen() };
 
     /// <summary>Stellt einen leeren Stoß zur Ausführung bereit.</summary>
     public new MySqlBatch CreateBatch()
