@@ -121,9 +121,9 @@ internal sealed class MyAntwort
                 _paketOffen = false;
                 // Null means the packet was consumed without an event, so the loop goes on to the
                 // next one.
-                if (Verarbeite() is { } ogBerichten)
+                if (Verarbeite() is { } ausOffenemPaket)
                 {
-                    ereignis = ogBerichten;
+                    ereignis = ausOffenemPaket;
                     return true;
                 }
                 continue;
@@ -134,9 +134,9 @@ internal sealed class MyAntwort
                 return false;
             }
             Frist.Zaehle();
-            if (Verarbeite() is { } ogUebergeben)
+            if (Verarbeite() is { } verarbeitet)
             {
-                ereignis = ogUebergeben;
+                ereignis = verarbeitet;
                 return true;
             }
         }
@@ -160,9 +160,9 @@ internal sealed class MyAntwort
             await Frist.LiesAsync(_leitung, abbruch).ConfigureAwait(false);
             // A fresh packet replaced the receive buffer, so rows are read from there again.
             _ausKopie = false;
-            if (Verarbeite() is { } ogAsync)
+            if (Verarbeite() is { } verarbeitet)
             {
-                return ogAsync;
+                return verarbeitet;
             }
         }
     }
