@@ -356,7 +356,7 @@ internal sealed class MyAntwort
         }
         switch (inhalt[0])
         {
-            case 0x00:
+            case MyPakete.Ok:
                 var ok = MyPakete.LiesOk(inhalt, _sitzung.Faehigkeiten);
                 _sitzung.Merke(in ok);
                 Ende = ok;
@@ -372,14 +372,14 @@ internal sealed class MyAntwort
                 _stand = (ok.Status & MyStatus.WeitereErgebnisse) != 0 ? Stand.Kopf : Stand.Nachspann;
                 Bereit();
                 return MyEreignis.Ende;
-            case 0xFF:
+            case MyPakete.Err:
                 Fehler = MyPakete.LiesFehler(inhalt);
                 _stand = Stand.Ende;
                 Bereit();
                 // An error in place of the header reports Abbruch. An error among the rows reports
                 // Ende with Fehler set.
                 return MyEreignis.Abbruch;
-            case 0xFB:
+            case MyPakete.LokaleDatei:
                 // Der Server verlangt eine lokale Datei; gesendet wird sie in NaechstesAsync.
                 if (_dateien is null || (_sitzung.Faehigkeiten & MyFaehigkeit.LokaleDateien) == 0)
                 {
@@ -424,7 +424,7 @@ internal sealed class MyAntwort
         }
     }
 
-    private static bool IstFehler(ReadOnlySpan<byte> inhalt) => inhalt.Length > 0 && inhalt[0] == 0xFF;
+    private static bool IstFehler(ReadOnlySpan<byte> inhalt) => inhalt.Length > 0 && inhalt[0] == MyPakete.Err;
 
     private void Kopiere(ReadOnlySpan<byte> inhalt)
     {
@@ -439,7 +439,7 @@ internal sealed class MyAntwort
 
     private MyEreignis Zeilenpaket(ReadOnlySpan<byte> inhalt)
     {
-        if (inhalt.Length > 0 && inhalt[0] == 0xFF)
+        if (inhalt.Length > 0 && inhalt[0] == MyPakete.Err)
         {
             Fehler = MyPakete.LiesFehler(inhalt);
             _stand = Stand.Ende;
@@ -496,7 +496,7 @@ internal sealed class MyAntwort
         for (var spalte = 0; spalte < Spalten.Length; spalte++)
         {
             // 0xFB steht für NULL.
-            if (leser.Spitze() == 0xFB)
+            if (leser.Spitze() == MyLeser.NullMarke)
             {
                 // The NULL marker is consumed, so the next column starts after it.
                 leser.Byte();

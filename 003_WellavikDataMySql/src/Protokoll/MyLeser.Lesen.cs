@@ -68,7 +68,7 @@ internal ref partial struct MyLeser
         {
             // Values below 251 are the byte itself. 251 (NullMarke) and 0xFF start no number, so
             // they fall to default. For example, 0xFC 0x10 0x27 reads as 10000.
-            case < 251:
+            case < NullMarke:
                 return erstes;
             case 0xfc:
                 return UInt16();
