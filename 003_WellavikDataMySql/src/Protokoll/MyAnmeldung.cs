@@ -67,7 +67,7 @@ internal sealed class MyAnmeldung
             var inhalt = leitung.Inhalt;
             // The server may answer the connection with an error packet instead of a handshake,
             // for example when it refuses the client.
-            if (inhalt.Length > 0 && inhalt[0] == 0xFF)
+            if (inhalt.Length > 0 && inhalt[0] == MyKommandos.Fehler)
                 throw MyPakete.LiesFehler(inhalt);
             var handshake = MyHandshake.Lies(inhalt);
             var faehigkeiten = Faehigkeiten(handshake.Faehigkeiten);

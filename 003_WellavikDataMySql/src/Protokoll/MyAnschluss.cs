@@ -153,11 +153,11 @@ internal sealed class MyAnschluss : IPoolleitung, IDisposable, IMyVorabpruefung
         // Position 0 is the reset, 1 is SET NAMES and 2 is COM_INIT_DB, matching the order the
         // batch was built in.
         var name = stelle == 0 ? "COM_RESET_CONNECTION" : stelle == 1 ? SetNames : "COM_INIT_DB";
-        if (inhalt.Length > 0 && inhalt[0] == 0xFF)
+        if (inhalt.Length > 0 && inhalt[0] == MyPakete.Err)
         {
             throw Gescheitert(name, MyPakete.LiesFehler(inhalt), ausgefuehrt: true);
         }
-        if (inhalt.Length == 0 || inhalt[0] != 0x00)
+        if (inhalt.Length == 0 || inhalt[0] != MyPakete.Ok)
         {
             throw MyFehler.Unlesbar($"die Antwort auf {name} beim Zurücksetzen der Verbindung ist kein OK-Paket");
         }
