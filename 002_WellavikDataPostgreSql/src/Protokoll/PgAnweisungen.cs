@@ -121,7 +121,7 @@ internal static class PgAnweisungen
  {
   ArgumentNullException.ThrowIfNull(text);
   // Text longer than 268435456 characters gives null, as do more than 10000 statements.
-  if (text.Length > 268435456) return null;
+  if (text.Length > PgBefehlstext.LaengenDeckel) return null;
   var ergebnis = new List<(int Anfang, int Erstes, int Ende)>();
   int anfang = 0; var erstes = -1; var tiefe = 0; var atomic = false;
   for (var p = 0; p < text.Length;)
@@ -130,7 +130,7 @@ internal static class PgAnweisungen
    // tiefe is above zero inside a BEGIN ATOMIC body, so semicolons there do not split.
    if (z is ';' && tiefe == 0)
    {
-    if (ergebnis.Count >= 10000) return null;
+    if (ergebnis.Count >= PgBefehlstext.AnweisungsDeckel) return null;
     ergebnis.Add((anfang, erstes, p + 1));
     // Clearing atomic here means a BEGIN at the end of one statement cannot open a body in the
     // next.
@@ -191,7 +191,7 @@ internal static class PgAnweisungen
   // and text ending in ";" adds nothing more.
   if (anfang < text.Length)
   {
-   if (ergebnis.Count >= 10000) return null;
+   if (ergebnis.Count >= PgBefehlstext.AnweisungsDeckel) return null;
    ergebnis.Add((anfang, erstes, text.Length));
   }
   return ergebnis;

@@ -199,7 +199,7 @@ internal sealed class PgAuftrag
 
         // Checked after each command, so in a batch the limit applies to the running total of all
         // commands.
-        if (anweisungen.Count > 10000)
+        if (anweisungen.Count > PgBefehlstext.AnweisungsDeckel)
         {
             throw new PgException("Der Auftrag hat mehr als 10000 Anweisungen.");
         }
@@ -235,7 +235,7 @@ internal sealed class PgAuftrag
         }
 
         // The Bind message carries the parameter count as a 16-bit value.
-        if (typisiert.Count > 65535)
+        if (typisiert.Count > PgBefehlstext.ParameterDeckel)
         {
             throw new PgException("Eine Anweisung hat mehr als 65535 Parameter.");
         }
