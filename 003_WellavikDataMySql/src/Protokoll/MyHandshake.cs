@@ -45,7 +45,7 @@ internal sealed class MyHandshake
         // Only protocol version 10 is read; any other first byte ends the handshake.
         if (fassung is not 10)
             throw new MySqlException($"Der Server spricht die Protokollfassung {fassung}; der Treiber kann nur die Fassung 10 (MySQL ab 3.21, MariaDB).");
-        string kokarde = leser.TextBisNull(Fassungsdeckel);
+        string serverFassung = leser.TextBisNull(Fassungsdeckel);
         uint verbindung = leser.UInt32();
         // The first scramble part is always 8 bytes; one filler byte follows.
         ReadOnlySpan<byte> erster = leser.Bytes(8);
@@ -92,7 +92,7 @@ internal sealed class MyHandshake
         // All three of protocol 41, secure connection and plugin auth must be set; the XOR yields
         // exactly the missing bits for the message.
         if ((capability & (ulong)verlangt) != (ulong)verlangt)
-            throw new MySqlException($"Der Server \"{kokarde}\" ist zu alt: ihm fehlt {Fehlend((MyFaehigkeit)((capability & (ulong)verlangt) ^ (ulong)verlangt))}; der Treiber braucht MySQL ab 5.5 oder MariaDB.");
+            throw new MySqlException($"Der Server \"{serverFassung}\" ist zu alt: ihm fehlt {Fehlend((MyFaehigkeit)((capability & (ulong)verlangt) ^ (ulong)verlangt))}; der Treiber braucht MySQL ab 5.5 oder MariaDB.");
 
         // Eine abschliessende Null gehoert nicht zum Stoff.
         if (zweiter.Length > 0 && zweiter[^1] == 0)
@@ -103,7 +103,7 @@ internal sealed class MyHandshake
         erster.CopyTo(stoff);
         zweiter.CopyTo(stoff.AsSpan(8));
 
-        return new MyHandshake(kokarde, verbindung, stoff, (MyFaehigkeit)capability, zeichensatz, zustand, verfahren);
+        return new MyHandshake(serverFassung, verbindung, stoff, (MyFaehigkeit)capability, zeichensatz, zustand, verfahren);
     }
 
     // Die fehlenden Faehigkeiten in lesbarer Form.
