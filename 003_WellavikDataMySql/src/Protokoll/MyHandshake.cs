@@ -69,15 +69,15 @@ internal sealed class MyHandshake
             ReadOnlySpan<byte> fuellung = leser.Bytes(10);
 
             // Ohne Bit 1 (CLIENT_LONG_PASSWORD) stehen weitere Faehigkeiten in der Fuellung.
-            if ((capability & 0x1) is 0)
+            if ((capability & (ulong)MyFaehigkeit.LangesKennwort) is 0)
                 capability |= (ulong)BinaryPrimitives.ReadUInt32LittleEndian(fuellung[6..]) << 32;
 
             // Der zweite Stoffteil kommt bei alten Servern nicht (CLIENT_SECURE_CONNECTION).
-            if ((capability & 0x8000) is not 0)
+            if ((capability & (ulong)MyFaehigkeit.SichereAnmeldung) is not 0)
                 zweiter = leser.Bytes(Math.Max(13, stofflaenge - 8));
 
             // Das Anmeldeverfahren (CLIENT_PLUGIN_AUTH).
-            if ((capability & 0x80000) is not 0 && leser.Rest > 0)
+            if ((capability & (ulong)MyFaehigkeit.Anmeldeverfahren) is not 0 && leser.Rest > 0)
             {
                 ReadOnlySpan<byte> rest = leser.RestBytes();
                 // The auth method name may lack its terminating zero; then the whole remainder is
