@@ -192,14 +192,14 @@ internal static class MyPlanung
             }
         }
 
-        System.Text.StringBuilder reintextt = new System.Text.StringBuilder("CALL ").Append(maskiert).Append('(');
+        System.Text.StringBuilder aufruftext = new System.Text.StringBuilder("CALL ").Append(maskiert).Append('(');
         // Placeholder i binds geordnet[i]; with three parameters the text is "CALL name(?, ?, ?)"
         // and stellen is {0, 1, 2}.
         int[] stellen = new int[geordnet.Count];
         List<MySqlParameter>? ausgaben = null;
         for (int i = 0; i < geordnet.Count; i++)
         {
-            reintextt.Append(i == 0 ? "?" : ", ?");
+            aufruftext.Append(i == 0 ? "?" : ", ?");
             stellen[i] = i;
             if (geordnet[i].Direction is ParameterDirection.Output or ParameterDirection.InputOutput)
             {
@@ -214,9 +214,9 @@ internal static class MyPlanung
             }
         }
 
-        reintextt.Append(')');
-        MyWerteblock latte = MyKodierer.Baue(geordnet, stellen, verbindung.Einstellungen.GuidFormat, verbindung.Langdeckel);
+        aufruftext.Append(')');
+        MyWerteblock block = MyKodierer.Baue(geordnet, stellen, verbindung.Einstellungen.GuidFormat, verbindung.Langdeckel);
         // ausgaben stays null when no parameter returns a value.
-        return MySchritt.Binaer(reintextt.ToString(), latte, stellen.Length, vorbereitet, ausgaben, befehl, stapelbefehl);
+        return MySchritt.Binaer(aufruftext.ToString(), block, stellen.Length, vorbereitet, ausgaben, befehl, stapelbefehl);
     }
 }
