@@ -36,8 +36,8 @@ internal static class MyVerfahren
         // Only the first 20 bytes of the scramble take part; a shorter one throws before any
         // hashing.
         ReadOnlySpan<byte> salz = Salz(scramble);
-        byte[] uninDaten = Encoding.UTF8.GetBytes(kennwort);
-        byte[] stufe1 = SHA1Hash(uninDaten);
+        byte[] kennwortBytes = Encoding.UTF8.GetBytes(kennwort);
+        byte[] stufe1 = SHA1Hash(kennwortBytes);
         byte[] stufe2 = SHA1Hash(stufe1);
 
         byte[] antwort;
@@ -59,7 +59,7 @@ internal static class MyVerfahren
         }
 
         // stufe1 is not cleared because it is the returned proof; the caller owns it.
-        CryptographicOperations.ZeroMemory(uninDaten);
+        CryptographicOperations.ZeroMemory(kennwortBytes);
         CryptographicOperations.ZeroMemory(stufe2);
         return stufe1;
     }
@@ -75,8 +75,8 @@ internal static class MyVerfahren
         }
 
         ReadOnlySpan<byte> salz = Salz(scramble);
-        byte[] uninDaten = Encoding.UTF8.GetBytes(kennwort);
-        byte[] stufe1 = SHA256.HashData(uninDaten);
+        byte[] kennwortBytes = Encoding.UTF8.GetBytes(kennwort);
+        byte[] stufe1 = SHA256.HashData(kennwortBytes);
         byte[] stufe2 = SHA256.HashData(stufe1);
 
         byte[] antwort;
@@ -93,7 +93,7 @@ internal static class MyVerfahren
             stufe1[i] ^= antwort[i];
         }
 
-        CryptographicOperations.ZeroMemory(uninDaten);
+        CryptographicOperations.ZeroMemory(kennwortBytes);
         CryptographicOperations.ZeroMemory(stufe2);
         return stufe1;
     }
@@ -163,14 +163,14 @@ internal static class MyVerfahren
     /// </summary>
     public static byte[] Ed25519MariaDb(string kennwort, ReadOnlySpan<byte> scramble)
     {
-        byte[] uninDaten = Encoding.UTF8.GetBytes(kennwort);
+        byte[] kennwortBytes = Encoding.UTF8.GetBytes(kennwort);
         try
         {
-            return Protokoll.Ed25519.SigniereMariaDb(uninDaten, scramble);
+            return Protokoll.Ed25519.SigniereMariaDb(kennwortBytes, scramble);
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(uninDaten);
+            CryptographicOperations.ZeroMemory(kennwortBytes);
         }
     }
 
