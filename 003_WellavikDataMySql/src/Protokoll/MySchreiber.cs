@@ -157,9 +157,9 @@ internal sealed class MySchreiber : IDisposable
     public MySchreiber TextLaengeKodiert(string text)
     {
         // The prefix counts UTF-8 bytes, not characters: "ä" is one character but a prefix of 2.
-        var byteiMenge = Encoding.UTF8.GetByteCount(text);
-        _ = LaengeKodiert((ulong)byteiMenge);
-        Platz(byteiMenge);
+        var byteZahl = Encoding.UTF8.GetByteCount(text);
+        _ = LaengeKodiert((ulong)byteZahl);
+        Platz(byteZahl);
         _laenge += Encoding.UTF8.GetBytes(text.AsSpan(), _puffer.AsSpan(_laenge));
         return this;
     }
@@ -179,8 +179,8 @@ internal sealed class MySchreiber : IDisposable
     /// </summary>
     public MySchreiber Text(string text)
     {
-        var byteiMenge = Encoding.UTF8.GetByteCount(text);
-        Platz(byteiMenge);
+        var byteZahl = Encoding.UTF8.GetByteCount(text);
+        Platz(byteZahl);
         _laenge += Encoding.UTF8.GetBytes(text.AsSpan(), _puffer.AsSpan(_laenge));
         return this;
     }
