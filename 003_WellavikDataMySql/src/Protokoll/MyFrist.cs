@@ -106,7 +106,7 @@ internal sealed class MyFrist
         // The source fires after the remaining time; the caller's token is chained into it so
         // either ends the read.
         using var zweig = new CancellationTokenSource(rest, _zeit);
-        using CancellationTokenRegistration hoert2 = abbruch.CanBeCanceled
+        using CancellationTokenRegistration verbunden = abbruch.CanBeCanceled
             ? abbruch.UnsafeRegister(static q => ((CancellationTokenSource)q!).Cancel(), zweig)
             : default;
 
