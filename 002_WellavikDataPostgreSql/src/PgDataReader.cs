@@ -801,12 +801,12 @@ public sealed class PgDataReader : DbDataReader, IDbColumnSchemaGenerator
 		}
 		// Ein Array, das in einem anderen Arraytyp verlangt wird: mit NULL-fähigen Elementen gelesen.
 		if (typ.Art is PgArt.Array && ziel.IsArray && ziel != typ.ClrTyp
-			&& PgArrays.WertNullbar(typ, spalte.Binaer, wert) is { } solitaer && ziel.IsInstanceOfType(solitaer))
-			return solitaer;
-		var wertwort = GetValue(ordinal);
+			&& PgArrays.WertNullbar(typ, spalte.Binaer, wert) is { } nullbar && ziel.IsInstanceOfType(nullbar))
+			return nullbar;
+		var allgemein = GetValue(ordinal);
 		// The final fallback accepts the boxed value from GetValue only if it is already an
 		// instance of the target type, so no conversion happens here.
-		return ziel.IsInstanceOfType(wertwort) ? wertwort : throw Falsch(spalte, ziel.Name);
+		return ziel.IsInstanceOfType(allgemein) ? allgemein : throw Falsch(spalte, ziel.Name);
 	}
 
 	private static InvalidCastException Falsch(PgSpalte s, string ziel)

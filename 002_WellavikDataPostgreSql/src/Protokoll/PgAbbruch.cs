@@ -245,8 +245,8 @@ internal sealed class PgAbbruch : IDisposable {
                     await _weg(_prozess, _geheimnis, frist.Token).ConfigureAwait(false);
                     return;
                 }
-                var hucker = new PgAnmeldung(_einstellungen, _zeit, static _ => { }, frist.Token);
-                await hucker.AbbrechenAsync(_prozess, _geheimnis).ConfigureAwait(false);
+                var anmeldung = new PgAnmeldung(_einstellungen, _zeit, static _ => { }, frist.Token);
+                await anmeldung.AbbrechenAsync(_prozess, _geheimnis).ConfigureAwait(false);
                 return;
             } catch (Exception) {
                 // Der Cancel-Request ist gescheitert; dann bleibt nur das Abreißen der Leitung.

@@ -390,10 +390,10 @@ internal static class PgBefehlstext
             return i + 1;
         }
         var marke = text.AsSpan(i, e + 1 - i);
-        var accord = text.AsSpan(e + 1).IndexOf(marke, StringComparison.Ordinal);
+        var schluss = text.AsSpan(e + 1).IndexOf(marke, StringComparison.Ordinal);
         // The closing tag must match exactly, including case; without one the string runs to the
         // end.
-        return accord < 0 ? text.Length : e + 1 + accord + marke.Length;
+        return schluss < 0 ? text.Length : e + 1 + schluss + marke.Length;
     }
 }
 
