@@ -366,9 +366,9 @@ internal static class PgWerte
     if (binaer)
     {
       if (b.Length != 12) throw Laenge(t, b.Length);
-      var ms = BinaryPrimitives.ReadInt64BigEndian(b);
-      if (ms < 0 || ms > 86_400_000_000L) throw Unlesbar(t, "ausserhalb eines Tages");
-      uhr = ms * TimeSpan.TicksPerMicrosecond;
+      var mikro = BinaryPrimitives.ReadInt64BigEndian(b);
+      if (mikro < 0 || mikro > 86_400_000_000L) throw Unlesbar(t, "ausserhalb eines Tages");
+      uhr = mikro * TimeSpan.TicksPerMicrosecond;
       // Das Protokoll zählt die Sekunden westlich von UTC, DateTimeOffset östlich.
       versatz = -BinaryPrimitives.ReadInt32BigEndian(b[8..]);
     }
@@ -394,14 +394,14 @@ internal static class PgWerte
     if (binaer)
     {
       if (b.Length != 8) throw Laenge(t, b.Length);
-      var ms = BinaryPrimitives.ReadInt64BigEndian(b);
-      return ms switch
+      var mikro = BinaryPrimitives.ReadInt64BigEndian(b);
+      return mikro switch
       {
         long.MaxValue => DateTime.SpecifyKind(DateTime.MaxValue, art),
         long.MinValue => DateTime.SpecifyKind(DateTime.MinValue, art),
-        _ when ms < (DateTime.MinValue.Ticks - Epoche) / TimeSpan.TicksPerMicrosecond || ms > (DateTime.MaxValue.Ticks - Epoche) / TimeSpan.TicksPerMicrosecond
+        _ when mikro < (DateTime.MinValue.Ticks - Epoche) / TimeSpan.TicksPerMicrosecond || mikro > (DateTime.MaxValue.Ticks - Epoche) / TimeSpan.TicksPerMicrosecond
           => throw Ausserhalb(t),
-        _ => new(Epoche + ms * TimeSpan.TicksPerMicrosecond, art),
+        _ => new(Epoche + mikro * TimeSpan.TicksPerMicrosecond, art),
       };
     }
 
@@ -449,10 +449,10 @@ internal static class PgWerte
         var negativ = b[p] == '-';
         if (b[p] is (byte)'+' or (byte)'-') p++;
         // Interval hours are unbounded, so int.MaxValue serves as the cap.
-        var sekund = Uhrzeit(t, b, ref p, int.MaxValue); // eine Uhrzeit ohne Tagesdeckel
+        var ticks = Uhrzeit(t, b, ref p, int.MaxValue); // eine Uhrzeit ohne Tagesdeckel
         // Ticks are converted to microseconds, so a seventh fraction digit (100 ns) is dropped
         // here.
-        uhrzeit += (negativ ? -sekund : sekund) / TimeSpan.TicksPerMicrosecond;
+        uhrzeit += (negativ ? -ticks : ticks) / TimeSpan.TicksPerMicrosecond;
         continue;
       }
 
