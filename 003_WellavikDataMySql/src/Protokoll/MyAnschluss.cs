@@ -95,10 +95,10 @@ internal sealed class MyAnschluss : IPoolleitung, IDisposable, IMyVorabpruefung
         ZuSchliessen.Clear();
         Prozeduren.Clear();
         // Ohne Datenbank in den Einstellungen lässt sich eine gewählte Datenbank nur mit dem Benutzerwechsel wieder abwählen.
-        var datenbankDieserEinstellungen = _einstellungen.Database.Length == 0 && Sitzung.Datenbank.Length > 0;
+        var datenbankAbwaehlen = _einstellungen.Database.Length == 0 && Sitzung.Datenbank.Length > 0;
         // The batched reset is used only when the server knows it and no database has to be
         // deselected. Every other case logs in again.
-        _vormerkung = KenntZuruecksetzen(Sitzung.ServerVersion, Sitzung.IstMariaDb) && !datenbankDieserEinstellungen ? Vormerkung.Reset : Vormerkung.Benutzerwechsel;
+        _vormerkung = KenntZuruecksetzen(Sitzung.ServerVersion, Sitzung.IstMariaDb) && !datenbankAbwaehlen ? Vormerkung.Reset : Vormerkung.Benutzerwechsel;
         Sitzung.Datenbank = _einstellungen.Database;
     }
 

@@ -89,32 +89,32 @@ internal sealed class MySpalte
     /// <param name="lesart">Einstellungen zum Deuten der Spaltentypen.</param>
     public static MySpalte Lies(ReadOnlySpan<byte> inhalt, MyLesart lesart)
     {
-        MyLeser laufe = new(inhalt, "Spaltendefinition");
+        MyLeser leser = new(inhalt, "Spaltendefinition");
         // The six length-encoded texts arrive in this fixed order: catalog, schema, table, base
         // table, name, base name.
-        var katalog = laufe.TextLaengeKodiert(65536);
-        var schema = laufe.TextLaengeKodiert(65536);
-        var tabelle = laufe.TextLaengeKodiert(65536);
-        var basistabelle = laufe.TextLaengeKodiert(65536);
-        var name = laufe.TextLaengeKodiert(65536);
-        var basisname = laufe.TextLaengeKodiert(65536);
+        var katalog = leser.TextLaengeKodiert(65536);
+        var schema = leser.TextLaengeKodiert(65536);
+        var tabelle = leser.TextLaengeKodiert(65536);
+        var basistabelle = leser.TextLaengeKodiert(65536);
+        var name = leser.TextLaengeKodiert(65536);
+        var basisname = leser.TextLaengeKodiert(65536);
 
         // The fixed part must announce exactly 12 bytes; any other length makes the whole packet
         // unreadable rather than being skipped.
-        var festlaenge = laufe.LaengeKodiert();
+        var festlaenge = leser.LaengeKodiert();
         if (festlaenge != FesteLaenge)
         {
             throw MyFehler.Unlesbar($"die Länge {festlaenge} der festen Felder im Paket Spaltendefinition ist nicht 12");
         }
 
-        var zeichensatz = laufe.UInt16();
-        var laenge = laufe.UInt32();
-        var typ = (MyFeldtyp)laufe.Byte();
-        var flags = (MyFeldflag)laufe.UInt16();
-        var nachkomma = laufe.Byte();
+        var zeichensatz = leser.UInt16();
+        var laenge = leser.UInt32();
+        var typ = (MyFeldtyp)leser.Byte();
+        var flags = (MyFeldflag)leser.UInt16();
+        var nachkomma = leser.Byte();
         // The two filler bytes are read only to advance past them.
-        _ = laufe.UInt16();
-        laufe.PruefeEnde();
+        _ = leser.UInt16();
+        leser.PruefeEnde();
 
         return new MySpalte(katalog, schema, tabelle, basistabelle, name, basisname, zeichensatz, laenge, typ, flags, nachkomma, lesart);
     }

@@ -16,13 +16,13 @@ internal static class MySpaltenschema
     public static ReadOnlyCollection<DbColumn> Spalten(MySpalte[] spalten)
     {
         // The position in the array becomes ColumnOrdinal.
-        DbColumn[] treuer = new DbColumn[spalten.Length];
+        DbColumn[] ergebnis = new DbColumn[spalten.Length];
         for (int i = 0; i < spalten.Length; i++)
         {
-            treuer[i] = new MySpaltenbeschreibung(spalten[i], i);
+            ergebnis[i] = new MySpaltenbeschreibung(spalten[i], i);
         }
 
-        return new ReadOnlyCollection<DbColumn>(treuer);
+        return new ReadOnlyCollection<DbColumn>(ergebnis);
     }
 
     /// <summary>

@@ -393,10 +393,10 @@ internal sealed class MyDateiquelle
 			return false;
 		// The name is tried as is and with backslashes doubled, because `C:\d.csv` may be written
 		// `'C:\\d.csv'` in the statement.
-		foreach (var nummer in new ReadOnlySpan<string>([name, name.Replace("\\", "\\\\", StringComparison.Ordinal)]))
+		foreach (var form in new ReadOnlySpan<string>([name, name.Replace("\\", "\\\\", StringComparison.Ordinal)]))
 			foreach (var zeichen in "'\"")
 			{
-				var suche = zeichen + nummer + zeichen;
+				var suche = zeichen + form + zeichen;
 				// Every occurrence is checked, not only the first.
 				for (var anfang = sql.IndexOf(suche, StringComparison.Ordinal); anfang >= 0; anfang = sql.IndexOf(suche, anfang + 1, StringComparison.Ordinal))
 				{
