@@ -12,7 +12,7 @@ internal sealed class TdsKanal
     /// Written with Volatile and taken back with Interlocked.Exchange, so a request is only ever
     /// ended once.
     /// </summary>
-    private int _gezaehlt; // 0 keine aussteht, 1 aber nicht der letzte Befehl, 2 der letzte Befehl
+    private int _gezaehlt; // 0 keine aussteht, 1 ohne Transaktion, 2 in einer Transaktion
 
     public TdsKanal(TdsAnschluss eigner, TdsLeitung leitung, TdsAntwort antwort)
     {
@@ -33,11 +33,11 @@ internal sealed class TdsKanal
         // An earlier request whose reply never arrived is released first; otherwise the session
         // count would drift upward.
         BeendeAnfrage(); // den hängenden Stand abbauen
-        // Bytes 10 to 17 of the payload decide whether this is the final command; a nonzero value
-        // means last.
-        var letztesPaket = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(nutzlast.Span[DeskriptorStelle..]) != 0;
-        System.Threading.Volatile.Write(ref _gezaehlt, letztesPaket ? 2 : 1);
-        var nummer = Eigner.Sitzung.BeginneAnfrage(letztesPaket);
+        // Bytes 10 to 17 of the payload hold the transaction descriptor; zero means none, a nonzero
+        // value means inside a transaction.
+        var mitTransaktion = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(nutzlast.Span[DeskriptorStelle..]) != 0;
+        System.Threading.Volatile.Write(ref _gezaehlt, mitTransaktion ? 2 : 1);
+        var nummer = Eigner.Sitzung.BeginneAnfrage(mitTransaktion);
         // The number from the session is written back into bytes 18 to 21 of the payload before it
         // is sent.
         System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(nutzlast.Span[AnfragezahlStelle..], nummer);
