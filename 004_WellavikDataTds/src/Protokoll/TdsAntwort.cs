@@ -367,19 +367,19 @@ internal sealed class TdsAntwort
                 if (c.Fehlt) return null;
                 var nummer = t.I32();
                 var status = t.Byte();
-                var anzahl = t.Byte();
-                string zustand, zustand0;
+                var klasse = t.Byte();
+                string meldungstext, sqlState;
                 if (_sitzung.ServerProgramm == "WellavikSQL" || (_sitzung.ServerProgramm.Length == 0 && _sitzung.IstWellavikSql))
                 {
-                    (zustand, zustand0) = TdsError.TrenneSqlstate(t.Unicode(t.U16()));
+                    (meldungstext, sqlState) = TdsError.TrenneSqlstate(t.Unicode(t.U16()));
                 }
                 else
                 {
-                    zustand0 = null;
-                    zustand = t.Unicode(t.U16());
+                    sqlState = null;
+                    meldungstext = t.Unicode(t.U16());
                 }
-                var fehler = new TdsError(nummer, status, anzahl,
-                    zustand, t.Unicode(t.Byte()), t.Unicode(t.Byte()), t.I32(), zustand0);
+                var fehler = new TdsError(nummer, status, klasse,
+                    meldungstext, t.Unicode(t.Byte()), t.Unicode(t.Byte()), t.I32(), sqlState);
                 // There are two kinds of shortness. If the outer cursor runs short, the token is
                 // retried after more data arrives. If the length-prefixed part ends early, the
                 // token contradicts its own length and is rejected.
