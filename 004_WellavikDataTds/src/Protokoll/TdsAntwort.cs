@@ -429,18 +429,18 @@ internal sealed class TdsAntwort
                 return null;
 
             case 0xFD or 0xFE or 0xFF: // DONE | DONEPROC | DONEINPROC
-                var status2 = c.U16();
+                var doneStatus = c.U16();
                 var befehl = c.U16();
                 var zeilen = c.I64();
                 if (c.Fehlt) return null;
-                if ((status2 & StatusAttention) != 0) _bestaetigt = true;
-                Spur?.Add(string.Create(CultureInfo.InvariantCulture, $"{(typ == 0xFE ? "DONEPROC" : typ == 0xFD ? "DONE" : "DONEINPROC")} status=0x{status2:X} befehl={befehl} zeilen={zeilen}"));
+                if ((doneStatus & StatusAttention) != 0) _bestaetigt = true;
+                Spur?.Add(string.Create(CultureInfo.InvariantCulture, $"{(typ == 0xFE ? "DONEPROC" : typ == 0xFD ? "DONE" : "DONEINPROC")} status=0x{doneStatus:X} befehl={befehl} zeilen={zeilen}"));
                 // DONE_COUNT zählt, außer bei DONEPROC und SELECT.
-                if ((status2 & 0x0010) != 0 && typ != 0xFE && befehl != BefehlSelect)
+                if ((doneStatus & 0x0010) != 0 && typ != 0xFE && befehl != BefehlSelect)
                     ZeilenBetroffen = Math.Max(ZeilenBetroffen, 0) + zeilen;
                 if (_abschnittMax > 0)
                 {
-                    if ((status2 & 0x0010) != 0 && typ != 0xFE && befehl != BefehlSelect)
+                    if ((doneStatus & 0x0010) != 0 && typ != 0xFE && befehl != BefehlSelect)
                     {
                         _grenze.Zaehle(zeilen);
                         _proc.Zaehle(zeilen);
@@ -452,7 +452,7 @@ internal sealed class TdsAntwort
                         // The bit marks a procedure inside a batch, so its DONEPROC also ends a
                         // boundary section. At most n - 1 of these are stored, because the last
                         // section stays open for LiefereAbschnitte.
-                        if (_abschnittMax > 1 && (status2 & StatusRpcImStapel) != 0)
+                        if (_abschnittMax > 1 && (doneStatus & StatusRpcImStapel) != 0)
                         {
                             _grenzen++;
                             Schliesse(_grenze, _grenzListe, _abschnittMax - 1);
@@ -510,15 +510,15 @@ internal sealed class TdsAntwort
                 var t2 = c.Teil(c.U16());
                 if (c.Fehlt) return null;
                 t2.Weiter(5); // Schnittstelle und TDS-Version
-                var name2 = t2.Unicode(t2.Byte());
-                var c1 = t2.Byte();
-                var c2 = t2.Byte();
+                var programm = t2.Unicode(t2.Byte());
+                var hauptversion = t2.Byte();
+                var nebenversion = t2.Byte();
                 // The two bytes are read high byte first: 0x07 0xD0 gives 2000, and with 16 and 0
                 // the version reads 16.00.2000.
-                var mj = t2.Byte() << 8 | t2.Byte();
+                var build = t2.Byte() << 8 | t2.Byte();
                 if (t2.Fehlt) throw TdsFehler.Unlesbar("LOGINACK kürzer als angegeben");
-                _sitzung.ServerProgramm = name2;
-                _sitzung.ServerVersion = string.Create(CultureInfo.InvariantCulture, $"{c1:00}.{c2:00}.{mj:0000}");
+                _sitzung.ServerProgramm = programm;
+                _sitzung.ServerVersion = string.Create(CultureInfo.InvariantCulture, $"{hauptversion:00}.{nebenversion:00}.{build:0000}");
                 return null;
 
             case 0xA4: // TABNAME
