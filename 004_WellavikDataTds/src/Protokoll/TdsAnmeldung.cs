@@ -69,7 +69,7 @@ internal static class TdsAnmeldung
         byte verschluesselung = Aus;
         bool istWellavikSql = false;
         bool fedAuth = false;
-        bool erzwungen = false;
+        bool mars = false;
         byte[]? nonce = null;
         var offset = 0;
         while (true)
@@ -86,7 +86,7 @@ internal static class TdsAnmeldung
             if (start + laenge > antwort.Length) throw TdsFehler.Unlesbar("PRELOGIN-Wert ausserhalb der Antwort");
             if (option == 0x01 && laenge >= 1) verschluesselung = antwort[start];
             else if (option == 0x00 && laenge == 6) istWellavikSql = antwort[start + 5] != 0;
-            else if (option == 0x04 && laenge >= 1) erzwungen = antwort[start] == 1;
+            else if (option == 0x04 && laenge >= 1) mars = antwort[start] == 1;
             else if (option == 0x06 && laenge >= 1) fedAuth = antwort[start] == 1;
             else if (option == 0x07 && laenge == 32) nonce = antwort.Slice(start, 32).ToArray();
             // The loop always steps over the 5-byte header entries and never over values. Unknown
@@ -94,7 +94,7 @@ internal static class TdsAnmeldung
             offset += 5;
         }
 
-        return new TdsVoranmeldungAntwort(verschluesselung, istWellavikSql, fedAuth, nonce, erzwungen);
+        return new TdsVoranmeldungAntwort(verschluesselung, istWellavikSql, fedAuth, nonce, mars);
     }
 
     /// <summary>
