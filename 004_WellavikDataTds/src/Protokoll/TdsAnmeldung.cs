@@ -132,8 +132,7 @@ internal static class TdsAnmeldung
             var aeBlock = spaltenverschluesselung ? new byte[] { 0x04, 0x01, 0, 0, 0, 0x01 } : [];
             // The blocks go in this order: session recovery, FedAuth, column encryption, then 0xFF
             // to end the list.
-            var teile = wiederherstellungBlock.Concat(fedAuthBlock).Concat(aeBlock).Concat(new byte[] { 0xFF }).ToArray();
-            erweiterung = teile;
+            erweiterung = wiederherstellungBlock.Concat(fedAuthBlock).Concat(aeBlock).Concat(new byte[] { 0xFF }).ToArray();
             // The extra 4 bytes are the offset field that precedes the blocks.
             laenge += 4 + erweiterung.Length;
         }
