@@ -344,17 +344,17 @@ public class TdsCommand : DbCommand
             while (await leser.ReadAsync(abbruch).ConfigureAwait(false))
             {
                 var name = leser.GetString(1);
-                var anVerschluesselt = leser.GetByte(2);
+                var algorithmus = leser.GetByte(2);
                 var verschluesselungsart = leser.GetByte(3);
                 var ordinaleCek = leser.GetInt32(4);
                 // Rows with encryption type 0 or algorithm 0 are plaintext parameters and get no
                 // entry.
-                if (verschluesselungsart == 0 || anVerschluesselt == 0)
+                if (verschluesselungsart == 0 || algorithmus == 0)
                     continue;
                 // The second set may only refer to keys listed in the first set.
                 if (!ceke.TryGetValue(ordinaleCek, out var cek))
                     throw new TdsException($"sp_describe_parameter_encryption nennt für {name} den Spaltenschlüssel {ordinaleCek}, den die erste Menge nicht hat.");
-                var chiffre = new TdsChiffre(cek, verschluesselungsart, anVerschluesselt, leser.GetByte(5));
+                var chiffre = new TdsChiffre(cek, verschluesselungsart, algorithmus, leser.GetByte(5));
                 TdsSpaltenverschluesselung.PruefeChiffre(chiffre);
                 // The name gets a leading @ so that lookups match the parameter names. A key is
                 // opened only once and cached on the key, so all parameters using it share the
