@@ -355,9 +355,9 @@ public class TdsBatch : DbBatch
             throw new InvalidOperationException("Der Stapel enthält keine Befehle.");
         }
 
-        // Je Befehl Text, Art, Parameter, Schemaoption und Chiffren.
-        var anweisungen = new List<(string Text, CommandType Art, TdsParameterCollection? Parameter, bool Schema, IReadOnlyDictionary<string, (TdsChiffre Schluessel, TdsAead Verfahren)>? Chiffren)>(befehle.Count);
-        bool maskieren = false;
+        // Je Befehl Text, Art, Parameter, Rückgabe und Chiffren.
+        var anweisungen = new List<(string Text, CommandType Art, TdsParameterCollection? Parameter, bool Rueckgabe, IReadOnlyDictionary<string, (TdsChiffre Schluessel, TdsAead Verfahren)>? Chiffren)>(befehle.Count);
+        bool mitOptionen = false;
         for (int i = 0; i < befehle.Count; i++)
         {
             var befehl = befehle[i];
@@ -368,10 +368,10 @@ public class TdsBatch : DbBatch
                 throw new InvalidOperationException($"Der Befehl {i + 1} des Stapels hat keinen Text.");
             }
 
-            var (text, art, aufschub, schema) = TdsCommand.MitOptionen(behavior, befehl.CommandText, befehl.CommandType, befehl.Parameters);
-            anweisungen.Add((text, art, befehl.Parameters, schema, chiffren?[i]));
-            // One command asking for aufschub is enough to set it for the whole request.
-            maskieren |= aufschub;
+            var (text, art, befehlMitOptionen, rueckgabe) = TdsCommand.MitOptionen(behavior, befehl.CommandText, befehl.CommandType, befehl.Parameters);
+            anweisungen.Add((text, art, befehl.Parameters, rueckgabe, chiffren?[i]));
+            // One command asking for options is enough to set them for the whole request.
+            mitOptionen |= befehlMitOptionen;
 
             // Die Trefferquote des Befehls steht erst nach dem RPC-Aufruf, ein neuer Aufruf löst den alten Wert.
             befehl.Vergiss();
@@ -382,7 +382,7 @@ public class TdsBatch : DbBatch
         // shift which command receives which row count.
         var befehle2 = befehle.ToArray();
         _gesendet = befehle2;
-        return new TdsAnfrage(string.Empty, stapel.Nutzlast, maskieren, antwort =>
+        return new TdsAnfrage(string.Empty, stapel.Nutzlast, mitOptionen, antwort =>
         {
             stapel.Uebernimm(antwort);
 

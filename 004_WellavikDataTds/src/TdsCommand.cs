@@ -250,7 +250,7 @@ public class TdsCommand : DbCommand
         IReadOnlyDictionary<string, (TdsChiffre chiffre, TdsAead aead)>? chiffren)
     {
         PruefeArt(CommandType);
-        var (text, art, kopf, rueckgabe) = MitOptionen(behavior, _text, CommandType, _parameter);
+        var (text, art, mitOptionen, rueckgabe) = MitOptionen(behavior, _text, CommandType, _parameter);
         // RPC is needed either to fetch a procedure's return value or because the parameters
         // require it.
         var rpc = (rueckgabe || TdsRpc.Braucht(art, _parameter))
@@ -258,7 +258,7 @@ public class TdsCommand : DbCommand
             : null;
         return new TdsAnfrage(text,
             rpc?.Nutzlast,
-            kopf,
+            mitOptionen,
             rpc is { HatAusgabe: true } ? new Action<TdsAntwort>(rpc.Uebernimm) : null,
             0,
             entschluesselung,
@@ -382,7 +382,7 @@ public class TdsCommand : DbCommand
     /// Mit Satzklammer laufen gespeicherte Prozeduren als Text statt als RPC; ein Rückgabewert wird dann
     /// im Text mit abgefragt, außer bei <see cref="CommandBehavior.SchemaOnly"/>.
     /// </remarks>
-    internal static (string text, CommandType art, bool kopf, bool rueckgabe) MitOptionen(
+    internal static (string text, CommandType art, bool mitOptionen, bool rueckgabe) MitOptionen(
         CommandBehavior behavior, string text, CommandType art, TdsParameterCollection parameter)
     {
         var (vor, nach) = Optionen(behavior) is (var o, var k) ? (o, k) : (null, null);
