@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Security.Principal;
 using Wellavik.Data.Gemeinsam;
 using Wellavik.Data.Tds.Protokoll;
-using Anschlussschieber = Wellavik.Data.Tds.Protokoll.TdsAnschluss;
 
 namespace Wellavik.Data.Tds
 {
@@ -337,11 +336,11 @@ namespace Wellavik.Data.Tds
             ArgumentNullException.ThrowIfNull(connection);
             // The group is chosen by the raw string only, so strings written differently fall into
             // different groups.
-            Pool<Anschlussschieber>.LeereGruppe(connection._zeichenfolge);
+            Pool<TdsAnschluss>.LeereGruppe(connection._zeichenfolge);
         }
 
         /// <summary>Leert alle Pools.</summary>
-        public static void ClearAllPools() => Pool<Anschlussschieber>.LeereAlle();
+        public static void ClearAllPools() => Pool<TdsAnschluss>.LeereAlle();
 
         /// <summary>Registriert Schlüsselspeicher der Spaltenverschlüsselung für alle Verbindungen.</summary>
         public static void RegisterColumnEncryptionKeyStoreProviders(IDictionary<string, TdsColumnEncryptionKeyStoreProvider> customProviders)
