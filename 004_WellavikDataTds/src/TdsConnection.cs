@@ -172,7 +172,7 @@ namespace Wellavik.Data.Tds
             var ziel = TdsConnectionStringBuilder.Pipe(e.DataSource) is var np and not null ? $"np:\\\\{np.Value.Rechner}\\pipe\\{np.Value.Name}" : e.Ziel() switch
             {
                 var (rechner, port, _) when port is int p => $"{rechner},{p}",
-                (var rechner, _, var bank) => $"{rechner}\\{bank}",
+                (var rechner, _, var instanz) => $"{rechner}\\{instanz}",
             };
             // Gesamtgrenze des Verbindens (ConnectTimeout): 0 heißt unbegrenzt.
             using var frist = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
