@@ -138,14 +138,14 @@ public sealed class TdsMassenkopierer
         s.U16(ziel.Length);
         // Without column encryption on the session no CEK table is written, and every column takes
         // the plain branch below.
-        var cekdus = sitzung.Spaltenverschluesselung ? SchreibeCekTabelle(s, ziel) : null;
+        var cekReihenfolge = sitzung.Spaltenverschluesselung ? SchreibeCekTabelle(s, ziel) : null;
         for (int i = 0; i < ziel.Length; i++)
         {
             var z = ziel[i];
             s.I32(0);
             ushort art = (ushort)(z.Nullbar ? TdsColumnFlags.Nullable : TdsColumnFlags.None);
             var chiffre = z.Basis?.Chiffre;
-            if (chiffre is null || cekdus is null)
+            if (chiffre is null || cekReihenfolge is null)
             {
                 s.U16(art);
                 TdsWerteSchreiber.Typinfo(s, z.Wahl, sitzung);
@@ -156,7 +156,7 @@ public sealed class TdsMassenkopierer
                 TdsWerteSchreiber.Typinfo(s, z.Chiffrat!.Value, sitzung);
                 // The index refers to the position in the table written by SchreibeCekTabelle, so
                 // both must keep the same order.
-                s.U16(cekdus.IndexOf(chiffre.Cek));
+                s.U16(cekReihenfolge.IndexOf(chiffre.Cek));
                 s.I32(0);
                 // The base type carries the source column's collation.
                 TdsWerteSchreiber.Typinfo(s, z.Wahl, sitzung, z.Basis!.Sortierung);
@@ -182,7 +182,7 @@ public sealed class TdsMassenkopierer
             {
                 parameter[i].Value = zeile[i];
                 var chiffre = ziel[i].Basis?.Chiffre;
-                if (chiffre is not null && cekdus is not null) SchreibeChiffrat(s, ziel[i], chiffre, parameter[i], sitzung);
+                if (chiffre is not null && cekReihenfolge is not null) SchreibeChiffrat(s, ziel[i], chiffre, parameter[i], sitzung);
                 else SchreibeWert(s, ziel[i].Wahl, parameter[i], sitzung);
             }
         }
@@ -307,20 +307,20 @@ public sealed class TdsMassenkopierer
     /// <summary>Setzt einen Namen in eckige Klammern, sofern er nicht schon geklammert ist.</summary>
     private static string Klammere(string name)
     {
-        var unterraum = name.Trim();
+        var getrimmt = name.Trim();
         // Names already in brackets are returned unchanged and are not escaped again.
-        if (unterraum.StartsWith('[') && unterraum.EndsWith(']')) return unterraum;
+        if (getrimmt.StartsWith('[') && getrimmt.EndsWith(']')) return getrimmt;
         // A closing bracket is doubled, for example a]b becomes [a]]b].
-        return "[" + unterraum.Replace("]", "]]", StringComparison.Ordinal) + "]";
+        return "[" + getrimmt.Replace("]", "]]", StringComparison.Ordinal) + "]";
     }
 
     /// <summary>Nimmt die Klammer eines Namens ab, denn die Spaltenmetadaten nennen den Namen ohne Klammer.</summary>
     private static string Entklammere(string name)
     {
-        var unterraum = name.Trim();
-        if (!unterraum.StartsWith('[') || !unterraum.EndsWith(']')) return unterraum;
+        var getrimmt = name.Trim();
+        if (!getrimmt.StartsWith('[') || !getrimmt.EndsWith(']')) return getrimmt;
         // This reverses Klammere, for example [a]]b] becomes a]b.
-        return unterraum[1..^1].Replace("]]", "]", StringComparison.Ordinal);
+        return getrimmt[1..^1].Replace("]]", "]", StringComparison.Ordinal);
     }
 
     /// <summary>Ein Spaltenziel: der Typ, der geschrieben wird, die Nullbarkeit, die chiffrierte Quellspalte und der Typ, in den eine chiffrierte Spalte geschrieben wird.</summary>
