@@ -211,23 +211,23 @@ internal sealed class TdsEntra
 
         var wurzel = codeAntwort.Json.RootElement;
         var geraet = Text(wurzel, "device_code");
-        var tragerStr = Text(wurzel, "user_code");
-        var laysystem = Text(wurzel, "verification_uri");
+        var benutzerCode = Text(wurzel, "user_code");
+        var pruefAdresse = Text(wurzel, "verification_uri");
         var hinweis = wurzel.TryGetProperty("message", out var meldung) && meldung.ValueKind == JsonValueKind.String
-            ? Kuerze(meldung.GetString()!) : $"{laysystem}: {tragerStr}";
+            ? Kuerze(meldung.GetString()!) : $"{pruefAdresse}: {benutzerCode}";
         // Server values are clamped: expires_in into 30..3600 and interval into 1..60 seconds, so
         // a missing or absurd value can neither end polling at once nor stretch it without end.
         var laeuftAb = Math.Clamp(Zahl(wurzel, "expires_in", 900), 30, 3600);   // Gültigkeit des Codes in Sekunden
         var intervall = Math.Clamp(Zahl(wurzel, "interval", 5), 1, 60);         // Abstand der Abfragen in Sekunden
 
         // The verification address is shown to the user, so only https addresses are passed on.
-        if (geraet.Length == 0 || tragerStr.Length == 0 || !laysystem.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+        if (geraet.Length == 0 || benutzerCode.Length == 0 || !pruefAdresse.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             throw new TdsException("Entra ID hat keinen brauchbaren Gerätecode genannt (device_code, user_code oder verification_uri fehlen oder die Adresse ist nicht https).");
 
         await anzeige(new TdsDeviceCodeInfo
         {
-            UserCode = tragerStr,
-            VerificationUrl = laysystem,
+            UserCode = benutzerCode,
+            VerificationUrl = pruefAdresse,
             Message = hinweis,
             ExpiresOn = DateTimeOffset.UtcNow.AddSeconds(laeuftAb),
         }, abbruch).ConfigureAwait(false);
@@ -277,16 +277,16 @@ internal sealed class TdsEntra
         // ".-_", so it cannot add path segments or escapes to the built address.
         if (mandant.Length is > 256 or 0 || mandant.AsSpan().ContainsAnyExcept(MandantZeichen))
             throw new TdsException("Die STSURL des Servers nennt keinen gültigen Mandanten.");
-        var sonde = "/" + mandant + "/oauth2/v2.0/" + endpunkt;
+        var pfad = "/" + mandant + "/oauth2/v2.0/" + endpunkt;
         // When Basis is set, host and scheme checks are skipped and only the tenant from the
         // STSURL is used.
         if (Basis != null)
-            return new Uri(Basis, sonde);
+            return new Uri(Basis, pfad);
         if (sts.Scheme != Uri.UriSchemeHttps || !Array.Exists(ErlaubteRechner, r => r.Equals(sts.Host, StringComparison.OrdinalIgnoreCase)))
             throw new TdsException($"Die STSURL des Servers zeigt auf {sts.Host}, keinen bekannten Anmeldeserver von Entra ID über https; das Secret wird dorthin nicht geschickt.");
         // The address is rebuilt from the checked host and the tenant alone, so the rest of the
         // STSURL path never reaches the request; -1 leaves out the default port.
-        return new UriBuilder(Uri.UriSchemeHttps, sts.Host, sts.IsDefaultPort ? -1 : sts.Port, sonde).Uri;
+        return new UriBuilder(Uri.UriSchemeHttps, sts.Host, sts.IsDefaultPort ? -1 : sts.Port, pfad).Uri;
     }
 
     // Scope aus dem SPN des Servers: nur https-Adressen erlaubter Azure-SQL-Ressourcen.
@@ -357,9 +357,9 @@ internal sealed class TdsEntra
     private static TdsException Abgelehnt(Antwort antwort)
     {
         var wurzel = antwort.Json.RootElement;
-        var laysystem = wurzel.ValueKind == JsonValueKind.Object ? Text(wurzel, "error") : string.Empty;
-        var kodiere = wurzel.ValueKind == JsonValueKind.Object ? Text(wurzel, "error_description") : string.Empty;
-        return new TdsException($"Entra ID hat den Token nicht ausgestellt (HTTP {(int)antwort.Status}, {(laysystem.Length > 0 ? Kuerze(laysystem) : "ohne Fehlercode")}){(kodiere.Length > 0 ? ": " + Kuerze(kodiere) : string.Empty)}");
+        var fehlercode = wurzel.ValueKind == JsonValueKind.Object ? Text(wurzel, "error") : string.Empty;
+        var beschreibung = wurzel.ValueKind == JsonValueKind.Object ? Text(wurzel, "error_description") : string.Empty;
+        return new TdsException($"Entra ID hat den Token nicht ausgestellt (HTTP {(int)antwort.Status}, {(fehlercode.Length > 0 ? Kuerze(fehlercode) : "ohne Fehlercode")}){(beschreibung.Length > 0 ? ": " + Kuerze(beschreibung) : string.Empty)}");
     }
 
     // Token aus einer Antwort; wirft, wenn sie abgelehnt ist oder keinen access_token trägt
