@@ -44,9 +44,9 @@ internal ref struct TdsCursor
             Fehlt = true;
             return default;
         }
-        var plus = _daten.Slice(Stelle, anzahl);
+        var teil = _daten.Slice(Stelle, anzahl);
         Stelle += anzahl;
-        return plus;
+        return teil;
     }
 
     public void Weiter(int anzahl) => Bytes(anzahl);                  // überspringen
@@ -90,25 +90,25 @@ internal ref struct TdsCursor
         if (Fehlt || gesamt == ulong.MaxValue)
             return null;      // PLP_NULL oder abgeschnitten
         var anfang = Stelle;
-        var teile = 0;
+        var summe = 0;
         // The first pass only walks and adds up chunk lengths, so nothing is allocated for a value
         // that turns out to be cut off.
         for (var laenge = I32Laenge(); laenge > 0 && !Fehlt; laenge = I32Laenge())
         {
             Weiter(laenge);
-            teile += laenge;
+            summe += laenge;
         }
         if (Fehlt)
             return null;      // abgeschnitten
-        var bytes = new byte[teile];
-        var lager = 0;
+        var bytes = new byte[summe];
+        var ziel = 0;
         // The second pass reads the same range again, now known to be complete, and copies each
         // chunk into place; the length-0 terminator ends it.
-        var maschine = new TdsCursor(_daten[anfang..Stelle]);
-        for (var laenge = maschine.I32Laenge(); laenge > 0; laenge = maschine.I32Laenge())
+        var zweiterLauf = new TdsCursor(_daten[anfang..Stelle]);
+        for (var laenge = zweiterLauf.I32Laenge(); laenge > 0; laenge = zweiterLauf.I32Laenge())
         {
-            maschine.Bytes(laenge).CopyTo(bytes.AsSpan(lager));
-            lager += laenge;
+            zweiterLauf.Bytes(laenge).CopyTo(bytes.AsSpan(ziel));
+            ziel += laenge;
         }
         return bytes;
     }
