@@ -55,7 +55,7 @@ internal static class TdsSpaltenverschluesselung
     {
         // The key ordinal is on the wire only when a CEK table was read; without a table it is -1
         // and unused.
-        int köpfchen = tabelle is null ? -1 : c.U16();   // die Nummer des Schlüssels in der CEK-Tabelle
+        int schluesselnummer = tabelle is null ? -1 : c.U16();   // die Nummer des Schlüssels in der CEK-Tabelle
         basis.Benutzertyp = (uint)c.I32();
         TdsTypen.LiesTypinfo(ref c, c.Byte(), basis);
         byte algorithmus = c.Byte();
@@ -66,8 +66,8 @@ internal static class TdsSpaltenverschluesselung
         if (c.Fehlt) return null;
         // Without a CEK table the cipher gets an empty key with all ids set to 0.
         if (tabelle is null) return new TdsChiffre(new TdsCek(0, 0, 0, []), art, algorithmus, normalisierung);
-        c.Pruefe(köpfchen < tabelle.Length, $"CryptoMetadata nennt den Schlüssel {köpfchen}, die CEK-Tabelle hat {tabelle.Length}");
-        return new TdsChiffre(tabelle[köpfchen], art, algorithmus, normalisierung);
+        c.Pruefe(schluesselnummer < tabelle.Length, $"CryptoMetadata nennt den Schlüssel {schluesselnummer}, die CEK-Tabelle hat {tabelle.Length}");
+        return new TdsChiffre(tabelle[schluesselnummer], art, algorithmus, normalisierung);
     }
 
     /// <summary>Weist ein unbekanntes Verfahren zurück: bekannt ist nur Algorithmus 2, Art 1 oder 2, Normalisierung 1.</summary>
@@ -91,9 +91,9 @@ internal static class TdsSpaltenverschluesselung
             if (w.Groesse >= 0)
             {
                 // A length of 0xFFFF marks NULL.
-                int längelos = BinaryPrimitives.ReadUInt16LittleEndian(b);
-                if (längelos == 0xFFFF) return null;
-                b = b[2..(2 + längelos)];
+                int laenge = BinaryPrimitives.ReadUInt16LittleEndian(b);
+                if (laenge == 0xFFFF) return null;
+                b = b[2..(2 + laenge)];
                 return b.ToArray();
             }
             else
@@ -115,13 +115,13 @@ internal static class TdsSpaltenverschluesselung
         // Fixed-size values start with a width byte, and a width of 0 is NULL.
         int breite = b[0];
         if (breite == 0) return null;
-        ReadOnlySpan<byte> keim = b[1..(1 + breite)];
+        ReadOnlySpan<byte> wertBytes = b[1..(1 + breite)];
         switch (w.Typ)
         {
             case TdsType.Bit: case TdsType.TinyInt: case TdsType.SmallInt: case TdsType.Int: case TdsType.BigInt:
             {
                 // Ganze Zahlen werden auf 8 Bytes erweitert.
-                long wert = breite switch { 1 => keim[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(keim), 4 => BinaryPrimitives.ReadInt32LittleEndian(keim), _ => BinaryPrimitives.ReadInt64LittleEndian(keim) };
+                long wert = breite switch { 1 => wertBytes[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(wertBytes), 4 => BinaryPrimitives.ReadInt32LittleEndian(wertBytes), _ => BinaryPrimitives.ReadInt64LittleEndian(wertBytes) };
                 byte[] ziel = new byte[8];
                 BinaryPrimitives.WriteInt64LittleEndian(ziel, wert);
                 return ziel;
@@ -130,14 +130,14 @@ internal static class TdsSpaltenverschluesselung
             {
                 // Decimal bytes are zero-padded to 17.
                 byte[] ziel = new byte[17];
-                keim.CopyTo(ziel);
+                wertBytes.CopyTo(ziel);
                 return ziel;
             }
             case TdsType.SmallMoney:
             {
                 // Smallmoney is widened to the money layout, high half first: 10000 gives 00 00 00
                 // 00 10 27 00 00.
-                long wert = BinaryPrimitives.ReadInt32LittleEndian(keim);
+                long wert = BinaryPrimitives.ReadInt32LittleEndian(wertBytes);
                 byte[] ziel = new byte[8];
                 BinaryPrimitives.WriteInt32LittleEndian(ziel, (int)(wert >> 32));
                 BinaryPrimitives.WriteInt32LittleEndian(ziel.AsSpan(4), (int)wert);
@@ -150,12 +150,12 @@ internal static class TdsSpaltenverschluesselung
                 byte[] ziel = new byte[5 + breite - zeit];
                 // For scale 3, the 4 time bytes are multiplied by 10,000, so 12:00:00.000
                 // (43,200,000) becomes 432,000,000,000. Date and offset bytes follow unchanged.
-                Uhrzeit(Lies(keim[..zeit]) * Zehnerpotenz(7 - w.Skalierung), ziel.AsSpan(0, 5));
-                keim[zeit..].CopyTo(ziel.AsSpan(5));
+                Uhrzeit(Lies(wertBytes[..zeit]) * Zehnerpotenz(7 - w.Skalierung), ziel.AsSpan(0, 5));
+                wertBytes[zeit..].CopyTo(ziel.AsSpan(5));
                 return ziel;
             }
             default:
-                return keim.ToArray();
+                return wertBytes.ToArray();
         }
     }
 
@@ -197,14 +197,14 @@ internal static class TdsSpaltenverschluesselung
         // The value is first written in its plain wire form, then normalized for encryption.
         TdsSchreiber klar = new(64);
         TdsWerteSchreiber.Wert(klar, wahl, p, sitzung);
-        byte[]? kernklar = Klartext(wahl, klar.Geschrieben.Span);
+        byte[]? klartext = Klartext(wahl, klar.Geschrieben.Span);
         s.BText(name);
         s.Byte((byte)(status | StatusVerschluesselt));
         s.Byte(0xA5);                  // BIGVARBINARY mit 0xFFFF: der verschlüsselte Wert als PLP.
         s.U16(0xFFFF);
         // NULL is sent as a PLP NULL and is not encrypted.
-        if (kernklar is null) s.U64(ulong.MaxValue);
-        else TdsWerteSchreiber.Plp(s, aead.Verschluessele(kernklar, chiffre.Art == 1));
+        if (klartext is null) s.U64(ulong.MaxValue);
+        else TdsWerteSchreiber.Plp(s, aead.Verschluessele(klartext, chiffre.Art == 1));
         // The original type info follows the value, then algorithm, type, key identity and
         // normalization.
         TdsWerteSchreiber.Typinfo(s, wahl, sitzung, null);
