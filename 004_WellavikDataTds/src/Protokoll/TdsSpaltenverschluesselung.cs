@@ -75,7 +75,7 @@ internal static class TdsSpaltenverschluesselung
     {
         // Only types 1 and 2 are accepted. In SchreibeParameter, type 1 passes true to
         // Verschluessele.
-        bool bekannt = chiffre.Algorithmus == 2 && chiffre.Normalisierung == 1 && chiffre.Art is 1 or 2;
+        bool bekannt = chiffre.Algorithmus == TdsAead.Kennung && chiffre.Normalisierung == 1 && chiffre.Art is 1 or 2;
         if (!bekannt) throw new TdsException($"Der Wert ist mit einem unbekannten Verfahren verschlüsselt (Algorithmus {chiffre.Algorithmus}, Art {chiffre.Art}, Normalisierung {chiffre.Normalisierung}).");
     }
 
@@ -200,7 +200,7 @@ internal static class TdsSpaltenverschluesselung
         byte[]? klartext = Klartext(wahl, klar.Geschrieben.Span);
         s.BText(name);
         s.Byte((byte)(status | StatusVerschluesselt));
-        s.Byte(0xA5);                  // BIGVARBINARY mit 0xFFFF: der verschlüsselte Wert als PLP.
+        s.Byte(TdsTypcode.BigVarBinary);                  // BIGVARBINARY mit 0xFFFF: der verschlüsselte Wert als PLP.
         s.U16(0xFFFF);
         // NULL is sent as a PLP NULL and is not encrypted.
         if (klartext is null) s.U64(ulong.MaxValue);
