@@ -209,7 +209,7 @@ internal static class TdsSpaltenverschluesselung
         // normalization.
         TdsWerteSchreiber.Typinfo(s, wahl, sitzung, null);
         s.Byte(chiffre.Algorithmus);
-        s.Byte((byte)chiffre.Art);
+        s.Byte(chiffre.Art);
         s.I32(chiffre.Cek.Datenbank);
         s.I32(chiffre.Cek.Kennung);
         s.I32(chiffre.Cek.Fassung);
