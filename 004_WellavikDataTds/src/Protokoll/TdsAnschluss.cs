@@ -153,17 +153,17 @@ internal sealed class TdsAnschluss : IPoolleitung
 
         // 1. Die Leitung: ohne Port zuerst beim Browser fragen; dann TCP oder Pipe. Hat der Browser
         // schon die Adresse genannt, geht die Verbindung an sie.
-        (IPAddress Ziel, int Port)? raten = null;
+        (IPAddress Ziel, int Port)? vomBrowser = null;
         if (port is null)
         {
-            raten = await TdsBrowser.FrageAsync(rechner, instanz, BrowserFrist(verb.ConnectTimeout), frist)
+            vomBrowser = await TdsBrowser.FrageAsync(rechner, instanz, BrowserFrist(verb.ConnectTimeout), frist)
              .ConfigureAwait(false);
-            port = raten.Value.Port;
+            port = vomBrowser.Value.Port;
         }
 
         var leitung = pipe is { } pl
          ? await TdsLeitung.VerbindePipeAsync(pl.Rechner, pl.Name, frist).ConfigureAwait(false)
-         : raten is { Ziel: { } ziel }
+         : vomBrowser is { Ziel: { } ziel }
           ? await TdsLeitung.VerbindeAsync(ziel, port.Value, frist).ConfigureAwait(false)
           : await TdsLeitung.VerbindeAsync(rechner, port.Value, frist).ConfigureAwait(false);
         // „\\m\pipe\weg“ und „wirt,port“ — so die Zielzeile der Fehlermeldung
@@ -187,8 +187,8 @@ internal sealed class TdsAnschluss : IPoolleitung
             await leitung.SendeAsync(TdsMessageType.PreLogin, TdsAnmeldung.Voranmeldung(
                 verschluesseln ? TdsAnmeldung.An : TdsAnmeldung.Aus, foederiert,
                 verb.MultipleActiveResultSets), false, frist).ConfigureAwait(false);
-            var adw = await leitung.GanzeAntwortAsync(4096, frist).ConfigureAwait(false);
-            var vor = TdsAnmeldung.LiesVoranmeldungGanz(adw);
+            var voranmeldeAntwort = await leitung.GanzeAntwortAsync(4096, frist).ConfigureAwait(false);
+            var vor = TdsAnmeldung.LiesVoranmeldungGanz(voranmeldeAntwort);
             var angebot = vor.Verschluesselung;
             sitzung.IstWellavikSql = vor.IstWellavikSql;
             if (strict)
@@ -612,9 +612,9 @@ internal sealed class TdsAnschluss : IPoolleitung
                 {
                     return false;
                 }
-                foreach (var leitung in _frei)
+                foreach (var kanal in _frei)
                 {
-                    if (!leitung.Leitung.Ruhig)
+                    if (!kanal.Leitung.Ruhig)
                     {
                         return false;
                     }
