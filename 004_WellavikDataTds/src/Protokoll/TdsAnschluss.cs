@@ -196,7 +196,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                 // Der Kanal ist schon verschlüsselt.
                 angebot = TdsAnmeldung.An;
             }
-            else if (angebot == 2) // keine Verschlüsselung angeboten
+            else if (angebot == TdsAnmeldung.NichtUnterstuetzt) // keine Verschlüsselung angeboten
             {
                 if (verschluesseln)
                 {
@@ -218,7 +218,7 @@ internal sealed class TdsAnschluss : IPoolleitung
                  frist).ConfigureAwait(false);
             }
             // Verschlüsselt bleibt der Kanal nur, wo der Server Verschlüsselung zusagt (an oder verlangt).
-            verschluesseln &= angebot is TdsAnmeldung.An or 3;
+            verschluesseln &= angebot is TdsAnmeldung.An or TdsAnmeldung.Pflicht;
             // A check counts only on an encrypted stream whose certificate was verified, or
             // matched against the pinned certificate.
             var geprueft = verschluesseln && (pruefen || erwartet is not null);
