@@ -343,9 +343,9 @@ internal sealed class TdsAnschluss : IPoolleitung
             }
             // Die Spaltenverschlüsselung gilt nur, wo der Server die Erweiterung bestätigt hat.
             sitzung.Spaltenverschluesselung =
-                verb.SpaltenverschluesselungAn && antwort.FeatureBestaetigt(4); // COLUMNENCRYPTION
+                verb.SpaltenverschluesselungAn && antwort.FeatureBestaetigt(TdsSpaltenverschluesselung.Feature); // COLUMNENCRYPTION
             // Ohne bestätigte Wiederherstellung gibt es keinen Re-Connect mit der Sitzung.
-            if (!antwort.FeatureBestaetigt(1)) // SESSIONRECOVERY
+            if (!antwort.FeatureBestaetigt(TdsWiederherstellung.Feature)) // SESSIONRECOVERY
             {
                 sitzung.Wiederherstellung = null;
             }

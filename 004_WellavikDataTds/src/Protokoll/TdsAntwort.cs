@@ -573,7 +573,7 @@ internal sealed class TdsAntwort
                     // stay below 64, because C# masks a ulong shift count to six bits and 1 << 64
                     // would set bit 0.
                     if (!c.Fehlt && k < 64) _bestaetigteFeatures |= (ulong)1 << k;
-                    if (!c.Fehlt && k == 0x01) _sitzung.Wiederherstellung?.LiesBestaetigung(daten4);
+                    if (!c.Fehlt && k == TdsWiederherstellung.Feature) _sitzung.Wiederherstellung?.LiesBestaetigung(daten4);
                 }
                 return null;
 
