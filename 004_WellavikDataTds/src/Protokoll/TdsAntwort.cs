@@ -484,7 +484,7 @@ internal sealed class TdsAntwort
                 // Ein verschlüsselter OUTPUT-Parameter bringt seine Kryptoangaben mit;
                 // sein Wert bleibt verschlüsselt.
                 TdsSpalte kryptoangaben = null;
-                if ((merkmale & 0x0800) != 0 && _sitzung.Spaltenverschluesselung)
+                if ((merkmale & TdsSpaltenverschluesselung.FlagVerschluesselt) != 0 && _sitzung.Spaltenverschluesselung)
                 {
                     kryptoangaben = new TdsSpalte { Name = name };
                     TdsSpaltenverschluesselung.LiesKryptoangaben(ref c, null, kryptoangaben);
@@ -626,7 +626,7 @@ internal sealed class TdsAntwort
             var nummer = t.Byte();
             var tabellennummer = t.Byte();
             var flags = t.Byte();
-            var name = (flags & 0x20) != 0 ? t.Unicode(t.Byte()) : null;
+            var name = (flags & StatusAndererName) != 0 ? t.Unicode(t.Byte()) : null;
             if (t.Fehlt) throw TdsFehler.Unlesbar("COLINFO kürzer als angegeben");
             // Column numbers in COLINFO are 1-based.
             if (nummer < 1 || nummer > spalten.Length)
@@ -682,7 +682,7 @@ internal sealed class TdsAntwort
                 // A part count of zero gives null, not an empty array.
                 spalte.TextTabelle = namen.Count == 0 ? null : namen.ToArray();
             }
-            if (cekTabelle != null && (merkmale & 0x0800) != 0) // die Spaltenverschlüsselung
+            if (cekTabelle != null && (merkmale & TdsSpaltenverschluesselung.FlagVerschluesselt) != 0) // die Spaltenverschlüsselung
             {
                 var verschluesselt = new TdsSpalte { Nullbar = spalte.Nullbar, Merkmale = merkmale };
                 var chiffre = TdsSpaltenverschluesselung.LiesKryptoangaben(ref c, cekTabelle, verschluesselt);
