@@ -127,7 +127,7 @@ internal sealed class TdsRpc
 
         // The first argument follows the name after a space, later ones after a comma, e.g. "EXEC
         // [p] @a = @a, @b = @b OUTPUT".
-        bool begonnen = true;
+        bool erster = true;
         for (int i = 0; i < parameter.Count; i++)
         {
             TdsParameter eintrag = parameter[i];
@@ -137,9 +137,9 @@ internal sealed class TdsRpc
             // procedure.
             PruefeName(eintrag, mussBenanntSein: true);
             string parameterName = TdsWerteSchreiber.Name(eintrag);
-            schreiber.Append(begonnen ? " " : ", ").Append(parameterName).Append(" = ").Append(parameterName);
+            schreiber.Append(erster ? " " : ", ").Append(parameterName).Append(" = ").Append(parameterName);
             if (IstAusgabe(eintrag)) schreiber.Append(" OUTPUT");
-            begonnen = false;
+            erster = false;
         }
 
         return schreiber.ToString();
@@ -345,9 +345,9 @@ internal sealed class TdsRpc
 
         // Without a known cipher for the name, the caller receives the raw ciphertext rather than
         // an error.
-        return _chiffren is null || !_chiffren.TryGetValue(ausgabe.Name, out (TdsChiffre chiffre2, TdsAead aead) verbindung)
+        return _chiffren is null || !_chiffren.TryGetValue(ausgabe.Name, out var eintrag)
             ? chiffre.Chiffrat
-            : TdsTypen.Wert(chiffre.Basis, TdsSpaltenverschluesselung.Entschluessele(verbindung.aead, chiffre.Basis, chiffre.Chiffrat));
+            : TdsTypen.Wert(chiffre.Basis, TdsSpaltenverschluesselung.Entschluessele(eintrag.Aead, chiffre.Basis, chiffre.Chiffrat));
     }
 
     /// <summary>
