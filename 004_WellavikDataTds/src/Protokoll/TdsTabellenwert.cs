@@ -173,11 +173,11 @@ internal sealed class TdsTabellenwert
         var spalten = new TdsParameter[schema.Count];
         for (var s = 0; s < spalten.Length; s++)
         {
-            var erste = schema[s];
-            var typ = Typ(p, erste.DataType ?? leser.GetFieldType(s), erste.ColumnName);
+            var spalte = schema[s];
+            var typ = Typ(p, spalte.DataType ?? leser.GetFieldType(s), spalte.ColumnName);
             // A missing ColumnSize becomes -1. A missing precision becomes 38, and precision is
             // clamped to 1..38 and scale to 0..38 so each fits the byte.
-            spalten[s] = Spalte(p, erste.ColumnName, typ, erste.ColumnSize ?? -1, (byte)Math.Clamp(erste.NumericPrecision ?? 38, 1, 38), (byte)Math.Clamp(erste.NumericScale ?? 0, 0, 38));
+            spalten[s] = Spalte(p, spalte.ColumnName, typ, spalte.ColumnSize ?? -1, (byte)Math.Clamp(spalte.NumericPrecision ?? 38, 1, 38), (byte)Math.Clamp(spalte.NumericScale ?? 0, 0, 38));
         }
 
         return spalten;
