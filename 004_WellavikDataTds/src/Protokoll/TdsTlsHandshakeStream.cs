@@ -92,19 +92,19 @@ internal sealed class TdsTlsHandshakeStream : Stream
                 buffer.Length - anfang);
             // Each chunk is sent as its own packet with end-of-message set. For example, 10000
             // bytes give payloads of 4088, 4088 and 1824. An empty buffer sends nothing.
-            var datei = new byte[TdsHeader.HeaderSize + nutz];
+            var paket = new byte[TdsHeader.HeaderSize + nutz];
             new TdsHeader(
                     TdsMessageType.PreLogin,
                     TdsHeader.StatusEndOfMessage,
-                    checked((ushort)datei.Length),
+                    checked((ushort)paket.Length),
                     0,
                     0,
                     0)
-                .Write(datei);
+                .Write(paket);
             buffer.Span
                 .Slice(anfang, nutz)
-                .CopyTo(datei.AsSpan(TdsHeader.HeaderSize));
-            await _inner.WriteAsync(datei, cancellationToken).ConfigureAwait(false);
+                .CopyTo(paket.AsSpan(TdsHeader.HeaderSize));
+            await _inner.WriteAsync(paket, cancellationToken).ConfigureAwait(false);
         }
     }
 
