@@ -88,7 +88,7 @@ internal static class TdsSpaltenschema
             zeile[20] = hatSpalteninfo ? (object)s.Versteckt : DBNull.Value;
             zeile[21] = IstLang(s);
             zeile[22] = NurLesbar(s);
-            zeile[23] = AnbieterTyp(s);
+            zeile[23] = AnbieterspezifischerTyp(s);
             zeile[24] = s.Typname;
             zeile[25] = (object?)s.XmlDatenbank ?? DBNull.Value;
             zeile[26] = (object?)s.XmlSchema ?? DBNull.Value;
@@ -248,7 +248,7 @@ internal static class TdsSpaltenschema
 
     // Die SqlTypes-Darstellung der Spalte; Typen ohne eigenen SqlTypes-Vertreter (UDT, Variant) bleiben bei
     // ihrem ClrTyp.
-    private static Type AnbieterTyp(TdsSpalte s) => s.Art switch
+    private static Type AnbieterspezifischerTyp(TdsSpalte s) => s.Art switch
     {
         TdsArt.Bit => typeof(System.Data.SqlTypes.SqlBoolean),
         TdsArt.TinyInt => typeof(System.Data.SqlTypes.SqlByte),
