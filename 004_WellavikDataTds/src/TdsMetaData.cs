@@ -14,7 +14,7 @@ public sealed class TdsMetaData
 
     /// <summary>Bindet eine Spalte an ihren Namen, ihren Typ, ihre Genauigkeit und ihre Skalierung; die Längengrenze ist -1.</summary>
     public TdsMetaData(string name, TdsType dbType, byte precision, byte scale)
-        : this(name, dbType, -1, precision, scale)
+        : this(name, dbType, Max, precision, scale)
     {
     }
 
@@ -37,7 +37,7 @@ public sealed class TdsMetaData
         bool passt = dbType switch
         {
             TdsType.NVarChar or TdsType.VarChar or TdsType.VarBinary =>
-                maxLength == -1 || (maxLength > 0 && maxLength <= Breite),
+                maxLength == Max || (maxLength > 0 && maxLength <= Breite),
             TdsType.NChar or TdsType.Char or TdsType.Binary =>
                 maxLength > 0 && maxLength <= Breite,
             _ => true,
