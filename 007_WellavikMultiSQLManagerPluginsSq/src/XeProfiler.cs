@@ -141,9 +141,7 @@ internal static partial class XeProfiler
             "\r\nWITH (MAX_DISPATCH_LATENCY = 1 SECONDS, EVENT_RETENTION_MODE"
             + " = ALLOW_SINGLE_EVENT_LOSS, STARTUP_STATE = OFF)");
 
-        string skript = geraet.ToString();
-
-        return skript;
+        return geraet.ToString();
     }
 
     /// <summary>
@@ -437,12 +435,10 @@ internal static partial class XeProfiler
         IReadOnlyList<string> arten;
         if (optionen.Ereignisse.Count == 0)
         {
-            var beachtet = Arten
+            arten = Arten
                 .Where(a => a.Standard)
                 .Select(a => a.Kennung)
                 .ToList();
-
-            arten = beachtet;
         }
         else
         {
@@ -500,10 +496,9 @@ internal static partial class XeProfiler
     {
         await using DbCommand Anerkennung = verbindung.CreateCommand();
         Anerkennung.CommandText = text;
-        object? Welt = await Anerkennung
+        return await Anerkennung
             .ExecuteScalarAsync(ct)
             .ConfigureAwait(false);
-        return Welt;
     }
 
     private static async Task AusfuehrenAsync(
@@ -570,8 +565,7 @@ internal static partial class XeProfiler
                 return;
             }
 
-            IEnumerable<string> prioritätsfrei;
-            prioritätsfrei = new[]
+            IEnumerable<string> prioritätsfrei = new[]
             {
                 "ALTER EVENT SESSION [" + name + "] ON SERVER STATE = STOP",
                 "DROP EVENT SESSION [" + name + "] ON SERVER",
