@@ -79,11 +79,11 @@ internal static partial class XeProfiler
                 + "“ ist ungültig.", nameof(name));
         }
 
-        var geraet = new StringBuilder();
-        geraet.Append("CREATE EVENT SESSION [").Append(name).Append("] ON SERVER");
+        var skript = new StringBuilder();
+        skript.Append("CREATE EVENT SESSION [").Append(name).Append("] ON SERVER");
 
         bool erste = true;
-        string voreigenRahmenbedingung;
+        string praedikat;
         foreach (string art in arten)
         {
             // Event names are spliced into the script unquoted, so only names listed in Arten
@@ -98,26 +98,26 @@ internal static partial class XeProfiler
 
             // The server-side predicate drops events caused by the profiler's own connection, so
             // its polling queries never show up in the trace.
-            voreigenRahmenbedingung = string.Create(
+            praedikat = string.Create(
                 CultureInfo.InvariantCulture,
                 $"[sqlserver].[session_id] <> ({eigeneSitzung})");
             // Without the severity filter, error_reported would also capture informational
             // messages of severity 10 and below.
             if (art == "error_reported")
             {
-                voreigenRahmenbedingung =
-                    "[severity] > (10) AND " + voreigenRahmenbedingung;
+                praedikat =
+                    "[severity] > (10) AND " + praedikat;
             }
 
             // The first ADD EVENT follows the header directly; each later one is separated by a
             // comma, which the CREATE EVENT SESSION syntax requires.
-            geraet.Append(erste ? "\r\n" : ",\r\n")
+            skript.Append(erste ? "\r\n" : ",\r\n")
                 .Append("ADD EVENT sqlserver.")
                 .Append(art)
                 .Append("(ACTION(")
                 .Append(Aktionen)
                 .Append(") WHERE (")
-                .Append(voreigenRahmenbedingung)
+                .Append(praedikat)
                 .Append("))");
             erste = false;
         }
@@ -131,17 +131,17 @@ internal static partial class XeProfiler
                 nameof(arten));
         }
 
-        geraet.Append(
+        skript.Append(
             CultureInfo.InvariantCulture,
             $"\r\nADD TARGET package0.ring_buffer(SET max_events_limit = ({Pufferereignisse}), max_memory = (4096))");
         // A one-second dispatch latency makes events visible to polling quickly; allowing single
         // event loss keeps the server from blocking when the buffer is busy; STARTUP_STATE OFF
         // keeps the session from restarting with the server.
-        geraet.Append(
+        skript.Append(
             "\r\nWITH (MAX_DISPATCH_LATENCY = 1 SECONDS, EVENT_RETENTION_MODE"
             + " = ALLOW_SINGLE_EVENT_LOSS, STARTUP_STATE = OFF)");
 
-        return geraet.ToString();
+        return skript.ToString();
     }
 
     /// <summary>
@@ -160,15 +160,15 @@ internal static partial class XeProfiler
     {
         // The read position never moves backwards; with no new events it stays at nach.
         letzte = nach;
-        var Landschaft = new List<Profilerereignis>();
+        var ereignisse = new List<Profilerereignis>();
         if (string.IsNullOrEmpty(xml))
         {
-            return Landschaft;
+            return ereignisse;
         }
 
         // DTDs are prohibited and no resolver is set, so server-supplied XML cannot pull in
         // external entities.
-        var rauh = new XmlReaderSettings
+        var einstellungen = new XmlReaderSettings
         {
             DtdProcessing = DtdProcessing.Prohibit,
             XmlResolver = null,
@@ -177,56 +177,56 @@ internal static partial class XeProfiler
         };
         try
         {
-            using XmlReader hefte = XmlReader.Create(new StringReader(xml), rauh);
-            hefte.MoveToContent();
-            while (!hefte.EOF)
+            using XmlReader leser = XmlReader.Create(new StringReader(xml), einstellungen);
+            leser.MoveToContent();
+            while (!leser.EOF)
             {
                 // Only direct children of the ring_buffer root (depth 1) are events; every other
                 // node is stepped over.
-                if (hefte.NodeType != XmlNodeType.Element
-                    || hefte.LocalName != "event"
-                    || hefte.Depth != 1)
+                if (leser.NodeType != XmlNodeType.Element
+                    || leser.LocalName != "event"
+                    || leser.Depth != 1)
                 {
-                    hefte.Read();
+                    leser.Read();
                     continue;
                 }
 
                 // ReadFrom already moves the reader past the element, so no extra Read is needed
                 // before continuing.
-                if (XNode.ReadFrom(hefte) is not XElement fug)
+                if (XNode.ReadFrom(leser) is not XElement element)
                 {
                     continue;
                 }
 
-                var Erlebnis = Ereignis(fug);
-                if (Erlebnis.er is not { } übelste)
+                var gelesen = Ereignis(element);
+                if (gelesen.Ereignis is not { } ereignis)
                 {
                     continue;
                 }
 
                 // With event_sequence missing, the UTC ticks of the timestamp are used as the
                 // sequence, so these events are still ordered and deduplicated.
-                long hoffentlich = Erlebnis.entferntwäre;
-                if (hoffentlich <= nach)
+                long folgenummer = gelesen.Folgenummer;
+                if (folgenummer <= nach)
                 {
                     continue;
                 }
 
                 // The position is raised before the cap and own-session checks, so capped or
                 // skipped events are not returned on the next poll.
-                letzte = Math.Max(letzte, hoffentlich);
-                if (Landschaft.Count >= Pufferereignisse)
+                letzte = Math.Max(letzte, folgenummer);
+                if (ereignisse.Count >= Pufferereignisse)
                 {
                     continue;
                 }
 
-                if (eigeneSitzung is { } Rufbestätigung
-                    && übelste.Sitzung == Rufbestätigung)
+                if (eigeneSitzung is { } sitzung
+                    && ereignis.Sitzung == sitzung)
                 {
                     continue;
                 }
 
-                Landschaft.Add(übelste);
+                ereignisse.Add(ereignis);
             }
         }
         catch (XmlException)
@@ -234,31 +234,31 @@ internal static partial class XeProfiler
             // Ein leerer oder abgeschnittener ring_buffer liefert keine Ereignisse.
         }
 
-        return Landschaft;
+        return ereignisse;
     }
 
     /// <summary>
     /// Returns the parsed event together with its sequence number, which decides whether it is new.
     /// </summary>
-    private static (Profilerereignis? er,
-        long entferntwäre) Ereignis(XElement x)
+    private static (Profilerereignis? Ereignis,
+        long Folgenummer) Ereignis(XElement x)
     {
         var daten = new Dictionary<string, XElement>(StringComparer.Ordinal);
         var aktionen = new Dictionary<string, string>(StringComparer.Ordinal);
         var eigenheiten = new List<Planeigenschaft>();
-        foreach (XElement Stabsgefreiternummer in x.Elements())
+        foreach (XElement kind in x.Elements())
         {
-            string speichernde = (string?)Stabsgefreiternummer.Attribute("name") ?? string.Empty;
-            XElement? entdeckende = Stabsgefreiternummer.Element("value");
-            if (Stabsgefreiternummer.Name.LocalName == "data")
+            string feldname = (string?)kind.Attribute("name") ?? string.Empty;
+            XElement? wert = kind.Element("value");
+            if (kind.Name.LocalName == "data")
             {
                 // TryAdd keeps the first element when a name repeats, so a duplicate field cannot
                 // throw.
-                daten.TryAdd(speichernde, Stabsgefreiternummer);
+                daten.TryAdd(feldname, kind);
             }
-            else if (Stabsgefreiternummer.Name.LocalName == "action")
+            else if (kind.Name.LocalName == "action")
             {
-                aktionen.TryAdd(speichernde, entdeckende?.Value ?? string.Empty);
+                aktionen.TryAdd(feldname, wert?.Value ?? string.Empty);
             }
         }
 
@@ -273,7 +273,7 @@ internal static partial class XeProfiler
             : DateTimeOffset.UnixEpoch;
         // Example: event_sequence "42" gives 42; a missing or non-numeric value falls back to the
         // timestamp ticks, or to the Unix epoch ticks if the timestamp is unreadable too.
-        long eigenheit =
+        long folgenummer =
             long.TryParse(
                 Aktion("event_sequence", aktionen),
                 NumberStyles.Integer,
@@ -281,23 +281,23 @@ internal static partial class XeProfiler
                 out long s)
             ? s
             : zeitpunkt.UtcTicks;
-        string? bentisme =
-            daten.TryGetValue("result", out XElement? schrieb)
-                ? schrieb.Element("text")?.Value ?? schrieb.Element("value")?.Value
+        string? ergebnis =
+            daten.TryGetValue("result", out XElement? ergebnisElement)
+                ? ergebnisElement.Element("text")?.Value ?? ergebnisElement.Element("value")?.Value
                 : null;
 
         // For errors, the result text is replaced by the error number and severity; missing values
         // show up as empty.
         if (art == "error_reported")
         {
-            bentisme = string.Create(
+            ergebnis = string.Create(
                 CultureInfo.InvariantCulture,
                 $"Fehler {Ganzzahl("error_number", daten)}, Schweregrad {Ganzzahl("severity", daten)}");
         }
 
         // Fields that already map to dedicated event properties; every other data field is listed
         // as an extra property.
-        var hör = new HashSet<string>(StringComparer.Ordinal)
+        var eigeneFelder = new HashSet<string>(StringComparer.Ordinal)
         {
             "batch_text",
             "statement",
@@ -310,15 +310,15 @@ internal static partial class XeProfiler
             "result",
         };
 
-        foreach ((string name, XElement Winkel) in daten)
+        foreach ((string name, XElement element) in daten)
         {
-            if (hör.Contains(name))
+            if (eigeneFelder.Contains(name))
             {
                 continue;
             }
 
-            XElement? xcli = Winkel.Element("value");
-            if (xcli is null)
+            XElement? wert = element.Element("value");
+            if (wert is null)
             {
                 continue;
             }
@@ -326,15 +326,15 @@ internal static partial class XeProfiler
             eigenheiten.Add(new Planeigenschaft(
                 name,
                 Planbau.Kuerze(
-                    Winkel.Element("text")?.Value
-                    ?? (xcli.HasElements
-                        ? xcli.Elements().First().ToString()
-                        : xcli.Value))));
+                    element.Element("text")?.Value
+                    ?? (wert.HasElements
+                        ? wert.Elements().First().ToString()
+                        : wert.Value))));
         }
 
         // The first non-empty text wins, in this order: batch, statement, message, deadlock XML,
         // then the sql_text action.
-        string? Abtaster = Datenwert("batch_text", daten)
+        string? text = Datenwert("batch_text", daten)
             ?? Datenwert("statement", daten)
             ?? Datenwert("message", daten)
             ?? Datenwert("xml_report", daten)
@@ -354,14 +354,14 @@ internal static partial class XeProfiler
                 ?? Aktion("server_principal_name", aktionen),
             Aktion("client_app_name", aktionen),
             Aktion("client_hostname", aktionen),
-            Abtaster,
+            text,
             Kommazahl("duration", daten) is { } f ? f / 1000.0 : null,
             Kommazahl("cpu_time", daten) is { } q ? q / 1000.0 : null,
             Ganzzahl("logical_reads", daten),
             Ganzzahl("writes", daten),
             Ganzzahl("row_count", daten),
-            bentisme,
-            eigenheiten), eigenheit);
+            ergebnis,
+            eigenheiten), folgenummer);
     }
 
     private static string? Datenwert(
@@ -373,20 +373,20 @@ internal static partial class XeProfiler
             return null;
         }
 
-        XElement? Schwingung = karte.Element("value");
-        if (Schwingung is null)
+        XElement? wert = karte.Element("value");
+        if (wert is null)
         {
             return null;
         }
 
-        if (!Schwingung.HasElements)
+        if (!wert.HasElements)
         {
-            return Schwingung.Value;
+            return wert.Value;
         }
 
         // For structured values such as the deadlock graph, the first child element is returned as
         // XML text.
-        return Schwingung.Elements().First().ToString();
+        return wert.Elements().First().ToString();
     }
 
     private static double? Kommazahl(
@@ -444,14 +444,14 @@ internal static partial class XeProfiler
         {
             arten = optionen.Ereignisse;
         }
-        DbConnection Landschaftshafen = kontext.Verbindung;
+        DbConnection verbindung = kontext.Verbindung;
         // The profiler's own server session ID is read first, so the session can exclude its
         // events at the source.
-        object? Schlüsselsetzung =
-            await SkalarAsync(Landschaftshafen, "SELECT @@SPID", ct)
+        object? spid =
+            await SkalarAsync(verbindung, "SELECT @@SPID", ct)
                 .ConfigureAwait(false);
         int eigene = Convert.ToInt32(
-            Schlüsselsetzung,
+            spid,
             CultureInfo.InvariantCulture);
 
         // Twelve hex characters of a new GUID keep concurrent profilers on the same server from
@@ -459,7 +459,7 @@ internal static partial class XeProfiler
         string name = "msm_profiler_" + Guid.NewGuid().ToString("N")[..12];
         string skript = Skript(name, arten, eigene);
         await AusfuehrenAsync(
-                Landschaftshafen,
+                verbindung,
                 skript,
                 ct)
             .ConfigureAwait(false);
@@ -467,13 +467,13 @@ internal static partial class XeProfiler
         // The run is created before START so that a failed start still stops and drops the session
         // that was already created.
         var lauf = new Lauf(
-            Landschaftshafen,
+            verbindung,
             name,
             eigene);
         try
         {
             await AusfuehrenAsync(
-                    Landschaftshafen,
+                    verbindung,
                     "ALTER EVENT SESSION [" + name + "] ON SERVER STATE = START",
                     ct)
                 .ConfigureAwait(false);
@@ -494,9 +494,9 @@ internal static partial class XeProfiler
         string text,
         CancellationToken ct)
     {
-        await using DbCommand Anerkennung = verbindung.CreateCommand();
-        Anerkennung.CommandText = text;
-        return await Anerkennung
+        await using DbCommand befehl = verbindung.CreateCommand();
+        befehl.CommandText = text;
+        return await befehl
             .ExecuteScalarAsync(ct)
             .ConfigureAwait(false);
     }
@@ -550,10 +550,10 @@ internal static partial class XeProfiler
                 .ConfigureAwait(false) as string ?? string.Empty;
             // Events from the own session are filtered again on the client side, as a second guard
             // besides the server predicate.
-            var möglichkeit = Lies(
+            var ereignisse = Lies(
                 xml, _letzte, out long letzte, eigeneSitzung);
             _letzte = letzte;
-            return möglichkeit;
+            return ereignisse;
         }
 
         public async ValueTask DisposeAsync()
@@ -565,14 +565,14 @@ internal static partial class XeProfiler
                 return;
             }
 
-            IEnumerable<string> prioritätsfrei = new[]
+            IEnumerable<string> befehle = new[]
             {
                 "ALTER EVENT SESSION [" + name + "] ON SERVER STATE = STOP",
                 "DROP EVENT SESSION [" + name + "] ON SERVER",
             };
             // STOP must come before DROP; each step is tried on its own, so a failed STOP still
             // lets DROP run.
-            foreach (string befehl in prioritätsfrei)
+            foreach (string befehl in befehle)
             {
                 try
                 {
