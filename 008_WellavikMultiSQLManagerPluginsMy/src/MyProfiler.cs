@@ -34,10 +34,10 @@ internal static class MyProfiler
         // Only Query and Execute count as running statements; every other command yields no start
         // time and no statement text.
         bool aktiv = befehl == "Query" || befehl == "Execute";
-        string? info = Text(6);
+        string? zustand = Text(6);
         // A running session whose state mentions "lock" is reported as waiting, with that state as
         // the reason.
-        string? warte = aktiv && info is not null && info.Contains("lock", StringComparison.OrdinalIgnoreCase) ? info : null;
+        string? warte = aktiv && zustand is not null && zustand.Contains("lock", StringComparison.OrdinalIgnoreCase) ? zustand : null;
         return new Stichprobe(
             Convert.ToInt64(w[0], System.Globalization.CultureInfo.InvariantCulture),
             Text(3),
@@ -61,8 +61,8 @@ internal static class MyProfiler
     internal static Profilerereignis Ereignis(object?[] w)
     {
         // Falls back to the local clock when NOW(6) cannot be read.
-        DateTimeOffset paare = Zeit(w[16]) ?? DateTimeOffset.UtcNow;
-        DateTimeOffset jetzt = paare;
+        DateTimeOffset serverJetzt = Zeit(w[16]) ?? DateTimeOffset.UtcNow;
+        DateTimeOffset jetzt = serverJetzt;
         // Column 15 is this session's own current TIMER_START, taken as "now" on the picosecond
         // timer; the statement's start is placed that far back from NOW(6). If either is missing,
         // or the statement appears to start later, the end time stays at NOW(6).
@@ -74,7 +74,7 @@ internal static class MyProfiler
             // Caps the shift at about ten years so AddMilliseconds cannot overflow on a timer that
             // wrapped or was reset.
             const double Hoechstalter = 3_650d * 86_400_000d;
-            jetzt = paare.AddMilliseconds(-Math.Min(millisekunden, Hoechstalter));
+            jetzt = serverJetzt.AddMilliseconds(-Math.Min(millisekunden, Hoechstalter));
         }
         bool fehler = Ganzzahl(8) is > 0;
         // ROWS_SENT is used when positive; otherwise ROWS_AFFECTED, so DML statements still report
@@ -89,7 +89,7 @@ internal static class MyProfiler
             null,
             Einfach(14),
             Einfach(2),
-            Ziffern(4) is double puls ? puls / 1e9 : null,
+            Ziffern(4) is double timerWait ? timerWait / 1e9 : null,
             null,
             Ganzzahl(6),
             null,
