@@ -135,21 +135,21 @@ internal static class DesignerAendern
             }
         }
         var zellen = new string[Designer.SpaltenKoepfe.Length];
-        zellen[0] = s.Name;
-        zellen[1] = s.Benutzertyp && s.TypSchema is not null ? s.TypSchema + "." + s.TypName : s.TypName;
-        zellen[2] = laenge;
-        zellen[3] = skala;
-        zellen[4] = s.Nullbar ? "1" : "0";
-        zellen[5] = vorgabe;
-        zellen[6] = s.Identitaet ? "1" : "0";
+        zellen[Designer.ZName] = s.Name;
+        zellen[Designer.ZTyp] = s.Benutzertyp && s.TypSchema is not null ? s.TypSchema + "." + s.TypName : s.TypName;
+        zellen[Designer.ZLaenge] = laenge;
+        zellen[Designer.ZSkala] = skala;
+        zellen[Designer.ZNull] = s.Nullbar ? "1" : "0";
+        zellen[Designer.ZVorgabe] = vorgabe;
+        zellen[Designer.ZIdent] = s.Identitaet ? "1" : "0";
         // A missing seed or increment is shown as 1.
-        zellen[7] = s.Identitaet ? s.Startwert ?? "1" : null;
-        zellen[8] = s.Identitaet ? s.Schritt ?? "1" : null;
-        zellen[9] = s.Berechnet ? s.Ausdruck : null;
-        zellen[10] = s.Berechnet ? null : s.Kollation;
+        zellen[Designer.ZStart] = s.Identitaet ? s.Startwert ?? "1" : null;
+        zellen[Designer.ZSchritt] = s.Identitaet ? s.Schritt ?? "1" : null;
+        zellen[Designer.ZBerechnet] = s.Berechnet ? s.Ausdruck : null;
+        zellen[Designer.ZKollation] = s.Berechnet ? null : s.Kollation;
         // The persisted flag only applies to computed columns; every other column shows 0.
-        zellen[11] = s.Berechnet && s.Persistiert ? "1" : "0";
-        zellen[12] = nr.ToString(CultureInfo.InvariantCulture);
+        zellen[Designer.ZGespeichert] = s.Berechnet && s.Persistiert ? "1" : "0";
+        zellen[Designer.ZNr] = nr.ToString(CultureInfo.InvariantCulture);
         return zellen;
     }
 
@@ -233,7 +233,7 @@ internal static class DesignerAendern
             // be chosen, so any change to the NULL cell is refused instead of being ignored.
             if (s.Nr <= 0 || s.Berechnet is null || s.Gespeichert) continue;
             string[] alt = ist.Zellen[s.Nr - 1];
-            if ((s.Nullbar ? "1" : "0") != alt[4])
+            if ((s.Nullbar ? "1" : "0") != alt[Designer.ZNull])
                 throw Designer.ZeilenFehler("spalten", i, s.Name,
                     "NULL zulassen gilt bei einer nicht gespeicherten berechneten Spalte nicht " +
                     "(sie wird erst mit Gespeichert zu einer Spalte, die NULL sein kann oder nicht).");
@@ -252,17 +252,17 @@ internal static class DesignerAendern
             // nullability of a persisted computed column.
             if (s.Nr < zuvor
                 || antier
-                || s.Identitaet != (alt[6] == "1")
-                || s.Identitaet && (!Gleich(s.Start, alt[7]) || !Gleich(s.Schritt, alt[8]))
-                || !Gleich(s.Berechnet, alt[9])
-                || s.Gespeichert != (alt[11] == "1")
-                || s.Berechnet is not null && s.Gespeichert && (s.Nullbar ? "1" : "0") != alt[4])
+                || s.Identitaet != (alt[Designer.ZIdent] == "1")
+                || s.Identitaet && (!Gleich(s.Start, alt[Designer.ZStart]) || !Gleich(s.Schritt, alt[Designer.ZSchritt]))
+                || !Gleich(s.Berechnet, alt[Designer.ZBerechnet])
+                || s.Gespeichert != (alt[Designer.ZGespeichert] == "1")
+                || s.Berechnet is not null && s.Gespeichert && (s.Nullbar ? "1" : "0") != alt[Designer.ZNull])
             {
                 neuaufbau = true;
             }
-            else if (!neuaufbau && !Gleich(s.Name, alt[0])
+            else if (!neuaufbau && !Gleich(s.Name, alt[Designer.ZName])
                 && soll.Any(x => x.Nr > 0 && x.Nr != s.Nr &&
-                    string.Equals(ist.Zellen[x.Nr - 1][0], s.Name, StringComparison.OrdinalIgnoreCase)))
+                    string.Equals(ist.Zellen[x.Nr - 1][Designer.ZName], s.Name, StringComparison.OrdinalIgnoreCase)))
             {
                 neuaufbau = true;
             }
@@ -329,7 +329,7 @@ internal static class DesignerAendern
             {
                 Schreibe($"ALTER TABLE {zweiteilig} DROP CONSTRAINT {TsqlText.Klammer(v.Name)}");
             }
-            else if (!Gleich(nach.Vorgabe, ist.Zellen[i][5]) || typGeaendert.Contains(i + 1))
+            else if (!Gleich(nach.Vorgabe, ist.Zellen[i][Designer.ZVorgabe]) || typGeaendert.Contains(i + 1))
             {
                 Schreibe($"ALTER TABLE {zweiteilig} DROP CONSTRAINT {TsqlText.Klammer(v.Name)}");
                 if (nach.Vorgabe is not null) neueVorgaben.Add(nach);
@@ -344,11 +344,11 @@ internal static class DesignerAendern
         }
         foreach (Designer.Soll s in soll)
         {
-            if (s.Nr <= 0 || Gleich(s.Name, ist.Zellen[s.Nr - 1][0])) continue;
+            if (s.Nr <= 0 || Gleich(s.Name, ist.Zellen[s.Nr - 1][Designer.ZName])) continue;
             // The old name is bracketed first and then quote-doubled, because sp_rename takes the
             // qualified name as a string literal.
             Schreibe("EXECUTE sp_rename N'" + (zweiteilig + "." +
-                TsqlText.Klammer(ist.Zellen[s.Nr - 1][0])).Replace("'", "''",
+                TsqlText.Klammer(ist.Zellen[s.Nr - 1][Designer.ZName])).Replace("'", "''",
                 StringComparison.Ordinal) + "', " + TsqlText.Literal(s.Name) + ", N'COLUMN'");
         }
         foreach (Designer.Soll s in soll)
@@ -357,8 +357,8 @@ internal static class DesignerAendern
             string[] alt = ist.Zellen[s.Nr - 1];
             // ALTER COLUMN is written only when the type, nullability or collation differs. The
             // new name is used because the renames have already run.
-            if (!typGeaendert.Contains(s.Nr) && (s.Nullbar ? "1" : "0") == alt[4]
-                && Gleich(s.Kollation, alt[10])) continue;
+            if (!typGeaendert.Contains(s.Nr) && (s.Nullbar ? "1" : "0") == alt[Designer.ZNull]
+                && Gleich(s.Kollation, alt[Designer.ZKollation])) continue;
             // Computed columns cannot take ALTER COLUMN. A change to them leads to a rebuild in
             // the decision step.
             if (s.Berechnet is not null) continue;
@@ -406,7 +406,7 @@ internal static class DesignerAendern
     /// varchar 60 counts as a type change.
     /// </summary>
     private static bool TypGeaendert(Designer.Soll s, string[] alt) =>
-        !Gleich(s.Zellen[1], alt[1]) || !Gleich(s.Zellen[2], alt[2]) || !Gleich(s.Zellen[3], alt[3]);
+        !Gleich(s.Zellen[Designer.ZTyp], alt[Designer.ZTyp]) || !Gleich(s.Zellen[Designer.ZLaenge], alt[Designer.ZLaenge]) || !Gleich(s.Zellen[Designer.ZSkala], alt[Designer.ZSkala]);
 
     /// <summary>
     /// An existing default keeps its constraint name. A new one gets the standard DF name built
@@ -417,7 +417,7 @@ internal static class DesignerAendern
             ? v.Name : Designer.Standardname("DF", ist.Ziel.N, s.Name);
 
     private static string VorgabeText(Ist ist, Designer.Soll s) =>
-        s.Nr > 0 && Gleich(s.Vorgabe, ist.Zellen[s.Nr - 1][5])
+        s.Nr > 0 && Gleich(s.Vorgabe, ist.Zellen[s.Nr - 1][Designer.ZVorgabe])
             ? "DEFAULT " + s.Vorgabe : "DEFAULT (" + s.Vorgabe + ")";
 
     private static bool SchluesselGeaendert(Ist ist, Designer.Entwurf e, HashSet<int> typGeaendert)
@@ -436,7 +436,7 @@ internal static class DesignerAendern
             // column, changes direction, or changes type. Names are compared ordinally, so a
             // change in case alone also counts.
             if (s is null || s.Nr == 0
-                || !string.Equals(ist.Zellen[s.Nr - 1][0], alt.Spalten[i].Spalte, StringComparison.Ordinal)
+                || !string.Equals(ist.Zellen[s.Nr - 1][Designer.ZName], alt.Spalten[i].Spalte, StringComparison.Ordinal)
                 || alt.Spalten[i].Absteigend != e.Schluessel[i].Absteigend
                 || typGeaendert.Contains(s.Nr)) return true;
         }
@@ -509,7 +509,7 @@ internal static class DesignerAendern
         foreach (Designer.Soll s in e.Spalten)
             if (s.Nr > 0)
             {
-                string alt = ist.Zellen[s.Nr - 1][0];
+                string alt = ist.Zellen[s.Nr - 1][Designer.ZName];
                 neuerName[alt] = s.Name;
                 if (Gleich(s.Name, alt)) weg.Remove(alt);
             }
@@ -716,7 +716,7 @@ internal static class DesignerAendern
         {
             if (s.Nr <= 0 || !s.Identitaet) continue;
             string[] alt = ist.Zellen[s.Nr - 1];
-            startwert = alt[6] == "1" && Gleich(s.Start, alt[7]) && Gleich(s.Schritt, alt[8]);
+            startwert = alt[Designer.ZIdent] == "1" && Gleich(s.Start, alt[Designer.ZStart]) && Gleich(s.Schritt, alt[Designer.ZSchritt]);
             schritt = s.Schritt ?? "1";
         }
         // The temporary table gets a random name with 8 hex digits, so it does not clash with an
@@ -772,7 +772,7 @@ internal static class DesignerAendern
             if (s.Nr > 0)
             {
                 spaltenNamen.Add(TsqlText.Klammer(s.Name));
-                spaltenWerte.Add(TsqlText.Klammer(ist.Zellen[s.Nr - 1][0]));
+                spaltenWerte.Add(TsqlText.Klammer(ist.Zellen[s.Nr - 1][Designer.ZName]));
                 identitaetAnlegen = identitaetAnlegen || s.Identitaet;
             }
             // Eine neue Spalte erhält ihre Vorgabe.
