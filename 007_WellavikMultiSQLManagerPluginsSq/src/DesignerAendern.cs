@@ -104,7 +104,7 @@ internal static class DesignerAendern
     /// <paramref name="vorgabe"/> ist die Vorgabe in Programmschreibweise.</summary>
     private static string[] Zellen(SkripteTabelle.Spalte s, int nr, string? vorgabe)
     {
-        static string? Hg(long? w) => w?.ToString(CultureInfo.InvariantCulture);
+        static string? Zahltext(long? w) => w?.ToString(CultureInfo.InvariantCulture);
 
         Designer.TypInfo? t = s.Benutzertyp ? null : Designer.Systemtyp(s.TypName);
         string? laenge = null, skala = null;
@@ -116,21 +116,21 @@ internal static class DesignerAendern
                     // Wide character types store their length in bytes, so it is halved:
                     // nvarchar(50) is stored as 100. A length of -1 is shown as "max".
                     if (s.Laenge is { } len) laenge = len < 0 ? "max"
-                        : Hg(t.Breit ? len / 2 : len);
+                        : Zahltext(t.Breit ? len / 2 : len);
                     break;
                 case Designer.Typart.Dezimal:
-                    laenge = Hg(s.Praezision);
-                    skala = Hg(s.Skala);
+                    laenge = Zahltext(s.Praezision);
+                    skala = Zahltext(s.Skala);
                     break;
                 case Designer.Typart.Zeit:
-                    skala = Hg(s.Skala);
+                    skala = Zahltext(s.Skala);
                     break;
                 case Designer.Typart.Gleitkomma:
-                    laenge = Hg(s.Praezision);
+                    laenge = Zahltext(s.Praezision);
                     break;
                 // Die Vektorgröße steht dort, wo der Dialog sie verlangt.
                 case Designer.Typart.Vektor:
-                    laenge = Hg(s.Vektor);
+                    laenge = Zahltext(s.Vektor);
                     break;
             }
         }
@@ -241,17 +241,17 @@ internal static class DesignerAendern
 
         bool neuaufbau = false;
         int zuvor = 0;
-        bool antier = false;
+        bool neueDavor = false;
         foreach (Designer.Soll s in soll)
         {
-            if (s.Nr == 0) { antier = true; continue; }
+            if (s.Nr == 0) { neueDavor = true; continue; }
             string[] alt = ist.Zellen[s.Nr - 1];
             // Any of these needs a rebuild rather than ALTER COLUMN: existing columns moved out of
             // order, an existing column placed after a new one, identity added, removed or changed
             // in seed or step, a changed computed expression, a changed persisted flag, or changed
             // nullability of a persisted computed column.
             if (s.Nr < zuvor
-                || antier
+                || neueDavor
                 || s.Identitaet != (alt[Designer.ZIdent] == "1")
                 || s.Identitaet && (!Gleich(s.Start, alt[Designer.ZStart]) || !Gleich(s.Schritt, alt[Designer.ZSchritt]))
                 || !Gleich(s.Berechnet, alt[Designer.ZBerechnet])
@@ -495,9 +495,9 @@ internal static class DesignerAendern
             throw new NotSupportedException("Der Schlüssel " +
                 TsqlText.Klammer(umzubauenderPrimaer.Name) +
                 " ist partitioniert; der Neuaufbau erhält die Partitionierung nicht.");
-        foreach (SkripteTabelle.Schluessel ause in ist.Eindeutige)
-            if (ause.Partitioniert) throw new NotSupportedException("Der Schlüssel " +
-                TsqlText.Klammer(ause.Name) + " ist partitioniert; der Neuaufbau erhält die Partitionierung nicht.");
+        foreach (SkripteTabelle.Schluessel eindeutig in ist.Eindeutige)
+            if (eindeutig.Partitioniert) throw new NotSupportedException("Der Schlüssel " +
+                TsqlText.Klammer(eindeutig.Name) + " ist partitioniert; der Neuaufbau erhält die Partitionierung nicht.");
 
         // Spalten, die umbenannt oder gelöscht werden, und die neuen Namen
         // der übrigen.
@@ -545,11 +545,11 @@ internal static class DesignerAendern
             if (spalte is not null && weg.Contains(spalte))
                 throw Nutzt("der Index " + TsqlText.Klammer(iname), spalte);
         }
-        foreach (SkripteTabelle.Schluessel ause in ist.Eindeutige)
+        foreach (SkripteTabelle.Schluessel eindeutig in ist.Eindeutige)
         {
-            foreach ((string spalte, bool _) in ause.Spalten)
+            foreach ((string spalte, bool _) in eindeutig.Spalten)
                 if (weg.Contains(spalte))
-                    throw Nutzt("der Eindeutigkeitsschlüssel " + TsqlText.Klammer(ause.Name), spalte);
+                    throw Nutzt("der Eindeutigkeitsschlüssel " + TsqlText.Klammer(eindeutig.Name), spalte);
         }
 
         List<object?[]> pruefungen = await Skripte.LiesAsync(k.Verbindung, z.Db,
@@ -724,25 +724,25 @@ internal static class DesignerAendern
         string schutz = "msm_tmp_" + Guid.NewGuid().ToString("N")[..8];
         string r = TsqlText.Zweiteilig(z.S, schutz);
         var rumpf = new StringBuilder(2048);
-        void Hi(string text) => rumpf.Append(text).Append("\r\n");
+        void Zeile(string text) => rumpf.Append(text).Append("\r\n");
 
         // The script checks UNMASK again when it runs, because the session that runs it may lack
         // the permission that was checked while planning.
         foreach (SkripteTabelle.Spalte ms in maskiert)
-            Hi("IF " + OhneUnmask("DB_NAME()", TsqlText.Literal(tabelle), TsqlText.Literal(ms.Name)) +
+            Zeile("IF " + OhneUnmask("DB_NAME()", TsqlText.Literal(tabelle), TsqlText.Literal(ms.Name)) +
                 " THROW 50000, " + TsqlText.Literal("Für die maskierte Spalte " +
                 TsqlText.Klammer(ms.Name) + " fehlt das Recht UNMASK; der Neuaufbau würde " +
                 "die Maskenwerte statt der Daten kopieren.") + ", 1;");
         // The last identity value is read before the old table is dropped.
         if (startwert)
-            Hi("DECLARE @msm_ident numeric(38, 0) = (SELECT CONVERT(numeric(38, 0), last_value) FROM " +
+            Zeile("DECLARE @msm_ident numeric(38, 0) = (SELECT CONVERT(numeric(38, 0), last_value) FROM " +
                 "sys.identity_columns WHERE object_id = OBJECT_ID(" + TsqlText.Literal(tabelle) + "));");
 
         // Eingehende Schlüssel gehen vor dem Umbau und kommen am Ende wieder.
         foreach (Gruppe g in Gruppiert(eingehende))
         {
             foreach (string sn in g.Namen)
-                Hi("ALTER TABLE " + TsqlText.Zweiteilig(g.Schema, g.Tabelle) +
+                Zeile("ALTER TABLE " + TsqlText.Zweiteilig(g.Schema, g.Tabelle) +
                     " DROP CONSTRAINT " + TsqlText.Klammer(sn) + ";");
         }
 
@@ -755,7 +755,7 @@ internal static class DesignerAendern
         }
         // TEXTIMAGE_ON is allowed only when the new table has a LOB column, so it is written only
         // then.
-        Hi("CREATE TABLE " + r + "(\r\n" + string.Join(",\r\n", spalten) + "\r\n)" +
+        Zeile("CREATE TABLE " + r + "(\r\n" + string.Join(",\r\n", spalten) + "\r\n)" +
             (ist.Dateigruppe is null ? string.Empty : " ON " + TsqlText.Klammer(ist.Dateigruppe)) +
             (ist.Lob is not null && lobAnlegen ? " TEXTIMAGE_ON " + TsqlText.Klammer(ist.Lob) : string.Empty) + ";");
 
@@ -790,44 +790,44 @@ internal static class DesignerAendern
                 "INSERT INTO " + r + " (" + string.Join(", ", spaltenNamen) + ") SELECT " +
                 string.Join(", ", spaltenWerte) + " FROM " + tabelle + ";" +
                 (identitaetAnlegen ? " SET IDENTITY_INSERT " + r + " OFF;" : string.Empty);
-            Hi("EXEC (" + TsqlText.Literal(kopie) + ");");
+            Zeile("EXEC (" + TsqlText.Literal(kopie) + ");");
         }
         // On a table with rows, RESEED to the last value makes the next row last value plus step.
         // On an empty new table, the next row gets the reseed value itself, so the step is added
         // first. For example, last value 41 with step 1 gives 42 either way.
         if (startwert)
         {
-            Hi("IF @msm_ident IS NOT NULL");
-            Hi("IF EXISTS (SELECT 1 FROM " + r + ") BEGIN DBCC CHECKIDENT (" + TsqlText.Literal(r) +
+            Zeile("IF @msm_ident IS NOT NULL");
+            Zeile("IF EXISTS (SELECT 1 FROM " + r + ") BEGIN DBCC CHECKIDENT (" + TsqlText.Literal(r) +
                 ", RESEED, @msm_ident) WITH NO_INFOMSGS; END");
-            Hi("ELSE BEGIN SET @msm_ident = @msm_ident + (" + schritt + "); DBCC CHECKIDENT (" +
+            Zeile("ELSE BEGIN SET @msm_ident = @msm_ident + (" + schritt + "); DBCC CHECKIDENT (" +
                 TsqlText.Literal(r) + ", RESEED, @msm_ident) WITH NO_INFOMSGS; END");
         }
         // Drop and rename run inside the transaction. Everything below refers to the table under
         // its old name.
-        Hi("DROP TABLE " + tabelle + ";");
-        Hi("EXECUTE sp_rename " + TsqlText.Literal(r) + ", " + TsqlText.Literal(z.N) + ", N'OBJECT';");
+        Zeile("DROP TABLE " + tabelle + ";");
+        Zeile("EXECUTE sp_rename " + TsqlText.Literal(r) + ", " + TsqlText.Literal(z.N) + ", N'OBJECT';");
 
         // Defaults are added after the rename, so the constraints belong to the final table.
         // Existing defaults keep their old names.
         foreach (Designer.Soll s in e.Spalten)
         {
             if (s.Vorgabe is null || s.Berechnet is not null) continue;
-            Hi("ALTER TABLE " + tabelle + " ADD CONSTRAINT " + TsqlText.Klammer(VorgabeName(ist, s)) +
+            Zeile("ALTER TABLE " + tabelle + " ADD CONSTRAINT " + TsqlText.Klammer(VorgabeName(ist, s)) +
                 " " + VorgabeText(ist, s) + " FOR " + TsqlText.Klammer(s.Name) + ";");
         }
 
         if (e.Schluessel.Count > 0)
-            Hi("ALTER TABLE " + tabelle + " ADD CONSTRAINT " + TsqlText.Klammer(Designer.SchluesselName(e)) + " " +
+            Zeile("ALTER TABLE " + tabelle + " ADD CONSTRAINT " + TsqlText.Klammer(Designer.SchluesselName(e)) + " " +
                 Designer.SchluesselDefinition(e.Gruppiert, e.Schluessel, ist.Primaer?.Optionen,
                 ist.Primaer is { } np && !Gleich(np.Dateigruppe, ist.Dateigruppe) ? np.Dateigruppe : null) + ";");
         // Unique keys are rebuilt with their own options and filegroup.
-        foreach (SkripteTabelle.Schluessel ause in ist.Eindeutige)
+        foreach (SkripteTabelle.Schluessel eindeutig in ist.Eindeutige)
         {
             var schluesselText = new StringBuilder();
-            SkripteTabelle.SchluesselAnfuegen(schluesselText, tabelle, ause.Name, false,
-                ause.Gruppiert, ause.Spalten, ause.Optionen, ause.Dateigruppe);
-            Hi(OhneStapelende(schluesselText.ToString()));
+            SkripteTabelle.SchluesselAnfuegen(schluesselText, tabelle, eindeutig.Name, false,
+                eindeutig.Gruppiert, eindeutig.Spalten, eindeutig.Optionen, eindeutig.Dateigruppe);
+            Zeile(OhneStapelende(schluesselText.ToString()));
         }
         foreach (object?[] z2 in pruefungen)
         {
@@ -836,15 +836,15 @@ internal static class DesignerAendern
                 string name = TsqlText.Klammer(n);
                 // WITH NOCHECK is used only if the check was not trusted before. A check that was
                 // disabled is also disabled again.
-                Hi("ALTER TABLE " + tabelle + (Skripte.Ja(z2[3]) ? " WITH NOCHECK" : " WITH CHECK") +
+                Zeile("ALTER TABLE " + tabelle + (Skripte.Ja(z2[3]) ? " WITH NOCHECK" : " WITH CHECK") +
                     " ADD CONSTRAINT " + name + (Skripte.Ja(z2[4]) ? " CHECK NOT FOR REPLICATION " : " CHECK ") + inhalt + ";");
-                if (Skripte.Ja(z2[2])) Hi("ALTER TABLE " + tabelle + " NOCHECK CONSTRAINT " + name + ";");
+                if (Skripte.Ja(z2[2])) Zeile("ALTER TABLE " + tabelle + " NOCHECK CONSTRAINT " + name + ";");
             }
         }
 
         var beziehungen = new StringBuilder();
         SkripteTabelle.Fremdschluessel(beziehungen, z, ausgehende);
-        Hi(OhneStapelende(beziehungen.ToString()));
+        Zeile(OhneStapelende(beziehungen.ToString()));
 
         // Index scripts come from the general index scripting, which runs after the rename and
         // uses the final column names.
@@ -853,14 +853,14 @@ internal static class DesignerAendern
             var index = new StringBuilder();
             await SkripteSonstige.ErstellenAsync(index, k, Knotenart.Index,
                 new Skripte.Ziel(z.Datenbank, z.S, iname, z.N), TimeProvider.System, ct).ConfigureAwait(false);
-            Hi(OhneStapelende(index.ToString()));
+            Zeile(OhneStapelende(index.ToString()));
         }
 
         // Eingehende Schlüssel am Ende.
         var eingehend = new StringBuilder();
         foreach (Gruppe g in Gruppiert(eingehende))
             SkripteTabelle.Fremdschluessel(eingehend, new Skripte.Ziel(z.Datenbank, g.Schema, g.Tabelle, null), g.Zeilen);
-        Hi(OhneStapelende(eingehend.ToString()));
+        Zeile(OhneStapelende(eingehend.ToString()));
 
         foreach (object?[] z2 in trigger)
         {
@@ -868,8 +868,8 @@ internal static class DesignerAendern
             {
                 // CREATE TRIGGER must be the first statement in a batch, so each trigger runs
                 // through EXEC.
-                Hi("EXEC (" + TsqlText.Literal(inhalt) + ");");
-                if (Skripte.Ja(z2[2])) Hi("DISABLE TRIGGER " + TsqlText.Klammer(tname) +
+                Zeile("EXEC (" + TsqlText.Literal(inhalt) + ");");
+                if (Skripte.Ja(z2[2])) Zeile("DISABLE TRIGGER " + TsqlText.Klammer(tname) +
                     " ON " + tabelle + ";");
             }
         }
@@ -877,12 +877,12 @@ internal static class DesignerAendern
         string? art2 = sperre.Count > 0 ? Skripte.Text(sperre[0][0], 16) : null;
         // Only AUTO and DISABLE are written; any other value is not set.
         if (art2 is "AUTO" or "DISABLE")
-            Hi("ALTER TABLE " + tabelle + " SET (LOCK_ESCALATION = " + art2 + ");");
+            Zeile("ALTER TABLE " + tabelle + " SET (LOCK_ESCALATION = " + art2 + ");");
         // Permissions and properties come last, when all columns carry their final names.
         foreach (string skripttext in rechteTextHinweise)
-            Hi(skripttext + ";");
+            Zeile(skripttext + ";");
         foreach (string e2 in eigenschaftTexte)
-            Hi(e2 + ";");
+            Zeile(e2 + ";");
 
         var hinweise = new List<string>(2 + rechteHinweise.Count)
             { HinweisNeuaufbau, HinweisVerlust };
