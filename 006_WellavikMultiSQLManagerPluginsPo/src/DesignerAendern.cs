@@ -98,13 +98,13 @@ internal static class DesignerAendern
             // middle. Example: existing a(1), b(2). Soll [b, a] fails at a (1 < 2). Soll [a, new,
             // b] fails at b. Soll [a, b, new] passes, and the new column is appended with ADD
             // COLUMN.
-            if (s.Nr < bisher || neu || !Gleich(s.Berechnet, z[5])) return true;
+            if (s.Nr < bisher || neu || !Gleich(s.Berechnet, z[Designer.ZBerechnet])) return true;
             bisher = s.Nr;
             // Renaming a column to the name of another column that is still kept would collide in
             // a sequential RENAME COLUMN, for example swapping a and b. Only the rebuild's
             // two-step renaming handles that.
-            if (!string.Equals(s.Name, z[0], StringComparison.Ordinal)
-                && soll.Any(x => x.Nr > 0 && x.Nr != s.Nr && string.Equals(ist.Zellen[x.Nr - 1][0], s.Name, StringComparison.Ordinal)))
+            if (!string.Equals(s.Name, z[Designer.ZName], StringComparison.Ordinal)
+                && soll.Any(x => x.Nr > 0 && x.Nr != s.Nr && string.Equals(ist.Zellen[x.Nr - 1][Designer.ZName], s.Name, StringComparison.Ordinal)))
                 return true;
         }
         return false;
@@ -162,12 +162,12 @@ internal static class DesignerAendern
         {
             if (s.Nr == 0) continue;
             var z = ist.Zellen[s.Nr - 1];
-            var altName = z[0];
-            bool altNull = z[2] == "1";
-            var altIdent = z[4] ?? string.Empty;
+            var altName = z[Designer.ZName];
+            bool altNull = z[Designer.ZNull] == "1";
+            var altIdent = z[Designer.ZIdent] ?? string.Empty;
             // In the smallest change a generated column can only be renamed. A changed expression
             // already sent the call to the rebuild.
-            if (z[5] is not null && (s.TypGeaendert || s.Nullbar != altNull || s.Vorgabe is not null || s.Identitaet.Length > 0))
+            if (z[Designer.ZBerechnet] is not null && (s.TypGeaendert || s.Nullbar != altNull || s.Vorgabe is not null || s.Identitaet.Length > 0))
                 throw Designer.ZeilenFehler("spalten", soll.IndexOf(s), s.Name, "Eine berechnete Spalte ändert der Designer nur im Namen (Typ, NULL und Ausdruck über einen Neuaufbau: Ausdruck ändern).");
             var k = "ALTER COLUMN " + PgText.Bezeichner(s.Name);
             var anw = ist.Spalten[s.Nr - 1];
@@ -180,7 +180,7 @@ internal static class DesignerAendern
             // without the typmod, and TYPE applies it.
             if (s.TypGeaendert)
                 Alter(b, ist, k + " TYPE " + s.Typ + Sortierung(anw, s.Typ) + " USING " + PgText.Bezeichner(s.Name) + "::" + Datentyp.OhneTypmod(s.Typ));
-            if (!Gleich(s.Vorgabe, z[3]))
+            if (!Gleich(s.Vorgabe, z[Designer.ZVorgabe]))
                 Alter(b, ist, s.Vorgabe is null ? k + " DROP DEFAULT" : k + " SET DEFAULT (" + s.Vorgabe + ")");
             if (s.Nullbar != altNull) Alter(b, ist, k + (s.Nullbar ? " DROP NOT NULL" : " SET NOT NULL"));
             // ADD GENERATED needs NOT NULL and no default, so it comes after those steps.
@@ -229,7 +229,7 @@ internal static class DesignerAendern
         {
             // Only kept columns with a changed type and a known old type are checked. The note
             // list is copied on the first hit, so the incoming script stays untouched.
-            if (s.Nr <= 0 || !s.TypGeaendert || ist.Zellen[s.Nr - 1][1] is not { } alt) continue;
+            if (s.Nr <= 0 || !s.TypGeaendert || ist.Zellen[s.Nr - 1][Designer.ZTyp] is not { } alt) continue;
             if (Rundungshinweis(s.Name, alt, s.Typ) is { } hinweis)
                 (liste ??= [.. skript.Hinweise]).Add(hinweis);
         }
