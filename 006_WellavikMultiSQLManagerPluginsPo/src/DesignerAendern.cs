@@ -636,7 +636,7 @@ internal static class DesignerAendern
 
     #endregion Neuaufbau
 
-    #region Lesen (P-I)
+    #region Lesen
 
     /// <summary>Liest Art, Besonderheiten, Besitzer, Kommentar und Rechte der Tabelle sowie
     /// die Zählungen zu den <see cref="Sperrgruende"/>.</summary>
@@ -770,9 +770,9 @@ internal static class DesignerAendern
         return erg;
     }
 
-    #endregion Lesen (P-I)
+    #endregion Lesen
 
-    #region Modell (P-J)
+    #region Modell
 
     /// <summary>Dialogmodell des Designers für eine bestehende Tabelle: die gelesenen
     /// Spalten, der Primärschlüssel und die Typauswahl samt Benutzertypen.</summary>
@@ -795,9 +795,9 @@ internal static class DesignerAendern
             Designer.Typauswahl(k, typen), zeilen, null, z.S, z.N, ist.PkName, PkZeilen(ist));
     }
 
-    #endregion Modell (P-J)
+    #endregion Modell
 
-    #region Zweitaufruf (P-K)
+    #region Zweitaufruf
 
     /// <summary>
     /// null and the empty string count as equal. Otherwise the comparison is ordinal, so case
@@ -826,7 +826,7 @@ internal static class DesignerAendern
         }
     }
 
-    #endregion Zweitaufruf (P-K)
+    #endregion Zweitaufruf
 
     /// <summary>Gelesener Stand der Tabelle.</summary>
     /// <param name="Ziel">Die Tabelle.</param>

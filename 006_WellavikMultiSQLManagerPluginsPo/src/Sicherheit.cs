@@ -49,7 +49,7 @@ internal static partial class Sicherheit
 
     /// <summary>
     /// Hinweis für den PostgreSQL-Zugang von WellavikSQL: dort übergeht er eine
-    /// Anweisung hinter einem Kommentar, ohne es zu melden (KS1). Das Skript
+    /// Anweisung hinter einem Kommentar, ohne es zu melden. Das Skript
     /// trägt den Hinweis nur, wenn es auf WellavikSQL läuft.
     /// </summary>
     internal const string HinweisKommentarWellavikSql =
