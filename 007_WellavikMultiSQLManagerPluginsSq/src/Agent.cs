@@ -298,7 +298,7 @@ internal static class Agent
                 "SELECT j.name, j.enabled, j.description, c.name, SUSER_SNAME(j.owner_sid), " +
                 "j.notify_level_eventlog, j.notify_level_email, j.notify_level_netsend, j.notify_level_page, " +
                 "j.delete_level FROM msdb.dbo.sysjobs AS j LEFT JOIN msdb.dbo.syscategories AS c " +
-                $"ON c.category_id = j.category_id WHERE j.name = {n}", ct, 33554432)
+                $"ON c.category_id = j.category_id WHERE j.name = {n}", ct, Skripte.MaxText)
             .ConfigureAwait(false);
         // No matching job row means the job does not exist; steps and schedules are not read then.
         if (ziele.Count == 0)
@@ -314,7 +314,7 @@ internal static class Agent
                      "s.on_fail_step_id, s.database_name, s.database_user_name, s.retry_attempts, " +
                      "s.retry_interval, s.os_run_priority, s.output_file_name " +
                      "FROM msdb.dbo.sysjobsteps AS s JOIN msdb.dbo.sysjobs AS j ON j.job_id = s.job_id " +
-                     $"WHERE j.name = {n} ORDER BY s.step_id", ct, 33554432).ConfigureAwait(false))
+                     $"WHERE j.name = {n} ORDER BY s.step_id", ct, Skripte.MaxText).ConfigureAwait(false))
         {
             int nr = Int(zeile[0]);
             schritte.Add(new SchrittDaten(
@@ -344,7 +344,7 @@ internal static class Agent
                      "sc.active_start_date, sc.active_end_date, sc.active_start_time, sc.active_end_time " +
                      "FROM msdb.dbo.sysjobschedules AS js JOIN msdb.dbo.sysschedules AS sc " +
                      "ON sc.schedule_id = js.schedule_id JOIN msdb.dbo.sysjobs AS j ON j.job_id = js.job_id " +
-                     $"WHERE j.name = {n} ORDER BY sc.schedule_id", ct, 33554432).ConfigureAwait(false))
+                     $"WHERE j.name = {n} ORDER BY sc.schedule_id", ct, Skripte.MaxText).ConfigureAwait(false))
         {
             zeitplaene.Add(new ZeitplanDaten(
                 Skripte.Text(zeile[0], 128) ?? "Zeitplan",

@@ -209,7 +209,7 @@ internal static class Designer
         + ".sys.schemas AS s WHERE s.name NOT IN (N'sys', N'INFORMATION_SCHEMA', N'guest') "
         + "AND s.name NOT LIKE N'db[_]%' ORDER BY s.name";
         foreach (object?[] reihe in await Skripte.LiesAsync(k.Verbindung, db, geschaeftsschemaReihen, ct,
-        33554432).ConfigureAwait(false))
+        Skripte.MaxText).ConfigureAwait(false))
         {
             string? geschaeftsschema = Skripte.Text(reihe[0], 512);
             if (geschaeftsschema is { Length: > 0 }) { schemas.Add(geschaeftsschema); }
@@ -230,7 +230,7 @@ internal static class Designer
         string reihenText = "SELECT s.name, t.name FROM " + dbk + ".sys.types AS t JOIN " + dbk
         + ".sys.schemas AS s ON s.schema_id = t.schema_id WHERE t.is_user_defined = 1 "
         + "AND t.is_table_type = 0 ORDER BY s.name, t.name";
-        foreach (object?[] reihe in await Skripte.LiesAsync(k.Verbindung, db, reihenText, ct, 33554432)
+        foreach (object?[] reihe in await Skripte.LiesAsync(k.Verbindung, db, reihenText, ct, Skripte.MaxText)
         .ConfigureAwait(false))
         {
             string? geschaeftsschema = Skripte.Text(reihe[0], 512);
@@ -512,7 +512,7 @@ string db, string text, string feld, int zeile, string name, CancellationToken c
         string formulierung = "SELECT s.name, t.name FROM " + dbk + ".sys.types AS t JOIN " + dbk
         + ".sys.schemas AS s ON s.schema_id = t.schema_id WHERE t.is_user_defined = 1 AND t.is_table_type = 0 "
         + "AND s.name + N'.' + t.name = " + TsqlText.Literal(text);
-        foreach (object?[] reihe in await Skripte.LiesAsync(k.Verbindung, db, formulierung, ct, 33554432)
+        foreach (object?[] reihe in await Skripte.LiesAsync(k.Verbindung, db, formulierung, ct, Skripte.MaxText)
         .ConfigureAwait(false))
         {
             string? gefundenesGeschaeftsschema = Skripte.Text(reihe[0], 512);

@@ -287,7 +287,7 @@ internal static class Sicherheit
 		var rows = await Skripte.LiesServerAsync(k.Verbindung,
 			"SELECT p.name, p.is_fixed_role, "
 			+ "(SELECT o.name FROM sys.server_principals AS o WHERE o.principal_id = p.owning_principal_id) "
-			+ "FROM sys.server_principals AS p WHERE p.type = 'R' AND p.name = " + Literal(name), ct, 33554432).ConfigureAwait(false);
+			+ "FROM sys.server_principals AS p WHERE p.type = 'R' AND p.name = " + Literal(name), ct, Skripte.MaxText).ConfigureAwait(false);
 		if (rows.Count == 0) throw new InvalidOperationException($"Die Serverrolle \"{Dialoge.Kuerze(name)}\" gibt es nicht.");
 		// public is treated as fixed whatever is_fixed_role says, so its owner field is always
 		// locked.
@@ -297,7 +297,7 @@ internal static class Sicherheit
 			"SELECT m.name FROM sys.server_role_members AS rm "
 			+ "JOIN sys.server_principals AS r ON r.principal_id = rm.role_principal_id "
 			+ "JOIN sys.server_principals AS m ON m.principal_id = rm.member_principal_id "
-			+ "WHERE r.name = " + Literal(name) + " ORDER BY m.name", ct, 33554432).ConfigureAwait(false);
+			+ "WHERE r.name = " + Literal(name) + " ORDER BY m.name", ct, Skripte.MaxText).ConfigureAwait(false);
 		var mitglieder = new List<string>();
 		foreach (var zeile in mitgliederRows)
 			if (Skripte.Text(Dialoge.Zelle(zeile, 0), 512) is { Length: > 0 } mitglied) mitglieder.Add(mitglied);
@@ -389,7 +389,7 @@ internal static class Sicherheit
 		var rows = await Skripte.LiesAsync(k.Verbindung, db,
 			"SELECT p.name, p.is_fixed_role, p.type, "
 			+ "(SELECT o.name FROM " + kennung + ".sys.database_principals AS o WHERE o.principal_id = p.owning_principal_id) "
-			+ "FROM " + kennung + ".sys.database_principals AS p WHERE p.type IN ('R', 'A') AND p.name = " + Literal(name), ct, 33554432).ConfigureAwait(false);
+			+ "FROM " + kennung + ".sys.database_principals AS p WHERE p.type IN ('R', 'A') AND p.name = " + Literal(name), ct, Skripte.MaxText).ConfigureAwait(false);
 		if (rows.Count == 0) throw new InvalidOperationException($"Die Rolle \"{Dialoge.Kuerze(name)}\" gibt es in der Datenbank \"{Dialoge.Kuerze(db)}\" nicht.");
 		// The query also returns application roles (type 'A') only so they can be rejected here
 		// with a clear message instead of a "not found" error.
@@ -401,7 +401,7 @@ internal static class Sicherheit
 			"SELECT m.name FROM " + kennung + ".sys.database_role_members AS rm "
 			+ "JOIN " + kennung + ".sys.database_principals AS r ON r.principal_id = rm.role_principal_id "
 			+ "JOIN " + kennung + ".sys.database_principals AS m ON m.principal_id = rm.member_principal_id "
-			+ "WHERE r.name = " + Literal(name) + " ORDER BY m.name", ct, 33554432).ConfigureAwait(false);
+			+ "WHERE r.name = " + Literal(name) + " ORDER BY m.name", ct, Skripte.MaxText).ConfigureAwait(false);
 		var mitglieder = new List<string>();
 		foreach (var zeile in mitgliederRows)
 			if (Skripte.Text(Dialoge.Zelle(zeile, 0), 512) is { Length: > 0 } mitglied) mitglieder.Add(mitglied);

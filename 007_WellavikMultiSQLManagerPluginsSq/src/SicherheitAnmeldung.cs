@@ -107,7 +107,7 @@ internal static class SicherheitAnmeldung
     private static async ValueTask<List<string>> RollenAsync(Sitzungskontext k, string abfrage, System.Threading.CancellationToken ct)
     {
         var namen = new List<string>();
-        foreach (var zeile in await Skripte.LiesServerAsync(k.Verbindung, abfrage, ct, 33554432).ConfigureAwait(false)) {
+        foreach (var zeile in await Skripte.LiesServerAsync(k.Verbindung, abfrage, ct, Skripte.MaxText).ConfigureAwait(false)) {
             // Names longer than the limit or empty are not taken over.
             var name = Skripte.Text(Dialoge.Zelle(zeile, 0), MaxDatenbanken);
             if (name is not null && name.Length > 0) namen.Add(name);
@@ -180,7 +180,7 @@ internal static class SicherheitAnmeldung
             "SELECT p.name, p.type, p.is_disabled, p.default_database_name, p.default_language_name, " +
             "l.is_policy_checked, l.is_expiration_checked " +
             "FROM sys.server_principals AS p LEFT JOIN sys.sql_logins AS l ON l.principal_id = p.principal_id " +
-            "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.name = " + literal, ct, 33554432).ConfigureAwait(false);
+            "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.name = " + literal, ct, Skripte.MaxText).ConfigureAwait(false);
         // A name not found among these principal types ends the dialog with an error.
         if (stamm.Count == 0) throw new InvalidOperationException($"Die Anmeldung \"{Dialoge.Kuerze(name)}\" gibt es nicht.");
         var z = stamm[0];
@@ -199,7 +199,7 @@ internal static class SicherheitAnmeldung
         var verbindung = await Skripte.LiesServerAsync(k.Verbindung,
             "SELECT p.state FROM sys.server_permissions AS p " +
             "JOIN sys.server_principals AS g ON g.principal_id = p.grantee_principal_id " +
-            "WHERE g.name = " + literal + " AND p.class = 100 AND p.permission_name = N'CONNECT SQL'", ct, 33554432).ConfigureAwait(false);
+            "WHERE g.name = " + literal + " AND p.class = 100 AND p.permission_name = N'CONNECT SQL'", ct, Skripte.MaxText).ConfigureAwait(false);
         // A row with state "D" means CONNECT SQL is denied. No row or a grant shows "Erteilen".
         var verweigert = verbindung.Exists(r => Skripte.Text(Dialoge.Zelle(r, 0), 4)?.Trim() == "D");
 
@@ -251,7 +251,7 @@ internal static class SicherheitAnmeldung
         // erreichbare Datenbanken trifft.
         var db = (await Skripte.LiesServerAsync(k.Verbindung,
             "SELECT TOP (" + MaxDatenbanken.ToString(CultureInfo.InvariantCulture) + ") d.name FROM sys.databases AS d " +
-            "WHERE ISNULL(d.state, 0) = 0 AND ISNULL(HAS_DBACCESS(d.name), 1) = 1 ORDER BY d.name", ct, 33554432).ConfigureAwait(false))
+            "WHERE ISNULL(d.state, 0) = 0 AND ISNULL(HAS_DBACCESS(d.name), 1) = 1 ORDER BY d.name", ct, Skripte.MaxText).ConfigureAwait(false))
             .Select(z => Skripte.Text(Dialoge.Zelle(z, 0), MaxDatenbanken))
             .Where(n => n is { Length: > 0 }).Cast<string>().ToList();
         foreach (var datenbank in db) {
@@ -282,7 +282,7 @@ internal static class SicherheitAnmeldung
         var q = TsqlText.Klammer(db);
         var zeilen = await Skripte.LiesAsync(k.Verbindung, db,
             "SELECT p.name, p.default_schema_name FROM " + q + ".sys.database_principals AS p " +
-            "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.sid = " + sid, ct, 33554432).ConfigureAwait(false);
+            "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.sid = " + sid, ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0) return null;
         var name = Skripte.Text(Dialoge.Zelle(zeilen[0], 0), MaxDatenbanken);
         if (name is not { Length: > 0 }) return null;
@@ -291,7 +291,7 @@ internal static class SicherheitAnmeldung
         foreach (var zeile in await Skripte.LiesAsync(k.Verbindung, db,
             "SELECT r.name FROM " + q + ".sys.database_role_members AS rm JOIN " + q + ".sys.database_principals AS r ON r.principal_id = rm.role_principal_id " +
             "JOIN " + q + ".sys.database_principals AS m ON m.principal_id = rm.member_principal_id " +
-            "WHERE m.name = " + TsqlText.Literal(name) + " ORDER BY r.name", ct, 33554432).ConfigureAwait(false)) {
+            "WHERE m.name = " + TsqlText.Literal(name) + " ORDER BY r.name", ct, Skripte.MaxText).ConfigureAwait(false)) {
             var rolle = Skripte.Text(Dialoge.Zelle(zeile, 0), MaxDatenbanken);
             if (rolle is { Length: > 0 }) rollen.Add(rolle);
         }

@@ -77,7 +77,7 @@ internal static class SkripteSonstige
             case Knotenart.Index:
                 var tabelle = TsqlText.Zweiteilig(z.S, z.Eltern ?? string.Empty);
                 Skripte.Kopf(b, kopf, TsqlText.Klammer(z.N) + " ON " + tabelle, zeit);
-                var kopfzeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, IndexKopfAbfrage(z), ct, 33554432).ConfigureAwait(false);
+                var kopfzeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, IndexKopfAbfrage(z), ct, Skripte.MaxText).ConfigureAwait(false);
                 // The constraint check decides the DROP form: a constraint goes through ALTER
                 // TABLE, and anything else, including an index that is not found, goes through
                 // DROP INDEX.
@@ -122,14 +122,14 @@ internal static class SkripteSonstige
     /// <summary>Ob die Serverrolle fest ist (<c>is_fixed_role</c>).</summary>
     private static async ValueTask<bool> IstFesteServerrolleAsync(Sitzungskontext k, string name, CancellationToken ct)
     {
-        var zeilen = await Skripte.LiesServerAsync(k.Verbindung, "SELECT r.is_fixed_role FROM sys.server_principals AS r WHERE r.type = 'R' AND r.name = " + TsqlText.Literal(name), ct, 33554432).ConfigureAwait(false);
+        var zeilen = await Skripte.LiesServerAsync(k.Verbindung, "SELECT r.is_fixed_role FROM sys.server_principals AS r WHERE r.type = 'R' AND r.name = " + TsqlText.Literal(name), ct, Skripte.MaxText).ConfigureAwait(false);
         return zeilen.Count > 0 && Skripte.Ja(zeilen[0][0]);
     }
 
     private static async ValueTask<bool> IstFesteDatenbankrolleAsync(Sitzungskontext k, Skripte.Ziel z, CancellationToken ct)
     {
         // Types R and A cover both database roles and application roles.
-        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, "SELECT r.is_fixed_role FROM " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS r WHERE r.type IN ('R', 'A') AND r.name = " + TsqlText.Literal(z.N), ct, 33554432).ConfigureAwait(false);
+        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, "SELECT r.is_fixed_role FROM " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS r WHERE r.type IN ('R', 'A') AND r.name = " + TsqlText.Literal(z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         return zeilen.Count > 0 && Skripte.Ja(zeilen[0][0]);
     }
 
@@ -195,7 +195,7 @@ internal static class SkripteSonstige
         // Version 15 is SQL Server 2019, which added optimize_for_sequential_key, and version 10
         // is SQL Server 2008, which added filter_definition. The result columns keep the same
         // positions either way.
-        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, IndexAbfrage(z, faehigkeiten.Server.Hauptfassung >= 15, faehigkeiten.Server.Hauptfassung >= 10), ct, 33554432).ConfigureAwait(false);
+        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, IndexAbfrage(z, faehigkeiten.Server.Hauptfassung >= 15, faehigkeiten.Server.Hauptfassung >= 10), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Der Index " + TsqlText.Klammer(z.N) + " auf " + TsqlText.Zweiteilig(z.S, z.Eltern ?? string.Empty));
         var tabelle = TsqlText.Zweiteilig(z.S, z.Eltern ?? string.Empty);
@@ -264,7 +264,7 @@ internal static class SkripteSonstige
             b.Append("\r\n").Append("INCLUDE(").Append(string.Join(", ", einbezogen.ConvertAll(TsqlText.Klammer))).Append(')');
         // The filter is taken as text straight from the catalog and appended after WHERE, up to 32
         // MB in length.
-        if (r[12] is string filter && filter.Length is > 0 and <= 33554432)
+        if (r[12] is string filter && filter.Length is > 0 and <= Skripte.MaxText)
             b.Append("\r\n").Append("WHERE ").Append(filter);
         // The line break before WITH is only added when an INCLUDE or WHERE clause already ended
         // the previous line. Otherwise WITH follows the closing parenthesis directly.
@@ -287,7 +287,7 @@ internal static class SkripteSonstige
             + "FROM " + db + ".sys.sequences AS o "
             + "JOIN " + db + ".sys.types AS t ON t.user_type_id = o.user_type_id "
             + "JOIN " + db + ".sys.schemas AS ts ON ts.schema_id = t.schema_id "
-            + Skripte.ObjektAuswahl(z.Db, z.S, z.N), ct, 33554432).ConfigureAwait(false);
+            + Skripte.ObjektAuswahl(z.Db, z.S, z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Die Sequenz " + z.Zweiteilig);
         var r = zeilen[0];
@@ -316,7 +316,7 @@ internal static class SkripteSonstige
 
     private static async ValueTask SynonymAsync(StringBuilder b, Sitzungskontext k, Skripte.Ziel z, TimeProvider zeit, CancellationToken ct)
     {
-        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, "SELECT o.base_object_name FROM " + TsqlText.Klammer(z.Db) + ".sys.synonyms AS o " + Skripte.ObjektAuswahl(z.Db, z.S, z.N), ct, 33554432).ConfigureAwait(false);
+        var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db, "SELECT o.base_object_name FROM " + TsqlText.Klammer(z.Db) + ".sys.synonyms AS o " + Skripte.ObjektAuswahl(z.Db, z.S, z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         // A synonym with an empty or missing target counts as not found.
         if (zeilen.Count == 0 || Skripte.Text(zeilen[0][0], 1024) is not { Length: > 0 } ziel)
             throw NichtGefunden("Das Synonym " + z.Zweiteilig);
@@ -343,7 +343,7 @@ internal static class SkripteSonstige
             + "JOIN " + db + ".sys.types AS t ON t.user_type_id = o.user_type_id "
             + "LEFT JOIN " + db + ".sys.table_types AS tt ON tt.user_type_id = t.user_type_id "
             + "LEFT JOIN " + db + ".sys.types AS bt ON bt.user_type_id = t.system_type_id "
-            + Skripte.ObjektAuswahl(z.Db, z.S, z.N) + " AND o.is_user_defined = 1", ct, 33554432).ConfigureAwait(false);
+            + Skripte.ObjektAuswahl(z.Db, z.S, z.N) + " AND o.is_user_defined = 1", ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Der Typ " + z.Zweiteilig);
         var r = zeilen[0];
@@ -382,7 +382,7 @@ internal static class SkripteSonstige
         var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db,
             "SELECT p.name FROM " + TsqlText.Klammer(z.Db) + ".sys.schemas AS s "
             + "LEFT JOIN " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS p ON p.principal_id = s.principal_id "
-            + "WHERE s.name = " + TsqlText.Literal(z.S), ct, 33554432).ConfigureAwait(false);
+            + "WHERE s.name = " + TsqlText.Literal(z.S), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Das Schema " + TsqlText.Klammer(z.S));
         Skripte.Kopf(b, "Schema", TsqlText.Klammer(z.S), zeit);
@@ -400,7 +400,7 @@ internal static class SkripteSonstige
     {
         var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db,
             "SELECT r.type, r.is_fixed_role, o.name FROM " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS r "
-            + "LEFT JOIN " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS o ON o.principal_id = r.owning_principal_id WHERE r.type IN ('R', 'A') AND r.name = " + TsqlText.Literal(z.N), ct, 33554432).ConfigureAwait(false);
+            + "LEFT JOIN " + TsqlText.Klammer(z.Db) + ".sys.database_principals AS o ON o.principal_id = r.owning_principal_id WHERE r.type IN ('R', 'A') AND r.name = " + TsqlText.Literal(z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Die Datenbankrolle " + TsqlText.Klammer(z.N));
         var r = zeilen[0];
@@ -425,7 +425,7 @@ internal static class SkripteSonstige
     private static async ValueTask ServerrolleAsync(StringBuilder b, Sitzungskontext k, Skripte.Ziel z, TimeProvider zeit, CancellationToken ct)
     {
         var zeilen = await Skripte.LiesServerAsync(k.Verbindung,
-            "SELECT r.is_fixed_role, o.name FROM sys.server_principals AS r LEFT JOIN sys.server_principals AS o ON o.principal_id = r.owning_principal_id WHERE r.type = 'R' AND r.name = " + TsqlText.Literal(z.N), ct, 33554432).ConfigureAwait(false);
+            "SELECT r.is_fixed_role, o.name FROM sys.server_principals AS r LEFT JOIN sys.server_principals AS o ON o.principal_id = r.owning_principal_id WHERE r.type = 'R' AND r.name = " + TsqlText.Literal(z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Die Serverrolle " + TsqlText.Klammer(z.N));
         // A fixed server role is refused in the same way as a fixed database role.
@@ -448,7 +448,7 @@ internal static class SkripteSonstige
         var zeilen = await Skripte.LiesAsync(k.Verbindung, z.Db,
             "SELECT u.type, " + authentifizierung + ", u.default_schema_name, "
             + "(SELECT TOP (1) l.name FROM sys.server_principals AS l WHERE l.sid = u.sid AND l.type IN ('S', 'U', 'G', 'E', 'X')) "
-            + "FROM " + db + ".sys.database_principals AS u WHERE u.type IN ('S', 'U', 'G', 'E', 'X', 'C', 'K') AND u.name = " + TsqlText.Literal(z.N), ct, 33554432).ConfigureAwait(false);
+            + "FROM " + db + ".sys.database_principals AS u WHERE u.type IN ('S', 'U', 'G', 'E', 'X', 'C', 'K') AND u.name = " + TsqlText.Literal(z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Der Benutzer " + TsqlText.Klammer(z.N));
         var r = zeilen[0];
@@ -498,7 +498,7 @@ internal static class SkripteSonstige
         var zeilen = await Skripte.LiesServerAsync(k.Verbindung,
             "SELECT p.type, p.is_disabled, p.default_database_name, p.default_language_name, l.is_expiration_checked, l.is_policy_checked "
             + "FROM sys.server_principals AS p LEFT JOIN sys.sql_logins AS l ON l.principal_id = p.principal_id "
-            + "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.name = " + TsqlText.Literal(z.N), ct, 33554432).ConfigureAwait(false);
+            + "WHERE p.type IN ('S', 'U', 'G', 'E', 'X') AND p.name = " + TsqlText.Literal(z.N), ct, Skripte.MaxText).ConfigureAwait(false);
         if (zeilen.Count == 0)
             throw NichtGefunden("Die Anmeldung " + TsqlText.Klammer(z.N));
         var r = zeilen[0];
@@ -595,7 +595,7 @@ internal static class SkripteSonstige
         var vorlage = datenbanken.Find(x => string.Equals(Skripte.Text(x.GetValueOrDefault("name"), 512), "model", StringComparison.Ordinal) && !ReferenceEquals(x, eigene));
         var dateien = await Skripte.LiesAsync(k.Verbindung, z.Db,
             "SELECT f.name, f.type, f.physical_name, f.size, f.max_size, f.growth, f.is_percent_growth, ds.name FROM " + db + ".sys.database_files AS f "
-            + "LEFT JOIN " + db + ".sys.data_spaces AS ds ON ds.data_space_id = f.data_space_id ORDER BY f.type, f.file_id", ct, 33554432).ConfigureAwait(false);
+            + "LEFT JOIN " + db + ".sys.data_spaces AS ds ON ds.data_space_id = f.data_space_id ORDER BY f.type, f.file_id", ct, Skripte.MaxText).ConfigureAwait(false);
         Skripte.Kopf(b, "Database", db, zeit);
         b.Append("CREATE DATABASE ").Append(db).Append("\r\n");
         // Only PARTIAL containment is scripted. Any other value leaves the CREATE DATABASE

@@ -40,7 +40,7 @@ internal static partial class SkripteTabelle
     {
         List<object?[]> zeilen = await Skripte.LiesAsync(
             k.Verbindung, z.Db, SpaltenAbfrage(z, k.Faehigkeiten.Hat(Faehigkeit.Vektor), tabellentyp, k.Faehigkeiten.Server.Hauptfassung >= 13), ct,
-            33554432)
+            Skripte.MaxText)
             .ConfigureAwait(false);
         var spalten = new List<Spalte>(zeilen.Count);
         foreach (object?[] zeile in zeilen)
@@ -103,7 +103,7 @@ internal static partial class SkripteTabelle
             Skripte.Text(z[11], 40),
             Skripte.Ja(z[12]),
             Skripte.Ja(z[13]),
-            z[14] is string ausdruck && ausdruck.Length <= 33554432
+            z[14] is string ausdruck && ausdruck.Length <= Skripte.MaxText
                 ? ausdruck : null,
             Skripte.Ja(z[15]),
             Skripte.Ja(z[16]),
@@ -154,7 +154,7 @@ internal static partial class SkripteTabelle
             + "JOIN " + kl + ".sys.objects AS o ON o.object_id = p.object_id "
             + Skripte.ObjektAuswahl(datenbank, schema, tabelle) + " "
             + "GROUP BY i.name",
-            ct, 33554432)
+            ct, Skripte.MaxText)
             .ConfigureAwait(false);
         foreach (object?[] z in zeilen)
             if (Skripte.Text(z[0], 512) is { } index)

@@ -41,7 +41,7 @@ internal static partial class SkripteTabelle
     {
         List<object?[]> zeilen = await Skripte.LiesAsync(
             k.Verbindung, z.Db, TemporalAbfrage(z), ct,
-            33554432).ConfigureAwait(false);
+            Skripte.MaxText).ConfigureAwait(false);
         // No row means the object was not found; the caller then scripts without versioning.
         if (zeilen.Count == 0) return null;
         object?[] z0 = zeilen[0];
@@ -76,7 +76,7 @@ internal static partial class SkripteTabelle
             + "JOIN " + kl + ".sys.objects AS o ON o.object_id = i.object_id "
             + Skripte.ObjektAuswahl(z.Db, hz.S, hz.N) + " "
             + "AND i.type = 1 AND i.is_primary_key = 0 AND i.is_unique_constraint = 0",
-            ct, 33554432).ConfigureAwait(false);
+            ct, Skripte.MaxText).ConfigureAwait(false);
         foreach (object?[] r0 in indexe)
             if (Skripte.Text(r0[0], 512) is { Length: > 0 } index)
                 await SkripteSonstige.ErstellenAsync(b, k, Knotenart.Index,

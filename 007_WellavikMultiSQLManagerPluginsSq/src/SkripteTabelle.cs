@@ -36,7 +36,7 @@ internal static partial class SkripteTabelle
         // than it are skipped further down.
         List<object[]> kopf = await Skripte.LiesAsync(
             k.Verbindung, z.Db, KopfAbfrage(z, version, ledger), ct,
-            33554432).ConfigureAwait(false);
+            Skripte.MaxText).ConfigureAwait(false);
         // No header row means the object is not a table in this database, so nothing can be
         // scripted.
         if (kopf.Count == 0)
@@ -46,16 +46,16 @@ internal static partial class SkripteTabelle
         List<Spalte> spalten = await SpaltenAsync(k, z, ct).ConfigureAwait(false);
         List<Schluessel> schluessel = LiesSchluessel(await Skripte.LiesAsync(
             k.Verbindung, z.Db, SchluesselAbfrage(z, version >= 15), ct,
-            33554432).ConfigureAwait(false));
+            Skripte.MaxText).ConfigureAwait(false));
         List<object[]> vorgaben = await Skripte.LiesAsync(
             k.Verbindung, z.Db, VorgabenAbfrage(z), ct,
-            33554432).ConfigureAwait(false);
+            Skripte.MaxText).ConfigureAwait(false);
         List<object[]> pruefungen = await Skripte.LiesAsync(
             k.Verbindung, z.Db, PruefungenAbfrage(z), ct,
-            33554432).ConfigureAwait(false);
+            Skripte.MaxText).ConfigureAwait(false);
         List<object[]> fremde = await Skripte.LiesAsync(
             k.Verbindung, z.Db, FremdschluesselAbfrage(z), ct,
-            33554432).ConfigureAwait(false);
+            Skripte.MaxText).ConfigureAwait(false);
         Dictionary<string, Komprimierung> komprimierung = await KomprimierungAsync(
             k, z.Db, z.S, z.N, ct).ConfigureAwait(false);
 
@@ -155,7 +155,7 @@ internal static partial class SkripteTabelle
             string? name = Skripte.Text(v[0], 512);
             string? spalte = Skripte.Text(v[1], 512);
             if (name is null or "" || spalte is null or ""
-                || v[2] is not string ausdruck || ausdruck.Length > 33554432)
+                || v[2] is not string ausdruck || ausdruck.Length > Skripte.MaxText)
                 continue;
             b.Append("ALTER TABLE ").Append(z.Zweiteilig)
                 .Append(" ADD  CONSTRAINT ").Append(TsqlText.Klammer(name))
@@ -170,7 +170,7 @@ internal static partial class SkripteTabelle
         {
             string? name = Skripte.Text(p[0], 512);
             if (name is null or "" || p[1] is not string ausdruck
-                || ausdruck.Length > 33554432)
+                || ausdruck.Length > Skripte.MaxText)
                 continue;
             string kl = TsqlText.Klammer(name);
             b.Append("ALTER TABLE ").Append(z.Zweiteilig)
