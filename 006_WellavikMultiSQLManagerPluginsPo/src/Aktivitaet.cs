@@ -479,7 +479,7 @@ internal static class Aktivitaet
             }
             // The user name is passed as the parameter $1, not joined into the text. It comes from
             // the server and may contain any characters.
-            List<object[]> abfrage = await Skripte.LiesAsync(k.Verbindung, "SELECT pg_catalog.pg_has_role(current_user, $1, 'USAGE')", new string[] { benutzer }, ct, 32 * 1024 * 1024).ConfigureAwait(false);
+            List<object[]> abfrage = await Skripte.LiesAsync(k.Verbindung, "SELECT pg_catalog.pg_has_role(current_user, $1, 'USAGE')", new string[] { benutzer }, ct, Skripte.MaxText).ConfigureAwait(false);
             // Either the current user has USAGE on the session's role, or the capability
             // SitzungBeenden is there. Only when both are missing is the statement
             // refused.

@@ -305,7 +305,7 @@ internal static class DialogeDatenbank
                     Dialoge.Lesen("name", "Name", z.N),
                     Dialoge.Lesen("art", "Art", art switch { "p" => "partitionierte Tabelle", "f" => "Fremdtabelle", "v" => "Sicht", "m" => "materialisierte Sicht", "S" => "Sequenz", _ => "Tabelle" }),
                     Dialoge.Lesen("besitzer", "Besitzer", Skripte.Text(zeile[0], 512)),
-                    Dialoge.Lesen("kommentar", "Kommentar", Skripte.Text(zeile[3], 33554432)),
+                    Dialoge.Lesen("kommentar", "Kommentar", Skripte.Text(zeile[3], Skripte.MaxText)),
                 ]),
                 new Dialogseite("speicher", "Speicher und Optionen",
                 [

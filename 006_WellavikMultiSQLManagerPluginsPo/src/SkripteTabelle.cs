@@ -107,8 +107,8 @@ internal static class SkripteTabelle
                     Skripte.Ja(z0[2]),
                     BaumKataloge.Kennbuchstabe(Skripte.Text(z0[3], 8), "ad"),
                     BaumKataloge.Kennbuchstabe(Skripte.Text(z0[4], 8), "sv"),
-                    Skripte.Text(z0[5], 33554432),
-                    Skripte.Text(z0[6], 33554432),
+                    Skripte.Text(z0[5], Skripte.MaxText),
+                    Skripte.Text(z0[6], Skripte.MaxText),
                     nummer,
                     Skripte.Text(z0[8], 512),
                     Skripte.Text(z0[9], 1032),
@@ -149,7 +149,7 @@ internal static class SkripteTabelle
         string art = Skripte.Text(kopf[0][0], 8)!.Trim();
         bool unlogged = Skripte.Text(kopf[0][1], 8)?.Trim() == "u";
         string? besitzer = Skripte.Text(kopf[0][2], 512);
-        string? kommentar = Skripte.Text(kopf[0][3], 33554432);
+        string? kommentar = Skripte.Text(kopf[0][3], Skripte.MaxText);
 
         var einschraenkungen = await Skripte.LiesAsync(v,
             "SELECT k.conname, k.contype, pg_catalog.pg_get_constraintdef(k.oid)" +
@@ -185,7 +185,7 @@ internal static class SkripteTabelle
             var w = await Skripte.LiesAsync(v,
                 "SELECT pg_catalog.pg_get_partkeydef(" + Klasse + ")",
                 [z.S, z.N], ct).ConfigureAwait(false);
-            partition = w.Count > 0 ? Skripte.Text(w[0][0], 33554432) : null;
+            partition = w.Count > 0 ? Skripte.Text(w[0][0], Skripte.MaxText) : null;
         }
 
         // Die Elterntabellen in der Reihenfolge der Vererbung; für eine Partition entfällt
@@ -267,7 +267,7 @@ internal static class SkripteTabelle
             string name = Skripte.Text(r[0], 512)
                           ?? throw new InvalidOperationException(
                               "Der Katalog liefert eine Einschränkung ohne Namen.");
-            string def = Skripte.Text(r[2], 33554432)
+            string def = Skripte.Text(r[2], Skripte.MaxText)
                          ?? throw new InvalidOperationException(
                              "Der Katalog liefert keine Definition der Einschränkung \"" +
                              PgText.Entschaerfe(name) + "\".");
@@ -300,11 +300,11 @@ internal static class SkripteTabelle
         {
             // Each constraint row here passed the name check above, so Text(r[0]) is non-null.
             Skripte.Kommentar(b, "CONSTRAINT", PgText.Bezeichner(Skripte.Text(r[0], 512))
-                + " ON " + z.Zweiteilig, Skripte.Text(r[3], 33554432));
+                + " ON " + z.Zweiteilig, Skripte.Text(r[3], Skripte.MaxText));
         }
         foreach (var r in indizes)
         {
-            string? ac = Skripte.Text(r[1], 33554432);
+            string? ac = Skripte.Text(r[1], Skripte.MaxText);
             // Rows without a definition are skipped rather than failing the whole script.
             if (!string.IsNullOrEmpty(ac))
             {
@@ -312,12 +312,12 @@ internal static class SkripteTabelle
                 // An index always lives in its table's schema, so z.S qualifies the index name.
                 Skripte.Kommentar(b, "INDEX",
                     PgText.Zweiteilig(z.S, Skripte.Text(r[0], 512) ?? string.Empty),
-                    Skripte.Text(r[2], 33554432));
+                    Skripte.Text(r[2], Skripte.MaxText));
             }
         }
         foreach (var r in trigger)
         {
-            string? ac = Skripte.Text(r[1], 33554432);
+            string? ac = Skripte.Text(r[1], Skripte.MaxText);
             if (!string.IsNullOrEmpty(ac))
             {
                 b.Append(Skripte.Anweisung(ac, true)).Append('\n');
