@@ -18,7 +18,7 @@ public sealed class PostgreSqlPlugin : IServerPlugin, IFehlernummern, IZeilenzuo
     /// Default port 5432 in the plugin info matches Profilabbildung.Standardport, which is used
     /// when the Server field names no port.
     /// </summary>
-    private static readonly PluginInfo InfoWert = new("postgresql", "PostgreSQL", "Wellavik.Data.PostgreSql", 5432, "SQL");
+    private static readonly PluginInfo InfoWert = new("postgresql", "PostgreSQL", "Wellavik.Data.PostgreSql", Profilabbildung.Standardport, "SQL");
 
     /// <summary>
     /// Kept only so it can be handed to Skripte.ErzeugeAsync; the fixed-time constructor lets

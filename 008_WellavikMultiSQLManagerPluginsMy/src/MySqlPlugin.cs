@@ -31,7 +31,7 @@ public sealed partial class MySqlPlugin :
         "mysql",
         "MySQL / MariaDB",
         "Wellavik.Data.MySql",
-        3306,
+        Profilabbildung.Standardport,
         "SQL");
 
     /// <summary>
