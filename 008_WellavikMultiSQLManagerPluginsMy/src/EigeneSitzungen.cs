@@ -23,7 +23,7 @@ internal static class EigeneSitzungen
         public bool Pool;
     }
 
-    private static readonly Liste Gemerkt = new(deckel: 4096);
+    private static readonly Liste Gemerkt = new(deckel: Max);
     private static readonly ConditionalWeakTable<MySqlConnection, Eintrag> Zuletzt = new();
 
     /// <summary>
