@@ -93,7 +93,7 @@ internal static class BaumTabellenteile
     {
         // Each query returns at most 100001 rows, one more than a round hundred thousand, so a
         // caller can tell a result that was cut off from one that fits exactly.
-        var grenze = " LIMIT " + 100001.ToString(CultureInfo.InvariantCulture);
+        var grenze = " LIMIT " + BaumKataloge.AbfrageDeckel.ToString(CultureInfo.InvariantCulture);
         return teil switch
         {
             Tabellenteil.Spalten =>

@@ -19,7 +19,7 @@ internal static class BaumServerobjekte
     /// <summary>
     /// Every server object query starts with this prefix, capping its result at 100001 rows.
     /// </summary>
-    private static string Zeilen => "SELECT TOP (" + 100001.ToString(CultureInfo.InvariantCulture) + ") ";
+    private static string Zeilen => "SELECT TOP (" + BaumKataloge.AbfrageDeckel.ToString(CultureInfo.InvariantCulture) + ") ";
 
     // Die festen Ordner des Serverknotens.
     internal static List<Knoten> Ordner()

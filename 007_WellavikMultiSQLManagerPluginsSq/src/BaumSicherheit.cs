@@ -19,7 +19,7 @@ internal static class BaumSicherheit
     /// Each catalog query asks for one row more than 100000; the extra row lets the loader tell a
     /// list that reached the cap from one that ended exactly there.
     /// </summary>
-    private static string Zeilen => "SELECT TOP (" + 100001.ToString(CultureInfo.InvariantCulture) + ") ";
+    private static string Zeilen => "SELECT TOP (" + BaumKataloge.AbfrageDeckel.ToString(CultureInfo.InvariantCulture) + ") ";
 
     #region Anmeldungen und Serverrollen (sec/logins, sec/srvroles)
 

@@ -18,7 +18,7 @@ internal static class BaumSsms
     /// Caps every list query at 100001 rows. Ereignissitzungen writes the same cap literally in its
     /// raw string, so a change here must be made there too.
     /// </summary>
-    private static string Zeilen => "SELECT TOP (" + 100001.ToString(
+    private static string Zeilen => "SELECT TOP (" + BaumKataloge.AbfrageDeckel.ToString(
         CultureInfo.InvariantCulture) + ") ";
 
     /// <summary>Grund aller Dienstbefehle.</summary>
