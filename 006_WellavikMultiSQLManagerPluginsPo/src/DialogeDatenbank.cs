@@ -294,7 +294,7 @@ internal static class DialogeDatenbank
             // reltuples is an estimate with a fraction, so it is rounded first; a negative value
             // is shown as not analyzed yet.
             var zahl = zeile[2] is double dd
-                ? Math.Round(dd) : zeile[2] is float ff ? (double)Math.Round(ff) : zeile[2];
+                ? Math.Round(dd) : zeile[2] is float ff ? Math.Round(ff) : zeile[2];
             var zeilen1 = Skripte.Zahl(zahl);
             return new Dialogmodell(Dialogart.Eigenschaften,
                 (sicht ? "Sichteigenschaften – " : art == "S" ? "Sequenzeigenschaften – " : "Tabelleneigenschaften – ") + z.Zweiteilig, knoten,

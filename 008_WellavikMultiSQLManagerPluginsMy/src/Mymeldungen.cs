@@ -36,12 +36,12 @@ internal static class Mymeldungen
         int anfang = ende;
         // At most MaxZiffern digits are taken from the end, so int.Parse below cannot overflow:
         // 999999999 still fits in an int.
-        while (anfang > 0 && char.IsAsciiDigit(text[anfang - 1]) && ende - anfang < (int)MaxZiffern)
+        while (anfang > 0 && char.IsAsciiDigit(text[anfang - 1]) && ende - anfang < MaxZiffern)
             anfang--;
         int ziffern = ende - anfang;
         // The digits must follow " at line " directly; for example "... at line 3" gives 3, while
         // a text that only ends in digits gives 0.
-        if (ziffern == 0 || ziffern > (int)MaxZiffern
+        if (ziffern == 0 || ziffern > MaxZiffern
             || !text.AsSpan(0, anfang).EndsWith(ZeilenMarke.AsSpan(), StringComparison.Ordinal))
             return 0;
         int zeile = int.Parse(text.AsSpan(anfang, ziffern), NumberStyles.None, CultureInfo.InvariantCulture);
