@@ -192,7 +192,7 @@ internal static class Datentyp
         string name = t[..i].ToLowerInvariant();
 
         // Unknown names are rejected, and so is vector unless vektor is set.
-        if (!Liste.TryGetValue(name, out (Zusatz Art, bool Machtamit) t1)
+        if (!Liste.TryGetValue(name, out (Zusatz Art, bool MachtMit) t1)
             || t1.Art == Zusatz.Vektor && !vektor)
         {
             return null;
@@ -234,7 +234,7 @@ internal static class Datentyp
         {
             string w = wort.ToLowerInvariant();
 
-            if (!t1.Machtamit || w is not ("unsigned" or "zerofill" or "signed"))
+            if (!t1.MachtMit || w is not ("unsigned" or "zerofill" or "signed"))
             {
                 return null;
             }
@@ -383,7 +383,7 @@ internal static class Datentyp
     }
 
     /// <summary>Der Name mit der Art seines Anhangs und dahinter, ob er mit unsigned, zerofill und signed mitmacht.</summary>
-    private static readonly Dictionary<string, (Zusatz Art, bool Machtamit)> Liste
+    private static readonly Dictionary<string, (Zusatz Art, bool MachtMit)> Liste
         = new(StringComparer.Ordinal)
         {
             ["tinyint"] = (Zusatz.Breite, true),
