@@ -145,15 +145,15 @@ internal static class Myplan
         kosten = Zahl(o, "cost");
         // When there is no direct "cost", read_cost plus eval_cost is used, with a missing part
         // counted as 0. After that comes query_cost, then sort_cost plus the children's costs.
-        if (kosten is null && o.TryGetProperty("cost_info", out var postensfaktor) && postensfaktor.ValueKind == JsonValueKind.Object)
+        if (kosten is null && o.TryGetProperty("cost_info", out var kostenInfo) && kostenInfo.ValueKind == JsonValueKind.Object)
         {
-            var lesen = Zahl(postensfaktor, "read_cost");
-            var bewertung = Zahl(postensfaktor, "eval_cost");
+            var lesen = Zahl(kostenInfo, "read_cost");
+            var bewertung = Zahl(kostenInfo, "eval_cost");
             if (lesen is not null || bewertung is not null)
                 kosten = (lesen ?? 0) + (bewertung ?? 0);
-            else if (Zahl(postensfaktor, "query_cost") is { } anfrage)
+            else if (Zahl(kostenInfo, "query_cost") is { } anfrage)
                 kosten = anfrage;
-            else if (Zahl(postensfaktor, "sort_cost") is { } sortieren)
+            else if (Zahl(kostenInfo, "sort_cost") is { } sortieren)
                 kosten = sortieren + kinder.Sum(k => k.Teilbaumkosten ?? 0);
         }
         // If no cost was found so far, the children's sum serves as a fallback, under the same
@@ -211,10 +211,10 @@ internal static class Myplan
 
     private static string Schoen(string name)
     {
-        var wortedali = name.Split('_', StringSplitOptions.RemoveEmptyEntries);
-        for (var i = 0; i < wortedali.Length; i++)
-            wortedali[i] = char.ToUpperInvariant(wortedali[i][0]) + wortedali[i][1..];
-        return Planbau.Kuerze(string.Join(' ', wortedali));
+        var woerter = name.Split('_', StringSplitOptions.RemoveEmptyEntries);
+        for (var i = 0; i < woerter.Length; i++)
+            woerter[i] = char.ToUpperInvariant(woerter[i][0]) + woerter[i][1..];
+        return Planbau.Kuerze(string.Join(' ', woerter));
     }
 
     private static string? Wort(JsonElement o, string name) =>
