@@ -25,14 +25,14 @@ internal static partial class DialogeDatenbank
         }
         var datenbank = new List<string>(1);
         var datei = new List<string>();
-        var umstrittenGroesse = new List<string>(1);
+        var zuletzt = new List<string>(1);
         foreach (var o in Optionen)
         {
             // Only fields the dialog marks as changed produce a statement.
             if (felder.Hole("optionen", o.Kennung) is not { Geaendert: true } feld) continue;
             var anweisung = kopf + string.Format(CultureInfo.InvariantCulture, o.Anweisung, OptionWert(o, feld, k.Faehigkeiten.Server.Hauptfassung));
             // READ_ONLY kommt zuletzt, READ_WRITE vor allen anderen Umstellungen.
-            if (o.Kennung == "read_only") (Dialoge.Wahrheit(feld) ? umstrittenGroesse : datenbank).Add(anweisung);
+            if (o.Kennung == "read_only") (Dialoge.Wahrheit(feld) ? zuletzt : datenbank).Add(anweisung);
             else { datei.Add(anweisung); Hinweis(o, feld, hinweise); }
         }
         string? eigner = null;
@@ -47,7 +47,7 @@ internal static partial class DialogeDatenbank
         foreach (var reihe in new[] { datenbank, dateien, datei })
             foreach (var s in reihe) text.Append(s).Append("\r\n").Append("GO\r\n");
         if (eigner is not null) text.Append(eigner).Append("\r\n").Append("GO\r\n");
-        foreach (var s in umstrittenGroesse) text.Append(s).Append("\r\n").Append("GO\r\n");
+        foreach (var s in zuletzt) text.Append(s).Append("\r\n").Append("GO\r\n");
         // The result is empty only when there is neither a statement nor a notice; notices alone
         // still yield a script.
         return text.Length == 0 && hinweise.Count == 0 ? Dialoge.Leer : new Aenderungsskript(text.ToString(), hinweise);
