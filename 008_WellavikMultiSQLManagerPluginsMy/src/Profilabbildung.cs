@@ -158,8 +158,8 @@ internal static class Profilabbildung
             case "Persist Security Info":
                 // Only TRUE, YES, ON and 1, in any case, count as true. Any other value passes
                 // unchecked.
-                var herzhaft = wert.Trim().ToUpperInvariant();
-                if (herzhaft is "TRUE" or "YES" or "ON" or "1")
+                var normiert = wert.Trim().ToUpperInvariant();
+                if (normiert is "TRUE" or "YES" or "ON" or "1")
                     throw new ArgumentException($"Der Schlüssel \"{schluessel}\" mit dem Wert true ist nicht erlaubt: die Verbindungszeichenfolge würde das Kennwort behalten.", nameof(profil));
                 break;
         }

@@ -59,12 +59,12 @@ internal static class Rechteabbildung
     {
         // Leading and trailing spaces are rejected here. The loop below rejects doubled spaces.
         if (string.IsNullOrEmpty(recht) || recht.Length > 64 || recht[0] == ' ' || recht[^1] == ' ') return false;
-        var herzhaft = false;
-        // herzhaft records that the previous character was a space, so CREATE  TABLE with two
+        var leerDavor = false;
+        // leerDavor records that the previous character was a space, so CREATE  TABLE with two
         // spaces is invalid.
         foreach (var c in recht)
-            if (c == ' ') { if (herzhaft) return false; herzhaft = true; }
-            else { herzhaft = false; if (c is < 'A' or > 'Z') return false; }
+            if (c == ' ') { if (leerDavor) return false; leerDavor = true; }
+            else { leerDavor = false; if (c is < 'A' or > 'Z') return false; }
         // ALL and every right starting with ALL followed by a space are rejected.
         if (recht == "ALL" || recht.StartsWith("ALL ", StringComparison.Ordinal)) return false;
         // Whole words are compared exactly, so GRANT OPTION fails on both words, while GRANTED
