@@ -149,12 +149,12 @@ internal static class BaumKataloge
         {
             // The marker goes on the last kept node, since no node stands for the dropped rows; an
             // empty list gets no marker.
-            var verlorener = liste[^1];
-            var merkmale = verlorener.Merkmale is null
+            var letzter = liste[^1];
+            var merkmale = letzter.Merkmale is null
                 ? new Dictionary<string, string>(1, StringComparer.Ordinal)
-                : new Dictionary<string, string>(verlorener.Merkmale, StringComparer.Ordinal);
+                : new Dictionary<string, string>(letzter.Merkmale, StringComparer.Ordinal);
             merkmale[Abgeschnitten] = "1";
-            liste[^1] = verlorener with { Merkmale = merkmale };
+            liste[^1] = letzter with { Merkmale = merkmale };
         }
 
         return liste;
