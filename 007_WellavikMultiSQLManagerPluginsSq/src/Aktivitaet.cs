@@ -364,8 +364,8 @@ internal static class Aktivitaet
 
     internal static void Befehle(Sitzungskontext kontext, Knoten knoten, List<Befehl> liste)
     {
-        var schild = new SkriptZiel(Skriptart.Beenden);
-        var beenden = Befehlsbau.Mit(kontext.Faehigkeiten, Faehigkeit.SitzungBeenden, "prozess.beenden", "Prozess beenden", schild);
+        var ziel = new SkriptZiel(Skriptart.Beenden);
+        var beenden = Befehlsbau.Mit(kontext.Faehigkeiten, Faehigkeit.SitzungBeenden, "prozess.beenden", "Prozess beenden", ziel);
         if (beenden.Aktiv)
         {
             // When no number can be read or the session is the tool's own, the command stays in
@@ -375,7 +375,7 @@ internal static class Aktivitaet
                 : "Der Knoten nennt keine gültige Sitzungsnummer.";
             if (grund is not null)
             {
-                beenden = Befehlsbau.Aus(beenden.Kennung, beenden.Text, schild, grund);
+                beenden = Befehlsbau.Aus(beenden.Kennung, beenden.Text, ziel, grund);
             }
         }
 
@@ -427,9 +427,9 @@ internal static class Aktivitaet
         var id = nummer.ToString(CultureInfo.InvariantCulture);
         // Checking login_time as well keeps the KILL from hitting a later session that was given
         // the same number after the first one ended.
-        var warn = anmeldezeit is null ? string.Empty : " AND login_time = CAST(" + TsqlText.Literal(anmeldezeit) + " AS datetime)";
+        var anmeldeBedingung = anmeldezeit is null ? string.Empty : " AND login_time = CAST(" + TsqlText.Literal(anmeldezeit) + " AS datetime)";
         // is_user_process = 1 keeps system sessions out even when the number matches one.
-        return "IF EXISTS (SELECT 1 FROM sys.dm_exec_sessions WHERE session_id = " + id + " AND is_user_process = 1" + warn + ")\r\n"
+        return "IF EXISTS (SELECT 1 FROM sys.dm_exec_sessions WHERE session_id = " + id + " AND is_user_process = 1" + anmeldeBedingung + ")\r\n"
             + "    KILL " + id + "\r\n"
             + "ELSE RAISERROR(N'Die Sitzung " + id + " ist nicht mehr dieselbe oder nicht sichtbar; nichts beendet.', 16, 1)\r\n";
     }
