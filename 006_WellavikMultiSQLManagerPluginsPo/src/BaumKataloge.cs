@@ -552,7 +552,7 @@ internal static class BaumKataloge
                     new Objektname(datenbank, zschema, zname, null),
                     // Tabellen und Sichten lassen sich aufklappen.
                     art is Knotenart.Tabelle or Knotenart.Sicht,
-                    art == Knotenart.Sicht && merkmale.TryGetValue("objekttyp", out string? zimmer) && zimmer == "m"
+                    art == Knotenart.Sicht && merkmale.TryGetValue("objekttyp", out string? objekttyp) && objekttyp == "m"
                         ? "materialisiert"
                         : null,
                     merkmale);

@@ -630,7 +630,7 @@ internal static class SkripteSonstige
         Auswahl(b, db, eigene, vorlage, "is_local_cursor_default", "CURSOR_DEFAULT LOCAL", "CURSOR_DEFAULT GLOBAL");
         Auswahl(b, db, eigene, vorlage, "is_parameterization_forced", "PARAMETERIZATION FORCED", "PARAMETERIZATION SIMPLE");
         // DISABLE_BROKER is written whenever the broker is off, without comparing against model.
-        if (eigene.TryGetValue("is_broker_enabled", out var korrespondenz) && korrespondenz is not null && !Skripte.Ja(korrespondenz))
+        if (eigene.TryGetValue("is_broker_enabled", out var broker) && broker is not null && !Skripte.Ja(broker))
             b.Append("ALTER DATABASE ").Append(db).Append(" SET DISABLE_BROKER").Append("\r\n").Append("GO\r\n");
         Auswahl(b, db, eigene, vorlage, "is_read_only", "READ_ONLY", "READ_WRITE");
         if (eigene.TryGetValue("snapshot_isolation_state", out var snapshot)

@@ -583,12 +583,12 @@ internal static class Aktivitaet
 		// quelle picks the same status table the start was first read from, so the recheck
 		// compares like with like.
 		string start0 = StartAusdruck(quelle);
-		string gegenwart = thread is null
+		string abfrage = thread is null
 			? "SELECT p.USER, p.HOST, NULL, " + start0 + " FROM information_schema.PROCESSLIST AS p WHERE p.ID = " + id
 			: "SELECT p.USER, p.HOST, t.THREAD_ID, " + start0 +
 				" FROM information_schema.PROCESSLIST AS p LEFT JOIN performance_schema.threads AS t " +
 				"ON t.PROCESSLIST_ID = p.ID WHERE p.ID = " + id;
-		List<string?[]> zeilen = (await Skripte.LiesAsync(k.Verbindung, gegenwart, [], ct).ConfigureAwait(false)).Zeilen;
+		List<string?[]> zeilen = (await Skripte.LiesAsync(k.Verbindung, abfrage, [], ct).ConfigureAwait(false)).Zeilen;
 		if (zeilen.Count == 0)
 		{
 			throw new InvalidOperationException("Die Sitzung " + id + " gibt es nicht (mehr); nichts beendet.");
