@@ -462,7 +462,7 @@ internal static class SicherheitBerechtigungen
     {
         if (vorher == nachher)
             return;                                            // keine Änderung
-        // DENY needs a capability of its own on top of BerechtigungenFein. The check runs before
+        // DENY needs a capability of its own on top of Berechtigungen. The check runs before
         // the statement is built, so a refused DENY writes nothing.
         if (nachher == Zustand.Verweigert)
             Sicherheit.Verlange(k, Faehigkeit.Verweigern);
@@ -487,7 +487,7 @@ internal static class SicherheitBerechtigungen
             b.InDatenbank(db);
         else
             b.AufServerebene();
-        // Only restricting changes are placed in the VoreilendAendernd phase; all others go into
+        // Only restricting changes are placed in the Einschraenkend phase; all others go into
         // the normal phase.
         b.Anweisung(anweisung, Schraenkt(vorher, nachher) ? Skriptphase.Einschraenkend : Skriptphase.Erweiternd);
         // Rechte auf Spalten zeigt der Dialog nicht; ein Recht auf Tabellenebene ersetzt sie.
