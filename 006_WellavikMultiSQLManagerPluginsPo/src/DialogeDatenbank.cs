@@ -191,13 +191,13 @@ internal static class DialogeDatenbank
         {
             if (zeilen.Count >= MaxEinstellungen)
                 break;
-            var er1 = Skripte.Text(Dialoge.Zelle(er, 0), 512);
-            if (er1 is { Length: > 0 })
+            var name = Skripte.Text(Dialoge.Zelle(er, 0), 512);
+            if (name is { Length: > 0 })
             {
                 var wert = Skripte.Text(Dialoge.Zelle(er, 1), MaxWert);
                 // Values of settings whose name may carry a password are replaced by asterisks
                 // before they reach the grid; the name itself stays visible.
-                zeilen.Add([er1, Kennwortregel.KannKennwortEnthalten(er1) ? "********" : wert,
+                zeilen.Add([name, Kennwortregel.KannKennwortEnthalten(name) ? "********" : wert,
                     Skripte.Text(Dialoge.Zelle(er, 2), 16), Skripte.Text(Dialoge.Zelle(er, 3), 32)]);
             }
         }
@@ -211,10 +211,10 @@ internal static class DialogeDatenbank
             $"SELECT s.name, s.setting, s.unit, s.min_val, s.max_val, s.context FROM pg_catalog.pg_settings AS s WHERE s.name IN ({namen})",
             Array.Empty<string>(), ct).ConfigureAwait(false))
         {
-            var er1 = Skripte.Text(Dialoge.Zelle(er, 0), 512);
-            if (er1 is { Length: > 0 })
+            var name = Skripte.Text(Dialoge.Zelle(er, 0), 512);
+            if (name is { Length: > 0 })
             {
-                aenderbar.Add(new Servereinstellung(er1, Skripte.Text(Dialoge.Zelle(er, 1), MaxWert),
+                aenderbar.Add(new Servereinstellung(name, Skripte.Text(Dialoge.Zelle(er, 1), MaxWert),
                     Skripte.Text(Dialoge.Zelle(er, 2), 16), Skripte.Text(Dialoge.Zelle(er, 3), 64),
                     Skripte.Text(Dialoge.Zelle(er, 4), 64), Skripte.Text(Dialoge.Zelle(er, 5), 32)));
             }

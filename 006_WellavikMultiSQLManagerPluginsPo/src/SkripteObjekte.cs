@@ -249,8 +249,8 @@ internal static partial class SkripteObjekte
             }
 
             // A connection limit of -1 means no limit and is not written; only 0 or more appears.
-            if (Skripte.Zahl(daten[4]) is { } verbindongen and >= 0)
-                b.Append('\n').Append("    CONNECTION LIMIT = ").Append(Skripte.Z(verbindongen));
+            if (Skripte.Zahl(daten[4]) is { } verbindungen and >= 0)
+                b.Append('\n').Append("    CONNECTION LIMIT = ").Append(Skripte.Z(verbindungen));
             b.Append(';').Append('\n');
             Skripte.Kommentar(b, "DATABASE", db, Skripte.Text(daten[5]));
         }

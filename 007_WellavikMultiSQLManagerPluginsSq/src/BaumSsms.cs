@@ -519,20 +519,20 @@ internal static class BaumSsms
                 {
                     // Exactly one of start and stop is enabled, depending on the state stored when
                     // the node was loaded. Any value other than "Gestartet" counts as stopped.
-                    bool llaeuft = knoten.Merkmale?.GetValueOrDefault("zustand") == "Gestartet";
+                    bool laeuft = knoten.Merkmale?.GetValueOrDefault("zustand") == "Gestartet";
                     // The session name passes through TsqlText.Klammer before it is placed into
                     // the ALTER EVENT SESSION text.
                     string klammer = TsqlText.Klammer(sitzung);
-                    liste.Add(llaeuft
+                    liste.Add(laeuft
                         ? Aus("xe.starten", "Sitzung starten", "Die Sitzung läuft schon.", 1)
                         : new Befehl("xe.starten", "Sitzung starten", new AbfrageZiel(
                             "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = START;")));
-                    liste.Add(llaeuft
+                    liste.Add(laeuft
                         ? new Befehl("xe.beenden", "Sitzung beenden", new AbfrageZiel(
                             "ALTER EVENT SESSION " + klammer + " ON SERVER STATE = STOP;"))
                         : Aus("xe.beenden", "Sitzung beenden", "Die Sitzung läuft nicht.", 1));
                     liste.Add(Aus("xe.livedaten", "Livedaten ansehen",
-                        llaeuft ? "Livedaten zeigt der Profiler (XEvent Profiler)."
+                        laeuft ? "Livedaten zeigt der Profiler (XEvent Profiler)."
                             : "Die Sitzung läuft nicht.", 2));
                     liste.Add(Aus("xe.neu", "Neue Sitzung…", "Das Studio kann das (noch) nicht.", 3));
                     liste.Add(Aus("xe.exportieren", "Sitzung exportieren…", "Das Studio kann das (noch) nicht.", 3));

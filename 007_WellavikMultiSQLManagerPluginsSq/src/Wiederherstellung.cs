@@ -91,7 +91,7 @@ internal static class Wiederherstellung
         {
             logisch.Add (datei.Logisch);
         }
-        var nenannt = new HashSet<string>(StringComparer.Ordinal);
+        var genannt = new HashSet<string>(StringComparer.Ordinal);
         var pfade = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var zeile in zeilen)
         {
@@ -103,7 +103,7 @@ internal static class Wiederherstellung
                 throw Dialoge.Feldfehler("dateien", "nennt die Datei \"" + Dialoge.Kuerze(name) + "\", die es in der Sicherung nicht gibt.");
             }
             // A file named twice would yield two MOVE clauses for the same logical file.
-            if (!nenannt.Add (name))
+            if (!genannt.Add (name))
             {
                 throw Dialoge.Feldfehler("dateien", "nennt die Datei \"" + Dialoge.Kuerze(name) + "\" mehrfach.");
             }
@@ -123,7 +123,7 @@ internal static class Wiederherstellung
         // row is reported instead of silently keeping the original location.
         foreach (var datei in dateien)
         {
-            if (!nenannt.Contains (datei.Logisch))
+            if (!genannt.Contains (datei.Logisch))
             {
                 throw Dialoge.Feldfehler("dateien", "nennt die Datei \"" + Dialoge.Kuerze(datei.Logisch) + "\" der Sicherung nicht (ein leerer neuer Pfad lässt sie, wo sie war).");
             }
