@@ -132,7 +132,7 @@ internal static class BaumTabellenteile
         // EXTRA is read raw and kept whole as a property; a column counts as computed when it
         // mentions GENERATED other than in an expression default's DEFAULT_GENERATED.
         var extra = Leserhilfen.Roh(l, 3, n, 1024) ?? string.Empty;
-        var berechnet = extra.Replace("DEFAULT_GENERATED", string.Empty, StringComparison.OrdinalIgnoreCase).Contains("GENERATED", StringComparison.OrdinalIgnoreCase);
+        var berechnet = Tabellenbearbeitung.Generiert(extra);
         var primaer = Leserhilfen.Zahl(l, 5, n) == 1;
         var fremd = Leserhilfen.Zahl(l, 6, n) == 1;
 

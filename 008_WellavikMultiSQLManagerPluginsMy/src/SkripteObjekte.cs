@@ -292,7 +292,7 @@ internal static class SkripteObjekte
 
             // A missing type falls back to "?". Any EXTRA containing GENERATED, whether VIRTUAL or
             // STORED, marks the column as not writable; an expression default's DEFAULT_GENERATED does not.
-            spalten.Add(new Spalte(name, blatt[1] ?? "?", !(blatt[2] ?? string.Empty).Replace("DEFAULT_GENERATED", string.Empty, System.StringComparison.OrdinalIgnoreCase).Contains("GENERATED", System.StringComparison.OrdinalIgnoreCase)));
+            spalten.Add(new Spalte(name, blatt[1] ?? "?", !Tabellenbearbeitung.Generiert(blatt[2] ?? string.Empty)));
         }
 
         return spalten;
