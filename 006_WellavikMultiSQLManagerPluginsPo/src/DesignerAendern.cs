@@ -454,6 +454,9 @@ internal static class DesignerAendern
             string zielname = sequenzen.TryGetValue(i, out var sq) ? sq.Name : Designer.Standardname(z.N + "_" + soll[i].Name, "seq");
             b.Append("ALTER SEQUENCE ").Append(seq).Append(" RENAME TO ").Append(PgText.Bezeichner(zielname)).Append(';').Append('\n');
         }
+        // OWNED BY needs table and sequence to share an owner, so the new table takes the old
+        // owner first (its own sequences move with it).
+        Skripte.Besitzer(b, "TABLE", zweiteilig, besitzer);
         // Runs before Umbenennen, so alt is still the column's name in the new table.
         foreach (var (seq, alt) in besitzer_fremd)
             b.Append("ALTER SEQUENCE ").Append(seq).Append(" OWNED BY ").Append(zweiteilig).Append('.').Append(PgText.Bezeichner(alt)).Append(';').Append('\n');
@@ -494,7 +497,6 @@ internal static class DesignerAendern
         foreach (var r in einschraenkungen) Skripte.Kommentar(b, "CONSTRAINT", PgText.Bezeichner(Skripte.Text(r[0], 512)) + " ON " + zweiteilig, Skripte.Text(r[3]));
         foreach (var r in indizes) Skripte.Kommentar(b, "INDEX", PgText.Zweiteilig(z.S, Skripte.Text(r[0], 512) ?? string.Empty), Skripte.Text(r[2]));
         foreach (var r in trigger) Skripte.Kommentar(b, "TRIGGER", PgText.Bezeichner(Skripte.Text(r[0], 512) ?? string.Empty) + " ON " + zweiteilig, Skripte.Text(r[5]));
-        Skripte.Besitzer(b, "TABLE", zweiteilig, besitzer);
         if (mitRechten) Rechte(b, zweiteilig, acl, besitzer, k.Faehigkeiten.Server.Fassungsnummer);
         b.Append("COMMIT;").Append('\n');
         var hinweis = new List<string>

@@ -89,6 +89,14 @@ public sealed class Dialoge(Server s)
         Assert.Contains("ADD COLUMN", skript.Text);
         await s.LaufeAsync(skript.AusfuehrbarerText);
         Assert.Equal(3, (await s.LaufeAsync("SELECT * FROM public.plug_neu;")).OfType<Ergebnismenge>().Single().Spalten.Count);
+
+        // Neuaufbau (neue Reihenfolge) einer Tabelle mit serial-Spalte, die nicht dem Ausführenden gehört.
+        await s.LaufeAsync("ALTER TABLE public.plug_neu ADD COLUMN lfd serial;\nALTER TABLE public.plug_neu OWNER TO plug_leser;");
+        entwurf = await s.Plugin.DialogAsync(kontext, tabelle, Dialogart.Entwerfen, default);
+        entwurf = Raster(entwurf, "spalten", "spalten", [.. entwurf.Seiten[0].Felder[0].Rasterzeilen!.Reverse()]);
+        skript = await s.Plugin.AnwendenAsync(kontext, entwurf, default);
+        Assert.Contains("DROP TABLE", skript.Text);
+        await s.LaufeAsync(skript.AusfuehrbarerText);
     }
 
     [Fact]
