@@ -232,8 +232,9 @@ internal static class Sicherheit
                 ("bestaetigung_gefaehrlich", Feldart.Wahrheit));
         }
         // The pages and fields must match those ErzeugeAsync builds. Dialoge.Pruefe compares the
-        // returned model against this specification.
-        return spez.Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Wahrheit))
+        // returned model against this specification; "rollen" is the locked field shown in place
+        // of the role switches when the roles cannot be read.
+        return spez.Seite("serverrollen", ("bestaetigung_gefaehrlich", Feldart.Wahrheit), ("rollen", Feldart.Nurlesen))
             .Dynamisch("serverrollen", "merkmal:", Feldart.Wahrheit)
             .Dynamisch("serverrollen", "rolle:", Feldart.Wahrheit)
             .Seite(Seitenkennung,

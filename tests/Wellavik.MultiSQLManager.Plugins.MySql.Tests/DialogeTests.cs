@@ -122,5 +122,12 @@ public class DialogeTests
         var mitglieder = Dialogfeld.RasterAusText(m.Seiten.Single(s => s.Kennung == "mitglieder").Felder.Single(f => f.Kennung == "mitglieder").Wert);
         await AnwendenAsync(v, Setze(m, "mitglieder", "mitglieder", zeilen: [.. mitglieder.Select(z => z.ToArray()), ["pm_d_nutzer", "%"]]));
         Assert.Equal(1L, Convert.ToInt64(await Server.WertAsync(v, "SELECT COUNT(*) FROM mysql.roles_mapping WHERE User = 'pm_d_nutzer' AND Role = 'pm_d_rolle2'")));
+
+        // Wer mysql.user nicht lesen darf, sieht die Rollen gesperrt und kann den Dialog doch anwenden.
+        await using var eingeschraenkt = await Server.OeffneEingeschraenktAsync();
+        m = await OeffneAsync(eingeschraenkt, "Sicherheit/Benutzer", Dialogart.Neu);
+        Assert.True(m.Seiten.Single(s => s.Kennung == "serverrollen").Felder.Single(f => f.Kennung == "rollen").Gesperrt);
+        var skript = await eingeschraenkt.Plugin.AnwendenAsync(eingeschraenkt.Kontext, Setze(m, "allgemein", "name", "pm_d_ohne"), default);
+        Assert.Contains("CREATE USER", skript.Text);
     }
 }
