@@ -805,7 +805,7 @@ internal static class DialogeServer
         ["mssql", "ksql", "mariadb", "mysql", "postgresql", "redis", "graphql", "influx", "influx3"];
 
     /// <summary>
-    /// Page and field keys must match the Kennungen built in ServerAsync and ZugangFelder.
+    /// Page and field keys must match the Kennungen built in ServerAsync, ZugaengeSeiteAsync and ZugangFelder.
     /// </summary>
     internal static Dialoge.Spezifikation ServerSpezifikation { get; } = new Dialoge.Spezifikation()
         .Seite("allgemein",
@@ -828,7 +828,7 @@ internal static class DialogeServer
             ("zugang_" + d + "_aktiv", Feldart.Wahrheit),
             ("zugang_" + d + "_port", Feldart.Zahl),
             ("zugang_" + d + "_zustand", Feldart.Nurlesen),
-        }).ToArray());
+        }).Append(("zugang_hinweis", Feldart.Nurlesen)).ToArray());
 
     /// <summary>
     /// Each entry links a page and field key to its sys.configurations name. The Schalter flag
