@@ -185,7 +185,13 @@ internal static class DesignerAendern
             if (s.Nullbar != altNull) Alter(b, ist, k + (s.Nullbar ? " DROP NOT NULL" : " SET NOT NULL"));
             // ADD GENERATED needs NOT NULL and no default, so it comes after those steps.
             if (altIdent.Length == 0 && s.Identitaet.Length > 0)
+            {
                 Alter(b, ist, k + " ADD GENERATED " + s.Identitaet + " AS IDENTITY");
+                // The new sequence would start at 1; as in the rebuild, it goes on after the
+                // largest value.
+                b.Append("SELECT pg_catalog.setval(pg_catalog.pg_get_serial_sequence(").Append(PgText.Literal(Tabelle(ist))).Append(", ").Append(PgText.Literal(s.Name))
+                    .Append("), COALESCE(max(").Append(PgText.Bezeichner(s.Name)).Append("), 0) + 1, false) FROM ").Append(Tabelle(ist)).Append(';').Append('\n');
+            }
             else if (altIdent.Length > 0 && s.Identitaet.Length > 0 && altIdent != s.Identitaet)
                 Alter(b, ist, k + " SET GENERATED " + s.Identitaet);
         }
@@ -407,9 +413,10 @@ internal static class DesignerAendern
         for (int i = 0; i < soll.Count; i++)
         {
             var s = soll[i];
-            // Only kept, non-generated columns are copied. Generated columns are recomputed, and
-            // new columns take their default.
-            if (s.Nr <= 0 || s.Berechnet is not null || ist.Spalten[s.Nr - 1].Berechnet.Length > 0) continue;
+            // Only kept columns that are not generated in the new table are copied (one that stops
+            // being generated keeps its values). Generated columns are recomputed, and new columns
+            // take their default.
+            if (s.Nr <= 0 || s.Berechnet is not null) continue;
             spalten.Add(PgText.Bezeichner(anlage[i]));
             string quelle = PgText.Bezeichner(ist.Spalten[s.Nr - 1].Name);
             // The cast drops the typmod. The target column's own type then applies its length or

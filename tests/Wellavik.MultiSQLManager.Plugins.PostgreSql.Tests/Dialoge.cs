@@ -100,6 +100,29 @@ public sealed class Dialoge(Server s)
     }
 
     [Fact]
+    public async Task TabellendesignerBehaeltWerte()
+    {
+        await s.LaufeAsync("DROP TABLE IF EXISTS public.plug_werte;\nCREATE TABLE public.plug_werte (id int PRIMARY KEY, preis int, menge int, summe int GENERATED ALWAYS AS (preis * menge) STORED);\nINSERT INTO public.plug_werte VALUES (1, 2, 3), (2, 4, 5);");
+        var tabelle = await s.KnotenAsync("Datenbanken", "wellavik", "Tabellen", "public.plug_werte");
+        // Aus id wird eine Identitätsspalte (kleinste Änderung): sie zählt hinter den vorhandenen Werten weiter.
+        await EntwerfenAsync(tabelle, "id", 4, "ALWAYS");
+        await s.LaufeAsync("INSERT INTO public.plug_werte (preis, menge) VALUES (1, 1);");
+        // Aus summe wird eine gewöhnliche Spalte (Neuaufbau): sie behält ihre Werte.
+        await EntwerfenAsync(tabelle, "summe", 5, null);
+        var zeilen = (await s.LaufeAsync("SELECT summe FROM public.plug_werte ORDER BY id;")).OfType<Ergebnismenge>().Single().Zeilen;
+        Assert.Equal([6, 20, 1], zeilen.Select(z => Convert.ToInt32(z[0])));
+    }
+
+    /// <summary>Setzt im Entwurf eine Zelle einer Spalte und führt das Änderungsskript aus.</summary>
+    private async Task EntwerfenAsync(Knoten tabelle, string spalte, int zelle, string? wert)
+    {
+        var entwurf = await s.Plugin.DialogAsync(s.Kontext, tabelle, Dialogart.Entwerfen, default);
+        entwurf = Raster(entwurf, "spalten", "spalten",
+            [.. entwurf.Seiten[0].Felder[0].Rasterzeilen!.Select(z => z[0] != spalte ? z : [.. z.Select((x, i) => i == zelle ? wert : x)])]);
+        await s.LaufeAsync((await s.Plugin.AnwendenAsync(s.Kontext, entwurf, default)).AusfuehrbarerText);
+    }
+
+    [Fact]
     public async Task AktivitaetsmonitorNurAnzeige()
     {
         var server = await s.KnotenAsync();
